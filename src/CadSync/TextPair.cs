@@ -1,0 +1,8 @@
+namespace CadSync
+{
+    class TextPair
+    {
+        public string PrimaryText = "";
+        public string SecondaryText = "";
+    }
+}

@@ -1,0 +1,11 @@
+namespace PwbServerAddin.Base
+{
+  /// <summary>
+  /// Both fields start as empty strings, not null.
+  /// </summary>
+  class AutonameResult
+  {
+    public string Itemnumber = "";
+    public string Filename = "";
+  }
+}
