@@ -101,7 +101,7 @@ namespace CadSync {
                 } else if (mode == ModeI.Sixth){
                     this.AddDialogsToResponse(infoValue);
                 } else {
-                    foreach (string line in infoValue.Split('|', StringSplitOptions.None)){
+                    foreach (string line in infoValue.Split(new[] { '|' }, StringSplitOptions.None)){
                         LogWriter.WriteLine(line, true);
                         if (mode == ModeI.Second){
                             this.ShowInformation(line);
@@ -1179,7 +1179,7 @@ namespace CadSync {
                             if (cadInstanceFilter != null && cadInstanceFilter.ContainsKey(entry.Key)){
                                 string filterText = null;
                                 cadInstanceFilter.TryGetValue(entry.Key, out filterText);
-                                string[] filterNames = filterText.Split('|', StringSplitOptions.None);
+                                string[] filterNames = filterText.Split(new[] { '|' }, StringSplitOptions.None);
                                 foreach (PdmRelation filteredRelation in groupEntry.Value.Relations()) {
                                     foreach (string attributeValue in filteredRelation.GetIdentifyingAttributeValues()) {
                                         // Any identifying attribute value equal to any

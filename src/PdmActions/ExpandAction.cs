@@ -107,7 +107,7 @@ namespace PdmActions
                 // the ids are queried in chunks of at most 1000 ids per AML request
                 int masterItemCountLimit = 1000;
                 // For example, 2500 ids give three requests with 1000, 1000 and 500 ids.
-                foreach (string commaSeparatedIds in sourceObjectIdList.Chunk(masterItemCountLimit).Select(idChunk => string.Join(",", idChunk)).ToList())
+                foreach (string commaSeparatedIds in sourceObjectIdList.Select((id, index) => new { id, index }).GroupBy(entry => entry.index / masterItemCountLimit, entry => entry.id).Select(idChunk => string.Join(",", idChunk)).ToList())
                 {
                     // Escaping keeps class names, ids and the config spec from breaking the
                     // attribute and element syntax.

@@ -1641,8 +1641,8 @@ UNION
 		}
 
 		////////////////////////////////////////////////////////////////////////////////
-		public void SplitExpandResult(Dictionary<string, ExpandResult.Obj> inputObjs,
-		                              Dictionary<string, ExpandResult.Rel> inputRels,
+		public void SplitExpandResult(Dictionary<string, PwbServerAddin.Base.ExpandResult.Obj> inputObjs,
+		                              Dictionary<string, PwbServerAddin.Base.ExpandResult.Rel> inputRels,
 		                              out List<PdmObject2> outputObjs,
 		                              out List<PdmRelation> outputRels)
 		{

@@ -11,7 +11,7 @@ namespace PdmActions
     /// An abstract base class used to handle node-specific Aras item
     ///   creation duties
     /// </summary>
-    class PdmFileNode : CadSync.PdmNodeBase
+    class PdmFileNode : CadSync.SyncNodeBase
     {
         /// <summary>
         /// Despite its name, this holds the part node passed to the first constructor and not the

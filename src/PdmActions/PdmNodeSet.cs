@@ -13,7 +13,7 @@ namespace PdmActions;
 /// Collects the optional sub-nodes of a synchronisation node. Any element that is absent leaves its
 /// field null, so callers must null-check each one.
 /// </summary>
-internal class PdmNodeSet : CadSync.PdmNodeBase
+internal class PdmNodeSet : CadSync.SyncNodeBase
 {
     protected XmlElement NodeElement;
     protected Mappings.PsnNodeForSync PsnNode;

@@ -283,7 +283,7 @@ namespace PdmActions
             {
                 // The last path segment is the classification name, so "A/B/C" gives "C". Empty
                 // segments are dropped, so a trailing "/" does not yield an empty name.
-                string[] str_array = settings.GetOutOfDateRelationClassPath().Split('/', StringSplitOptions.RemoveEmptyEntries);
+                string[] str_array = settings.GetOutOfDateRelationClassPath().Split(new[] { '/' }, StringSplitOptions.RemoveEmptyEntries);
                 string variant_name = str_array[str_array.Length - 1];
                 string classification_query_str = "<classification condition='eq'>" + SecurityElement.Escape(variant_name) + "</classification>";
                 // Outdated-link classifications are added as an OR alongside the requested
@@ -1043,7 +1043,7 @@ namespace PdmActions
 
                         if (checkForOutdatedLinks)
                         {
-                            string[] classPath = settings.GetOutOfDateRelationClassPath().Split('/', StringSplitOptions.RemoveEmptyEntries);
+                            string[] classPath = settings.GetOutOfDateRelationClassPath().Split(new[] { '/' }, StringSplitOptions.RemoveEmptyEntries);
                             string outOfDateClassification = classPath[classPath.Length - 1];
                             foreach (string newSourceId in idsToBeChecked)
                             {

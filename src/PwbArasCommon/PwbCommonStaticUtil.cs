@@ -296,7 +296,7 @@ namespace PdmActions
         {
             var ids = fileIds.Split(
                 separator: new[] { '\'', ',' },
-                options: StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+                options: StringSplitOptions.RemoveEmptyEntries).Select(id => id.Trim()).Where(id => id.Length > 0);
             return string.Join(separator: ",", values: ids.Select(id => "'" + id + "'"));
         }
 

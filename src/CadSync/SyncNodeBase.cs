@@ -8,7 +8,7 @@ namespace CadSync
 	/// Shared base for nodes that write into the processed request document. New XML is created
 	/// with Element's owner document so it can be appended there.
 	/// </summary>
-	internal abstract class PdmNodeBase
+	internal abstract class SyncNodeBase
 	{
 		protected Innovator Innovator;
 
@@ -20,7 +20,7 @@ namespace CadSync
 
 		protected TempFileWriter TempWriter;
 
-		protected PdmNodeBase(Innovator innovator, PdmSessionInfo pwbExtConfig, ref XmlElement processedXmlElement, ref TempFileWriter tempFileWriter)
+		protected SyncNodeBase(Innovator innovator, PdmSessionInfo pwbExtConfig, ref XmlElement processedXmlElement, ref TempFileWriter tempFileWriter)
 		{
 			Innovator = innovator;
 			Context = pwbExtConfig;
