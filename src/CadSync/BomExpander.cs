@@ -70,7 +70,7 @@ namespace CadSync
             this._ReferenceRelationType = original._ReferenceRelationType;
             this._InstanceRelationType = original._InstanceRelationType;
 
-            this.GetPdmSessionInfo().logWriteLine("Expand.Expand (copy) -> _RootObjectType:'" + this._RootObjectType + "_ReferenceRelationType:'" + this._ReferenceRelationType + ", _InstanceRelationType:'" + this._InstanceRelationType + "'", 1);
+            this.GetPdmSessionInfo().Log("Expand.Expand (copy) -> _RootObjectType:'" + this._RootObjectType + "_ReferenceRelationType:'" + this._ReferenceRelationType + ", _InstanceRelationType:'" + this._InstanceRelationType + "'", 1);
         }
 
         public BomExpander(PdmSessionInfo pdmSessionInfoObj, bool SupportLegacyCatiaConfigStructuresLeftToRight, TempFileWriter tfw = null)
@@ -98,7 +98,7 @@ namespace CadSync
                 this._InstanceRelationType = this.GetPdmSessionInfo().GetPdmCadInstanceClass();
             }
 
-            this.GetPdmSessionInfo().logWriteLine("Expand.Expand -> _RootObjectType:'" + this._RootObjectType + "_ReferenceRelationType:'" + this._ReferenceRelationType + ", _InstanceRelationType:'" + this._InstanceRelationType + "'", 1);
+            this.GetPdmSessionInfo().Log("Expand.Expand -> _RootObjectType:'" + this._RootObjectType + "_ReferenceRelationType:'" + this._ReferenceRelationType + ", _InstanceRelationType:'" + this._InstanceRelationType + "'", 1);
         }
 
         #region "Public Methods/Functions"
@@ -386,7 +386,7 @@ namespace CadSync
 
                 if (_RootObjectType == "CAD")
                 {
-                    string overrideAction = _PdmSessionInfoObj.GetCadExpandAction();
+                    string overrideAction = _PdmSessionInfoObj.GetExpandCadStrucAction();
                     if (!string.IsNullOrEmpty(overrideAction))
                     {
                         _PdmSessionInfoObj.GetTempFileWriter().WriteLine("PdmTree.ExpandCadStructureRelationLeftToRight -> overriding action ('" + action + "' -> '" + overrideAction + "')", true);
@@ -743,7 +743,7 @@ namespace CadSync
             iConfExpr.setAttribute("select", "id");
             iConfExpr.setProperty("keyed_name", "PwbGetPartBomRecursively");
             iConfExpr.setPropertyCondition("keyed_name", "eq");
-            iConfExpr.setProperty(_PdmSessionInfoObj.getServerConfigPropName(), _PdmSessionInfoObj.GetArasConfig().GetServerConfig().GetId());
+            iConfExpr.setProperty(_PdmSessionInfoObj.GetConfigurationItemNameKey(), _PdmSessionInfoObj.GetSessionData().SessionState.Name);
             iConfExpr = iConfExpr.apply();
             ((ArasUtilities)_ArasUtil).RequireItem(iConfExpr, "Custom server method: 'PwbGetPartBomRecursively' not found. Please contact your administrator.", null);
 
@@ -751,7 +751,7 @@ namespace CadSync
             Item iQ4PartBom = inno.newItem(_ReferenceRelationType, "PwbGetPartBomRecursively");
             iQ4PartBom.setID(sourceId);
             iQ4PartBom.setProperty("additionalProperties", _PdmSessionInfoObj.GetConfigurationExpressionAttribute());
-            iQ4PartBom.setProperty(_PdmSessionInfoObj.getServerConfigPropName(), _PdmSessionInfoObj.GetArasConfig().GetServerConfig().GetId());
+            iQ4PartBom.setProperty(_PdmSessionInfoObj.GetConfigurationItemNameKey(), _PdmSessionInfoObj.GetSessionData().SessionState.Name);
             try
             {
                 iQ4PartBom = iQ4PartBom.apply();
@@ -885,7 +885,7 @@ namespace CadSync
                 }
             }
 
-            bool useStandardDateFormat = pdmSessionInfo.getUseStandardDateFormat();
+            bool useStandardDateFormat = pdmSessionInfo.IsUseStandardDateFormat();
             if (logger != null)
             {
                 logger.WriteLine("BomConfig.Expand.ResolveConfigurationRepeatPerf -> UseStandardDateFormat:'" + useStandardDateFormat.ToString() + "'", true);
@@ -969,7 +969,7 @@ namespace CadSync
                 throw new Exception("Expand.GetPdmSessionInfo -> _ArasUtil == null");
             }
 
-            PdmSessionInfo sessionInfo = _ArasUtil.SessionInfo();
+            PdmSessionInfo sessionInfo = _ArasUtil.SessionInfo;
             if (sessionInfo == null)
             {
                 throw new Exception("Expand.GetPdmSessionInfo -> PdmSessionInfoObj == null");
@@ -2010,7 +2010,7 @@ namespace CadSync
 
         private void Log(string message, int level = 1)
         {
-            _PdmSessionInfoObj.logWriteLine(message, level);
+            _PdmSessionInfoObj.Log(message, level);
         }
 
         public void LogDictionary(IDictionary<string, string> dictionary, string message = "", int level = 1)

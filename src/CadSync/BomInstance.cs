@@ -67,10 +67,10 @@ namespace CadSync
                 {
                     oXmlNode = correspondingPdmNodeXmlNode.SelectSingleNode("o");
                 }
-                // When the version check passes, the key attribute name is fixed to PwbRelationKey
-                // instead of the session's key attribute.
+                // With separate relations for instances, the key attribute name is fixed to
+                // PwbRelationKey instead of the session's key attribute.
                 string relationshipKey = sessionInfo.GetKeyAttribute();
-                if (sessionInfo.VersionSupportsConfigKeyAttribute(""))
+                if (sessionInfo.IsUseSeparateRelationsForInstances(""))
                 {
                     relationshipKey = "PwbRelationKey";
                 }

@@ -29,7 +29,7 @@ namespace CadSync
 
         public CadPartsActionBase(Innovator innovator, ArasUtil arasUtil, TempFileWriter logWriter)
         {
-            this.Config = arasUtil.SessionInfo();
+            this.Config = arasUtil.SessionInfo;
             this.Innovator = innovator;
             this.Utility = arasUtil;
             this.LogWriter = logWriter;

@@ -49,20 +49,20 @@ namespace CadSync
                 }
             }
 
-            string PostProcMethod = sessionInfo.GetPostProcBomInstAttrsMethod();
+            string PostProcMethod = sessionInfo.GetPreProcRelInstCreAttrsMethod();
             string PreProcMethod = sessionInfo.GetPreProcBomInstAttrsMethod();
             // Reference values are added only when a pre- or post-processing method is configured.
             // Two reference attributes with the same configured name would throw on Add.
             if (!string.IsNullOrEmpty(PostProcMethod) || !string.IsNullOrEmpty(PreProcMethod))
             {
-                string Reference1 = XmlElementUtil.GetSingleNodeValue(XmlElementObj, sessionInfo.GetPwbInfoPath() + "/a[@name=\"Reference_" + sessionInfo.GetFirstReferenceAttr() + "\"]");
-                ItemAttributes2.Add("Reference_" + sessionInfo.GetFirstReferenceAttr(), Reference1);
-                string Reference2 = XmlElementUtil.GetSingleNodeValue(XmlElementObj, sessionInfo.GetPwbInfoPath() + "/a[@name=\"Reference_" + sessionInfo.GetSecondReferenceAttr() + "\"]");
-                ItemAttributes2.Add("Reference_" + sessionInfo.GetSecondReferenceAttr(), Reference2);
-                string Reference3 = XmlElementUtil.GetSingleNodeValue(XmlElementObj, sessionInfo.GetPwbInfoPath() + "/a[@name=\"Reference_" + sessionInfo.GetThirdReferenceAttr() + "\"]");
-                ItemAttributes2.Add("Reference_" + sessionInfo.GetThirdReferenceAttr(), Reference3);
-                string Reference4 = XmlElementUtil.GetSingleNodeValue(XmlElementObj, sessionInfo.GetPwbInfoPath() + "/a[@name=\"Reference_" + sessionInfo.GetFourthReferenceAttr() + "\"]");
-                ItemAttributes2.Add("Reference_" + sessionInfo.GetFourthReferenceAttr(), Reference4);
+                string Reference1 = XmlElementUtil.GetSingleNodeValue(XmlElementObj, sessionInfo.GetPropertiesTag() + "/a[@name=\"Reference_" + sessionInfo.GetNomenclatureAttr() + "\"]");
+                ItemAttributes2.Add("Reference_" + sessionInfo.GetNomenclatureAttr(), Reference1);
+                string Reference2 = XmlElementUtil.GetSingleNodeValue(XmlElementObj, sessionInfo.GetPropertiesTag() + "/a[@name=\"Reference_" + sessionInfo.GetDescriptionReferenceAttr() + "\"]");
+                ItemAttributes2.Add("Reference_" + sessionInfo.GetDescriptionReferenceAttr(), Reference2);
+                string Reference3 = XmlElementUtil.GetSingleNodeValue(XmlElementObj, sessionInfo.GetPropertiesTag() + "/a[@name=\"Reference_" + sessionInfo.GetDefinitionAttr() + "\"]");
+                ItemAttributes2.Add("Reference_" + sessionInfo.GetDefinitionAttr(), Reference3);
+                string Reference4 = XmlElementUtil.GetSingleNodeValue(XmlElementObj, sessionInfo.GetPropertiesTag() + "/a[@name=\"Reference_" + sessionInfo.GetRevisionAttr() + "\"]");
+                ItemAttributes2.Add("Reference_" + sessionInfo.GetRevisionAttr(), Reference4);
             }
         }
 
@@ -219,19 +219,19 @@ namespace CadSync
                 sessionInfo.WriteLog("ChildPartInstanceInfo.GetInstanceInformationFromXmlElement -> XmlElementObj:\n" + XmlElementObj.OuterXml + "\n", 1);
             }
 
-            string Nr1 = XmlElementUtil.GetSingleNodeValue(XmlElementObj, sessionInfo.GetPwbInfoPath() + "/a[@name=\"" + sessionInfo.GetInstancePartNumberAttr() + "\"]");
+            string Nr1 = XmlElementUtil.GetSingleNodeValue(XmlElementObj, sessionInfo.GetPropertiesTag() + "/a[@name=\"" + sessionInfo.GetInstanceNamesPwbInfoAttr() + "\"]");
             // The fallback attribute is read only when the primary one yields null; an empty
             // string is kept as is.
             if (Nr1 == null)
             {
                 // Fallback if the attribute has no value
-                Nr1 = XmlElementUtil.GetSingleNodeValue(XmlElementObj, sessionInfo.GetPwbInfoPath() + "/a[@name=\"" + sessionInfo.GetInstancePartNumberFallbackAttr() + "\"]");
+                Nr1 = XmlElementUtil.GetSingleNodeValue(XmlElementObj, sessionInfo.GetPropertiesTag() + "/a[@name=\"" + sessionInfo.GetInstanceNamePwbInfoAttr() + "\"]");
             }
 
             PdmId = Parameter.TrimBraces(Nr1);
 
-            string TransformationPath = sessionInfo.GetTransformationPath();
-            string MatrixAttrPrefix = sessionInfo.GetTransformationAttrPrefix();
+            string TransformationPath = sessionInfo.GetMatrixTag();
+            string MatrixAttrPrefix = sessionInfo.GetMatrixAttrName();
 
             string m11 = XmlElementUtil.GetSingleNodeValue(XmlElementObj, TransformationPath + "/a[@name=\"" + MatrixAttrPrefix + "11\"]");
             string m12 = XmlElementUtil.GetSingleNodeValue(XmlElementObj, TransformationPath + "/a[@name=\"" + MatrixAttrPrefix + "12\"]");

@@ -91,7 +91,7 @@ namespace CadSync
       string logMsg;
 
       Item newlyCreatedRelation = this.arasUtil.CreateRelation(this.innovator, ref configItem, configExpr, "TS_ConfExprBOMConfig", null,
-        ArasUtil.VersionMode.KeepVersion, this.applicationConstants.TsTextAttrName(), out logMsg);
+        ArasUtil.VersionMode.KeepVersion, this.applicationConstants.IsCreateDeleteRelsUpdSrcItem(), out logMsg);
 
       // The log message is written only when it holds content.
       if (!this.arasUtil.HasCachedValue(logMsg))
@@ -344,8 +344,8 @@ namespace CadSync
       ChildPartInstanceInfo instaceInfo = instanceItemListByName[existingInstanceName];
       ChildPartInstanceInfo instaceInfo2 = instanceItemListByName[newInstanceName];
 
-      this.tempFileWriter.WriteLine("ConfigFilterUtil.GetInstanceRelationItems -> instance 1: '" + existingInstanceName + "' / '" + instaceInfo.Revision() + "' / '" + instaceInfo.Configuration2() + "'", true);
-      this.tempFileWriter.WriteLine("ConfigFilterUtil.GetInstanceRelationItems -> instance 2: '" + newInstanceName + "' / '" + instaceInfo2.Revision() + "' / '" + instaceInfo2.Configuration2() + "'", true);
+      this.tempFileWriter.WriteLine("ConfigFilterUtil.GetInstanceRelationItems -> instance 1: '" + existingInstanceName + "' / '" + instaceInfo.Revision + "' / '" + instaceInfo.Configuration2 + "'", true);
+      this.tempFileWriter.WriteLine("ConfigFilterUtil.GetInstanceRelationItems -> instance 2: '" + newInstanceName + "' / '" + instaceInfo2.Revision + "' / '" + instaceInfo2.Configuration2 + "'", true);
 
     }
 
@@ -361,7 +361,7 @@ namespace CadSync
       if (!instanceItemListByName.ContainsKey(instanceName))
         throw new PwbException("ConfigFilterUtil.GetRelInstanceItem -> instance name '" + instanceName + "' not found in multi quantity relation !", "");
 
-      Item newInstance = instanceItemListByName[instanceName].Item2();
+      Item newInstance = instanceItemListByName[instanceName].Item2;
       this.arasUtil.RequireItem(newInstance);
       return newInstance;
     }
@@ -380,7 +380,7 @@ namespace CadSync
       // Document structures of other subclasses and resource occurrence relations carry no
       // instances, so the map is returned empty for them.
       if (mainClass == this.GetTsApplicationConstants().GetDocStructMainClass() && subClass != this.GetTsApplicationConstants().GetDocStructSubClass() ||
-          mainClass == this.GetTsApplicationConstants().TsOccResourceItemType()
+          mainClass == this.GetTsApplicationConstants().GetDesignTableRelType()
       )
         return;
 
@@ -400,7 +400,7 @@ namespace CadSync
         this.tempFileWriter.WriteLine("ConfigFilterUtil.GetInstanceInfoInMultiQuantityRel" +
           " -> no configuration context", true);
 
-        Item relResult = bd.CurrentItem().fetchRelationships(instanceRelType);
+        Item relResult = ((PdmNodeBase)bd).CurrentItem().fetchRelationships(instanceRelType);
         if (relResult.isError())
           throw new PwbException("ConfigFilterUtil.GetInstanceInfoInMultiQuantityRel -> Result.isError():'" + relResult.getErrorString() + "'", "");
 
@@ -421,7 +421,7 @@ namespace CadSync
         this.tempFileWriter.WriteLine("ConfigFilterUtil.GetInstanceInfoInMultiQuantityRel" +
           " -> configuration context:'" + configurationCtx + "'", true);
 
-        foreach (var instRelItem in this.GetConfiguredInstanceItemsByContext(bd.CurrentItem(), configurationCtx))
+        foreach (var instRelItem in this.GetConfiguredInstanceItemsByContext(((PdmNodeBase)bd).CurrentItem(), configurationCtx))
         {
           instanceRelItemList.Add(instRelItem.Value);
         }
@@ -434,7 +434,7 @@ namespace CadSync
         (useBomInstanceMode ? this.GetTsApplicationConstants().GetCadDocInstanceRelation() : this.GetTsApplicationConstants().GetCadInstNameAttr());
 
       string cadTrafoAttrName =
-        (useBomInstanceMode ? this.GetTsApplicationConstants().GetCadDocRelatedRelation() : this.GetTsApplicationConstants().GetCadInstTrafoAttr());
+        (useBomInstanceMode ? this.GetTsApplicationConstants().GetBomInstTrafoAttr() : this.GetTsApplicationConstants().GetCadInstTrafoAttr());
 
       string cadInstDescAttrName =
         (useBomInstanceMode ? this.GetTsApplicationConstants().GetBomInstDescriptionAttr() : this.GetTsApplicationConstants().GetCadInstDescriptionAttr());
@@ -511,9 +511,9 @@ namespace CadSync
 
           // An entry without an item cannot be compared by date, so it is kept as is and the new
           // item is discarded.
-          if (instanceInfoInDict.Item2() != null)
+          if (instanceInfoInDict.Item2 != null)
           {
-            Item previousInstItem = instanceInfoInDict.Item2();
+            Item previousInstItem = instanceInfoInDict.Item2;
             if (this.ExistingItemIsOlder(previousInstItem, instRelItem))
             {
               this.tempFileWriter.WriteLine("ConfigFilterUtil.GetInstanceInfoInMultiQuantityRel" +
@@ -522,9 +522,9 @@ namespace CadSync
               // The existing info object is updated in place, keeping its name and other data and
               // swapping only item, description and transformation.
               ChildPartInstanceInfo instanceInfo = instanceItemListByName[instanceName];
-              instanceInfo.Set_TsRelItem(instRelItem);
-              instanceInfo.SetDescription(instanceDesc);
-              instanceInfo.SetTransformation(transformationVector);
+              instanceInfo.Item2 = instRelItem;
+              instanceInfo.Configuration2 = instanceDesc;
+              instanceInfo.Revision = transformationVector;
               instanceItemListByName[instanceName] = instanceInfo;
 
 
@@ -542,7 +542,7 @@ namespace CadSync
           " -> the dictionary does not contain the key yet", true);
 
           ChildPartInstanceInfo instanceInfo = new ChildPartInstanceInfo(instanceName, transformationVector, instanceDesc, this.applicationConstants);
-          instanceInfo.Set_TsRelItem(instRelItem);
+          instanceInfo.Item2 = instRelItem;
 
           this.tempFileWriter.WriteLine("ConfigFilterUtil.GetInstanceInfoInMultiQuantityRel" +
             " -> adding the key to the dictionary", true);
@@ -553,7 +553,7 @@ namespace CadSync
       foreach (var kv in instanceItemListByName)
       {
         this.tempFileWriter.WriteLine("ConfigFilterUtil.GetInstanceInfoInMultiQuantityRel" +
-          " -> '" + kv.Key + "' -> '" + kv.Value.PartNumber() + "'", true);
+          " -> '" + kv.Key + "' -> '" + kv.Value.PartNumber + "'", true);
       }
     }
 
@@ -576,7 +576,7 @@ namespace CadSync
 
       string instRelType = this.applicationConstants.GetPdmBomInstanceClass();
       string instItemName = this.applicationConstants.GetCadDocInstanceRelation();
-      string cadInstTrafoAttr = this.applicationConstants.GetCadDocRelatedRelation();
+      string cadInstTrafoAttr = this.applicationConstants.GetBomInstTrafoAttr();
       string cadInstDescAttr = this.applicationConstants.GetBomInstDescriptionAttr();
 
       string drivenAttr = null;
@@ -603,14 +603,14 @@ namespace CadSync
         genarateItemRelInfo.Add(drivenAttr, drivenNameAttr);
 
       if (!string.IsNullOrEmpty(driven))
-        genarateItemRelInfo.Add(this.applicationConstants.TsDrivenAttributeAttr(), driven);
+        genarateItemRelInfo.Add(this.applicationConstants.GetPartFamilyInstanceNameAttr(), driven);
 
       Item newlyCreadedRelItem = null;
 
       // Check if a rel change method should be called
       if (bd.GetClassName() != this.applicationConstants.GetBomPartStructMainClass())
       {
-        string customRelChangeMethod = this.applicationConstants.TsCallCustomRelationChangeMethodAttrName();
+        string customRelChangeMethod = this.applicationConstants.GetPreProcRelInstCreAttrsMethod();
 
 
         // The custom method receives the current attributes and returns the attribute set actually
@@ -619,9 +619,9 @@ namespace CadSync
         {
           Item method = this.arasUtil.CreateMethodItem(customRelChangeMethod);
 
-          method.setPropertyItem("SourceItem", bd.ClearAttributes().CurrentItem());
-          method.setPropertyItem("TargetItem", bd.Lock().CurrentItem());
-          method.setPropertyItem("RelationItem", bd.CurrentItem());
+          method.setPropertyItem("SourceItem", ((PdmNodeBase)bd.ClearAttributes()).CurrentItem());
+          method.setPropertyItem("TargetItem", ((PdmNodeBase)bd.Lock()).CurrentItem());
+          method.setPropertyItem("RelationItem", ((PdmNodeBase)bd).CurrentItem());
 
           PwbServerAddin.PwbServerApi pwbServerApi = new PwbServerAddin.PwbServerApi(method, null, null);
           method.setProperty("InstanceNames", pwbServerApi.StringListToString(bd.GetIdentifyingAttributeValues()));
@@ -629,8 +629,8 @@ namespace CadSync
           Item neededAttrsItem = this.arasUtil.DialogAttrsDictionaryToItem(this.innovator, genarateItemRelInfo);
 
           method.setPropertyItem("InputPdmAttrs", neededAttrsItem);
-          method.setProperty(this.applicationConstants.TsRelNameAttrName(),
-            this.applicationConstants.ArasTypes().ArasRelationshipTypes().TsProgressReport());
+          method.setProperty(this.applicationConstants.GetConfigurationItemNameKey(),
+            this.applicationConstants.GetSessionData().SessionState.Name);
           Item afterMethodResult = method.apply();
 
           this.arasUtil.RequireItem(afterMethodResult);
@@ -763,11 +763,11 @@ namespace CadSync
         this.tempFileWriter.WriteLine("ConfigFilterUtil.GetConfiguredInstanceItems" +
           " -> ExpandTargetEntry.Key:'" + expEntryKV.Key + "'", true);
 
-        foreach (PdmRelation mqRel in expEntryKV.Value.Relations())
+        foreach (PdmRelation mqRel in expEntryKV.Value.Relations)
         {
           // The expansion returns every relation of this type below the source item; only the one
           // whose ID equals the passed relation is wanted, and both loops stop at the first match.
-          if (mqRel.CurrentItem().getID().Equals(multiQtyRelIdStr))
+          if (((PdmNodeBase)mqRel).CurrentItem().getID().Equals(multiQtyRelIdStr))
           {
             this.tempFileWriter.WriteLine("ConfigFilterUtil.GetConfiguredInstanceItems" +
               " -> '" + mqRel.ExpandedInConfigContext() + "' (before)", true);

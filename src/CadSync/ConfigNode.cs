@@ -328,7 +328,7 @@ namespace CadSync
         public void LoadAttributes(string text)
         {
             // This replaces the whole attribute map. attributeOrder is not updated.
-            attributes = arasUtil.a(text, "|", "=");
+            attributes = arasUtil.ParseDictionary(text, "|", "=");
         }
 
         /// <summary>

@@ -243,7 +243,7 @@ namespace CadSync
             // describes the mapping as stored in the list.
             foreach (CatiaNameMapping cStdAttMap in StandardAttributes)
             {
-                cStdAttMap.ConfigString = logger.GenerateMappingMessage(cStdAttMap);
+                cStdAttMap.ConfigString = logger.BuildMappingString(cStdAttMap);
             }
 
             // Inertia, user and drawing attributes are not null-checked, so a relationship without
@@ -256,7 +256,7 @@ namespace CadSync
                 Item inertiaAttItem = configurationToInertiaAttItem.getRelatedItem();
                 CadMappingAttribute mapping = new CadMappingAttribute();
                 mapping = mapping.FromItem(inertiaAttItem, innovator);
-                mapping.ConfigString = logger.GenerateMappingMessage(mapping);
+                mapping.ConfigString = logger.BuildMappingString(mapping);
                 InertiaAttributes.Add(mapping);
             }
 
@@ -272,7 +272,7 @@ namespace CadSync
 
             foreach (CatiaLabelMapping uAtt in UserAttributes)
             {
-                uAtt.ConfigString = logger.GenerateMappingMessage(uAtt);
+                uAtt.ConfigString = logger.BuildMappingString(uAtt);
             }
 
             DrawingAttributes = new List<DrawingAttribute>();
@@ -287,7 +287,7 @@ namespace CadSync
 
             foreach (DrawingAttribute dAtt in DrawingAttributes)
             {
-                dAtt.ConfigString = logger.GenerateMappingMessage(dAtt);
+                dAtt.ConfigString = logger.BuildMappingString(dAtt);
             }
 
             DerivedFiles = new List<DerivedFile>();
@@ -299,13 +299,13 @@ namespace CadSync
                 Item derivedFileItem = derivedFileItems.getItemByIndex(i);
                 if (derivedFileItem == null)
                 {
-                    logger.Info($"Configuration.getConfiguration -> DerivedFileItems {i + 1}/{derivedFileItems.getItemCount()}: currentItem == null", 1);
+                    logger.WriteLog($"Configuration.getConfiguration -> DerivedFileItems {i + 1}/{derivedFileItems.getItemCount()}: currentItem == null", 1);
                     continue;
                 }
                 Item derivedFile = derivedFileItem.getRelatedItem();
                 if (derivedFile == null)
                 {
-                    logger.Info($"Configuration.getConfiguration -> DerivedFileItems {i + 1}/{derivedFileItems.getItemCount()}: relatedItem == null", 1);
+                    logger.WriteLog($"Configuration.getConfiguration -> DerivedFileItems {i + 1}/{derivedFileItems.getItemCount()}: relatedItem == null", 1);
                     continue;
                 }
                 DerivedFile mapping = new DerivedFile();

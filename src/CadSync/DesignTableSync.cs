@@ -38,7 +38,7 @@ namespace CadSync
             m_Innovator = pInnovator;
             m_debug = pDebug;
             arasUtil = new ArasUtil(pActionInfoObj);
-            XmlElement vDefaultPdmObjNode = pathHelper.FindFirstChild(pActionNode, actionObj.VaultAliasString());
+            XmlElement vDefaultPdmObjNode = pathHelper.FindFirstChild(pActionNode, actionObj.GetDesignTableTag());
             XmlElement vNewPdmObjRel = pathHelper.FindFirstChild(pActionNode, "designTablePdmObj");
             designTablePdmObj = new PdmNodeForSync(vNewPdmObjRel, pInnovator, pActionInfoObj, ref pAras, ref pActionList, ref pDebug);
             XmlElement vNewPdmObjRel1 = pathHelper.FindFirstChild(pActionNode, "designTablePdmRel");
@@ -55,13 +55,13 @@ namespace CadSync
                     PdmObject2 vCadPdmObj = pSyncNode.CustomSyncInfos().GetPdmObject();
                     string vDocNumber = PdmObjIdStr;
 
-                    if (string.IsNullOrEmpty(actionObj.GetDesignTableAutonameMethod()) && string.IsNullOrEmpty(pActionInfoObj.GetSettingValue(pActionInfoObj.GetPreProcCreateDialogAttrsKey())))
+                    if (string.IsNullOrEmpty(actionObj.GetAutonameRule()) && string.IsNullOrEmpty(pActionInfoObj.GetConfigValue(pActionInfoObj.GetPreProcCreateDialogAttrsKey())))
                     {
                         vDocNumber = ((PdmActions.PdmNodeBase)vCadPdmObj).GetItemProperty(pActionInfoObj.GetFilePartNumberAttr());
                         ItemQueryService vQueryService = new ItemQueryService(m_Innovator, pActionInfoObj, m_debug);
                         PdmNodeUtil vNodeUtil = new PdmNodeUtil();
-                        string vMainClass = vNodeUtil.GetMainClass(pActionInfoObj.GetDesignTableClassPath());
-                        List<Item> vExistingItems = vQueryService.QueryByClassification(vMainClass, pActionInfoObj.GetDesignTableClassification(), vDocNumberAttr, vDocNumber + "*", true, "");
+                        string vMainClass = vNodeUtil.GetMainClass(pActionInfoObj.GetDesignTableType());
+                        List<Item> vExistingItems = vQueryService.QueryByClassification(vMainClass, pActionInfoObj.GetDesignTableSubClass(), vDocNumberAttr, vDocNumber + "*", true, "");
 
                         HashSet<string> vExistingNumbers = new HashSet<string>();
                         foreach (Item vExistingItem in vExistingItems)
@@ -81,13 +81,13 @@ namespace CadSync
 
                     IDictionary<string, string> vAttributes = new Dictionary<string, string>();
                     vAttributes.Add(vDocNumberAttr, vDocNumber);
-                    vAttributes.Add("classification", pActionInfoObj.GetDesignTableClassification());
+                    vAttributes.Add("classification", pActionInfoObj.GetDesignTableSubClass());
                     List<PdmObject2> vNewPdmObjects = new List<PdmObject2>();
                     HashSet<RefCadFileNodeForSync> vRefCadFileNodes = new HashSet<RefCadFileNodeForSync>();
                     IDictionary<string, string> vCreatedIds = new Dictionary<string, string>();
 
-                    designTablePdmObj.CreatePdmNode(pSyncNode.GetSyncObject(), ref vNewPdmObjects, ref vRefCadFileNodes, ref pDebug, pSyncNode.GetCadAttributeMapping(), vAttributes, vAttributes,
-                        pSyncNode.GetSyncObject().GetCadAttributes(), pSyncNode.GetSyncObject().GetUserAttributes(), ref vCreatedIds, pSyncNode.CustomSyncInfos().GetPdmObject(), null);
+                    designTablePdmObj.CreatePdmNode(pSyncNode.GetPsnNode(), ref vNewPdmObjects, ref vRefCadFileNodes, ref pDebug, pSyncNode.GetPartDialogAttributes(), vAttributes, vAttributes,
+                        pSyncNode.GetPsnNode().PdmAttributes(), pSyncNode.GetPsnNode().UserDefinedAttributes(), ref vCreatedIds, pSyncNode.CustomSyncInfos().GetPdmObject(), null);
                 }
 
                 if (designTablePdmRel.PdmStatus().Equals(ModeF.First))
@@ -159,7 +159,7 @@ namespace CadSync
             if ((designTablePdmObj != null) && (designTablePdmRel != null))
             {
                 XmlElement vElement = pDoc.CreateElement("designTableInfoForSync");
-                XmlElement vObjectElement = pDoc.CreateElement(actionObj.VaultAliasString());
+                XmlElement vObjectElement = pDoc.CreateElement(actionObj.GetDesignTableTag());
                 XmlAttribute vFileName = pDoc.CreateAttribute("fileName");
                 vFileName.Value = thePdmFileName;
                 vObjectElement.Attributes.Append(vFileName);

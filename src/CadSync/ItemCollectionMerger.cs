@@ -95,7 +95,7 @@ namespace CadSync
 			{
 				// Dictionary.Add throws if two reference relations lock the same target id, so the
 				// reference tree must not reach one target twice.
-				referenceByTarget.Add(relation.Lock().CurrentItem().getID(), relation);
+				referenceByTarget.Add(((PdmNodeBase)relation.Lock()).CurrentItem().getID(), relation);
 			}
 
 			foreach (PdmRelation relation in currentRelations)
@@ -103,11 +103,11 @@ namespace CadSync
 				// Relations whose target has no counterpart in the reference tree are skipped, so
 				// newly added links are never reported as changed.
 				relation.Lock();
-				string targetId = relation.Lock().CurrentItem().getID();
+				string targetId = ((PdmNodeBase)relation.Lock()).CurrentItem().getID();
 				if (referenceByTarget.ContainsKey(targetId))
 				{
-					string currentId = relation.CurrentItem().getID();
-					string referenceId = referenceByTarget[targetId].CurrentItem().getID();
+					string currentId = ((PdmNodeBase)relation).CurrentItem().getID();
+					string referenceId = ((PdmNodeBase)referenceByTarget[targetId]).CurrentItem().getID();
 					// Only a differing item id on the same target counts as a change; the relation
 					// is marked to supersede the reference id and returned.
 					if (referenceId != currentId)
@@ -127,14 +127,14 @@ namespace CadSync
 			foreach (PdmRelation relation in FetchCombinedItems(expander, sessionInfo))
 			{
 				relation.Lock();
-				string targetId = relation.Lock().CurrentItem().getID();
+				string targetId = ((PdmNodeBase)relation.Lock()).CurrentItem().getID();
 				// A null result means the version info has no right-hand relation for this target,
 				// and the relation is left untouched.
 				RelationshipData rightRelation = versionInfo.FindRightRelation(targetId);
 				if (rightRelation != null)
 				{
-					string currentId = relation.CurrentItem().getID();
-					string expectedId = rightRelation.ObjectId();
+					string currentId = ((PdmNodeBase)relation).CurrentItem().getID();
+					string expectedId = rightRelation.ObjectId;
 					if (expectedId != currentId)
 					{
 						relation.SetSupersedes(expectedId);
@@ -158,7 +158,7 @@ namespace CadSync
 			{
 				HashSet<string> selectAttributes = new HashSet<string>();
 				bool found = false;
-				sessionInfo.CollectSelectAttributes(itemType, true, out found, ref selectAttributes, false);
+				sessionInfo.GetPdmAttributes(itemType, true, out found, ref selectAttributes, false);
 				ItemQueryService queryService = new ItemQueryService(innovator, sessionInfo, logger);
 				foreach (Item fetched in queryService.GetItemsFromIdsWithSelect(itemType, ids.ToList(), selectAttributes.ToList()))
 				{
@@ -177,15 +177,15 @@ namespace CadSync
 
 			foreach (PdmObject2 pdmObject in objects)
 			{
-				string number = pdmObject.CurrentItem().getProperty(numberAttribute);
-				string classification = pdmObject.CurrentItem().getProperty(classificationAttribute);
+				string number = ((PdmNodeBase)pdmObject).CurrentItem().getProperty(numberAttribute);
+				string classification = ((PdmNodeBase)pdmObject).CurrentItem().getProperty(classificationAttribute);
 				string key = number + classification;
 				PdmObject2 other = null;
 				// An item fetched by id overrides any merge by generation: it replaces the result
 				// entry whenever its id differs from the current object.
 				if (fetchedByKey.TryGetValue(key, out other))
 				{
-					if (pdmObject.CurrentItem().getID() != other.CurrentItem().getID())
+					if (((PdmNodeBase)pdmObject).CurrentItem().getID() != ((PdmNodeBase)other).CurrentItem().getID())
 					{
 						result.Remove(key);
 						result.Add(key, other);
@@ -195,8 +195,8 @@ namespace CadSync
 				{
 					// uint.Parse throws on a missing, negative or non-numeric generation, which
 					// aborts the whole merge.
-					uint generation = uint.Parse(pdmObject.CurrentItem().getProperty("generation"));
-					uint otherGeneration = uint.Parse(other.CurrentItem().getProperty("generation"));
+					uint generation = uint.Parse(((PdmNodeBase)pdmObject).CurrentItem().getProperty("generation"));
+					uint otherGeneration = uint.Parse(((PdmNodeBase)other).CurrentItem().getProperty("generation"));
 					if (generation > otherGeneration)
 					{
 						newestByKey.Remove(key);

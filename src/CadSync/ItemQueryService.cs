@@ -516,7 +516,7 @@ namespace CadSync {
                 PdmNodeUtil nodeUtil = new PdmNodeUtil();
                 string ArasType = nodeUtil.GetMainClass(typeString);
 
-                string xmlGenBlockBeforeClassification = this._PwbServer.GetXmlGenBlockBeforeClassification();
+                string xmlGenBlockBeforeClassification = this._PwbServer.GetCadLinkCheckQueryAttribute();
                 // If HasCachedValue accepts the configured block name, the file part number
                 // attribute is used instead.
                 if (_ArasUtil.HasCachedValue(xmlGenBlockBeforeClassification))
@@ -536,7 +536,7 @@ namespace CadSync {
                     amlString += " maxRecords='" + (MaxResults + 1) + "'";
                 }
                 
-                string attrToSelect = this._PwbServer.GetSelectString(ArasType, true, false);
+                string attrToSelect = this._PwbServer.GetPdmAttributesString(ArasType, true, false);
                 _TempFileWriter.WriteLine("QueryUtil.PerformQuery -> AttributesToSelect:'" + attrToSelect + "'", true);
                 if (attrToSelect != null) {
                     amlString += @" select=""";
@@ -626,11 +626,11 @@ namespace CadSync {
                     }
                 }
 
-                if (this._PwbServer.HasFamilyClassification(ArasType))
+                if (this._PwbServer.IsCadClass(ArasType))
                 {
-                    // The indexer on GetSearchBehavior() in the else branch throws
+                    // The indexer on GetSessionValues() in the else branch throws
                     // KeyNotFoundException if "ExternalCadFormatAttr" is not configured.
-                    if (dialogAttrDict.Keys.Contains("authoring_tool") && this._PwbServer.GetSearchBehavior().ContainsKey("cadClient") && dialogAttrDict["authoring_tool"].Equals(this._PwbServer.GetSearchBehavior()["cadClient"])) {
+                    if (dialogAttrDict.Keys.Contains("authoring_tool") && this._PwbServer.GetSessionValues().ContainsKey("cadClient") && dialogAttrDict["authoring_tool"].Equals(this._PwbServer.GetSessionValues()["cadClient"])) {
                         amlString += "<native_file>";
                         amlString += "<Item type='File' action='get'></Item>";
                         amlString += "</native_file>";
@@ -640,19 +640,19 @@ namespace CadSync {
                         amlString += "<native_file>";
                         amlString += "<Item type='File' action='get'></Item>";
                         amlString += "</native_file>";
-                        if (!string.IsNullOrEmpty(this._PwbServer.GetSearchBehavior()["ExternalCadFormatAttr"])) {
-                            amlString += "<" + this._PwbServer.GetSearchBehavior()["ExternalCadFormatAttr"] + ">";
+                        if (!string.IsNullOrEmpty(this._PwbServer.GetSessionValues()["ExternalCadFormatAttr"])) {
+                            amlString += "<" + this._PwbServer.GetSessionValues()["ExternalCadFormatAttr"] + ">";
                             amlString += "<Item type='File' action='get'></Item>";
-                            amlString += "</" + this._PwbServer.GetSearchBehavior()["ExternalCadFormatAttr"] + ">";
+                            amlString += "</" + this._PwbServer.GetSessionValues()["ExternalCadFormatAttr"] + ">";
                         }
                     }
                 }
 
-                if (this._PwbServer.UseRelationshipQuery() && this._PwbServer.HasFamilyClassification(ArasType))
+                if (this._PwbServer.IsNxClient() && this._PwbServer.IsCadClass(ArasType))
                 {
                     amlString += "<Relationships><Item type ='CAD Structure' classification='Family' action='get' select='id,related_id,classification' ></Item></Relationships>";
                 }
-                else if (this._PwbServer.UseRelationshipQuery() && this._PwbServer.IsVariableType(ArasType))
+                else if (this._PwbServer.IsNxClient() && this._PwbServer.IsPartClass(ArasType))
                 {
                     amlString += "<Relationships><Item type ='Part CAD' action='get' select='related_id'><related_id><Item type ='CAD' action='get' select='id'><Relationships><Item type ='CAD Structure' classification='Family' action='get' select='id,related_id,classification' ></Item></Relationships></Item></related_id></Item></Relationships>";
                 }
@@ -792,7 +792,7 @@ namespace CadSync {
             using (new TraceScope("QueryUtil.CallCustomMethod_PreProcQryDlgAttrs", this._PwbServer, true))
             {
                 IDictionary<string, string> resultDict = null;
-                string methodName = this._PwbServer.GetCustomMethodName("CustomMethod_PreProcQryDlgAttrs");
+                string methodName = this._PwbServer.GetConfigValue("CustomMethod_PreProcQryDlgAttrs");
                 if (!string.IsNullOrEmpty(methodName))
                 {
                     _TempFileWriter.WriteLine("QueryUtil.CallCustomMethod_PreProcQryDlgAttrs -> Attributes (before call)", true);
@@ -812,9 +812,9 @@ namespace CadSync {
                     methodItem.setProperty("Classification", subClass);
                     Item attrItem = _ArasUtil.DialogAttrsDictionaryToItem(this._Innovator, dialogAttrDict);
                     methodItem.setPropertyItem("QueryDialogAttrs", attrItem);
-                    // The session value is passed under a configured property name so the server
-                    // method can act in the caller's session.
-                    methodItem.setProperty(this._PwbServer.GetSessionPropertyName(), this._PwbServer.GetSession().GetData().GetValue());
+                    // The configuration name is passed so the server method can read the same
+                    // configuration.
+                    methodItem.setProperty(this._PwbServer.GetConfigurationItemNameKey(), this._PwbServer.GetSessionData().SessionState.Name);
                     Item resultItem = methodItem.apply();
                     _ArasUtil.RequireItem(resultItem);
                     resultDict = _ArasUtil.DialogAttrsItemToDictionary(resultItem);

@@ -28,8 +28,8 @@ namespace CadSync
         /// </summary>
         public Matrix(Matrix2 source)
         {
-            columns = source.RowCount;
-            rows = source.Rows;
+            columns = source.RowCount();
+            rows = source.Rows();
             values = new double[rows, columns];
             for (int column = 0; column < columns; column++)
             {

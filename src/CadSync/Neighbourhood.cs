@@ -38,9 +38,9 @@ namespace CadSync
             {
                 this.SetCenterComponent(i, ((this.BoundingMax())[i] + (this.BoundingMin())[i]) / 2d);
                 this.SetHalfSizeComponent(i, ((this.BoundingMax())[i] - (this.BoundingMin())[i]) / 2d);
-                this.SetAxisXComponent(i, (this.Position().A(i, 0)));
-                this.SetAxisYComponent(i, (this.Position().A(i, 1)));
-                this.SetAxisZComponent(i, (this.Position().A(i, 2)));
+                this.SetAxisXComponent(i, (this.Position()[i, 0]));
+                this.SetAxisYComponent(i, (this.Position()[i, 1]));
+                this.SetAxisZComponent(i, (this.Position()[i, 2]));
             }
         }
 
@@ -92,7 +92,7 @@ namespace CadSync
                 }
             }
             bool useOwnBoundingBox = false;
-            if (((global::PdmActions.PdmNodeBase)partFile).GetItemProperty("authoring_tool") != null && ((global::PdmActions.PdmNodeBase)partFile).GetItemProperty("authoring_tool").Equals("NX") && ((global::PdmActions.PdmNodeBase)partFile).GetItemProperty("") != null && ((global::PdmActions.PdmNodeBase)partFile).GetItemProperty("").Equals("1"))
+            if (((global::PdmActions.PdmNodeBase)partFile).GetItemProperty("authoring_tool") != null && ((global::PdmActions.PdmNodeBase)partFile).GetItemProperty("authoring_tool").Equals("NX") && ((global::PdmActions.PdmNodeBase)partFile).GetItemProperty("pwbnx_has_3d") != null && ((global::PdmActions.PdmNodeBase)partFile).GetItemProperty("pwbnx_has_3d").Equals("1"))
             {
                 useOwnBoundingBox = true;
             }
@@ -106,7 +106,7 @@ namespace CadSync
                     {
                         if (references.ContainsKey(key))
                         {
-                            fileItem = (((global::PdmActions.PdmNodeBase)references[key].Attribute())).CurrentItem();
+                            fileItem = (((global::PdmActions.PdmNodeBase)references[key].Attribute)).CurrentItem();
                         }
                     }
                     else
@@ -149,9 +149,9 @@ namespace CadSync
                 {
                     if (references.ContainsKey(key))
                     {
-                        global::PdmActions.PdmTreeExpander referencedExpander = references[key].Mapping();
+                        global::PdmActions.PdmTreeExpander referencedExpander = references[key].Mapping;
                         IDictionary<string, AttributeEntry> emptyReferences = new Dictionary<string, AttributeEntry>();
-                        NeighborhoodElement referencedElement = new NeighborhoodElement(ref referencedExpander, ref emptyReferences, references[key].Label(), position, 0, references[key].Identifier(), selectedKey, ref selectedElements, ref boundedElements, ref allElements, ref logWriter);
+                        NeighborhoodElement referencedElement = new NeighborhoodElement(ref referencedExpander, ref emptyReferences, references[key].Label, position, 0, references[key].Identifier, selectedKey, ref selectedElements, ref boundedElements, ref allElements, ref logWriter);
                         this.AddChild(referencedElement);
                         referencedElement.SetParent(this);
                     }
@@ -309,14 +309,14 @@ namespace CadSync
                 {
                     element.SetCenterComponent(i, (((element.BoundingMax())[i]) + ((element.BoundingMin())[i])) / 2d);
                     element.SetHalfSizeComponent(i, (((element.BoundingMax())[i]) - ((element.BoundingMin())[i])) / 2d);
-                    element.SetAxisXComponent(i, ((element.Position()).A(i, 0)));
-                    element.SetAxisYComponent(i, ((element.Position()).A(i, 1)));
-                    element.SetAxisZComponent(i, ((element.Position()).A(i, 2)));
+                    element.SetAxisXComponent(i, ((element.Position())[i, 0]));
+                    element.SetAxisYComponent(i, ((element.Position())[i, 1]));
+                    element.SetAxisZComponent(i, ((element.Position())[i, 2]));
                 }
                 double[] worldCenter = new double[3];
-                worldCenter[0] = ((((((element.Position()).A(0, 0)) * element.Center()[0]) + ((element.Position()).A(0, 1) * element.Center()[1])) + ((element.Position()).A(0, 2) * element.Center()[2])) + (element.Position()).A(0, 3));
-                worldCenter[1] = ((((((element.Position()).A(1, 0)) * element.Center()[0]) + ((element.Position()).A(1, 1) * element.Center()[1])) + ((element.Position()).A(1, 2) * element.Center()[2])) + (element.Position()).A(1, 3));
-                worldCenter[2] = ((((((element.Position()).A(2, 0)) * element.Center()[0]) + ((element.Position()).A(2, 1) * element.Center()[1])) + ((element.Position()).A(2, 2) * element.Center()[2])) + (element.Position()).A(2, 3));
+                worldCenter[0] = ((((((element.Position())[0, 0]) * element.Center()[0]) + ((element.Position())[0, 1] * element.Center()[1])) + ((element.Position())[0, 2] * element.Center()[2])) + (element.Position())[0, 3]);
+                worldCenter[1] = ((((((element.Position())[1, 0]) * element.Center()[0]) + ((element.Position())[1, 1] * element.Center()[1])) + ((element.Position())[1, 2] * element.Center()[2])) + (element.Position())[1, 3]);
+                worldCenter[2] = ((((((element.Position())[2, 0]) * element.Center()[0]) + ((element.Position())[2, 1] * element.Center()[1])) + ((element.Position())[2, 2] * element.Center()[2])) + (element.Position())[2, 3]);
                 element.SetCenter(worldCenter);
             }
         }
@@ -388,30 +388,30 @@ namespace CadSync
         {
             Matrix rotation = new Matrix();
             Matrix absRotation = new Matrix();
-            rotation.A(0, 0, ((candidate.AxisX())[0]));
-            rotation.A(0, 1, ((candidate.AxisX())[1]));
-            rotation.A(0, 2, ((candidate.AxisX())[2]));
-            rotation.A(1, 0, ((candidate.AxisY())[0]));
-            rotation.A(1, 1, ((candidate.AxisY())[1]));
-            rotation.A(1, 2, ((candidate.AxisY())[2]));
-            rotation.A(2, 0, ((candidate.AxisZ())[0]));
-            rotation.A(2, 1, ((candidate.AxisZ())[1]));
-            rotation.A(2, 2, ((candidate.AxisZ())[2]));
-            absRotation.A(0, 0, ((this.Abs((rotation.A(0, 0))) + 1E-10)));
-            absRotation.A(0, 1, ((this.Abs((rotation.A(0, 1))) + 1E-10)));
-            absRotation.A(0, 2, ((this.Abs((rotation.A(0, 2))) + 1E-10)));
-            absRotation.A(1, 0, ((this.Abs((rotation.A(1, 0))) + 1E-10)));
-            absRotation.A(1, 1, ((this.Abs((rotation.A(1, 1))) + 1E-10)));
-            absRotation.A(1, 2, ((this.Abs((rotation.A(1, 2))) + 1E-10)));
-            absRotation.A(2, 0, ((this.Abs((rotation.A(2, 0))) + 1E-10)));
-            absRotation.A(2, 1, ((this.Abs((rotation.A(2, 1))) + 1E-10)));
-            absRotation.A(2, 2, ((this.Abs((rotation.A(2, 2))) + 1E-10)));
+            rotation[0, 0] = ((candidate.AxisX())[0]);
+            rotation[0, 1] = ((candidate.AxisX())[1]);
+            rotation[0, 2] = ((candidate.AxisX())[2]);
+            rotation[1, 0] = ((candidate.AxisY())[0]);
+            rotation[1, 1] = ((candidate.AxisY())[1]);
+            rotation[1, 2] = ((candidate.AxisY())[2]);
+            rotation[2, 0] = ((candidate.AxisZ())[0]);
+            rotation[2, 1] = ((candidate.AxisZ())[1]);
+            rotation[2, 2] = ((candidate.AxisZ())[2]);
+            absRotation[0, 0] = ((this.Abs((rotation[0, 0])) + 1E-10));
+            absRotation[0, 1] = ((this.Abs((rotation[0, 1])) + 1E-10));
+            absRotation[0, 2] = ((this.Abs((rotation[0, 2])) + 1E-10));
+            absRotation[1, 0] = ((this.Abs((rotation[1, 0])) + 1E-10));
+            absRotation[1, 1] = ((this.Abs((rotation[1, 1])) + 1E-10));
+            absRotation[1, 2] = ((this.Abs((rotation[1, 2])) + 1E-10));
+            absRotation[2, 0] = ((this.Abs((rotation[2, 0])) + 1E-10));
+            absRotation[2, 1] = ((this.Abs((rotation[2, 1])) + 1E-10));
+            absRotation[2, 2] = ((this.Abs((rotation[2, 2])) + 1E-10));
             int axis = 0;
 
             axis = 0;
             for (; axis < 3; axis++)
             {
-                if (((this.Abs((candidate.Center())[axis]))) > (((selected.HalfSize())[axis]) + (((candidate.HalfSize())[0]) * (absRotation.A(0, axis))) + (((candidate.HalfSize())[1]) * (absRotation.A(1, axis))) + (((candidate.HalfSize())[2]) * (absRotation.A(2, axis)))))
+                if (((this.Abs((candidate.Center())[axis]))) > (((selected.HalfSize())[axis]) + (((candidate.HalfSize())[0]) * (absRotation[0, axis])) + (((candidate.HalfSize())[1]) * (absRotation[1, axis])) + (((candidate.HalfSize())[2]) * (absRotation[2, axis]))))
                 {
                     return false;
                 }
@@ -419,8 +419,8 @@ namespace CadSync
             axis = 0;
             for (; axis < 3; axis++)
             {
-                if ((((this.Abs((((candidate.Center())[0]) * (rotation.A(axis, 0))) + (((candidate.Center())[1]) * (rotation.A(axis, 1))) + (((candidate.Center())[2]) * (rotation.A(axis, 2)))))))
-                > (((candidate.HalfSize())[axis]) + (((selected.HalfSize())[0]) * (absRotation.A(axis, 0))) + (((selected.HalfSize())[1]) * (absRotation.A(axis, 1))) + (((selected.HalfSize())[2]) * (absRotation.A(axis, 2)))))
+                if ((((this.Abs((((candidate.Center())[0]) * (rotation[axis, 0])) + (((candidate.Center())[1]) * (rotation[axis, 1])) + (((candidate.Center())[2]) * (rotation[axis, 2]))))))
+                > (((candidate.HalfSize())[axis]) + (((selected.HalfSize())[0]) * (absRotation[axis, 0])) + (((selected.HalfSize())[1]) * (absRotation[axis, 1])) + (((selected.HalfSize())[2]) * (absRotation[axis, 2]))))
                 {
                     return false;
                 }
@@ -429,8 +429,8 @@ namespace CadSync
             {
                 for (int column = 0; column < 3; column++)
                 {
-                    if ((((this.Abs(((((candidate.Center())[(column + 2) % 3]) * (rotation.A(row, (column + 1) % 3))) - (((candidate.Center())[(column + 1) % 3]) * (rotation.A(row, (column + 2) % 3)))))))
-                  > ((((selected.HalfSize())[(column + 1) % 3]) * (absRotation.A(row, (column + 2) % 3))) + (((selected.HalfSize())[(column + 2) % 3]) * (absRotation.A(row, (column + 1) % 3))) + (((candidate.HalfSize())[(row + 1) % 3]) * (absRotation.A(((row + 2) % 3), column))) + (((candidate.HalfSize())[(row + 2) % 3]) * (absRotation.A(((row + 1) % 3), column))))))
+                    if ((((this.Abs(((((candidate.Center())[(column + 2) % 3]) * (rotation[row, (column + 1) % 3])) - (((candidate.Center())[(column + 1) % 3]) * (rotation[row, (column + 2) % 3]))))))
+                  > ((((selected.HalfSize())[(column + 1) % 3]) * (absRotation[row, (column + 2) % 3])) + (((selected.HalfSize())[(column + 2) % 3]) * (absRotation[row, (column + 1) % 3])) + (((candidate.HalfSize())[(row + 1) % 3]) * (absRotation[((row + 2) % 3), column])) + (((candidate.HalfSize())[(row + 2) % 3]) * (absRotation[((row + 1) % 3), column])))))
                     {
                         return false;
                     }
@@ -442,30 +442,30 @@ namespace CadSync
         {
             Matrix rotation = new Matrix();
             Matrix absRotation = new Matrix();
-            rotation.A(0, 0, ((candidate.AxisX())[0]));
-            rotation.A(0, 1, ((candidate.AxisX())[1]));
-            rotation.A(0, 2, ((candidate.AxisX())[2]));
-            rotation.A(1, 0, ((candidate.AxisY())[0]));
-            rotation.A(1, 1, ((candidate.AxisY())[1]));
-            rotation.A(1, 2, ((candidate.AxisY())[2]));
-            rotation.A(2, 0, ((candidate.AxisZ())[0]));
-            rotation.A(2, 1, ((candidate.AxisZ())[1]));
-            rotation.A(2, 2, ((candidate.AxisZ())[2]));
-            absRotation.A(0, 0, ((this.Abs((rotation.A(0, 0))) + 1E-10)));
-            absRotation.A(0, 1, ((this.Abs((rotation.A(0, 1))) + 1E-10)));
-            absRotation.A(0, 2, ((this.Abs((rotation.A(0, 2))) + 1E-10)));
-            absRotation.A(1, 0, ((this.Abs((rotation.A(1, 0))) + 1E-10)));
-            absRotation.A(1, 1, ((this.Abs((rotation.A(1, 1))) + 1E-10)));
-            absRotation.A(1, 2, ((this.Abs((rotation.A(1, 2))) + 1E-10)));
-            absRotation.A(2, 0, ((this.Abs((rotation.A(2, 0))) + 1E-10)));
-            absRotation.A(2, 1, ((this.Abs((rotation.A(2, 1))) + 1E-10)));
-            absRotation.A(2, 2, ((this.Abs((rotation.A(2, 2))) + 1E-10)));
+            rotation[0, 0] = ((candidate.AxisX())[0]);
+            rotation[0, 1] = ((candidate.AxisX())[1]);
+            rotation[0, 2] = ((candidate.AxisX())[2]);
+            rotation[1, 0] = ((candidate.AxisY())[0]);
+            rotation[1, 1] = ((candidate.AxisY())[1]);
+            rotation[1, 2] = ((candidate.AxisY())[2]);
+            rotation[2, 0] = ((candidate.AxisZ())[0]);
+            rotation[2, 1] = ((candidate.AxisZ())[1]);
+            rotation[2, 2] = ((candidate.AxisZ())[2]);
+            absRotation[0, 0] = ((this.Abs((rotation[0, 0])) + 1E-10));
+            absRotation[0, 1] = ((this.Abs((rotation[0, 1])) + 1E-10));
+            absRotation[0, 2] = ((this.Abs((rotation[0, 2])) + 1E-10));
+            absRotation[1, 0] = ((this.Abs((rotation[1, 0])) + 1E-10));
+            absRotation[1, 1] = ((this.Abs((rotation[1, 1])) + 1E-10));
+            absRotation[1, 2] = ((this.Abs((rotation[1, 2])) + 1E-10));
+            absRotation[2, 0] = ((this.Abs((rotation[2, 0])) + 1E-10));
+            absRotation[2, 1] = ((this.Abs((rotation[2, 1])) + 1E-10));
+            absRotation[2, 2] = ((this.Abs((rotation[2, 2])) + 1E-10));
             int axis = 0;
 
             axis = 0;
             for (; axis < 3; axis++)
             {
-                if (((selected.HalfSize())[axis]) < (((this.Abs((candidate.Center())[axis]))) + (((candidate.HalfSize())[0]) * (absRotation.A(0, axis))) + (((candidate.HalfSize())[1]) * (absRotation.A(1, axis))) + (((candidate.HalfSize())[2]) * (absRotation.A(2, axis)))))
+                if (((selected.HalfSize())[axis]) < (((this.Abs((candidate.Center())[axis]))) + (((candidate.HalfSize())[0]) * (absRotation[0, axis])) + (((candidate.HalfSize())[1]) * (absRotation[1, axis])) + (((candidate.HalfSize())[2]) * (absRotation[2, axis]))))
                 {
                     return false;
                 }

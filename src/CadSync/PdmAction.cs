@@ -180,7 +180,7 @@ namespace CadSync {
             foreach (Item foundItem in items){
                 Item item = foundItem;
                 // Items without source_id are handled as objects and items with one as relations.
-                // Only objects are handed to the session's A call.
+                // Only objects are handed to the session's flexible item info call.
                 if (string.IsNullOrEmpty(item.getProperty("source_id"))){
                     PdmObject2 pdmObject = new PdmObject2(Innovator, SessionInfo, ref item, ref LogWriter);
                     objects.Add(pdmObject);
@@ -190,7 +190,7 @@ namespace CadSync {
                 }
             }
             if (objects.Count > 0){
-                SessionInfo.A("ProcessCustomMethodOutput", objects);
+                SessionInfo.RetrieveAndSaveFlexibleItemInfo("ProcessCustomMethodOutput", objects);
             }
             ResponseBuilder.AppendItems((IList<PdmNodeBase>)nodes, false, ref ResponseElement);
         }
@@ -201,7 +201,7 @@ namespace CadSync {
             this.AddResponseInformation(xmlInfo, childTagName, parentTagName);
         }
         protected void ProcessMethodResultItem(string methodName, Item methodResultItem){
-            SessionInfo.c(methodResultItem);
+            SessionInfo.ProcessCustomMethodResultItem(methodResultItem);
             IDictionary<string, string> resultDict = ArasHelper.DialogAttrsItemToDictionary(methodResultItem);
             LogWriter.WriteLine("methodResultItemDict:", true);
             IDictionary<string, string> outputDict, tableInfo;
@@ -219,7 +219,7 @@ namespace CadSync {
             this.ProcessOutputDictionary(methodName, outputDict);
             // Table output is read from the session's method output data, not from the result
             // item. It has to be read after both output dictionaries have been processed.
-            SessionInfo.A(ServerApiData.MethodOutputData.ToString(), MethodOutputDataType.TableData.ToString(), out tableInfo);
+            SessionInfo.GetServerApiEntry(ServerApiData.MethodOutputData.ToString(), MethodOutputDataType.TableData.ToString(), out tableInfo);
             if (tableInfo != null && tableInfo.Count > 0 && tableInfo.ContainsKey(SessionInfo.TableAttrNamesKey())){
                 string tableAttrNames = tableInfo[SessionInfo.TableAttrNamesKey()];
                 LogWriter.WriteLine("tableAttrNames:'" + tableAttrNames + "'", true);
@@ -237,7 +237,7 @@ namespace CadSync {
                     // data. The names come from the table attribute-names entry read above.
                     string tableKey = MethodOutputDataType.TableData.ToString() + "@@@" + tableName;
                     IDictionary<string, string> tableDict;
-                    SessionInfo.A(ServerApiData.MethodOutputData.ToString(), tableKey, out tableDict);
+                    SessionInfo.GetServerApiEntry(ServerApiData.MethodOutputData.ToString(), tableKey, out tableDict);
                     if (tableDict != null && tableDict.Count > 0){
                         XmlElement tableObjectElement = ResponseDocument.CreateElement("o");
                         tableElement.AppendChild((XmlNode)tableObjectElement);
@@ -435,27 +435,27 @@ namespace CadSync {
             }
             foreach (XmlElement deleteElement in deleteElements) {
                 // Each "r" element with action "delete" names the relation by OBID and Class. For
-                // classes passing the session's K check, PwbRelationKey and the ci attribute are
-                // used instead.
+                // classes using separate relations per instance, PwbRelationKey and the singular
+                // instance name attribute are used instead.
                 string relationKey = XmlQuery.GetSingleNodeValue((XmlNode)deleteElement, "a[@name=\"OBID\"]");
                 string relationClass = XmlQuery.GetSingleNodeValue((XmlNode)deleteElement, "a[@name=\"Class\"]");
                 relationClass = ClassNameMapper.GetMainClass(relationClass);
-                string instanceAttrName = SessionInfo.ck();
-                if (SessionInfo.K(relationClass)){
-                    instanceAttrName = SessionInfo.ci();
+                string instanceAttrName = SessionInfo.GetInstanceNamesPwbInfoAttr();
+                if (SessionInfo.IsUseSeparateRelationsForInstances(relationClass)){
+                    instanceAttrName = SessionInfo.GetInstanceNamePwbInfoAttr();
                     relationKey = XmlQuery.GetSingleNodeValue((XmlNode)deleteElement, "a[@name=\"PwbRelationKey\"]");
                 }
-                string instanceNamesStr = XmlQuery.GetSingleNodeValue((XmlNode)deleteElement, SessionInfo.Ce() + "/a[@name=\"" + instanceAttrName + "\"]");
+                string instanceNamesStr = XmlQuery.GetSingleNodeValue((XmlNode)deleteElement, SessionInfo.GetPropertiesTag() + "/a[@name=\"" + instanceAttrName + "\"]");
                 // The instance names come as a braced list, split by SplitMqString.
                 string[] instanceNames = this.SplitMqString(instanceNamesStr);
                 IDictionary<string, PdmRelation> remainingRelations = new Dictionary<string, PdmRelation>();
                 this.DeleteInstances(parentObject, relationKey, relationClass, instanceNames, ref expandTargets, ref remainingRelations, useGivenRelation, (Dictionary<string, PdmRelation>)null);
                 foreach (KeyValuePair<string, PdmRelation> entry in remainingRelations) {
                     PdmRelation remainingRelation = entry.Value;
-                    // With the aC setting, a right-side object given in the request that differs
+                    // With the BOM part structure setting, a right-side object given in the request that differs
                     // from the relation's current right side replaces it before the relation is
                     // appended.
-                    if (SessionInfo.aC()){
+                    if (SessionInfo.IsUseBomPartStructure()){
                         string rightKey = XmlQuery.GetSingleNodeValue((XmlNode)deleteElement, "a[@name=\"Right\"]");
                         string rightClass = XmlQuery.GetSingleNodeValue((XmlNode)deleteElement, "a[@name=\"Class2\"]");
                         if (rightKey != null && rightClass != null && !rightKey.Equals(remainingRelation.Unlock())){
@@ -469,7 +469,7 @@ namespace CadSync {
                     ResponseBuilder.AppendNode((PdmNodeBase)remainingRelation, ref ResponseElement);
                 }
                 // Multishape bookkeeping is updated only when the flag is exactly "true".
-                string isMultishapeNode = XmlQuery.GetSingleNodeValue((XmlNode)deleteElement, SessionInfo.Ce() + "/a[@name=\"Multishape_IsMultishapeNode\"]");
+                string isMultishapeNode = XmlQuery.GetSingleNodeValue((XmlNode)deleteElement, SessionInfo.GetPropertiesTag() + "/a[@name=\"Multishape_IsMultishapeNode\"]");
                 if (!string.IsNullOrEmpty(isMultishapeNode) && isMultishapeNode == "true"){
                     this.UpdateMultishapeInfo(parentObject, deleteElement, instanceNames);
                 }
@@ -491,10 +491,10 @@ namespace CadSync {
                 } else if (parentObject.RefreshLockedByOther()){
                     relationItems = ItemLoader.ExpandSingleLevel(Innovator, ((PdmNodeBase)parentObject).CurrentItem().getID(), SessionInfo.GetDocStructMainClass(), "", true, (TempFileWriter)null);
                 }
-                string surplusInstanceAttr = SessionInfo.ck();
+                string surplusInstanceAttr = SessionInfo.GetInstanceNamesPwbInfoAttr();
                 foreach (XmlElement surplusElement in surplusElements) {
                     bool deleted = false;
-                    string surplusNamesStr = XmlQuery.GetSingleNodeValue((XmlNode)surplusElement, SessionInfo.Ce() + "/a[@name=\"" + surplusInstanceAttr + "\"]");
+                    string surplusNamesStr = XmlQuery.GetSingleNodeValue((XmlNode)surplusElement, SessionInfo.GetPropertiesTag() + "/a[@name=\"" + surplusInstanceAttr + "\"]");
                     string[] surplusNames = this.SplitMqString(surplusNamesStr);
                     if ((object)relationItems != null && !relationItems.isError()){
                         int relationCount = relationItems.getItemCount();
@@ -534,7 +534,7 @@ namespace CadSync {
                         partIds.Add(((PdmNodeBase)parentObject).CurrentItem().getID());
                         IList<ConfigurationLink> links = ItemLoader.GetExpandPartCadRelationsWithCad(Innovator, SessionInfo, partIds, true, true, (HashSet<string>)null);
                         if (links.Count == 1){
-                            Item cadRelations = ItemLoader.ExpandSingleLevel(Innovator, links[0].ConfigItem().getID(), SessionInfo.GetDocStructMainClass(), "", true, (TempFileWriter)null);
+                            Item cadRelations = ItemLoader.ExpandSingleLevel(Innovator, links[0].ConfigItem.getID(), SessionInfo.GetDocStructMainClass(), "", true, (TempFileWriter)null);
                             int cadCount = cadRelations.getItemCount();
                             bool cadIsCollection = cadRelations.isCollection();
                             int cadIndex = 0;
@@ -569,7 +569,7 @@ namespace CadSync {
                 // The child's ID must be a key of expandTargets, otherwise the indexer throws
                 // KeyNotFoundException. The group must hold exactly one relation so the instance
                 // lookup is unambiguous.
-                List<PdmRelation> relations = expandTargets[((PdmNodeBase)childObject).CurrentItem().getID()].Relations();
+                List<PdmRelation> relations = expandTargets[((PdmNodeBase)childObject).CurrentItem().getID()].Relations;
                 if (relations.Count != 1){
                     throw new PwbException("PdmAction.IsInstancenameInRelation -> PdmRelList.Count == " + relations.Count.ToString() + " != 1 !", "");
                 }
@@ -607,7 +607,7 @@ namespace CadSync {
                 // The same rule as in IsInstanceNameInRelation: the child must be in expandTargets
                 // with exactly one relation. The relation ID and type are then taken from that
                 // relation instead of the arguments.
-                List<PdmRelation> relations = expandTargets[((PdmNodeBase)childObject).CurrentItem().getID()].Relations();
+                List<PdmRelation> relations = expandTargets[((PdmNodeBase)childObject).CurrentItem().getID()].Relations;
                 if (relations.Count != 1){
                     throw new PwbException("PdmAction.DeleteInstances -> PdmRelList.Count == " + relations.Count.ToString() + " != 1 !", "");
                 }
@@ -682,13 +682,13 @@ namespace CadSync {
             ((ArasUtilities)ArasHelper).RequireNotNull((object)parentPart, "Parameter ParentPartPdmObj is null.");
             ((ArasUtilities)ArasHelper).RequireNotNull((object)instanceInfo, "Parameter InstInfoObj is null.");
             bool checkDuplicates = SessionInfo.IsCheckForDuplicateInstanceNames();
-            string childId = instanceInfo.ObjectId2();
-            string instanceName = instanceInfo.PartNumber();
-            string matrix = instanceInfo.Revision();
-            string description = instanceInfo.Configuration2();
+            string childId = instanceInfo.ObjectId2;
+            string instanceName = instanceInfo.PartNumber;
+            string matrix = instanceInfo.Revision;
+            string description = instanceInfo.Configuration2;
             if (expandTargets.ContainsKey(childId)){
                 LogWriter.WriteLine("Relation already exists.", true);
-                List<PdmRelation> relations = expandTargets[childId].Relations();
+                List<PdmRelation> relations = expandTargets[childId].Relations;
                 if (relations.Count != 1){
                     string message = "PdmAction.PerformAction -> PdmRelList.Count == ";
                     int count = relations.Count;
@@ -714,8 +714,8 @@ namespace CadSync {
                 Item instanceItem = relation.IsLockedByUser2()[instanceName];
                 string instanceType = instanceItem.getType();
                 string instanceId = instanceItem.getID();
-                string matrixAttr = this.GetSessionInfo2().aC() ? this.GetSessionInfo2().GetCadDocRelatedRelation() : this.GetSessionInfo2().GetCadInstTrafoAttr();
-                string descriptionAttr = this.GetSessionInfo2().aC() ? this.GetSessionInfo2().GetBomInstDescriptionAttr() : this.GetSessionInfo2().GetCadInstDescriptionAttr();
+                string matrixAttr = this.GetSessionInfo2().IsUseBomPartStructure() ? this.GetSessionInfo2().GetBomInstTrafoAttr() : this.GetSessionInfo2().GetCadInstTrafoAttr();
+                string descriptionAttr = this.GetSessionInfo2().IsUseBomPartStructure() ? this.GetSessionInfo2().GetBomInstDescriptionAttr() : this.GetSessionInfo2().GetCadInstDescriptionAttr();
                 IDictionary<string, string> attributes = new Dictionary<string, string>();
                 attributes.Add(matrixAttr, matrix);
                 attributes.Add(descriptionAttr, description);
@@ -730,9 +730,9 @@ namespace CadSync {
                 }
             } else {
                 LogWriter.WriteLine("part-to-part relation does not exist yet.", true);
-                string childClass = instanceInfo.ClassName2();
+                string childClass = instanceInfo.ClassName2;
                 string relationType = "";
-                // The relation type defaults to the session's aC setting. The overrideRelationType
+                // The relation type defaults to the session's BOM part structure setting. The overrideRelationType
                 // argument replaces it with useBomRelation.
                 if (this.UseBomRelation(overrideRelationType, useBomRelation)){
                     relationType = this.GetSessionInfo2().GetBomPartStructMainClass();
@@ -759,11 +759,11 @@ namespace CadSync {
                 // The renamed-instance mapping (new part number to previous) is recorded only for
                 // BOM relations when a pre-processing method is configured and the number actually
                 // changed.
-                if (relation.GetClassName() == SessionInfo.GetBomPartStructMainClass() && !string.IsNullOrEmpty(SessionInfo.GetPreProcBomInstAttrsMethod()) && !string.IsNullOrEmpty(instanceInfo.PreviousPartNumber2()) && !string.IsNullOrEmpty(instanceInfo.PartNumber()) && instanceInfo.PartNumber() != instanceInfo.PreviousPartNumber2()){
+                if (relation.GetClassName() == SessionInfo.GetBomPartStructMainClass() && !string.IsNullOrEmpty(SessionInfo.GetPreProcBomInstAttrsMethod()) && !string.IsNullOrEmpty(instanceInfo.PreviousPartNumber2) && !string.IsNullOrEmpty(instanceInfo.PartNumber) && instanceInfo.PartNumber != instanceInfo.PreviousPartNumber2){
                     if (relation.GetAttributes() == null){
                         relation.GetChangedAttributes((IDictionary<string, string>)new Dictionary<string, string>());
                     }
-                    relation.GetAttributes().Add(instanceInfo.PartNumber(), instanceInfo.PreviousPartNumber2());
+                    relation.GetAttributes().Add(instanceInfo.PartNumber, instanceInfo.PreviousPartNumber2);
                 }
                 ((PdmNodeBase)relation).Lock();
                 ResponseBuilder.AppendNode((PdmNodeBase)relation, ref ResponseElement);
@@ -776,7 +776,7 @@ namespace CadSync {
         protected void UpdateMultiQuantityInstance(string instanceName, string matrix, string description, ref PdmRelation relation, string instanceId, string activateBom, Dictionary<string, Dictionary<string, Item>> instancesByNameCache, Dictionary<string, Dictionary<string, Item>> instancesByIdCache, string newInstanceName = "", string extraValue = ""){
             using (TraceScope trace = new TraceScope("PdmAction.UpdateMultiQuantityInstanceRel", SessionInfo, true)) {
                 LogWriter.WriteLine("PdmAction.UpdateMultiQuantityInstanceRel -> updating instance '" + instanceName + "' in multi-quantity relation with matrix '" + matrix + "' and description '" + description + "'", true);
-                bool isBomRelation = this.GetSessionInfo2().aC() && relation.GetClassName() == this.GetSessionInfo2().GetBomPartStructMainClass();
+                bool isBomRelation = this.GetSessionInfo2().IsUseBomPartStructure() && relation.GetClassName() == this.GetSessionInfo2().GetBomPartStructMainClass();
                 string instanceRelationType = isBomRelation ? this.GetSessionInfo2().GetPdmBomInstanceClass() : this.GetSessionInfo2().GetPdmCadInstanceClass();
                 Dictionary<string, Item> instancesByName = null;
                 Dictionary<string, Item> instancesById = null;
@@ -844,7 +844,7 @@ namespace CadSync {
                 // The matrix and description are compared with the stored values, and only the
                 // ones that differ are written, which avoids needless server updates.
                 if (!((ArasUtilities)ArasHelper).HasCachedValue(matrix)){
-                    string matrixAttr = isBomRelation ? this.GetSessionInfo2().GetCadDocRelatedRelation() : this.GetSessionInfo2().GetCadInstTrafoAttr();
+                    string matrixAttr = isBomRelation ? this.GetSessionInfo2().GetBomInstTrafoAttr() : this.GetSessionInfo2().GetCadInstTrafoAttr();
                     string currentMatrix = instanceItem.getProperty(matrixAttr);
                     if (matrix.Equals(currentMatrix)){
                         LogWriter.WriteLine("PdmAction.UpdateMultiQuantityInstanceRelInternal -> '" + instanceName + "' ('" + matrixAttr + "'): \n'" + currentMatrix + "' -> \n'" + matrix + "' -> the same, not updating", true);
@@ -890,10 +890,10 @@ namespace CadSync {
                     }
                 }
                 bool nameChanged = false;
-                // Renaming is done only when the session's F switch is on and a new name is given.
+                // Renaming is done only when the session's NX client check is on and a new name is given.
                 // The new name is compared with the current one so an unchanged name causes no
                 // write.
-                if (this.GetSessionInfo2().F() && !string.IsNullOrEmpty(newInstanceName)){
+                if (this.GetSessionInfo2().IsNxClient() && !string.IsNullOrEmpty(newInstanceName)){
                     string nameAttr = isBomRelation ? this.GetSessionInfo2().GetCadDocInstanceRelation() : this.GetSessionInfo2().GetCadInstNameAttr();
                     string currentName = instanceItem.getProperty(nameAttr);
                     if (newInstanceName != currentName){
@@ -904,7 +904,7 @@ namespace CadSync {
                 }
                 bool extraChanged = false;
                 if (!string.IsNullOrEmpty(extraValue)){
-                    string extraAttr = this.GetSessionInfo2().E();
+                    string extraAttr = this.GetSessionInfo2().GetPartFamilyInstanceNameAttr();
                     string currentExtra = instanceItem.getProperty(extraAttr);
                     if (extraValue.Equals(currentExtra)){
                         LogWriter.WriteLine("PdmAction.UpdateMultiQuantityInstanceRelInternal -> '" + instanceName + "' ('" + extraAttr + "'): \n'" + currentExtra + "' -> \n'" + extraValue + "' -> the same, not updating", true);
@@ -1010,9 +1010,9 @@ namespace CadSync {
                 resultItem = deleteResult;
                 relationDeleted = true;
             }
-            // For relation types that pass the session's K check, each removed instance ID is also
+            // For relation types that use separate relations per instance, each removed instance ID is also
             // reported as relationToDelete, not only the relation.
-            if (this.GetSessionInfo2().K(relationType)){
+            if (this.GetSessionInfo2().IsUseSeparateRelationsForInstances(relationType)){
                 foreach (string deletedId in deletedIds) {
                     this.AddCustomTagToResponse("relationToDelete", deletedId);
                 }
@@ -1040,7 +1040,7 @@ namespace CadSync {
             this.GetExpandInformationCore(out sourceKey, out sourceClass, out relationInfo, out leftToRight, out rightToLeft, out targetClass, out targetSubClass, RequestElement, objectPath, relationPath);
         }
         private bool UseBomRelation(bool overrideDefault, bool useBom){
-            bool result = SessionInfo.aC();
+            bool result = SessionInfo.IsUseBomPartStructure();
             if (overrideDefault){
                 result = useBom;
             }
@@ -1071,10 +1071,10 @@ namespace CadSync {
             if (partNumber != null && !partNumber.Equals("")){
                 LogWriter.WriteLine("PdmAction.GetExpandInformation -> PartNumber:'" + partNumber + "'", true);
                 string partNumberAttr = "item_number";
-                // item_number is the default. With the Bt setting, the file or CAD part number
-                // attribute is chosen by the H check on the class.
-                if (SessionInfo.Bt()){
-                    if (SessionInfo.H(sourceClass)){
+                // item_number is the default. With the config part number setting, the file or CAD part number
+                // attribute is chosen by the CAD class check on the class.
+                if (SessionInfo.IsUseConfigPartNumberAttrForGetConfigStruc()){
+                    if (SessionInfo.IsCadClass(sourceClass)){
                         partNumberAttr = SessionInfo.GetFilePartNumberAttr();
                     } else {
                         partNumberAttr = SessionInfo.GetCadPartNumberAttr();
@@ -1112,12 +1112,12 @@ namespace CadSync {
             if (relationType == SessionInfo.GetDocStructMainClass()){
                 return SessionInfo.GetFileTypeAttrValue();
             }
-            if (relationType == SessionInfo.bB()){
-                return SessionInfo.S();
+            if (relationType == SessionInfo.GetDesignTableRelType()){
+                return SessionInfo.GetDesignTableMainClass();
             }
-            // For an unknown relation type, the message is passed to the session's A call and an
+            // For an unknown relation type, the message is passed to the session's Log call and an
             // empty type is returned.
-            SessionInfo.A("PdmAction.GetRightType -> unknown relation type: [" + relationType + "]", 1);
+            SessionInfo.Log("PdmAction.GetRightType -> unknown relation type: [" + relationType + "]", 1);
             return "";
         }
         protected PdmTreeExpander CreateExpansionCollector(ref Item item, string relationType){
@@ -1133,7 +1133,7 @@ namespace CadSync {
                 CadPartsActionBase cadPartsAction = null;
                 // The performance level chooses which action collects the CAD documents.
                 // AddPartCadRelation is called back for each part-CAD pair it finds.
-                if (SessionInfo.aG() == PerformanceExpandMethodLevel.One){
+                if (SessionInfo.GetPerformanceExpandMethodLevel() == PerformanceExpandMethodLevel.One){
                     cadPartsAction = new FilteredPartsCadAction(Innovator, ArasHelper, LogWriter);
                 } else {
                     cadPartsAction = new FilteredModelsForPartsAction(Innovator, ArasHelper, LogWriter);
@@ -1167,20 +1167,20 @@ namespace CadSync {
                         expandedObject.SetIsFamilyTemplate(true);
                     }
                     ICollection<PdmRelation> expandedRelations = expander.GetRelations();
-                    string repTypeAttr = this.GetSessionInfo2().D("RepTypeAttribute");
+                    string repTypeAttr = this.GetSessionInfo2().GetConfigValue("RepTypeAttribute");
                     // Expanded non-BOM CAD is filtered when it is not expanded into the BOM,
                     // archives are off, or rep types are given with a rep-type attribute.
                     // Otherwise everything expanded is kept.
                     if (!this.GetSessionInfo2().IsExpandNonBomCadInBom() || !this.GetSessionInfo2().IsUseArchives() || !string.IsNullOrEmpty(repTypeAttr) && repTypes != null){
                         IList<string> idsToRemove = new List<string>();
                         foreach (KeyValuePair<string, PdmRelationGroup> groupEntry in expander.GetExpandedRelations()) {
-                            PdmObject2 targetObject = groupEntry.Value.Root();
-                            List<PdmRelation> groupRelations = groupEntry.Value.Relations();
+                            PdmObject2 targetObject = groupEntry.Value.Root;
+                            List<PdmRelation> groupRelations = groupEntry.Value.Relations;
                             if (cadInstanceFilter != null && cadInstanceFilter.ContainsKey(entry.Key)){
                                 string filterText = null;
                                 cadInstanceFilter.TryGetValue(entry.Key, out filterText);
                                 string[] filterNames = filterText.Split(new[] { '|' }, StringSplitOptions.None);
-                                foreach (PdmRelation filteredRelation in groupEntry.Value.Relations()) {
+                                foreach (PdmRelation filteredRelation in groupEntry.Value.Relations) {
                                     foreach (string attributeValue in filteredRelation.GetIdentifyingAttributeValues()) {
                                         // Any identifying attribute value equal to any
                                         // '|'-separated filter name excludes that relation. The
@@ -1196,10 +1196,10 @@ namespace CadSync {
                             string mainClass = string.Empty;
                             string subClass = string.Empty;
                             targetObject.GetClassParts(ref mainClass, ref subClass);
-                            // Objects passing the session's c check are dropped unless archives
+                            // Objects passing the session's archive type check are dropped unless archives
                             // are used. Objects with a rep type outside the list are dropped
                             // together with their relations.
-                            if (this.GetSessionInfo2().c(mainClass, subClass)){
+                            if (this.GetSessionInfo2().IsArchiveType(mainClass, subClass)){
                                 if (!this.GetSessionInfo2().IsUseArchives()){
                                     idsToRemove.Add(((PdmNodeBase)targetObject).CurrentItem().getID());
                                 }
@@ -1253,8 +1253,8 @@ namespace CadSync {
                     PdmTreeExpander resultExpander = new PdmTreeExpander(Innovator, SessionInfo, (PdmObject2)null, ref LogWriter);
                     resultExpander.SetExpanding(true);
                     resultExpander.SetObjects(objectsToExpand);
-                    resultExpander.SetObjects(relationsToExpand);
-                    if (this.GetSessionInfo2().aG() == PerformanceExpandMethodLevel.One){
+                    resultExpander.SetRelations(relationsToExpand);
+                    if (this.GetSessionInfo2().GetPerformanceExpandMethodLevel() == PerformanceExpandMethodLevel.One){
                         resultExpander.AppendToXmlWithDefaults(ref ResponseElement, false, true);
                     } else {
                         resultExpander.AppendToXmlCore(false, SessionInfo.IsAlwaysShowNewestVersionInfo(), ref ResponseElement, false);
@@ -1293,12 +1293,12 @@ namespace CadSync {
             ResponseBuilder.AppendNode((PdmNodeBase)relation, ref ResponseElement);
             List<PdmObject2> cadObjects = new List<PdmObject2>();
             cadObjects.Add(cadObject);
-            SessionInfo.A("GetFilteredModelsForPart", cadObjects);
+            SessionInfo.RetrieveAndSaveFlexibleItemInfo("GetFilteredModelsForPart", cadObjects);
             ResponseBuilder.AppendNode((PdmNodeBase)cadObject, ref ResponseElement);
-            // Only CAD items passing the session's S check are queued for non-BOM expansion. Each
+            // Only CAD items passing the session's CATProduct type check are queued for non-BOM expansion. Each
             // ID is queued once.
             if (SessionInfo.IsExpandNonBomCadInBom() || SessionInfo.IsUseArchives()){
-                if (SessionInfo.S(((PdmNodeBase)cadObject).GetPdmClass())){
+                if (SessionInfo.IsCatProductType(((PdmNodeBase)cadObject).GetPdmClass())){
                     Item currentCadItem = ((PdmNodeBase)cadObject).CurrentItem();
                     if (!objectsToExpand.ContainsKey(currentCadItem.getID())){
                         objectsToExpand.Add(currentCadItem.getID(), cadObject);
@@ -1311,7 +1311,7 @@ namespace CadSync {
                 string preProcMethod = SessionInfo.GetPreProcBomInstAttrsMethod();
                 if (!string.IsNullOrEmpty(preProcMethod)){
                     string nameAttr = SessionInfo.GetCadDocInstanceRelation();
-                    string matrixAttr = SessionInfo.GetCadDocRelatedRelation();
+                    string matrixAttr = SessionInfo.GetBomInstTrafoAttr();
                     string descriptionAttr = SessionInfo.GetBomInstDescriptionAttr();
                     foreach (KeyValuePair<string, List<ChildPartInstanceInfo>> entry in instancesByChild) {
                         PdmRelationGroup relationGroup = null;
@@ -1324,14 +1324,14 @@ namespace CadSync {
                         Dictionary<string, ChildPartInstanceInfo> instancesByOrigName = new Dictionary<string, ChildPartInstanceInfo>();
                         foreach (ChildPartInstanceInfo instanceInfo in entry.Value) {
                             Item instanceItem = Innovator.newItem();
-                            instanceItem.setProperty(nameAttr, instanceInfo.PartNumber());
-                            instanceItem.setProperty("orig_" + nameAttr, instanceInfo.PartNumber());
-                            instanceItem.setProperty(matrixAttr, instanceInfo.Revision());
-                            instanceItem.setProperty(descriptionAttr, instanceInfo.Configuration2());
+                            instanceItem.setProperty(nameAttr, instanceInfo.PartNumber);
+                            instanceItem.setProperty("orig_" + nameAttr, instanceInfo.PartNumber);
+                            instanceItem.setProperty(matrixAttr, instanceInfo.Revision);
+                            instanceItem.setProperty(descriptionAttr, instanceInfo.Configuration2);
                             // Part numbers must be unique per child, since Add throws on a
                             // duplicate key. They are also the link back from the method result
                             // through the "orig_" property.
-                            instancesByOrigName.Add(instanceInfo.PartNumber(), instanceInfo);
+                            instancesByOrigName.Add(instanceInfo.PartNumber, instanceInfo);
                             methodItem.addRelationship(instanceItem);
                             // Source, target, relation and existing instance names are set only
                             // once per child, on the first instance. All instances are still sent
@@ -1339,27 +1339,27 @@ namespace CadSync {
                             if (isFirst){
                                 isFirst = false;
                                 methodItem.setPropertyItem("SourceItem", ((PdmNodeBase)parentPart).CurrentItem());
-                                // The target item is typed "Part" or "CAD" from the session's l
+                                // The target item is typed "Part" or "CAD" from the session's part type
                                 // check on the child's main class. Its ID is the child's ID.
-                                Item targetItem = Innovator.newItem(SessionInfo.l(ClassNameMapper.GetMainClass(instanceInfo.ClassName2())) ? "Part" : "CAD");
-                                targetItem.setID(instanceInfo.ObjectId2());
-                                if (instanceInfo.ItemAttributes2() != null){
-                                    foreach (KeyValuePair<string, string> attribute in instanceInfo.ItemAttributes2()) {
+                                Item targetItem = Innovator.newItem(SessionInfo.IsPartType(ClassNameMapper.GetMainClass(instanceInfo.ClassName2)) ? "Part" : "CAD");
+                                targetItem.setID(instanceInfo.ObjectId2);
+                                if (instanceInfo.ItemAttributes2 != null){
+                                    foreach (KeyValuePair<string, string> attribute in instanceInfo.ItemAttributes2) {
                                         targetItem.setProperty(attribute.Key, attribute.Value);
                                     }
                                 }
                                 methodItem.setPropertyItem("TargetItem", targetItem);
                                 List<string> existingNames = new List<string>();
                                 if (relationGroup != null){
-                                    methodItem.setPropertyItem("RelationItem", ((PdmNodeBase)relationGroup.Relations()[0]).CurrentItem());
-                                    foreach (KeyValuePair<string, Item> existingInstance in relationGroup.Relations()[0].IsLockedByUser2()) {
+                                    methodItem.setPropertyItem("RelationItem", ((PdmNodeBase)relationGroup.Relations[0]).CurrentItem());
+                                    foreach (KeyValuePair<string, Item> existingInstance in relationGroup.Relations[0].IsLockedByUser2()) {
                                         existingNames.Add(existingInstance.Key);
                                     }
                                 }
                                 methodItem.setProperty("InstanceNames", serverApi.StringListToString(existingNames));
                             }
                         }
-                        methodItem.setProperty(SessionInfo.b(), SessionInfo.A().a().A());
+                        methodItem.setProperty(SessionInfo.GetConfigurationItemNameKey(), SessionInfo.GetSessionData().SessionState.Name);
                         Item methodResult = methodItem.apply();
                         ((ArasUtilities)ArasHelper).RequireItem(methodResult);
                         Item resultInstances = methodResult.getRelationships();
@@ -1376,9 +1376,9 @@ namespace CadSync {
                                 string newMatrix = resultInstance.getProperty(matrixAttr, "");
                                 string newDescription = resultInstance.getProperty(descriptionAttr, "");
                                 ChildPartInstanceInfo changedInfo = instancesByOrigName[origName];
-                                changedInfo.A(newName);
-                                changedInfo.a(newMatrix);
-                                changedInfo.B(newDescription);
+                                changedInfo.PartNumber = newName;
+                                changedInfo.Revision = newMatrix;
+                                changedInfo.Configuration2 = newDescription;
                             }
                         } else {
                             string singleOrigName = resultInstances.getProperty("orig_" + nameAttr);
@@ -1386,9 +1386,9 @@ namespace CadSync {
                             string singleMatrix = resultInstances.getProperty(matrixAttr, "");
                             string singleDescription = resultInstances.getProperty(descriptionAttr, "");
                             ChildPartInstanceInfo singleInfo = instancesByOrigName[singleOrigName];
-                            singleInfo.A(singleNewName);
-                            singleInfo.a(singleMatrix);
-                            singleInfo.B(singleDescription);
+                            singleInfo.PartNumber = singleNewName;
+                            singleInfo.Revision = singleMatrix;
+                            singleInfo.Configuration2 = singleDescription;
                         }
                     }
                 }
@@ -1438,32 +1438,32 @@ namespace CadSync {
                         PdmRelationGroup relationGroup = expandTargets[entry.Key];
                         PdmRelation relation;
                         try {
-                            ((PdmNodeBase)relationGroup.Relations()[0]).Lock();
+                            ((PdmNodeBase)relationGroup.Relations[0]).Lock();
                         } catch (Exception exception) {
-                            PdmRelation failedRelation = relationGroup.Relations()[0];
-                            LogWriter.WriteLine("PdmAction.CreateInstances -> caught exception when trying to lock '" + ((PdmNodeBase)failedRelation.ClearAttributes()).DescribeDetailed(true) + "' <-> '" + ((PdmNodeBase)failedRelation).DescribeDetailed(true) + "' <-> " + ((PdmNodeBase)failedRelation.Lock()).DescribeDetailed(true) + "' -> locked by user:" + ((PdmNodeBase)relationGroup.Relations()[0]).IsLockedByUser2().ToString() + ", locked by other user:" + ((PdmNodeBase)relationGroup.Relations()[0]).RefreshLockedByOther().ToString(), true);
+                            PdmRelation failedRelation = relationGroup.Relations[0];
+                            LogWriter.WriteLine("PdmAction.CreateInstances -> caught exception when trying to lock '" + ((PdmNodeBase)failedRelation.ClearAttributes()).DescribeDetailed(true) + "' <-> '" + ((PdmNodeBase)failedRelation).DescribeDetailed(true) + "' <-> " + ((PdmNodeBase)failedRelation.Lock()).DescribeDetailed(true) + "' -> locked by user:" + ((PdmNodeBase)relationGroup.Relations[0]).IsLockedByUser2().ToString() + ", locked by other user:" + ((PdmNodeBase)relationGroup.Relations[0]).RefreshLockedByOther().ToString(), true);
                             LogWriter.WriteLine(exception.StackTrace, true);
                             throw;
                         }
                         // The name mapping uses the previous part number when one is given,
                         // otherwise the name itself. For example, {A1→A0, B1→B1}. Duplicate part
                         // numbers throw on Add.
-                        if (!string.IsNullOrEmpty(SessionInfo.br()) || !string.IsNullOrEmpty(preProcMethod)){
+                        if (!string.IsNullOrEmpty(SessionInfo.GetPreProcRelInstCreAttrsMethod()) || !string.IsNullOrEmpty(preProcMethod)){
                             IDictionary<string, string> previousNames = new Dictionary<string, string>();
                             foreach (ChildPartInstanceInfo instanceInfo in entry.Value) {
-                                if (!string.IsNullOrEmpty(instanceInfo.PreviousPartNumber2())){
-                                    previousNames.Add(instanceInfo.PartNumber(), instanceInfo.PreviousPartNumber2());
+                                if (!string.IsNullOrEmpty(instanceInfo.PreviousPartNumber2)){
+                                    previousNames.Add(instanceInfo.PartNumber, instanceInfo.PreviousPartNumber2);
                                 } else {
-                                    previousNames.Add(instanceInfo.PartNumber(), instanceInfo.PartNumber());
+                                    previousNames.Add(instanceInfo.PartNumber, instanceInfo.PartNumber);
                                 }
                             }
-                            relationGroup.Relations()[0].GetChangedAttributes(previousNames);
+                            relationGroup.Relations[0].GetChangedAttributes(previousNames);
                         }
-                        relation = relationGroup.Relations()[0];
+                        relation = relationGroup.Relations[0];
                         // The right object is set explicitly only when the child's ID differs from
                         // its Information2 value.
-                        if (SessionInfo.aC() && entry.Value.Count > 0 && !entry.Value[0].ObjectId2().Equals(entry.Value[0].Information2())){
-                            Item rightItem = Innovator.getItemById(ClassNameMapper.GetMainClass(entry.Value[0].ClassName2()), entry.Value[0].ObjectId2());
+                        if (SessionInfo.IsUseBomPartStructure() && entry.Value.Count > 0 && !entry.Value[0].ObjectId2.Equals(entry.Value[0].Information2)){
+                            Item rightItem = Innovator.getItemById(ClassNameMapper.GetMainClass(entry.Value[0].ClassName2), entry.Value[0].ObjectId2);
                             if ((object)rightItem != null){
                                 PdmObject2 rightObject = new PdmObject2(Innovator, SessionInfo, ref rightItem, ref LogWriter);
                                 relation.SetRightObject(rightObject);
@@ -1471,17 +1471,17 @@ namespace CadSync {
                         }
                         ResponseBuilder.AppendNode((PdmNodeBase)relation, ref ResponseElement);
                         foreach (ChildPartInstanceInfo addedInfo in entry.Value) {
-                            PendingMessages.Add(new TypedMessage("Added instance '" + addedInfo.PartNumber() + "' to " + relationGroup.Relations()[0].GetClassName() + " relation.", MessageType.Information));
+                            PendingMessages.Add(new TypedMessage("Added instance '" + addedInfo.PartNumber + "' to " + relationGroup.Relations[0].GetClassName() + " relation.", MessageType.Information));
                         }
                         continue;
                     }
                     // A child still missing from the new expansion means its relation was not
                     // created. An error naming the first instance is queued.
                     if (entry.Value.Count > 0){
-                        Item childItem = Innovator.getItemById(ClassNameMapper.GetMainClass(entry.Value[0].ClassName2()), entry.Value[0].ObjectId2());
+                        Item childItem = Innovator.getItemById(ClassNameMapper.GetMainClass(entry.Value[0].ClassName2), entry.Value[0].ObjectId2);
                         if ((object)childItem != null){
                             PdmObject2 childObject = new PdmObject2(Innovator, SessionInfo, ref childItem, ref LogWriter);
-                            PendingMessages.Add(new TypedMessage("Create Relation '" + entry.Value[0].PartNumber() + "' to '" + ((PdmNodeBase)childObject).Describe() + "' Failed", MessageType.Error));
+                            PendingMessages.Add(new TypedMessage("Create Relation '" + entry.Value[0].PartNumber + "' to '" + ((PdmNodeBase)childObject).Describe() + "' Failed", MessageType.Error));
                         }
                     }
                 }
@@ -1562,14 +1562,14 @@ namespace CadSync {
                         PdmRelationGroup relationGroup = null;
                         if (expandTargets.ContainsKey(entry.Key)){
                             relationGroup = expandTargets[entry.Key];
-                            relationType = relationGroup.Relations()[0].GetClassName();
+                            relationType = relationGroup.Relations[0].GetClassName();
                             const string action = "update";
-                            aml.AppendFormat("<Item type=\"{0}\" id=\"{1}\" action=\"{2}\">", relationType, ((PdmNodeBase)relationGroup.Relations()[0]).CurrentItem().getID(), action);
+                            aml.AppendFormat("<Item type=\"{0}\" id=\"{1}\" action=\"{2}\">", relationType, ((PdmNodeBase)relationGroup.Relations[0]).CurrentItem().getID(), action);
                         } else {
                             LogWriter.WriteLine("part-to-part relation does not exist yet.", true);
                             ChildPartInstanceInfo firstInstance = entry.Value[0];
                             string relationSubClass = null;
-                            // New relations follow only the session default (aC). The override is
+                            // New relations follow only the session default (BOM part structure). The override is
                             // not used here.
                             if (this.UseBomRelation(false, false)){
                                 relationType = this.GetSessionInfo2().GetBomPartStructMainClass();
@@ -1584,11 +1584,11 @@ namespace CadSync {
                             } else {
                                 aml.AppendFormat("<Item type=\"{0}\" action=\"add\"><classification>{1}</classification>", relationType, relationSubClass);
                             }
-                            aml.AppendFormat("<related_id><Item type=\"{0}\" id=\"{1}\" action=\"get\" /></related_id><" + ownerAttr + ">" + ownerValue + "</" + ownerAttr + ">", ClassNameMapper.GetMainClass(firstInstance.ClassName2()), firstInstance.ObjectId2());
+                            aml.AppendFormat("<related_id><Item type=\"{0}\" id=\"{1}\" action=\"get\" /></related_id><" + ownerAttr + ">" + ownerValue + "</" + ownerAttr + ">", ClassNameMapper.GetMainClass(firstInstance.ClassName2), firstInstance.ObjectId2);
                         }
                         string instanceRelationType = SessionInfo.GetPdmBomInstanceClass();
                         string nameAttr = SessionInfo.GetCadDocInstanceRelation();
-                        string matrixAttr = SessionInfo.GetCadDocRelatedRelation();
+                        string matrixAttr = SessionInfo.GetBomInstTrafoAttr();
                         string descriptionAttr = SessionInfo.GetBomInstDescriptionAttr();
                         // The instance class and its name, matrix and description attributes
                         // depend on whether the relation is the BOM type or not, mirroring
@@ -1604,16 +1604,16 @@ namespace CadSync {
                             // If an instance name already exists on an existing relation, the
                             // whole AML is abandoned. Nothing is created for any child in this
                             // call.
-                            if (relationGroup != null && relationGroup.Relations()[0].IsLockedByUser2().ContainsKey(instanceInfo.PartNumber())){
-                                PendingMessages.Add(new TypedMessage("Instance '" + instanceInfo.PartNumber() + "' already exists.", MessageType.Error));
+                            if (relationGroup != null && relationGroup.Relations[0].IsLockedByUser2().ContainsKey(instanceInfo.PartNumber)){
+                                PendingMessages.Add(new TypedMessage("Instance '" + instanceInfo.PartNumber + "' already exists.", MessageType.Error));
                                 return null;
                             }
                             aml.AppendFormat("<Item type=\"{0}\" action=\"add\" >", instanceRelationType);
                             // Instance values are XML-escaped so names containing '<', '&' or
                             // quotes do not break the AML.
-                            aml.AppendFormat("<{0}>{1}</{0}>", nameAttr, SecurityElement.Escape(instanceInfo.PartNumber()));
-                            aml.AppendFormat("<{0}>{1}</{0}>", matrixAttr, SecurityElement.Escape(instanceInfo.Revision()));
-                            aml.AppendFormat("<{0}>{1}</{0}>", descriptionAttr, SecurityElement.Escape(instanceInfo.Configuration2()));
+                            aml.AppendFormat("<{0}>{1}</{0}>", nameAttr, SecurityElement.Escape(instanceInfo.PartNumber));
+                            aml.AppendFormat("<{0}>{1}</{0}>", matrixAttr, SecurityElement.Escape(instanceInfo.Revision));
+                            aml.AppendFormat("<{0}>{1}</{0}>", descriptionAttr, SecurityElement.Escape(instanceInfo.Configuration2));
                             aml.Append("</Item>");
                         }
                         aml.Append("</Relationships></Item>");
@@ -1625,13 +1625,13 @@ namespace CadSync {
             }
         }
         private void UpdateMultishapeInfo(PdmObject2 parentObject, XmlElement relationElement, string[] instanceNames){
-            string contextKey = XmlQuery.GetSingleNodeValue((XmlNode)relationElement, SessionInfo.Ce() + "/a[@name=\"Multishape_ContextPdmKey\"]");
-            string contextPartNumber = XmlQuery.GetSingleNodeValue((XmlNode)relationElement, SessionInfo.Ce() + "/a[@name=\"Multishape_ContextPartNumber\"]");
-            string contextClass = XmlQuery.GetSingleNodeValue((XmlNode)relationElement, SessionInfo.Ce() + "/a[@name=\"Multishape_ContextPdmClass\"]");
+            string contextKey = XmlQuery.GetSingleNodeValue((XmlNode)relationElement, SessionInfo.GetPropertiesTag() + "/a[@name=\"Multishape_ContextPdmKey\"]");
+            string contextPartNumber = XmlQuery.GetSingleNodeValue((XmlNode)relationElement, SessionInfo.GetPropertiesTag() + "/a[@name=\"Multishape_ContextPartNumber\"]");
+            string contextClass = XmlQuery.GetSingleNodeValue((XmlNode)relationElement, SessionInfo.GetPropertiesTag() + "/a[@name=\"Multishape_ContextPdmClass\"]");
             string contextType = ClassNameMapper.GetMainClass(contextClass);
             Item contextItem = Innovator.getItemById(contextType, contextKey);
             ((ArasUtilities)ArasHelper).RequireItem(contextItem, "Object of type '" + contextType + "' does not exist.", (string)null);
-            string infoAttr = SessionInfo.n("MultishapeInfoAttr");
+            string infoAttr = SessionInfo.GetRequiredSessionValue("MultishapeInfoAttr");
             string multishapeInfo = contextItem.getProperty(infoAttr, "");
             if (!string.IsNullOrEmpty(multishapeInfo)){
                 string partNumber = ((PdmNodeBase)parentObject).GetItemProperty(SessionInfo.GetCadPartNumberAttr());
@@ -1647,10 +1647,10 @@ namespace CadSync {
                 // Files whose names appear in the removed list are deleted one AML at a time. Each
                 // delete must succeed, or RequireItem reports it.
                 if (removedFileNames.Count > 0){
-                    string cadKey = XmlQuery.GetSingleNodeValue((XmlNode)relationElement, SessionInfo.Ce() + "/a[@name=\"Multishape_ContextPdmKeyOnCad\"]");
+                    string cadKey = XmlQuery.GetSingleNodeValue((XmlNode)relationElement, SessionInfo.GetPropertiesTag() + "/a[@name=\"Multishape_ContextPdmKeyOnCad\"]");
                     if (!string.IsNullOrEmpty(cadKey)){
-                        string fileProperty = SessionInfo.bf();
-                        Item fileQuery = Innovator.newItem(SessionInfo.bF(), "get");
+                        string fileProperty = SessionInfo.GetCadFilesRelatedItemAttr();
+                        Item fileQuery = Innovator.newItem(SessionInfo.GetCadFilesRelation(), "get");
                         fileQuery.setAttribute("select", fileProperty + "(*)");
                         fileQuery.setProperty("source_id", cadKey);
                         Item cadFiles = fileQuery.apply();
@@ -1676,7 +1676,7 @@ namespace CadSync {
                                 idsToDelete.Add(cadFileIds[fileIndex]);
                             }
                         }
-                        string cadFileRelationType = SessionInfo.bF();
+                        string cadFileRelationType = SessionInfo.GetCadFilesRelation();
                         var amlTemplate = "<AML><Item id='{0}' type='{1}' action='delete' /></AML>";
                         foreach (string idToDelete in idsToDelete) {
                             string aml = string.Format(amlTemplate, idToDelete, cadFileRelationType);

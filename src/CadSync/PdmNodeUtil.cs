@@ -731,19 +731,19 @@ namespace CadSync
 
             // Add throws on duplicate keys, so each key name here must stay unique.
             IDictionary<string, string> customSyncInfoDict = new Dictionary<string, string>();
-            customSyncInfoDict.Add("IsBom", customSyncInfo.IsBom());
-            customSyncInfoDict.Add("IsInstance", customSyncInfo.IsInstance());
-            customSyncInfoDict.Add("ParentPartNumber", customSyncInfo.ParentPartNumber());
-            customSyncInfoDict.Add("InstanceName1", customSyncInfo.InstanceName1());
-            customSyncInfoDict.Add("InstanceName2", customSyncInfo.InstanceName2());
-            customSyncInfoDict.Add("KeyStr", customSyncInfo.RelationKey());
-            customSyncInfoDict.Add("MainType", customSyncInfo.MainType());
-            customSyncInfoDict.Add("SubType", customSyncInfo.SubType());
-            customSyncInfoDict.Add("ExpandedInConfigContext", customSyncInfo.ExpandedInConfig());
+            customSyncInfoDict.Add("IsBom", customSyncInfo.IsBom);
+            customSyncInfoDict.Add("IsInstance", customSyncInfo.IsInstance);
+            customSyncInfoDict.Add("ParentPartNumber", customSyncInfo.ParentPartNumber);
+            customSyncInfoDict.Add("InstanceName1", customSyncInfo.InstanceName1);
+            customSyncInfoDict.Add("InstanceName2", customSyncInfo.InstanceName2);
+            customSyncInfoDict.Add("KeyStr", customSyncInfo.RelationKey);
+            customSyncInfoDict.Add("MainType", customSyncInfo.MainType);
+            customSyncInfoDict.Add("SubType", customSyncInfo.SubType);
+            customSyncInfoDict.Add("ExpandedInConfigContext", customSyncInfo.ExpandedInConfig);
 
             // Multi-valued dialog data goes in through the separate multi-value parameter, because
             // the single-value dictionaries cannot hold lists.
-            IDictionary<string, List<string>> customSyncInfoMultiValueDict = customSyncInfo.Dialogs();
+            IDictionary<string, List<string>> customSyncInfoMultiValueDict = customSyncInfo.Dialogs;
 
             ArasUtil aras_util = new ArasUtil(cadOpenConfig);
             Item outItem = CallCustomServerMethodWithDialogsInternal(inn, cadOpenConfig, tfw, aras_util, methodName, customSyncInfoDict, null, null, null, null, null, customSyncInfoMultiValueDict, null, configSettingStr);

@@ -1851,7 +1851,7 @@ namespace CadSync
 
             foreach (PdmObject2 pdmObject in pdmObjects)
             {
-                items.Add(((PdmNodeBase)pdmObject).CurrentItem);
+                items.Add(((PdmNodeBase)pdmObject).CurrentItem());
             }
 
             RetrieveAndSaveFlexibleItemInfo(pdmAction, items);
@@ -1868,7 +1868,7 @@ namespace CadSync
             {
                 if (pdmObject != null)
                 {
-                    items.Add(((PdmNodeBase)pdmObject).CurrentItem);
+                    items.Add(((PdmNodeBase)pdmObject).CurrentItem());
                 }
             }
 
@@ -1993,7 +1993,7 @@ namespace CadSync
 
                     tempFileWriter.WriteLine("PdmSessionInfo.GetFlexibleItemInfoForItems -> ResultObjConfigSettingsStr:'" + resultString + "'", true);
 
-                    resultInfo = arasUtil.DeserializeDictionary(resultString, "|||", "||", "|", "=");
+                    resultInfo = arasUtil.ParseDictionaryOfDictionaries(resultString, "|||", "||", "|", "=");
 
                 }
                 else
@@ -2032,7 +2032,7 @@ namespace CadSync
 
                                 tempFileWriter.WriteLine("PdmSessionInfo.GetFlexibleItemInfoForItems -> ResultObjConfigSettingsStr:'" + resultString + "'", true);
 
-                                resultInfo = arasUtil.DeserializeDictionary(resultString, "|||", "||", "|", "=");
+                                resultInfo = arasUtil.ParseDictionaryOfDictionaries(resultString, "|||", "||", "|", "=");
                             }
                         }
                     }
@@ -6476,7 +6476,7 @@ namespace CadSync
             {
                 tempFileWriter.WriteLine("PdmSessionInfo.StringDictToServerApiData -> processing key '" + key + "'", true);
 
-                IDictionary<string, IDictionary<string, string>> entry = arasUtil.DeserializeDictionary(keyValuePairs[key], "@@@@@@@@@", "@@@@@@@@", "@@@@@@@", "@@@@@@");
+                IDictionary<string, IDictionary<string, string>> entry = arasUtil.ParseDictionaryOfDictionaries(keyValuePairs[key], "@@@@@@@@@", "@@@@@@@@", "@@@@@@@", "@@@@@@");
                 if (!GetServerApiData().ContainsKey(key))
                 {
                     GetServerApiData().Add(key, new Dictionary<string, IDictionary<string, string>>());

@@ -30,13 +30,13 @@ namespace CadSync
 		{
 			Item result = null;
 			string customMethodName = Context.GetTypeInfoProperty();
-			Context.TraceDebug("PdmTypeInfo.GetPropertyInternal -> TypeInfoPropertyCustomMethodName:'" + customMethodName + "'", 2);
+			Context.Log("PdmTypeInfo.GetPropertyInternal -> TypeInfoPropertyCustomMethodName:'" + customMethodName + "'", 2);
 			// The two branches depend on HasCachedValue: one queries Property items directly with
 			// AML, the other delegates to a server method named by the session settings.
 			if (ArasHelper.HasCachedValue(customMethodName))
 			{
 				string selectAttributes = Context.GetTypeInfoPropertySelectAttrs();
-				Context.TraceDebug("PdmTypeInfo.GetPropertyInternal -> SelectAttrListStr:'" + selectAttributes + "'", 2);
+				Context.Log("PdmTypeInfo.GetPropertyInternal -> SelectAttrListStr:'" + selectAttributes + "'", 2);
 				string aml = "";
 				// When select attributes are cached, the query returns all properties; otherwise
 				// it restricts the selection to the configured list.
@@ -51,7 +51,7 @@ namespace CadSync
 				{
 					aml = string.Format("\r\n\t\t\t\t\t<AML>\r\n\t\t\t\t\t\t<Item type='Property' action='get' select='{0}' >\r\n\t\t\t\t\t\t\t<name condition='in'>'{1}'</name>\r\n\t\t\t\t\t\t\t<source_id>\r\n\t\t\t\t\t\t\t\t<Item type='ItemType' action='get' select='id'>\r\n\t\t\t\t\t\t\t\t\t<keyed_name>{2}</keyed_name>\r\n\t\t\t\t\t\t\t\t</Item>\r\n\t\t\t\t\t\t\t</source_id>\r\n\t\t\t\t\t\t</Item>\r\n\t\t\t\t\t</AML>\r\n\t\t\t\t\t", selectAttributes, propertyName, itemType);
 				}
-				Context.TraceDebug("PdmTypeInfo.GetPropertyInternal -> '" + itemType + "'/'" + propertyName + "' -> AmlQuery:'" + aml + "'", 2);
+				Context.Log("PdmTypeInfo.GetPropertyInternal -> '" + itemType + "'/'" + propertyName + "' -> AmlQuery:'" + aml + "'", 2);
 				result = Connection.applyAML(aml);
 			}
 			else
@@ -59,7 +59,7 @@ namespace CadSync
 				Item methodItem = ArasHelper.CreateMethodItem(customMethodName);
 				methodItem.setProperty("ItemType", itemType);
 				methodItem.setProperty("PropertyName", propertyName);
-				methodItem.setProperty(Context.GetContextPropertyName(), Context.GetContext().GetSession().GetId());
+				methodItem.setProperty(Context.GetConfigurationItemNameKey(), Context.GetSessionData().SessionState.Name);
 				result = methodItem.apply();
 			}
 
@@ -78,22 +78,22 @@ namespace CadSync
 				{
 					int index = 0;
 					int count = result.nodeList.Count;
-					Context.TraceInfo("Collection with size " + count.ToString() + ":", 1);
+					Context.Log("Collection with size " + count.ToString() + ":", 1);
 					foreach (XmlElement element in result.nodeList)
 					{
 						index++;
-						Context.TraceDebug("PdmTypeInfo.GetPropertyInternal -> PropertyObj " + index.ToString() + "/" + count.ToString() + ":" + Environment.NewLine + "'" + element.OuterXml + "'", 2);
+						Context.Log("PdmTypeInfo.GetPropertyInternal -> PropertyObj " + index.ToString() + "/" + count.ToString() + ":" + Environment.NewLine + "'" + element.OuterXml + "'", 2);
 					}
 				}
 				else
 				{
-					Context.TraceDebug("PdmTypeInfo.GetPropertyInternal -> PropertyObj:" + Environment.NewLine + "'" + result.node.OuterXml + "'", 2);
+					Context.Log("PdmTypeInfo.GetPropertyInternal -> PropertyObj:" + Environment.NewLine + "'" + result.node.OuterXml + "'", 2);
 				}
 			}
 			catch (Exception ex)
 			{
-				Context.TraceInfo("PdmTypeInfo.GetPropertyInternal -> caught exception:" + ex.Message, 1);
-				Context.TraceInfo(ex.StackTrace, 1);
+				Context.Log("PdmTypeInfo.GetPropertyInternal -> caught exception:" + ex.Message, 1);
+				Context.Log(ex.StackTrace, 1);
 			}
 			return result;
 		}
@@ -146,7 +146,7 @@ namespace CadSync
 					Item property = properties.getItemByIndex(i);
 					ArasHelper.RequireItem(property);
 					string name = property.getProperty("name");
-					Context.TraceInfo("PdmTypeInfo.CacheProperties -> PropName:'" + name + "'", 1);
+					Context.Log("PdmTypeInfo.CacheProperties -> PropName:'" + name + "'", 1);
 					// Entries are keyed by the name returned from the server. Add throws if that
 					// name is already cached, e.g. when the list held a duplicate.
 					typeCache.Add(name, property);
@@ -170,7 +170,7 @@ namespace CadSync
 		public string GetPropertyDataSourceName(Innovator innovator, string itemType, string propertyName)
 		{
 			string dataSourceName = GetCachedProperty(itemType, propertyName).getPropertyAttribute("data_source", "name");
-			Context.TraceInfo("PdmTypeInfo.GetPropertyDataSourceType -> '" + itemType + "': '" + propertyName + "' -> '" + dataSourceName + "'", 1);
+			Context.Log("PdmTypeInfo.GetPropertyDataSourceType -> '" + itemType + "': '" + propertyName + "' -> '" + dataSourceName + "'", 1);
 			return dataSourceName;
 		}
 
@@ -190,13 +190,13 @@ namespace CadSync
 				Item property = GetCachedProperty(item.getType(), propertyName);
 				ArasHelper.RequireItem(property);
 				string dataType = property.getProperty("data_type");
-				Context.TraceInfo("PdmTypeInfo.GetPropertyDataSourceType -> '" + item.getType() + "': '" + propertyName + "'/'data_type' -> '" + dataType + "'", 1);
+				Context.Log("PdmTypeInfo.GetPropertyDataSourceType -> '" + item.getType() + "': '" + propertyName + "'/'data_type' -> '" + dataType + "'", 1);
 				if ("string" != dataType)
 				{
 					return true;
 				}
 				string storedLength = property.getProperty("stored_length");
-				Context.TraceInfo("PdmTypeInfo.GetPropertyDataSourceType -> '" + item.getType() + "': '" + propertyName + "'/'stored_length' -> '" + storedLength + "'", 1);
+				Context.Log("PdmTypeInfo.GetPropertyDataSourceType -> '" + item.getType() + "': '" + propertyName + "'/'stored_length' -> '" + storedLength + "'", 1);
 				// int.Parse throws if stored_length is missing or non-numeric; the catch sets
 				// error and rethrows.
 				int maxLength = int.Parse(storedLength);
@@ -232,7 +232,7 @@ namespace CadSync
 			Item property = GetCachedProperty(itemType, propertyName);
 			ArasHelper.RequireItem(property);
 			storedLength = property.getProperty("stored_length");
-			Context.TraceInfo("PdmTypeInfo.GetPropertyLength -> '" + itemType + "': '" + propertyName + "'/'stored_length' -> '" + storedLength + "'", 1);
+			Context.Log("PdmTypeInfo.GetPropertyLength -> '" + itemType + "': '" + propertyName + "'/'stored_length' -> '" + storedLength + "'", 1);
 			// Always returns true; a missing length surfaces as a null storedLength, not as false.
 			return true;
 		}

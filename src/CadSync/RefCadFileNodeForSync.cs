@@ -81,7 +81,7 @@ namespace CadSync
         {
             // The request element serves only as a factory. New elements must come from its owner
             // document so they can be appended to the response.
-            XmlElement outputXml = requestElement.OwnerDocument.CreateElement(sessionInfo.GetRefCadFileNodeElementName());
+            XmlElement outputXml = requestElement.OwnerDocument.CreateElement(sessionInfo.GetRefFileNodeAttr());
             XmlElement pwbArchiveXml;
             XmlElement psnNodeXml;
 

@@ -96,7 +96,7 @@ namespace CadSync
         {
             using (TraceScope trace = new TraceScope("ExpandRel.ExpandMultiLevel", Context, true))
             {
-                Context.A("ExpandRel.ExpandSingleLevel -> '" + itemType + "', '" + idList + "', " + relationType + "', " + relationClassification + "', " + isLeftToRight.ToString(), 1);
+                Context.Log("ExpandRel.ExpandSingleLevel -> '" + itemType + "', '" + idList + "', " + relationType + "', " + relationClassification + "', " + isLeftToRight.ToString(), 1);
                 Dictionary<string, PwbServerAddin.Base.ExpandResult.Obj> objectDict = new Dictionary<string, PwbServerAddin.Base.ExpandResult.Obj>();
                 Dictionary<string, PwbServerAddin.Base.ExpandResult.Rel> relationDict = new Dictionary<string, PwbServerAddin.Base.ExpandResult.Rel>();
                 // The final recursive flag makes the expansion keep going until a level adds no
@@ -115,7 +115,7 @@ namespace CadSync
         /// </summary>
         public void ExpandSingleLevel(string itemType, string objectClassification, string idList, string relationType, string relationClassification, bool isLeftToRight, out Dictionary<string, PwbServerAddin.Base.ExpandResult.Obj> objects, out Dictionary<string, PwbServerAddin.Base.ExpandResult.Rel> relations, string subRelationType = "")
         {
-            Context.A("ExpandRel.ExpandSingleLevel -> '" + itemType + "', '" + idList + "', " + relationType + "', " + relationClassification + "', " + isLeftToRight.ToString(), 1);
+            Context.Log("ExpandRel.ExpandSingleLevel -> '" + itemType + "', '" + idList + "', " + relationType + "', " + relationClassification + "', " + isLeftToRight.ToString(), 1);
             Dictionary<string, PwbServerAddin.Base.ExpandResult.Obj> objectDict = new Dictionary<string, PwbServerAddin.Base.ExpandResult.Obj>();
             Dictionary<string, PwbServerAddin.Base.ExpandResult.Rel> relationDict = new Dictionary<string, PwbServerAddin.Base.ExpandResult.Rel>();
             ExpandSingleLevelInternal(itemType, objectClassification, idList, relationType, relationClassification, isLeftToRight, objectDict, relationDict, subRelationType);
@@ -133,7 +133,7 @@ namespace CadSync
         /// </summary>
         private void ExpandSingleLevelInternal(string itemType, string objectClassification, string idList, string relationType, string relationClassification, bool isLeftToRight, Dictionary<string, PwbServerAddin.Base.ExpandResult.Obj> objects, Dictionary<string, PwbServerAddin.Base.ExpandResult.Rel> relations, string subRelationType = "", bool recursive = false, int level = 1)
         {
-            Context.A("ExpandRel.ExpandSingleLevelInternal -> '" + itemType + "', '" + objectClassification + "', " + idList + "', " + relationType + "', " + relationClassification + "', IsLeftToRight:" + isLeftToRight.ToString() + ", Recursive:" + recursive.ToString() + ", Level:" + level.ToString(), 1);
+            Context.Log("ExpandRel.ExpandSingleLevelInternal -> '" + itemType + "', '" + objectClassification + "', " + idList + "', " + relationType + "', " + relationClassification + "', IsLeftToRight:" + isLeftToRight.ToString() + ", Recursive:" + recursive.ToString() + ", Level:" + level.ToString(), 1);
             // Only left-to-right expansion is implemented. The other direction always throws.
             if (!isLeftToRight)
             {
@@ -145,7 +145,7 @@ namespace CadSync
                 return;
             }
             string repeatPropAttr = "";
-            string repeatProp = Context.aI();
+            string repeatProp = Context.GetExpandCadStrucRepeatProp();
             if (!string.IsNullOrEmpty(repeatProp))
             {
                 repeatPropAttr = " repeatProp='" + repeatProp + "'";
@@ -219,10 +219,10 @@ namespace CadSync
             });
             try
             {
-                Context.a("ExpandRel.ExpandSingleLevelInternal -> AmlStr:", 1);
-                Context.a(amlString, 1);
+                Context.WriteLog("ExpandRel.ExpandSingleLevelInternal -> AmlStr:", 1);
+                Context.WriteLog(amlString, 1);
                 Item item = Context.GetEnvironmentAttributeValues().applyAML(amlString);
-                Context.a("ExpandRel.ExpandSingleLevelInternal -> result:", 1);
+                Context.WriteLog("ExpandRel.ExpandSingleLevelInternal -> result:", 1);
                 string instanceRelType = "";
                 string instanceNameProp = "";
                 // The instance relationship and its name property depend on the relation type.
@@ -239,7 +239,7 @@ namespace CadSync
                 }
                 Dictionary<string, PwbServerAddin.Base.ExpandResult.Rel> newRelations;
                 GetDataFromResultItem(item, itemType, relationType, instanceRelType, instanceNameProp, objects, relations, out newRelations);
-                Context.a("ExpandRel.ExpandSingleLevelInternal -> counts after GetDataFromResultItem:" + objects.Count.ToString() + "/" + relations.Count.ToString() + "/" + newRelations.Count.ToString(), 1);
+                Context.WriteLog("ExpandRel.ExpandSingleLevelInternal -> counts after GetDataFromResultItem:" + objects.Count.ToString() + "/" + relations.Count.ToString() + "/" + newRelations.Count.ToString(), 1);
                 // Only relationships that are new at this level lead to the next level. A child
                 // reached twice is therefore expanded only once, and cycles cannot recurse
                 // forever.
@@ -270,8 +270,8 @@ namespace CadSync
             }
             catch (Exception ex)
             {
-                Context.a("ExpandRel.ExpandSingleLevelInternal -> Exception: '" + ex.Message + "'", 1);
-                Context.a("ExpandRel.ExpandSingleLevelInternal -> Stack Trace:\n" + ex.StackTrace, 1);
+                Context.WriteLog("ExpandRel.ExpandSingleLevelInternal -> Exception: '" + ex.Message + "'", 1);
+                Context.WriteLog("ExpandRel.ExpandSingleLevelInternal -> Stack Trace:\n" + ex.StackTrace, 1);
                 throw;
             }
         }
@@ -383,7 +383,7 @@ namespace CadSync
             // ends the recursion, because no new relationships are returned.
             if (result.isError())
             {
-                Context.a("ExpandRel.GetDataFromResultItem -> result: '" + result.getErrorString() + "'/'" + result.getErrorDetail() + "'", 1);
+                Context.WriteLog("ExpandRel.GetDataFromResultItem -> result: '" + result.getErrorString() + "'/'" + result.getErrorDetail() + "'", 1);
                 return;
             }
             if (!result.isCollection())
@@ -424,7 +424,7 @@ namespace CadSync
                             string instanceName = instanceItem.getProperty(instanceNameProp);
                             if (string.IsNullOrEmpty(instanceName))
                             {
-                                Context.a("ExpandRel.GetDataFromResultItem -> '" + instanceNameProp + "' is null or empty, changing it to the ID '" + instanceItem.getID() + "'", 1);
+                                Context.WriteLog("ExpandRel.GetDataFromResultItem -> '" + instanceNameProp + "' is null or empty, changing it to the ID '" + instanceItem.getID() + "'", 1);
                                 instanceName = instanceItem.getID();
                             }
                             // Instance names are dictionary keys. An empty name falls back to the
@@ -462,7 +462,7 @@ namespace CadSync
                     relations[entry.Key] = entry.Value;
                 }
             }
-            Context.a("ExpandRel.GetDataFromResultItem -> " + newObjects.Count.ToString() + "/" + objects.Count.ToString() + ", " + newRelations.Count.ToString() + "/" + relations.Count.ToString(), 1);
+            Context.WriteLog("ExpandRel.GetDataFromResultItem -> " + newObjects.Count.ToString() + "/" + objects.Count.ToString() + ", " + newRelations.Count.ToString() + "/" + relations.Count.ToString(), 1);
         }
 
         private List<Item> GetRelationshipItems(Item item, string relationType)

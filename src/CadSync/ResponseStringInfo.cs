@@ -49,7 +49,7 @@ namespace CadSync
                 {
                     int stackDepth;
                     string functionLabel, eventLabel, duration, totalDuration, timestamp;
-                    record.A(out stackDepth, out functionLabel, out eventLabel, out duration, out totalDuration, out timestamp);
+                    record.GetValues(out stackDepth, out functionLabel, out eventLabel, out duration, out totalDuration, out timestamp);
                     StringBuilder line = new StringBuilder("'");
                     line.Append(functionLabel + "' -> ");
                     line.Append(duration + "-\"" + eventLabel + "\" / ");

@@ -12,7 +12,7 @@ namespace CadSync
             sessionInfo = session;
             if (sessionInfo != null)
             {
-                sessionInfo.ab(name);
+                sessionInfo.BeginTrace(name);
             }
             endTraceFlag = flag;
         }

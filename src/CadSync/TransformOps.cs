@@ -26,7 +26,7 @@ namespace CadSync
                 row = 0;
                 for (; row < 3; row++)
                 {
-                    result.A(row, column, (((left.A(row, 0)) * (right.A(0, column))) + ((left.A(row, 1)) * (right.A(1, column))) + ((left.A(row, 2)) * (right.A(2, column)))));
+                    result[row, column] = (((left[row, 0]) * (right[0, column])) + ((left[row, 1]) * (right[1, column])) + ((left[row, 2]) * (right[2, column])));
                 }
             }
             return result;
@@ -42,19 +42,19 @@ namespace CadSync
             }
             for (row = 0; row < 3; row++)
             {
-                result[row] = (((((transform.A(row, 0)) * (point[0])) + ((transform.A(row, 1)) * (point[1]))) + ((transform.A(row, 2)) * (point[2]))) + (transform.A(row, 3)));
+                result[row] = (((((transform[row, 0]) * (point[0])) + ((transform[row, 1]) * (point[1]))) + ((transform[row, 2]) * (point[2]))) + (transform[row, 3]));
             }
             return result;
         }
         private double[] GetTranslation(Matrix transform)
         {
-            return new double[] { (transform.A(0, 3)), (transform.A(1, 3)), (transform.A(2, 3)) };
+            return new double[] { (transform[0, 3]), (transform[1, 3]), (transform[2, 3]) };
         }
         private void SetTranslation(Matrix transform, double[] translation)
         {
-            transform.A(0, 3, translation[0]);
-            transform.A(1, 3, translation[1]);
-            transform.A(2, 3, translation[2]);
+            transform[0, 3] = translation[0];
+            transform[1, 3] = translation[1];
+            transform[2, 3] = translation[2];
         }
         public Matrix Combine(Matrix parent, Matrix child)
         {

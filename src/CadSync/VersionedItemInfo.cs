@@ -97,7 +97,7 @@ namespace CadSync
         }
         public RelationshipData FindRightRelation(string relationName)
         {
-            return rightRelations.FirstOrDefault(relation => relation.RightId() == relationName);
+            return rightRelations.FirstOrDefault(relation => relation.RightId == relationName);
         }
     }
 }

@@ -54,7 +54,7 @@ namespace Mappings
             {
                 // Only applied when a main file node exists; when it is null, no file element name
                 // is set here.
-                FilePdmNodeForSync.A("mainFilePdmNodeForSync");
+                FilePdmNodeForSync.WriteLog("mainFilePdmNodeForSync");
             }
 
             partNumber = partNBr;
@@ -63,7 +63,7 @@ namespace Mappings
             string bMMethodTypeStr;
             // The parser hands back the hook list and, through the out parameter, the message type
             // to use when a hook fails.
-            CustomSyncInfos = xmlNodeHelper.A(argsAA, TempWriter, partNode, out bMMethodTypeStr);
+            CustomSyncInfos = xmlNodeHelper.GetCustomSyncInfoList(argsAA, TempWriter, partNode, out bMMethodTypeStr);
             TempWriter.WriteLine("MainStrucPsnNodeForSync.MainStrucPsnNodeForSync -> " +
                 "CustomSyncInfoDataList.Count:'" + CustomSyncInfos.Count.ToString() +
                 "', MessageTypeStr:'" + bMMethodTypeStr + "'", true);
@@ -94,7 +94,7 @@ namespace Mappings
                 PdmNodeUtil fileWriter = new PdmNodeUtil();
                 // Versioning is decided once, up front, from the string argument, and then reused
                 // by both the BOM and the non-BOM revise branches.
-                bool cNewVersion = FilePdmNodeForSync.E(createNewVersionStr);
+                bool cNewVersion = FilePdmNodeForSync.GetCreateNewVersionValue(createNewVersionStr);
                 TempWriter.WriteLine("MainStrucPsnNodeForSync.Process -> CreateNewVersion:'" +
                     cNewVersion.ToString() + "'", true);
                 // Hooks run before any reconnect or create step, so what they do is already in
@@ -150,17 +150,17 @@ namespace Mappings
                     // Reconnecting is only tried when the main item is wanted and the file node is
                     // not already in ModeF.Third.
                     if (doCreateMain && FilePdmNodeForSync != null &&
-                      FilePdmNodeForSync.B() != ModeF.Third)
+                      FilePdmNodeForSync.PdmStatus() != ModeF.Third)
                     {
                         ArasUtil reconQ = new ArasUtil(Context);
-                        string reconnectName = Context.W();
+                        string reconnectName = Context.GetReconnectAtUpdateMethod();
                         // If the reconnect method's cached value is already held, the reconnect
                         // lookup is skipped for this call.
                         if (!reconQ.HasCachedValue(reconnectName))
                         {
                             IDictionary<string, string> anyPsnItemProperties = GetPdmAttributes();
                             Aras.IOM.Item reconnectableItem =
-                              fileWriter.GetReconnectedObject(Innovator, Context, TempWriter, FilePdmNodeForSync.b(), anyPsnItemProperties,
+                              fileWriter.GetReconnectedObject(Innovator, Context, TempWriter, FilePdmNodeForSync.PdmClass(), anyPsnItemProperties,
                               cadDocDialogAttributes, partDialogAttributes, reconQ);
                             if ((reconnectableItem != null) &&
                               !reconnectableItem.isEmpty())
@@ -171,7 +171,7 @@ namespace Mappings
                                 {
                                     reconnectableItem = Innovator.newError(reconnectName +
                                       " returned an ambiguous result for " +
-                                      FilePdmNodeForSync.j().Describe());
+                                      FilePdmNodeForSync.GetPdmObject().Describe());
                                 }
                                 reconQ.RequireItem(reconnectableItem);
                                 if (reconnectableItem.node != null)
@@ -180,7 +180,7 @@ namespace Mappings
                                     // reconnect call and switched off again right after it.
                                     Context.SetNonBomInBomMode(true);
                                     bool reconnected =
-                                      FilePdmNodeForSync.A(reconnectableItem);
+                                      FilePdmNodeForSync.GetPdmNodeForExistingItem(reconnectableItem);
                                     TempWriter.WriteLine("ReconnectAtUpdate " +
                                         (reconnected ? "true" : "false"), true);
                                     Context.SetNonBomInBomMode(false);
@@ -190,7 +190,7 @@ namespace Mappings
                                         ExpandUtil iiQuery =
                                           new ExpandUtil(reconQ);
                                         foreach (Aras.IOM.Item fileRelItem in
-                                          iiQuery.GetRelatedItems(Innovator, FilePdmNodeForSync.c(),
+                                          iiQuery.GetRelatedItems(Innovator, FilePdmNodeForSync.PdmObjectId(),
                                           Context.GetDocStructMainClass()))
                                         {
                                             PdmRelation reconParentPsnAndRel =
@@ -200,14 +200,14 @@ namespace Mappings
                                               true, ref TempWriter, "*", "*");
                                             // Keyed by item id, so a relation that is already
                                             // known is replaced and not added a second time.
-                                            if (relatedNodes.ContainsKey(reconParentPsnAndRel.CurrentItem().getID()))
+                                            if (relatedNodes.ContainsKey(((PdmNodeBase)reconParentPsnAndRel).CurrentItem().getID()))
                                             {
-                                                relatedNodes[reconParentPsnAndRel.CurrentItem().getID()] =
+                                                relatedNodes[((PdmNodeBase)reconParentPsnAndRel).CurrentItem().getID()] =
                                                   reconParentPsnAndRel;
                                             }
                                             else
                                             {
-                                                relatedNodes.Add(reconParentPsnAndRel.CurrentItem().getID(),
+                                                relatedNodes.Add(((PdmNodeBase)reconParentPsnAndRel).CurrentItem().getID(),
                                                   reconParentPsnAndRel);
                                             }
                                         }
@@ -216,7 +216,7 @@ namespace Mappings
                                         Entries.Add(new TypedMessage
                                         (
                                           "Reconnected " +
-                                          FilePdmNodeForSync.j().GetItemProperty(LI_ID) +
+                                          FilePdmNodeForSync.GetPdmObject().GetItemProperty(LI_ID) +
                                           " to existing item",
                                           MessageType.Information));
                                     }
@@ -229,7 +229,7 @@ namespace Mappings
                       new List<PdmObject2>();
                     ICollection<PdmRelation> drawParentContainerPsnItems =
                       new List<PdmRelation>();
-                    bool cadMainModel3D = Context.F();
+                    bool cadMainModel3D = Context.IsNxClient();
                     // This block is skipped when a custom create-part method is set; that method
                     // is called further down, after the file node is handled.
                     if (doCreatePart &&
@@ -242,7 +242,7 @@ namespace Mappings
                             GetRelatedPartObject(
                               ref drawParentContainerPsnItems, ref drawFilePdmItems);
                         }
-                        if (FilePdmNodeForSync.B() == ModeF.First)
+                        if (FilePdmNodeForSync.PdmStatus() == ModeF.First)
                         {
                             if (!cadMainModel3D)
                             {
@@ -252,7 +252,7 @@ namespace Mappings
                             // A part is only created when no drawing file items were found, so an
                             // existing linked part is never duplicated.
                             if (drawFilePdmItems.Count == 0 &&
-                              PartPdmNodeForSync.B() == ModeF.First && ShouldCreatePart())
+                              PartPdmNodeForSync.PdmStatus() == ModeF.First && ShouldCreatePart())
                             {
                                 CreatePdmObject2(ref PartPdmNodeForSync);
                             }
@@ -264,53 +264,53 @@ namespace Mappings
                         // revised, or simply expanded against that node.
                         if (PsnNode != null)
                         {
-                            if (FilePdmNodeForSync.B() == ModeF.First)
+                            if (FilePdmNodeForSync.PdmStatus() == ModeF.First)
                             {
                                 Entries.Add(new TypedMessage(
                                   "No file PDM item exists yet, creating it.",
                                   MessageType.Information));
-                                A(ref FilePdmNodeForSync, pdmType);
+                                CreatePdmObjectFromTemplate(ref FilePdmNodeForSync, pdmType);
                             }
-                            else if (FilePdmNodeForSync.B() == ModeF.Third && cNewVersion &&
-                              FilePdmNodeForSync.G() &&
-                              FilePdmNodeForSync.j().CurrentItem().getProperty(Context.bD()) != null &&
-                              PsnNode.G())
+                            else if (FilePdmNodeForSync.PdmStatus() == ModeF.Third && cNewVersion &&
+                              FilePdmNodeForSync.NewVersionRequested() &&
+                              ((PdmNodeBase)FilePdmNodeForSync.GetPdmObject()).CurrentItem().getProperty(Context.GetNativeFileAttribute()) != null &&
+                              PsnNode.IsModified())
                             {
                                 ReviseExistingFileNode();
                             }
                             else
                             {
-                                FilePdmNodeForSync.A(PsnNode, ref relatedFileNodes);
+                                FilePdmNodeForSync.AddSyncEntry(PsnNode, ref relatedFileNodes);
                             }
                         }
                         else if (
-                          Context.s(FilePdmNodeForSync.b()) ||
-                          Context.t(FilePdmNodeForSync.b()) ||
-                          Context.U(FilePdmNodeForSync.b())
+                          Context.IsCatDrawingType(FilePdmNodeForSync.PdmClass()) ||
+                          Context.IsCatalogType(FilePdmNodeForSync.PdmClass()) ||
+                          Context.IsCatProcessType(FilePdmNodeForSync.PdmClass())
                           )
                         {
                             TempWriter.WriteLine(
                               "MainStrucPsnNodeForSync.Process -> processing non-BOM (main) " +
-                                FilePdmNodeForSync.b(), true);
-                            if (FilePdmNodeForSync.B() == ModeF.First)
+                                FilePdmNodeForSync.PdmClass(), true);
+                            if (FilePdmNodeForSync.PdmStatus() == ModeF.First)
                             {
                                 Entries.Add(new TypedMessage(
                                   "No file PDM item exists yet, creating it.",
                                   MessageType.Information));
-                                A(ref FilePdmNodeForSync, pdmType);
+                                CreatePdmObjectFromTemplate(ref FilePdmNodeForSync, pdmType);
                             }
-                            else if (FilePdmNodeForSync.B() == ModeF.Third && cNewVersion &&
-                              FilePdmNodeForSync.G() &&
-                              FilePdmNodeForSync.j().CurrentItem().getProperty(Context.bD()) != null)
+                            else if (FilePdmNodeForSync.PdmStatus() == ModeF.Third && cNewVersion &&
+                              FilePdmNodeForSync.NewVersionRequested() &&
+                              ((PdmNodeBase)FilePdmNodeForSync.GetPdmObject()).CurrentItem().getProperty(Context.GetNativeFileAttribute()) != null)
                             {
                                 TempWriter.WriteLine(
                                   "MainStrucPsnNodeForSync.Process -> processing non-PSN node (drawing):'" +
-                                  FilePdmNodeForSync.b() + "'", true);
+                                  FilePdmNodeForSync.PdmClass() + "'", true);
                                 ReviseExistingFileNode();
                             }
                             TempWriter.WriteLine(
                               "MainStrucPsnNodeForSync.Process -> done processing non-BOM (main) " +
-                                FilePdmNodeForSync.b(), true);
+                                FilePdmNodeForSync.PdmClass(), true);
                         }
                     }
 
@@ -322,15 +322,15 @@ namespace Mappings
                     {
                         // The custom method only runs once the file exists in ModeF.Second.
                         if (!string.IsNullOrEmpty(customMethodCreatePartForCad) &&
-                          FilePdmNodeForSync.B() == ModeF.Second)
+                          FilePdmNodeForSync.PdmStatus() == ModeF.Second)
                         {
                             CallCustomMethodCreatePartForCad();
                         }
-                        else if (FilePdmNodeForSync.B() == ModeF.Second ||
-                          (FilePdmNodeForSync.B() == ModeF.Third && cadMainModel3D))
+                        else if (FilePdmNodeForSync.PdmStatus() == ModeF.Second ||
+                          (FilePdmNodeForSync.PdmStatus() == ModeF.Third && cadMainModel3D))
                         {
-                            if (PartPdmNodeForSync.B() == ModeF.Second ||
-                              PartPdmNodeForSync.B() == ModeF.Third)
+                            if (PartPdmNodeForSync.PdmStatus() == ModeF.Second ||
+                              PartPdmNodeForSync.PdmStatus() == ModeF.Third)
                             {
                                 // The part-to-CAD relation is only made when no drawing file items
                                 // were collected earlier; otherwise the relation is not created
@@ -352,7 +352,7 @@ namespace Mappings
                         // are already present, this step is skipped.
                         if (null == relatedFileNodes || 0 == relatedFileNodes.Count)
                         {
-                            FilePdmNodeForSync.A(PsnNode, ref relatedFileNodes);
+                            FilePdmNodeForSync.AddSyncEntry(PsnNode, ref relatedFileNodes);
                         }
                     }
                 }
@@ -360,16 +360,16 @@ namespace Mappings
                 // Part reconnect needs both nodes present and neither of them in ModeF.Third.
                 if (doCreateMain &&
                   FilePdmNodeForSync != null && PartPdmNodeForSync != null &&
-                  (FilePdmNodeForSync.B() != ModeF.Third) && (PartPdmNodeForSync.B() != ModeF.Third))
+                  (FilePdmNodeForSync.PdmStatus() != ModeF.Third) && (PartPdmNodeForSync.PdmStatus() != ModeF.Third))
                 {
                     ArasUtil reconQ = new ArasUtil(Context);
-                    string reconnectName = Context.W();
+                    string reconnectName = Context.GetReconnectAtUpdateMethod();
 
                     if (!reconQ.HasCachedValue(reconnectName))
                     {
                         IDictionary<string, string> anyPsnItemProperties = GetPdmAttributes();
                         Aras.IOM.Item reconnectableItem = fileWriter.GetReconnectedObject(Innovator, Context, TempWriter,
-                          PartPdmNodeForSync.b(),
+                          PartPdmNodeForSync.PdmClass(),
                           anyPsnItemProperties, cadDocDialogAttributes, partDialogAttributes, reconQ);
 
                         if ((reconnectableItem != null) &&
@@ -379,31 +379,31 @@ namespace Mappings
                             {
                                 reconnectableItem = Innovator.newError(reconnectName +
                                   " returned an ambiguous result for " +
-                                  PartPdmNodeForSync.j().Describe());
+                                  PartPdmNodeForSync.GetPdmObject().Describe());
                             }
                             reconQ.RequireItem(reconnectableItem);
                             if (reconnectableItem.node != null)
                             {
                                 Context.SetNonBomInBomMode(true);
-                                if (PartPdmNodeForSync.A(reconnectableItem))
+                                if (PartPdmNodeForSync.GetPdmNodeForExistingItem(reconnectableItem))
                                 {
                                     ExpandUtil iiQuery =
                                       new ExpandUtil(reconQ);
                                     foreach (Aras.IOM.Item fileRelItem in
-                                      iiQuery.GetRelatedItems(Innovator, PartPdmNodeForSync.c(),
+                                      iiQuery.GetRelatedItems(Innovator, PartPdmNodeForSync.PdmObjectId(),
                                       Context.GetBomPartStructMainClass()))
                                     {
                                         PdmRelation reconParentPsnAndRel =
                                           new PdmRelation(Innovator,
                                           Context, fileRelItem, true, ref TempWriter, "*", "*");
-                                        if (relatedNodes.ContainsKey(reconParentPsnAndRel.CurrentItem().getID()))
+                                        if (relatedNodes.ContainsKey(((PdmNodeBase)reconParentPsnAndRel).CurrentItem().getID()))
                                         {
-                                            relatedNodes[reconParentPsnAndRel.CurrentItem().getID()] =
+                                            relatedNodes[((PdmNodeBase)reconParentPsnAndRel).CurrentItem().getID()] =
                                               reconParentPsnAndRel;
                                         }
                                         else
                                         {
-                                            relatedNodes.Add(reconParentPsnAndRel.CurrentItem().getID(),
+                                            relatedNodes.Add(((PdmNodeBase)reconParentPsnAndRel).CurrentItem().getID(),
                                               reconParentPsnAndRel);
                                         }
                                     }
@@ -412,12 +412,12 @@ namespace Mappings
                                     Entries.Add(new TypedMessage
                                     (
                                       "Reconnected " +
-                                      PartPdmNodeForSync.j().GetItemProperty(LI_ID) +
+                                      PartPdmNodeForSync.GetPdmObject().GetItemProperty(LI_ID) +
                                       " to existing item",
                                       MessageType.Information));
                                     // After a part reconnects, the file node is pointed at it, so
                                     // step 4 sees the reconnected part and not a new one.
-                                    FilePdmNodeForSync.A(PartPdmNodeForSync);
+                                    FilePdmNodeForSync.AttachToCadDocument(PartPdmNodeForSync);
                                 }
                                 // Here the flag is reset whether or not the reconnect worked.
                                 Context.SetNonBomInBomMode(false);
@@ -428,7 +428,7 @@ namespace Mappings
                 WoFSMethodProgress.WriteMessage("3");
                 if (PartPdmNodeForSync != null)
                 {
-                    if (PartPdmNodeForSync.B() == ModeF.First)
+                    if (PartPdmNodeForSync.PdmStatus() == ModeF.First)
                     {
                         // The part number is put into the dialog attributes so the part created
                         // next carries it.
@@ -477,14 +477,14 @@ namespace Mappings
                             // The permission flag is set only around the standard-part lookup.
                             Context.SetPermissionFlagTwo(true);
                             bool foundStdPart =
-                              PartPdmNodeForSync.A(PsnNode, partNumber, (string)null);
+                              PartPdmNodeForSync.QueryExistingStandardPart(PsnNode, partNumber, (string)null);
                             Context.SetPermissionFlagTwo(false);
                             if (foundStdPart)
                             {
                                 Entries.Add(new TypedMessage(
                                   "Standard part file PDM item exists, expanding for it.",
                                   MessageType.Information));
-                                FilePdmNodeForSync.A(PartPdmNodeForSync);
+                                FilePdmNodeForSync.AttachToCadDocument(PartPdmNodeForSync);
                             }
                             else
                             {
@@ -505,14 +505,14 @@ namespace Mappings
                     // only create main/CAD node when the part number node is
                     // not a pure drawing node
 
-                    if (Context.s(FilePdmNodeForSync.b()))
+                    if (Context.IsCatDrawingType(FilePdmNodeForSync.PdmClass()))
                     {
                         // Pure drawing nodes stop here, so no main CAD item and no part relation
                         // is made for them.
                         TempWriter.WriteLine("MainStructurePsnNodeForSync.Process -> drawing, not processing as main node", true);
                         return;
                     }
-                    if (FilePdmNodeForSync.B() == ModeF.First)
+                    if (FilePdmNodeForSync.PdmStatus() == ModeF.First)
                     {
                         Entries.Add(new TypedMessage(
                           "No main file PDM item exists yet, creating it.",
@@ -520,34 +520,34 @@ namespace Mappings
                         PdmObject2 fileToConAfterCreatelowAssg = null;
                         if (PartPdmNodeForSync != null)
                         {
-                            fileToConAfterCreatelowAssg = PartPdmNodeForSync.j();
+                            fileToConAfterCreatelowAssg = PartPdmNodeForSync.GetPdmObject();
                             if (null != fileToConAfterCreatelowAssg &&
                               fileToConAfterCreatelowAssg.IsEditable())
                             {
                                 // The file node is flagged when the part item it will be tied to
                                 // can be edited.
-                                FilePdmNodeForSync.A(true);
+                                FilePdmNodeForSync.UseCadAttributeMapping(true);
                             }
                         }
                         WoFSMethodProgress.WriteMessage(
                           "4.1 - CAD node not in PDM - after retrieving the Part item");
-                        A(ref FilePdmNodeForSync, pdmType,
+                        CreatePdmObjectForNode(ref FilePdmNodeForSync, pdmType,
                           fileToConAfterCreatelowAssg);
                         WoFSMethodProgress.WriteMessage(
                           "4.2 - CAD node not in PDM - after CreatePdmObject(CAD)");
-                        string bomRelType = GetContext().GetPartToCadDocRelation();
+                        string bomRelType = Context.GetPartToCadDocRelation();
                         Entries.Add(new TypedMessage(
                           "No relation exists between part and main file yet, creating it.",
                           MessageType.Information));
                         // A null result means the part relation could not be made; the file item
                         // just created is then dropped and the node goes back to ModeF.First.
                         PdmRelation relBetwFileAndPsn =
-                          A(bomRelType, FilePdmNodeForSync, null, null);
+                          CreateRelationToChild(bomRelType, FilePdmNodeForSync, null, null);
                         WoFSMethodProgress.WriteMessage(
                           "4.3 - CAD node not in PDM - after CreateRelationToChildNode");
                         if (null == relBetwFileAndPsn)
                         {
-                            PdmObject2 removeableNode = FilePdmNodeForSync.j();
+                            PdmObject2 removeableNode = FilePdmNodeForSync.GetPdmObject();
                             string msg = "Deleted '" + removeableNode.GetPdmClass() +
                               "' with name '" + removeableNode.Describe() + "'";
                             // Removing the node from psnNodes keeps later steps from linking to
@@ -556,25 +556,25 @@ namespace Mappings
                             removeableNode.GetItem();
                             TempWriter.WriteLine(
                               "MainStrucPsnNodeForSync.Process() -> '" +
-                              FilePdmNodeForSync.B().ToString() + "' (1/2)", true);
-                            FilePdmNodeForSync.A(ModeF.First);
+                              FilePdmNodeForSync.PdmStatus().ToString() + "' (1/2)", true);
+                            FilePdmNodeForSync.PdmStatus(ModeF.First);
                             TempWriter.WriteLine(
                               "MainStrucPsnNodeForSync.Process() -> '" +
-                              FilePdmNodeForSync.B().ToString() + "' (2/2)", true);
+                              FilePdmNodeForSync.PdmStatus().ToString() + "' (2/2)", true);
                             Entries.Add(new TypedMessage(msg,
                               MessageType.Information));
                             WoFSMethodProgress.WriteMessage(
                               "4.3.1 - CAD node not in PDM - after deleting node again");
                         }
                     }
-                    else if (FilePdmNodeForSync.B() == ModeF.Third && FilePdmNodeForSync.C() ==
+                    else if (FilePdmNodeForSync.PdmStatus() == ModeF.Third && FilePdmNodeForSync.PdmInfo() ==
                       "NOT_RELATED_TO_PART")
                     {
-                        string bomRelType = GetContext().GetPartToCadDocRelation();
+                        string bomRelType = Context.GetPartToCadDocRelation();
                         Entries.Add(new TypedMessage(
                           "No relation exists between part and main file, creating it.",
                           MessageType.Information));
-                        A(bomRelType, FilePdmNodeForSync, null, null);
+                        CreateRelationToChild(bomRelType, FilePdmNodeForSync, null, null);
                         WoFSMethodProgress.WriteMessage(
                           "4.1 - CAD node in PDM - after CreateRelationToChildNode");
                     }
@@ -590,22 +590,22 @@ namespace Mappings
         /// </summary>
         private void ReviseExistingFileNode()
         {
-            WriteLog(FilePdmNodeForSync.j().CurrentItem().getID());
-            FilePdmNodeForSync.A(
+            WriteLog(((PdmNodeBase)FilePdmNodeForSync.GetPdmObject()).CurrentItem().getID());
+            FilePdmNodeForSync.CreateNewVersion(
               PsnNode, ref psnNodes, ref relatedNodes, ref relatedFileNodes, ref TempWriter, cadDocDialogAttributes);
             if (StructRelPdmNodeForSync != null)
             {
                 // The structure relation goes back to ModeF.First so it is rebuilt against the
                 // revised file item.
-                StructRelPdmNodeForSync.A(ModeF.First);
+                StructRelPdmNodeForSync.PdmStatus(ModeF.First);
             }
-            FilePdmNodeForSync.a("EXISTING");
-            FilePdmNodeForSync.A(ModeF.Third);
+            FilePdmNodeForSync.StatusText("EXISTING");
+            FilePdmNodeForSync.PdmStatus(ModeF.Third);
 
             // The id is read after the expand call, so it is the id of the current item at that
             // point.
-            FilePdmNodeForSync.C(FilePdmNodeForSync.j().CurrentItem().getID());
-            A(true);
+            FilePdmNodeForSync.PdmObjectId(((PdmNodeBase)FilePdmNodeForSync.GetPdmObject()).CurrentItem().getID());
+            SetIsPartSynced(true);
         }
         public List<BomInstance> CustomSyncInfos
         {

@@ -73,10 +73,10 @@ namespace Mappings
                 if (!localUtilObjLocal.HasCachedValue(this.PdmClass()))
                 {
                     PdmNodeUtil localPdmNodeUtil = new PdmNodeUtil();
-                    // For relation classes, per K, the object id becomes the relation key, and the
+                    // For relation classes, per IsUseSeparateRelationsForInstances, the object id becomes the relation key, and the
                     // id read first is kept as the relation owner; this happens only when the
                     // relation key does not pass HasCachedValue.
-                    if (this.Context.K(localPdmNodeUtil.GetMainClass(this.PdmClass())))
+                    if (this.Context.IsUseSeparateRelationsForInstances(localPdmNodeUtil.GetMainClass(this.PdmClass())))
                     {
                         string relationKey = xmlUtilsLocal.GetSingleNodeValue(this.rootElement, "pdmNode/a[@name=\"PwbRelationKey\"]");
                         if (!localUtilObjLocal.HasCachedValue(relationKey))
@@ -89,7 +89,7 @@ namespace Mappings
 
                 this.cadInstanceName = xmlUtilsLocal.GetSingleNodeValue(this.rootElement, "pdmNode/cadProperties/a[@name=\"CadInstanceName\"]");
 
-                List<string> attrsToCopy = this.Context.ad();
+                List<string> attrsToCopy = this.Context.GetCadStructureAttrsToCopyToNewGen();
                 // The dictionary is created only when there are attributes to copy, so
                 // CopiedAttributes stays null otherwise and callers must allow for that.
                 if (attrsToCopy.Count > 0)
@@ -115,7 +115,7 @@ namespace Mappings
 
             // The custom attribute dictionary is filled only for nodes with an object id;
             // GetCreateNewVersionValue and CreateNewVersion treat it as possibly null.
-            if (!string.IsNullOrEmpty(this.PdmObjectId()) && base.GetContext().A(this.PdmObjectId(), ref this.customAttributes))
+            if (!string.IsNullOrEmpty(this.PdmObjectId()) && base.GetContext().TryGetFlexibleItemInfo(this.PdmObjectId(), ref this.customAttributes))
             {
                 this.TempWriter.WriteLine("PdmNodeForSync.PdmNodeForSync -> _CustomAttrDict:", true);
                 foreach (KeyValuePair<string, string> customAttr in this.customAttributes)
@@ -380,7 +380,7 @@ namespace Mappings
                 PdmNodeUtil localPartExportGeneratorPipObjLocal = new PdmNodeUtil();
                 PwbServerAddin.Base.ArasUtil localUtilObjLocal = new PwbServerAddin.Base.ArasUtil(this.Context, this.TempWriter);
 
-                string origCadPartnumberAttr = this.Context.aa();
+                string origCadPartnumberAttr = this.Context.GetOrigCadPartnumberAttr();
                 this.TempWriter.WriteLine("PdmNodeForSync.CreatePdmNode -> OrigCadPartnumberAttr: " + origCadPartnumberAttr, true);
 
                 string origCadPartnumber = "";
@@ -391,13 +391,13 @@ namespace Mappings
 
                     // The CAD part number is passed to the context before autoname runs, in the
                     // form "CadPartNumber=<number>".
-                    this.Context.aB("CadPartNumber=" + psnNode.RootElement());
+                    this.Context.SetServerApiName("CadPartNumber=" + psnNode.RootElement());
                 }
 
                 TextPair localAutoNameResultObjLocal = new TextPair();
 
                 localTimerObj.WriteMessage("1");
-                string pdmTypeDieserNode = this.Context.T();
+                string pdmTypeDieserNode = this.Context.GetAutonameRule();
                 // Autoname runs only when the context yields a type, and an empty primary result
                 // stops the creation with an exception.
                 if (!localUtilObjLocal.HasCachedValue(pdmTypeDieserNode))
@@ -419,17 +419,17 @@ namespace Mappings
                     // stays "-" and an empty dictionary that is never read afterwards gets the
                     // result, so the autoname value reaches no dialog.
                     IDictionary<string, string> toAddOriginDialog = new Dictionary<string, string>();
-                    if (this.Context.I(this.PdmClass()))
+                    if (this.Context.IsPartClass(this.PdmClass()))
                     {
                         toAddAttr = this.Context.GetCadPartNumberAttr();
                         toAddOriginDialog = partDialogAttrs;
                     }
-                    else if (this.Context.H(this.PdmClass()))
+                    else if (this.Context.IsCadClass(this.PdmClass()))
                     {
                         toAddAttr = this.Context.GetFilePartNumberAttr();
                         toAddOriginDialog = docDialogAttrs;
                     }
-                    else if (this.Context.bb() == this.PdmClass())
+                    else if (this.Context.GetDesignTableType() == this.PdmClass())
                     {
                         toAddAttr = this.Context.GetDesignTableFileDocNumberAttr();
                         toAddOriginDialog = otherDialogAttrs;
@@ -449,9 +449,9 @@ namespace Mappings
                     }
 
                     // if part number attr from config file exists in origin dictionary use autoname for it too
-                    if (inputAttrs.ContainsKey(this.Context.cE()))
+                    if (inputAttrs.ContainsKey(this.Context.GetPartNumberPwbAttribute()))
                     {
-                        string itemNumber = inputAttrs[this.Context.cE()];
+                        string itemNumber = inputAttrs[this.Context.GetPartNumberPwbAttribute()];
                         this.TempWriter.WriteLine("PdmNodeForSync.CreatePdmNode -> item number:'" + itemNumber + "' -> '" + localAutoNameResultObjLocal.PrimaryText + "'", true);
                         // The config input attribute holds the name of the attribute to return;
                         // the autoname value is stored under that name in the context's return
@@ -516,8 +516,8 @@ namespace Mappings
 
                 if (this.UseCadAttributeMapping())
                 {
-                    string cadInstanceNameAttrName = this.Context.M(calleeClassForPipObj);
-                    string cadInstanceNameAttrVal = this.Context.m(calleeClassForPipObj);
+                    string cadInstanceNameAttrName = this.Context.GetStandardPartAttributeForType(calleeClassForPipObj);
+                    string cadInstanceNameAttrVal = this.Context.GetStandardPartAttributeValueForType(calleeClassForPipObj);
 
                     // The indexer adds the name when it is missing and overwrites it when present.
                     customDictPre[cadInstanceNameAttrName] = cadInstanceNameAttrVal;
@@ -578,13 +578,13 @@ namespace Mappings
                             }
                         }
 
-                        if (base.GetContext().c(calleeClassForPipObj, calleeSubClassForPipObj))
+                        if (base.GetContext().IsArchiveType(calleeClassForPipObj, calleeSubClassForPipObj))
                         {
                             // archive root part number
-                            if (base.GetContext().N(base.GetContext().GetInstanceNameAttrKey()))
+                            if (base.GetContext().HasSessionValue(base.GetContext().GetInstanceNameAttrKey()))
                             {
                                 // write attr name to attr for PDM archive
-                                string archiveRootPartNumberAttr = base.GetContext().n(base.GetContext().GetInstanceNameAttrKey());
+                                string archiveRootPartNumberAttr = base.GetContext().GetRequiredSessionValue(base.GetContext().GetInstanceNameAttrKey());
                                 this.TempWriter.WriteLine("PdmNodeForSync.CreatePdmNode -> ArchiveRootPartNumber: '" + archiveRootPartNumberAttr + "'/'" + psnNode.CadArchiveRootPartNumber() + "'", true);
                                 if (customDictPre.ContainsKey(archiveRootPartNumberAttr))
                                 {
@@ -608,10 +608,10 @@ namespace Mappings
                             }
 
                             // CadArchiveContentFileName
-                            if (base.GetContext().N(base.GetContext().GetFileNameAttrKey()))
+                            if (base.GetContext().HasSessionValue(base.GetContext().GetFileNameAttrKey()))
                             {
                                 // write attr name to attr for file name
-                                string contentFileNameAttr = base.GetContext().n(base.GetContext().GetFileNameAttrKey());
+                                string contentFileNameAttr = base.GetContext().GetRequiredSessionValue(base.GetContext().GetFileNameAttrKey());
                                 this.TempWriter.WriteLine("PdmNodeForSync.CreatePdmNode -> ArchiveContentFileName: '" + contentFileNameAttr+"'/'"+psnNode.CadArchiveContentFileName()+"'", true);
 
                                 if (customDictPre.ContainsKey(contentFileNameAttr))
@@ -651,10 +651,10 @@ namespace Mappings
                     }
                     else if (calleeClassForPipObj == base.GetContext().GetFileTypeAttrValue())
                     {
-                        bool isCadDocDeriv = this.Context.aC();
-                        bool isCadDocArch = this.Context.c(calleeClassForPipObj, calleeSubClassForPipObj);
+                        bool isCadDocDeriv = this.Context.IsUseBomPartStructure();
+                        bool isCadDocArch = this.Context.IsArchiveType(calleeClassForPipObj, calleeSubClassForPipObj);
                         // The document dialog is skipped only for documents that are both derived
-                        // (aC) and archives.
+                        // (IsUseBomPartStructure) and archives.
                         if (!(isCadDocDeriv && isCadDocArch))
                         {
                             this.TempWriter.WriteLine("PdmNodeForSync.CreatePdmNode -> using attributes from document creation dialog.", true);
@@ -664,7 +664,7 @@ namespace Mappings
                             }
                         }
                     }
-                    else if (base.GetContext().h(calleeClassForPipObj))
+                    else if (base.GetContext().IsDesignTableType(calleeClassForPipObj))
                     {
                         if (otherDialogAttrs != null) // could be null for empty custom PreProc method
                         {
@@ -685,7 +685,7 @@ namespace Mappings
                 }
 
                 // set attrs from 'origin' Cad Properties
-                if (!base.GetContext().h(calleeClassForPipObj) &&
+                if (!base.GetContext().IsDesignTableType(calleeClassForPipObj) &&
                     !string.IsNullOrEmpty(origCadPartnumberAttr) && !string.IsNullOrEmpty(origCadPartnumber))
                 {
                     // Add throws when the dialog or mapping already supplied this attribute name.
@@ -695,7 +695,7 @@ namespace Mappings
                 bool otherCadPropertyAttrsSet;
                 string[] otherCadPropertyAttrsNames;
                 string[] otherCadPropertyAttrsVals;
-                this.Context.A(out otherCadPropertyAttrsSet, out otherCadPropertyAttrsNames, out otherCadPropertyAttrsVals);
+                this.Context.GetEnvironmentAttributes(out otherCadPropertyAttrsSet, out otherCadPropertyAttrsNames, out otherCadPropertyAttrsVals);
                 if (otherCadPropertyAttrsSet)
                 {
                     for (int i = 0; i < otherCadPropertyAttrsNames.Length; i++)
@@ -709,7 +709,7 @@ namespace Mappings
 
                 // This runs after all merges, so the content file name is always taken from the
                 // final root part number.
-                if (this.Context.c(calleeClassForPipObj, calleeSubClassForPipObj))
+                if (this.Context.IsArchiveType(calleeClassForPipObj, calleeSubClassForPipObj))
                 {
                     // set ArchiveContentFileName if CAD archive
                     this.SetArchiveContentFileName(customDictPre);
@@ -718,16 +718,16 @@ namespace Mappings
                 if (this.Context.IsNxUseLegacyMatrixTrafos())
                 {
                     string legacyTrafoValue = "";
-                    if (psnNode != null && ((PdmFileNode)psnNode).RootElement() != null)
+                    if (psnNode != null && ((PdmFileNode)psnNode).RootElement != null)
                     {
                         XmlUtils xmlUtilsLocal = new XmlUtils();
-                        legacyTrafoValue = xmlUtilsLocal.GetSingleNodeValue(((PdmFileNode)psnNode).RootElement(), base.GetContext().Ce() + "/a[@name=\"" + this.Context.J() + "\"]");
+                        legacyTrafoValue = xmlUtilsLocal.GetSingleNodeValue(((PdmFileNode)psnNode).RootElement, base.GetContext().GetPropertiesTag() + "/a[@name=\"" + this.Context.GetPwbDataVersionAttr() + "\"]");
                     }
                     // The legacy transform is written only when it does not pass HasCachedValue,
                     // and Add throws if the key exists.
                     if (!localUtilObjLocal.HasCachedValue(legacyTrafoValue))
                     {
-                        customDictPre.Add(this.Context.J(), legacyTrafoValue);
+                        customDictPre.Add(this.Context.GetPwbDataVersionAttr(), legacyTrafoValue);
                     }
                 }
 
@@ -879,14 +879,14 @@ namespace Mappings
         // set the archive content file name attribute from the archive root part number
         private void SetArchiveContentFileName(IDictionary<string, string> customDictInner)
         {
-            string archRootPartForPdmAttrName = this.Context.cb();
+            string archRootPartForPdmAttrName = this.Context.GetArchiveRootPartNumberAttr();
             string archRootPartForPdmAttrVal = "<null>";
             if (customDictInner.ContainsKey(archRootPartForPdmAttrName))
             {
                 archRootPartForPdmAttrVal = customDictInner[archRootPartForPdmAttrName];
             }
 
-            string archContentFileNameAttrName = this.Context.cC();
+            string archContentFileNameAttrName = this.Context.GetArchiveContentFileNameAttr();
             string archContentFileNameAttrVal = "<null>";
             if (customDictInner.ContainsKey(archContentFileNameAttrName))
             {
@@ -947,16 +947,16 @@ namespace Mappings
             IDictionary<string, string> parameters = null;
             // The parameter is passed only when the object reports the lock state, the node
             // carries custom attributes, the flag CreateNewGenAtUpdate is among them and the
-            // context check G passes; otherwise parameters stays null.
+            // context check IsClaimAsNewGenerationEnabled passes; otherwise parameters stays null.
             if (localPdmObjLocal.RefreshLockedByOther() && this.customAttributes != null)
             {
                 if (this.customAttributes.ContainsKey("CreateNewGenAtUpdate"))
                 {
-                    if (this.Context.G())
+                    if (this.Context.IsClaimAsNewGenerationEnabled())
                     {
                         parameters = new Dictionary<string, string>();
                         // The parameter value is always "1"; the name comes from the context.
-                        parameters.Add(this.Context.f(), "1");
+                        parameters.Add(this.Context.GetClaimedIsNewGenAttr(), "1");
                     }
                 }
             }
@@ -1028,8 +1028,8 @@ namespace Mappings
             // The two configured attributes are emptied and version reset to "0" on the item
             // returned by GetChangedAttributes, then saved with an update and reloaded so the
             // wrapper shows the stored values.
-            toDoItem.setProperty(this.Context.bD(), "");
-            toDoItem.setProperty(this.Context.bE(), "");
+            toDoItem.setProperty(this.Context.GetNativeFileAttribute(), "");
+            toDoItem.setProperty(this.Context.GetViewableFileAttribute(), "");
             toDoItem.setProperty("version", "0");
             toDoItem.apply("update");
             ((PdmActions.PdmNodeBase)localPdmObjLocal).Reload();
@@ -1134,7 +1134,7 @@ namespace Mappings
         {
             Item tableItem;
 
-            string complPartAttrName = this.Context.bq();
+            string complPartAttrName = this.Context.GetStandardPartMethod();
             // Without a configured method, the search is a plain get on the main class by the CAD
             // part number attribute; with one, the configured server method is called with the
             // part number and the dialog attributes.
@@ -1192,7 +1192,7 @@ namespace Mappings
                 }
 
 
-                methodItem.setProperty(this.Context.b(), this.Context.A().a().A());
+                methodItem.setProperty(this.Context.GetConfigurationItemNameKey(), this.Context.GetSessionData().SessionState.Name);
 
 
                 tableItem = methodItem.apply();
@@ -1259,7 +1259,7 @@ namespace Mappings
                 ICollection<PdmRelation> conBomLongDoc = cadDocFilterLocal.GetRelations();
 
                 // Throws KeyNotFoundException when the context mapping lacks "CATDrawingType".
-                string discardingDoctype = this.Context.M()["CATDrawingType"];
+                string discardingDoctype = this.Context.GetSessionValues()["CATDrawingType"];
                 foreach (PdmRelation conBomObj in conBomLongDoc)
                 {
                     // discard drawing -> not 100% accurate, sheet could have same name scheme without 'CATDrawing' in it
@@ -1327,7 +1327,7 @@ namespace Mappings
                     if (relations.ContainsKey(idAsKey))
                     {
                         PdmRelation bomLongObj = relations[idAsKey];
-                        if (this.Context.K(bomLongObj.GetClassName()))
+                        if (this.Context.IsUseSeparateRelationsForInstances(bomLongObj.GetClassName()))
                         {
                             Item bomLongItem = bomLongObj.IsLockedByUser2()[instanceName];
                             localUtilObjLocal.RequireItem(bomLongItem);
@@ -1361,101 +1361,101 @@ namespace Mappings
                     return;
                 }
 
-                string aIdsStr = base.GetContext().cE();
+                string aIdsStr = base.GetContext().GetPartNumberPwbAttribute();
 
-                if (base.GetContext().N(aIdsStr))
+                if (base.GetContext().HasSessionValue(aIdsStr))
                 {
-                    string[] PdmAttrs = base.GetContext().n(aIdsStr).Split(',');
+                    string[] PdmAttrs = base.GetContext().GetRequiredSessionValue(aIdsStr).Split(',');
                     foreach (string pAs in PdmAttrs)
                     {
                         // The part number list accepts only "CadToPdm" entries, while the lists
                         // below accept anything except "PdmToCad".
-                        if (base.GetContext().o(pAs) == "CadToPdm")
+                        if (base.GetContext().GetAttrUpdateDirectionFromValue(pAs) == "CadToPdm")
                         {
-                            string pdmAttrNameLocal = base.GetContext().p(pAs);
-                            string cadAttrNameLocal = base.GetContext().q(pAs);
+                            string pdmAttrNameLocal = base.GetContext().GetMappedAttrNameFromValue(pAs);
+                            string cadAttrNameLocal = base.GetContext().GetReferencedTypeFromValue(pAs);
 
                             this.AddToAttrDictionary(pdmAttrNameLocal, psnNode.RootElement(), cadAttrNameLocal, ref partAttrs, ref fileAttrs);
                         }
                     }
                 }
 
-                string aIdsStrP = base.GetContext().CD();
+                string aIdsStrP = base.GetContext().GetDefinitionAttr();
 
-                if (base.GetContext().N(aIdsStrP))
+                if (base.GetContext().HasSessionValue(aIdsStrP))
                 {
 
-                    string[] PdmAttrsP = base.GetContext().n(aIdsStrP).Split(',');
+                    string[] PdmAttrsP = base.GetContext().GetRequiredSessionValue(aIdsStrP).Split(',');
 
                     foreach (string pAs in PdmAttrsP)
                     {
-                        if (base.GetContext().o(pAs) != "PdmToCad")
+                        if (base.GetContext().GetAttrUpdateDirectionFromValue(pAs) != "PdmToCad")
                         {
-                            string pdmAttrNameLocal = base.GetContext().p(pAs);
-                            string cadAttrNameLocal = base.GetContext().q(pAs);
+                            string pdmAttrNameLocal = base.GetContext().GetMappedAttrNameFromValue(pAs);
+                            string cadAttrNameLocal = base.GetContext().GetReferencedTypeFromValue(pAs);
 
                             this.AddToAttrDictionary(pdmAttrNameLocal, psnNode.CadDefinition(), cadAttrNameLocal, ref partAttrs, ref fileAttrs);
                         }
                     }
                 }
 
-                string aIdsStrC = base.GetContext().Cc();
+                string aIdsStrC = base.GetContext().GetRevisionAttr();
 
-                if (base.GetContext().N(aIdsStrC))
+                if (base.GetContext().HasSessionValue(aIdsStrC))
                 {
-                    string[] PdmAttrsC = base.GetContext().n(aIdsStrC).Split(',');
+                    string[] PdmAttrsC = base.GetContext().GetRequiredSessionValue(aIdsStrC).Split(',');
                     foreach (string pAs in PdmAttrsC)
                     {
-                        if (base.GetContext().o(pAs) != "PdmToCad")
+                        if (base.GetContext().GetAttrUpdateDirectionFromValue(pAs) != "PdmToCad")
                         {
-                            string pdmAttrNameLocal = base.GetContext().p(pAs);
-                            string cadAttrNameLocal = base.GetContext().q(pAs);
+                            string pdmAttrNameLocal = base.GetContext().GetMappedAttrNameFromValue(pAs);
+                            string cadAttrNameLocal = base.GetContext().GetReferencedTypeFromValue(pAs);
 
                             this.AddToAttrDictionary(pdmAttrNameLocal, psnNode.GetContext(), cadAttrNameLocal, ref partAttrs, ref fileAttrs);
                         }
                     }
                 }
 
-                string aIdsStrUDCF = base.GetContext().CG();
+                string aIdsStrUDCF = base.GetContext().GetDescriptionReferenceAttr();
 
-                if (base.GetContext().N(aIdsStrUDCF))
+                if (base.GetContext().HasSessionValue(aIdsStrUDCF))
                 {
-                    string[] PdmAttrsUDCF = base.GetContext().n(aIdsStrUDCF).Split(',');
+                    string[] PdmAttrsUDCF = base.GetContext().GetRequiredSessionValue(aIdsStrUDCF).Split(',');
                     foreach (string pAs in PdmAttrsUDCF)
                     {
-                        if (base.GetContext().o(pAs) != "PdmToCad")
+                        if (base.GetContext().GetAttrUpdateDirectionFromValue(pAs) != "PdmToCad")
                         {
-                            string pdmAttrNameLocal = base.GetContext().p(pAs);
-                            string cadAttrNameLocal = base.GetContext().q(pAs);
+                            string pdmAttrNameLocal = base.GetContext().GetMappedAttrNameFromValue(pAs);
+                            string cadAttrNameLocal = base.GetContext().GetReferencedTypeFromValue(pAs);
 
                             this.AddToAttrDictionary(pdmAttrNameLocal, psnNode.CadDescriptionReference(), cadAttrNameLocal, ref partAttrs, ref fileAttrs);
                         }
                     }
                 }
 
-                string aIdsStrUDCD = base.GetContext().CC();
+                string aIdsStrUDCD = base.GetContext().GetNomenclatureAttr();
 
-                if (base.GetContext().N(aIdsStrUDCD))
+                if (base.GetContext().HasSessionValue(aIdsStrUDCD))
                 {
-                    string[] PdmAttrsUDCD = base.GetContext().n(aIdsStrUDCD).Split(',');
+                    string[] PdmAttrsUDCD = base.GetContext().GetRequiredSessionValue(aIdsStrUDCD).Split(',');
                     foreach (string pAs in PdmAttrsUDCD)
                     {
-                        if (base.GetContext().o(pAs) != "PdmToCad")
+                        if (base.GetContext().GetAttrUpdateDirectionFromValue(pAs) != "PdmToCad")
                         {
-                            string pdmAttrNameLocal = base.GetContext().p(pAs);
-                            string cadAttrNameLocal = base.GetContext().q(pAs);
+                            string pdmAttrNameLocal = base.GetContext().GetMappedAttrNameFromValue(pAs);
+                            string cadAttrNameLocal = base.GetContext().GetReferencedTypeFromValue(pAs);
 
                             this.AddToAttrDictionary(pdmAttrNameLocal, psnNode.CadComponentName(), cadAttrNameLocal, ref partAttrs, ref fileAttrs);
                         }
                     }
                 }
 
-                if (base.GetContext().N(base.GetContext().cA()))
+                if (base.GetContext().HasSessionValue(base.GetContext().GetUdpNamesAttribute()))
                 {
-                    string[] PdmDlgAttrs = base.GetContext().n(base.GetContext().cA()).Split(',');
-                    if (base.GetContext().N(base.GetContext().Cz()))
+                    string[] PdmDlgAttrs = base.GetContext().GetRequiredSessionValue(base.GetContext().GetUdpNamesAttribute()).Split(',');
+                    if (base.GetContext().HasSessionValue(base.GetContext().GetUdpDisplayNamesAttribute()))
                     {
-                        string[] CadDlgAttrs = base.GetContext().n(base.GetContext().Cz()).Split(',');
+                        string[] CadDlgAttrs = base.GetContext().GetRequiredSessionValue(base.GetContext().GetUdpDisplayNamesAttribute()).Split(',');
                         for (int i = 0; i < PdmDlgAttrs.Length; i++)
                         {
                             string pAs = PdmDlgAttrs[i];
@@ -1463,14 +1463,14 @@ namespace Mappings
                             // list throws IndexOutOfRangeException, which the catch logs.
                             string cAs = CadDlgAttrs[i];
 
-                            if (base.GetContext().O(pAs) != "PdmToCad")
+                            if (base.GetContext().GetAttrUpdateDirection(pAs) != "PdmToCad")
                             {
                                 if (psnNode.UserDefinedAttributes().ContainsKey(cAs))
                                 {
-                                    string pdmAttrNameLocal = base.GetContext().Q(pAs);
+                                    string pdmAttrNameLocal = base.GetContext().GetReferencedType(pAs);
 
-                                    // Here the PDM name is the key and the value from Q is the
-                                    // target; with other lists the q result is the target type.
+                                    // Here the PDM name is the key and the value from GetReferencedType is the
+                                    // target; with other lists the GetReferencedTypeFromValue result is the target type.
                                     this.AddToAttrDictionary(pAs, psnNode.UserDefinedAttributes()[cAs], pdmAttrNameLocal, ref partAttrs, ref fileAttrs);
                                 }
                             }

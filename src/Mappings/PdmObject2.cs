@@ -122,7 +122,7 @@ namespace Mappings
 			// either way.
 			_createNewVersion = (ClearAttributes()) ? value : false;
 
-			string createNewVersionPwbInfoAttribute = SessionInfo.GetConfiguration()["CreateNewVersionPwbInfoAttribute"];
+			string createNewVersionPwbInfoAttribute = SessionInfo.GetSessionValues()["CreateNewVersionPwbInfoAttribute"];
 			base.SetStaticAttribute(createNewVersionPwbInfoAttribute, Lock().ToString());
 		}
 
@@ -143,7 +143,7 @@ namespace Mappings
 			// With versioning off, the value is always cleared to null.
 			_createdNewRevision = (SessionInfo.IsVersioningEnabled()) ? value : null;
 
-			string createdNewRevisionPwbInfoAttribute = SessionInfo.GetConfiguration()["CreatedNewRevisionPwbInfoAttribute"];
+			string createdNewRevisionPwbInfoAttribute = SessionInfo.GetSessionValues()["CreatedNewRevisionPwbInfoAttribute"];
 
 			// If the value counts as already cached, the info attribute is removed instead of
 			// being written.
@@ -284,7 +284,7 @@ namespace Mappings
 					Item errorItem = null;
 					// A value rejected by the length check aborts the whole update; the error item
 					// is handed back through updatedObject and nothing is applied.
-					if (SessionInfo.GetItemLoader().AmendedItemHandling(result, attribute.Key, attribute.Value, changedAttributes, out errorItem) == false)
+					if (SessionInfo.GetItemLoader().ValidateStringLength(result, attribute.Key, attribute.Value, changedAttributes, out errorItem) == false)
 					{
 						updatedObject = errorItem;
 						return (this);
@@ -485,7 +485,7 @@ namespace Mappings
 		{
 			string classPath = base.GetClassPath(true);
 
-			if (SessionInfo.IsFamilyTemplateClass(classPath))
+			if (SessionInfo.IsFamilyTemplateType(classPath))
 			{
 				return (true);
 			}
@@ -498,7 +498,7 @@ namespace Mappings
 		/// </summary>
 		public override bool CanCheckOut()
 		{
-			return (base.GetSessionInfo().IsCheckoutAllowed(base.CurrentItem()));
+			return (base.GetSessionInfo().IsTemplateFile(base.CurrentItem()));
 		}
 
 		/// <summary>
@@ -603,7 +603,7 @@ namespace Mappings
 		{
 			_isObjRefAttrTarget = value;
 
-			string isObjRefAttrTargetPwbInfoAttribute = SessionInfo.GetConfiguration()["IsObjRefAttrTargetPwbInfoAttribute"];
+			string isObjRefAttrTargetPwbInfoAttribute = SessionInfo.GetSessionValues()["IsObjRefAttrTargetPwbInfoAttribute"];
 			base.SetStaticAttribute(isObjRefAttrTargetPwbInfoAttribute, _isObjRefAttrTarget.ToString());
 		}
 
@@ -634,8 +634,8 @@ namespace Mappings
 			serverMethod.setPropertyItem("PdmAttrs", dialogAttrsItem);
 
 			serverMethod.setProperty(
-				SessionInfo.GetThreadLocaleKey(),
-				SessionInfo.GetServerContext().GetCulture().GetName()
+				SessionInfo.GetConfigurationItemNameKey(),
+				SessionInfo.GetSessionData().SessionState.Name
 			);
 
 			Item serverResult = null;
@@ -721,18 +721,18 @@ namespace Mappings
 
 					if (Supersedes())
 					{
-						SessionInfo.GetLifeCyclePromoteInfo(out lcMap, "Part");
+						SessionInfo.GetPromoteStates(out lcMap, "Part");
 					}
 					else if (RefreshLockedByOther())
 					{
-						SessionInfo.GetLifeCyclePromoteInfo(out lcMap, "CAD");
+						SessionInfo.GetPromoteStates(out lcMap, "CAD");
 					}
 
 					// Falls back to the general promote map when no part- or CAD-specific map
 					// exists.
 					if (lcMap == null || lcMap.Count == 0)
 					{
-						SessionInfo.GetLifeCyclePromoteInfo(out lcMap, "");
+						SessionInfo.GetPromoteStates(out lcMap, "");
 					}
 
 					isPromoteAllowed = lcMap.ContainsKey(lifeCycleState);
@@ -747,7 +747,7 @@ namespace Mappings
 
 			// Standard parts that are not modifiable may never be promoted, whatever the lifecycle
 			// says.
-			if (IsEditable() && !base.GetSessionInfo().IsStandardPartModifiable())
+			if (IsEditable() && !base.GetSessionInfo().IsUserStandardPartAdmin())
 			{
 				isPromoteAllowed = false;
 			}
@@ -779,18 +779,18 @@ namespace Mappings
 			{
 				string revision = base.DescribeByType(documentClassification);
 
-				base.SetAttribute(base.GetSessionInfo().GetObjInfoAttribute(), revision);
+				base.SetAttribute(base.GetSessionInfo().GetPartNumberPwbAttribute(), revision);
 				base.SetAttribute("PwbPdmFileObjInfo", revision + "/" + base.GetPdmClass());
 			}
 
-			if (base.GetSessionInfo().IsCadDocClass(documentClassification) || base.GetSessionInfo().IsKitClass(documentClassification))
+			if (base.GetSessionInfo().IsCadClass(documentClassification) || base.GetSessionInfo().IsDesignTableType(documentClassification))
 			{
 				string revision = base.DescribeByType(documentClassification);
 
-				base.SetAttribute(base.GetSessionInfo().GetObjInfoAttribute(), revision);
+				base.SetAttribute(base.GetSessionInfo().GetPartNumberPwbAttribute(), revision);
 				base.SetAttribute("PwbPdmFileObjInfo", revision + "/" + base.GetPdmClass());
 
-				List<DrawingAttribute> pdmModelItemsToUse = base.GetSessionInfo().GetDrawingAttributes();
+				List<DrawingAttribute> pdmModelItemsToUse = base.GetSessionInfo().GetDrawingAttributeMappings();
 
 				if (pdmClassType.Equals("Drawing"))
 				{
@@ -810,7 +810,7 @@ namespace Mappings
 
 							if (modelItem != null)
 							{
-								partLabelValue = modelItem.getProperty(base.GetSessionInfo().GetPartLabelAttribute(), "");
+								partLabelValue = modelItem.getProperty(base.GetSessionInfo().GetGroupAttributeNameForUserAttributes(), "");
 							}
 						}
 						else
@@ -831,7 +831,7 @@ namespace Mappings
 								configuredAttributeModelItemValues[configuredCount] = keyedName;
 							}
 
-							configuredAttributePropertyNames[configuredCount] = configuredAttribute.CadName();
+							configuredAttributePropertyNames[configuredCount] = configuredAttribute.CadName;
 
 							configuredCount++;
 						}
@@ -842,16 +842,16 @@ namespace Mappings
 					// the "{a}{b}" form.
 					if (configuredAttributePropertyNames.Length != 0)
 					{
-						base.SetAttribute(base.GetSessionInfo().GetModelItemNamesAttribute(), "{" + ((ArasUtilities)base.GetArasUtil()).JoinWithSeparator("}{", configuredAttributePropertyNames.ToArray()) + "}");
-						base.SetAttribute(base.GetSessionInfo().GetModelItemValuesAttribute(), "{" + ((ArasUtilities)base.GetArasUtil()).JoinWithSeparator("}{", configuredAttributeModelItemValues) + "}");
+						base.SetAttribute(base.GetSessionInfo().GetDrwAttrNamesPwbAttr(), "{" + ((ArasUtilities)base.GetArasUtil()).JoinWithSeparator("}{", configuredAttributePropertyNames.ToArray()) + "}");
+						base.SetAttribute(base.GetSessionInfo().GetDrwAttrValuesPwbAttr(), "{" + ((ArasUtilities)base.GetArasUtil()).JoinWithSeparator("}{", configuredAttributeModelItemValues) + "}");
 					}
 				}
 
 				Item file = null;
 
-				if (!base.GetSessionInfo().IsKitClass(documentClassification))
+				if (!base.GetSessionInfo().IsDesignTableType(documentClassification))
 				{
-					file = base.CurrentItem().getPropertyItem(SessionInfo.GetNativeFileProperty());
+					file = base.CurrentItem().getPropertyItem(SessionInfo.GetNativeFileAttribute());
 
 					// A file reference without a loaded config_id means the property was not
 					// resolved, so the file is fetched through the CAD document instead.
@@ -882,13 +882,13 @@ namespace Mappings
 					// is appended.
 					if (((ArasUtilities)ArasHelper).HasCachedValue(ext))
 					{
-						string ftExt = SessionInfo.GetFileClassTypeExtension(documentClassification, pdmSubClass);
+						string ftExt = SessionInfo.GetExtensionByClass(documentClassification, pdmSubClass);
 
 						if (!((ArasUtilities)base.GetArasUtil()).HasCachedValue(ftExt))
 							fileName.Append("." + ftExt);
 					}
 
-					base.SetAttribute(base.GetSessionInfo().GetActualDocumentNameAttribute(), fileName.ToString());
+					base.SetAttribute(base.GetSessionInfo().GetFileNamePwbAttr(), fileName.ToString());
 
 					string modifiedOn = file.getProperty("modified_on");
 					// The file time is converted from neutral to UTC in the yyyy-MM-ddTHH:mm:ss
@@ -902,7 +902,7 @@ namespace Mappings
 					if (SessionInfo.IsPreventOverwritingFilesOfOtherUsers())
 					{
 						string userId = file.getProperty("created_by_id");
-						Item userItem = SessionInfo.ResolveUser(userId);
+						Item userItem = SessionInfo.GetUserItem(userId);
 						if (userItem != null)
 						{
 							string name = userItem.getProperty("login_name");
@@ -930,7 +930,7 @@ namespace Mappings
 					LogWriter.WriteLine("PdmObject.AddSpecificPwbInfoAttributes -> ItemXmlElem:'" + node.OuterXml + "'", true);
 
 					string configuredTitleAttributeName = SessionInfo.GetFilePartNumberAttr();
-					string actualDocTitle = ClassifierLookup.GetAttributeValue(node, configuredTitleAttributeName);
+					string actualDocTitle = ClassifierLookup.GetElementValue(node, configuredTitleAttributeName);
 
 					if (!string.IsNullOrEmpty(DocObjectName()))
 					{
@@ -940,7 +940,7 @@ namespace Mappings
 
 					if (pdmSubClass != "")
 					{
-						string ftExt = SessionInfo.GetFileClassTypeExtension(documentClassification, pdmSubClass);
+						string ftExt = SessionInfo.GetExtensionByClass(documentClassification, pdmSubClass);
 
 						if (!((ArasUtilities)base.GetArasUtil()).HasCachedValue(ftExt))
 						{
@@ -949,16 +949,16 @@ namespace Mappings
 							if (!actualDocTitle.Contains("." + ftExt))
 								actualDocTitle = actualDocTitle + "." + ftExt;
 
-							base.SetAttribute(base.GetSessionInfo().GetActualDocumentNameAttribute(), actualDocTitle);
+							base.SetAttribute(base.GetSessionInfo().GetFileNamePwbAttr(), actualDocTitle);
 						}
 					}
-					else if (!SessionInfo.IsClassWithoutSubClass(documentClassification))
+					else if (!SessionInfo.IgnoreClassificationForType(documentClassification))
 					{
 						LogWriter.WriteLine("PdmObject.AddSpecificPwbInfoAttributes -> PdmSubClass of '" + base.GetPdmClass() + "' is \"\"!", true);
 					}
 				}
 
-				string specificCadFilesAttr = SessionInfo.GetConfigString("SpecificCadFilesAttr");
+				string specificCadFilesAttr = SessionInfo.GetRequiredSessionValue("SpecificCadFilesAttr");
 				string specificCadFilesAttrValue = base.CurrentItem().getProperty(specificCadFilesAttr);
 				LogWriter.WriteLine("PdmObject.AddSpecificPwbInfoAttributes -> '" + specificCadFilesAttr + "' / '" + specificCadFilesAttrValue + "'", true);
 
@@ -974,14 +974,14 @@ namespace Mappings
 				}
 
 				// Attached native File information
-				string externalCadFormat = SessionInfo.GetConfiguration()["ImportExternalCadFormat"];
-				string externalCadFormatAttribute = SessionInfo.GetConfiguration()["ExternalCadFormatAttr"];
+				string externalCadFormat = SessionInfo.GetSessionValues()["ImportExternalCadFormat"];
+				string externalCadFormatAttribute = SessionInfo.GetSessionValues()["ExternalCadFormatAttr"];
 
 				// External format data is only sent when the item was authored with a CAD client
 				// other than the configured one.
 				if (!string.IsNullOrEmpty(externalCadFormat)
 					&& !string.IsNullOrEmpty(externalCadFormatAttribute)
-					&& SessionInfo.GetConfiguration()["cadClient"] != base.GetItemProperty("authoring_tool"))
+					&& SessionInfo.GetSessionValues()["cadClient"] != base.GetItemProperty("authoring_tool"))
 				{
 					Item attachedNativeFile = base.CurrentItem().getPropertyItem(externalCadFormatAttribute);
 
@@ -997,10 +997,10 @@ namespace Mappings
 					}
 				}
 
-				if (base.GetSessionInfo().IsArchiveClass(documentClassification, pdmSubClass))
+				if (base.GetSessionInfo().IsArchiveType(documentClassification, pdmSubClass))
 				{
-					string pdmDocNumAttrName = base.GetSessionInfo().GetArchiveRootPartNumberAttribute();
-					string pdmFileNameAttrName = base.GetSessionInfo().GetArchiveContentFileNameAttribute();
+					string pdmDocNumAttrName = base.GetSessionInfo().GetArchiveRootPartNumberAttr();
+					string pdmFileNameAttrName = base.GetSessionInfo().GetArchiveContentFileNameAttr();
 
 					string pdmDocNum = base.CurrentItem().getProperty(pdmDocNumAttrName);
 					string pdmFileName = base.CurrentItem().getProperty(pdmFileNameAttrName);
@@ -1032,7 +1032,7 @@ namespace Mappings
 			{
 				bool cadDocInfoEnabled;
 				string[] cadDocInfoNames, cadDocInfoValues;
-				SessionInfo.GetCadDocInfoAttributes(out cadDocInfoEnabled, out cadDocInfoNames, out cadDocInfoValues);
+				SessionInfo.GetEnvironmentAttributes(out cadDocInfoEnabled, out cadDocInfoNames, out cadDocInfoValues);
 
 				// Name and value lists pair by position; lists of different length are ignored
 				// completely.
@@ -1064,7 +1064,7 @@ namespace Mappings
 				base.SetAttribute("PwbIsTemplateFile", "false");
 			}
 
-			if (base.GetSessionInfo().IsFamilySupportEnabled())
+			if (base.GetSessionInfo().IsNxClient())
 			{
 				if (!string.IsNullOrEmpty(Placeholder))
 				{
@@ -1097,21 +1097,21 @@ namespace Mappings
 			}
 
 			bool addUserDefinedAttributes = true;
-			if (isStandardPart && !base.GetSessionInfo().IsStandardPartModifiable())
+			if (isStandardPart && !base.GetSessionInfo().IsUserStandardPartAdmin())
 			{
 				addUserDefinedAttributes = false;
 			}
 
 			if (addUserDefinedAttributes)
 			{
-				string userDefAttributesKey = base.GetSessionInfo().GetUserDefAttributesKey();
+				string userDefAttributesKey = base.GetSessionInfo().GetStandardAttributeNames();
 				string partClass = base.GetSessionInfo().GetPdmPartClass();
 				string targetClass = "";
 
 				// In enterprise or non-BOM derived mode the user-defined attributes belong to the
 				// part class, unless a non-BOM representation type moves them to the file class
 				// below.
-				if ((base.GetSessionInfo().IsEnterpriseMode() || base.GetSessionInfo().IsNonBomDerivedMode()) && !IsFamilyTemplate())
+				if ((base.GetSessionInfo().IsUseBomPartStructure() || base.GetSessionInfo().IsNonBomDerivedMode()) && !IsFamilyTemplate())
 				{
 					targetClass = base.GetSessionInfo().GetPdmPartClass();
 
@@ -1124,7 +1124,7 @@ namespace Mappings
 							string repType = base.GetItemProperty(repTypeAttribute);
 							string nonBomRepTypes = null;
 
-							if (!string.IsNullOrEmpty(repType) && base.GetSessionInfo().TryGetNonBomRepTypes(out nonBomRepTypes))
+							if (!string.IsNullOrEmpty(repType) && base.GetSessionInfo().GetNonBom3DRepType(out nonBomRepTypes))
 							{
 								foreach (string nonBomRepType in ArasHelper.SplitByDelimiter(nonBomRepTypes, "|", StringSplitOptions.None))
 								{
@@ -1146,13 +1146,13 @@ namespace Mappings
 
 				if (base.GetClassName() == targetClass)
 				{
-					if (base.GetSessionInfo().HasConfigString(userDefAttributesKey))
+					if (base.GetSessionInfo().HasSessionValue(userDefAttributesKey))
 					{
-						foreach (string attributeGroup in base.GetSessionInfo().GetConfigString(userDefAttributesKey).Split(','))
+						foreach (string attributeGroup in base.GetSessionInfo().GetRequiredSessionValue(userDefAttributesKey).Split(','))
 						{
-							if (base.GetSessionInfo().HasConfigString(attributeGroup))
+							if (base.GetSessionInfo().HasSessionValue(attributeGroup))
 							{
-								foreach (string attributeName in base.GetSessionInfo().GetConfigString(attributeGroup).Split(','))
+								foreach (string attributeName in base.GetSessionInfo().GetRequiredSessionValue(attributeGroup).Split(','))
 								{
 									// Template documents skip attributes whose names end with the
 									// part class name.
@@ -1165,11 +1165,11 @@ namespace Mappings
 						}
 					}
 
-					if (SessionInfo.HasConfigString(SessionInfo.GetDefaultUserDefAttributesKey()))
+					if (SessionInfo.HasSessionValue(SessionInfo.GetInertiaAttributeNames()))
 					{
-						foreach (string attributeGroup in SessionInfo.GetConfigString(SessionInfo.GetDefaultUserDefAttributesKey()).Split(','))
+						foreach (string attributeGroup in SessionInfo.GetRequiredSessionValue(SessionInfo.GetInertiaAttributeNames()).Split(','))
 						{
-							foreach (string attributeName in SessionInfo.GetConfigString(attributeGroup).Split(','))
+							foreach (string attributeName in SessionInfo.GetRequiredSessionValue(attributeGroup).Split(','))
 							{
 								AddPwbInfoAttribute(attributeGroup, attributeName);
 							}
@@ -1180,10 +1180,10 @@ namespace Mappings
 					// own label is read.
 					if (partLabelValue == "")
 					{
-						partLabelValue = base.CurrentItem().getProperty(base.GetSessionInfo().GetPartLabelAttribute(), "");
+						partLabelValue = base.CurrentItem().getProperty(base.GetSessionInfo().GetGroupAttributeNameForUserAttributes(), "");
 					}
 
-					List<CatiaLabelMapping> labelMappings = base.GetSessionInfo().GetCatiaLabelMappings(partLabelValue);
+					List<CatiaLabelMapping> labelMappings = base.GetSessionInfo().GetUserAttributeMappings(partLabelValue);
 					if (labelMappings.Count > 0)
 					{
 						IList<string> attributeValues = new List<string>(labelMappings.Count);
@@ -1194,7 +1194,7 @@ namespace Mappings
 						foreach (CatiaLabelMapping labelMapping in labelMappings)
 						{
 							string mappedClass = partClass;
-							if (base.GetSessionInfo().GetAttributeSourceType(labelMapping.ConfigString) == "File")
+							if (base.GetSessionInfo().GetReferencedTypeFromValue(labelMapping.ConfigString) == "File")
 							{
 								mappedClass = base.GetSessionInfo().GetFileTypeAttrValue();
 							}
@@ -1203,32 +1203,32 @@ namespace Mappings
 							LogWriter.WriteLine("PdmObject.AddSpecificPwbInfoAttributes -> UserDefAttributeObj.ConfigString:'" + labelMapping.ConfigString + "', GetPdmMainClass():'" + base.GetClassName() + "', MappedClass:'" + mappedClass + "', Value:'" + attributeValue + "'", true);
 
 							attributeNames.Add(labelMapping.InnovatorName);
-							attributeLabels.Add(labelMapping.CatiaLabel());
+							attributeLabels.Add(labelMapping.CatiaLabel);
 							attributeValues.Add(attributeValue);
-							attributeDirections.Add(base.GetSessionInfo().GetMappingDirectionValue(labelMapping.ConfigString));
+							attributeDirections.Add(base.GetSessionInfo().GetAttrUpdateDirectionFromValue(labelMapping.ConfigString));
 						}
 
 						if (attributeNames.Count > 0)
 						{
-							base.SetAttribute(base.GetSessionInfo().GetUserDefAttrNamesKey(), "{" + ((ArasUtilities)base.GetArasUtil()).JoinWithSeparator("}{", attributeNames.ToArray()) + "}");
-							base.SetAttribute(base.GetSessionInfo().GetUserDefAttrLabelsKey(), "{" + ((ArasUtilities)base.GetArasUtil()).JoinWithSeparator("}{", attributeLabels.ToArray()) + "}");
-							base.SetAttribute(base.GetSessionInfo().GetUserDefAttrValuesKey(), "{" + ((ArasUtilities)base.GetArasUtil()).JoinWithSeparator("}{", attributeValues.ToArray()) + "}");
-							base.SetAttribute(base.GetSessionInfo().GetUserDefAttrDirectionsKey(), "{" + ((ArasUtilities)base.GetArasUtil()).JoinWithSeparator("}{", attributeDirections.ToArray()) + "}");
+							base.SetAttribute(base.GetSessionInfo().GetUdpNamesAttribute(), "{" + ((ArasUtilities)base.GetArasUtil()).JoinWithSeparator("}{", attributeNames.ToArray()) + "}");
+							base.SetAttribute(base.GetSessionInfo().GetUdpDisplayNamesAttribute(), "{" + ((ArasUtilities)base.GetArasUtil()).JoinWithSeparator("}{", attributeLabels.ToArray()) + "}");
+							base.SetAttribute(base.GetSessionInfo().GetUdpValuesAttribute(), "{" + ((ArasUtilities)base.GetArasUtil()).JoinWithSeparator("}{", attributeValues.ToArray()) + "}");
+							base.SetAttribute(base.GetSessionInfo().GetUdpDirectionsAttribute(), "{" + ((ArasUtilities)base.GetArasUtil()).JoinWithSeparator("}{", attributeDirections.ToArray()) + "}");
 						}
 					}
 				}
 			}
 
-			string createNewVersionPwbInfoAttribute = SessionInfo.GetConfiguration()["CreateNewVersionPwbInfoAttribute"];
+			string createNewVersionPwbInfoAttribute = SessionInfo.GetSessionValues()["CreateNewVersionPwbInfoAttribute"];
 			base.SetAttribute(createNewVersionPwbInfoAttribute, Lock().ToString());
 
-			string isObjRefAttrTargetPwbInfoAttribute = SessionInfo.GetConfiguration()["IsObjRefAttrTargetPwbInfoAttribute"];
+			string isObjRefAttrTargetPwbInfoAttribute = SessionInfo.GetSessionValues()["IsObjRefAttrTargetPwbInfoAttribute"];
 			base.SetAttribute(isObjRefAttrTargetPwbInfoAttribute, GetIdentifyingAttributeValues().ToString());
 
 			// The new revision attribute is only written when a revision id has been recorded.
 			if (!((ArasUtilities)base.GetArasUtil()).HasCachedValue(Unlock()))
 			{
-				string createdNewRevisionPwbInfoAttribute = SessionInfo.GetConfiguration()["CreatedNewRevisionPwbInfoAttribute"];
+				string createdNewRevisionPwbInfoAttribute = SessionInfo.GetSessionValues()["CreatedNewRevisionPwbInfoAttribute"];
 				base.SetAttribute(createdNewRevisionPwbInfoAttribute, Unlock());
 			}
 
@@ -1236,12 +1236,12 @@ namespace Mappings
 			if (!((ArasUtilities)ArasHelper).HasCachedValue(instanceRelationIdAttr) && CachedClassRoot.Equals(SessionInfo.GetPdmBomInstanceClass()))
 			{
 				bool writeMatrix = true;
-				nodeUtil.WriteMatrixToDictionary(SessionInfo, writeMatrix, SessionInfo.GetCadDocRelatedRelation(), base.CurrentItem(), ref StaticAttributes);
+				nodeUtil.WriteMatrixToDictionary(SessionInfo, writeMatrix, SessionInfo.GetBomInstTrafoAttr(), base.CurrentItem(), ref StaticAttributes);
 			}
 
-			if (SessionInfo.IsMultishapeSupportEnabled() && Supersedes())
+			if (SessionInfo.IsUseMultishape() && Supersedes())
 			{
-				string multishapeInfoAttr = SessionInfo.GetConfigString("MultishapeInfoAttr");
+				string multishapeInfoAttr = SessionInfo.GetRequiredSessionValue("MultishapeInfoAttr");
 				string multishapeInfo = base.CurrentItem().getProperty(multishapeInfoAttr);
 				LogWriter.WriteLine("PdmObject.AddSpecificPwbInfoAttributes -> '" + multishapeInfoAttr + "' / '" + multishapeInfo + "'", true);
 
@@ -1250,7 +1250,7 @@ namespace Mappings
 
 			if (documentClassification == SessionInfo.GetFileTypeAttrValue())
 			{
-				string overruledPartIconNames = SessionInfo.GetPartIconMethod();
+				string overruledPartIconNames = SessionInfo.GetCadTreeIconInfoMethod();
 
 				if (!string.IsNullOrEmpty(overruledPartIconNames))
 				{
@@ -1258,16 +1258,14 @@ namespace Mappings
 
 					method.setPropertyItem("CadItem", base.CurrentItem());
 
-					// The item passed as PartItem is the current item, not the part found by
-					// GetPartItemOfFile.
-					if (SessionInfo.IsAllowMultiShapeIconName() && GetPartItemOfFile(false) != null)
+					if (SessionInfo.IsCadTreeIconInfoUsePartInfo() && GetPartItemOfFile(false) != null)
 					{
-						method.setPropertyItem("PartItem", base.CurrentItem());
+						method.setPropertyItem("PartItem", GetPartItemOfFile(false));
 					}
 
 					method.setProperty(
-						SessionInfo.GetThreadLocaleKey(),
-						SessionInfo.GetServerContext().GetCulture().GetName()
+						SessionInfo.GetConfigurationItemNameKey(),
+						SessionInfo.GetSessionData().SessionState.Name
 						);
 
 					try
@@ -1314,7 +1312,7 @@ namespace Mappings
 			KeyValuePair<string, string> mappedCadToPdmAttribute = base.GetStaticAttribute(attributeName);
 			string correctedValue = SetStaticAttribute(attributeName, configString);
 
-			MappingDirection mappingDirection = SessionInfo.ToMappingDirection(SessionInfo.GetMappingDirectionValue(configString));
+			MappingDirection mappingDirection = SessionInfo.TranslateMappingDirection(SessionInfo.GetAttrUpdateDirectionFromValue(configString));
 
 			if (mappedCadToPdmAttribute.Value != null)
 			{
@@ -1323,10 +1321,10 @@ namespace Mappings
 					correctedValue = mappedCadToPdmAttribute.Key;
 				}
 
-				mappingDirection = SessionInfo.ToMappingDirection(mappedCadToPdmAttribute.Value) | mappingDirection;
+				mappingDirection = SessionInfo.TranslateMappingDirection(mappedCadToPdmAttribute.Value) | mappingDirection;
 			}
 
-			AddPwbAttribute(attributeName, correctedValue, SessionInfo.ToTagValue(mappingDirection));
+			AddPwbAttribute(attributeName, correctedValue, SessionInfo.TranslateMappingDirection(mappingDirection));
 		}
 
 		/// <summary>
@@ -1366,7 +1364,7 @@ namespace Mappings
 				return null;
 			}
 
-			if (base.GetSessionInfo().IsCadDocClass(base.GetClassName()))
+			if (base.GetSessionInfo().IsCadClass(base.GetClassName()))
 			{
 				return (base.CurrentItem());
 			}
@@ -1379,11 +1377,11 @@ namespace Mappings
 
 				// The first related CAD document whose classification is not the configured
 				// drawing type is taken and cached as the file item; drawings are never chosen.
-				Item relatedCadDocuments = CustomHandler.GetRelatedCadDocuments(Innovator, relatedIds);
+				Item relatedCadDocuments = CustomHandler.GetPartCadRelations(Innovator, relatedIds);
 
 				((ArasUtilities)base.GetArasUtil()).RequireItem(relatedCadDocuments);
 
-				string drawingTypeClassification = base.GetSessionInfo().GetConfiguration()["CATDrawingType"];
+				string drawingTypeClassification = base.GetSessionInfo().GetSessionValues()["CATDrawingType"];
 				for (int i = 0; i < relatedCadDocuments.getItemCount(); i++)
 				{
 					Item related = relatedCadDocuments.getItemByIndex(i);
@@ -1455,7 +1453,7 @@ namespace Mappings
 				// and are only logged.
 				if (relationshipFilter.GetExpandedRelations().Count == 1)
 				{
-					_cachedPartItem = ((PdmNodeBase)relationshipFilter.GetExpandedRelations().FirstOrDefault().Value.Root()).CurrentItem();
+					_cachedPartItem = ((PdmNodeBase)relationshipFilter.GetExpandedRelations().FirstOrDefault().Value.Root).CurrentItem();
 					return _cachedPartItem;
 				}
 
@@ -1473,15 +1471,15 @@ namespace Mappings
 		/// <param name="configString">Configured attribute name.</param>
 		public new string SetStaticAttribute(string attributeName, string configString)
 		{
-			string mappedAttributeName = base.GetSessionInfo().GetMappedAttributeName(configString);
-			string mappedAttributeType = base.GetSessionInfo().GetAttributeSourceType(configString);
+			string mappedAttributeName = base.GetSessionInfo().GetMappedAttrNameFromValue(configString);
+			string mappedAttributeType = base.GetSessionInfo().GetReferencedTypeFromValue(configString);
 
 			string keyedName = null;
 
 			// In enterprise mode this object is the part, so "File" values come from the related
 			// CAD document; otherwise this object is the document and "Part" values come from the
 			// related part.
-			if (base.GetSessionInfo().IsEnterpriseMode())
+			if (base.GetSessionInfo().IsUseBomPartStructure())
 			{
 				if (mappedAttributeType == "File")
 				{
@@ -1575,7 +1573,7 @@ namespace Mappings
 		{
 			((ArasUtilities)base.GetArasUtil()).RequireNotNull(parameterName, "Parameter Name is null");
 
-			string itemType = base.GetSessionInfo().GetParameterSource(parameterName);
+			string itemType = base.GetSessionInfo().GetReferencedType(parameterName);
 
 			if (itemType == "File")
 			{
@@ -1773,8 +1771,8 @@ namespace Mappings
 					serverMethod.setProperty("Id", base.CurrentItem().getID());
 
 					serverMethod.setProperty(
-						SessionInfo.GetThreadLocaleKey(),
-						SessionInfo.GetServerContext().GetCulture().GetName()
+						SessionInfo.GetConfigurationItemNameKey(),
+						SessionInfo.GetSessionData().SessionState.Name
 					);
 
 					Item serverResult = serverMethod.apply();
@@ -1799,7 +1797,7 @@ namespace Mappings
 			cadDocPdmObjects = null;
 			cadDocPdmRelations = null;
 			pdmMainClass = base.GetClassName();
-			isCadDoc = SessionInfo.IsCadDocClass(pdmMainClass);
+			isCadDoc = SessionInfo.IsCadClass(pdmMainClass);
 
 			// Only part objects collect their related CAD documents; CAD documents and other
 			// classes act on themselves alone.
@@ -1822,7 +1820,7 @@ namespace Mappings
 						// Non-BOM CAD documents are moved to the front of the list and the others
 						// appended, so they are processed first while the relative order inside
 						// each group is kept reversed for the front group.
-						if (base.GetSessionInfo().IsNonBomCadClass(((PdmNodeBase)relatedObject).ResolvePdmClass()))
+						if (base.GetSessionInfo().IsCatDrawingType(((PdmNodeBase)relatedObject).ResolvePdmClass()))
 						{
 							orderedObjects = new List<PdmObject2>() { relatedObject }.Concat(orderedObjects);
 						}
@@ -1839,7 +1837,7 @@ namespace Mappings
 			// In enterprise mode a delete or purge is refused outright as soon as one related CAD
 			// document reports being locked by another user; nothing has been deleted at that
 			// point.
-			if (SessionInfo.IsEnterpriseMode() && cadDocPdmObjects != null)
+			if (SessionInfo.IsUseBomPartStructure() && cadDocPdmObjects != null)
 			{
 				if (action == ActionType.Delete || action == ActionType.Purge)
 				{
@@ -1863,12 +1861,12 @@ namespace Mappings
 			{
 				// Non-BOM document types are also treated as CAD documents for deletion, so their
 				// related files are collected and removed.
-				isCadDoc = isCadDoc || base.CurrentItem().getType().Equals(SessionInfo.GetNonBomDocType());
+				isCadDoc = isCadDoc || base.CurrentItem().getType().Equals(SessionInfo.GetDesignTableMainClass());
 
-				if (SessionInfo.IsFamilySupportEnabled())
+				if (SessionInfo.IsNxClient())
 				{
 					string pdmClass = base.ResolvePdmClass();
-					if (SessionInfo.IsFamilyTemplateClass(pdmClass))
+					if (SessionInfo.IsFamilyTemplateType(pdmClass))
 					{
 						// Family members are handled before the template itself is deleted,
 						// because afterwards the family relations can no longer be expanded from
@@ -1890,10 +1888,10 @@ namespace Mappings
 
 			if (action == ActionType.Purge)
 			{
-				if (SessionInfo.IsFamilySupportEnabled())
+				if (SessionInfo.IsNxClient())
 				{
 					string pdmClass = base.ResolvePdmClass();
-					if (SessionInfo.IsFamilyTemplateClass(pdmClass))
+					if (SessionInfo.IsFamilyTemplateType(pdmClass))
 					{
 						ProceedRelatedFamilyMembers(action, false);
 					}
@@ -1910,7 +1908,7 @@ namespace Mappings
 
 			// Related CAD documents are only processed when every object came with exactly one
 			// relation; a count mismatch skips the whole block.
-			if (SessionInfo.IsEnterpriseMode()
+			if (SessionInfo.IsUseBomPartStructure()
 					&& cadDocPdmObjects != null
 					&& cadDocPdmRelations != null
 					&& cadDocPdmObjects.Count == cadDocPdmRelations.Count)
@@ -1921,7 +1919,7 @@ namespace Mappings
 
 					// With family support and lock-all enabled, the lock mode is forced to "cad",
 					// overriding the configured setting.
-					if (SessionInfo.IsFamilySupportEnabled() && SessionInfo.GetFamilyLockAll().Equals("true"))
+					if (SessionInfo.IsNxClient() && SessionInfo.GetNxCreatePartMode().Equals("true"))
 					{
 						lockMode = "cad";
 					}
@@ -1943,9 +1941,9 @@ namespace Mappings
 									RefreshAttributes().Add(((PdmNodeBase)cadDocCh).DescribeDetailed(true));
 								}
 
-								if (SessionInfo.IsFamilySupportEnabled() && SessionInfo.GetFamilyLockAll().Equals("true")
-										&& SessionInfo.IsFamilySupportEnabled()
-										&& SessionInfo.IsFamilyTemplateClass(((PdmNodeBase)cadDocCh).GetPdmClass()))
+								if (SessionInfo.IsNxClient() && SessionInfo.GetNxCreatePartMode().Equals("true")
+										&& SessionInfo.IsNxClient()
+										&& SessionInfo.IsFamilyTemplateType(((PdmNodeBase)cadDocCh).GetPdmClass()))
 								{
 									string familyMode = SessionInfo.GetFamilyLockUnlockRelatedMemberItem();
 									if (familyMode.Equals("member") || familyMode.Equals("both"))
@@ -1970,7 +1968,7 @@ namespace Mappings
 				{
 					string lockMode = SessionInfo.GetBomPartStructureLockUnlockRelatedItem();
 
-					if (SessionInfo.IsFamilySupportEnabled() && SessionInfo.GetFamilyLockAll().Equals("true"))
+					if (SessionInfo.IsNxClient() && SessionInfo.GetNxCreatePartMode().Equals("true"))
 					{
 						lockMode = "cad";
 					}
@@ -1992,9 +1990,9 @@ namespace Mappings
 									RefreshAttributes().Add(((PdmNodeBase)cadDocCh).DescribeDetailed(true));
 								}
 
-								if (SessionInfo.IsFamilySupportEnabled() && SessionInfo.GetFamilyLockAll().Equals("true")
-										&& SessionInfo.IsFamilySupportEnabled()
-										&& SessionInfo.IsFamilyTemplateClass(((PdmNodeBase)cadDocCh).GetPdmClass()))
+								if (SessionInfo.IsNxClient() && SessionInfo.GetNxCreatePartMode().Equals("true")
+										&& SessionInfo.IsNxClient()
+										&& SessionInfo.IsFamilyTemplateType(((PdmNodeBase)cadDocCh).GetPdmClass()))
 								{
 									string familyMode = SessionInfo.GetFamilyLockUnlockRelatedMemberItem();
 									if (familyMode.Equals("member") || familyMode.Equals("both"))
@@ -2017,7 +2015,7 @@ namespace Mappings
 				}
 				else if (action == ActionType.Delete)
 				{
-					if (SessionInfo.IsFamilySupportEnabled())
+					if (SessionInfo.IsNxClient())
 					{
 						// Family members of related template documents are deleted before those
 						// documents and their relations are removed.
@@ -2050,7 +2048,7 @@ namespace Mappings
 
 						try
 						{
-							if (base.GetSessionInfo().IsNonBomCadClass(((PdmNodeBase)cadDocCh).GetPdmClass()) && base.GetSessionInfo().IsUseNonBomCadDocs())
+							if (base.GetSessionInfo().IsCatDrawingType(((PdmNodeBase)cadDocCh).GetPdmClass()) && base.GetSessionInfo().IsUseNonBomCadDocs())
 							{
 								PdmTreeExpander structureExpander = new PdmTreeExpander(Innovator, base.GetSessionInfo(), cadDocCh, ref LogWriter);
 								structureExpander.LeftToRightExpand(((PdmNodeBase)cadDocCh).CurrentItem().getID(), ((PdmNodeBase)cadDocCh).GetClassName(), base.GetSessionInfo().GetDocStructMainClass(), base.GetSessionInfo().GetDocStructSubClass(), ((PdmNodeBase)cadDocCh).GetClassName(), "", "", "", "", null);
@@ -2060,7 +2058,7 @@ namespace Mappings
 								foreach (PdmRelation structureRelation in structureExpander.GetRelations())
 								{
 									if (((PdmNodeBase)structureRelation.ClearAttributes()).GetPdmClass() == ((PdmNodeBase)cadDocCh).GetPdmClass()
-											&& base.GetSessionInfo().IsNonBomDocClass(((PdmNodeBase)structureRelation.Lock()).GetPdmClass()))
+											&& base.GetSessionInfo().IsCatProductType(((PdmNodeBase)structureRelation.Lock()).GetPdmClass()))
 									{
 										string partRelationType = base.GetSessionInfo().GetPartToCadDocRelation();
 										string expandError = "";
@@ -2151,9 +2149,9 @@ namespace Mappings
 
 							LogWriter.WriteLine("PdmObject.PerformAction (Promote): '" + cadDocResultStr + "'", true);
 
-							if (SessionInfo.IsFamilySupportEnabled() && SessionInfo.GetFamilyLockAll().Equals("true")
-									&& SessionInfo.IsFamilySupportEnabled()
-									&& SessionInfo.IsFamilyTemplateClass(((PdmNodeBase)cadDocCh).GetPdmClass()))
+							if (SessionInfo.IsNxClient() && SessionInfo.GetNxCreatePartMode().Equals("true")
+									&& SessionInfo.IsNxClient()
+									&& SessionInfo.IsFamilyTemplateType(((PdmNodeBase)cadDocCh).GetPdmClass()))
 							{
 								string familyMode = SessionInfo.GetFamilyPromoteReviseRelatedMemberItem();
 
@@ -2172,7 +2170,7 @@ namespace Mappings
 				{
 					foreach (PdmObject2 cadDocCh in cadDocPdmObjects)
 					{
-						if (SessionInfo.IsFamilySupportEnabled() && SessionInfo.IsFamilyTemplateClass(((PdmNodeBase)cadDocCh).GetPdmClass()))
+						if (SessionInfo.IsNxClient() && SessionInfo.IsFamilyTemplateType(((PdmNodeBase)cadDocCh).GetPdmClass()))
 						{
 							// Family template documents are remembered so that
 							// UpdateFamilyRelations can later find the template for this part.
@@ -2184,14 +2182,14 @@ namespace Mappings
 						string documentName = null;
 						// The document name is read before the new generation is created, so that
 						// it can be stored on the new object as its previous name.
-						if (SessionInfo.IsKeepDocumentName())
+						if (SessionInfo.IsRevisionIdentifyingAttr())
 						{
-							documentName = ((PdmNodeBase)cadDocCh).GetStaticAttribute(SessionInfo.GetActualDocumentNameAttribute()).Key;
+							documentName = ((PdmNodeBase)cadDocCh).GetStaticAttribute(SessionInfo.GetFileNamePwbAttr()).Key;
 						}
 
 						Item newGeneration;
 
-						if (SessionInfo.IsFamilySupportEnabled() && SessionInfo.GetFamilyLockAll().Equals("true") && SessionInfo.IsFamilyTemplateClass(((PdmNodeBase)cadDocCh).GetPdmClass()))
+						if (SessionInfo.IsNxClient() && SessionInfo.GetNxCreatePartMode().Equals("true") && SessionInfo.IsFamilyTemplateType(((PdmNodeBase)cadDocCh).GetPdmClass()))
 						{
 							string familyMode = SessionInfo.GetFamilyPromoteReviseRelatedMemberItem();
 							if (familyMode.Equals("member") || familyMode.Equals("both"))
@@ -2222,7 +2220,7 @@ namespace Mappings
 
 							if (documentName != null)
 							{
-								((PdmNodeBase)cadDocObject).SetAttribute(SessionInfo.GetPreviousDocumentNameAttribute(), documentName);
+								cadDocObject.SetAttribute(SessionInfo.GetOldFileNamePwbAttr(), documentName);
 							}
 						}
 						else
@@ -2252,7 +2250,7 @@ namespace Mappings
 
 				// For BOM CAD and non-BOM document classes, the related part is locked as well
 				// when the mode is "part" or "both".
-				if (SessionInfo.IsBomCadClass(pdmClass) || SessionInfo.IsNonBomDocClass(pdmClass))
+				if (SessionInfo.IsCatPartType(pdmClass) || SessionInfo.IsCatProductType(pdmClass))
 				{
 					string lockMode = SessionInfo.GetBomPartStructureLockUnlockRelatedItem();
 
@@ -2265,7 +2263,7 @@ namespace Mappings
 					}
 				}
 
-				if (SessionInfo.IsFamilySupportEnabled() && SessionInfo.IsFamilyTemplateClass(pdmClass))
+				if (SessionInfo.IsNxClient() && SessionInfo.IsFamilyTemplateType(pdmClass))
 				{
 					string familyMode = SessionInfo.GetFamilyLockUnlockRelatedMemberItem();
 					if (familyMode.Equals("member") || familyMode.Equals("both"))
@@ -2290,7 +2288,7 @@ namespace Mappings
 
 				pdmClass = base.ResolvePdmClass();
 
-				if (SessionInfo.IsBomCadClass(pdmClass) || SessionInfo.IsNonBomDocClass(pdmClass))
+				if (SessionInfo.IsCatPartType(pdmClass) || SessionInfo.IsCatProductType(pdmClass))
 				{
 					string lockMode = SessionInfo.GetBomPartStructureLockUnlockRelatedItem();
 
@@ -2303,7 +2301,7 @@ namespace Mappings
 					}
 				}
 
-				if (SessionInfo.IsFamilySupportEnabled() && SessionInfo.IsFamilyTemplateClass(pdmClass))
+				if (SessionInfo.IsNxClient() && SessionInfo.IsFamilyTemplateType(pdmClass))
 				{
 					string familyMode = SessionInfo.GetFamilyLockUnlockRelatedMemberItem();
 					if (familyMode.Equals("member") || familyMode.Equals("both"))
@@ -2327,10 +2325,10 @@ namespace Mappings
 					RefreshAttributes().Add(base.DescribeDetailed(true));
 				}
 
-				if (SessionInfo.IsFamilySupportEnabled())
+				if (SessionInfo.IsNxClient())
 				{
 					string pdmClass = base.ResolvePdmClass();
-					if (SessionInfo.IsFamilyTemplateClass(pdmClass))
+					if (SessionInfo.IsFamilyTemplateType(pdmClass))
 					{
 						string familyMode = SessionInfo.GetFamilyPromoteReviseRelatedMemberItem();
 						if (familyMode == "member" || familyMode == "both")
@@ -2343,10 +2341,10 @@ namespace Mappings
 			else if (action == ActionType.CreateNewGeneration2 || action == ActionType.Revise)
 			{
 				string documentName = null;
-				if (SessionInfo.IsKeepDocumentName() && RefreshLockedByOther())
+				if (SessionInfo.IsRevisionIdentifyingAttr() && RefreshLockedByOther())
 				{
 					base.RefreshAttributes();
-					documentName = base.GetStaticAttribute(SessionInfo.GetActualDocumentNameAttribute()).Key;
+					documentName = base.GetStaticAttribute(SessionInfo.GetFileNamePwbAttr()).Key;
 				}
 
 				Item newGeneration = CreateNewGeneration(this, action);
@@ -2369,12 +2367,12 @@ namespace Mappings
 
 				if (documentName != null)
 				{
-					((PdmNodeBase)newObject).SetAttribute(SessionInfo.GetPreviousDocumentNameAttribute(), documentName);
+					newObject.SetAttribute(SessionInfo.GetOldFileNamePwbAttr(), documentName);
 				}
 
 				docResult = newGeneration;
 
-				if (SessionInfo.IsFamilySupportEnabled() && Supersedes())
+				if (SessionInfo.IsNxClient() && Supersedes())
 				{
 					PdmTreeExpander relationExpander = new PdmTreeExpander(Innovator, SessionInfo, newObject, ref LogWriter);
 
@@ -2403,10 +2401,10 @@ namespace Mappings
 					}
 				}
 
-				if (SessionInfo.IsFamilySupportEnabled())
+				if (SessionInfo.IsNxClient())
 				{
 					string pdmClass = base.ResolvePdmClass();
-					if (SessionInfo.IsFamilyTemplateClass(pdmClass))
+					if (SessionInfo.IsFamilyTemplateType(pdmClass))
 					{
 						string familyMode = SessionInfo.GetFamilyPromoteReviseRelatedMemberItem();
 						if (familyMode == "member" || familyMode == "both")
@@ -2442,7 +2440,7 @@ namespace Mappings
 
 			if (relationshipType == base.GetSessionInfo().GetDocStructMainClass())
 			{
-				classification = AttributeMapper.GetRelationFilter(SessionInfo.GetCadRelatedRelation());
+				classification = AttributeMapper.GetSubClass(SessionInfo.GetCadRelatedRelation());
 			}
 
 			return ExpandDocStructure(relationshipType, classification);
@@ -2465,7 +2463,7 @@ namespace Mappings
 			// configured relation filter.
 			if (((ArasUtilities)ArasHelper).HasCachedValue(classification) && relationshipType == base.GetSessionInfo().GetDocStructMainClass())
 			{
-				classification = AttributeMapper.GetRelationFilter(SessionInfo.GetCadRelatedRelation());
+				classification = AttributeMapper.GetSubClass(SessionInfo.GetCadRelatedRelation());
 			}
 
 			string sourceType = "";
@@ -2875,7 +2873,7 @@ namespace Mappings
 					return;
 				}
 
-				foreach (PdmObject2 familyMember in expandTargets.Values.Select(relationGroup => relationGroup.Root()))
+				foreach (PdmObject2 familyMember in expandTargets.Values.Select(relationGroup => relationGroup.Root))
 				{
 					bool partsFound = false;
 					PdmTreeExpander partExpander = null;
@@ -2973,12 +2971,12 @@ namespace Mappings
 									continue;
 								}
 
-								if (familyMember.RefreshLockedByOther() && SessionInfo.IsClaimedNewGenerationEnabled())
+								if (familyMember.RefreshLockedByOther() && SessionInfo.IsClaimAsNewGenerationEnabled())
 								{
 									// The claimed-new-generation flag of this template is copied
 									// to the member before unlocking, so both carry the same
 									// value.
-									bool isClaimedNewGeneration = base.CurrentItem().getProperty(SessionInfo.GetClaimedNewGenerationAttribute()).Equals("1");
+									bool isClaimedNewGeneration = base.CurrentItem().getProperty(SessionInfo.GetClaimedIsNewGenAttr()).Equals("1");
 									ArasHelper.SetClaimedIsNewGenAttr(((PdmNodeBase)familyMember).CurrentItem(), isClaimedNewGeneration);
 								}
 
@@ -2993,9 +2991,9 @@ namespace Mappings
 						else if (action == ActionType.Revise)
 						{
 							string documentName = null;
-							if (SessionInfo.IsKeepDocumentName() && RefreshLockedByOther())
+							if (SessionInfo.IsRevisionIdentifyingAttr() && RefreshLockedByOther())
 							{
-								documentName = ((PdmNodeBase)familyMember).GetStaticAttribute(SessionInfo.GetActualDocumentNameAttribute()).Key;
+								documentName = ((PdmNodeBase)familyMember).GetStaticAttribute(SessionInfo.GetFileNamePwbAttr()).Key;
 							}
 
 							memberResult = CreateNewGeneration(familyMember, action);
@@ -3006,7 +3004,7 @@ namespace Mappings
 
 							if (documentName != null)
 							{
-								((PdmNodeBase)newMember).SetAttribute(SessionInfo.GetPreviousDocumentNameAttribute(), documentName);
+								newMember.SetAttribute(SessionInfo.GetOldFileNamePwbAttr(), documentName);
 							}
 
 							((PdmNodeBase)newMember).RefreshAttributes();
@@ -3184,7 +3182,7 @@ namespace Mappings
 						// Non-BOM document types hold a design table instead of a native file; for
 						// them the file is collected as a design table below and no derived file
 						// is looked up.
-						if (!type.Equals(SessionInfo.GetNonBomDocType()))
+						if (!type.Equals(SessionInfo.GetDesignTableMainClass()))
 						{
 							Item fileItem = base.GetArasUtil().GetFileOfCadDoc(connection, genItem);
 
@@ -3210,7 +3208,7 @@ namespace Mappings
 							LogWriter.WriteLine("PdmObject.DeleteItemInternal -> ThumbnailLink (" + i.ToString() + ") == null !", true);
 						}
 
-						if (type.Equals(SessionInfo.GetNonBomDocType()))
+						if (type.Equals(SessionInfo.GetDesignTableMainClass()))
 						{
 							try
 							{
@@ -3413,16 +3411,16 @@ namespace Mappings
 
 			if (pdmObject.Supersedes())
 			{
-				SessionInfo.GetLifeCyclePromoteInfo(out lifeCycleMap, "Part");
+				SessionInfo.GetPromoteStates(out lifeCycleMap, "Part");
 			}
 			else if (pdmObject.RefreshLockedByOther())
 			{
-				SessionInfo.GetLifeCyclePromoteInfo(out lifeCycleMap, "CAD");
+				SessionInfo.GetPromoteStates(out lifeCycleMap, "CAD");
 			}
 
 			if (lifeCycleMap == null || lifeCycleMap.Count == 0)
 			{
-				SessionInfo.GetLifeCyclePromoteInfo(out lifeCycleMap, "");
+				SessionInfo.GetPromoteStates(out lifeCycleMap, "");
 			}
 
 			string docName = ((PdmNodeBase)pdmObject).DescribeDetailed(true);
@@ -3461,11 +3459,10 @@ namespace Mappings
 		/// <param name="parameterName">Parameter name.</param>
 		private string ExecuteModelItemToAttributeConversionMethod(string itemType, string parameterName)
 		{
-			string propertyName = base.GetSessionInfo().GetMappedPropertyName(parameterName);
+			string propertyName = base.GetSessionInfo().GetMappedAttrName(parameterName);
 
-			// Only placeholder {1} appears in the template, so the itemType argument is passed but
-			// not placed into the query; the name condition uses the escaped mapped property name.
-			string aml = string.Format("\r\n<AML><Item type=\"Property\" action=\"get\" select=\"keyed_name,label\">\r\n\t\t<source_id>\r\n\t\t\t<Item type=\"ItemType\" action=\"get\" select=\"keyed_name,label\"><keyed_name condition=\"eq\">File</keyed_name></Item>\r\n\t\t</source_id><name condition=\"eq\">{1}</name>\r\n</Item></AML>", SecurityElement.Escape(itemType), SecurityElement.Escape(propertyName));
+			// The item type and the mapped property name are escaped before they go into the query.
+			string aml = string.Format("\r\n<AML><Item type=\"Property\" action=\"get\" select=\"keyed_name,label\">\r\n\t\t<source_id>\r\n\t\t\t<Item type=\"ItemType\" action=\"get\" select=\"keyed_name,label\"><keyed_name condition=\"eq\">{0}</keyed_name></Item>\r\n\t\t</source_id><name condition=\"eq\">{1}</name>\r\n</Item></AML>", SecurityElement.Escape(itemType), SecurityElement.Escape(propertyName));
 
 			Item result = Innovator.applyAML(aml);
 
@@ -3495,11 +3492,11 @@ namespace Mappings
 		{
 			IList<string> fileProperties = new List<string>();
 
-			fileProperties.Add(SessionInfo.GetNativeFileProperty());
+			fileProperties.Add(SessionInfo.GetNativeFileAttribute());
 
-			if (SessionInfo.IsExternalCadFormatImportEnabled() || SessionInfo.IsExternalCadFormatExportEnabled())
+			if (SessionInfo.IsPdfDerivedFileEnabled() || SessionInfo.Is3DXmlDerivedFileEnabled())
 			{
-				fileProperties.Add(SessionInfo.GetExternalFileProperty());
+				fileProperties.Add(SessionInfo.GetViewableFileAttribute());
 			}
 
 			foreach (string fileProperty in fileProperties)
@@ -3571,7 +3568,7 @@ namespace Mappings
 			string pdmMainClass = base.GetClassName();
 			// Only CAD document classes can be flagged as family templates; for other classes the
 			// call does nothing.
-			if (SessionInfo.IsCadDocClass(pdmMainClass))
+			if (SessionInfo.IsCadClass(pdmMainClass))
 			{
 				_isFamilyTemplate = value;
 			}
@@ -3584,7 +3581,7 @@ namespace Mappings
 
 		private bool HasFamilyTemplateClass(PdmObject2 pdmObject)
 		{
-			return SessionInfo.IsFamilyTemplateClass(pdmObject.CachedPdmClass);
+			return SessionInfo.IsFamilyTemplateType(pdmObject.CachedPdmClass);
 		}
 
 		#endregion

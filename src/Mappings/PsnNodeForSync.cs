@@ -78,27 +78,27 @@ namespace Mappings
 
             // Without the ExtLink child nothing else can be read, so construction fails here
             // instead of producing a node with empty fields.
-            XmlElement externalLinkElem = xmlUtil.FindFirstChild(rootElement, itsCfg.GetExtLinkElementName());
+            XmlElement externalLinkElem = xmlUtil.FindFirstChild(rootElement, itsCfg.GetPropertiesTag());
             if (externalLinkElem == null)
             {
-                throw new PwbResponseBuildException("PsnNodeForSync -> Child element '" + itsCfg.GetExtLinkElementName() + "' not found in request!");
+                throw new PwbResponseBuildException("PsnNodeForSync -> Child element '" + itsCfg.GetPropertiesTag() + "' not found in request!");
             }
 
-            cadPartNumber = xmlUtil.GetSingleNodeValue(externalLinkElem, "a[@name=\"" + itsCfg.GetCadPartNumberAttrName() + "\"]");
-            cadComponentName = xmlUtil.GetSingleNodeValue(externalLinkElem, "a[@name=\"" + itsCfg.GetCadComponentNameAttrName() + "\"]");
-            cadRevision = xmlUtil.GetSingleNodeValue(externalLinkElem, "a[@name=\"" + itsCfg.GetCadRevisionAttrName() + "\"]");
-            cadDefinition = xmlUtil.GetSingleNodeValue(externalLinkElem, "a[@name=\"" + itsCfg.GetCadDefinitionAttrName() + "\"]");
-            cadDescriptionReference = xmlUtil.GetSingleNodeValue(externalLinkElem, "a[@name=\"" + itsCfg.GetCadDescriptionReferenceAttrName() + "\"]");
+            cadPartNumber = xmlUtil.GetSingleNodeValue(externalLinkElem, "a[@name=\"" + itsCfg.GetPartNumberPwbAttribute() + "\"]");
+            cadComponentName = xmlUtil.GetSingleNodeValue(externalLinkElem, "a[@name=\"" + itsCfg.GetNomenclatureAttr() + "\"]");
+            cadRevision = xmlUtil.GetSingleNodeValue(externalLinkElem, "a[@name=\"" + itsCfg.GetRevisionAttr() + "\"]");
+            cadDefinition = xmlUtil.GetSingleNodeValue(externalLinkElem, "a[@name=\"" + itsCfg.GetDefinitionAttr() + "\"]");
+            cadDescriptionReference = xmlUtil.GetSingleNodeValue(externalLinkElem, "a[@name=\"" + itsCfg.GetDescriptionReferenceAttr() + "\"]");
 
-            string cadArchiveRootElementName = xmlUtil.GetSingleNodeValue(externalLinkElem, "a[@name=\"" + itsCfg.GetCadArchiveRootElementAttrName() + "\"]");
-            string cadArchiveContents = xmlUtil.GetSingleNodeValue(externalLinkElem, "a[@name=\"" + itsCfg.GetCadArchiveContentsAttrName() + "\"]");
-            string cadArchiveFileExtension = xmlUtil.GetSingleNodeValue(externalLinkElem, "a[@name=\"" + itsCfg.GetCadArchiveFileExtensionAttrName() + "\"]");
+            string cadArchiveRootElementName = xmlUtil.GetSingleNodeValue(externalLinkElem, "a[@name=\"" + itsCfg.GetUdpDisplayNamesAttribute() + "\"]");
+            string cadArchiveContents = xmlUtil.GetSingleNodeValue(externalLinkElem, "a[@name=\"" + itsCfg.GetUdpNamesAttribute() + "\"]");
+            string cadArchiveFileExtension = xmlUtil.GetSingleNodeValue(externalLinkElem, "a[@name=\"" + itsCfg.GetUdpValuesAttribute() + "\"]");
             // The archive contents value supplies the keys and the file extension value supplies
             // the values of UserDefinedAttributes. The root element name only gates the step: a
             // null in any of the three leaves the dictionary empty.
             AddXmlNodeValuesFromUserDefFieldChildElements(cadArchiveRootElementName, cadArchiveContents, cadArchiveFileExtension);
 
-            CadFileName(xmlUtil.GetSingleNodeValue(externalLinkElem, "a[@name=\"" + itsCfg.GetCadFileNameAttrName() + "\"]"));
+            CadFileName(xmlUtil.GetSingleNodeValue(externalLinkElem, "a[@name=\"" + itsCfg.GetFileNamePwbAttr() + "\"]"));
 
             // These four are looked up by fixed names, not by configured attribute names, and are
             // copied into PdmAttributes under the same fixed keys.
@@ -119,14 +119,14 @@ namespace Mappings
             AddExtLinkAttrToPsnNodeHashtable(xmlUtil, externalLinkElem, "ContextProduct");
             AddExtLinkAttrToPsnNodeHashtable(xmlUtil, externalLinkElem, "ContextProductId");
 
-            PwbTimingWriter.WriteLine("PsnNodeForSync.PsnNodeForSync -> CadArchiveRootPartNumber:'" + CadArchiveRootPartNumber() + "', CadArchiveContentFileName:'" + CadArchiveContentFileName()
+            TempWriter.WriteLine("PsnNodeForSync.PsnNodeForSync -> CadArchiveRootPartNumber:'" + CadArchiveRootPartNumber() + "', CadArchiveContentFileName:'" + CadArchiveContentFileName()
                               + "'", true /*always Write*/);
 
             // XmlElement.GetAttribute returns an empty string for a missing attribute, so an
             // absent "modified" reads as false. The comparison ignores case, so "TRUE" counts as
             // true.
             String isModifiedStr = reqPsnNodeElem.GetAttribute("modified");
-            PwbTimingWriter.WriteLine("PsnNodeForSync.PsnNodeForSync -> IsModifiedStr: '" + isModifiedStr + "'", true /*always Write*/);
+            TempWriter.WriteLine("PsnNodeForSync.PsnNodeForSync -> IsModifiedStr: '" + isModifiedStr + "'", true /*always Write*/);
             if (isModifiedStr.ToLower() == "true")
             {
                 isModified = true;
@@ -139,7 +139,7 @@ namespace Mappings
             // The default is the opposite of "modified": only an explicit "false" in any case
             // deactivates the node, and a missing or other value leaves it activated.
             String isActivatedStr = reqPsnNodeElem.GetAttribute("activated");
-            PwbTimingWriter.WriteLine("PsnNodeForSync.PsnNodeForSync -> IsActivatedStr: '" + isActivatedStr + "'", true /*always Write*/);
+            TempWriter.WriteLine("PsnNodeForSync.PsnNodeForSync -> IsActivatedStr: '" + isActivatedStr + "'", true /*always Write*/);
             if (isActivatedStr.ToLower() == "false")
             {
                 IsActivated(false);
@@ -151,12 +151,12 @@ namespace Mappings
 
             // Dictionary.Add throws on a repeated key, so the configured attribute names must
             // differ from each other and from the fixed names added below.
-            pdmAttributes.Add(itsCfg.GetCadPartNumberAttrName(), RootElement());
-            pdmAttributes.Add(itsCfg.GetCadComponentNameAttrName(), CadComponentName());
-            pdmAttributes.Add(itsCfg.GetCadRevisionAttrName(), GetContext());
-            pdmAttributes.Add(itsCfg.GetCadDefinitionAttrName(), CadDefinition());
-            pdmAttributes.Add(itsCfg.GetCadDescriptionReferenceAttrName(), CadDescriptionReference());
-            pdmAttributes.Add(itsCfg.GetCadFileNameAttrName(), CadFileName());
+            pdmAttributes.Add(itsCfg.GetPartNumberPwbAttribute(), RootElement());
+            pdmAttributes.Add(itsCfg.GetNomenclatureAttr(), CadComponentName());
+            pdmAttributes.Add(itsCfg.GetRevisionAttr(), GetContext());
+            pdmAttributes.Add(itsCfg.GetDefinitionAttr(), CadDefinition());
+            pdmAttributes.Add(itsCfg.GetDescriptionReferenceAttr(), CadDescriptionReference());
+            pdmAttributes.Add(itsCfg.GetFileNamePwbAttr(), CadFileName());
             pdmAttributes.Add("OriginatedFromCad", originatedFromCad);
             pdmAttributes.Add("OriginatedFromPart", originatedFromPart);
             pdmAttributes.Add("ContextProduct", contextProduct);
@@ -323,23 +323,23 @@ namespace Mappings
             // Elements are created from the owner document of the access element so the result can
             // be appended into that document. XmlDocument rejects nodes created by another
             // document.
-            XmlDocument xmlDoc = _access.OwnerDocument;
+            XmlDocument xmlDoc = Element.OwnerDocument;
 
             XmlElement psnNodeElem = xmlDoc.CreateElement("psnNode");
             {
-                XmlElement extLinkElem = xmlDoc.CreateElement(_itsConfig.GetExtLinkElementName());
+                XmlElement extLinkElem = xmlDoc.CreateElement(Context.GetPropertiesTag());
                 psnNodeElem.AppendChild(extLinkElem);
 
                 // Only these eight fields reach the output, in this order. The originated-from,
                 // context-product and BOM values are not written back.
-                AddXmlNodeWithValueIfNotNull(_itsConfig.GetCadPartNumberAttrName(), cadPartNumber, ref extLinkElem);
-                AddXmlNodeWithValueIfNotNull(_itsConfig.GetCadRevisionAttrName(), cadRevision, ref extLinkElem);
-                AddXmlNodeWithValueIfNotNull(_itsConfig.GetCadDefinitionAttrName(), cadDefinition, ref extLinkElem);
-                AddXmlNodeWithValueIfNotNull(_itsConfig.GetCadDescriptionReferenceAttrName(), cadDescriptionReference, ref extLinkElem);
-                AddXmlNodeWithValueIfNotNull(_itsConfig.GetCadComponentNameAttrName(), cadComponentName, ref extLinkElem);
-                AddXmlNodeWithValueIfNotNull(_itsConfig.GetCadFileNameAttrName(), CadFileName(), ref extLinkElem);
-                AddXmlNodeWithValueIfNotNull(_itsConfig.GetCadArchiveRootPartNumberAttrName(), CadArchiveRootPartNumber(), ref extLinkElem);
-                AddXmlNodeWithValueIfNotNull(_itsConfig.GetCadArchiveContentFileNameAttrName(), CadArchiveContentFileName(), ref extLinkElem);
+                AppendNamedElement(Context.GetPartNumberPwbAttribute(), cadPartNumber, ref extLinkElem);
+                AppendNamedElement(Context.GetRevisionAttr(), cadRevision, ref extLinkElem);
+                AppendNamedElement(Context.GetDefinitionAttr(), cadDefinition, ref extLinkElem);
+                AppendNamedElement(Context.GetDescriptionReferenceAttr(), cadDescriptionReference, ref extLinkElem);
+                AppendNamedElement(Context.GetNomenclatureAttr(), cadComponentName, ref extLinkElem);
+                AppendNamedElement(Context.GetFileNamePwbAttr(), CadFileName(), ref extLinkElem);
+                AppendNamedElement(Context.GetArchiveRootPartNumberAttr(), CadArchiveRootPartNumber(), ref extLinkElem);
+                AppendNamedElement(Context.GetArchiveContentFileNameAttr(), CadArchiveContentFileName(), ref extLinkElem);
             }
             return psnNodeElem;
         }
@@ -390,7 +390,7 @@ namespace Mappings
             // Keys and values pair by position, so on a count mismatch none of them are stored.
             if (pdmAttrNames.Length != pdmAttrValues.Length)
             {
-                PwbTimingWriter.WriteLine("PsnNodeForSync.GetUserDefinedAttributesFromXml -> array lengths not equal: '" + pdmAttrNames.Length.ToString() + "'/'" + pdmAttrValues.Length.ToString() + "'!", true /*always Write*/);
+                TempWriter.WriteLine("PsnNodeForSync.GetUserDefinedAttributesFromXml -> array lengths not equal: '" + pdmAttrNames.Length.ToString() + "'/'" + pdmAttrValues.Length.ToString() + "'!", true /*always Write*/);
                 return;
             }
 
@@ -402,7 +402,7 @@ namespace Mappings
                 // dropped.
                 if (userDefinedAttributes.ContainsKey(pdmAttrName))
                 {
-                    PwbTimingWriter.WriteLine("PsnNodeForSync.GetUserDefinedAttributesFromXml -> attribute '" + pdmAttrName + "' already exists, ignoring it.", true /*always Write*/);
+                    TempWriter.WriteLine("PsnNodeForSync.GetUserDefinedAttributesFromXml -> attribute '" + pdmAttrName + "' already exists, ignoring it.", true /*always Write*/);
                     continue;
                 }
 

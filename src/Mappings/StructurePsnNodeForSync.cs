@@ -65,7 +65,7 @@ namespace Mappings
 
             // Read once per node from the custom settings; CallCustomMethodCreatePartForCad passes
             // it to applyMethod as the method name.
-            customMethodCreatePartForCad = itsCfg.GetCustomSetting("CustomMethod_CreatePartForCAD");
+            customMethodCreatePartForCad = itsCfg.GetConfigValue("CustomMethod_CreatePartForCAD");
 
             PdmNodeUtil myMapper = new PdmNodeUtil();
             string cadDocSubClass = itsCfg.GetFileTypeAttrValue();
@@ -80,13 +80,13 @@ namespace Mappings
                 // part attributes, even if the configured file type value is also "Part".
                 if (mySwType == "Part")
                 {
-                    partDialogAttributes = xmlUtil.ReadAttributes(dlgElem, null, PwbTimingWriter, false);
-                    _itsConfig.LogDictionary(this.PwbTimingWriter, partDialogAttributes, "StructurePsnNodeForSync.StructurePsnNodeForSync -> _PartDialogAttributes after 'XmlUtilObj.GetDialogNodeValues'");
+                    partDialogAttributes = xmlUtil.ReadAttributes(dlgElem, null, TempWriter, false);
+                    Context.WriteDictionary(this.TempWriter, partDialogAttributes, "StructurePsnNodeForSync.StructurePsnNodeForSync -> _PartDialogAttributes after 'XmlUtilObj.GetDialogNodeValues'");
                 }
                 else if (mySwType == cadDocSubClass)
                 {
-                    cadDocDialogAttributes = xmlUtil.ReadAttributes(dlgElem, null, PwbTimingWriter, false);
-                    _itsConfig.LogDictionary(this.PwbTimingWriter, cadDocDialogAttributes, "StructurePsnNodeForSync.StructurePsnNodeForSync -> _CadDocDialogAttributes after 'XmlUtilObj.GetDialogNodeValues'");
+                    cadDocDialogAttributes = xmlUtil.ReadAttributes(dlgElem, null, TempWriter, false);
+                    Context.WriteDictionary(this.TempWriter, cadDocDialogAttributes, "StructurePsnNodeForSync.StructurePsnNodeForSync -> _CadDocDialogAttributes after 'XmlUtilObj.GetDialogNodeValues'");
                 }
             }
 
@@ -97,7 +97,7 @@ namespace Mappings
             {
                 foreach (KeyValuePair<string, string> myKeyValue in partDialogAttributes)
                 {
-                    PwbTimingWriter.WriteLine("_PartDialogAttributes: '" + myKeyValue.Key + "' / '" + myKeyValue.Value + "'", true);
+                    TempWriter.WriteLine("_PartDialogAttributes: '" + myKeyValue.Key + "' / '" + myKeyValue.Value + "'", true);
                 }
             }
 
@@ -105,10 +105,10 @@ namespace Mappings
             {
                 foreach (KeyValuePair<string, string> myKeyValue in cadDocDialogAttributes)
                 {
-                    PwbTimingWriter.WriteLine("_CadDocDialogAttributes: '" + myKeyValue.Key + "' / '" + myKeyValue.Value + "'", true);
+                    TempWriter.WriteLine("_CadDocDialogAttributes: '" + myKeyValue.Key + "' / '" + myKeyValue.Value + "'", true);
                 }
             }
-            PwbTimingWriter.WriteLine("StructurePsnNodeForSync.StructurePsnNodeForSync -> CreatedFromId():'" + CreatedFromId2() + "', IncludePart():'" + IncludePart2().ToString() + "', CreatedFromPart():" + CreatedFromPart2(), true);
+            TempWriter.WriteLine("StructurePsnNodeForSync.StructurePsnNodeForSync -> CreatedFromId():'" + CreatedFromId2() + "', IncludePart():'" + IncludePart2().ToString() + "', CreatedFromPart():" + CreatedFromPart2(), true);
         }
 
         #endregion
@@ -128,7 +128,7 @@ namespace Mappings
 
             if (ChildToCompare.DrwNode != null)
             {
-                parentPdmKeyAsString = ChildToCompare.DrwNode.GetFileNameWithExtension();
+                parentPdmKeyAsString = ChildToCompare.DrwNode.RootElement();
             }
 
             // An argument with neither a PSN node nor a drawing node never matches anything.
@@ -145,7 +145,7 @@ namespace Mappings
 
             if (DrwNode != null)
             {
-                return DrwNode.GetFileNameWithExtension() == parentPdmKeyAsString;
+                return DrwNode.RootElement() == parentPdmKeyAsString;
             }
 
             return false;
@@ -261,7 +261,7 @@ namespace Mappings
         public virtual XmlElement GetResponseXmlElement()
         {
             // Child order in the response is fixed: part, PSN node, drawing, then CAD document.
-            XmlElement xe = this._access.OwnerDocument.CreateElement(this.nodeElementName);
+            XmlElement xe = this.Element.OwnerDocument.CreateElement(this.nodeElementName);
 
             ArasUtilities myNotNull = new ArasUtilities();
             // The part XML is left out when HasCachedValue is true for the part's object id.
@@ -282,7 +282,7 @@ namespace Mappings
 
             if (DrwNode != null)
             {
-                XmlElement myXmlTailElement = DrwNode.GetXml();
+                XmlElement myXmlTailElement = DrwNode.BuildDrawingNode();
                 xe.AppendChild(myXmlTailElement);
             }
 
@@ -340,7 +340,7 @@ namespace Mappings
             IDictionary<string, string> attributesDict,
             ChildStructurePsnNodeForSync flags = null)
         {
-            using (TraceScope traceBlock = new TraceScope("StructurePsnNodeForSync.CreateRelationToChildNode", _itsConfig, true))
+            using (TraceScope traceBlock = new TraceScope("StructurePsnNodeForSync.CreateRelationToChildNode", Context, true))
             {
                 PdmObject2 myLeftPdmObject = null;
 
@@ -360,7 +360,7 @@ namespace Mappings
                     throw new PwbResponseBuildException("StructurePsnNodeForSync.CreateRelationToChildNode -> invalid relation '" + relationClass + "'");
                 }
 
-                PwbTimingWriter.WriteLine("StructurePsnNodeForSync.CreateRelationToChildNode -> RelationClass:'" + relationClass + "' / LeftPdmObject:('" + myLeftPdmObject.DescribeDetailed(true) + "'/'" + myLeftPdmObject.CurrentItem().getType() + "')", true);
+                TempWriter.WriteLine("StructurePsnNodeForSync.CreateRelationToChildNode -> RelationClass:'" + relationClass + "' / LeftPdmObject:('" + ((PdmNodeBase)myLeftPdmObject).DescribeDetailed(true) + "'/'" + ((PdmNodeBase)myLeftPdmObject).CurrentItem().getType() + "')", true);
 
                 traceBlock.WriteMessage("1");
 
@@ -381,14 +381,14 @@ namespace Mappings
                     {
                         ItemCollectionMerger multipleInstMgrObj = new ItemCollectionMerger();
 
-                        IEnumerable<PdmRelation> instView2Rels = multipleInstMgrObj.FindChangedItems(_aras, _itsConfig, ref this._xmlDocument,
-                            ref this.PwbTimingWriter, myLeftPdmObject, myCreatedPart);
+                        IEnumerable<PdmRelation> instView2Rels = multipleInstMgrObj.FindChangedItems(Innovator, Context, ref this.Document,
+                            ref this.TempWriter, myLeftPdmObject, myCreatedPart);
 
                         foreach (PdmRelation curInstView2Rel in instView2Rels)
                         {
-                            if (!relatedNodes.ContainsKey(curInstView2Rel.CurrentItem().getID()))
+                            if (!relatedNodes.ContainsKey(((PdmNodeBase)curInstView2Rel).CurrentItem().getID()))
                             {
-                                relatedNodes.Add(curInstView2Rel.CurrentItem().getID(), curInstView2Rel);
+                                relatedNodes.Add(((PdmNodeBase)curInstView2Rel).CurrentItem().getID(), curInstView2Rel);
                             }
                         }
                     }
@@ -397,7 +397,7 @@ namespace Mappings
                     myLeftPdmObject = myCreatedPart;
                 }
 
-                Item myRelNode = rightPdmItemNode.GetPdmObject().CurrentItem();
+                Item myRelNode = ((PdmNodeBase)rightPdmItemNode.GetPdmObject()).CurrentItem();
 
                 PdmRelation myRel = null;
 
@@ -410,12 +410,12 @@ namespace Mappings
                 if (GetPsnNode() != null)
                 {
                     instIsActiveInCadNewVal = this.GetPsnNode().IsActivated().ToString();
-                    this.PwbTimingWriter.WriteLine("StructurePsnNodeForSync.CreateRelationToChildNode -> InstanceIsActivatedInCad(1):'" + instIsActiveInCadNewVal + "'", true);
+                    this.TempWriter.WriteLine("StructurePsnNodeForSync.CreateRelationToChildNode -> InstanceIsActivatedInCad(1):'" + instIsActiveInCadNewVal + "'", true);
                 }
                 if (flags != null)
                 {
                     instIsActiveInCadNewVal = flags.CustomSyncInfos();
-                    this.PwbTimingWriter.WriteLine("StructurePsnNodeForSync.CreateRelationToChildNode -> InstanceIsActivatedInCad(2):'" + instIsActiveInCadNewVal + "'", true);
+                    this.TempWriter.WriteLine("StructurePsnNodeForSync.CreateRelationToChildNode -> InstanceIsActivatedInCad(2):'" + instIsActiveInCadNewVal + "'", true);
 
                 }
                 newDictionary.Add("InstanceIsActivatedInCad", instIsActiveInCadNewVal);
@@ -431,23 +431,23 @@ namespace Mappings
                 // nothing is recorded in relatedNodes.
                 if (myCreatedRelItemNode.isError())
                 {
-                    this.PwbTimingWriter.WriteLine("StructurePsnNodeForSync.CreateRelationToChildNode -> PartToFileBusObjRelation.isError ('" + myCreatedRelItemNode.getErrorString() + "') !", true);
+                    this.TempWriter.WriteLine("StructurePsnNodeForSync.CreateRelationToChildNode -> PartToFileBusObjRelation.isError ('" + myCreatedRelItemNode.getErrorString() + "') !", true);
                     throw new PwbResponseException(myCreatedRelItemNode.getErrorString());
                 }
 
                 // record the rel node we work with in this relation object
-                myRel = new PdmRelation(_aras, base.GetContext(), myLeftPdmObject, myCreatedRelItemNode, rightPdmItemNode.GetPdmObject(), true, ref this.PwbTimingWriter);
-                myRel.Lock();
+                myRel = new PdmRelation(Innovator, base.GetContext(), myLeftPdmObject, myCreatedRelItemNode, rightPdmItemNode.GetPdmObject(), true, ref this.TempWriter);
+                ((PdmNodeBase)myRel).Lock();
 
                 // Keyed by relation item id. Unlike the merge above, a later relation with the
                 // same id replaces the stored one.
-                if (relatedNodes.ContainsKey(myRel.CurrentItem().getID()))
+                if (relatedNodes.ContainsKey(((PdmNodeBase)myRel).CurrentItem().getID()))
                 {
-                    relatedNodes[myRel.CurrentItem().getID()] = myRel;
+                    relatedNodes[((PdmNodeBase)myRel).CurrentItem().getID()] = myRel;
                 }
                 else
                 {
-                    relatedNodes.Add(myRel.CurrentItem().getID(), myRel);
+                    relatedNodes.Add(((PdmNodeBase)myRel).CurrentItem().getID(), myRel);
                 }
 
                 Entries.Add(new TypedMessage("Created relation of type '" + relationClass + "'.", MessageType.Information));
@@ -478,21 +478,21 @@ namespace Mappings
             {
                 // The file name is always added; each of the three drawing values below goes in
                 // only when HasCachedValue is false for it.
-                retAttrDict.Add(_itsConfig.GetCadFileNameAttrName(), DrwNode.GetFileNameWithExtension());
+                retAttrDict.Add(Context.GetFileNamePwbAttr(), DrwNode.RootElement());
                 ArasUtilities arasUtilities = new ArasUtilities();
-                if (!arasUtilities.HasCachedValue(DrwNode.GetOriginatedFromCad()))
+                if (!arasUtilities.HasCachedValue(DrwNode.GetContext()))
                 {
-                    retAttrDict.Add("OriginatedFromCad", DrwNode.GetOriginatedFromCad());
+                    retAttrDict.Add("OriginatedFromCad", DrwNode.GetContext());
                 }
 
-                if (!arasUtilities.HasCachedValue(DrwNode.GetContextProduct()))
+                if (!arasUtilities.HasCachedValue(DrwNode.ContextProduct()))
                 {
-                    retAttrDict.Add("ContextProduct", DrwNode.GetContextProduct());
+                    retAttrDict.Add("ContextProduct", DrwNode.ContextProduct());
                 }
 
-                if (!arasUtilities.HasCachedValue(DrwNode.GetContextProductId()))
+                if (!arasUtilities.HasCachedValue(DrwNode.ContextProductId()))
                 {
-                    retAttrDict.Add("ContextProductId", DrwNode.GetContextProductId());
+                    retAttrDict.Add("ContextProductId", DrwNode.ContextProductId());
                 }
             }
             else if (InfoPsnNode != null)
@@ -519,7 +519,7 @@ namespace Mappings
                 try
                 {
                     PdmObject2 cadPdmObject = this.CustomSyncInfos().GetPdmObject();
-                    PdmTreeExpander expander = new PdmTreeExpander(_aras, base.GetContext(), cadPdmObject, ref this.PwbTimingWriter);
+                    PdmTreeExpander expander = new PdmTreeExpander(Innovator, base.GetContext(), cadPdmObject, ref this.TempWriter);
                     string errorMessage = "";
                     if (expander.ExpandWithDefaults(base.GetContext().GetPartToCadDocRelation(), false, base.GetContext().GetPdmPartClass(), ref errorMessage))
                     {
@@ -528,13 +528,13 @@ namespace Mappings
                     }
                     else
                     {
-                        this.PwbTimingWriter.WriteLine("StructurePsnNodeForSync.GetRelatedPartObject -> expand no successful: '" + errorMessage + "'", true);
+                        this.TempWriter.WriteLine("StructurePsnNodeForSync.GetRelatedPartObject -> expand no successful: '" + errorMessage + "'", true);
                     }
                 }
                 catch (Exception ex)
                 {
-                    this.PwbTimingWriter.WriteLine("StructurePsnNodeForSync.GetRelatedPartObject -> exception:'" + ex.Message + "'", true);
-                    this.PwbTimingWriter.WriteLine(ex.StackTrace, true);
+                    this.TempWriter.WriteLine("StructurePsnNodeForSync.GetRelatedPartObject -> exception:'" + ex.Message + "'", true);
+                    this.TempWriter.WriteLine(ex.StackTrace, true);
                 }
             }
         }
@@ -559,7 +559,7 @@ namespace Mappings
         /// <param name="scrcRefObj"></param>
         protected void CreatePdmObjectForNode(ref PdmNodeForSync pdmNode, string appendStr, PdmObject2 scrcRefObj)
         {
-            using (TraceScope traceBlock = new TraceScope("StructurePsnNodeForSync.CreatePdmObject", _itsConfig, true))
+            using (TraceScope traceBlock = new TraceScope("StructurePsnNodeForSync.CreatePdmObject", Context, true))
             {
                 // Only a node with status ModeF.First may be created; any other status throws
                 // before the dialog attributes are touched.
@@ -577,7 +577,7 @@ namespace Mappings
 
                 traceBlock.WriteMessage("1");
 
-                if (_itsConfig.IsCadDocumentClass(pdmNode.PdmClass()))
+                if (Context.IsCadClass(pdmNode.PdmClass()))
                 {
                     if (cadDocDialogAttributes == null)
                     {
@@ -585,19 +585,19 @@ namespace Mappings
                     }
 
                     string cadDocRepTypeAttrName;
-                    if (base.GetContext().TryGetRepTypeAttrName(out cadDocRepTypeAttrName))
+                    if (base.GetContext().GetRepTypeAttribute(out cadDocRepTypeAttrName))
                     {
                         string cadDocRepTypeAttrValue;
 
                         // The node's class decides which rep type value applies. A null value
                         // leaves the dialog attributes unchanged.
-                        if (base.GetContext().UsesAlternativeRepType(pdmNode.PdmClass()))
+                        if (base.GetContext().IsCatDrawingType(pdmNode.PdmClass()))
                         {
-                            base.GetContext().GetAlternativeRepTypeValue(out cadDocRepTypeAttrValue);
+                            base.GetContext().GetDefault2DRepType(out cadDocRepTypeAttrValue);
                         }
                         else
                         {
-                            base.GetContext().GetDefaultRepTypeValue(out cadDocRepTypeAttrValue);
+                            base.GetContext().GetDefault3DRepType(out cadDocRepTypeAttrValue);
                         }
 
                         if (cadDocRepTypeAttrValue != null)
@@ -617,11 +617,11 @@ namespace Mappings
                                     repTypeValFromDialog = "";
                                 }
 
-                                PwbTimingWriter.WriteLine("StructurePsnNodeForSync.CreatePdmObject -> rep type from dialog:'" + repTypeValFromDialog + "', default rep type value:'" + cadDocRepTypeAttrValue + "'", true);
+                                TempWriter.WriteLine("StructurePsnNodeForSync.CreatePdmObject -> rep type from dialog:'" + repTypeValFromDialog + "', default rep type value:'" + cadDocRepTypeAttrValue + "'", true);
                                 if (string.IsNullOrEmpty(repTypeValFromDialog))
                                 {
                                     // we only do this if it is not already set
-                                    PwbTimingWriter.WriteLine("StructurePsnNodeForSync.CreatePdmObject -> changing value of '" + cadDocRepTypeAttrName + "' to '" + cadDocRepTypeAttrValue + "'", true);
+                                    TempWriter.WriteLine("StructurePsnNodeForSync.CreatePdmObject -> changing value of '" + cadDocRepTypeAttrName + "' to '" + cadDocRepTypeAttrValue + "'", true);
                                     cadDocDialogAttributes[cadDocRepTypeAttrName] = cadDocRepTypeAttrValue;
                                 }
                             }
@@ -630,9 +630,9 @@ namespace Mappings
 
                     // When a flag attribute name is configured, the component flag is forced to
                     // "1", overriding any dialog value.
-                    if (_itsConfig.IsCadComponentFlagEnabled())
+                    if (Context.IsClaimAsNewGenerationEnabled())
                     {
-                        string cadComponentNameAttrName = _itsConfig.GetCadComponentFlagAttrName();
+                        string cadComponentNameAttrName = Context.GetClaimedIsNewGenAttr();
                         if (!string.IsNullOrEmpty(cadComponentNameAttrName))
                         {
                             if (!cadDocDialogAttributes.ContainsKey(cadComponentNameAttrName))
@@ -650,26 +650,26 @@ namespace Mappings
                 traceBlock.WriteMessage("2");
 
                 string pdmItemClassNameForLog = "-";
-                if (_itsConfig.IsPartClass(pdmNode.PdmClass()))
+                if (Context.IsPartClass(pdmNode.PdmClass()))
                 {
                     pdmItemClassNameForLog = ("Part");
                 }
-                else if (_itsConfig.IsCadDocumentClass(pdmNode.PdmClass()))
+                else if (Context.IsCadClass(pdmNode.PdmClass()))
                 {
                     pdmItemClassNameForLog = ("CAD document");
                 }
                 Entries.Add(new TypedMessage("No " + pdmItemClassNameForLog + " PDM item exists yet, creating it.", MessageType.Information));
                 IDictionary<string, string> additionalPsnNodeAttributes = GetPdmAttributes();
-                bool isPdmExportAvail = _itsConfig.IsCadPartClass(pdmNode.PdmClass());
+                bool isPdmExportAvail = Context.IsCatPartType(pdmNode.PdmClass());
 
                 bool isPartModel = this.IsStandardPart();
                 // For a CAD part class marked as a standard part, the configured standard-part
                 // attribute overrides the dialog value.
                 if (isPdmExportAvail && isPartModel)
                 {
-                    string hasStdCadAttrNameStr = _itsConfig.GetCadStandardPartAttribute();
-                    string hasStdCadAttrValueStr = _itsConfig.GetCadStandardPartAttributeValue();
-                    PwbTimingWriter.WriteLine("StructurePsnNodeForSync.CreatePdmObject -> IsStdPart:'" + isPartModel.ToString() + "', IsCatPartCls:'" + isPdmExportAvail.ToString() + "' -> setting '" + hasStdCadAttrNameStr + "' to '" + hasStdCadAttrValueStr + "'", true);
+                    string hasStdCadAttrNameStr = Context.GetCadStandardPartAttribute();
+                    string hasStdCadAttrValueStr = Context.GetCadStandardPartAttributeValue();
+                    TempWriter.WriteLine("StructurePsnNodeForSync.CreatePdmObject -> IsStdPart:'" + isPartModel.ToString() + "', IsCatPartCls:'" + isPdmExportAvail.ToString() + "' -> setting '" + hasStdCadAttrNameStr + "' to '" + hasStdCadAttrValueStr + "'", true);
                     if (!cadDocDialogAttributes.ContainsKey(hasStdCadAttrNameStr))
                     {
                         cadDocDialogAttributes.Add(hasStdCadAttrNameStr, hasStdCadAttrValueStr);
@@ -684,15 +684,15 @@ namespace Mappings
 
                 // Applies only when non-BOM CAD documents are enabled and the node is a 2D
                 // product. An empty configured attribute name skips the step.
-                if (_itsConfig.IsUseNonBomCadDocs())
+                if (Context.IsUseNonBomCadDocs())
                 {
-                    bool isCadProd = _itsConfig.IsCadProductClass(pdmNode.PdmClass());
+                    bool isCadProd = Context.IsCatProductType(pdmNode.PdmClass());
                     bool is2DCadProd = this.Is2DCatPrd();
                     if (isCadProd && is2DCadProd)
                     {
-                        string isCatProdAttrNameStr = _itsConfig.GetDocumentSupersedeAttr();
-                        string isCatProdAttrValueStr = _itsConfig.GetDocumentSupersedeValue();
-                        PwbTimingWriter.WriteLine("StructurePsnNodeForSync.CreatePdmObject -> Is2DCatPrdAttrName:'" + isCatProdAttrNameStr + "', Is2DCatPrdAttrValue:'" + isCatProdAttrValueStr + "' -> ", true);
+                        string isCatProdAttrNameStr = Context.GetDocumentSupersedeAttr();
+                        string isCatProdAttrValueStr = Context.GetDocumentSupersedeValue();
+                        TempWriter.WriteLine("StructurePsnNodeForSync.CreatePdmObject -> Is2DCatPrdAttrName:'" + isCatProdAttrNameStr + "', Is2DCatPrdAttrValue:'" + isCatProdAttrValueStr + "' -> ", true);
 
                         if (!string.IsNullOrEmpty(isCatProdAttrNameStr))
                         {
@@ -707,7 +707,7 @@ namespace Mappings
                         }
                         else
                         {
-                            PwbTimingWriter.WriteLine("StructurePsnNodeForSync.CreatePdmObject -> not setting 2DCatProduct attribute", true);
+                            TempWriter.WriteLine("StructurePsnNodeForSync.CreatePdmObject -> not setting 2DCatProduct attribute", true);
                         }
                     }
                 }
@@ -722,8 +722,8 @@ namespace Mappings
                 IDictionary<string, string> cadAndPartDialogAttributes = new Dictionary<string, string>();
 
                 //This method call dumps the attempted input:
-                _itsConfig.LogDictionary(this.PwbTimingWriter, partDialogAttributes, "_PartDialogAttributes");
-                _itsConfig.LogDictionary(this.PwbTimingWriter, cadDocDialogAttributes, "_CadDocDialogAttributes");
+                Context.WriteDictionary(this.TempWriter, partDialogAttributes, "_PartDialogAttributes");
+                Context.WriteDictionary(this.TempWriter, cadDocDialogAttributes, "_CadDocDialogAttributes");
 
                 traceBlock.WriteMessage("4");
 
@@ -746,7 +746,7 @@ namespace Mappings
 
                 // CreatePdmNode fills cadAndPartDialogAttributes, which is read below to update
                 // the PSN node after creation.
-                TextPair createdPdmNodeNames = pdmNode.CreatePdmNode(this.PsnNode, ref this.psnNodes, ref this.relatedFileNodes, ref this.PwbTimingWriter,
+                TextPair createdPdmNodeNames = pdmNode.CreatePdmNode(this.PsnNode, ref this.psnNodes, ref this.relatedFileNodes, ref this.TempWriter,
                     this.partDialogAttributes, this.cadDocDialogAttributes, null, additionalPsnNodeAttributes, psnNodeAttributesDict,
                     ref cadAndPartDialogAttributes, scrcRefObj, this);
 
@@ -754,7 +754,7 @@ namespace Mappings
 
                 // Only for CAD documents with a non-empty PrimaryText is the created number
                 // written back into the PSN node or the drawing node.
-                if (createdPdmNodeNames.PrimaryText != "" && _itsConfig.IsCadDocumentClass(pdmNode.PdmClass()))
+                if (createdPdmNodeNames.PrimaryText != "" && Context.IsCadClass(pdmNode.PdmClass()))
                 {
                     string oldPartNumber = "";
                     string oldPartFileName = "";
@@ -764,27 +764,27 @@ namespace Mappings
                         oldPartNumber = this.PsnNode.RootElement();
                         oldPartFileName = this.PsnNode.CadFileName();
                     }
-                    else if (cadDocDialogAttributes.ContainsKey(_itsConfig.GetFilePartNumberAttr()))
+                    else if (cadDocDialogAttributes.ContainsKey(Context.GetFilePartNumberAttr()))
                     {
-                        oldPartNumber = cadDocDialogAttributes[_itsConfig.GetFilePartNumberAttr()];
+                        oldPartNumber = cadDocDialogAttributes[Context.GetFilePartNumberAttr()];
                         oldPartFileName = oldPartNumber;
                     }
 
-                    PwbTimingWriter.WriteLine("StructurePsnNodeForSync.CreatePdmObject ->  replacing '" + oldPartNumber + "'/'" + oldPartFileName + " with '" + createdPdmNodeNames.PrimaryText + "' / '" + createdPdmNodeNames.SecondaryText + "'", true);
+                    TempWriter.WriteLine("StructurePsnNodeForSync.CreatePdmObject ->  replacing '" + oldPartNumber + "'/'" + oldPartFileName + " with '" + createdPdmNodeNames.PrimaryText + "' / '" + createdPdmNodeNames.SecondaryText + "'", true);
 
                     if (this.PsnNode != null)
                     {
                         this.PsnNode.WriteLog(createdPdmNodeNames.PrimaryText);
-                        PwbTimingWriter.WriteLine("StructurePsnNodeForSync.CreatePdmObject -> _PsnNode.CadFileName (before autoname replacement:'" + this.PsnNode.CadFileName() + "'", true);
+                        TempWriter.WriteLine("StructurePsnNodeForSync.CreatePdmObject -> _PsnNode.CadFileName (before autoname replacement:'" + this.PsnNode.CadFileName() + "'", true);
                         // oldPartFileName holds the current file name here, so the whole name is
                         // replaced. For example, "ABC.CATPart" with SecondaryText "DOC-1" becomes
                         // "DOC-1".
                         this.PsnNode.CadFileName(this.PsnNode.CadFileName().Replace(oldPartFileName, createdPdmNodeNames.SecondaryText));
-                        PwbTimingWriter.WriteLine("StructurePsnNodeForSync.CreatePdmObject -> _PsnNode.CadPartNumber:'" + this.PsnNode.RootElement() + "', _PsnNode.CadFileName:'" + this.PsnNode.CadFileName() + "'", true);
+                        TempWriter.WriteLine("StructurePsnNodeForSync.CreatePdmObject -> _PsnNode.CadPartNumber:'" + this.PsnNode.RootElement() + "', _PsnNode.CadFileName:'" + this.PsnNode.CadFileName() + "'", true);
 
                         if (cadAndPartDialogAttributes.ContainsKey("CadNomenclature"))
                         {
-                            this.PsnNode.CadRevision(cadAndPartDialogAttributes["CadNomenclature"]);
+                            this.PsnNode.CadComponentName(cadAndPartDialogAttributes["CadNomenclature"]);
                         }
 
                         if (cadAndPartDialogAttributes.ContainsKey("CadDescriptionReference"))
@@ -794,7 +794,7 @@ namespace Mappings
 
                         if (cadAndPartDialogAttributes.ContainsKey("CadRevision"))
                         {
-                            this.PsnNode.CadComponentName(cadAndPartDialogAttributes["CadRevision"]);
+                            this.PsnNode.CadRevision(cadAndPartDialogAttributes["CadRevision"]);
                         }
 
                         if (cadAndPartDialogAttributes.ContainsKey("CadDefinition"))
@@ -811,11 +811,11 @@ namespace Mappings
                         if (!string.IsNullOrEmpty(oldPartNumber))
                         {
                             // replace the number used when exporting the drawing by the actual number:
-                            this.DrwNode.SetFileNameWithExtension(this.DrwNode.GetFileNameWithExtension().Replace(oldPartNumber, createdPdmNodeNames.SecondaryText));
+                            this.DrwNode.WriteLog(this.DrwNode.RootElement().Replace(oldPartNumber, createdPdmNodeNames.SecondaryText));
                         }
                         else
                         {
-                            this.DrwNode.SetFileNameWithExtension(createdPdmNodeNames.SecondaryText + ".CATDrawing");
+                            this.DrwNode.WriteLog(createdPdmNodeNames.SecondaryText + ".CATDrawing");
                         }
                     }
                 }
@@ -851,15 +851,15 @@ namespace Mappings
             bool partDialogAttrsExist = false;
             if (this.partDialogAttributes != null && this.partDialogAttributes.Count > 0)
             {
-                this.PwbTimingWriter.WriteLine("StructurePsnNodeForSync.Process -> PartDialogAttrsExist = true", true);
+                this.TempWriter.WriteLine("StructurePsnNodeForSync.Process -> PartDialogAttrsExist = true", true);
                 partDialogAttrsExist = true;
             }
 
             // A part is created unless create dialogs are shown during update and the dialog
             // supplied no part attribute.
-            if (_itsConfig.IsShowCreateDialogsDuringUpdate() && !partDialogAttrsExist)
+            if (Context.IsShowCreateDialogsDuringUpdate() && !partDialogAttrsExist)
             {
-                this.PwbTimingWriter.WriteLine("StructurePsnNodeForSync.Process -> ShowCreateDialogsDuringUpdate==true, but PartDialogAttrsExist==false -> not creating part", true);
+                this.TempWriter.WriteLine("StructurePsnNodeForSync.Process -> ShowCreateDialogsDuringUpdate==true, but PartDialogAttrsExist==false -> not creating part", true);
                 returnBool = false;
             }
 
@@ -879,13 +879,13 @@ namespace Mappings
             string cad_id2 = (this.ExtraPdmNode != null ? this.ExtraPdmNode.PdmObjectId() : "");
 
             string partCadIds = "<Part_id>" + part_id + "</Part_id><CAD_id>" + cad_id1 + "</CAD_id><MainNode_CAD_id>" + cad_id2 + "</MainNode_CAD_id>";
-            Item returnValueObj = _aras.applyMethod(customMethodCreatePartForCad, partCadIds);
+            Item returnValueObj = Innovator.applyMethod(customMethodCreatePartForCad, partCadIds);
 
             // An error result is logged and reported as a warning message without throwing. A null
             // result is ignored.
             if (returnValueObj != null && returnValueObj.isError())
             {
-                this.PwbTimingWriter.WriteLine("StructurePsnNodeForSync.CallCustomMethod_CreatePartForCAD -> Result.isError ! : " + returnValueObj.getErrorString(), true);
+                this.TempWriter.WriteLine("StructurePsnNodeForSync.CallCustomMethod_CreatePartForCAD -> Result.isError ! : " + returnValueObj.getErrorString(), true);
                 Entries.Add(new TypedMessage("CustomMethod_CreatePartForCAD returns : " + returnValueObj.getErrorString(), MessageType.Warning));
             }
         }

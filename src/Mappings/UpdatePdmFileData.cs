@@ -39,7 +39,7 @@ namespace Mappings
 				List<Item>	HoldItemsToBeUnlocked			= new List<Item>();
 
 				String		_MessageTypeStringForExceptions	= "";
-                List<BomInstance> CustomSyncInfoDataList = (new AttributeUpdater()).A ( SessionInfo, LogWriter, RequestElement, out _MessageTypeStringForExceptions );
+                List<BomInstance> CustomSyncInfoDataList = (new AttributeUpdater()).GetCustomSyncInfoList ( SessionInfo, LogWriter, RequestElement, out _MessageTypeStringForExceptions );
 
                 LogWriter.WriteLine("UpdatePdmFileData.PerformAction -> "
                     + "information:'"  + GetUpdateReason() + "', "
@@ -53,7 +53,7 @@ namespace Mappings
                 // other value leaves the session unchanged.
                 if (!ArasHelper.HasCachedValue(MultishapeSpecialPermissionUpdateStr) && MultishapeSpecialPermissionUpdateStr == "true")
                 {
-                    SessionInfo.A("MultishapeSpecialPermissionUpdate", "true");
+                    SessionInfo.ApplySetting("MultishapeSpecialPermissionUpdate", "true");
                 }
 				//Tracing
 					_tracer.WriteMessage("1");
@@ -92,7 +92,7 @@ namespace Mappings
 				//Tracing
 					_tracer.WriteMessage("2");
 
-				if ( SessionInfo.bp() )
+				if ( SessionInfo.IsDeleteOrphanFilesAtUpdate() )
 				{
 					string FilesToDeleteStr = XmlQuery.GetSingleNodeValue( RequestElement, "filesToDelete" );
 					
@@ -150,9 +150,9 @@ namespace Mappings
 				//Tracing
 					_tracer.WriteMessage("3");
 
-				if (SessionInfo.G())
+				if (SessionInfo.IsClaimAsNewGenerationEnabled())
 				{
-					SessionInfo.A("UpdatePdmFileData", RequestElement);
+					SessionInfo.RetrieveAndSaveFlexibleItemInfo("UpdatePdmFileData", RequestElement);
 					_tracer.WriteMessage("after RetrieveAndSaveFlexibleItemInfo");
 				}
 				
@@ -174,7 +174,7 @@ namespace Mappings
 
 					VersionedItemInfo	CurrentObjectElement = new VersionedItemInfo( objectElement );
 					string	CurrentObjType = CurrentObjectElement.ClassName();
-					String	ServerObjType = ClassNameMapper.a( CurrentObjType );
+					String	ServerObjType = ClassNameMapper.GetMainClass( CurrentObjType );
 					string	CurrentObjId = CurrentObjectElement.ObjectId();
 					ArasHelper.RequireNotNull( (object)CurrentObjId );
 					if ( !execInMultipleSetMode )
@@ -182,7 +182,7 @@ namespace Mappings
                         Item ByIDType = Innovator.getItemById(ServerObjType, CurrentObjId);
                         ArasHelper.RequireItem(ByIDType, "Object of type '" + ServerObjType + "' does not exist.", (string)null);
                         String userDefinedAttributes = "";
-                        userDefinedAttributes = ArasHelper.GetMultipleItemTypesSetBasedById(Innovator, AllTypesAndIDs).getProperty(SessionInfo.Q(), "");
+                        userDefinedAttributes = ArasHelper.GetMultipleItemTypesSetBasedById(Innovator, AllTypesAndIDs).getProperty(SessionInfo.GetGroupAttributeNameForUserAttributes(), "");
                         UpdatePdmObjectProperties(ByIDType, objectElement, CurrentObjectElement, ref PartsToUpdate, ref CadToUpdate, ref MainObjectsToVersion, userDefinedAttributes);
                         _tracer.WriteMessage("3.1 - after UpdatePdmObjectProperties");
 					}
@@ -220,7 +220,7 @@ namespace Mappings
                     {
                         Item ByIDType = AllObjSet.getItemByIndex(i);
                         ArasHelper.RequireItem(ByIDType, ByIDType.getErrorDetail(), (string)null);
-                        String userDefinedAttributes = ByIDType.getProperty(SessionInfo.Q(), "");
+                        String userDefinedAttributes = ByIDType.getProperty(SessionInfo.GetGroupAttributeNameForUserAttributes(), "");
                         string CurrentObjTypeFirst = ByIDType.getType();
                         string CurrentObjIdFirst = ByIDType.getID();
                         // Every item returned by the set query must map back to request elements.
@@ -268,7 +268,7 @@ namespace Mappings
 				_tracer.WriteMessage("7 - after UpdatePdmObjAttributes for Parts");
 
 				LogWriter.WriteLine("UpdatePdmFileData.PerformAction -> after 'UpdatePdmObjAttributes':", true);
-				SessionInfo.A("UpdatePdmFileData", (ICollection<PdmObject2>)UpdatedAndNeededPdmObjs);
+				SessionInfo.RetrieveAndSaveFlexibleItemInfo("UpdatePdmFileData", (ICollection<PdmObject2>)UpdatedAndNeededPdmObjs);
 
 				foreach (PdmObject2 PdmObjectToGetXmlOfInThisFirstList in UpdatedAndNeededPdmObjs)
 				{
@@ -276,7 +276,7 @@ namespace Mappings
 						+ "getting XML element of '" + ((PdmNodeBase)PdmObjectToGetXmlOfInThisFirstList).DescribeDetailed(
                         true
                         ) + "':", true);
-					ResponseBuilder.A((PdmNodeBase)PdmObjectToGetXmlOfInThisFirstList, ref ResponseElement);
+					ResponseBuilder.AppendNode((PdmNodeBase)PdmObjectToGetXmlOfInThisFirstList, ref ResponseElement);
 				}
 
 				_tracer.WriteMessage("8");
@@ -284,21 +284,21 @@ namespace Mappings
 				 //read modifier/modified attr pairs
 				 IDictionary<AttributeReference, HashSet<AttributeReference>> UpdatesReactingToChangesInPdmToCadAlwaysAttrs 
 					= new Dictionary<AttributeReference, HashSet<AttributeReference>>();
-				string AttrsWithModifierTypesWithPropertyUpdateStr = SessionInfo.ca();
-				if ( SessionInfo.N( AttrsWithModifierTypesWithPropertyUpdateStr ) )
+				string AttrsWithModifierTypesWithPropertyUpdateStr = SessionInfo.GetStandardAttributeNames();
+				if ( SessionInfo.HasSessionValue( AttrsWithModifierTypesWithPropertyUpdateStr ) )
 				{
-					foreach( string UpdateEntry in SessionInfo.n(AttrsWithModifierTypesWithPropertyUpdateStr).Split(','))
+					foreach( string UpdateEntry in SessionInfo.GetRequiredSessionValue(AttrsWithModifierTypesWithPropertyUpdateStr).Split(','))
 					{
-						if ( SessionInfo.N(UpdateEntry) )
+						if ( SessionInfo.HasSessionValue(UpdateEntry) )
 						{
 							   AttributeReference CADAttrName_ModifierRefType = null;
 							   HashSet<AttributeReference> PDMAttrNames_ModifierNameAndRefTypes = new HashSet<AttributeReference>();
 							// separate the modifier attribute names from the modified attribute names
-							foreach( string UpdateAttrsStr in SessionInfo.n(UpdateEntry).Split(','))
+							foreach( string UpdateAttrsStr in SessionInfo.GetRequiredSessionValue(UpdateEntry).Split(','))
 							{
-							    string TrimmedAttrName	= SessionInfo.p	( UpdateAttrsStr);
-							    string TrimmedReferencedType = SessionInfo.q	(UpdateAttrsStr);
-							    string TrimmedDirectionStr	= SessionInfo.o	( UpdateAttrsStr);
+							    string TrimmedAttrName	= SessionInfo.GetMappedAttrNameFromValue	( UpdateAttrsStr);
+							    string TrimmedReferencedType = SessionInfo.GetReferencedTypeFromValue	(UpdateAttrsStr);
+							    string TrimmedDirectionStr	= SessionInfo.GetAttrUpdateDirectionFromValue	( UpdateAttrsStr);
 
 							    // An empty direction counts as PdmToCad. Such an entry is the
 							    // modifier, and only one is allowed per entry unless the
@@ -343,8 +343,8 @@ namespace Mappings
 					PendingObjectRecord	CADToUpdateAndTheirCallingType 
 						= MainObjectsToVersion[ TrackedCADItmId ];
 					
-					string CallingType				= CADToUpdateAndTheirCallingType.B();
-					Item PDMReferenceItem 			= CADToUpdateAndTheirCallingType.A();
+					string CallingType				= CADToUpdateAndTheirCallingType.ClassFromCad;
+					Item PDMReferenceItem 			= CADToUpdateAndTheirCallingType.ItemToBeRefreshed;
 					string PDMReferenceItemId		= PDMReferenceItem.getID();
 
 					// Versioning is decided by the calling classification first. During the
@@ -429,7 +429,7 @@ namespace Mappings
                                 );
                                 
 								String newRevisionMessage ="A new revision of the item '" + CADItemTitle + "' exists. ";
-								if ( !SessionInfo.ae() ) newRevisionMessage += "In case it is an update action please re-expand/re-load the current structure.";
+								if ( !SessionInfo.IsMultishapeSpecialPermissions() ) newRevisionMessage += "In case it is an update action please re-expand/re-load the current structure.";
 								ShowInformation(newRevisionMessage);
 							}
 							else
@@ -444,14 +444,14 @@ namespace Mappings
 					}
 
 					// The flag passed here comes from the pending record of this object.
-					ProcessedCADObj.DescribeDetailed ( CADToUpdateAndTheirCallingType.b( ) );
+					ProcessedCADObj.DescribeDetailed ( CADToUpdateAndTheirCallingType.CreateNewVersion );
 					if (ProcessedCADObj.IsEditable() && IsFileUploadPhase())
                         ShowInformation("Updated a standard part file.");
 
 					string ObjClass 				= ((PdmNodeBase)ProcessedCADObj).GetClassName();
-					if ( SessionInfo.l(((PdmNodeBase)ProcessedCADObj).GetClassName()) || SessionInfo.k(((PdmNodeBase)ProcessedCADObj).GetClassName()))  
+					if ( SessionInfo.IsPartType(((PdmNodeBase)ProcessedCADObj).GetClassName()) || SessionInfo.IsCadType(((PdmNodeBase)ProcessedCADObj).GetClassName()))  
 					{
-						ObjClass = SessionInfo.G(((PdmNodeBase)ProcessedCADObj).GetClassName());
+						ObjClass = SessionInfo.TransformAttrMappingPdmItem(((PdmNodeBase)ProcessedCADObj).GetClassName());
 					}
 
 					foreach (
@@ -497,7 +497,7 @@ namespace Mappings
 								{
 									Item ConnectedPartItem = null;
 
-									if ( SessionInfo.l( ((PdmNodeBase)ProcessedCADObj).GetClassName() ) )
+									if ( SessionInfo.IsPartType( ((PdmNodeBase)ProcessedCADObj).GetClassName() ) )
 									{
 										ConnectedPartItem = ProcessedCADObj.GetFileItemOfPart (  );
 									}
@@ -588,15 +588,15 @@ namespace Mappings
 
 					// Each processed object is stored on the session on its own, after the batch
 					// of updated objects from step 259.
-					SessionInfo.A("UpdatePdmFileData"
+					SessionInfo.RetrieveAndSaveFlexibleItemInfo("UpdatePdmFileData"
 						, actualUpdateableObjList
 					);
 
 					//save the XmlElement for the response
-					if (this.IsRefresh() && !this.GetSessionInfo2().aC() && this.GetSessionInfo2().aG() != PwbServerAddin.Base.PerformanceExpandMethodLevel.One)
-						ResponseBuilder.A(ProcessedCADObj, this.GetSessionInfo2().IsAlwaysShowNewestVersionInfo(), ref ResponseElement);
+					if (this.IsRefresh() && !this.GetSessionInfo2().IsUseBomPartStructure() && this.GetSessionInfo2().GetPerformanceExpandMethodLevel() != PwbServerAddin.Base.PerformanceExpandMethodLevel.One)
+						ResponseBuilder.AppendItem(ProcessedCADObj, this.GetSessionInfo2().IsAlwaysShowNewestVersionInfo(), ref ResponseElement);
 					else
-						ResponseBuilder.A((PdmNodeBase)ProcessedCADObj, ref ResponseElement);
+						ResponseBuilder.AppendNode((PdmNodeBase)ProcessedCADObj, ref ResponseElement);
 
 				} /* foreach CADToUpdateAndTheirCallingType */
 				_tracer.WriteMessage("10");
@@ -609,7 +609,7 @@ namespace Mappings
 				foreach(XmlElement ReferenceElement in XmlQuery.FindChildElements(RequestElement, "r"))
 				{   
 					string	ReferenceElement_Class			= XmlQuery.GetSingleNodeValue( ReferenceElement, "a[@name=\"Class\"]");
-					ReferenceElement_Class					= ClassNameMapper.a(ReferenceElement_Class);
+					ReferenceElement_Class					= ClassNameMapper.GetMainClass(ReferenceElement_Class);
 					string	ReferenceElement_OBID			= XmlQuery.GetSingleNodeValue( ReferenceElement, "a[@name=\"OBID\"]");
 					string	ReferenceElement_ExpandedInConfigContext 
 															= XmlQuery.GetSingleNodeValue( ReferenceElement, "a[@name=\"PwbExpandedInConfigContext\"]");
@@ -621,7 +621,7 @@ namespace Mappings
                     }
 					// && binds tighter than ||, so this is true for BOM-structure relations when
 					// aC holds, or for document-structure relations when CAD instances are used.
-					if (GetSessionInfo2().aC() && ReferenceElement_Class == GetSessionInfo2().GetBomPartStructMainClass() || GetSessionInfo2().IsUseCadInstance() && ReferenceElement_Class == GetSessionInfo2().GetDocStructMainClass())
+					if (GetSessionInfo2().IsUseBomPartStructure() && ReferenceElement_Class == GetSessionInfo2().GetBomPartStructMainClass() || GetSessionInfo2().IsUseCadInstance() && ReferenceElement_Class == GetSessionInfo2().GetDocStructMainClass())
 					{   //CAD instance representation
 						string	ReferenceElement_RelationKey	=  XmlQuery.GetSingleNodeValue( ReferenceElement, "a[@name=\"PwbRelationKey\"]");
 						string	InstanceID						= "";
@@ -655,10 +655,10 @@ namespace Mappings
 						// store expanded state
 						cadInstanceRel.GetStaticAttribute(ReferenceElement_ExpandedInConfigContext);
 
-						String ReferencedCadFileTypeName		= XmlQuery.GetSingleNodeValue( ReferenceElement, GetSessionInfo2().Ce() + "/a[@name=\"" + GetSessionInfo2().ci()  + "\"]");
+						String ReferencedCadFileTypeName		= XmlQuery.GetSingleNodeValue( ReferenceElement, GetSessionInfo2().GetPropertiesTag() + "/a[@name=\"" + GetSessionInfo2().GetInstanceNamePwbInfoAttr()  + "\"]");
 						if ( SessionInfo.IsNxUseLegacyMatrixTrafos() )
 						{
-							UpdateSinglePropertyParameter( ReferenceElement, ReferenceElement_Class, ReferenceElement_OBID, cadInstanceRel, SessionInfo.J() );
+							UpdateSinglePropertyParameter( ReferenceElement, ReferenceElement_Class, ReferenceElement_OBID, cadInstanceRel, SessionInfo.GetPwbDataVersionAttr() );
 						}
 
 						// Without a referenced CAD file type name, the instance is updated from
@@ -678,8 +678,8 @@ namespace Mappings
 								}
 							}	
 
-							String OriginalProductName				= XmlQuery.GetSingleNodeValue( ReferenceElement, GetSessionInfo2().Ce() + "/a[@name=\"" + GetSessionInfo2().cg()  + "\"]");
-							String ReferenceDefinitionName			= XmlQuery.GetSingleNodeValue( ReferenceElement, GetSessionInfo2().Ce() + "/a[@name=\"" + GetSessionInfo2().ch()  + "\"]");
+							String OriginalProductName				= XmlQuery.GetSingleNodeValue( ReferenceElement, GetSessionInfo2().GetPropertiesTag() + "/a[@name=\"" + GetSessionInfo2().GetInstDescrNamePwbInfoAttr()  + "\"]");
+							String ReferenceDefinitionName			= XmlQuery.GetSingleNodeValue( ReferenceElement, GetSessionInfo2().GetPropertiesTag() + "/a[@name=\"" + GetSessionInfo2().GetInstActivateNamePwbInfoAttr()  + "\"]");
 
 							//Tracing
 							_tracer.WriteMessage("10.1.1 - before UpdateMultiQuantityInstanceRel(1) - MultyQty");
@@ -695,8 +695,8 @@ namespace Mappings
 						}
 						else
 						{
-							String chRef = GetSessionInfo2().CE();
-							String chTM	 = GetSessionInfo2().cG();
+							String chRef = GetSessionInfo2().GetMatrixTag();
+							String chTM	 = GetSessionInfo2().GetMatrixAttrName();
 
 							// Each matrix cell arrives as a braced list holding one value per
 							// instance. For example, m11 "{1}{1}" with two instance names gives
@@ -807,7 +807,7 @@ namespace Mappings
 
 							  // The instance ID is passed on only for classes selected by K when
 							  // an ID was actually sent.
-							  if ( !SessionInfo.K( cadInstanceRel.GetClassName() )  || ArasHelper.HasCachedValue( InstanceID )  )
+							  if ( !SessionInfo.IsUseSeparateRelationsForInstances( cadInstanceRel.GetClassName() )  || ArasHelper.HasCachedValue( InstanceID )  )
 							  {
 								  LogWriter.WriteLine("UpdatePdmFileData.PerformAction -> default case for updating instance relation",true);
 								  UpdateMultiQuantityInstance(CurrentCadInstanceName, CurrentTrafoMatrix.ToString(), string.Empty, ref cadInstanceRel, (string) null, (string) null, allInstanceParameters, cadInstanceRelations, DummyRefDefName,"");
@@ -822,7 +822,7 @@ namespace Mappings
 							_tracer.WriteMessage("10.1.1 - after UpdateMultiQuantityInstanceRel(2) - MultyQty");
 						}
 						ProcessPendingMessages();
-						ResponseBuilder.A( (PdmNodeBase)cadInstanceRel, false, ref ResponseElement);
+						ResponseBuilder.AppendNodeElements( (PdmNodeBase)cadInstanceRel, false, ref ResponseElement);
 						//Tracing
 						_tracer.WriteMessage("10.2 - after _ResponseFactory.GetXmlElement - MultyQty");
 						
@@ -832,8 +832,8 @@ namespace Mappings
 						Item PdmInstanceRel	= Innovator.getItemById(ReferenceElement_Class, ReferenceElement_OBID);
 						ArasHelper.RequireItem( PdmInstanceRel, "Object of type '" + ReferenceElement_Class + "' does not exist.", (string) null);
 
-						String chRef	= GetSessionInfo2().CE();
-						String chTM	  = GetSessionInfo2().cG();
+						String chRef	= GetSessionInfo2().GetMatrixTag();
+						String chTM	  = GetSessionInfo2().GetMatrixAttrName();
 
 						string Matrix11		= XmlQuery.GetSingleNodeValue( ReferenceElement, chRef + "/a[@name=\"" + chTM + "11\"]");
 						string Matrix12		= XmlQuery.GetSingleNodeValue( ReferenceElement, chRef + "/a[@name=\"" + chTM + "12\"]");
@@ -883,7 +883,7 @@ namespace Mappings
 							AttributeNameToValue.Add(TrafoMatrixAttrName, CurrentTrafoMatrix.ToString());
 						}
 
-						String InstanceNameStr = XmlQuery.GetSingleNodeValue( ReferenceElement, GetSessionInfo2().Ce() + "/a[@name=\"" + GetSessionInfo2().cg()  + "\"]");
+						String InstanceNameStr = XmlQuery.GetSingleNodeValue( ReferenceElement, GetSessionInfo2().GetPropertiesTag() + "/a[@name=\"" + GetSessionInfo2().GetInstDescrNamePwbInfoAttr()  + "\"]");
 						if (  !ArasHelper.HasCachedValue( InstanceNameStr )  )
 						{
 							TrafoMatrixAttrName = GetSessionInfo2().GetDocStructInstanceDescriptionAttr();
@@ -905,7 +905,7 @@ namespace Mappings
 						}
 						else
 						{
-							ResponseBuilder.A(child, ref ResponseElement);
+							ResponseBuilder.AppendNode(child, ref ResponseElement);
 						}
 					}
 
@@ -952,15 +952,15 @@ namespace Mappings
                         out string[] instanceNameList,
                         out string[] refDefNameList)
         {
-            if(!GetSessionInfo2().F())
+            if(!GetSessionInfo2().IsNxClient())
             {
               // Without F, only the ck list is read, and no reference definitions are returned.
-              instanceNameList = GetInstanceNamesArray(PdmInstanceRel, ReferenceElement, GetSessionInfo2().ck(), CurrentPdmRelId, CurrentCadInstanceName);
+              instanceNameList = GetInstanceNamesArray(PdmInstanceRel, ReferenceElement, GetSessionInfo2().GetInstanceNamesPwbInfoAttr(), CurrentPdmRelId, CurrentCadInstanceName);
               refDefNameList = new string[0];
               return;
             }
 
-            instanceNameList = GetInstanceNamesArray(PdmInstanceRel, ReferenceElement, GetSessionInfo2().cK(), CurrentPdmRelId, CurrentCadInstanceName);
+            instanceNameList = GetInstanceNamesArray(PdmInstanceRel, ReferenceElement, GetSessionInfo2().GetOrigInstNamesPwbInfoAttr(), CurrentPdmRelId, CurrentCadInstanceName);
 
             foreach(string dfnamename in instanceNameList)
             {
@@ -970,12 +970,12 @@ namespace Mappings
             // nothing found? exit
             if(instanceNameList.Length == 0)
             {
-              instanceNameList = GetInstanceNamesArray(PdmInstanceRel, ReferenceElement, GetSessionInfo2().ck(), CurrentPdmRelId, CurrentCadInstanceName);
+              instanceNameList = GetInstanceNamesArray(PdmInstanceRel, ReferenceElement, GetSessionInfo2().GetInstanceNamesPwbInfoAttr(), CurrentPdmRelId, CurrentCadInstanceName);
               refDefNameList = new string[0];
               return;
             }
 
-            refDefNameList = GetInstanceNamesArray(PdmInstanceRel, ReferenceElement, GetSessionInfo2().ck(), CurrentPdmRelId, CurrentCadInstanceName);
+            refDefNameList = GetInstanceNamesArray(PdmInstanceRel, ReferenceElement, GetSessionInfo2().GetInstanceNamesPwbInfoAttr(), CurrentPdmRelId, CurrentCadInstanceName);
             // Original and new instance names are paired by index, so their counts must match.
             if(refDefNameList.Length != instanceNameList.Length) throw new PwbArasCommon.PwbException("UpdatePdmFileData.PerformAction -> sizes of original and new instance names is not equal: " + instanceNameList.Length + " <-> " + refDefNameList.Length, "");
         }
@@ -993,7 +993,7 @@ namespace Mappings
             string CurrentCadInstanceName
         )
         {
-			string InstanceNamesString	= XmlQuery.GetSingleNodeValue( ReferenceElement, GetSessionInfo2().Ce() + "/a[@name=\"" + CADInstanceNamesContext  + "\"]");
+			string InstanceNamesString	= XmlQuery.GetSingleNodeValue( ReferenceElement, GetSessionInfo2().GetPropertiesTag() + "/a[@name=\"" + CADInstanceNamesContext  + "\"]");
 
 			LogWriter.WriteLine("UpdatePdmFileData.GetInstanceNamesArray -> CadInstanceNamesString:'" 
 				+ InstanceNamesString + "' ('"
@@ -1007,7 +1007,7 @@ namespace Mappings
 			// from the related instance items. If none of them matches, the result is an empty
 			// array.
 			if (	ArasHelper.HasCachedValue ( InstanceNamesString )  
-				 && SessionInfo.K ( PdmInstanceRel.GetClassName () )
+				 && SessionInfo.IsUseSeparateRelationsForInstances ( PdmInstanceRel.GetClassName () )
 				 && !ArasHelper.HasCachedValue( CurrentPdmRelId )
 			 )
 			{	// CAD instance names are not set
@@ -1072,7 +1072,7 @@ namespace Mappings
 		//------------------------------------------------
         private void UpdateSinglePropertyParameter(System.Xml.XmlElement RefElement, string RelationClass, string RelationId, PdmRelation cadInstanceRel, string AttributeName)
         {
-            string ASV = XmlQuery.GetSingleNodeValue(RefElement, GetSessionInfo2().Ce() + "/a[@name=\"" + AttributeName + "\"]");
+            string ASV = XmlQuery.GetSingleNodeValue(RefElement, GetSessionInfo2().GetPropertiesTag() + "/a[@name=\"" + AttributeName + "\"]");
             // Nothing is sent when the attribute is absent. The relation is updated only when the
             // stored value is missing or different.
             if (ASV == null) { return; }
@@ -1121,7 +1121,7 @@ namespace Mappings
                         if ( !ArasHelper.HasCachedValue(supersededLockerId) )
                         {
                             lockUserName 
-                                = SessionInfo.R(supersededLockerId).getProperty (
+                                = SessionInfo.GetUserItem(supersededLockerId).getProperty (
                                     "login_name"
                                 );
     						LogWriter.WriteLine("UpdatePdmFileData.UpdatePdmObjectProperties -> "
@@ -1187,7 +1187,7 @@ namespace Mappings
 
             //check multishape node
             bool isMultishapeNode = false;
-            XmlElement XMLElement_d = XmlQuery.FindFirstChild( objectElement, new List<string> { GetSessionInfo2().Ce() } );
+            XmlElement XMLElement_d = XmlQuery.FindFirstChild( objectElement, new List<string> { GetSessionInfo2().GetPropertiesTag() } );
             if (XMLElement_d != null)
             {
                 String isMultishapeNodeValueStr = XMLElement_d.GetAttribute("isMultishapeNode");
@@ -1200,7 +1200,7 @@ namespace Mappings
             bool multishapeSpecificCadUpdate = false;
             //read values of attributes
             IList<XmlElement> AttributesToBeSet = XmlQuery.FindChildElements(objectElement,
-                                                             new List<string> { GetSessionInfo2().Ce() , "a" }
+                                                             new List<string> { GetSessionInfo2().GetPropertiesTag() , "a" }
             );
 
             if ( AttributesToBeSet  != null 
@@ -1221,15 +1221,15 @@ namespace Mappings
                     /* ------------------------------------------------------------------------ */
                     /*  CAD DRAWING attributes                                                  */
                     /* ------------------------------------------------------------------------ */
-                    if ( ( AttrName_AttrValue.Keys.Contains (GetSessionInfo2().cd())   )
-                    &&   ( AttrName_AttrValue.Keys.Contains (GetSessionInfo2().cD()) ) 
+                    if ( ( AttrName_AttrValue.Keys.Contains (GetSessionInfo2().GetDrwAttrNamesPwbAttr())   )
+                    &&   ( AttrName_AttrValue.Keys.Contains (GetSessionInfo2().GetDrwAttrValuesPwbAttr()) ) 
                     )
                     {
                         // Drawing attribute names and values arrive as two braced lists. For
                         // example, "{A}{B}" is reduced to "A}{B" and then split into ["A","B"].
                         // Both lists must have the same length.
-                        string AttrNameArrayS = AttrName_AttrValue[GetSessionInfo2().cd()];
-                        string AttrValueArrayS = AttrName_AttrValue[GetSessionInfo2().cD()];
+                        string AttrNameArrayS = AttrName_AttrValue[GetSessionInfo2().GetDrwAttrNamesPwbAttr()];
+                        string AttrValueArrayS = AttrName_AttrValue[GetSessionInfo2().GetDrwAttrValuesPwbAttr()];
 
                         // remove the first { and the last } signs
                         AttrNameArrayS		= AttrNameArrayS.Remove(AttrNameArrayS.Length - 1);
@@ -1255,7 +1255,7 @@ namespace Mappings
                                 + ") != AttrValueArray.Length (" + AttrValueArray . Length + ")","");
                         }
                     
-                        foreach ( DrawingAttribute AttributeDefinition	in SessionInfo.l() )
+                        foreach ( DrawingAttribute AttributeDefinition	in SessionInfo.GetDrawingAttributeMappings() )
                         {
 							//compare every name in AttrNameArray with the name of the drawing attributes
                             for ( int i = 0; i < AttrNameArray .Length; i++ )
@@ -1264,7 +1264,7 @@ namespace Mappings
                                 // matches, and then the search stops. Identifying attributes, and
                                 // attributes that fail the session F check, are skipped with
                                 // break, so they are never updated.
-                                if (      AttrNameArray[ i ] == AttributeDefinition.CadName() )
+                                if (      AttrNameArray[ i ] == AttributeDefinition.CadName )
 								{  
                                     LogWriter.WriteLine("UpdatePdmFileData.UpdatePdmObjectProperties -> "
                                          + "drawing attribute ["+ i.ToString() + "]: '" + AttrNameArray[i] + "' / '" + AttrValueArray[i] + "' / '" + AttributeDefinition.ConfigString + "'", true);
@@ -1279,7 +1279,7 @@ namespace Mappings
 										break;
 									}
 
-									if ( ! GetSessionInfo2().F( AttributeDefinition.ConfigString ) )
+									if ( ! GetSessionInfo2().IsUpdatedAtUpdate( AttributeDefinition.ConfigString ) )
 									{
 										break;
 									}
@@ -1293,30 +1293,30 @@ namespace Mappings
 						}
 					}
 
-				    List<CatiaLabelMapping> al = SessionInfo.d ( userDefinedAttributes );
+				    List<CatiaLabelMapping> al = SessionInfo.GetUserAttributeMappings ( userDefinedAttributes );
                     foreach (string AttrName in AttrName_AttrValue.Keys)
                     {
                         string AttrValue = AttrName_AttrValue[AttrName];
                         LogWriter.WriteLine("UpdatePdmFileData.UpdatePdmObjectProperties -> attribute '" + AttrName + "' / '" + AttrValue + "'.", true);
                         if (AttrValue != null)
                         {
-                            if (AttrName == GetSessionInfo2().Cc() || AttrName == GetSessionInfo2().CG() 
-                                || AttrName == GetSessionInfo2().CC() || AttrName == GetSessionInfo2().CD())
+                            if (AttrName == GetSessionInfo2().GetNomenclatureAttr() || AttrName == GetSessionInfo2().GetDescriptionReferenceAttr() 
+                                || AttrName == GetSessionInfo2().GetRevisionAttr() || AttrName == GetSessionInfo2().GetDefinitionAttr())
                             {
-                                foreach (string IconAttrName in SessionInfo.n(AttrName).Split(','))
+                                foreach (string IconAttrName in SessionInfo.GetRequiredSessionValue(AttrName).Split(','))
                                 {
                                     PrepareAttributeUpdate(pdmObject, IconAttrName, AttrValue, 
                                         ref PartsToUpdate, ref CadToUpdate, CurrentObjectElement);
                                 }
                             }
 						    else 
-						    if (AttrName == GetSessionInfo2().Cz()) 
+						    if (AttrName == GetSessionInfo2().GetUdpDisplayNamesAttribute()) 
 						    {	// user-defined attribute 
 							    string AttrStringName		= AttrValue;
                                 // The values come from Cz and the names from CZ, but the variables
                                 // are named the other way round. Swapping them would pair names
                                 // with values incorrectly.
-                                string AttrNameArrayS   = AttrName_AttrValue[GetSessionInfo2().CZ()];
+                                string AttrNameArrayS   = AttrName_AttrValue[GetSessionInfo2().GetUdpValuesAttribute()];
 
 							    // remove the first { and the last } signs and replace the separator "}{" with a dedicated character
 							    AttrStringName	= AttrStringName.TrimStart('{');
@@ -1329,8 +1329,8 @@ namespace Mappings
                                 AttrNameArrayS = AttrNameArrayS.TrimEnd('}');
                                 AttrNameArrayS = AttrNameArrayS.Replace("}{", "\0");
 
-                                string[] AttrNameArray = AttrStringName.Split('\0', System.StringSplitOptions.None);
-                                string[] AttrValueArray = AttrNameArrayS.Split('\0', System.StringSplitOptions.None);
+                                string[] AttrNameArray = AttrStringName.Split(new char[] { '\0' }, System.StringSplitOptions.None);
+                                string[] AttrValueArray = AttrNameArrayS.Split(new char[] { '\0' }, System.StringSplitOptions.None);
 
 							    if ( AttrNameArray.Length		   != AttrValueArray.Length )
 							    {
@@ -1350,17 +1350,17 @@ namespace Mappings
 										    + "]: '" + CurrentAttrName + "' / '" 
 										    + CurrentAttrValue + "'" , true);
 
-									    if ( CurrentAttrName == AL.CatiaLabel())
+									    if ( CurrentAttrName == AL.CatiaLabel)
 									    {   
 										    string ConfigString = AL.ConfigString;
 
-										    string ReferencedType	= SessionInfo.q ( ConfigString );
+										    string ReferencedType	= SessionInfo.GetReferencedTypeFromValue ( ConfigString );
 										    LogWriter.WriteLine("UpdatePdmFileData.UpdatePdmObjectProperties -> "
 											    + "UDPValue:'" + ConfigString + "', "
 											    + "ReferencedType:'" + ReferencedType  + "', "
 											    + "PdmObjClass:'" + CurrentPdmObject + "'", true);
 
-										    String ObjClass = SessionInfo.G( ReferencedType );
+										    String ObjClass = SessionInfo.TransformAttrMappingPdmItem( ReferencedType );
 										    // Each label mapping applies the first matching CAD
 										    // label and then stops. For mappings that reference
 										    // File, the value can be written to the corresponding
@@ -1374,8 +1374,8 @@ namespace Mappings
 										    }
 										    else 
                                             if (
-											    !SessionInfo.aC() ||
-											    !SessionInfo.l(CurrentPdmObject ) ||
+											    !SessionInfo.IsUseBomPartStructure() ||
+											    !SessionInfo.IsPartType(CurrentPdmObject ) ||
 											    !ReferencedType.Equals("File")
 										    )
 										    {
@@ -1385,7 +1385,7 @@ namespace Mappings
 											    && ! CorrespondingCadItem.isError () )
 										    {
 											    string ClassNameOfConnectedOne	= CorrespondingCadItem.getType ( );
-											    if (ReferencedType . Equals( SessionInfo.G( ClassNameOfConnectedOne ) ) )
+											    if (ReferencedType . Equals( SessionInfo.TransformAttrMappingPdmItem( ClassNameOfConnectedOne ) ) )
 											    {
 												    PrepareAttributeUpdate( CorrespondingCadItem , ConfigString , CurrentAttrValue , 
                                                          ref PartsToUpdate , ref CadToUpdate , CurrentObjectElement );
@@ -1411,13 +1411,13 @@ namespace Mappings
 						    }
                             else
                             {   //updateable attribute of the additional data delivery context
-                                if ( SessionInfo.N( SessionInfo.cB() ) )
+                                if ( SessionInfo.HasSessionValue( SessionInfo.GetInertiaAttributeNames() ) )
                                 {
-                                    foreach (string AttrDataDeliveryName in SessionInfo.n(SessionInfo.cB()).Split(','))
+                                    foreach (string AttrDataDeliveryName in SessionInfo.GetRequiredSessionValue(SessionInfo.GetInertiaAttributeNames()).Split(','))
                                     {
                                         if ( AttrName.Equals( AttrDataDeliveryName) )
                                         {
-                                            foreach (string FileAttrName in SessionInfo.n(AttrName).Split(','))
+                                            foreach (string FileAttrName in SessionInfo.GetRequiredSessionValue(AttrName).Split(','))
                                             {
                                                 PrepareAttributeUpdate(pdmObject, FileAttrName, 
                                                     AttrValue, ref PartsToUpdate, ref CadToUpdate, CurrentObjectElement);
@@ -1438,7 +1438,7 @@ namespace Mappings
                                 // second call for the remaining five box attributes.
                                 if (!isMultishapeNode) {
                                     AttributeUpdater SelectNoncadAttributesUpdate = new AttributeUpdater();
-                                    SelectNoncadAttributesUpdate.A(CorrespondingCadItem, AttrName, AttrValue, ref CadToUpdate, CurrentObjectElement.ShouldCreateNewVersion());
+                                    SelectNoncadAttributesUpdate.UpdateObjSet(CorrespondingCadItem, AttrName, AttrValue, ref CadToUpdate, CurrentObjectElement.ShouldCreateNewVersion());
                                 }
                                 else if (this.IsUpdateAfterFileUpload() && !multishapeSpecificCadUpdate) {
                                     LogWriter.WriteLine("UpdatePdmFileData.UpdatePdmObjectProperties -> IsMultishapeNode is true, calling 'UpdateSpecificMultishapeCadFile'", true);
@@ -1449,22 +1449,22 @@ namespace Mappings
 						
 						    if ( AttrName == "pwbnx_is_assembly" || AttrName == "pwbnx_has_3d" 
                               || AttrName == "pwbnx_has_drawing"
-                              || (AttrName == SessionInfo.J() && SessionInfo.IsNxUseLegacyMatrixTrafos() )
+                              || (AttrName == SessionInfo.GetPwbDataVersionAttr() && SessionInfo.IsNxUseLegacyMatrixTrafos() )
 						    )
 						    {	
 							    AttributeUpdater SelectNoncadAttributesUpdate = new AttributeUpdater();
-							    SelectNoncadAttributesUpdate.A(pdmObject, AttrName, AttrValue, ref CadToUpdate, CurrentObjectElement.ShouldCreateNewVersion());
+							    SelectNoncadAttributesUpdate.UpdateObjSet(pdmObject, AttrName, AttrValue, ref CadToUpdate, CurrentObjectElement.ShouldCreateNewVersion());
 						    }
-						    if ( SessionInfo.F() && AttrName == "is_standard" )
+						    if ( SessionInfo.IsNxClient() && AttrName == "is_standard" )
 						    {	
 							    AttributeUpdater SelectNoncadAttributesUpdate = new AttributeUpdater();
-							    SelectNoncadAttributesUpdate.A(pdmObject, AttrName, AttrValue, ref CadToUpdate, CurrentObjectElement.ShouldCreateNewVersion());
+							    SelectNoncadAttributesUpdate.UpdateObjSet(pdmObject, AttrName, AttrValue, ref CadToUpdate, CurrentObjectElement.ShouldCreateNewVersion());
 						    }
-						    if ( SessionInfo.F() && SessionInfo.GetDerivedFileExtensions().Contains( AttrName ) 
+						    if ( SessionInfo.IsNxClient() && SessionInfo.GetDerivedFileExtensions().Contains( AttrName ) 
 						      && string.IsNullOrEmpty( AttrValue ) )
 						    {	
 							    AttributeUpdater SelectNoncadAttributesUpdate = new AttributeUpdater();
-							    SelectNoncadAttributesUpdate.A(pdmObject, AttrName, AttrValue, ref CadToUpdate, CurrentObjectElement.ShouldCreateNewVersion());
+							    SelectNoncadAttributesUpdate.UpdateObjSet(pdmObject, AttrName, AttrValue, ref CadToUpdate, CurrentObjectElement.ShouldCreateNewVersion());
 						    }
 						
 					    } /* if ( AttrValue != null )*/
@@ -1536,14 +1536,14 @@ namespace Mappings
                 SynchronizeMultishapeInfo(pdmObject, objectElement, CurrentObjectElement.ShouldCreateNewVersion(), 
                                           ref CadToUpdate);
 
-                if ( !String.IsNullOrEmpty( SessionInfo.H() ) )
+                if ( !String.IsNullOrEmpty( SessionInfo.GetPositionIndexAttr() ) )
                 {
                     SetChildPosIndexInfo( objectElement, pdmObject );
                 }
                 
                 if (SessionInfo.GetCadClient() == "Creo")
                 {
-					String PartFamilyRelationName = GetSessionInfo2().e();
+					String PartFamilyRelationName = GetSessionInfo2().GetPartFamilyInstanceRel();
 					if ( !String.IsNullOrEmpty( PartFamilyRelationName ) )
 					{
 						SynchronizePartFamilyInstances(pdmObject, objectElement, PartFamilyRelationName );
@@ -1584,7 +1584,7 @@ namespace Mappings
 				return;
 			}
 
-			string ParentFileMethod = SessionInfo.Z();
+			string ParentFileMethod = SessionInfo.GetUpdateMultishapeFileAttrsMethod();
             if (ArasHelper.HasCachedValue(ParentFileMethod))
             {
 				LogWriter.WriteLine("UpdatePdmFileData.UpdateSpecificMultishapeCadFile -> 'CustomMethod_UpdateMultishapeFileAttrs' not set, returning.", true);
@@ -1605,7 +1605,7 @@ namespace Mappings
 
 				acml.setProperty(AttributeName, AttributeValue);
 			}
-            acml.setProperty(SessionInfo.b(), SessionInfo.A().a().A());
+            acml.setProperty(SessionInfo.GetConfigurationItemNameKey(), SessionInfo.GetSessionData().SessionState.Name);
 
 			IDictionary<string,string>	OutputIdictionary = new Dictionary<string,string>();
 			try 
@@ -1651,7 +1651,7 @@ namespace Mappings
         //--------------------------------------------------
         private void SynchronizeUsedMaterials(Item ItemToUpdate, System.Xml.XmlElement XmlElem_dAa)
         {
-            string TransientMaterialsTypeName = SessionInfo.w ();
+            string TransientMaterialsTypeName = SessionInfo.GetSaveUsedMaterialsMethod ();
       
             if (ArasHelper.HasCachedValue(TransientMaterialsTypeName)) return;
 
@@ -1717,7 +1717,7 @@ namespace Mappings
         //--------------------------------------------------
 		private void SynchronizeCatalogContent(Item pdmObject, System.Xml.XmlElement objectElement)
 		{
-            string TransientCatalogContentTypeName		=   SessionInfo.aB();
+            string TransientCatalogContentTypeName		=   SessionInfo.GetProcessCatalogContentMethod();
             if ( ArasHelper.HasCachedValue( TransientCatalogContentTypeName ) ) return;
 
             IList<XmlElement>	CatalogPartIdentifierListNode		 
@@ -1795,7 +1795,7 @@ namespace Mappings
         private void SynchronizeMultishapeInfo(Item pdmObject, System.Xml.XmlElement objectElement,
                     bool UseVersioning, ref IDictionary<string, ObjectUpdateInfo> CadToUpdate)
         {
-            string MultishapeInfoXmlTag = SessionInfo.n("MultishapeInfoXmlTag");
+            string MultishapeInfoXmlTag = SessionInfo.GetRequiredSessionValue("MultishapeInfoXmlTag");
 			System.Xml.XmlElement MultishapeInfoXmlElement = XmlQuery.FindFirstChild(objectElement, MultishapeInfoXmlTag);
 			if (MultishapeInfoXmlElement == null)
 			{
@@ -1803,7 +1803,7 @@ namespace Mappings
 				return;
 			}
 
-            string MultishapeAttrName	= SessionInfo.n("SpecificCadFilesAttr");
+            string MultishapeAttrName	= SessionInfo.GetRequiredSessionValue("SpecificCadFilesAttr");
 			string MultishapeInfoFromClientStr = MultishapeInfoXmlElement.InnerText;
 								
 			LogWriter.WriteLine("UpdatePdmFileData.SynchronizeMultishapeInfo -> MultishapeInfoFromClient:'" 
@@ -1814,7 +1814,7 @@ namespace Mappings
 			if ( MultishapeInfoFromClientStr == "HasSpecificCadFiles=true" )
 			{
 				String SourceItemTypeName	= pdmObject.getType();
-				if ( SessionInfo.k( SourceItemTypeName ) )
+				if ( SessionInfo.IsCadType( SourceItemTypeName ) )
 				{
 					String CurrentMultishapeInfo=pdmObject.getProperty ( MultishapeAttrName );
 					LogWriter.WriteLine("UpdatePdmFileData.SynchronizeMultishapeInfo -> "
@@ -1826,7 +1826,7 @@ namespace Mappings
 						LogWriter.WriteLine("UpdatePdmFileData.SynchronizeMultishapeInfo -> setting '" 
 							+ MultishapeAttrName + "' to '1' (true)", true);
 						AttributeUpdater SelectNoncadAttributesUpdate = new AttributeUpdater();
-						SelectNoncadAttributesUpdate.A( pdmObject
+						SelectNoncadAttributesUpdate.UpdateObjSet( pdmObject
 							, MultishapeAttrName 
 							, "1"
 							, ref CadToUpdate, UseVersioning);
@@ -1859,11 +1859,11 @@ namespace Mappings
 						+ " -> PdmObjToUpdate:'" + ((PdmNodeBase)PdmObjToUpdate).DescribeDetailed(true) + "'"
 					, true);
 					System.Xml.XmlElement		ChildPosIndexInfoNode
-						= XmlQuery.FindFirstChild(XmlElem_dAa,  SessionInfo.I() );
+						= XmlQuery.FindFirstChild(XmlElem_dAa,  SessionInfo.GetChildPosIndexInfoXmlTag() );
 					if ( ChildPosIndexInfoNode == null ) 
 					{
 							LogWriter.WriteLine("UpdatePdmFileData.SetChildPosIndexInfo"
-							+ " -> no '" + SessionInfo.I() + "' tag"
+							+ " -> no '" + SessionInfo.GetChildPosIndexInfoXmlTag() + "' tag"
 							, true);
 					}
 					else
@@ -1877,7 +1877,7 @@ namespace Mappings
 
 						Dictionary<string,string> IndexDict = new Dictionary<string, string>();
 						String InputStrForQuery 
-							= ClassNameMapper.A(ChildPosIndexInfoFromClientStr, IndexDict);
+							= ClassNameMapper.BuildTypeIdStringFromIdList(ChildPosIndexInfoFromClientStr, IndexDict);
 
 						LogWriter.WriteLine("UpdatePdmFileData.SetChildPosIndexInfo"
 							+ " -> InputStrForQuery:'" 
@@ -1932,7 +1932,7 @@ namespace Mappings
 								= new Dictionary<string, string>();
 
 							AttributeNameToValue.Add(
-								SessionInfo.H ()
+								SessionInfo.GetPositionIndexAttr ()
 								, Sequence
 							);
 						
@@ -1952,7 +1952,7 @@ namespace Mappings
 							}
 							else
 							{
-								ResponseBuilder.A( UpdatedStructRel, ref ResponseElement);
+								ResponseBuilder.AppendNode( UpdatedStructRel, ref ResponseElement);
 							}
 						}
 					
@@ -1974,7 +1974,7 @@ namespace Mappings
         //--------------------------------------------------
 		private void SynchronizeDesignTableRelations(Item pdmObject, bool UseVersioning)
 		{
-            if ( !SessionInfo.ac() ) return;
+            if ( !SessionInfo.IsUseDesignTables() ) return;
 
 			string AmlStr = null;
 			if ( UseVersioning )
@@ -1987,7 +1987,7 @@ namespace Mappings
 
 			PdmObject2 PdmItemToUpdate = new PdmObject2(Innovator, GetSessionInfo2(), ref pdmObject, ref LogWriter);
 
-            ICollection<PdmRelation> DrawingRels = PdmItemToUpdate.GetStaticAttribute(GetSessionInfo2().bB());
+            ICollection<PdmRelation> DrawingRels = PdmItemToUpdate.GetStaticAttribute(GetSessionInfo2().GetDesignTableRelType());
 
 			List<PdmRelation> ToBeDeletedDrawingRels = new List<PdmRelation>();
 			foreach ( PdmRelation DrawWrapAsTreeNode in DrawingRels )
@@ -2015,13 +2015,13 @@ namespace Mappings
 					Item ExistingPdmAssemblyContent	=
 						PdmItemToUpdate.CreateRelation2(  
 							CurrentAssemblyDrawingDataPdm
-							, GetSessionInfo2().bB()
+							, GetSessionInfo2().GetDesignTableRelType()
 							, (IDictionary<string, string>) null
 							, PwbServerAddin.Base.ArasUtil.VersionMode.KeepVersion
 							, (IDictionary<string, string>) null, (IDictionary<string, string>) null, (IDictionary<string, string>) null
 						);
 				
-					ArasHelper.RequireItem(ExistingPdmAssemblyContent, "/" + GetSessionInfo2().bB (), ( string ) null );
+					ArasHelper.RequireItem(ExistingPdmAssemblyContent, "/" + GetSessionInfo2().GetDesignTableRelType (), ( string ) null );
 
 					PdmRelation UpdateableExistingPdmAssemblyContent = new PdmRelation (
 						Innovator
@@ -2034,7 +2034,7 @@ namespace Mappings
 
 					((PdmNodeBase)UpdateableExistingPdmAssemblyContent).Lock ();
 
-					ResponseBuilder.A( (PdmNodeBase)UpdateableExistingPdmAssemblyContent, ref ResponseElement);
+					ResponseBuilder.AppendNode( (PdmNodeBase)UpdateableExistingPdmAssemblyContent, ref ResponseElement);
 
 					ToBeDeletedDrawingRels.Add ( DrawWrapAsTreeNode );
 
@@ -2044,7 +2044,7 @@ namespace Mappings
 						GetSessionInfo2(),
 						ResponseDocument,
 						LogWriter,
-						RelatedCadObjectWrap , SessionInfo.bB () ,
+						RelatedCadObjectWrap , SessionInfo.GetDesignTableRelType () ,
 						(string) null,
 						false,
 						"CAD" 
@@ -2123,7 +2123,7 @@ namespace Mappings
 
             InstancesFromCad = new Dictionary<string, IDictionary<string, string>>();
             IList<XmlElement> InstanceElements = XmlQuery.FindChildElements(objectElement, new List<string> { "partFamilyInstances", "o" });
-            string DataContext = SessionInfo.Ce();
+            string DataContext = SessionInfo.GetPropertiesTag();
             if (InstanceElements != null && InstanceElements.Count > 0)
             {
                 foreach (XmlElement InstanceElement in InstanceElements)
@@ -2280,11 +2280,11 @@ namespace Mappings
 			if ( 0 == RelSubClassList.Count && 0 < TargetFileNameList.Count)
 			{
 				string RelSubClassStr = null;
-				if ( objectType.Equals( SessionInfo.n("CATDrawingType")) )
+				if ( objectType.Equals( SessionInfo.GetRequiredSessionValue("CATDrawingType")) )
 				{
                     RelSubClassStr		= SessionInfo.GetDrawingLinkSubClass();
 				}
-				else if ( objectType.Equals( SessionInfo.n("CATPartType")) )
+				else if ( objectType.Equals( SessionInfo.GetRequiredSessionValue("CATPartType")) )
 				{
                     RelSubClassStr		= SessionInfo.GetGeometryLinkSubClass();
 				}
@@ -2322,7 +2322,7 @@ namespace Mappings
 			for ( int i = 0; i < TargetClassList.Count; i++ )
             {	
 				//change server class name to UI class name
-                TargetClassList[i] = ClassNameMapper.a ( TargetClassList[i] );
+                TargetClassList[i] = ClassNameMapper.GetMainClass ( TargetClassList[i] );
             }
 
 			for ( int i = 0; i < TargetFileNameList.Count; i++ )
@@ -2413,7 +2413,7 @@ namespace Mappings
 									   ref TargetClassList, ref TargetIdList,
 									   ref RelSubClassList, ref ExpandedRelationListFiltered);
 
-				if ( UseVersioning && SessionInfo.F() )
+				if ( UseVersioning && SessionInfo.IsNxClient() )
 				{
 					foreach(PdmRelation rel in matchedRelations)
 					{
@@ -2422,7 +2422,7 @@ namespace Mappings
 							+ "relation '" + ((PdmNodeBase)rel).Describe() + "' between "
 							+ "'" + ((PdmNodeBase)rel.ClearAttributes()).Describe() + "' and '" 
 							+ ((PdmNodeBase)rel.Lock()).Describe() + "'", true);
-						ResponseBuilder.A( (PdmNodeBase)rel, ref ResponseElement);
+						ResponseBuilder.AppendNode( (PdmNodeBase)rel, ref ResponseElement);
 					}
 				}
 
@@ -2460,7 +2460,7 @@ namespace Mappings
 					else
 					{
 						ShowInformation("Deleted " + msg);
-                        if ( SessionInfo.F() )
+                        if ( SessionInfo.IsNxClient() )
 						{
 							AddCustomTagToResponse("relationToDelete", 
 								requestedSurplusRelationId);
@@ -2553,7 +2553,7 @@ namespace Mappings
 							"*", "*"
 						);
 
-					ResponseBuilder.A( (PdmNodeBase)ExistingCADNodeWithPdmLink, ref ResponseElement );
+					ResponseBuilder.AppendNode( (PdmNodeBase)ExistingCADNodeWithPdmLink, ref ResponseElement );
 				}
 			}
 		} // method SynchronizeCadRelations
@@ -2630,7 +2630,7 @@ namespace Mappings
 						(IDictionary<string, string>) null, true
 					);
 					String 				CadReferencedDrawingName 		
-							= CadObject . GetStaticAttribute (  GetSessionInfo2().cc()	).Key;
+							= CadObject . GetStaticAttribute (  GetSessionInfo2().GetFileNamePwbAttr()	).Key;
 
 					LogWriter.WriteLine("UpdatePdmFileData.FindSurplusLinks -> "
 						+ "Id:'" + CadObjectID + "', "
@@ -2706,13 +2706,13 @@ namespace Mappings
 										);
 								}
 
-								if ( SessionInfo.F() )
+								if ( SessionInfo.IsNxClient() )
 								{
 									ShowInformation("Updated " + SurplusRelation.GetPdmClass()
 										+ " relation to newest object version between "
 										+ "'" + ((PdmNodeBase)SurplusRelation.ClearAttributes()).Describe() + "' and '" + ((PdmNodeBase)SurplusRelation.Lock()).Describe() + "'");
 
-									ResponseBuilder.A( (PdmNodeBase)RelationShipToBeRedirected, ref ResponseElement);
+									ResponseBuilder.AppendNode( (PdmNodeBase)RelationShipToBeRedirected, ref ResponseElement);
 								}
 							}							
 						}
@@ -2810,18 +2810,18 @@ namespace Mappings
 				{
 					ObjectUpdateInfo classAndAttributes = updateCollection [ PdmPartTrackingId ];
 
-					bool CreateNewVersion		= classAndAttributes .B();
+					bool CreateNewVersion		= classAndAttributes .CreateNewVersion;
 
 					// if same item is in main and update list, combine the versioning flags
 					if (  MainObjectsToVersion.ContainsKey(PdmPartTrackingId)  )
 					{   
-						CreateNewVersion		= CreateNewVersion || MainObjectsToVersion [ PdmPartTrackingId ].b();
+						CreateNewVersion		= CreateNewVersion || MainObjectsToVersion [ PdmPartTrackingId ].CreateNewVersion;
 
 						MainObjectsToVersion.Remove( PdmPartTrackingId );
 					}
 
-					Item			PdmFrontObject 				= classAndAttributes.A();
-					IDictionary<string,string>	ToBeUpdatedAttrNAValuesList	= classAndAttributes.a();
+					Item			PdmFrontObject 				= classAndAttributes.ItemToBeUpdated;
+					IDictionary<string,string>	ToBeUpdatedAttrNAValuesList	= classAndAttributes.Attributes;
 
 					PdmObject2 FrontObject_DRW_OR_PART
                         = new PdmObject2(Innovator
@@ -2840,7 +2840,7 @@ namespace Mappings
                     // The special-permission path is taken only when all three session conditions
                     // hold. It skips SetReadOnly and passes different flags, so parts are not set
                     // and multishapes are.
-                    if (!SessionInfo.ae() || !SessionInfo.aF() || !SessionInfo.k(((PdmNodeBase)FrontObject_DRW_OR_PART).GetClassName()))
+                    if (!SessionInfo.IsMultishapeSpecialPermissions() || !SessionInfo.IsMultishapeSpecialPermissionUpdate() || !SessionInfo.IsCadType(((PdmNodeBase)FrontObject_DRW_OR_PART).GetClassName()))
                     {
                         UpdatedObject = FrontObject_DRW_OR_PART.SetReadOnly(true).UpdateAttributes(
                             ToBeUpdatedAttrNAValuesList
@@ -2895,7 +2895,7 @@ namespace Mappings
 						// Supersedes is set only for classifications selected by SessionInfo.s,
 						// and only when the update produced a new ID. After a file upload it also
 						// requires the revision to be unchanged.
-						if(  SessionInfo.s( ClassificationOfSrc )  
+						if(  SessionInfo.IsCatDrawingType( ClassificationOfSrc )  
 						  && GetNew_G_OR_UpdatedResult . getID() != PdmFrontObject . getID() )
 						{
 							if ( GetNew_G_OR_UpdatedResult.getProperty(DrwIterName) 
@@ -2928,9 +2928,9 @@ namespace Mappings
         //--------------------------------------------------
         private void PrepareAttributeUpdate(Item pdmObject, string ConfigString, string AttrValue, ref IDictionary<string, ObjectUpdateInfo> PartsToUpdate, ref IDictionary<string, ObjectUpdateInfo> CadToUpdate, VersionedItemInfo CurrentObjectElement)
         {
-            string Direction = GetSessionInfo2().o(ConfigString);
-            string AttrName = GetSessionInfo2().p(ConfigString);
-            string ReferencedType = GetSessionInfo2().q(ConfigString);
+            string Direction = GetSessionInfo2().GetAttrUpdateDirectionFromValue(ConfigString);
+            string AttrName = GetSessionInfo2().GetMappedAttrNameFromValue(ConfigString);
+            string ReferencedType = GetSessionInfo2().GetReferencedTypeFromValue(ConfigString);
             LogWriter.WriteLine("UpdatePdmFileData.PrepareAttributeUpdate -> to be updated: " + ConfigString + " (" + AttrValue + " | Direction: " + Direction + " | ReferencedType: " + ReferencedType + ")", true);
             // PdmToCad mappings flow toward CAD only, so they never produce a PDM update.
             if (Direction == "PdmToCad")
@@ -2940,7 +2940,7 @@ namespace Mappings
 
             string FileTypeName = GetSessionInfo2().GetFileTypeAttrValue();
             AttributeMapping Mapping = new AttributeMapping(AttrName, AttrValue, Direction, ReferencedType, FileTypeName);
-            Item TargetItem = GetReferencedItem(pdmObject, Mapping.C());
+            Item TargetItem = GetReferencedItem(pdmObject, Mapping.GetPdmType());
             if (TargetItem != null)
             {
                 if (TargetItem.getID() != pdmObject.getID() && !CurrentObjectElement.HasNoCreatedRevision())
@@ -2949,7 +2949,7 @@ namespace Mappings
                     if (TargetObjectNode != null && TargetObjectNode is XmlElement)
                     {
                         XmlElement TargetObjectElement = (XmlElement)TargetObjectNode;
-                        string CreateNewVersionAttrName = SessionInfo.M()["CreateNewVersionPwbInfoAttribute"];
+                        string CreateNewVersionAttrName = SessionInfo.GetSessionValues()["CreateNewVersionPwbInfoAttribute"];
                         string CreateNewVersionStr = TargetObjectElement.GetAttribute(CreateNewVersionAttrName);
                         ArasHelper.ReadBoolFlag(CreateNewVersionStr, false);
                     }
@@ -2960,10 +2960,10 @@ namespace Mappings
                 // CadToUpdate. Both maps are keyed by the target item.
                 if (ReferencedType == "Part")
                 {
-                    Updater.A(TargetItem, Mapping.A(), Mapping.B(), ref PartsToUpdate, CurrentObjectElement.ShouldCreateNewVersion());
+                    Updater.UpdateObjSet(TargetItem, Mapping.GetName(), Mapping.GetValue(), ref PartsToUpdate, CurrentObjectElement.ShouldCreateNewVersion());
                     return;
                 }
-                Updater.A(TargetItem, Mapping.A(), Mapping.B(), ref CadToUpdate, CurrentObjectElement.ShouldCreateNewVersion());
+                Updater.UpdateObjSet(TargetItem, Mapping.GetName(), Mapping.GetValue(), ref CadToUpdate, CurrentObjectElement.ShouldCreateNewVersion());
             }
         }
 
@@ -3018,19 +3018,19 @@ namespace Mappings
         {
             // With aC, every classification follows the upload phase. Otherwise only the four
             // configured classifications version, and only during that phase.
-            if (GetSessionInfo2().aC() ) return IsFileUploadPhase();
+            if (GetSessionInfo2().IsUseBomPartStructure() ) return IsFileUploadPhase();
             if ( !IsFileUploadPhase() ) return false;
 
-            String Custom_CATDrawingType		= SessionInfo.M()["CATDrawingType"];
+            String Custom_CATDrawingType		= SessionInfo.GetSessionValues()["CATDrawingType"];
             if (ClassificationString == Custom_CATDrawingType) return true;
 
-            String Custom_CatalogType			= SessionInfo.M()["CatalogType"];
+            String Custom_CatalogType			= SessionInfo.GetSessionValues()["CatalogType"];
             if (ClassificationString == Custom_CatalogType) return true;
 
-            String Custom_CATProcessType		= SessionInfo.M()["CATProcessType"];
+            String Custom_CATProcessType		= SessionInfo.GetSessionValues()["CATProcessType"];
             if (ClassificationString == Custom_CATProcessType) return true;
 
-            String Custom_DesignTableType		= SessionInfo.M()["CATDesignTableType"];
+            String Custom_DesignTableType		= SessionInfo.GetSessionValues()["CATDesignTableType"];
             if (ClassificationString == Custom_DesignTableType) return true;
 
             return false;

@@ -31,7 +31,7 @@ namespace PdmActions
 			}
 			XmlElement objectElement = XmlQuery.FindFirstChild(RequestElement, "o");
 			string className = XmlQuery.FindFirstChild(objectElement, "a", "name", "Class").InnerText;
-			string itemType = ClassNameMapper.GetItemTypeName(className);
+			string itemType = ClassNameMapper.GetMainClass(className);
 			Item requestItem = Innovator.newItem(itemType, methodName);
 			SetItemAttributes(ref requestItem, objectElement);
 
@@ -60,9 +60,9 @@ namespace PdmActions
 				requestItem.setAttribute("siblingCount", siblingElements.Count.ToString());
 			}
 
-			// The CAD user's name is written under the attribute name taken from the session
+			// The active configuration name is sent so the server method can choose rules for that
 			// configuration.
-			requestItem.setProperty(SessionInfo.GetCadUserAttribute(), SessionInfo.GetCadClientSession().GetCadUser().GetName());
+			requestItem.setProperty(SessionInfo.GetConfigurationItemNameKey(), SessionInfo.GetSessionData().SessionState.Name);
 			Item resultItem = requestItem.apply();
 			if (resultItem != null)
 			{
@@ -197,8 +197,8 @@ namespace PdmActions
 
 		public override ResponseStringInfo CreateResponse()
 		{
-			// The session cache is cleared first, so the objects are read fresh on each request.
-			GetSessionInfo2().ClearCache();
+			// Return value is discarded.
+			GetSessionInfo2().GetSessionValues();
 			string className = XmlQuery.GetElementValue(RequestElement, new string[] { "o", "a" }, "name", "Class");
 			string pdmKeys = XmlQuery.GetElementValue(RequestElement, new string[] { "o", "a" }, "name", "PdmKeys");
 			string attributesToRetrieve = XmlQuery.GetElementValue(RequestElement, new string[] { "o", "a" }, "name", "AttributesToRetrieve");
@@ -237,7 +237,7 @@ namespace PdmActions
 					}
 					Item currentItem = resultItem;
 					PdmObject2 pdmObject = new PdmObject2(Innovator, SessionInfo, ref currentItem, ref LogWriter);
-					ResponseBuilder.AppendPdmNode((PdmNodeBase)pdmObject, ref ResponseElement);
+					ResponseBuilder.AppendNode((PdmNodeBase)pdmObject, ref ResponseElement);
 				}
 
 				if (missingKeys.Count > 0)
@@ -282,7 +282,7 @@ namespace PdmActions
 
 				// The request attribute overrides the session setting only when it is exactly
 				// "true" or "false". Any other value keeps the configured default.
-				bool useAmlAttributes = SessionInfo.IsUseAmlAttributes();
+				bool useAmlAttributes = SessionInfo.IsSendToCadUseAmlAttributes();
 				string useAmlAttributesValue = RequestElement.GetAttribute("UseAmlAttributes");
 				if (!string.IsNullOrEmpty(useAmlAttributesValue))
 				{
@@ -342,7 +342,7 @@ namespace PdmActions
 				// for it, so an absent attribute leaves the session value as it is.
 				if (!((ArasUtilities)ArasHelper).HasCachedValue(effectivity))
 				{
-					SessionInfo.SetEffectivity(effectivity);
+					SessionInfo.SetSourceSessionKey(effectivity);
 				}
 
 				Item rootItem = Innovator.getItemById(rootType, rootId);
@@ -370,12 +370,12 @@ namespace PdmActions
 				{
 					LogWriter.WriteLine("GetPdmStructureForToCatia.PerformAction -> expanded ID:'" + entry.Key + "' -> '" + entry.Value + "'", true);
 				}
-				foreach (KeyValuePair<string, string> entry in ClassNameMapper.XmlElementListToIdListForQueryDict(objectElements.Values))
+				foreach (KeyValuePair<string, string> entry in ClassNameMapper.GetIdListsByTypeFromXml(objectElements.Values))
 				{
 					LogWriter.WriteLine("GetPdmStructureForToCatia.PerformAction -> object IDs to retrieve: '" + entry.Key + "' -> '" + entry.Value + "'", true);
 				}
 				trace.WriteMessage("after XmlElementListToIdListForQueryDict for objects");
-				foreach (KeyValuePair<string, string> entry in ClassNameMapper.XmlElementListToIdListForQueryDict(relationElements.Values))
+				foreach (KeyValuePair<string, string> entry in ClassNameMapper.GetIdListsByTypeFromXml(relationElements.Values))
 				{
 					LogWriter.WriteLine("GetPdmStructureForToCatia.PerformAction -> relation IDs to retrieve: '" + entry.Key + "' -> '" + entry.Value + "'", true);
 				}
@@ -419,7 +419,7 @@ namespace PdmActions
 
 				// Members of archive objects are added to the object and relation lists, so the
 				// client gets archive contents without expanding them itself.
-				if (SessionInfo.IsUseArchives() && SessionInfo.IsArchiveExpansionEnabled())
+				if (SessionInfo.IsUseArchives() && SessionInfo.IsUseBomPartStructure())
 				{
 					List<Item> archiveObjectItems = new List<Item>();
 					List<Item> archiveRelationItems = new List<Item>();
@@ -427,7 +427,7 @@ namespace PdmActions
 					{
 						Item currentItem = objectItem;
 						PdmObject2 archiveObject = new PdmObject2(Innovator, SessionInfo, ref currentItem, ref LogWriter);
-						if (SessionInfo.IsArchiveClass(((PdmNodeBase)archiveObject).GetPdmClass()))
+						if (SessionInfo.IsCatProductType(((PdmNodeBase)archiveObject).GetPdmClass()))
 						{
 							PdmTreeExpander expander = new PdmTreeExpander(Innovator, SessionInfo, archiveObject, ref LogWriter);
 							string errorMessage = string.Empty;
@@ -439,7 +439,7 @@ namespace PdmActions
 									string classType = string.Empty;
 									string classification = string.Empty;
 									memberObject.GetClassParts(ref classType, ref classification);
-									if (GetSessionInfo2().IsArchiveMemberClass(classType, classification))
+									if (GetSessionInfo2().IsArchiveType(classType, classification))
 									{
 										archiveObjectItems.Add(((PdmNodeBase)memberObject).CurrentItem());
 										archiveRelationItems.Add(((PdmNodeBase)relation).CurrentItem());
@@ -510,7 +510,7 @@ namespace PdmActions
 
 				List<PdmObject2> pdmObjects;
 				List<PdmRelation> pdmRelations;
-				ClassNameMapper.ItemListsToPdmNodes(SessionInfo, objectItems, relationItems, out pdmObjects, out pdmRelations, useAmlAttributes);
+				ClassNameMapper.ConvertItemListsToPdmNodes(SessionInfo, objectItems, relationItems, out pdmObjects, out pdmRelations, useAmlAttributes);
 
 				string rootClassification = XmlQuery.GetElementValue(rootElement, "classification");
 				// With root type "Part" and classification "Mech", the class is "/Part/Mech".
@@ -519,7 +519,7 @@ namespace PdmActions
 				LogWriter.WriteLine("GetPdmStructureForToCatia.PerformAction -> pdmClass:'" + pdmClass + "'", true);
 				// For a Creo drawing, the drawing's own expansion is added, because the structure
 				// in the request does not contain it.
-				if (SessionInfo.GetCadClient() == "Creo" && SessionInfo.IsDrawingClass(pdmClass))
+				if (SessionInfo.GetCadClient() == "Creo" && SessionInfo.IsCatDrawingType(pdmClass))
 				{
 					LogWriter.WriteLine("drawing with Creo client", true);
 					PdmTreeExpander drawingExpander = CreateExpansionCollectorForPart(rootId, rootType, null);
@@ -541,7 +541,7 @@ namespace PdmActions
 				allObjects.Add(rootObject);
 				// Only the collected objects are registered, not the root object built separately
 				// above.
-				SessionInfo.RegisterPdmObjects("GetPdmStructureForToCatia", pdmObjects);
+				SessionInfo.RetrieveAndSaveFlexibleItemInfo("GetPdmStructureForToCatia", pdmObjects);
 
 				XmlElement rootNodeElement = ResponseDocument.CreateElement("rootNode");
 				ResponseElement.AppendChild(rootNodeElement);
@@ -551,7 +551,7 @@ namespace PdmActions
 				ResponseElement.AppendChild(expandInfoElement);
 				expandInfoElement.SetAttribute("mode", resolution);
 
-				if (SessionInfo.IsPreFetchPartsForCadAttributeMapping() && !SessionInfo.IsArchiveExpansionEnabled() && SessionInfo.IsCadDocumentType(((PdmNodeBase)rootObject).CurrentItem().getType()))
+				if (SessionInfo.IsPreFetchPartsForCadAttributeMapping() && !SessionInfo.IsUseBomPartStructure() && SessionInfo.IsCadClass(((PdmNodeBase)rootObject).CurrentItem().getType()))
 				{
 					ArasHelper.fetchPartsForQueryResult(allObjects);
 					LogWriter.WriteLine("After fetchPartsForQueryResult", true);
@@ -559,7 +559,7 @@ namespace PdmActions
 
 				// The root is written first and under the rootNode key. The object loop below
 				// skips it, so it is not sent twice.
-				ResponseBuilder.AppendPdmNode((PdmNodeBase)rootObject, ref ResponseElement);
+				ResponseBuilder.AppendNode((PdmNodeBase)rootObject, ref ResponseElement);
 				LogWriter.WriteLine("GetPdmStructureForToCatia.PerformAction -> PDM node sizes:'" + pdmRelations.Count.ToString() + "'/'" + pdmObjects.Count.ToString() + "'", true);
 
 				string rootObjectType = ((PdmNodeBase)rootObject).CurrentItem().getType();
@@ -583,7 +583,7 @@ namespace PdmActions
 				{
 					if (!string.Equals(rootObjectId, ((PdmNodeBase)pdmObject).CurrentItem().getID()) || !string.Equals(rootObjectType, ((PdmNodeBase)pdmObject).CurrentItem().getType()))
 					{
-						ResponseBuilder.AppendPdmNode(pdmObject, false, ref ResponseElement);
+						ResponseBuilder.AppendItem(pdmObject, false, ref ResponseElement);
 					}
 				}
 				trace.WriteMessage("after processing objects");
@@ -625,7 +625,7 @@ namespace PdmActions
 					{
 						relation.GetItemProperty(resolution);
 					}
-					ResponseBuilder.AppendPdmNode((PdmNodeBase)relation, false, ref ResponseElement);
+					ResponseBuilder.AppendNodeElements((PdmNodeBase)relation, false, ref ResponseElement);
 				}
 
 				foreach (KeyValuePair<string, string> warning in versionWarnings)

@@ -34,7 +34,7 @@ namespace PdmActions
                         className = attributeNode.InnerText;
                         break;
                     case "external_owner":
-                        this.GetSessionInfo2().L(attributeNode.InnerText);
+                        this.GetSessionInfo2().SetExternalOwnerAttrValue(attributeNode.InnerText);
                         break;
                 }
             }
@@ -51,7 +51,7 @@ namespace PdmActions
             // value; Add throws when a default repeats a key already given in the request.
             if (altClass == this.GetSessionInfo2().GetFileTypeAttrValue())
             {
-                this.SessionInfo.A(out bool hasDefaults, out string[] defaultNames, out string[] defaultValues);
+                this.SessionInfo.GetEnvironmentAttributes(out bool hasDefaults, out string[] defaultNames, out string[] defaultValues);
                 if (hasDefaults)
                 {
                     for (int index = 0; index < defaultNames.Length; index++)
@@ -60,13 +60,13 @@ namespace PdmActions
                     }
                 }
             }
-            bool isCadContext = this.SessionInfo.h(altClass);
-            string autonameMethod = this.SessionInfo.T();
+            bool isCadContext = this.SessionInfo.IsDesignTableType(altClass);
+            string autonameMethod = this.SessionInfo.GetAutonameRule();
             // Auto naming runs only when an autoname method is configured.
             if (!this.ArasHelper.HasCachedValue(autonameMethod))
             {
-                bool hasPartAutoname = this.SessionInfo.l(altClass);
-                bool hasDocAutoname = this.SessionInfo.k(altClass);
+                bool hasPartAutoname = this.SessionInfo.IsPartType(altClass);
+                bool hasDocAutoname = this.SessionInfo.IsCadType(altClass);
                 if (hasPartAutoname || hasDocAutoname || isCadContext)
                 {
 

@@ -30,13 +30,13 @@ namespace PdmActions
                 throw new ArgumentException("Cannot load left object: Node + '" + leftNode.OuterXml + "' is not an XmlElement");
             }
             RelationshipData relationData = new RelationshipData((XmlElement)leftNode);
-            string altleftClass = this.ClassNameMapper.GetMainClass(relationData.LeftClassName());
-            string altrightClass = this.ClassNameMapper.GetMainClass(relationData.RightClassName());
-            string relationClass = this.ClassNameMapper.GetMainClass(relationData.ClassName());
-            IDictionary<string, string> attributes = relationData.Attributes();
-            global::Aras.IOM.Item leftItem = this.Innovator.getItemById(altleftClass, relationData.LeftId());
+            string altleftClass = this.ClassNameMapper.GetMainClass(relationData.LeftClassName);
+            string altrightClass = this.ClassNameMapper.GetMainClass(relationData.RightClassName);
+            string relationClass = this.ClassNameMapper.GetMainClass(relationData.ClassName);
+            IDictionary<string, string> attributes = relationData.Attributes;
+            global::Aras.IOM.Item leftItem = this.Innovator.getItemById(altleftClass, relationData.LeftId);
             this.ArasHelper.RequireItem(leftItem, "Object of type '" + altleftClass + "' does not exist.", null);
-            global::Aras.IOM.Item rightItem = this.Innovator.getItemById(altrightClass, relationData.RightId());
+            global::Aras.IOM.Item rightItem = this.Innovator.getItemById(altrightClass, relationData.RightId);
             this.ArasHelper.RequireItem(rightItem, "Object of type '" + altrightClass + "' does not exist.", null);
             PdmObject2 leftObject = new PdmObject2(this.Innovator, this.SessionInfo, ref leftItem, ref this.LogWriter);
             // Duplicate checks run only for the BOM structure class, or for every class when CAD
@@ -80,7 +80,7 @@ namespace PdmActions
             // Without CAD instances, a CAD related relation needs a unique instance name: part
             // number plus a counter. For part "P100", when "P100.1" is taken the name becomes
             // "P100.2".
-            if (relationData.ClassName() == this.GetSessionInfo2().GetCadRelatedRelation() && !this.GetSessionInfo2().IsUseCadInstance())
+            if (relationData.ClassName == this.GetSessionInfo2().GetCadRelatedRelation() && !this.GetSessionInfo2().IsUseCadInstance())
             {
                 string instanceNameAttr = this.GetSessionInfo2().GetDocStructInstanceNameAttr();
                 if (!attributes.ContainsKey(instanceNameAttr))
@@ -94,13 +94,13 @@ namespace PdmActions
                     do
                     {
                         instanceName = partNumber + "." + counter.ToString();
-                        foundRelation = this.ArasHelper.GetRelations(this.Innovator, relationData.LeftId(), relationData.RightId(), relationClass, instanceNameAttr, instanceName);
+                        foundRelation = this.ArasHelper.GetRelations(this.Innovator, relationData.LeftId, relationData.RightId, relationClass, instanceNameAttr, instanceName);
                         counter++;
                     } while (foundRelation != null);
                     attributes.Add(instanceNameAttr, instanceName);
                 }
             }
-            string subClass = this.ClassNameMapper.GetSubClass(relationData.ClassName());
+            string subClass = this.ClassNameMapper.GetSubClass(relationData.ClassName);
             PdmRelation relation = null;
             try
             {
@@ -110,7 +110,7 @@ namespace PdmActions
                 }
                 // The version mode depends on whether the left object gets a new version before
                 // the relation is created.
-                global::Aras.IOM.Item relationItem = leftObject.CreateRelation2(rightItem, relationClass, attributes, leftObject.ClearAttributes() ? ArasUtil.VersionMode.BeforeRelati : ArasUtil.VersionMode.AfterOrig, null, null, null);
+                global::Aras.IOM.Item relationItem = leftObject.CreateRelation2(rightItem, relationClass, attributes, leftObject.ClearAttributes() ? ArasUtil.VersionMode.Unspecified : ArasUtil.VersionMode.KeepVersion, null, null, null);
                 PdmObject2 rightObject = new PdmObject2(this.Innovator, this.SessionInfo, ref rightItem, ref this.LogWriter);
                 relation = new PdmRelation(this.Innovator, this.GetSessionInfo2(), leftObject, relationItem, rightObject, true, ref this.LogWriter);
             }
@@ -142,7 +142,7 @@ namespace PdmActions
                     {
                         instanceClass = this.SessionInfo.GetPdmCadInstanceClass();
                     }
-                    global::Aras.IOM.Item result = relation.CurrentItem().fetchRelationships(instanceClass);
+                    global::Aras.IOM.Item result = ((PdmNodeBase)relation).CurrentItem().fetchRelationships(instanceClass);
                     if (result == null)
                     {
                         this.LogWriter.WriteLine("CreateRelation.PerformAction -> Result ('" + instanceClass + "') is null !", true);
@@ -183,14 +183,14 @@ namespace PdmActions
                             if (instanceNode is XmlElement)
                             {
                                 ChildPartInstanceInfo instanceInfo = new ChildPartInstanceInfo((XmlElement)instanceNode, this.SessionInfo);
-                                this.AddInstanceToRelation(instanceInfo.PartNumber(), instanceInfo.Revision(), string.Empty, relation, null, null, null, null);
+                                this.AddInstanceToRelation(instanceInfo.PartNumber, instanceInfo.Revision, string.Empty, relation, null, null, null, null);
                             }
                         }
                     }
                     else
                     {
                         TransformOps transform = new TransformOps();
-                        this.AddInstanceToRelation(rightPartNumber + ".1", transform.CreateIdentity(4).B(), string.Empty, relation, null, null, null, null);
+                        this.AddInstanceToRelation(rightPartNumber + ".1", transform.CreateIdentity(4).ToFlatString(), string.Empty, relation, null, null, null, null);
                     }
                 }
             }
@@ -200,12 +200,12 @@ namespace PdmActions
             PdmObject2 rightNode = relation.ClearAttributes();
             // The right node gets the generation change information of the left item, is passed on
             // as a changed object and is then appended after the relation.
-            this.AddGenerationChangeInfo(relationData.LeftObject(), leftObject.CurrentItem(), ref rightNode);
+            this.AddGenerationChangeInfo(relationData.LeftObject, ((PdmNodeBase)leftObject).CurrentItem(), ref rightNode);
             List<PdmObject2> changedObjects = new List<PdmObject2>
             {
                 rightNode
             };
-            this.SessionInfo.A("CreateRelation", changedObjects);
+            this.SessionInfo.RetrieveAndSaveFlexibleItemInfo("CreateRelation", changedObjects);
             this.ResponseBuilder.AppendNode(rightNode, ref this.ResponseElement);
             return this.ResponseFunction;
         }

@@ -47,11 +47,11 @@ internal class CustomExpandAction : CadSync.PdmAction
                 "CustomExpandByCusMethod.PerformAction -> SourceObjectId:'" + sourceIdStr + "', SourceObjectType:'" +
                 sourceTypeStr + "'", true);
 
-            var objTypeStr = ClassNameMapper.GetPdmType(sourceTypeStr);
+            var objTypeStr = ClassNameMapper.GetMainClass(sourceTypeStr);
             var startingItem = Innovator.newItem(objTypeStr, definedSourcePropertyStr);
             startingItem.setID(sourceIdStr);
-            startingItem.setProperty(SessionInfo.GetSessionLanguageInfoProperty(),
-                SessionInfo.GetClientContext().GetLocaleInfo().ToInfoString());
+            startingItem.setProperty(SessionInfo.GetConfigurationItemNameKey(),
+                SessionInfo.GetSessionData().SessionState.Name);
             var tmpRspsItem = startingItem.apply();
             // An error with code "0" is treated as no result for this source, and the source is
             // skipped; other errors are raised below.

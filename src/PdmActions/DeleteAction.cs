@@ -95,9 +95,9 @@ namespace PdmActions
                         {
                             // For relation classes that match SessionInfo.K, the updated left
                             // object is not written to the response.
-                            if (!SessionInfo.K(DeletedPdmRelation.GetClassName()))
+                            if (!SessionInfo.IsUseSeparateRelationsForInstances(DeletedPdmRelation.GetClassName()))
                             {
-                                ResponseBuilder.A((PdmNodeBase)PwcResult, ref ResponseElement);
+                                ResponseBuilder.AppendNode((PdmNodeBase)PwcResult, ref ResponseElement);
 
                                 if (node.Context() != null)
                                 {
@@ -133,8 +133,8 @@ namespace PdmActions
         private void DeleteRelationElement(System.Xml.XmlElement xmlnode, ref NodeIndex preWindchillModel)
         {
             RelationshipData relationObj = new RelationshipData(xmlnode);
-            string relationshipClass = ClassNameMapper.a(relationObj.ClassName());
-            string leftObjectId = relationObj.ObjectId();
+            string relationshipClass = ClassNameMapper.GetMainClass(relationObj.ClassName);
+            string leftObjectId = relationObj.ObjectId;
 
             string rightObj_Id = null;
 
@@ -142,18 +142,18 @@ namespace PdmActions
 
             // For relation classes that match K, a non-empty relation key is the id that is looked
             // up, and the element's object id becomes the right-side instance to remove.
-            if (this.GetSessionInfo2().K(relationshipClass))
+            if (this.GetSessionInfo2().IsUseSeparateRelationsForInstances(relationshipClass))
             {
-                if (!((ArasUtilities)ArasHelper).HasCachedValue(relationObj.RelationKey()))
+                if (!((ArasUtilities)ArasHelper).HasCachedValue(relationObj.RelationKey))
                 {
-                    leftObjectId = relationObj.RelationKey();
-                    rightObj_Id = relationObj.ObjectId();
+                    leftObjectId = relationObj.RelationKey;
+                    rightObj_Id = relationObj.ObjectId;
                 }
             }
 
             Aras.IOM.Item item = Innovator.getItemById(relationshipClass, leftObjectId);
 
-            this.DeleteRelationItem(item, relationshipClass, leftObjectId, rightObj_Id, relationObj.LeftObject(), ref preWindchillModel);
+            this.DeleteRelationItem(item, relationshipClass, leftObjectId, rightObj_Id, relationObj.LeftObject, ref preWindchillModel);
         }
 
         /// <summary>
@@ -252,9 +252,9 @@ namespace PdmActions
                     }
                 }
 
-                // For classes matching K with an instance id, only the removed instance is
+                // For classes with separate instance relations and an instance id, only the removed instance is
                 // reported as deleted, not the whole relation.
-                if (SessionInfo.K(relationshipClass) && !((ArasUtilities)ArasHelper).HasCachedValue(rightObj_Id))
+                if (SessionInfo.IsUseSeparateRelationsForInstances(relationshipClass) && !((ArasUtilities)ArasHelper).HasCachedValue(rightObj_Id))
                 {
                     this.AddCustomTagToResponse("relationToDelete", rightObj_Id);
                 }
@@ -278,7 +278,7 @@ namespace PdmActions
             VersionedItemInfo objToDelete = new VersionedItemInfo(xmlnode);
 
             string obj_id = objToDelete.ObjectId();
-            string obj_pdmclass = ClassNameMapper.a(objToDelete.ClassName());
+            string obj_pdmclass = ClassNameMapper.GetMainClass(objToDelete.ClassName());
             LogWriter.WriteLine("Delete.DeleteObject: Id=[" + obj_id + "], PdmClass=[" + obj_pdmclass + "]", true);
 
             // A failed lookup is treated like a missing object: a warning is shown and processing
@@ -311,9 +311,9 @@ namespace PdmActions
             System.Collections.Generic.List<PdmObject2> locActionsWorkList = new System.Collections.Generic.List<PdmObject2>();
             locActionsWorkList.Add(ObjActionToDelete);
 
-            // With the session option aC and non-BOM CAD documents in use, the part's CAD document
+            // With the BOM part structure and non-BOM CAD documents in use, the part's CAD document
             // structure is collected first so it can be deleted together with the part.
-            if (this.GetSessionInfo2().aC())
+            if (this.GetSessionInfo2().IsUseBomPartStructure())
             {
                 if (this.GetSessionInfo2().IsUseNonBom3DCadDocs() || this.GetSessionInfo2().IsUseNonBomCadDocs())
                 {
@@ -327,7 +327,7 @@ namespace PdmActions
                         CustExp.LeftToRightExpand(((PdmNodeBase)ExpandAction).CurrentItem().getID(), ((PdmNodeBase)ExpandAction).GetClassName(), this.GetSessionInfo2().GetDocStructMainClass(), this.GetSessionInfo2().GetDocStructSubClass(), ((PdmNodeBase)ExpandAction).GetClassName(), string.Empty, string.Empty, string.Empty, string.Empty, null);
 
                         string SourceObjectId = "";
-                        string ExpandedPartObjId = this.GetSessionInfo2().M()[this.GetSessionInfo2().Cv()];
+                        string ExpandedPartObjId = this.GetSessionInfo2().GetSessionValues()[this.GetSessionInfo2().GetDocToDrwRelTypeKey()];
 
                         // Every relation found by the expansion is deleted before any object, so
                         // no deleted object is still referenced by a relation.
@@ -346,13 +346,13 @@ namespace PdmActions
                         {
                             foreach (System.Collections.Generic.KeyValuePair<string, PdmRelationGroup> treeRelNode in CustExp.GetExpandedRelations())
                             {
-                                locActionsWorkList.Add(treeRelNode.Value.Root());
+                                locActionsWorkList.Add(treeRelNode.Value.Root);
                             }
                         }
                         else if (CustExp.GetExpandedRelations().ContainsKey(SourceObjectId))
                         {
                             PdmRelationGroup treeRelNode = CustExp.GetExpandedRelations()[SourceObjectId];
-                            locActionsWorkList.Add(treeRelNode.Root());
+                            locActionsWorkList.Add(treeRelNode.Root);
                         }
 
                     }

@@ -22,11 +22,11 @@ namespace PdmActions
             LogWriter.WriteLine("DelNewestCadDocGeneration.PerformAction", true);
             foreach (System.Xml.XmlNode customDeleteXmlNode in RequestElement.SelectNodes("o"))
             {
-                string OBID = XmlQuery.A(customDeleteXmlNode, "a[@name=\"OBID\"]");
+                string OBID = XmlQuery.GetSingleNodeValue(customDeleteXmlNode, "a[@name=\"OBID\"]");
                 LogWriter.WriteLine("DelNewestCadDocGeneration.PerformAction : OBID=[" + OBID + "]", true);
 
-                string ClassAttr = XmlQuery.A(customDeleteXmlNode, "a[@name=\"Class\"]");
-                string PdmClass = ClassNameMapper.a(ClassAttr);
+                string ClassAttr = XmlQuery.GetSingleNodeValue(customDeleteXmlNode, "a[@name=\"Class\"]");
+                string PdmClass = ClassNameMapper.GetMainClass(ClassAttr);
                 LogWriter.WriteLine("DelNewestCadDocGeneration.PerformAction : PdmClass=[" + PdmClass + "]", true);
 
                 // Errors are handled per element, so one failing document does not stop the

@@ -24,7 +24,7 @@ namespace PdmActions
             LogWriter.WriteLine("Expand.PerformAction", true);
 
             bool multipleExpandRequestXmlElements = true;
-            System.Collections.Generic.IList<System.Xml.XmlElement> listOfExpandRequestS = XmlQuery.b(RequestElement, "o");
+            System.Collections.Generic.IList<System.Xml.XmlElement> listOfExpandRequestS = XmlQuery.FindChildElements(RequestElement, "o");
             // Bulk expansion needs at least two "o" elements; a single element always takes the
             // per-object path.
             if (listOfExpandRequestS == null || listOfExpandRequestS.Count < 2)
@@ -34,7 +34,7 @@ namespace PdmActions
 
             if (multipleExpandRequestXmlElements)
             {
-                string _additionalInfo = XmlQuery.A(RequestElement, new List<string>() { "o", "r", "a" }, "name", "AdditionalInfo");
+                string _additionalInfo = XmlQuery.GetElementValue(RequestElement, new List<string>() { "o", "r", "a" }, "name", "AdditionalInfo");
                 if (_additionalInfo == "*")
                 {
                     _additionalInfo = string.Empty;
@@ -175,7 +175,7 @@ namespace PdmActions
 
                                 if (localPwcLinkObjects.Count > 0)
                                 {
-                                    CustomExpandTree.SetObjects(localPwcLinkObjects);
+                                    CustomExpandTree.SetRelations(localPwcLinkObjects);
                                     CustomExpandTree.SetObjects(localPwcPdmObjects);
                                     CustomExpandTree.SetIsFamilyPartFlags();
 
@@ -266,9 +266,9 @@ namespace PdmActions
                         throw new System.ApplicationException("PwbServer.Expand -> relation direction '" + _ViewName + "' is not valid !");
                     }
 
-                    string _expectedObjectSearchClass = XmlQuery.A(RequestElement, new List<string>() { "o", "r", "a" }, "name", "ExpectedObjectClass");
+                    string _expectedObjectSearchClass = XmlQuery.GetElementValue(RequestElement, new List<string>() { "o", "r", "a" }, "name", "ExpectedObjectClass");
 
-                    string _additionalInfo = XmlQuery.A(RequestElement, new List<string>() { "o", "r", "a" }, "name", "AdditionalInfo");
+                    string _additionalInfo = XmlQuery.GetElementValue(RequestElement, new List<string>() { "o", "r", "a" }, "name", "AdditionalInfo");
                     if (_additionalInfo == "*")
                     {
                         _additionalInfo = string.Empty;
@@ -330,7 +330,7 @@ namespace PdmActions
                     ((ArasUtilities)ArasHelper).RequireItem(rootItem, "Object of type '" + _PdmClass + "' does not exist.", null);
                     PdmObject2 rootObject = new PdmObject2(Innovator, SessionInfo, ref rootItem, ref LogWriter);
 
-                    ResponseBuilder.A(rootObject, false, ref ResponseElement);
+                    ResponseBuilder.AppendItem(rootObject, false, ref ResponseElement);
                 }
                 catch (System.Exception e2)
                 {

@@ -62,16 +62,16 @@ namespace PdmActions
                 // match it.
                 neighborItemId = this.XmlQuery.GetElementValue(this.RequestElement, new string[] { "o", "neigbour", "a" }, "name", this.GetSessionInfo2().GetKeyAttribute());
                 neighborItemType = this.XmlQuery.GetElementValue(this.RequestElement, new string[] { "o", "neigbour", "a" }, "name", this.GetSessionInfo2().GetClassAttribute());
-                neighborItemType = this.ClassNameMapper.ToCadClassName(neighborItemType);
+                neighborItemType = this.ClassNameMapper.GetMainClass(neighborItemType);
             }
 
             string mainItemId = this.XmlQuery.GetElementValue(this.RequestElement, new string[] { "o", "a" }, "name", this.GetSessionInfo2().GetKeyAttribute());
             string mainItemType = this.XmlQuery.GetElementValue(this.RequestElement, new string[] { "o", "a" }, "name", this.GetSessionInfo2().GetClassAttribute());
-            mainItemType = this.ClassNameMapper.ToCadClassName(mainItemType);
+            mainItemType = this.ClassNameMapper.GetMainClass(mainItemType);
 
             string mainCadClassificationPathFromRequest = this.XmlQuery.GetElementValue(this.RequestElement, new string[] { "o", "r", "a" }, "name", this.GetSessionInfo2().GetClassAttribute());
-            string mainCadClassificationPath = this.ClassNameMapper.ToCadClassName(mainCadClassificationPathFromRequest);
-            string mainCadClassification = this.ClassNameMapper.ToCadClassLabel(mainCadClassificationPathFromRequest);
+            string mainCadClassificationPath = this.ClassNameMapper.GetMainClass(mainCadClassificationPathFromRequest);
+            string mainCadClassification = this.ClassNameMapper.GetSubClass(mainCadClassificationPathFromRequest);
 
             string mainCadTypeName = this.XmlQuery.GetElementValue(this.RequestElement, new string[] { "o", "r", "a" }, "name", this.GetSessionInfo2().GetRelationshipAttribute());
 
@@ -131,14 +131,14 @@ namespace PdmActions
                     {
                         if (cad.Supersedes())
                         {
-                            cadIds.Add(cad.CurrentItem().getID());
+                            cadIds.Add(((PdmNodeBase)cad).CurrentItem().getID());
                         }
                     }
 
-                    Aras.IOM.Item aras3DCadPartItem = this.ItemLoader.MultiExpandCad(this.Innovator, this.GetSessionInfo2(), cadIds, true, null);
+                    Aras.IOM.Item aras3DCadPartItem = this.ItemLoader.GetExpandPartCadRelations(this.Innovator, this.GetSessionInfo2(), cadIds, true, null);
                     this.ArasHelper.RequireItem(aras3DCadPartItem);
 
-                    string cadDrawingTypeClassification = this.SessionInfo.ContextDefaultValues()["CATDrawingType"];
+                    string cadDrawingTypeClassification = this.SessionInfo.GetSessionValues()["CATDrawingType"];
                     // Example: a file-type value "X" gives the mask "/X/". Mask plus the CAD
                     // classification is compared with the CATDrawingType default to skip drawings.
                     string foundCadClassificationMask = "/" + this.SessionInfo.GetFileTypeAttrValue() + "/";
@@ -213,26 +213,26 @@ namespace PdmActions
                     who.AppendToXmlWithDefaults(ref this.ResponseElement, false, documentData.Supersedes());
                     foreach (KeyValuePair<string, AttributeEntry> kvp in dbRefItemList)
                     {
-                        kvp.Value.Mapping().AppendToXmlWithDefaults(ref this.ResponseElement, true, false);
+                        kvp.Value.Mapping.AppendToXmlWithDefaults(ref this.ResponseElement, true, false);
 
-                        Aras.IOM.Item drawingItem = this.Innovator.getItemById("Part CAD", kvp.Value.Identifier());
+                        Aras.IOM.Item drawingItem = this.Innovator.getItemById("Part CAD", kvp.Value.Identifier);
                         this.ArasHelper.RequireItem(drawingItem, "Object of type 'Part CAD' does not exist.", null);
 
                         Aras.IOM.Item partItem = this.Innovator.getItemById("Part", kvp.Key);
                         this.ArasHelper.RequireItem(partItem, "Object of type 'Part' does not exist.", null);
 
                         PdmObject2 erdwPart = new PdmObject2(this.Innovator, this.SessionInfo, ref partItem, ref this.LogWriter);
-                        PdmObject2 rdwPart = kvp.Value.Attribute();
+                        PdmObject2 rdwPart = kvp.Value.Attribute;
                         PdmRelation rPRR = new PdmRelation(this.Innovator, this.SessionInfo, erdwPart, drawingItem, rdwPart, true, ref this.LogWriter);
 
-                        this.ResponseBuilder.Add(rPRR, ref this.ResponseElement);
+                        this.ResponseBuilder.AppendNode(rPRR, ref this.ResponseElement);
                     }
                 }
                 else
                 {
                     // With _suppress set, the pruned tree is returned as one result built with
                     // SubtreeFilters, and no relation objects are added.
-                    this.CreateResponseFunction(who.BuildResultXml(this.SubtreeFilters, dbRefItemList));
+                    this.ProcessPendingMessages = who.GetMissingObjectsErrorMessage(this.SubtreeFilters, dbRefItemList);
                 }
             }
             catch (PwbException e)
@@ -268,7 +268,7 @@ namespace PdmActions
             for (int c = rloopList.Count; c > 0; c--)
             {
                 PdmRelation rloopPair = rloopList[c - 1];
-                string refID = rloopPair.Lock().CurrentItem().getID();
+                string refID = ((PdmNodeBase)rloopPair.Lock()).CurrentItem().getID();
 
                 ICollection<string> fitKeys = rloopPair.GetIdentifyingAttributeValues();
                 foreach (string k in fitKeys)
@@ -309,8 +309,8 @@ namespace PdmActions
                 List<string> foundDrwItemIds = new List<string>();
                 foreach (KeyValuePair<string, AttributeEntry> kvp in dbRefItemList)
                 {
-                    subPdmTrees.Add(kvp.Value.Mapping());
-                    foundDrwItemIds.Add(kvp.Value.Label());
+                    subPdmTrees.Add(kvp.Value.Mapping);
+                    foundDrwItemIds.Add(kvp.Value.Label);
                 }
 
                 for (int subTreeIndex = subPdmTrees.Count; subTreeIndex > 0; subTreeIndex--)
@@ -327,7 +327,7 @@ namespace PdmActions
                     for (int pairIndex = subPairsList.Count; pairIndex > 0; pairIndex--)
                     {
                         PdmRelation subPairPair = subPairsList[pairIndex - 1];
-                        string refID = subPairPair.Lock().CurrentItem().getID();
+                        string refID = ((PdmNodeBase)subPairPair.Lock()).CurrentItem().getID();
                         ICollection<string> fitKeys = subPairPair.GetIdentifyingAttributeValues();
                         this.LogWriter.WriteLine("Relation has " + fitKeys.Count.ToString() + " InstanceNames", true);
                         foreach (string k in fitKeys)

@@ -37,7 +37,7 @@ internal class FetchNomenclatureAction : CadSync.PdmAction
 
         var partXmlElem = XmlQuery.FindFirstChild(RequestElement, "o");
         var className = XmlQuery.FindFirstChild(partXmlElem, "a", "name", "Class").InnerText;
-        var pdmClass = ClassNameMapper.GetPdmType(className);
+        var pdmClass = ClassNameMapper.GetMainClass(className);
         var epmDocXItem = Innovator.newItem(pdmClass, methodName);
         CopyXmlAttributesToItem(ref epmDocXItem, partXmlElem);
 
@@ -69,9 +69,10 @@ internal class FetchNomenclatureAction : CadSync.PdmAction
         }
 
 
-        // The client locale is passed along so the server method can localise what it returns.
-        epmDocXItem.setProperty(SessionInfo.GetSessionLanguageInfoProperty(),
-            SessionInfo.GetClientContext().GetLocaleInfo().ToInfoString());
+        // The active configuration name is sent so the server method can choose rules for that
+        // configuration.
+        epmDocXItem.setProperty(SessionInfo.GetConfigurationItemNameKey(),
+            SessionInfo.GetSessionData().SessionState.Name);
 
         var resultItem = epmDocXItem.apply();
         // A null or empty result returns the response without a Count element.

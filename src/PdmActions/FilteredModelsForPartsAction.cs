@@ -131,33 +131,33 @@ namespace PdmActions
 
                 partCadExpandPerfLog.WriteMessage("performance expand -> after _ExpandUtilObj.GetExpandPartCadRelationsWithCAD");
 
-                if (Config.IsTraceMethod())
+                if (Config.IsClaimAsNewGenerationEnabled())
                 {
                     List<PdmObject2> selectedItemObjects = new List<PdmObject2>();
 
                     foreach (ConfigurationLink vPartCadRelation in partCadRelationItems)
                     {
-                        Item currentCad = vPartCadRelation.ConfigItem();
+                        Item currentCad = vPartCadRelation.ConfigItem;
                         PdmObject2 pdmObject = new PdmObject2(Innovator, Config, ref currentCad, ref LogWriter);
                         selectedItemObjects.Add(pdmObject);
                     }
 
-                    Config.SetTracedMethodParameter("GetFilteredModelsForParts", selectedItemObjects);
+                    Config.RetrieveAndSaveFlexibleItemInfo("GetFilteredModelsForParts", selectedItemObjects);
                 }
 
                 cnt = partCadRelationItems.Count;
 
                 foreach (ConfigurationLink vPartCadRelation in partCadRelationItems)
                 {
-                    string partCadRelationIdStr = vPartCadRelation.Key();
+                    string partCadRelationIdStr = vPartCadRelation.Key;
 
-                    Item partCadRelationItem = vPartCadRelation.ParentItem();
+                    Item partCadRelationItem = vPartCadRelation.ParentItem;
                     Utility.RequireItem(partCadRelationItem, "Object of type 'Part CAD' does not exist.", null);
 
-                    Item partItem = vPartCadRelation.ChildItem();
+                    Item partItem = vPartCadRelation.ChildItem;
                     Utility.RequireItem(partItem, "Object of type 'Part' does not exist.", null);
 
-                    Item cadItem = vPartCadRelation.ConfigItem();
+                    Item cadItem = vPartCadRelation.ConfigItem;
                     Utility.RequireItem(cadItem, "Object of type 'CAD' does not exist.", null);
 
                     pActionFunction(ref partItem, ref cadItem, ref partCadRelationItem, ref vPdmObjects);

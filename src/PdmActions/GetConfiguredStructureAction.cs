@@ -33,7 +33,7 @@ namespace PdmActions
                         {
                             string[] vInfoStringArray = vInfo.Split(' ');
                             LogWriter.WriteLine("GetConfiguredStructure.PerformAction -> InfoStringArray.Length:'" + vInfoStringArray.Length + "'", true);
-                            SessionInfo.SetActionInfo(vInfoStringArray);
+                            SessionInfo.SetPdmAttrsToReturn(vInfoStringArray);
                         }
                     }
 
@@ -93,7 +93,7 @@ namespace PdmActions
 
                     ShowMessage("Expanded " + objectsExpanded.Count + " Part items and " + relationsExpanded.Count + " Part BOM relations.", MessageType.Information);
 
-                    if (SessionInfo.GetSyncChildrenUpdatedAtTimestamps())
+                    if (SessionInfo.IsUseBomPartStructure())
                     {
                         List<string> partIdList = new List<string>();
 

@@ -22,7 +22,7 @@ namespace PdmActions
 
             bool IncludeCadIterationInfoInResponse = SessionInfo.IsUseNonBom3DCadDocs();
             // Both element kinds are processed the same way, each as one part group.
-            IList<System.Xml.XmlElement> xmlElementList = XmlQuery.b(RequestElement, new List<string>() { "partToFileInfo", "partToFilePdmTreeInfo" });
+            IList<System.Xml.XmlElement> xmlElementList = XmlQuery.FindChildElements(RequestElement, new List<string>() { "partToFileInfo", "partToFilePdmTreeInfo" });
 
             // the partToFileInfo element may carry a filter attribute, which restricts the returned CAD Documents
             string FilterInfoStr = "";
@@ -30,7 +30,7 @@ namespace PdmActions
             // without a filter.
             try
             {
-                IList<System.Xml.XmlElement> localxmlElementList = XmlQuery.b(RequestElement, "partToFileInfo");
+                IList<System.Xml.XmlElement> localxmlElementList = XmlQuery.FindChildElements(RequestElement, "partToFileInfo");
                 // the filter attribute is only taken if there is exactly one "partToFileInfo" element
                 if (localxmlElementList.Count == 1)
                 {
@@ -90,12 +90,12 @@ namespace PdmActions
             string strExtractedWcType = SessionInfo.GetPartToCadDocRelation();
             string strRelShipToPartMaster = SessionInfo.GetFileTypeAttrValue();
 
-            System.Collections.Generic.IList<System.Xml.XmlElement> xmlElementListPartInfo = XmlQuery.b(e, "o");
+            System.Collections.Generic.IList<System.Xml.XmlElement> xmlElementListPartInfo = XmlQuery.FindChildElements(e, "o");
 
             CadPartsActionBase expandObjectPart = null;
             // The expand strategy depends on the session's performance level; both return part
             // master ids, and endItemAndConfigSpecMap is filled only when it was created.
-            if (SessionInfo.aG() == PerformanceExpandMethodLevel.One)
+            if (SessionInfo.GetPerformanceExpandMethodLevel() == PerformanceExpandMethodLevel.One)
             {
                 expandObjectPart = new FilteredPartsCadAction(Innovator, ArasHelper, LogWriter);
             }
@@ -128,7 +128,7 @@ namespace PdmActions
 
             string Part_CAD_RepType_Filter;
             // the check on the Part CAD Rep Type filter only matters if "FilterForNonEmptyRepresentations" is false
-            if (!FilterForNonEmptyRepresentations && GetSessionInfo2().a(out Part_CAD_RepType_Filter))
+            if (!FilterForNonEmptyRepresentations && GetSessionInfo2().GetDefault3DRepType(out Part_CAD_RepType_Filter))
             {
                 // A count mismatch is only logged; the response still carries whatever documents
                 // were found.

@@ -19,7 +19,7 @@ namespace PdmActions
         public override ResponseStringInfo CreateResponse()
         {
             PdmSessionInfo actionInfoObj = GetSessionInfo2();
-            IDictionary<string, string> vAdditionalInfoDictionary = actionInfoObj.GetSelectionUserSettingsDictionary();
+            IDictionary<string, string> vAdditionalInfoDictionary = actionInfoObj.GetSessionValues();
             LogWriter.WriteLine("GetMethodResult.PerformAction", true);
 
             string getMethodResultMethod = XmlQuery.GetElementValue(RequestElement, new List<string>() { "o", "a" }, "name", vAdditionalInfoDictionary["GetMethodResultMethodAttribute"]);
@@ -51,7 +51,7 @@ namespace PdmActions
                     Item methodCompleteResult = ArasHelper.CreateMethodItem(getMethodResultMethod);
                     methodCompleteResult.setProperty("InputAttrXmlString", getMethodResultMethodItemBody);
                     methodCompleteResult.setProperty("AdditionalInfoXmlString", additionalInfo);
-                    methodCompleteResult.setProperty(SessionInfo.GetRelationshipIdString(), SessionInfo.GetTopLevelContext().GetRelationship().GetId());
+                    methodCompleteResult.setProperty(SessionInfo.GetConfigurationItemNameKey(), SessionInfo.GetSessionData().SessionState.Name);
                     methodResult = methodCompleteResult.apply();
 
                     if ((methodResult != null) && !methodResult.isError())
@@ -92,7 +92,7 @@ namespace PdmActions
                         Item currentItem = methodResult.getItemByIndex(vItemIndex);
 
                         PdmObject2 pdmObject = new PdmObject2(Innovator, actionInfoObj, ref currentItem, ref LogWriter);
-                        ResponseBuilder.AppendPdmNode(pdmObject, ref ResponseElement);
+                        ResponseBuilder.AppendNode(pdmObject, ref ResponseElement);
                     }
                 }
                 else
@@ -100,7 +100,7 @@ namespace PdmActions
                     if (methodResult.node != null)
                     {
                         PdmObject2 pdmObject = new PdmObject2(Innovator, actionInfoObj, ref methodResult, ref LogWriter);
-                        ResponseBuilder.AppendPdmNode(pdmObject, ref ResponseElement);
+                        ResponseBuilder.AppendNode(pdmObject, ref ResponseElement);
                     }
                     else
                     {

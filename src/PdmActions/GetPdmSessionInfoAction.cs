@@ -23,7 +23,7 @@ namespace PdmActions
 
             using (TraceScope t = new TraceScope("GetPdmSessionInfo.PerformAction", SessionInfo, true))
             {
-                IDictionary<string, string> PdmAttributes = GetSessionInfo2().M();
+                IDictionary<string, string> PdmAttributes = GetSessionInfo2().GetSessionValues();
 
                 ItemQueryService PreWindchillSettingsUtil = new ItemQueryService(Innovator, SessionInfo, LogWriter);
 
@@ -35,7 +35,7 @@ namespace PdmActions
                         string name = paramXml.Attributes["name"].Value;
                         string value = paramXml.InnerText;
 
-                        GetSessionInfo2().A(PreWindchillSettingsUtil, name, value, ref PdmAttributes);
+                        GetSessionInfo2().CheckForDefaultTemplateFileInfo(PreWindchillSettingsUtil, name, value, ref PdmAttributes);
                     }
                     catch
                     {
@@ -124,7 +124,7 @@ namespace PdmActions
 
                 t.WriteMessage("after having checked if requested methods exists on server");
 
-                string strContextProductMethod = SessionInfo.Y();
+                string strContextProductMethod = SessionInfo.GetContextProductMethod();
                 // Context products are only added when a context product method is configured.
                 if (!((ArasUtilities)ArasHelper).HasCachedValue(strContextProductMethod))
                 {
@@ -136,7 +136,7 @@ namespace PdmActions
 
                 // The model is written before the missing-item tags so that those tags follow it
                 // in the response.
-                ResponseBuilder.A((PdmNodeBase)preWindchillModel, ref ResponseElement);
+                ResponseBuilder.AppendNode((PdmNodeBase)preWindchillModel, ref ResponseElement);
 
                 t.WriteMessage("after getting the response XML element");
 
@@ -171,7 +171,7 @@ namespace PdmActions
         /// </summary>
         private void AddContextProducts(ref PdmObject2 preWindchillModel)
         {
-            string strContextProductMethod = SessionInfo.Y();
+            string strContextProductMethod = SessionInfo.GetContextProductMethod();
             // Repeated here so the method cannot be called without a configured context product
             // method.
             if (((ArasUtilities)ArasHelper).HasCachedValue(strContextProductMethod))
@@ -181,7 +181,7 @@ namespace PdmActions
 
             // the context product method produces one or more context products
             Aras.IOM.Item newItem = ArasHelper.CreateMethodItem(strContextProductMethod);
-            newItem.setProperty(SessionInfo.b(), SessionInfo.A().a().A());
+            newItem.setProperty(SessionInfo.GetConfigurationItemNameKey(), SessionInfo.GetSessionData().SessionState.Name);
 
             Aras.IOM.Item resultItem = newItem.apply();
             // A null or empty result adds no attributes at all, not even ContextProductCount.

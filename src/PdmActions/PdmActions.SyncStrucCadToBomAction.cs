@@ -41,23 +41,23 @@ namespace PdmActions
       // on with the next.
       foreach (System.Xml.XmlNode tempXmlNode in RequestElement.SelectNodes("o"))
       {
-        string relshipId = XmlQuery.SelectValue(tempXmlNode, "a[@name=\"OBID\"]");
+        string relshipId = XmlQuery.GetSingleNodeValue(tempXmlNode, "a[@name=\"OBID\"]");
 
         LogWriter.WriteLine("SyncStrucCadToBom.PerformAction: OBID=[" + relshipId + "]", true);
 
-        string pdmClass = XmlQuery.SelectValue(tempXmlNode, "a[@name=\"Class\"]");
-        pdmClass = ClassNameMapper.MapClassName(pdmClass);
+        string pdmClass = XmlQuery.GetSingleNodeValue(tempXmlNode, "a[@name=\"Class\"]");
+        pdmClass = ClassNameMapper.GetMainClass(pdmClass);
 
         LogWriter.WriteLine("SyncStrucCadToBom.PerformAction: PdmClass=[" + pdmClass + "]", true);
 
         try
         {
 
-          string lowerCasePdmClass = ClassNameMapper.MapClassName(pdmClass);
+          string lowerCasePdmClass = ClassNameMapper.GetMainClass(pdmClass);
 
-          // Only part, document and CAD document classes are accepted; any other class, relations
-          // included, is rejected with a PwbException.
-          if( !(SessionInfo.IsPartClass(lowerCasePdmClass) || SessionInfo.IsDocumentClass(lowerCasePdmClass) || SessionInfo.IsCadDocumentClass(lowerCasePdmClass)))
+          // Only part, CAD document and design table classes are accepted; any other class,
+          // relations included, is rejected with a PwbException.
+          if( !(SessionInfo.IsPartClass(lowerCasePdmClass) || SessionInfo.IsCadType(lowerCasePdmClass) || SessionInfo.IsDesignTableType(lowerCasePdmClass)))
           {
             throw new PwbArasCommon.PwbException ("SyncStrucCadToBom.PerformAction -> not allowed for relations!", "");
           }
@@ -209,7 +209,7 @@ namespace PdmActions
         catch (Exception e)
         {
           LogWriter.WriteLine("SyncStrucCadToBom.SyncStruc -> exception e:'" + e.Message + "'", true);
-          this.ShowMessage("Could not create BOM instance  '" + instanceToAdd.PartNumber() + "' on \"" + ((PdmNodeBase)parentPdmPartObj).DescribeDetailed(true) + "\" during CAD to BOM synchronization (" + e.Message + ").", PwbServerAddin.Base.MessageType.Warning);
+          this.ShowMessage("Could not create BOM instance  '" + instanceToAdd.PartNumber + "' on \"" + ((PdmNodeBase)parentPdmPartObj).DescribeDetailed(true) + "\" during CAD to BOM synchronization (" + e.Message + ").", PwbServerAddin.Base.MessageType.Warning);
         }
       }
 
@@ -263,21 +263,21 @@ namespace PdmActions
 
           if (string.IsNullOrEmpty(type))
           {
-            int quantity = ArasHelper.GetRelationshipCount(((PdmNodeBase)child.Value.Relations()[0]).CurrentItem(), id, Innovator);
-            ((PdmNodeBase)child.Value.Relations()[0]).CurrentItem().setProperty(SessionInfo.GetBomQuantityAttr(), quantity.ToString());
+            int quantity = ArasHelper.GetRelationshipCount(((PdmNodeBase)child.Value.Relations[0]).CurrentItem(), id, Innovator);
+            ((PdmNodeBase)child.Value.Relations[0]).CurrentItem().setProperty(SessionInfo.GetBomQuantityAttr(), quantity.ToString());
 
-            Item updated = ((PdmNodeBase)child.Value.Relations()[0]).CurrentItem().apply("update");
+            Item updated = ((PdmNodeBase)child.Value.Relations[0]).CurrentItem().apply("update");
             if (updated.isError())
             {
-              PendingMessages.Add(new TypedMessage("Failed to Update quantity for '" + child.Value.Relations()[0].GetClassName() + "' relation between '" + ((PdmNodeBase)child.Value.Relations()[0].ClearAttributes()).Describe() + "' and '" + ((PdmNodeBase)child.Value.Relations()[0].Lock()).Describe() + "'.", PwbServerAddin.Base.MessageType.Warning));
+              PendingMessages.Add(new TypedMessage("Failed to Update quantity for '" + child.Value.Relations[0].GetClassName() + "' relation between '" + ((PdmNodeBase)child.Value.Relations[0].ClearAttributes()).Describe() + "' and '" + ((PdmNodeBase)child.Value.Relations[0].Lock()).Describe() + "'.", PwbServerAddin.Base.MessageType.Warning));
             }
           }
           else
           {
             try
             {
-              Item updateQuantityItem = Innovator.newItem(child.Value.Relations()[0].GetClassName(), type);
-              updateQuantityItem.setID(((PdmNodeBase)child.Value.Relations()[0]).CurrentItem().getID());
+              Item updateQuantityItem = Innovator.newItem(child.Value.Relations[0].GetClassName(), type);
+              updateQuantityItem.setID(((PdmNodeBase)child.Value.Relations[0]).CurrentItem().getID());
 
               Item updated = updateQuantityItem.apply();
               ((ArasUtilities)ArasHelper).RequireItem(updated);
@@ -285,7 +285,7 @@ namespace PdmActions
             }
             catch (PwbException ex)
             {
-              PendingMessages.Add(new TypedMessage("Failed to Update quantity for '" + child.Value.Relations()[0].GetClassName() + "' relation between '" + ((PdmNodeBase)child.Value.Relations()[0].ClearAttributes()).Describe() + "' and '" + ((PdmNodeBase)child.Value.Relations()[0].Lock()).Describe() + "'. Message from custom method: " + ex.Message, PwbServerAddin.Base.MessageType.Warning));
+              PendingMessages.Add(new TypedMessage("Failed to Update quantity for '" + child.Value.Relations[0].GetClassName() + "' relation between '" + ((PdmNodeBase)child.Value.Relations[0].ClearAttributes()).Describe() + "' and '" + ((PdmNodeBase)child.Value.Relations[0].Lock()).Describe() + "'. Message from custom method: " + ex.Message, PwbServerAddin.Base.MessageType.Warning));
             }
           }
         }
@@ -294,7 +294,7 @@ namespace PdmActions
       /// Recursive call to this method for all the children
       foreach ( ChildCadInfo childCadInfo in dictChildCadInfos.Values)
       {
-        this.SyncStruc(childCadInfo.StructGroup().Root());
+        this.SyncStruc(childCadInfo.StructGroup().Root);
       }
     }
 
@@ -320,7 +320,7 @@ namespace PdmActions
         string childId = childInfo.Key;
         ChildCadInfo childCadInfo = childInfo.Value;
 
-        LogWriter.WriteLine("SyncStrucCadToBom.Compare -> ChildCadInfoObj:'" + ((PdmNodeBase)childCadInfo.StructGroup().Root()).DescribeDetailed(true) + "'", true);
+        LogWriter.WriteLine("SyncStrucCadToBom.Compare -> ChildCadInfoObj:'" + ((PdmNodeBase)childCadInfo.StructGroup().Root).DescribeDetailed(true) + "'", true);
 
         string instanceMapName = SessionInfo.GetDocStructInstanceNameAttr();
         IDictionary<string, PdmRelation> cadStructInstanceInfoDict = (childCadInfo.StructGroup()).GetRelationsByKey(instanceMapName, ArasHelper);
@@ -337,7 +337,7 @@ namespace PdmActions
           PdmRelationGroup bomStructRelInfo = aOldChildren[childId];
           aOldChildren.Remove(childId);
 
-          List<PdmRelation> bomStructRels = bomStructRelInfo.Relations();
+          List<PdmRelation> bomStructRels = bomStructRelInfo.Relations;
 
           // Each BOM child must have exactly one structure relation; several relations to the same
           // child are rejected.
@@ -376,7 +376,7 @@ namespace PdmActions
 
           foreach (ChildPartInstanceInfo aInfo in bomInstanceInfoDict.Values)
           {
-            LogWriter.WriteLine("SyncStrucCadToBom.Compare -> Child BOM instance information: '" + aInfo.PartNumber() + "'/'" + aInfo.Revision() + "'/'" + aInfo.Configuration2() + "'", true);
+            LogWriter.WriteLine("SyncStrucCadToBom.Compare -> Child BOM instance information: '" + aInfo.PartNumber + "'/'" + aInfo.Revision + "'/'" + aInfo.Configuration2 + "'", true);
           }
 
           string typeOfParent = ((PdmNodeBase)childCadInfo.CadPart()).CurrentItem().getType();
@@ -414,16 +414,16 @@ namespace PdmActions
 
               // The stored instance identifier must match the one from CAD; a mismatch aborts the
               // compare instead of replacing the instance.
-              if (!(bomInstanceInfo.PartNumber().Equals(cadInstanceIdentifierValue)))
+              if (!(bomInstanceInfo.PartNumber.Equals(cadInstanceIdentifierValue)))
               {
-                throw new PwbArasCommon.PwbException("SyncStrucCadToBom.Compare -> instance names don't fit ('" + bomInstanceInfo.PartNumber() + "'/'" + cadInstanceIdentifierValue + "') !", "");
+                throw new PwbArasCommon.PwbException("SyncStrucCadToBom.Compare -> instance names don't fit ('" + bomInstanceInfo.PartNumber + "'/'" + cadInstanceIdentifierValue + "') !", "");
               }
 
               /// Check whether Trafo values are different or not
               bool bomTrafoHasBeenChanged = false;
               // Revision() holds the stored trafo matrix of a BOM instance, and Configuration2()
               // its description.
-              string BomInstanceTrafoAttrValue = bomInstanceInfo.Revision();
+              string BomInstanceTrafoAttrValue = bomInstanceInfo.Revision;
               if (!BomInstanceTrafoAttrValue.Equals(cadTrafoAttrValue))
               {
                 LogWriter.WriteLine("SyncStrucCadToBom.Compare -> trafo matrix different from '" + cadInstanceIdentifierValue + "' ('" + cadTrafoAttrValue + "' <-> '" + BomInstanceTrafoAttrValue + "')", true);
@@ -432,7 +432,7 @@ namespace PdmActions
 
               /// Check whether Description values are different or not
               bool bomDescriptionHasBeenChanged = false;
-              string BomInstanceDescriptionAttrValue = bomInstanceInfo.Configuration2();
+              string BomInstanceDescriptionAttrValue = bomInstanceInfo.Configuration2;
 
               LogWriter.WriteLine("SyncStrucCadToBom.Compare -> BomInstanceDescriptionAttrValue:'" + BomInstanceDescriptionAttrValue + "'", true);
 
@@ -511,7 +511,7 @@ namespace PdmActions
           string typeOfParent = ((PdmNodeBase)childCadInfo.CadPart()).CurrentItem().getType();
           string idOfParent = ((PdmNodeBase)childCadInfo.CadPart()).CurrentItem().getID();
 
-          foreach (PdmRelation cadStructInstanceInfo in childCadInfo.StructGroup().Relations())
+          foreach (PdmRelation cadStructInstanceInfo in childCadInfo.StructGroup().Relations)
           {
             List<string> instanceIdentifierValueSets;
             List<string> trafoAttrValueSets;
@@ -538,7 +538,7 @@ namespace PdmActions
       /// Pdm instances that are not included in the Cad structure and therefore must be removed ...
       foreach (PdmRelationGroup bomStructRelInfo in aOldChildren.Values)
       {
-        List<PdmRelation> relations = bomStructRelInfo.Relations();
+        List<PdmRelation> relations = bomStructRelInfo.Relations;
         if (relations.Count != 1)
         {
           throw new PwbArasCommon.PwbException("SyncStrucCadToBom.Compare -> PdmRels.Count == " + relations.Count + " != 1 !", "");
@@ -574,7 +574,7 @@ namespace PdmActions
         {
           // Here the instances are recorded by PartNumber(), while the branch above uses the
           // dictionary key.
-          removedInstances.AddInstanceName(instanceInfo.PartNumber());
+          removedInstances.AddInstanceName(instanceInfo.PartNumber);
         }  
         instancesToRemove.Add(removedInstances);
       }
@@ -614,9 +614,9 @@ namespace PdmActions
       {
         foreach (ChildPartInstanceInfo aInfo in instanceInfoDict.Values)
         {
-          aInstanceNames.Add(aInfo.PartNumber());
-          aTrafoMatrices.Add(aInfo.Revision());
-          aInstanceDescriptions.Add(aInfo.Configuration2());
+          aInstanceNames.Add(aInfo.PartNumber);
+          aTrafoMatrices.Add(aInfo.Revision);
+          aInstanceDescriptions.Add(aInfo.Configuration2);
         }
       }
       else
@@ -624,9 +624,9 @@ namespace PdmActions
         // The named instance must exist; an unknown name throws a KeyNotFoundException, not a
         // PwbException.
         ChildPartInstanceInfo aInfo = instanceInfoDict[childInstanceName];
-        aInstanceNames.Add(aInfo.PartNumber());
-        aTrafoMatrices.Add(aInfo.Revision());
-        aInstanceDescriptions.Add(aInfo.Configuration2());
+        aInstanceNames.Add(aInfo.PartNumber);
+        aTrafoMatrices.Add(aInfo.Revision);
+        aInstanceDescriptions.Add(aInfo.Configuration2);
       }
     }
 
@@ -642,8 +642,8 @@ namespace PdmActions
 
       foreach (PdmRelationGroup cadStructRelationGroup in cadStructRelationGroups)
       {
-        PdmObject2 parentPdmPartObj = cadStructRelationGroup.Root();
-        List<PdmRelation> bomStructRels = cadStructRelationGroup.Relations();
+        PdmObject2 parentPdmPartObj = cadStructRelationGroup.Root;
+        List<PdmRelation> bomStructRels = cadStructRelationGroup.Relations;
         try
         {
           PdmObject2 childPdmPartObj = ExpandToSinglePart(parentPdmPartObj);

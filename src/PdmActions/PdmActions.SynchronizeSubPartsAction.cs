@@ -38,8 +38,8 @@ namespace PdmActions
 
         IDictionary <string, PdmRelationGroup> oldRels = null;
 
-        VersionedItemInfo parentInfo = new VersionedItemInfo(XmlQuery.SelectElement(RequestElement, "o"));
-        var pdmClass = ClassNameMapper.MapClassName(parentInfo.ClassName());
+        VersionedItemInfo parentInfo = new VersionedItemInfo(XmlQuery.FindFirstChild(RequestElement, "o"));
+        var pdmClass = ClassNameMapper.GetMainClass(parentInfo.ClassName());
 
         Item parentOfOldRel = null;
 
@@ -97,12 +97,12 @@ namespace PdmActions
         trf1.WriteMessage("parsed XML");
 
         /// First deal with all the new kids -- i.e. ones where the Compare Mode is 'create'.
-        System.Xml.XmlElement childrenElement = XmlQuery.SelectElement(RequestElement, "children");
+        System.Xml.XmlElement childrenElement = XmlQuery.FindFirstChild(RequestElement, "children");
         // Only children whose action attribute is exactly "create" are treated as new; other
         // actions are not picked up here.
-        System.Collections.Generic.IList<System.Xml.XmlElement> newRelationships = XmlQuery.SelectElementsByAttribute(childrenElement, "o", "action", "create");
+        System.Collections.Generic.IList<System.Xml.XmlElement> newRelationships = XmlQuery.FindChildElements(childrenElement, "o", "action", "create");
         /// aModifiedRelationships: children with attribute action='noAction_Reconnect'
-        System.Collections.Generic.IList<System.Xml.XmlElement> aModifiedRelationships = XmlQuery.SelectElementsByAttribute(childrenElement, "o", "action", "noAction_Reconnect");
+        System.Collections.Generic.IList<System.Xml.XmlElement> aModifiedRelationships = XmlQuery.FindChildElements(childrenElement, "o", "action", "noAction_Reconnect");
         IDictionary<string, List<ChildPartInstanceInfo>> aNewRelationshipsFromChildren = new Dictionary<string, List<ChildPartInstanceInfo>>();
         foreach (System.Xml.XmlElement element in newRelationships)
         {
@@ -110,19 +110,19 @@ namespace PdmActions
           ChildPartInstanceInfo childInstanceInfo = new ChildPartInstanceInfo(element, SessionInfo);
 
           // This id is the grouping key unless a newer generation replaces it below.
-          string aChildItemId = childInstanceInfo.ObjectId2();
+          string aChildItemId = childInstanceInfo.ObjectId2;
 
           // Mapping to the newest generation is done only when exactly one item is found for the
           // child id; zero or several matches keep the id from the request.
-          if (SessionInfo.IsMapToNewestGeneration())
+          if (SessionInfo.IsUseBomPartStructure())
           {
             IDictionary<string, IList<string>> lookupProps = new Dictionary<string, IList<string>>();
             List<string> itemIds = new List<string>();
-            itemIds.Add(childInstanceInfo.ObjectId2());
+            itemIds.Add(childInstanceInfo.ObjectId2);
 
             // The lookup is grouped under "Part" for part classes and under "CAD" for everything
             // else.
-            lookupProps.Add((SessionInfo.IsPartClass(ClassNameMapper.MapClassName(childInstanceInfo.ClassName2())) ? "Part" : "CAD"), itemIds);
+            lookupProps.Add((SessionInfo.IsPartClass(ClassNameMapper.GetMainClass(childInstanceInfo.ClassName2)) ? "Part" : "CAD"), itemIds);
 
             Aras.IOM.Item foundItems = ArasHelper.GetMultipleItemTypesSetBasedById(Innovator, lookupProps);
 
@@ -138,10 +138,10 @@ namespace PdmActions
               /// found replacement
               if (childNewestRev != null)
               {
-                childInstanceInfo.SetObjectId2(childNewestRev.getID());
+                childInstanceInfo.Information2 = childNewestRev.getID();
                 // After a replacement, the group key is taken from Information2() rather than from
                 // ObjectId2(), so replaced and non-replaced children may be keyed differently.
-                aChildItemId = childInstanceInfo.Information2();
+                aChildItemId = childInstanceInfo.Information2;
               }
             }
           }
@@ -206,15 +206,15 @@ namespace PdmActions
             {
               // Only the first relation of each group gets its quantity set; for example, a group
               // whose relation item has 3 instance relations gets the quantity "3".
-              int quantity = ArasHelper.GetRelationshipCount(((PdmNodeBase)oldItem.Value.Relations()[0]).CurrentItem(), relIdAttributeName, Innovator);
-              ((PdmNodeBase)oldItem.Value.Relations()[0]).CurrentItem().setProperty(SessionInfo.GetBomQuantityAttr(), quantity.ToString());
+              int quantity = ArasHelper.GetRelationshipCount(((PdmNodeBase)oldItem.Value.Relations[0]).CurrentItem(), relIdAttributeName, Innovator);
+              ((PdmNodeBase)oldItem.Value.Relations[0]).CurrentItem().setProperty(SessionInfo.GetBomQuantityAttr(), quantity.ToString());
 
-              Item updated = ((PdmNodeBase)oldItem.Value.Relations()[0]).CurrentItem().apply("update");
+              Item updated = ((PdmNodeBase)oldItem.Value.Relations[0]).CurrentItem().apply("update");
               // A failed update is only queued as a warning, so one failing relation does not stop
               // the others.
               if (updated.isError())
               {
-                PendingMessages.Add(new TypedMessage("Failed to Update quantity for '" + oldItem.Value.Relations()[0].GetClassName() + "' relation between '" + ((PdmNodeBase)oldItem.Value.Relations()[0].ClearAttributes()).Describe() + "' and '" + ((PdmNodeBase)oldItem.Value.Relations()[0].Lock()).Describe() + "'.", PwbServerAddin.Base.MessageType.Warning));
+                PendingMessages.Add(new TypedMessage("Failed to Update quantity for '" + oldItem.Value.Relations[0].GetClassName() + "' relation between '" + ((PdmNodeBase)oldItem.Value.Relations[0].ClearAttributes()).Describe() + "' and '" + ((PdmNodeBase)oldItem.Value.Relations[0].Lock()).Describe() + "'.", PwbServerAddin.Base.MessageType.Warning));
               }
             }
             else
@@ -222,8 +222,8 @@ namespace PdmActions
               try
               {
 
-                Item updateQuantityItem = Innovator.newItem(oldItem.Value.Relations()[0].GetClassName(), relType);
-                updateQuantityItem.setID(((PdmNodeBase)oldItem.Value.Relations()[0]).CurrentItem().getID());
+                Item updateQuantityItem = Innovator.newItem(oldItem.Value.Relations[0].GetClassName(), relType);
+                updateQuantityItem.setID(((PdmNodeBase)oldItem.Value.Relations[0]).CurrentItem().getID());
 
                 Item updated = updateQuantityItem.apply();
                 ((ArasUtilities)ArasHelper).RequireItem(updated);
@@ -233,7 +233,7 @@ namespace PdmActions
               {
                 // Any exception from the custom method is turned into a warning and the loop goes
                 // on with the next relation.
-                PendingMessages.Add(new TypedMessage("Failed to Update quantity for '" + oldItem.Value.Relations()[0].GetClassName() + "' relation between '" + ((PdmNodeBase)oldItem.Value.Relations()[0].ClearAttributes()).Describe() + "' and '" + ((PdmNodeBase)oldItem.Value.Relations()[0].Lock()).Describe() + "'. Message from custom method: " + ex.Message, PwbServerAddin.Base.MessageType.Warning));
+                PendingMessages.Add(new TypedMessage("Failed to Update quantity for '" + oldItem.Value.Relations[0].GetClassName() + "' relation between '" + ((PdmNodeBase)oldItem.Value.Relations[0].ClearAttributes()).Describe() + "' and '" + ((PdmNodeBase)oldItem.Value.Relations[0].Lock()).Describe() + "'. Message from custom method: " + ex.Message, PwbServerAddin.Base.MessageType.Warning));
               }
             }
           }
@@ -248,12 +248,12 @@ namespace PdmActions
         /// Export the mapped part as the top one
         List<PdmObject2> topParts = new List<PdmObject2>();
         topParts.Add(parentPdmPartObj);
-        // The part the sync ran on, possibly the older object, is registered as the single top
-        // object and exported as the response root.
-        SessionInfo.SetTopObjects("SynchronizeSubParts", topParts);
+        // Flexible item info is saved for the part the sync ran on, possibly the older object,
+        // which is then exported as the response root.
+        SessionInfo.RetrieveAndSaveFlexibleItemInfo("SynchronizeSubParts", topParts);
 
         /// export all the pdm info for the PdmSubPartStructure
-        ResponseBuilder.AddPdmNode((PdmNodeBase)parentPdmPartObj, ref ResponseElement);
+        ResponseBuilder.AppendNode((PdmNodeBase)parentPdmPartObj, ref ResponseElement);
 
 
         // Queued warnings are sent only here, after the response node has been added.

@@ -67,7 +67,7 @@ internal class ProcessMultishapeAction : CadSync.PdmAction
                 }
 
                 var pdmObj = new CadSync.VersionedItemInfo(rootXmlElem);
-                var pdmClass = ClassNameMapper.GetPdmType(pdmObj.ClassName());
+                var pdmClass = ClassNameMapper.GetMainClass(pdmObj.ClassName());
                 var itemObj = Innovator.getItemById(pdmClass, pdmObj.ObjectId());
                 ((CadSync.ArasUtilities)ArasHelper).RequireItem(itemObj, "Object of type '" + pdmClass + "' does not exist.", null);
                 var updatePdmObj = new Mappings.PdmObject2(Innovator, SessionInfo, ref itemObj, ref LogWriter);
@@ -76,7 +76,7 @@ internal class ProcessMultishapeAction : CadSync.PdmAction
                 IDictionary<string, string> attrsToBeUpdated = new Dictionary<string, string>();
                 // The target attribute name comes from the session parameter MultishapeInfoAttr,
                 // and only that attribute is updated.
-                attrsToBeUpdated.Add(SessionInfo.GetParameter("MultishapeInfoAttr"), mhInfoXmlStr);
+                attrsToBeUpdated.Add(SessionInfo.GetRequiredSessionValue("MultishapeInfoAttr"), mhInfoXmlStr);
 
                 Item ebomResultItem;
                 List<string> AttrsChanged;
@@ -211,8 +211,8 @@ internal class ProcessMultishapeAction : CadSync.PdmAction
                     customMethodXItem.setPropertyItem("attrsForCreate", dlgAttrsDict);
                 }
 
-                customMethodXItem.setProperty(SessionInfo.GetSessionLanguageInfoProperty(),
-                    SessionInfo.GetClientContext().GetLocaleInfo().ToInfoString());
+                customMethodXItem.setProperty(SessionInfo.GetConfigurationItemNameKey(),
+                    SessionInfo.GetSessionData().SessionState.Name);
 
                 IDictionary<string, string> customMethodResultDict = new Dictionary<string, string>();
                 // Errors other than a missing method only show a message and continue with an
@@ -276,11 +276,11 @@ internal class ProcessMultishapeAction : CadSync.PdmAction
                     "ProcessMultishape.PerformAction -> Leaf node: '" + leafNodePNStr + "', '" + leafNodeCadIdStr +
                     "'", true);
 
-                var fileIdPropStr = SessionInfo.GetFileIdProperty();
-                var isReadOnlyPropStr = SessionInfo.GetIsReadOnlyProperty();
-                var readOnlyLockStr = SessionInfo.GetReadOnlyLockValue();
-                var fileClassificationPropStr = SessionInfo.GetFileClassificationProperty();
-                var fileCommentsPropStr = SessionInfo.GetFileCommentsProperty();
+                var fileIdPropStr = SessionInfo.GetCadFilesRelatedItemAttr();
+                var isReadOnlyPropStr = SessionInfo.GetCadFilesStateAttr();
+                var readOnlyLockStr = SessionInfo.GetCadFilesReadOnlyState();
+                var fileClassificationPropStr = SessionInfo.GetCadFilesClassificationAttr();
+                var fileCommentsPropStr = SessionInfo.GetCadFilesCommentsAttr();
                 // The select string has the form
                 // "readOnlyProp,classificationProp,commentsProp,fileIdProp(*)". The "(*)" expands
                 // the vault file item so its id and filename can be read.
@@ -288,7 +288,7 @@ internal class ProcessMultishapeAction : CadSync.PdmAction
                                 ",";
                 selectStr = selectStr + fileIdPropStr + "(*)";
 
-                var i_fileXItem = Innovator.newItem(SessionInfo.GetCadFileRelationType(), "get");
+                var i_fileXItem = Innovator.newItem(SessionInfo.GetCadFilesRelation(), "get");
                 i_fileXItem.setAttribute("select", selectStr);
                 i_fileXItem.setProperty("source_id", leafNodeCadIdStr);
                 var multishapeFilesXItem = i_fileXItem.apply();

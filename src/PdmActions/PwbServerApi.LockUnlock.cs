@@ -51,11 +51,11 @@ internal class LockUnlockAction : PdmAction
             var newVersionMajorIds = new HashSet<string>();
             foreach (XmlNode node in objects)
             {
-                string obid = XmlQuery.GetElemAttValue(node, "a[@name=\"OBID\"]");
+                string obid = XmlQuery.GetSingleNodeValue(node, "a[@name=\"OBID\"]");
                 objIds.Push(obid);
 
-                string cls = XmlQuery.GetElemAttValue(node, "a[@name=\"Class\"]");
-                cls = ClassNameMapper.GetChildClass(cls);
+                string cls = XmlQuery.GetSingleNodeValue(node, "a[@name=\"Class\"]");
+                cls = ClassNameMapper.GetMainClass(cls);
 
                 var objArgs = node as XmlElement;
                 if(objArgs != null)    // better be...
@@ -120,7 +120,7 @@ internal class LockUnlockAction : PdmAction
             var objIdsAll = new HashSet<string>();
             foreach (XmlNode node in objects)
             {
-                string obid = XmlQuery.GetElemAttValue(node, "a[@name=\"OBID\"]");
+                string obid = XmlQuery.GetSingleNodeValue(node, "a[@name=\"OBID\"]");
                 if(!string.IsNullOrEmpty(obid))
                 {
                     objIdsAll.Add(obid);
@@ -134,11 +134,11 @@ internal class LockUnlockAction : PdmAction
             objIds.Clear();
             foreach (XmlNode node in objects)
             {
-                string objId = XmlQuery.GetElemAttValue(node, "a[@name=\"OBID\"]");
+                string objId = XmlQuery.GetSingleNodeValue(node, "a[@name=\"OBID\"]");
                 LogWriter.WriteLine("LockUnlock.PerformAction: OBID=[" + objId + "]", true);
 
-                pdmClass = XmlQuery.GetElemAttValue(node, "a[@name=\"Class\"]");
-                pdmClass = ClassNameMapper.GetChildClass(pdmClass);
+                pdmClass = XmlQuery.GetSingleNodeValue(node, "a[@name=\"Class\"]");
+                pdmClass = ClassNameMapper.GetMainClass(pdmClass);
                 LogWriter.WriteLine("LockUnlock.PerformAction: PdmClass=[" + pdmClass + "]", true);
 
                 string pdmObjName = "";
@@ -168,7 +168,7 @@ internal class LockUnlockAction : PdmAction
                         pdmObject = new PdmObject2(Innovator, GetSessionInfo2(), ref majorItemToLock, ref LogWriter);
                         pdmObject.SetSupersedes(origMajorId);
 
-                        if(SessionInfo.IsSetClaimedIsNewGenAttr())
+                        if(SessionInfo.IsClaimAsNewGenerationEnabled())
                         {
                             ArasHelper.SetClaimedIsNewGenAttr(majorItemToLock, true);
                         }
@@ -182,7 +182,7 @@ internal class LockUnlockAction : PdmAction
                     {
                         // When releasing, the claimed-is-new-generation attribute is reset only if
                         // RefreshLockedByOther reports true and the session setting is on.
-                        if(pdmObject.RefreshLockedByOther() && SessionInfo.IsSetClaimedIsNewGenAttr())
+                        if(pdmObject.RefreshLockedByOther() && SessionInfo.IsClaimAsNewGenerationEnabled())
                         {
                             ArasHelper.SetClaimedIsNewGenAttr(parentItem, false);
                         }
@@ -245,7 +245,7 @@ internal class LockUnlockAction : PdmAction
             {
                 // Parts are prefetched only when the first processed object is a CAD root type.
                 // The same setting then applies to the whole batch.
-                if(SessionInfo.IsPreFetchPartsForCadAttributeMapping() && !SessionInfo.IsSkipCadNodeStructureCalculation() && SessionInfo.IsOfCadRootClass(chainedPdmObjects[0].CurrentItem().getType()))
+                if(SessionInfo.IsPreFetchPartsForCadAttributeMapping() && !SessionInfo.IsUseBomPartStructure() && SessionInfo.IsCadClass(((PdmNodeBase)chainedPdmObjects[0]).CurrentItem().getType()))
                 {
                     ArasHelper.fetchPartsForQueryResult(chainedPdmObjects);
                     openTimer.WriteMessage("after fetchPartsForQueryResult");
@@ -257,7 +257,7 @@ internal class LockUnlockAction : PdmAction
             {
                 try
                 {
-                    string rootId = pdmObject.CurrentItem().getID();
+                    string rootId = ((PdmNodeBase)pdmObject).CurrentItem().getID();
                     foreach (string change in pdmObject.RefreshAttributes())
                     {
                         ShowInformation(verb + " PDM object '" + change + "'.");
@@ -267,13 +267,13 @@ internal class LockUnlockAction : PdmAction
                         // The root entry is written through the outer pdmObject instead of the
                         // enumerated copy, so the response uses the state that RefreshAttributes
                         // just updated.
-                        if(pdmObjAdd.CurrentItem().getID() != rootId)
+                        if(((PdmNodeBase)pdmObjAdd).CurrentItem().getID() != rootId)
                         {
-                            ResponseBuilder.AddPdmObjectnode(pdmObjAdd, ref ResponseElement);
+                            ResponseBuilder.AppendNode(pdmObjAdd, ref ResponseElement);
                         }
                         else
                         {
-                            ResponseBuilder.AddPdmObjectnode(pdmObject, ref ResponseElement);
+                            ResponseBuilder.AppendNode(pdmObject, ref ResponseElement);
                         }
                     }
                 }
@@ -302,7 +302,7 @@ internal class LockUnlockAction : PdmAction
     /// </summary>
     private void CheckChecksumOnLocking(Version arasVersion, XmlNode objNode, Item parentItem)
     {
-        string clientChecksum = XmlQuery.GetElemAttValue(objNode, "a[@name=\"PwbInfo\"]/v[@name=\"PwbFileChecksum\"]");
+        string clientChecksum = XmlQuery.GetSingleNodeValue(objNode, "a[@name=\"PwbInfo\"]/v[@name=\"PwbFileChecksum\"]");
 
         if(!ArasHelper.HasCachedValue(clientChecksum))
         {
@@ -370,9 +370,9 @@ internal class LockUnlockAction : PdmAction
             }
         }
 
-        if(GetSessionInfo2().IsOfCadRootClass(parentTypeName))
+        if(GetSessionInfo2().IsCadClass(parentTypeName))
         {
-            string strChildNodeExpandMode = XmlQuery.GetElemAttValue(objNode, "a[@name=\"PwbInfo\"]/v[@name=\"ChildNodeExpandMode\"]");
+            string strChildNodeExpandMode = XmlQuery.GetSingleNodeValue(objNode, "a[@name=\"PwbInfo\"]/v[@name=\"ChildNodeExpandMode\"]");
             LogWriter.WriteLine("LockUnlock.PerformAction -> currentPdmObj:'" + pdmObject.Describe() + "' ChildNodeExpandMode:'" + strChildNodeExpandMode + "'", true);
             string chNodeExpModeChanges = SessionInfo.GetBomPartStructureLockUnlockRelatedItem();
             // The setting values "both" and "part" both include the part side. Any other value
@@ -381,7 +381,7 @@ internal class LockUnlockAction : PdmAction
             {
                 ProcessFileRelationInLockUnlock(pdmObject, SessionInfo.GetPartToCadDocRelation(), SessionInfo.GetPdmPartClass(), false, "", locking, objIdsAll);
             }
-            if(SessionInfo.UseSeparateMemberRelations())
+            if(SessionInfo.IsNxClient())
             {
                 string memberExpModeChanges = SessionInfo.GetFamilyLockUnlockRelatedMemberItem();
                 if(memberExpModeChanges.Equals("both") || memberExpModeChanges.Equals("member"))
@@ -389,14 +389,14 @@ internal class LockUnlockAction : PdmAction
                     // Family members are touched only when the CAD object can be checked in.
                     if(pdmObject.CanCheckIn())
                     {
-                        ProcessFileRelationInLockUnlock(pdmObject, SessionInfo.GetFamilyRelation(), SessionInfo.GetClassName("CATPartType"), false, "", locking, objIdsAll);
+                        ProcessFileRelationInLockUnlock(pdmObject, SessionInfo.GetFamilyRelation(), SessionInfo.GetRequiredSessionValue("CATPartType"), false, "", locking, objIdsAll);
                     }
                 }
             }
             ProcessFileRelationInLockUnlock(pdmObject, SessionInfo.GetDocStructMainClass(), SessionInfo.GetFileTypeAttrValue(), true, strChildNodeExpandMode, locking, objIdsAll);
-            if(SessionInfo.UseFeatureClassSetting())
+            if(SessionInfo.IsUseDesignTables())
             {
-                ProcessFileRelationInLockUnlock(pdmObject, SessionInfo.GetFeatureDocRelationName(), SessionInfo.GetFeatureClassName(), true, "", locking, objIdsAll);
+                ProcessFileRelationInLockUnlock(pdmObject, SessionInfo.GetDesignTableRelType(), SessionInfo.GetDesignTableType(), true, "", locking, objIdsAll);
             }
         }
         else
@@ -439,7 +439,7 @@ internal class LockUnlockAction : PdmAction
             {
                 // The asSavedId is read before Lock or Unlock and written back afterwards.
                 // Otherwise the value read here would not be on the item after the call.
-                string relAsSavedId = relation.CurrentItem().getPropertyAttribute("related_id", "asSavedId", "");
+                string relAsSavedId = ((PdmNodeBase)relation).CurrentItem().getPropertyAttribute("related_id", "asSavedId", "");
                 if(locking)
                 {
                     relation.Lock();
@@ -450,7 +450,7 @@ internal class LockUnlockAction : PdmAction
                 }
                 if(!string.IsNullOrEmpty(relAsSavedId))
                 {
-                    relation.CurrentItem().setPropertyAttribute("related_id", "asSavedId", relAsSavedId);
+                    ((PdmNodeBase)relation).CurrentItem().setPropertyAttribute("related_id", "asSavedId", relAsSavedId);
                 }
             }
             catch (PwbArasCommon.PwbException e)
@@ -474,15 +474,15 @@ internal class LockUnlockAction : PdmAction
             {
                 if(!SessionInfo.IsSuppressLockRelationWarning())
                 {
-                    Item relationItem = relation.CurrentItem().getPropertyItem("related_id");
+                    Item relationItem = ((PdmNodeBase)relation).CurrentItem().getPropertyItem("related_id");
                     PdmObject2 child = new PdmObject2(Innovator, SessionInfo, ref relationItem, ref LogWriter);
 
-                    Item parentItem = relation.CurrentItem().getPropertyItem("source_id");
+                    Item parentItem = ((PdmNodeBase)relation).CurrentItem().getPropertyItem("source_id");
                     // The source item is fetched again so the warning can describe the parent in
                     // full.
                     parentItem = parentItem.apply("get");
                     PdmObject2 parent = new PdmObject2(Innovator, SessionInfo, ref parentItem, ref LogWriter);
-                    ShowMessage("Relation '" + relationshipType + "' between '" + parent.DescribeDetailed(true) + "' and '" + child.DescribeDetailed(true) + "' cannot be locked (" + e.Message + ")", MessageType.Warning);
+                    ShowMessage("Relation '" + relationshipType + "' between '" + ((PdmNodeBase)parent).DescribeDetailed(true) + "' and '" + ((PdmNodeBase)child).DescribeDetailed(true) + "' cannot be locked (" + e.Message + ")", MessageType.Warning);
                 }
             }
         }
@@ -526,10 +526,10 @@ internal class LockUnlockAction : PdmAction
         {
             Item item = items.getItemByIndex(i);
             PdmObject2 pdmObj = new PdmObject2(Innovator, GetSessionInfo2(), ref item, ref LogWriter);
-            ResponseBuilder.AddPdmObjectnode(pdmObj, ref ResponseElement);
+            ResponseBuilder.AppendNode(pdmObj, ref ResponseElement);
         }
 
-        if(GetSessionInfo2().IsOfCadRootClass(sRelType))
+        if(GetSessionInfo2().IsCadClass(sRelType))
         {
             string partExpandMode = SessionInfo.GetBomPartStructureLockUnlockRelatedItem();
             if(partExpandMode.Equals("both") || partExpandMode.Equals("part"))
@@ -537,11 +537,11 @@ internal class LockUnlockAction : PdmAction
                 ProcessFileRelationItems(ref parentsRelIds, SessionInfo.GetPartToCadDocRelation(), false, lock_action);
             }
             ProcessFileRelationItems(ref parentsRelIds, SessionInfo.GetDocStructMainClass(), true, lock_action);
-            if(SessionInfo.UseFeatureClassSetting())
+            if(SessionInfo.IsUseDesignTables())
             {
-                ProcessFileRelationItems(ref parentsRelIds, SessionInfo.GetFeatureDocRelationName(), true, lock_action);
+                ProcessFileRelationItems(ref parentsRelIds, SessionInfo.GetDesignTableRelType(), true, lock_action);
             }
-            if(SessionInfo.UseSeparateMemberRelations())
+            if(SessionInfo.IsNxClient())
             {
                 string memberExpandMode = SessionInfo.GetFamilyLockUnlockRelatedMemberItem();
                 if(memberExpandMode.Equals("both") || memberExpandMode.Equals("member"))
@@ -634,7 +634,7 @@ internal class LockUnlockAction : PdmAction
                     nextIds.Push(relatedItem.getID());
                 }
                 PdmRelation instance = new PdmRelation(Innovator, GetSessionInfo2(), parentPdmObj, relationship, relatedPdmObj, fromSource, ref LogWriter);
-                ResponseBuilder.AddPdmObjectnode(instance, ref ResponseElement);
+                ResponseBuilder.AppendNode(instance, ref ResponseElement);
             }
 
             if(0 < nextIds.Count)

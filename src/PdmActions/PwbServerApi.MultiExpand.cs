@@ -48,7 +48,7 @@ internal class MultiExpandAction : PdmAction
             }
             LogWriter.WriteLine("MultiExpand.Performaction -> number of nodes per response: '" + sVal + "' / '" + maxCount.ToString() + "'", true);
 
-            var objectNodes = XmlQuery.GetElemChildrenNodes(RequestElement, "o");
+            var objectNodes = XmlQuery.FindChildElements(RequestElement, "o");
             var expandedMultiLevels = new List<PdmTreeExpander>();
 
             foreach (XmlElement node in objectNodes)
@@ -88,11 +88,11 @@ internal class MultiExpandAction : PdmAction
                     {
                         // For the right-to-left direction, the target class comes from the
                         // request's ExpectedObjectClass instead of from the relationship.
-                        dstClass = XmlQuery.GetElemAttValue(RequestElement, new List<string>(new string[]{"o", "r", "a"}), "name", "ExpectedObjectClass");  // default is deprecated (PDM object)
-                        dstClass = ClassNameMapper.GetChildClass(dstClass);
+                        dstClass = XmlQuery.GetElementValue(RequestElement, new List<string>(new string[]{"o", "r", "a"}), "name", "ExpectedObjectClass");  // default is deprecated (PDM object)
+                        dstClass = ClassNameMapper.GetMainClass(dstClass);
                     }
 
-                    string relFixedProps = XmlQuery.GetElemAttValue(RequestElement, new List<string>(new string[]{"o", "r", "a"}), "name", "AdditionalInfo");  // default is PDM object without *any* flexible attributes
+                    string relFixedProps = XmlQuery.GetElementValue(RequestElement, new List<string>(new string[]{"o", "r", "a"}), "name", "AdditionalInfo");  // default is PDM object without *any* flexible attributes
                     // A value of "*" is treated the same as no additional properties.
                     if(relFixedProps == "*")
                     {
@@ -127,11 +127,11 @@ internal class MultiExpandAction : PdmAction
                     {
                         if(useExpandFix)
                         {
-                            multiExpand.LeftToRightExpand(srcObjectKey, srcClass, relationShip, dstObjClass, dstClass, relFixedProps, SessionInfo.IsFlexFileActive(dstClass, true, false), SessionInfo.IsFlexFileActive(relationShip, false, false), "", null);
+                            multiExpand.LeftToRightExpand(srcObjectKey, srcClass, relationShip, dstObjClass, dstClass, relFixedProps, SessionInfo.GetPdmAttributesString(dstClass, true, false), SessionInfo.GetPdmAttributesString(relationShip, false, false), "", null);
                         }
                         else
                         {
-                            multiExpand.LeftToRightExpandAllRoots(srcClass, relationShip, dstObjClass, dstClass, relFixedProps, SessionInfo.IsFlexFileActive(dstClass, true, false), SessionInfo.IsFlexFileActive(relationShip, false, false), "");
+                            multiExpand.LeftToRightExpandAllRoots(srcClass, relationShip, dstObjClass, dstClass, relFixedProps, SessionInfo.GetPdmAttributesString(dstClass, true, false), SessionInfo.GetPdmAttributesString(relationShip, false, false), "");
                         }
                         openTimer.WriteMessage("after tree.LeftToRightMultiExpand");
 
@@ -189,7 +189,7 @@ internal class MultiExpandAction : PdmAction
                         Item pdmItem = this.Innovator.getItemById(srcClass, srcObjectKey);
                         this.ArasHelper.RequireItem(pdmItem, "Object of type '" + srcClass + "' does not exist.", null);
                         PdmObject2 pdmObj = new PdmObject2(Innovator, SessionInfo, ref pdmItem, ref LogWriter);
-                        ResponseBuilder.AddPdmObjectnode(pdmObj, false, ref ResponseElement);
+                        ResponseBuilder.AppendItem(pdmObj, false, ref ResponseElement);
                     }
                     catch (Exception ex)
                     {

@@ -27,30 +27,30 @@ internal class PromoteAction : PdmAction
         XmlNodeList objects = RequestElement.SelectNodes("o");
         foreach (XmlNode node in objects)
         {
-            string objId = XmlQuery.GetElemAttValue(node, "a[@name=\"OBID\"]");
+            string objId = XmlQuery.GetSingleNodeValue(node, "a[@name=\"OBID\"]");
             LogWriter.WriteLine("Promote.PerformAction: OBID=[" + objId + "]", true);
 
-            string pdmClass = XmlQuery.GetElemAttValue(node, "a[@name=\"Class\"]");
-            pdmClass = ClassNameMapper.GetChildClass(pdmClass);
+            string pdmClass = XmlQuery.GetSingleNodeValue(node, "a[@name=\"Class\"]");
+            pdmClass = ClassNameMapper.GetMainClass(pdmClass);
             LogWriter.WriteLine("Promote.PerformAction: PdmClass=[" + pdmClass + "]", true);
 
-            string name = ClassNameMapper.GetChildClass(pdmClass);
-            if(SessionInfo.IsOfPartClass(name) || SessionInfo.IsOfCadClass(name) || SessionInfo.IsOfTemplClass(name))
+            string name = ClassNameMapper.GetMainClass(pdmClass);
+            if(SessionInfo.IsPartType(name) || SessionInfo.IsCadType(name) || SessionInfo.IsDesignTableType(name))
             {
                 Dictionary<string, string> promoteNode = null;
-                if(SessionInfo.IsOfPartClass(name))
+                if(SessionInfo.IsPartType(name))
                 {
-                    SessionInfo.GetPromoteNode(out promoteNode, "Part");
+                    SessionInfo.GetPromoteStates(out promoteNode, "Part");
                 }
-                else if(SessionInfo.IsOfCadClass(name))
+                else if(SessionInfo.IsCadType(name))
                 {
-                    SessionInfo.GetPromoteNode(out promoteNode, "CAD");
+                    SessionInfo.GetPromoteStates(out promoteNode, "CAD");
                 }
                 // Templates, and part or CAD classes with no rule of their own, fall back to the
                 // general promote rules.
                 if((promoteNode == null) || (promoteNode.Count == 0))
                 {
-                    SessionInfo.GetPromoteNode(out promoteNode, "");
+                    SessionInfo.GetPromoteStates(out promoteNode, "");
                 }
 
                 try
@@ -60,7 +60,7 @@ internal class PromoteAction : PdmAction
                     ArasHelper.RequireItem(parentItem, "Object of type '" + pdmClass + "' does not exist.", null);
 
                     PdmObject2 childPdmObject = new PdmObject2(Innovator, SessionInfo, ref parentItem, ref LogWriter);
-                    string pdmObjName = childPdmObject.DescribeDetailed(true);
+                    string pdmObjName = ((PdmNodeBase)childPdmObject).DescribeDetailed(true);
                     string currentLifeState = childPdmObject.GetItemProperty("state");
                     // The current state must be a key in the promote rules. Otherwise the object
                     // is reported as not promotable and the next one is processed.
@@ -74,7 +74,7 @@ internal class PromoteAction : PdmAction
                     Item outerItem = childPdmObject.GetClassName();
                     ArasHelper.RequireItem(outerItem);
 
-                    if(SessionInfo.IsSetClaimedIsNewGenAttr())
+                    if(SessionInfo.IsClaimAsNewGenerationEnabled())
                     {
                         // Flexible info is saved only when the claimed-is-new-generation setting
                         // is on.
@@ -85,8 +85,8 @@ internal class PromoteAction : PdmAction
                     foreach(PdmObject2 fileObj in fileList)
                     {
                         string filesLifeState = fileObj.GetItemProperty("state");
-                        ShowInformation("Promoted  " + fileObj.DescribeDetailed(true) + " to life cycle state '" + filesLifeState + "'.");
-                        ResponseBuilder.AddPdmObjectnode(fileObj, ref ResponseElement);
+                        ShowInformation("Promoted  " + ((PdmNodeBase)fileObj).DescribeDetailed(true) + " to life cycle state '" + filesLifeState + "'.");
+                        ResponseBuilder.AppendNode(fileObj, ref ResponseElement);
                     }
                 }
                 catch (PwbArasCommon.PwbException e)

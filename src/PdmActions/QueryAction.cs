@@ -37,7 +37,7 @@ namespace PdmActions
             // The item type comes from the first "a" value under the single "o" element. A request
             // with no "o" element, or with several, is rejected further down.
             string QueryItemType = XmlQuery.GetElementValue(RequestElement, new List<String>() { "o", "a" });
-            int MaxResults = SessionInfo.MaxQueryResults();
+            int MaxResults = SessionInfo.GetMaxQueryResults();
             IList<XmlElement> AttributeConditions = XmlQuery.FindChildElements(RequestElement,
                        new List<String>() { "o", "d", "a" });
 
@@ -49,7 +49,7 @@ namespace PdmActions
             {
                 string AttributeName = Condition.GetAttribute("name");
                 string AttributeValue = Condition.InnerText;
-                if (!ArasHelper.IsNullOrEmpty(AttributeValue))
+                if (!ArasHelper.HasCachedValue(AttributeValue))
                 {
                     if (QueryAttributes.ContainsKey(AttributeName))
                     {
@@ -65,7 +65,7 @@ namespace PdmActions
             // CustomAttributes and CustomAttributeDefaultValues are indexed together. The loop
             // walks CustomAttributes, so the defaults array must be at least as long as the
             // attributes array.
-            SessionInfo.UseCustomEnvironment(out bool UsingCustomEnvironment, out string[] CustomAttributes, out _,
+            SessionInfo.GetEnvironmentAttributes(out bool UsingCustomEnvironment, out string[] CustomAttributes, out _,
                                           out string[] CustomAttributeDefaultValues);
             if (UsingCustomEnvironment && (CustomAttributeDefaultValues.Length > 0))
             {
@@ -98,7 +98,7 @@ namespace PdmActions
                 m_OnlyCount = true;
             }
 
-            int ConfiguredMaxCount = SessionInfo.MaxCountResults();
+            int ConfiguredMaxCount = SessionInfo.GetMaxCountResults();
             // A count-only request drops the normal result limit. It uses the configured count
             // limit instead, or 0 (no limit) when no count limit is configured.
             if (m_OnlyCount)
@@ -122,7 +122,7 @@ namespace PdmActions
             // handled as a result, which in list mode means an empty hit list.
             if (QueryResultItem.isError() && (QueryResultItem.getErrorCode() != "0"))
             {
-                AddErrorMessageToUser(QueryResultItem);
+                ReportItemError(QueryResultItem);
                 return ResponseFunction;
             }
 
@@ -131,17 +131,17 @@ namespace PdmActions
                 int QueryItemCount = QueryResultItem.getItemCount();
                 if (QueryItemCount == 1)
                 {
-                    ShowMessage("Found " + QueryItemCount.ToString() +
+                    ShowInformation("Found " + QueryItemCount.ToString() +
                         " item which matches the query criteria.");
                 }
                 else if ((ConfiguredMaxCount > 0) && (QueryItemCount > ConfiguredMaxCount))
                 {
-                    ShowMessage("Found more than " + ConfiguredMaxCount.ToString() +
+                    ShowInformation("Found more than " + ConfiguredMaxCount.ToString() +
                         " items which match the query criteria.");
                 }
                 else
                 {
-                    ShowMessage("Found " + QueryItemCount.ToString() +
+                    ShowInformation("Found " + QueryItemCount.ToString() +
                         " items which match the query criteria.");
                 }
             }
@@ -162,23 +162,23 @@ namespace PdmActions
 
                 if (QueryResultList.Count > 0)
                 {
-                    if (SessionInfo.FlexibleItemInfoIsSwitchedOn())
+                    if (SessionInfo.IsClaimAsNewGenerationEnabled())
                     {
-                        SessionInfo.RetrieveAndSaveFlexibleItemInfo("QueryAction", QueryResultList);
+                        SessionInfo.RetrieveAndSaveFlexibleItemInfo("Query", QueryResultList);
                         TraceScope.WriteMessage("after RetrieveAndSaveFlexibleItemInfo");
                     }
 
                     if (SessionInfo.IsPreLoadPdmNodeData())
                     {
-                        ItemLoader.PreLoadNodeData(Innovator, SessionInfo, QueryResultList);
+                        ItemLoader.ExpandObjects(Innovator, SessionInfo, QueryResultList);
                     }
                     TraceScope.WriteMessage("after PreLoadData");
 
-                    if (SessionInfo.IsPreFetchPartsForCADAttributeMapping() && !SessionInfo.UseBomPartStructure())
+                    if (SessionInfo.IsPreFetchPartsForCadAttributeMapping() && !SessionInfo.IsUseBomPartStructure())
                     {
                         // Only the type of the first result is checked, so parts are prefetched
                         // for the whole list only when that first hit is a CAD file type.
-                        if (SessionInfo.IsCadFileType(QueryResultList[0].InternalItem.getType()))
+                        if (SessionInfo.IsCadClass(((PdmNodeBase)QueryResultList[0]).CurrentItem().getType()))
                         {
                             ArasHelper.fetchPartsForQueryResult(QueryResultList);
                             TraceScope.WriteMessage("after fetchPartsForQueryResult");
@@ -187,7 +187,7 @@ namespace PdmActions
 
                     LogWriter.WriteLine("QueryAction.PerformAction -> QueryResultList.Count:" + QueryResultList.Count.ToString(), true);
 
-                    if (SessionInfo.UseNx())
+                    if (SessionInfo.IsNxClient())
                     {
                         LogWriter.WriteLine("QueryAction.PerformAction -> Set Family Part Flag for NX CAD documents", true);
                         // Results are keyed by item id so the family-part flag is set once per
@@ -196,9 +196,9 @@ namespace PdmActions
                         IDictionary<string, PdmObject2> UniqueCadDocs = new Dictionary<string, PdmObject2>();
                         foreach (PdmObject2 PdmObj in QueryResultList)
                         {
-                            if (!UniqueCadDocs.ContainsKey(PdmObj.InternalItem.getID()))
+                            if (!UniqueCadDocs.ContainsKey(((PdmNodeBase)PdmObj).CurrentItem().getID()))
                             {
-                                UniqueCadDocs.Add(PdmObj.InternalItem.getID(), PdmObj);
+                                UniqueCadDocs.Add(((PdmNodeBase)PdmObj).CurrentItem().getID(), PdmObj);
                             }
                         }
                         if (UniqueCadDocs.Count > 0)
@@ -207,18 +207,18 @@ namespace PdmActions
                                             " NX CAD documents ", true);
                             var PdmTreeExpander = new PdmTreeExpander(Innovator, SessionInfo, null, ref LogWriter);
                             PdmTreeExpander.SetObjects(UniqueCadDocs);
-                            PdmTreeExpander.SetIsFamilyPartFlag();
+                            PdmTreeExpander.SetIsFamilyPartFlags();
                         }
                     }
 
-                    bool ShowNewestVersionInfo = SessionInfo.UseShowNewestVersionInfo();
+                    bool ShowNewestVersionInfo = SessionInfo.IsAlwaysShowNewestVersionInfo();
 
                     // retrieve flex item model data now and reuse retrieved attributes for response
-                    SessionInfo.RetrieveAndSaveFlexibleItemInfo("QueryAction", QueryResultList);
+                    SessionInfo.RetrieveAndSaveFlexibleItemInfo("Query", QueryResultList);
                     // This goes through RetrieveAndSaveFlexibleItemInfo again, even when the
                     // flexible item info switch is off, so the response is built from the
                     // attributes it retrieves.
-                    ResponseBuilder.GetXmlElement(QueryResultList, ShowNewestVersionInfo, ref ResponseElement);
+                    ResponseBuilder.AppendItems(QueryResultList, ShowNewestVersionInfo, ref ResponseElement);
                     TraceScope.WriteMessage("after ResponseBuilder.GetXmlElement");
                     TraceScope.WriteMessage("after creating response XML");
                 }
@@ -226,7 +226,7 @@ namespace PdmActions
                 {
                     // An empty result is returned as the marker value NO_OBJECTS_FOUND, not as an
                     // empty list.
-                    ResponseFunction.AddTextXmlElementToResponse("return", "NO_OBJECTS_FOUND");
+                    ResponseFunction.AppendElement("return", "NO_OBJECTS_FOUND");
                 }
             }
 
@@ -244,7 +244,7 @@ namespace PdmActions
             for (int i = 0; i < ItemsCount; i++)
             {
                 Item Itm = ResultItem.getItemByIndex(i);
-                var PdmObject2 = new PdmObject2(Innovator, GetSessionInfo(), ref Itm, ref LogWriter);
+                var PdmObject2 = new PdmObject2(Innovator, GetSessionInfo2(), ref Itm, ref LogWriter);
                 RetList.Add(PdmObject2);
             }
             return RetList;

@@ -37,11 +37,11 @@ namespace PdmActions
 				string class1 = XmlQuery.GetSingleNodeValue(xmlNode, "a[@name=\"Class\"]");
 				// The mapped class is what the item lookup uses. The session checks use the class
 				// mapped a second time.
-				class1 = ClassNameMapper.a(class1);
+				class1 = ClassNameMapper.GetMainClass(class1);
 				LogWriter.WriteLine("Revise.PerformAction: PdmClass=[" + class1 + "]", true);
-                string pdmClass = ClassNameMapper.a(class1);
+                string pdmClass = ClassNameMapper.GetMainClass(class1);
 
-				if (SessionInfo.I(pdmClass) || SessionInfo.k(pdmClass) || SessionInfo.h(pdmClass))
+				if (SessionInfo.IsPartClass(pdmClass) || SessionInfo.IsCadType(pdmClass) || SessionInfo.IsDesignTableType(pdmClass))
 				{
 					try
 					{
@@ -103,7 +103,7 @@ namespace PdmActions
 								LogWriter.WriteLine("Revise.PerformAction -> error with OriginalPdmObj.Unlock():'" + ex.Message + "'", true);
 							}
 						}
-						if (SessionInfo.F())
+						if (SessionInfo.IsNxClient())
 						{
 							if (pdmObj.Supersedes())
 							{
@@ -127,8 +127,8 @@ namespace PdmActions
 						((PdmNodeBase)newPdmObj).Reload();
 						// The new object goes into the response first and the reloaded original
 						// after it. This order is kept for the client.
-						ResponseBuilder.A((PdmNodeBase)newPdmObj, ref ResponseElement);
-						if (this.GetSessionInfo2().aC() || (SessionInfo.F() && SessionInfo.co().Equals("true")))
+						ResponseBuilder.AppendNode((PdmNodeBase)newPdmObj, ref ResponseElement);
+						if (this.GetSessionInfo2().IsUseBomPartStructure() || (SessionInfo.IsNxClient() && SessionInfo.GetNxCreatePartMode().Equals("true")))
 						{
 							try
 							{
@@ -140,10 +140,10 @@ namespace PdmActions
 							}
 						}
 						((PdmNodeBase)pdmObj).Reload();
-						ResponseBuilder.A((PdmNodeBase)pdmObj, ref ResponseElement);
-						if (SessionInfo.F())
+						ResponseBuilder.AppendNode((PdmNodeBase)pdmObj, ref ResponseElement);
+						if (SessionInfo.IsNxClient())
 						{
-							if (SessionInfo.X(((PdmNodeBase)pdmObj).GetPdmClass()))
+							if (SessionInfo.IsFamilyTemplateType(((PdmNodeBase)pdmObj).GetPdmClass()))
 							{
 								PdmTreeExpander treeExpander = new PdmTreeExpander(Innovator, SessionInfo, pdmObj, ref LogWriter);
 								string searchPriority1 = SessionInfo.GetFamilyRelation();
@@ -152,10 +152,10 @@ namespace PdmActions
 								{
 									foreach (PdmObject2 pdmObj3 in treeExpander.GetObjects())
 									{
-										ResponseBuilder.A((PdmNodeBase)pdmObj3, ref ResponseElement);
+										ResponseBuilder.AppendNode((PdmNodeBase)pdmObj3, ref ResponseElement);
 										// The same expanded object is appended twice to the
 										// response.
-										ResponseBuilder.A((PdmNodeBase)pdmObj3, ref ResponseElement);
+										ResponseBuilder.AppendNode((PdmNodeBase)pdmObj3, ref ResponseElement);
 									}
 								}
 							}
@@ -167,28 +167,28 @@ namespace PdmActions
 							// Only related objects flagged PwbIsLatestVersion "true" are returned.
 							// An extra old-file-name attribute is attached only when the name is
 							// not a cached value.
-							if (SessionInfo.H(latestVersion) || SessionInfo.h(latestVersion) || SessionInfo.F())
+							if (SessionInfo.IsCadClass(latestVersion) || SessionInfo.IsDesignTableType(latestVersion) || SessionInfo.IsNxClient())
 							{
 								string switch10 = ((PdmNodeBase)pdmObj3).GetStaticAttribute("PwbIsLatestVersion").Key;
 							    if (switch10 != null && switch10.Equals("true"))
 								{
-									string name = ((PdmNodeBase)pdmObj3).GetStaticAttribute(SessionInfo.CY()).Key;
+									string name = ((PdmNodeBase)pdmObj3).GetStaticAttribute(SessionInfo.GetOldFileNamePwbAttr()).Key;
 									IDictionary<string, string> dictionary = null;
 									if (!((ArasUtilities)ArasHelper).HasCachedValue(name))
 									{
 										dictionary = new Dictionary<string, string>();
-										dictionary.Add(SessionInfo.CY(), name);
+										dictionary.Add(SessionInfo.GetOldFileNamePwbAttr(), name);
 										LogWriter.WriteLine("Revise.PerformAction -> PwbOldCadFileName:'" + name + "'", true);
 									}
-									ResponseBuilder.A((PdmNodeBase)pdmObj3, dictionary, ref ResponseElement);
+									ResponseBuilder.AppendNodeWithOptions((PdmNodeBase)pdmObj3, dictionary, ref ResponseElement);
 								}
 							}
 						}
-						if (SessionInfo.F())
+						if (SessionInfo.IsNxClient())
 						{
 							foreach (PdmRelation relation in pdmObj.ConfigLabel())
 							{
-                                ResponseBuilder.A((PdmNodeBase)relation, ref ResponseElement);
+                                ResponseBuilder.AppendNode((PdmNodeBase)relation, ref ResponseElement);
 							}
 						}
                         LogWriter.WriteLine("Revise.PerformAction -> '" + pdmObjInfo + "'", true);

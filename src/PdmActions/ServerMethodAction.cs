@@ -128,7 +128,7 @@ namespace PdmActions
                     String logDataInfoStr = ArasHelper.XmlElemToInnovItemString(logDataNode as XmlElement);
                     // The custom parameters are stored as an item string under the custom
                     // parameters key of the default slot.
-                    SessionInfo.StoreValue(ServerApiData.ServerApiInput.ToString(), ApiCommSlot.Default.ToString(), SessionInfo.CustomServerMethodParametersKey(), logDataInfoStr);
+                    SessionInfo.SetServerApiValue(ServerApiData.ServerApiInput.ToString(), ApiCommSlot.Default.ToString(), SessionInfo.CustomServerMethodParametersKey(), logDataInfoStr);
                     XmlQuery.ReadAttributes(logDataNode, null, null, false);
                 }
             }
@@ -172,9 +172,9 @@ namespace PdmActions
                 {
                     StoreDialogData(dialogNode, out string dialogAttributesStr, out string dialogAttributeTypesStr, out string generalDialogInfoStr, out dynDlgKey);
                     // store dialog in multi dict
-                    SessionInfo.StoreValue(ServerApiData.DialogData.ToString(), dynDlgKey, "DialogAttributes", dialogAttributesStr);
-                    SessionInfo.StoreValue(ServerApiData.DialogData.ToString(), dynDlgKey, "DialogAttributeTypes", dialogAttributeTypesStr);
-                    SessionInfo.StoreValue(ServerApiData.DialogData.ToString(), dynDlgKey, "GeneralDialogInfo", generalDialogInfoStr);
+                    SessionInfo.SetServerApiValue(ServerApiData.DialogData.ToString(), dynDlgKey, "DialogAttributes", dialogAttributesStr);
+                    SessionInfo.SetServerApiValue(ServerApiData.DialogData.ToString(), dynDlgKey, "DialogAttributeTypes", dialogAttributeTypesStr);
+                    SessionInfo.SetServerApiValue(ServerApiData.DialogData.ToString(), dynDlgKey, "GeneralDialogInfo", generalDialogInfoStr);
                 }
 
                 string objectAttributesStr = "";
@@ -205,7 +205,7 @@ namespace PdmActions
                     IDictionary<string, string> partBomAttributeDict = XmlQuery.ReadAttributes(bomPartNode, null, LogWriter, true);
                     Item bomPartItem = ArasHelper.DialogAttrsDictionaryToItem(Innovator, partBomAttributeDict);
 
-                    SessionInfo.StoreValue(ServerApiData.InputItemListData.ToString(), InputItemList.BomPartsInSession.ToString(), bomPartItem.getID(), bomPartItem.ToString());
+                    SessionInfo.SetServerApiValue(ServerApiData.InputItemListData.ToString(), InputItemList.BomPartsInSession.ToString(), bomPartItem.getID(), bomPartItem.ToString());
                 }
 
                 // A dialog update calls the method once with no ID or type; the object attributes
@@ -265,7 +265,7 @@ namespace PdmActions
             }
             string itemDictStr = ArasHelper.JoinList(outInfo, "@@@@@");
 
-            SessionInfo.StoreValue(ServerApiData.ServerApiInput.ToString(), parentSlotName, currSlotName, itemDictStr);
+            SessionInfo.SetServerApiValue(ServerApiData.ServerApiInput.ToString(), parentSlotName, currSlotName, itemDictStr);
         }
 
         /// <summary>
@@ -288,7 +288,7 @@ namespace PdmActions
 
             string itemDictStr = ArasHelper.JoinList(outInfo, "@@@@@");
 
-            SessionInfo.StoreValue(ServerApiData.ServerApiInput.ToString(), ApiCommSlot.Default.ToString(), ApiCommSlot.Settings.ToString(), itemDictStr);
+            SessionInfo.SetServerApiValue(ServerApiData.ServerApiInput.ToString(), ApiCommSlot.Default.ToString(), ApiCommSlot.Settings.ToString(), itemDictStr);
         }
 
         /// <summary>
@@ -324,7 +324,7 @@ namespace PdmActions
 
                 Item correspondingPdmItem = ArasHelper.DialogAttrsDictionaryToItem(Innovator, correspondingPdmDict);
 
-                SessionInfo.StoreValue(ServerApiData.InputItemData.ToString(), inputItem.ToString(), inputItem.ToString(), correspondingPdmItem.ToString());
+                SessionInfo.SetServerApiValue(ServerApiData.InputItemData.ToString(), inputItem.ToString(), inputItem.ToString(), correspondingPdmItem.ToString());
             }
         }
 
@@ -367,7 +367,7 @@ namespace PdmActions
                     PdmObject2 pdmObject = new PdmObject2(Innovator, this.GetSessionInfo2(), ref item, ref LogWriter);
                     LogWriter.WriteLine("CallServerMethod.ProcessNodes -> PDM attributes after method call:", true);
                     pdmObject.PrintAttributes();
-                    ResponseBuilder.AddNode(pdmObject, ref ResponseElement);
+                    ResponseBuilder.AppendNode(pdmObject, ref ResponseElement);
                 }
                 else
                 {
@@ -383,12 +383,12 @@ namespace PdmActions
                     if (rightId == null && leftId.Equals(nodeInfo.LeftId))
                     {
                         LogWriter.WriteLine("CallServerMethod.ProcessNodes -> left IDs match, (NodeInfo.RightIdBeforeCall:'" + nodeInfo.RightIdBeforeCall + "'), returning relation item", true);
-                        ResponseBuilder.AddNode(pdmRelation, ref ResponseElement);
+                        ResponseBuilder.AppendNode(pdmRelation, ref ResponseElement);
                     }
                     else if (leftId.Equals(nodeInfo.LeftId) && rightId.Equals(nodeInfo.RightIdBeforeCall))
                     {
                         LogWriter.WriteLine("CallServerMethod.ProcessNodes -> left and right IDs match, returning relation item", true);
-                        ResponseBuilder.AddNode(pdmRelation, ref ResponseElement);
+                        ResponseBuilder.AppendNode(pdmRelation, ref ResponseElement);
                     }
                     else
                     {
@@ -411,7 +411,7 @@ namespace PdmActions
                 string objectId = XmlQuery.GetSingleNodeValue(node, "a[@name=\"OBID\"]");
                 LogWriter.WriteLine("CallServerMethod.CollectNodeListInformation: OBID=[" + objectId + "]", true);
                 string pdmClass = XmlQuery.GetSingleNodeValue(node, "a[@name=\"Class\"]");
-                pdmClass = ClassNameMapper.GetItemTypeName(pdmClass);
+                pdmClass = ClassNameMapper.GetMainClass(pdmClass);
                 LogWriter.WriteLine("CallServerMethod.CollectNodeListInformation: PdmClass=[" + pdmClass + "]", true);
                 try
                 {
@@ -607,7 +607,7 @@ namespace PdmActions
             methodItem.setProperty("CadClient", SessionInfo.GetCadClient());
 
             Dictionary<string, string> customParameters;
-            SessionInfo.GetCustomParameters(out customParameters);
+            SessionInfo.ServerApiDataToStringDict(out customParameters);
             foreach (KeyValuePair<string, string> parameter in customParameters)
             {
                 methodItem.setProperty(parameter.Key, parameter.Value);
@@ -620,11 +620,11 @@ namespace PdmActions
 
             try
             {
-                // The session ID is added so the server method can read the stored session values.
-                methodItem.setProperty(SessionInfo.GetSessionPropertyName(), SessionInfo.GetArasContext().GetSession().GetId());
-                if (SessionInfo.IsCreatePartModeSet())
+                // The name of the active configuration is added for the server method.
+                methodItem.setProperty(SessionInfo.GetConfigurationItemNameKey(), SessionInfo.GetSessionData().SessionState.Name);
+                if (SessionInfo.IsNxClient())
                 {
-                    methodItem.setProperty("createPartMode", SessionInfo.GetCreatePartMode());
+                    methodItem.setProperty("createPartMode", SessionInfo.GetNxCreatePartMode());
                 }
                 LogWriter.WriteLine("CallServerMethod.CallCustomMethodInternal -> outer XML:'" + methodItem.node.OuterXml + "'", true);
                 Item resultItem = methodItem.apply();
@@ -647,7 +647,7 @@ namespace PdmActions
             {
                 LogWriter.WriteLine("processing dynDlgKey '" + dynDlgKey + "' (output):", true);
                 string outputDialogXml;
-                SessionInfo.LoadValue(ServerApiData.DialogData.ToString(), dynDlgKey, "OutputDialogXml", out outputDialogXml);
+                SessionInfo.GetServerApiValue(ServerApiData.DialogData.ToString(), dynDlgKey, "OutputDialogXml", out outputDialogXml);
                 this.AddDialogsToResponse(outputDialogXml);
             }
         }

@@ -103,9 +103,9 @@ namespace PdmActions
 
                     RelationshipData relData = new RelationshipData((XmlElement)relationNode);
 
-                    string relationClass = ClassNameMapper.GetRelationTypeFromActionString(relData.ClassName());
+                    string relationClass = ClassNameMapper.GetMainClass(relData.ClassName);
 
-                    if (!GetSessionInfo2().UseSeparateRelationsForInstances(relationClass))
+                    if (!GetSessionInfo2().IsUseSeparateRelationsForInstances(relationClass))
                     {
                         throw new PwbException("'UseSeparateRelationsForInstances' is not set. Please contact your administrator.", "");
                     }
@@ -131,11 +131,11 @@ namespace PdmActions
                     
                     if (useOnlyOneRelation)
                     {
-                        relationItemIdStr = relData.ObjectId();
+                        relationItemIdStr = relData.ObjectId;
                     }
                     else
                     {
-                        relationItemIdStr = relData.RelationKey();
+                        relationItemIdStr = relData.RelationKey;
                     }
 
                     bool createNewRel = true;

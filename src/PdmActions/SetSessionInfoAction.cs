@@ -24,9 +24,9 @@ namespace PdmActions
 			
 			// Both calls fetch the session settings dictionary. currentKA is changed directly
 			// below.
-			IDictionary<string, string> currentKA = base.GetSessionInfo2().M();
+			IDictionary<string, string> currentKA = base.GetSessionInfo2().GetSessionValues();
 			ItemQueryService scd = new ItemQueryService(Innovator, SessionInfo, LogWriter);
-			IDictionary<string, string> cachedParamsSCD = this.GetSessionInfo2().M();
+			IDictionary<string, string> cachedParamsSCD = this.GetSessionInfo2().GetSessionValues();
 			
             foreach (object obj in RequestElement.SelectNodes("o/d/a"))
 			{
@@ -39,7 +39,7 @@ namespace PdmActions
                     {
                         // A failure applying a single setting is logged but does not stop it from
                         // being stored in the dictionary.
-                        base.GetSessionInfo2().A(scd, name, innerText, ref cachedParamsSCD);
+                        base.GetSessionInfo2().CheckForDefaultTemplateFileInfo(scd, name, innerText, ref cachedParamsSCD);
                     }
 	                catch (System.Exception ex) 
 	                {		                
@@ -77,7 +77,7 @@ namespace PdmActions
                 item.AddPdmAttribute(pair.Key, pair.Value, false);
             }
 			
-			ResponseBuilder.A((PdmNodeBase)item, ref ResponseElement);
+			ResponseBuilder.AppendNode((PdmNodeBase)item, ref ResponseElement);
             return base.ResponseFunction;
 		}
 	}

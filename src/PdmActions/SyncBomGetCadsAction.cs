@@ -25,13 +25,13 @@ namespace PdmActions
 
             string[] paths = new string[1] { "a" };
             
-            string type = this.SessionInfo.GetSyncBomCadsForPartsMethod();
+            string type = this.SessionInfo.GetSyncToBomGetCadsForPartMethod();
 
             foreach (System.Xml.XmlElement objectElement in this.XmlQuery.FindChildElements(this.RequestElement, "o"))
             {
                 string itemId = this.XmlQuery.GetElementValue(objectElement, paths, "name", this.GetSessionInfo2().GetKeyAttribute());
                 string objectType = this.XmlQuery.GetElementValue(objectElement, paths, "name", this.GetSessionInfo2().GetClassAttribute());
-                objectType = this.ClassNameMapper.ToCadClassName(objectType);
+                objectType = this.ClassNameMapper.GetMainClass(objectType);
 
                 this.LogWriter.WriteLine("PdmAction.SyncForBomGetPartsForCadSet -> SourceObjectClass:'" + objectType + "', SourceObjectKey:'" + itemId + "'", true);
 
@@ -65,11 +65,11 @@ namespace PdmActions
                     PdmObject2 cadObject = new PdmObject2(this.Innovator, this.SessionInfo, ref cadItem, ref this.LogWriter);
                     // Each CAD object goes into the shared response list, and its id is also
                     // recorded under the part's "t" element.
-                    this.ResponseBuilder.Add(cadObject, ref this.ResponseElement);
+                    this.ResponseBuilder.AppendNode(cadObject, ref this.ResponseElement);
 
                     System.Xml.XmlElement cadSetElement = this.ResponseDocument.CreateElement("c");
                     partSetElement.AppendChild(cadSetElement);
-                    cadSetElement.SetAttribute("cadid", cadObject.CurrentItem().getID());
+                    cadSetElement.SetAttribute("cadid", ((PdmNodeBase)cadObject).CurrentItem().getID());
                 }
             }
             return this.ResponseFunction;

@@ -23,13 +23,13 @@ namespace PdmActions
 
             string[] paths = new string[1] { "a" };
 
-            string type = this.SessionInfo.GetSyncBomPartsForCadsMethod();
+            string type = this.SessionInfo.GetSyncToBomGetPartsForCadMethod();
 
             foreach (System.Xml.XmlElement objectElement in this.XmlQuery.FindChildElements(this.RequestElement, "o"))
             {
                 string itemId = this.XmlQuery.GetElementValue(objectElement, paths, "name", this.GetSessionInfo2().GetKeyAttribute());
                 string objectType = this.XmlQuery.GetElementValue(objectElement, paths, "name", this.GetSessionInfo2().GetClassAttribute());
-                objectType = this.ClassNameMapper.ToCadClassName(objectType);
+                objectType = this.ClassNameMapper.GetMainClass(objectType);
                 string isTop = this.XmlQuery.GetElementValue(objectElement, paths, "name", "istop");
 
                 this.LogWriter.WriteLine("PdmAction.SyncForBomGetPartsForCadSet -> SourceObjectClass:'" + objectType + "', SourceObjectKey:'" + itemId + "', istop: '" + isTop + "'", true);
@@ -71,11 +71,11 @@ namespace PdmActions
                 {
                     Aras.IOM.Item partItem = result.getItemByIndex(i);
                     PdmObject2 partObject = new PdmObject2(this.Innovator, this.SessionInfo, ref partItem, ref this.LogWriter);
-                    this.ResponseBuilder.Add(partObject, ref this.ResponseElement);
+                    this.ResponseBuilder.AppendNode(partObject, ref this.ResponseElement);
 
                     System.Xml.XmlElement partElement = this.ResponseDocument.CreateElement("p");
                     cadSetElement.AppendChild(partElement);
-                    partElement.SetAttribute("partId", partObject.CurrentItem().getID());
+                    partElement.SetAttribute("partId", ((PdmNodeBase)partObject).CurrentItem().getID());
                 }
             }
             return this.ResponseFunction;

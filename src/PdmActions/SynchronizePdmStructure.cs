@@ -42,9 +42,10 @@ namespace PdmActions {
             LogWriter.WriteLine("SynchronizePdmStructure.SynchronizePdmStructure -> SyncPdmInfo:'" + syncPdmInfoXmlString + "'", true);
 
             // The information attribute is either a plain sync string or four '|'-separated
-            // fields: sync info, delete-instances-with-root flag, AML for the session, and the
-            // part protection override flag. Any other field count is rejected. For example,
-            // "X|true|<AML/>|false" sets the root-delete flag true and the override false.
+            // fields: sync info, delete-instances-with-root flag, the session's
+            // UseBomPartStructure value, and the part protection override flag. Any other field
+            // count is rejected. For example, "X|true|false|false" sets the root-delete flag true,
+            // UseBomPartStructure false and the override false.
             if (syncPdmInfoXmlString.Contains("|")) {
                 string[] contSplit = syncPdmInfoXmlString.Split('|');
                 int contSplitLength = contSplit.Length;
@@ -55,9 +56,9 @@ namespace PdmActions {
                 // false.
                 _DeleteInstancesWhenDeletingRoot = contSplit[1] == "true";
                 string xmlString = contSplit[2];
-                // The AML in the third field is merged into the session info before any node is
+                // The third field sets the session's UseBomPartStructure before any node is
                 // processed, so later lookups can see it.
-                SessionInfo.AddXmlFromAmlString(xmlString);
+                SessionInfo.SetUseBomPartStructure(xmlString);
                 _PartPdmProtectionOverridden = contSplit[3] == "true";
             }
             else {
@@ -75,7 +76,7 @@ namespace PdmActions {
             _CheckPostProcUpdate = RequestElement.GetAttribute(CheckPostProcUpdateAttrName);
             // CAD node IDs are stored only when the session asks for it. This runs in the
             // constructor so the IDs are saved even if CreateResponse returns early.
-            if (SessionInfo.IsStoreCadNodeIdsInSession()) {
+            if (SessionInfo.IsClaimAsNewGenerationEnabled()) {
                 SaveCadPdmNodesInSession();
             }
         }
@@ -134,7 +135,7 @@ namespace PdmActions {
 
             // The IDs are stored under this action's name together with the current file type
             // value.
-            SessionInfo.SetCurrentCadNodeIds("SynchronizePdmStructure", SessionInfo.GetFileTypeAttrValue(), cadNodeIds);
+            SessionInfo.RetrieveAndSaveFlexibleItemInfo("SynchronizePdmStructure", SessionInfo.GetFileTypeAttrValue(), cadNodeIds);
         }
 
         public override ResponseStringInfo CreateResponse() {
@@ -157,7 +158,7 @@ namespace PdmActions {
                 // turns a remaining WORKING into SUCCEEDED.
                 SetTransactionState(ModeF2.Fourth);
 
-                XmlElement dialogFromUserXml = XmlQuery.SelectSingleElement(RequestElement, "dialogFromUser");
+                XmlElement dialogFromUserXml = XmlQuery.FindFirstChild(RequestElement, "dialogFromUser");
                 // A client-side cancel arrives as pdmInfo TRANSACTION_CANCELLED on the
                 // dialogFromUser element. It ends the action before any PDM object is touched.
                 if (dialogFromUserXml != null && dialogFromUserXml.GetAttribute("pdmInfo") == "TRANSACTION_CANCELLED") {
@@ -170,13 +171,13 @@ namespace PdmActions {
                     return ResponseFunction;
                 }
 
-                string partNumber = XmlQuery.GetChildNodeInnerText(RequestElement, "partNumber");
-                string fromTemplate = XmlQuery.GetChildNodeInnerText(RequestElement, "fromTemplate");
-                SessionInfo.SetExternalOwner(XmlQuery.GetChildNodeInnerText(RequestElement, "external_owner"));
+                string partNumber = XmlQuery.GetElementValue(RequestElement, "partNumber");
+                string fromTemplate = XmlQuery.GetElementValue(RequestElement, "fromTemplate");
+                SessionInfo.SetExternalOwnerAttrValue(XmlQuery.GetElementValue(RequestElement, "external_owner"));
                 LogWriter.WriteLine("-> PartNumber: '" + partNumber + "'", true);
                 PendingMessages.Add(new TypedMessage("Part Number '" + partNumber + "': ", MessageType.Information));
 
-                XmlElement mainPsnNodeForSyncXmlElem = XmlQuery.SelectSingleElement(RequestElement, "mainPsnNodeForSync");
+                XmlElement mainPsnNodeForSyncXmlElem = XmlQuery.FindFirstChild(RequestElement, "mainPsnNodeForSync");
 
                 opEntry.WriteMessage("after first request processing");
                 MainPsnNodeSync MainPsnNodeObj = new MainPsnNodeSync(Innovator, GetSessionInfo2(),
@@ -195,12 +196,12 @@ namespace PdmActions {
                 List<ChildStructurePsnNodeForSync> ListOfSortedChildNodes = new List<ChildStructurePsnNodeForSync>();
                 string auxDrwNodesXpath = "auxDrwNodesForSync";
                 string auxDrwNodeName = "auxDrwNodeForSync";
-                bool isBom = SessionInfo.UseBomPartStructure();
+                bool isBom = SessionInfo.IsUseBomPartStructure();
                 // The main node's own BOM decision overrides the session setting. Both the
                 // aux/child branch and the response layout below follow the main node.
                 if (isBom != MainPsnNodeObj.IsBom()) {
                     isBom = MainPsnNodeObj.IsBom();
-                    LogWriter.WriteLine("SynchronizePdmStructure.PerformAction -> GetSessionInfo().UseBomPartStructure() and MainPsnNodeObj.IsBOM() is not equal ('" + SessionInfo.UseBomPartStructure() + "' <-> '" + MainPsnNodeObj.IsBom() + "', set 'IsBom' to '" + isBom + "'", true);
+                    LogWriter.WriteLine("SynchronizePdmStructure.PerformAction -> GetSessionInfo().UseBomPartStructure() and MainPsnNodeObj.IsBOM() is not equal ('" + SessionInfo.IsUseBomPartStructure() + "' <-> '" + MainPsnNodeObj.IsBom() + "', set 'IsBom' to '" + isBom + "'", true);
                 }
                 opEntry.WriteMessage("before aux/child node processing");
                 // In BOM mode, part-level auxiliary documents and drawings go through
@@ -218,9 +219,9 @@ namespace PdmActions {
                 }
                 else {
                     string mainPdmClass = ((StructurePsnNodeForSync)MainPsnNodeObj).CustomSyncInfos().PdmClass();
-                    // For a strong document class, no child structure is synchronised and
+                    // For a drawing main document, no child structure is synchronised and
                     // ListOfSortedChildNodes stays empty.
-                    if (!SessionInfo.IsStrongDocument(mainPdmClass)) {
+                    if (!SessionInfo.IsCatDrawingType(mainPdmClass)) {
                         ListOfSortedChildNodes = ProcessChildCadDocuments(MainPsnNodeObj, auxNodesXpath, auxNodeName);
                         opEntry.WriteMessage("after ProcessChildCadDocuments (non-BOM)");
                         // Clean up surplus structure relations.
@@ -232,12 +233,12 @@ namespace PdmActions {
                 }
                 opEntry.WriteMessage("after aux/child node processing");
 
-                string designTablePartNumbers = SessionInfo.GetDesignTablePartNumbersNodeXPath();
-                string childDocumentCats = SessionInfo.GetProcessedPdmDocumentCats();
+                string designTablePartNumbers = SessionInfo.GetRefFileNodesAttr();
+                string childDocumentCats = SessionInfo.GetRefFileNodeAttr();
                 // Design table managers are grouped per item number and attached to every
                 // referenced CAD file node whose PdmKey2 matches that item number. Relations they
                 // produce are added to the response here, separately from _CadInstanceAndCorrInfo.
-                if (SessionInfo.IsProcessDesignTables()) {
+                if (SessionInfo.IsUseDesignTables()) {
                     List<PdmRelation> listPdmRelations = new List<PdmRelation>();
                     IDictionary<string, List<DesignTableMgrForSync>> dictDesignTableChildren = null;
                     dictDesignTableChildren = ProcessedDesignTableDocuments(MainPsnNodeObj, ListOfSortedChildNodes,
@@ -250,13 +251,13 @@ namespace PdmActions {
                         }
                     }
                     foreach (PdmRelation pdmRelation in listPdmRelations) {
-                        ResponseBuilder.AddPdmObj((PdmNodeBase)pdmRelation, ref ResponseElement);
+                        ResponseBuilder.AppendNode((PdmNodeBase)pdmRelation, ref ResponseElement);
                     }
                     opEntry.WriteMessage("after design table processing");
                 }
-                // Part relations are expanded after all structure changes, so the expansion
-                // reflects the relations created or moved above.
-                ExpandPartRelations(MainPsnNodeObj.GetPartPdmObject());
+                // The main node's state is taken over; a failure set earlier still wins because
+                // SetTransactionState refuses to overwrite it.
+                SetTransactionState(MainPsnNodeObj.GetSyncSession());
 
                 // Only a transaction still in the working state is promoted to succeeded; a
                 // failure or timeout set during processing stays as it is because
@@ -344,9 +345,9 @@ namespace PdmActions {
                     opEntry.WriteMessage("after PostProcNewItemMethod processing");
                 }
 
-                // Affected objects are registered as participants only when there is at least one.
+                // Flexible item info is saved for the affected objects only when there is at least one.
                 if (_ListOfAffectedPdmObjs.Count > 0) {
-                    SessionInfo.SetParticipatingPdmObjs("SynchronizePdmStructure",
+                    SessionInfo.RetrieveAndSaveFlexibleItemInfo("SynchronizePdmStructure",
                         _ListOfAffectedPdmObjs);
                 }
 
@@ -356,15 +357,15 @@ namespace PdmActions {
                 PdmNodeForSync mainPartPdmNode = ((StructurePsnNodeForSync)MainPsnNodeObj).GetContext();
                 PdmNodeForSync mainFilePdmNode = ((StructurePsnNodeForSync)MainPsnNodeObj).CustomSyncInfos();
                 // When the main part has status Third and the main file is new in this
-                // transaction, the part object is registered and returned to the client as well.
-                // This call replaces the earlier participant registration.
+                // transaction, the part object's flexible item info is saved and the part is
+                // returned to the client as well.
                 if (mainPartPdmNode != null && mainFilePdmNode != null && mainPartPdmNode.PdmStatus() == ModeF.Third && mainFilePdmNode.PdmStatus() == ModeF.Second) {
                     PdmObject2 mainPartPdmObj = mainPartPdmNode.GetPdmObject();
                     List<PdmObject2> listOfPartPdm = new List<PdmObject2>();
                     listOfPartPdm.Add(mainPartPdmObj);
-                    SessionInfo.SetParticipatingPdmObjs("SynchronizePdmStructure",
+                    SessionInfo.RetrieveAndSaveFlexibleItemInfo("SynchronizePdmStructure",
                         listOfPartPdm);
-                    ResponseBuilder.AddPdmObj((PdmNodeBase)mainPartPdmObj, ref ResponseElement);
+                    ResponseBuilder.AppendNode((PdmNodeBase)mainPartPdmObj, ref ResponseElement);
                     opEntry.WriteMessage("after _ResponseFactory.GetXmlElement(PartPdmObj)");
                 }
                 // Add the (amended) nodes as children of the response XML tag:
@@ -491,18 +492,18 @@ namespace PdmActions {
             List<ChildStructurePsnNodeForSync> ListOfSortedChildNodes, string xpath, string
                 childDocumentCats, PdmNodeForSync filePdmNode, ref List<PdmRelation> pdmList) {
             IDictionary<string, List<DesignTableMgrForSync>> dictReturn = new Dictionary<string, List<DesignTableMgrForSync>>();
-            XmlElement elem = XmlQuery.SelectSingleElement(RequestElement, xpath);
-            foreach (XmlElement designTableElem in XmlQuery.GetChildNodes(elem, childDocumentCats)) {
+            XmlElement elem = XmlQuery.FindFirstChild(RequestElement, xpath);
+            foreach (XmlElement designTableElem in XmlQuery.FindChildElements(elem, childDocumentCats)) {
                 StructurePsnNodeForSync aDesignTableChild = null;
-                string partNo = XmlQuery.GetChildNodeInnerText(designTableElem, "psnNode/" + SessionInfo.GetCadType() + "/a[@name='" + SessionInfo.GetItemNumberAttrName() + "']");
+                string partNo = XmlQuery.GetSingleNodeValue(designTableElem, "psnNode/" + SessionInfo.GetPropertiesTag() + "/a[@name='" + SessionInfo.GetPartNumberPwbAttribute() + "']");
                 if (SessionInfo.GetPdmAttrsToReturn().ContainsKey(partNo)) {
                     LogWriter.WriteLine("SynchronizePdmStructure.ProcessedDesignTableDocuments -> item number:'" + partNo + "' -> '" + SessionInfo.GetPdmAttrsToReturn()[partNo] + "'", true);
                     partNo = SessionInfo.GetPdmAttrsToReturn()[partNo];
                 }
                 // The main node is checked first, so a child with the same item number as the main
                 // node is never chosen.
-                if (MainPsnNodeObj.CadNode().ItemNumber().Equals(partNo)) { aDesignTableChild = MainPsnNodeObj; }
-                else { aDesignTableChild = ListOfSortedChildNodes.Find(child => child.CadNode().ItemNumber().Equals(partNo)); }
+                if (MainPsnNodeObj.GetPsnNode().RootElement().Equals(partNo)) { aDesignTableChild = MainPsnNodeObj; }
+                else { aDesignTableChild = ListOfSortedChildNodes.Find(child => child.GetPsnNode().RootElement().Equals(partNo)); }
                 DesignTableMgrForSync designTableMgr = new DesignTableMgrForSync(designTableElem, Innovator, GetSessionInfo2(), ref ResponseElement, ref PendingMessages, ref LogWriter);
                 List<string> relationsToDelete = new List<string>();
                 designTableMgr.ProcessDesignTables(aDesignTableChild, ref _ListOfAffectedPdmObjs, ref _CadInstanceAndCorrInfo, ref relationsToDelete, filePdmNode, ref pdmList);
@@ -526,8 +527,8 @@ namespace PdmActions {
         /// </summary>
         private List<ChildStructurePsnNodeForSync> ProcessChildCadDocuments(
             MainPsnNodeSync MainPsnNodeObj, string xpath, string name) {
-            XmlElement elem = XmlQuery.SelectSingleElement(RequestElement, xpath);
-            IList<XmlElement> auxPsnNodes = XmlQuery.GetChildNodes(elem, name);
+            XmlElement elem = XmlQuery.FindFirstChild(RequestElement, xpath);
+            IList<XmlElement> auxPsnNodes = XmlQuery.FindChildElements(elem, name);
             List<XmlElement> sortedAuxPsnNodes = new List<XmlElement>();
             List<XmlElement> auxPsnNodesWithRelationToBeRemoved = new List<XmlElement>();
             // Nodes whose relation is marked TO_BE_DELETED are placed first, so deletions are done
@@ -562,7 +563,7 @@ namespace PdmActions {
                     ref _TransactionState, ref LogWriter);
                 // Children whose relation has the default status or Fifth are placed last.
                 // Existing relations are therefore handled before new ones are created.
-                if (childNodeObj.StructRelNode().PdmStatus() == default(ModeF) || childNodeObj.StructRelNode().PdmStatus() == ModeF.Fifth) {
+                if (childNodeObj.GetRelatedPdmObject().PdmStatus() == default(ModeF) || childNodeObj.GetRelatedPdmObject().PdmStatus() == ModeF.Fifth) {
                     childNodesToBeAdded.Add(childNodeObj);
                 }
                 else {
@@ -570,9 +571,9 @@ namespace PdmActions {
                 }
                 // A child without its own part node borrows the main node's part node when the BOM
                 // part structure is used.
-                if (((StructurePsnNodeForSync)childNodeObj).GetContext() == null && SessionInfo.UseBomPartStructure()) {
+                if (((StructurePsnNodeForSync)childNodeObj).GetContext() == null && SessionInfo.IsUseBomPartStructure()) {
                     LogWriter.WriteLine("SynchronizePdmStructure.ProcessChildCadDocuments -> setting ChildNode.PartPdmNode", true);
-                    childNodeObj.SetPartPdmNode(((StructurePsnNodeForSync)MainPsnNodeObj).GetContext());
+                    childNodeObj.SetPartPdmObject(((StructurePsnNodeForSync)MainPsnNodeObj).GetContext());
                 }
             }
             sortedChildNodes.AddRange(childNodesToBeAdded);
@@ -584,15 +585,15 @@ namespace PdmActions {
             // runs, and the result applies to all children.
             if (sortedChildNodes.Count > 0) {
                 ChildStructurePsnNodeForSync firstChildNode = sortedChildNodes[0];
-                if (firstChildNode.StructRelNode() != null) {
-                    relationExpandedAsCurrentOrReleased = firstChildNode.StructRelNode().PdmInfo() == "Current" || firstChildNode.StructRelNode().PdmInfo() == "Released";
+                if (firstChildNode.GetRelatedPdmObject() != null) {
+                    relationExpandedAsCurrentOrReleased = firstChildNode.GetRelatedPdmObject().PdmInfo() == "Current" || firstChildNode.GetRelatedPdmObject().PdmInfo() == "Released";
                 }
             }
             LogWriter.WriteLine("SynchronizePdmStructure.ProcessChildCadDocuments -> RelationExpandedAsCurrentOrReleased:'" + relationExpandedAsCurrentOrReleased + "'", true);
             // Instance names whose right item ID differs between the database and the client are
             // collected. A relation expanded as Current or Released is moved to the new generation
             // only for those instance names.
-            if (!SessionInfo.UseBomPartStructure() && relationExpandedAsCurrentOrReleased) {
+            if (!SessionInfo.IsUseBomPartStructure() && relationExpandedAsCurrentOrReleased) {
                 LogWriter.WriteLine("SynchronizePdmStructure.ProcessChildCadDocuments -> checking whether 'CAD Structures' relations expanded as 'Current' should be \"moved\" to the latest generation of the child CAD document", true);
                 Dictionary<string, string> cadInstancesAsSavedInDb = new Dictionary<string, string>();
                 Dictionary<string, string> cadInstancesFromClient = new Dictionary<string, string>();
@@ -624,12 +625,12 @@ namespace PdmActions {
             HashSet<string> processedPdmObjectIds = new HashSet<string>();
             Dictionary<string, PdmRelation> dictFoundRelations = new Dictionary<string, PdmRelation>();
             foreach (ChildStructurePsnNodeForSync childNodeObj in sortedChildNodes) {
-                string cadPartNumber = childNodeObj.CadNode().CadPartNumber();
+                string cadPartNumber = childNodeObj.GetPsnNode().RootElement();
                 if (!processedByCadPartNumber.ContainsKey(cadPartNumber)) {
                     // GetContext() returning true marks a child deleted in CAD. Such children are
                     // not processed, so they are not registered under their part number either.
                     if (!childNodeObj.GetContext()) {
-                        childNodeObj.Process(childNodeObj.InstanceInformation(), _SyncPdmInfo, _DeleteInstancesWhenDeletingRoot, null, _PartPdmProtectionOverridden);
+                        childNodeObj.Process(childNodeObj.GetPartDialogAttributes(), _SyncPdmInfo, _DeleteInstancesWhenDeletingRoot, null, _PartPdmProtectionOverridden);
                         processedByCadPartNumber.Add(cadPartNumber, childNodeObj);
                     }
                 }
@@ -652,17 +653,17 @@ namespace PdmActions {
                     PdmObject2 processedPdmObject = processedFileNode.GetPdmObject();
                     childFileNode.AssignPdmObject(ref processedPdmObject);
                     childFileNode.PdmObjectId(processedFileNode.PdmObjectId());
-                    childNodeObj.SetNewVersionCreated(alreadyProcessedChildNode.NewVersionCreated());
+                    childNodeObj.SetIsPartSynced(alreadyProcessedChildNode.GetIsPartSynced());
                 }
 
                 // Deleted-in-CAD children: when the main node got a new version, the instance or
                 // relation is removed from that new version. Otherwise the relation or instance is
                 // deleted directly.
                 if (childNodeObj.GetContext()) {
-                    if (MainPsnNodeObj.NewVersionCreated()) {
+                    if (MainPsnNodeObj.GetIsPartSynced()) {
                         if (SessionInfo.IsUseCadInstance()) {
-                            string instanceName = childNodeObj.StructRelNode().CadInstanceName();
-                            string rightIdToBeDeleted = childNodeObj.StructRelNode().RightNodeId();
+                            string instanceName = childNodeObj.GetRelatedPdmObject().CadInstanceName();
+                            string rightIdToBeDeleted = childNodeObj.GetRelatedPdmObject().RightNodeId();
                             string supersededRightId = ((StructurePsnNodeForSync)childNodeObj).CustomSyncInfos().PrevStepSupersedesValue();
                             if (!((ArasUtilities)ArasHelper).HasCachedValue(instanceName)) {
                                 LogWriter.WriteLine("SynchronizePdmStructure.ProcessChildCadDocuments -> processing instance name :'" + instanceName + "'", true);
@@ -714,7 +715,7 @@ namespace PdmActions {
                             }
                         }
                         else {
-                            Item childRelationItem = ((PdmNodeBase)childNodeObj.StructRelNode().GetPdmObject()).CurrentItem();
+                            Item childRelationItem = ((PdmNodeBase)childNodeObj.GetRelatedPdmObject().GetPdmObject()).CurrentItem();
                             PdmRelation childRelation = new PdmRelation(Innovator, SessionInfo, childRelationItem, true, ref LogWriter, "*", "*");
                             LogWriter.WriteLine("SynchronizePdmStructure.ProcessChildCadDocuments -> ChildNode.HasBeenDeletedInCad(), 'UseCadInstance'='false' -> deleting child relation.", true);
                             DeleteRelation(childRelation, false, false);
@@ -744,8 +745,8 @@ namespace PdmActions {
                                 throw;
                             }
                         }
-                        XmlElement structRelElem = ((PdmFileNode)childNodeObj.StructRelNode()).RootElement();
-                        string instanceName = XmlQuery.GetChildNodeInnerText(structRelElem, "pdmNode/" + SessionInfo.GetCadType() + "/a[@name=\"" + SessionInfo.GetCadInstanceAttrName() + "\"]");
+                        XmlElement structRelElem = ((PdmFileNode)childNodeObj.GetRelatedPdmObject()).RootElement;
+                        string instanceName = XmlQuery.GetSingleNodeValue(structRelElem, "pdmNode/" + SessionInfo.GetPropertiesTag() + "/a[@name=\"" + SessionInfo.GetInstanceNamePwbInfoAttr() + "\"]");
                         LogWriter.WriteLine("SynchronizePdmStructure.ProcessChildCadDocuments -> delete instance '" + instanceName + "'", true);
                         // An instance name for which HasCachedValue is true cannot identify an
                         // instance, so this aborts the whole synchronisation.
@@ -753,12 +754,12 @@ namespace PdmActions {
                             throw new PwbResponseBuildException("SynchronizePdmStructure.ProcessChildCadDocuments -> Instance name not defined !");
                         }
                         string[] instanceNames = new string[] { instanceName };
-                        string relationItemType = ClassNameMapper.GetItemType(childNodeObj.StructRelNode().PdmClass());
+                        string relationItemType = ClassNameMapper.GetMainClass(childNodeObj.GetRelatedPdmObject().PdmClass());
                         LogWriter.WriteLine("SynchronizePdmStructure.ProcessChildCadDocuments -> DeleteInstances ", true);
                         try {
                             // Relations that ran out of instances are collected in
                             // dictFoundRelations for the cleanup after the loop.
-                            DeleteInstances(((StructurePsnNodeForSync)MainPsnNodeObj).CustomSyncInfos().GetPdmObject(), childNodeObj.StructRelNode().PdmObjectId(), relationItemType, instanceNames, ref dictChildInfo, ref _CadInstanceAndCorrInfo, true, dictFoundRelations);
+                            DeleteInstances(((StructurePsnNodeForSync)MainPsnNodeObj).CustomSyncInfos().GetPdmObject(), childNodeObj.GetRelatedPdmObject().PdmObjectId(), relationItemType, instanceNames, ref dictChildInfo, ref _CadInstanceAndCorrInfo, true, dictFoundRelations);
                         }
                         catch (Exception e) {
                             LogWriter.WriteLine("SynchronizePdmStructure.ProcessChildCadDocuments -> (8.0.6) Cannot delete instances ", true);
@@ -779,8 +780,8 @@ namespace PdmActions {
                     bool relationProcessed = false;
                     // Default status or Fifth means a new relation. Failures are rethrown, with a
                     // warning shown only when the parent is not locked by the current user.
-                    if (childNodeObj.StructRelNode().PdmStatus() == default(ModeF) || childNodeObj.StructRelNode().PdmStatus() == ModeF.Fifth) {
-                        LogWriter.WriteLine("SynchronizePdmStructure.ProcessChildCadDocuments -> ChildNode.StructRelNode.PdmStatus: " + (childNodeObj.StructRelNode().PdmStatus() == ModeF.First) + "ChildNode.StructRelNode.PdmStatus: " + (childNodeObj.StructRelNode().PdmStatus() == ModeF.Fifth), true);
+                    if (childNodeObj.GetRelatedPdmObject().PdmStatus() == default(ModeF) || childNodeObj.GetRelatedPdmObject().PdmStatus() == ModeF.Fifth) {
+                        LogWriter.WriteLine("SynchronizePdmStructure.ProcessChildCadDocuments -> ChildNode.StructRelNode.PdmStatus: " + (childNodeObj.GetRelatedPdmObject().PdmStatus() == ModeF.First) + "ChildNode.StructRelNode.PdmStatus: " + (childNodeObj.GetRelatedPdmObject().PdmStatus() == ModeF.Fifth), true);
                         try {
                             CreateChildStrucRelation(MainPsnNodeObj, childNodeObj);
                             relationProcessed = true;
@@ -799,17 +800,17 @@ namespace PdmActions {
                             throw;
                         }
                     }
-                    if (!relationProcessed && childNodeObj.StructRelNode().PdmStatus() == ModeF.Third) {
-                        if (MainPsnNodeObj.NewVersionCreated()) {
+                    if (!relationProcessed && childNodeObj.GetRelatedPdmObject().PdmStatus() == ModeF.Third) {
+                        if (MainPsnNodeObj.GetIsPartSynced()) {
                             bool removeOldRelation = true;
                             // Several instances can share one relation object. Only the first one
                             // for a given relation ID removes the old relation; later ones only
                             // add to it.
-                            if (processedPdmObjectIds.Contains(childNodeObj.StructRelNode().PdmObjectId())) {
+                            if (processedPdmObjectIds.Contains(childNodeObj.GetRelatedPdmObject().PdmObjectId())) {
                                 removeOldRelation = false;
                             }
                             else {
-                                processedPdmObjectIds.Add(childNodeObj.StructRelNode().PdmObjectId());
+                                processedPdmObjectIds.Add(childNodeObj.GetRelatedPdmObject().PdmObjectId());
                             }
                             CreateChildStrucRelation(MainPsnNodeObj, childNodeObj, removeOldRelation);
                         }
@@ -819,7 +820,7 @@ namespace PdmActions {
                             if (((StructurePsnNodeForSync)MainPsnNodeObj).CustomSyncInfos() != null && ((StructurePsnNodeForSync)MainPsnNodeObj).CustomSyncInfos().PdmStatus() == ModeF.Second) {
                                 mainFileIsNewInTransaction = true;
                             }
-                            bool childExpandedAsCurrentOrReleased = childNodeObj.StructRelNode().PdmInfo() == "Current" || childNodeObj.StructRelNode().PdmInfo() == "Released";
+                            bool childExpandedAsCurrentOrReleased = childNodeObj.GetRelatedPdmObject().PdmInfo() == "Current" || childNodeObj.GetRelatedPdmObject().PdmInfo() == "Released";
                             string instanceName = ((StructurePsnNodeForSync)childNodeObj).ParentNode().RootElement();
                             LogWriter.WriteLine("SynchronizePdmStructure.ProcessChildCadDocuments -> Instance:'" + instanceName + "' -> _MoveRelsToCurrent:" + _MoveRelsToCurrent + "' -> NewChildNodeVersionCreated:" + newChildNodeVersionCreated + ", RelationExpandedAsCurrentOrReleased:" + childExpandedAsCurrentOrReleased + ", same instance child:" + sameInstanceChildNodeIds.Contains(instanceName) + ", different instance child:" + differentInstanceChildNodeIds.Contains(instanceName), true);
                             // A relation is moved when the child got a new version, when the main
@@ -832,11 +833,11 @@ namespace PdmActions {
                                 LogWriter.WriteLine("SynchronizePdmStructure.ProcessChildCadDocuments -> calling 'CreateChildStrucRelation' for instance '" + instanceName + "'", true);
                                 try {
                                     bool removeOldRelation = true;
-                                    if (processedPdmObjectIds.Contains(childNodeObj.StructRelNode().PdmObjectId())) {
+                                    if (processedPdmObjectIds.Contains(childNodeObj.GetRelatedPdmObject().PdmObjectId())) {
                                         removeOldRelation = false;
                                     }
                                     else {
-                                        processedPdmObjectIds.Add(childNodeObj.StructRelNode().PdmObjectId());
+                                        processedPdmObjectIds.Add(childNodeObj.GetRelatedPdmObject().PdmObjectId());
                                     }
                                     CreateChildStrucRelation(MainPsnNodeObj, childNodeObj, removeOldRelation);
                                 }
@@ -893,8 +894,8 @@ namespace PdmActions {
         /// </summary>
         private void ProcessSurplusChildCadDocuments(MainPsnNodeSync MainPsnNodeObj,
             string xpath, string name) {
-            XmlElement elem = XmlQuery.SelectSingleElement(RequestElement, xpath);
-            IList<XmlElement> auxPsnNodes = XmlQuery.GetChildNodes(elem, name);
+            XmlElement elem = XmlQuery.FindFirstChild(RequestElement, xpath);
+            IList<XmlElement> auxPsnNodes = XmlQuery.FindChildElements(elem, name);
             if (auxPsnNodes == null || auxPsnNodes.Count == 0) { return; }
             bool useCadInstance = SessionInfo.IsUseCadInstance();
             IDictionary<string, PdmRelationGroup> dictChildInfo = null;
@@ -908,9 +909,9 @@ namespace PdmActions {
                     ref ResponseElement, ref _ListOfAffectedPdmObjs, ref _CadInstanceAndCorrInfo, ref RelObjs, ref PendingMessages,
                     ref _TransactionState, ref LogWriter);
                 surplusChildNodes.Add(childNodeObj);
-                if (((StructurePsnNodeForSync)childNodeObj).GetContext() == null && SessionInfo.UseBomPartStructure()) {
+                if (((StructurePsnNodeForSync)childNodeObj).GetContext() == null && SessionInfo.IsUseBomPartStructure()) {
                     LogWriter.WriteLine("SynchronizePdmStructure.ProcessChildCadDocuments -> setting ChildNode.PartPdmNode", true);
-                    childNodeObj.SetPartPdmNode(((StructurePsnNodeForSync)MainPsnNodeObj).GetContext());
+                    childNodeObj.SetPartPdmObject(((StructurePsnNodeForSync)MainPsnNodeObj).GetContext());
                 }
             }
 
@@ -938,7 +939,7 @@ namespace PdmActions {
                         }
                         continue;
                     }
-                    string relInstanceName = ((PdmNodeBase)relation).GetItemProperty(SessionInfo.GetInstanceNameAttrName());
+                    string relInstanceName = ((PdmNodeBase)relation).GetItemProperty(SessionInfo.GetInstNamePdmAttr());
                     LogWriter.WriteLine("'" + relInstanceName + "' -> '" + ((PdmNodeBase)relation).CurrentItem().getID() + "'", true);
                     if (!relationsAsSaved.ContainsKey(relInstanceName)) {
                         relationsAsSaved.Add(relInstanceName, relation);
@@ -958,8 +959,8 @@ namespace PdmActions {
                 // with no indexed relation is left unchanged.
                 if (childNodeObj.GetContext()) {
                     if (useCadInstance) {
-                        if (MainPsnNodeObj.NewVersionCreated()) {
-                            string instanceName = childNodeObj.StructRelNode().CadInstanceName();
+                        if (MainPsnNodeObj.GetIsPartSynced()) {
+                            string instanceName = childNodeObj.GetRelatedPdmObject().CadInstanceName();
                             if (!((ArasUtilities)ArasHelper).HasCachedValue(instanceName)) {
                                 LogWriter.WriteLine("SynchronizePdmStructure.ProcessSurplusChildCadDocuments -> processing instance name :'" + instanceName + "'", true);
                                 IDictionary<string, PdmRelation> mapCurRelIdChildNodeInfoObj = new Dictionary<string, PdmRelation>();
@@ -982,8 +983,8 @@ namespace PdmActions {
                             }
                         }
                         else {
-                            XmlElement structRelElem = ((PdmFileNode)childNodeObj.StructRelNode()).RootElement();
-                            string instanceName = XmlQuery.GetChildNodeInnerText(structRelElem, "pdmNode/" + SessionInfo.GetCadType() + "/a[@name=\"" + SessionInfo.GetCadInstanceAttrName() + "\"]");
+                            XmlElement structRelElem = ((PdmFileNode)childNodeObj.GetRelatedPdmObject()).RootElement;
+                            string instanceName = XmlQuery.GetSingleNodeValue(structRelElem, "pdmNode/" + SessionInfo.GetPropertiesTag() + "/a[@name=\"" + SessionInfo.GetInstanceNamePwbInfoAttr() + "\"]");
                             LogWriter.WriteLine("SynchronizePdmStructure.ProcessSurplusChildCadDocuments -> delete instance '" + instanceName + "'", true);
                             if (((ArasUtilities)ArasHelper).HasCachedValue(instanceName)) {
                                 throw new PwbResponseBuildException("SynchronizePdmStructure.ProcessSurplusChildCadDocuments -> Instance name not defined !");
@@ -1012,7 +1013,7 @@ namespace PdmActions {
                         }
                     }
                     else {
-                        string instanceName = childNodeObj.StructRelNode().CadInstanceName();
+                        string instanceName = childNodeObj.GetRelatedPdmObject().CadInstanceName();
                         if (relationsAsSaved.ContainsKey(instanceName)) {
                             PdmRelation childRelation = relationsAsSaved[instanceName];
                             LogWriter.WriteLine("SynchronizePdmStructure.ProcessSurplusChildCadDocuments -> ChildNode.HasBeenDeletedInCad(), 'UseCadInstance'='false' -> deleting child relation.", true);
@@ -1029,7 +1030,7 @@ namespace PdmActions {
         /// </summary>
         private void SetExpandModeStringToStructRelation(string expandMode, ChildStructurePsnNodeForSync childNodeObj) {
             try {
-                PdmObject2 pdmObj = childNodeObj.StructRelNode().GetPdmObject();
+                PdmObject2 pdmObj = childNodeObj.GetRelatedPdmObject().GetPdmObject();
                 if (pdmObj != null) {
                     PdmRelation pdmRelation = new PdmRelation(Innovator, SessionInfo, ((PdmNodeBase)pdmObj).CurrentItem(), true, ref LogWriter, "*", "*");
                     pdmRelation.GetItemProperty(expandMode);
@@ -1102,7 +1103,7 @@ namespace PdmActions {
                         }
                         continue;
                     }
-                    string relInstanceName = ((PdmNodeBase)relation).GetItemProperty(SessionInfo.GetInstanceNameAttrName());
+                    string relInstanceName = ((PdmNodeBase)relation).GetItemProperty(SessionInfo.GetInstNamePdmAttr());
                     LogWriter.WriteLine("'" + relInstanceName + "' -> '" + rightItemId + "'", true);
                     if (!cadInstancesAsSavedInDb.ContainsKey(relInstanceName)) {
                         cadInstancesAsSavedInDb.Add(relInstanceName, rightItemId);
@@ -1113,8 +1114,8 @@ namespace PdmActions {
                 }
                 foreach (ChildStructurePsnNodeForSync childNode in childNodes) {
                     string instanceName = ((StructurePsnNodeForSync)childNode).ParentNode().RootElement();
-                    string rightNodeId = childNode.StructRelNode().RightNodeId();
-                    LogWriter.WriteLine("SynchronizePdmStructure.GetCadInstanceDictionaries -> " + instanceName + ": '" + childNode.StructRelNode().LeftNodeId() + "' / '" + childNode.StructRelNode().PdmObjectId() + "' / '" + rightNodeId + "'", true);
+                    string rightNodeId = childNode.GetRelatedPdmObject().RightNodeId();
+                    LogWriter.WriteLine("SynchronizePdmStructure.GetCadInstanceDictionaries -> " + instanceName + ": '" + childNode.GetRelatedPdmObject().LeftNodeId() + "' / '" + childNode.GetRelatedPdmObject().PdmObjectId() + "' / '" + rightNodeId + "'", true);
                     if (!cadInstancesFromClient.ContainsKey(instanceName)) {
                         cadInstancesFromClient.Add(instanceName, rightNodeId);
                     }
@@ -1142,7 +1143,7 @@ namespace PdmActions {
         private bool HasNewChildNodeVersionBeenCreated(ChildStructurePsnNodeForSync childNodeObj, out string supersededObjId) {
             bool newVersionCreated = false;
             supersededObjId = "";
-            if (childNodeObj.NewVersionCreated()) {
+            if (childNodeObj.GetIsPartSynced()) {
                 newVersionCreated = true;
             }
             else if (((StructurePsnNodeForSync)childNodeObj).CustomSyncInfos() != null) {
@@ -1172,9 +1173,9 @@ namespace PdmActions {
         /// error marks the transaction FAILED.
         /// </summary>
         private void DeleteInstanceRelation(ChildStructurePsnNodeForSync childNodeObj, bool deleteRelation) {
-            Item relationItem = ((PdmNodeBase)childNodeObj.StructRelNode().GetPdmObject()).CurrentItem();
+            Item relationItem = ((PdmNodeBase)childNodeObj.GetRelatedPdmObject().GetPdmObject()).CurrentItem();
             if (relationItem == null) {
-                ShowMessage(childNodeObj.StructRelNode().PdmClass() + " object does not exist. Delete not possible.", MessageType.Warning);
+                ShowMessage(childNodeObj.GetRelatedPdmObject().PdmClass() + " object does not exist. Delete not possible.", MessageType.Warning);
             }
             if (DeleteItemRelation(relationItem, deleteRelation).isError()) {
                 SetTransactionState(ModeF2.Second);
@@ -1201,14 +1202,14 @@ namespace PdmActions {
             // Without CAD instances, transform, name and description are stored on the relation
             // itself. With CAD instances they go on instance items added later.
             if (!SessionInfo.IsUseCadInstance()) {
-                attributesToBeSet.Add(SessionInfo.GetDocStructTrafoAttr(), instanceInfo.TransformMatrix().ToMatrixString());
+                attributesToBeSet.Add(SessionInfo.GetDocStructTrafoAttr(), instanceInfo.TransformMatrix().ToFlatString());
                 attributesToBeSet.Add(SessionInfo.GetDocStructInstanceNameAttr(), instanceInfo.RootElement());
                 attributesToBeSet.Add(SessionInfo.GetDocStructInstanceDescriptionAttr(), instanceInfo.ProductId());
             }
             if (SessionInfo.IsNxUseLegacyMatrixTrafos()) {
                 string matrixValue = "";
-                if (childNodeObj.CadNode() != null && ((PdmFileNode)childNodeObj.CadNode()).RootElement() != null) {
-                    matrixValue = XmlQuery.GetChildNodeInnerText(((PdmFileNode)childNodeObj.CadNode()).RootElement(), SessionInfo.GetCadType() + "/a[@name=\"" + SessionInfo.GetMatrixAttrName() + "\"]");
+                if (childNodeObj.GetPsnNode() != null && ((PdmFileNode)childNodeObj.GetPsnNode()).RootElement != null) {
+                    matrixValue = XmlQuery.GetSingleNodeValue(((PdmFileNode)childNodeObj.GetPsnNode()).RootElement, SessionInfo.GetPropertiesTag() + "/a[@name=\"" + SessionInfo.GetMatrixAttrName() + "\"]");
                 }
                 if (!((ArasUtilities)ArasHelper).HasCachedValue(matrixValue)) {
                     attributesToBeSet.Add(SessionInfo.GetMatrixAttrName(), matrixValue);
@@ -1217,13 +1218,13 @@ namespace PdmActions {
 
             string childItemType = null;
             string supersedesId = "";
-            if (childNodeObj.StructRelNode() != null) {
-                childItemType = ClassNameMapper.GetItemType(childNodeObj.StructRelNode().PdmClass());
-                if (SessionInfo.UseRelationOwnerForClass(childItemType) && !((ArasUtilities)ArasHelper).HasCachedValue(childNodeObj.StructRelNode().RelationOwnerId())) {
-                    supersedesId = childNodeObj.StructRelNode().RelationOwnerId();
+            if (childNodeObj.GetRelatedPdmObject() != null) {
+                childItemType = ClassNameMapper.GetMainClass(childNodeObj.GetRelatedPdmObject().PdmClass());
+                if (SessionInfo.IsUseSeparateRelationsForInstances(childItemType) && !((ArasUtilities)ArasHelper).HasCachedValue(childNodeObj.GetRelatedPdmObject().RelationOwnerId())) {
+                    supersedesId = childNodeObj.GetRelatedPdmObject().RelationOwnerId();
                 }
                 else {
-                    supersedesId = childNodeObj.StructRelNode().PdmObjectId();
+                    supersedesId = childNodeObj.GetRelatedPdmObject().PdmObjectId();
                 }
             }
             string relationType = null;
@@ -1231,7 +1232,7 @@ namespace PdmActions {
                 relationType = SessionInfo.GetDocStructMainClass();
             }
             else {
-                relationType = ClassNameMapper.GetItemType(childItemType);
+                relationType = ClassNameMapper.GetMainClass(childItemType);
             }
             PdmNodeForSync mainFileNode = MainPsnNodeObj != null ? ((StructurePsnNodeForSync)MainPsnNodeObj).CustomSyncInfos() : null;
             if (MainPsnNodeObj != null && mainFileNode != null) {
@@ -1247,11 +1248,11 @@ namespace PdmActions {
             string oldVersionId = "";
             if (removeOldRelation) {
                 string supersededObjId = "";
-                bool relationExpandedAsCurrentOrReleased = childNodeObj.StructRelNode().PdmInfo() == "Current" || childNodeObj.StructRelNode().PdmInfo() == "Released";
+                bool relationExpandedAsCurrentOrReleased = childNodeObj.GetRelatedPdmObject().PdmInfo() == "Current" || childNodeObj.GetRelatedPdmObject().PdmInfo() == "Released";
                 bool newChildNodeVersionCreated = HasNewChildNodeVersionBeenCreated(childNodeObj, out supersededObjId);
                 if (newChildNodeVersionCreated || relationExpandedAsCurrentOrReleased) {
-                    LogWriter.WriteLine("SynchronizePdmStructure.CreateChildStrucRelation -> ChildNode.OldVersionId:'" + childNodeObj.OldVersionId() + "', SupersededObjId:'" + supersededObjId + "', RelationExpandedAsCurrentOrReleased:'" + relationExpandedAsCurrentOrReleased + "', HasNewChildNodeVersionBeenCreated:'" + newChildNodeVersionCreated + "'", true);
-                    oldVersionId = childNodeObj.OldVersionId();
+                    LogWriter.WriteLine("SynchronizePdmStructure.CreateChildStrucRelation -> ChildNode.OldVersionId:'" + childNodeObj.GetRepTypeAttribute() + "', SupersededObjId:'" + supersededObjId + "', RelationExpandedAsCurrentOrReleased:'" + relationExpandedAsCurrentOrReleased + "', HasNewChildNodeVersionBeenCreated:'" + newChildNodeVersionCreated + "'", true);
+                    oldVersionId = childNodeObj.GetRepTypeAttribute();
                     // When HasCachedValue is true for the child's old version ID, the superseded
                     // ID found above is used instead.
                     if (((ArasUtilities)ArasHelper).HasCachedValue(oldVersionId)) {
@@ -1260,14 +1261,14 @@ namespace PdmActions {
                     Item oldCadStrucRelItem = null;
                     if (!SessionInfo.IsUseCadInstance()) {
                         IDictionary<string, string> relationFilter = new Dictionary<string, string>() { { SessionInfo.GetDocStructInstanceNameAttr(), instanceInfo.RootElement() } };
-                        if (SessionInfo.IsUseClassification()) {
+                        if (SessionInfo.IsNxClient()) {
                             relationFilter.Add("classification", SessionInfo.GetDocStructSubClass());
                         }
                         oldCadStrucRelItem = ArasHelper.GetRelations(Innovator, mainFileNode.PdmObjectId(), oldVersionId, relationType, relationFilter);
                     }
                     else {
                         IDictionary<string, string> relationFilter = new Dictionary<string, string>();
-                        if (SessionInfo.IsUseClassification()) {
+                        if (SessionInfo.IsNxClient()) {
                             relationFilter.Add("classification", SessionInfo.GetDocStructSubClass());
                         }
                         oldCadStrucRelItem = ArasHelper.GetRelations(Innovator, mainFileNode.PdmObjectId(), oldVersionId, relationType, relationFilter);
@@ -1283,14 +1284,14 @@ namespace PdmActions {
                             LogWriter.WriteLine("SynchronizePdmStructure.CreateChildStrucRelation -> did not find a relation with '" + SessionInfo.GetDocStructInstanceNameAttr() + "' == '" + instanceInfo.RootElement() + "' between '" + mainFileNode.PdmObjectId() + "' and '" + oldVersionId + "'", true);
                             if (!SessionInfo.IsUseCadInstance()) {
                                 IDictionary<string, string> relationFilter = new Dictionary<string, string>() { { SessionInfo.GetDocStructInstanceNameAttr(), instanceInfo.RootElement() } };
-                                if (SessionInfo.IsUseClassification()) {
+                                if (SessionInfo.IsNxClient()) {
                                     relationFilter.Add("classification", SessionInfo.GetDocStructSubClass());
                                 }
                                 oldCadStrucRelItem = ArasHelper.GetRelations(Innovator, mainFileNode.PdmObjectId(), null, relationType, relationFilter);
                             }
                             else {
                                 IDictionary<string, string> relationFilter = new Dictionary<string, string>();
-                                if (SessionInfo.IsUseClassification()) {
+                                if (SessionInfo.IsNxClient()) {
                                     relationFilter.Add("classification", SessionInfo.GetDocStructSubClass());
                                 }
                                 oldCadStrucRelItem = ArasHelper.GetRelations(Innovator, mainFileNode.PdmObjectId(), null, relationType, relationFilter);
@@ -1362,10 +1363,10 @@ namespace PdmActions {
                 PdmNodeForSync childFilePdmNode = ((StructurePsnNodeForSync)childNodeObj).CustomSyncInfos();
                 Item existingPdmRelation = null;
                 if (!String.IsNullOrEmpty(childFilePdmNode.PdmObjectId())) {
-                    // Resolved-structure lookup is used only when both resolved structure and CAD
+                    // Resolved-structure lookup is used only when both the duplicate check and CAD
                     // instances are enabled. Otherwise the relation is searched by classification
                     // and, without instances, by instance name.
-                    if (!SessionInfo.IsUseResolvedStructure() || !SessionInfo.IsUseCadInstance()) {
+                    if (!SessionInfo.IsCheckForDuplicateCadStructure() || !SessionInfo.IsUseCadInstance()) {
                         IDictionary<string, string> relationFilter = new Dictionary<string, string>() { { "classification", SessionInfo.GetDocStructSubClass() } };
                         if (!SessionInfo.IsUseCadInstance()) {
                             relationFilter.Add(SessionInfo.GetDocStructInstanceNameAttr(), instanceInfo.RootElement());
@@ -1374,7 +1375,7 @@ namespace PdmActions {
                     }
                     else {
                         string partNumberAttr = SessionInfo.GetFilePartNumberAttr();
-                        string childPartNumber = childNodeObj.CadNode().ItemNumber();
+                        string childPartNumber = childNodeObj.GetPsnNode().RootElement();
                         // The child part number is taken from the CAD node, then from the file
                         // node, and finally read from the server. If all three are empty, an
                         // exception is thrown.
@@ -1383,7 +1384,7 @@ namespace PdmActions {
                         }
                         if (String.IsNullOrEmpty(childPartNumber)) {
                             LogWriter.WriteLine("SynchronizePdmStructure.CreateChildStrucRelation -> Try to get Partnumber of child '" + childFilePdmNode.PdmObjectId() + "' from Aras", true);
-                            string getChildAmlStr = "<AML><Item type='" + ClassNameMapper.GetItemType(mainFileNode.PdmClass()) + "' id='" + SecurityElement.Escape(childFilePdmNode.PdmObjectId()) + "' action='get' select='" + partNumberAttr + "' /></AML>";
+                            string getChildAmlStr = "<AML><Item type='" + ClassNameMapper.GetMainClass(mainFileNode.PdmClass()) + "' id='" + SecurityElement.Escape(childFilePdmNode.PdmObjectId()) + "' action='get' select='" + partNumberAttr + "' /></AML>";
                             LogWriter.WriteLine(getChildAmlStr, true);
                             Item getChildQuery = Innovator.newItem();
                             getChildQuery.loadAML(getChildAmlStr);
@@ -1392,9 +1393,9 @@ namespace PdmActions {
                             childPartNumber = getChildResult.getProperty(partNumberAttr);
                         }
                         if (String.IsNullOrEmpty(childPartNumber)) {
-                            throw new PwbException("Cannot get Catia Partnumber of child: class: '" + ClassNameMapper.GetItemType(mainFileNode.PdmClass()) + "' id='" + childFilePdmNode.PdmObjectId() + "'", "");
+                            throw new PwbException("Cannot get Catia Partnumber of child: class: '" + ClassNameMapper.GetMainClass(mainFileNode.PdmClass()) + "' id='" + childFilePdmNode.PdmObjectId() + "'", "");
                         }
-                        string amlStr = "<AML><Item type='" + ClassNameMapper.GetItemType(mainFileNode.PdmClass()) + "' id='" + SecurityElement.Escape(mainFileNode.PdmObjectId()) + "' action='get' select='id' ><Relationships><Item type ='" + relationType + "' action='PE_GetResolvedStructure' select='id,related_id,classification' ><classification condition = 'eq' >" + SessionInfo.GetDocStructSubClass() + "</classification ><related_id><Item type= '" + ClassNameMapper.GetItemType(childFilePdmNode.PdmClass()) + "' action='get' select='config_id," + partNumberAttr + "' ><" + partNumberAttr + ">" + SecurityElement.Escape(childPartNumber) + "</" + partNumberAttr + "> </Item></related_id></Item></Relationships></Item></AML>";
+                        string amlStr = "<AML><Item type='" + ClassNameMapper.GetMainClass(mainFileNode.PdmClass()) + "' id='" + SecurityElement.Escape(mainFileNode.PdmObjectId()) + "' action='get' select='id' ><Relationships><Item type ='" + relationType + "' action='PE_GetResolvedStructure' select='id,related_id,classification' ><classification condition = 'eq' >" + SessionInfo.GetDocStructSubClass() + "</classification ><related_id><Item type= '" + ClassNameMapper.GetMainClass(childFilePdmNode.PdmClass()) + "' action='get' select='config_id," + partNumberAttr + "' ><" + partNumberAttr + ">" + SecurityElement.Escape(childPartNumber) + "</" + partNumberAttr + "> </Item></related_id></Item></Relationships></Item></AML>";
                         LogWriter.WriteLine("SynchronizePdmStructure.CreateChildStrucRelation -> AmlStr:\n" + amlStr, true);
                         Item resolvedStructureQuery = Innovator.newItem();
                         resolvedStructureQuery.loadAML(amlStr);
@@ -1455,8 +1456,8 @@ namespace PdmActions {
                                     }
                                 }
                                 IDictionary<string, string> instanceAttributes = new Dictionary<string, string>();
-                                instanceAttributes.Add("InstanceIsActivatedInCad", childNodeObj.CadNode().IsActive().ToString());
-                                AddInstanceToRelation(instanceInfo.RootElement(), instanceInfo.TransformMatrix().ToMatrixString(), instanceInfo.ProductId(), existingRel, instanceAttributes, instanceInfo.CopiedProductRelId(), instanceInfo.Replaces(), instanceInfo.PartFamilyInstanceName());
+                                instanceAttributes.Add("InstanceIsActivatedInCad", childNodeObj.GetPsnNode().IsActivated().ToString());
+                                AddInstanceToRelation(instanceInfo.RootElement(), instanceInfo.TransformMatrix().ToFlatString(), instanceInfo.ProductId(), existingRel, instanceAttributes, instanceInfo.CopiedProductRelId(), instanceInfo.Replaces(), instanceInfo.PartFamilyInstanceName());
                                 string existingRelId = ((PdmNodeBase)existingRel).CurrentItem().getID();
                                 // The cached entry's supersedes value is kept when the cache entry
                                 // is replaced by the updated relation.
@@ -1468,15 +1469,15 @@ namespace PdmActions {
                                 else {
                                     _CadInstanceAndCorrInfo.Add(existingRelId, existingRel);
                                 }
-                                childNodeObj.StructRelNode().PdmStatus(ModeF.Second);
-                                childNodeObj.StructRelNode().PdmClass(relationType);
-                                childNodeObj.StructRelNode().PdmObjectId(existingPdmRelation.getID());
+                                childNodeObj.GetRelatedPdmObject().PdmStatus(ModeF.Second);
+                                childNodeObj.GetRelatedPdmObject().PdmClass(relationType);
+                                childNodeObj.GetRelatedPdmObject().PdmObjectId(existingPdmRelation.getID());
                                 return;
                             }
                             if (((PdmNodeBase)existingRel).IsLockedByUser2()) {
                                 Dictionary<string, Dictionary<string, Item>> addedInstances = new Dictionary<string, Dictionary<string, Item>>();
                                 Dictionary<string, Dictionary<string, Item>> removedInstances = new Dictionary<string, Dictionary<string, Item>>();
-                                UpdateMultiQuantityInstance(instanceInfo.RootElement(), instanceInfo.TransformMatrix().ToMatrixString(), instanceInfo.ProductId(), ref existingRel, null, null, addedInstances, removedInstances, "", instanceInfo.PartFamilyInstanceName());
+                                UpdateMultiQuantityInstance(instanceInfo.RootElement(), instanceInfo.TransformMatrix().ToFlatString(), instanceInfo.ProductId(), ref existingRel, null, null, addedInstances, removedInstances, "", instanceInfo.PartFamilyInstanceName());
                                 return;
                             }
                         }
@@ -1489,10 +1490,10 @@ namespace PdmActions {
                     // no duplicate is created.
                     if (existingPdmRelation != null) {
                         LogWriter.WriteLine("SynchronizePdmStructure.CreateChildStrucRelation -> Did not add relation of type '" + relationType + "' with instance name '" + instanceInfo.RootElement() + "' because one already exists.", true);
-                        if (childNodeObj.StructRelNode() != null) {
-                            childNodeObj.StructRelNode().PdmStatus(ModeF.Second);
-                            childNodeObj.StructRelNode().PdmClass(relationType);
-                            childNodeObj.StructRelNode().PdmObjectId(existingPdmRelation.getID());
+                        if (childNodeObj.GetRelatedPdmObject() != null) {
+                            childNodeObj.GetRelatedPdmObject().PdmStatus(ModeF.Second);
+                            childNodeObj.GetRelatedPdmObject().PdmClass(relationType);
+                            childNodeObj.GetRelatedPdmObject().PdmObjectId(existingPdmRelation.getID());
                         }
                         if (((StructurePsnNodeForSync)childNodeObj).CustomSyncInfos() != null) {
                             ((StructurePsnNodeForSync)childNodeObj).CustomSyncInfos().PdmInfo("-");
@@ -1524,10 +1525,10 @@ namespace PdmActions {
                             relationMoved = true;
                             PdmRelation movedRelation = new PdmRelation(Innovator, SessionInfo, movedRelationItem, true, ref LogWriter, "*", "*");
                             LogWriter.WriteLine("SynchronizePdmStructure.CreateChildStrucRelation -> modified: " + movedRelation.ClearAttributes().Describe() + " <-> " + movedRelation.Lock().Describe(), true);
-                            if (childNodeObj.StructRelNode() != null) {
-                                childNodeObj.StructRelNode().PdmStatus(ModeF.Second);
-                                childNodeObj.StructRelNode().PdmClass(relationType);
-                                childNodeObj.StructRelNode().PdmObjectId(movedRelationItem.getID());
+                            if (childNodeObj.GetRelatedPdmObject() != null) {
+                                childNodeObj.GetRelatedPdmObject().PdmStatus(ModeF.Second);
+                                childNodeObj.GetRelatedPdmObject().PdmClass(relationType);
+                                childNodeObj.GetRelatedPdmObject().PdmObjectId(movedRelationItem.getID());
                                 string movedRelationId = ((PdmNodeBase)movedRelation).CurrentItem().getID();
                                 if (_CadInstanceAndCorrInfo.ContainsKey(movedRelationId)) {
                                     _CadInstanceAndCorrInfo[movedRelationId] = movedRelation;
@@ -1551,8 +1552,8 @@ namespace PdmActions {
                 return;
             }
 
-            if (childNodeObj.StructRelNode() != null && childNodeObj.StructRelNode().CopiedAttributes() != null) {
-                foreach (KeyValuePair<string, string> pair in childNodeObj.StructRelNode().CopiedAttributes()) {
+            if (childNodeObj.GetRelatedPdmObject() != null && childNodeObj.GetRelatedPdmObject().CopiedAttributes() != null) {
+                foreach (KeyValuePair<string, string> pair in childNodeObj.GetRelatedPdmObject().CopiedAttributes()) {
                     // Attributes computed above take precedence over attributes copied from the
                     // client.
                     if (attributesToBeSet.ContainsKey(pair.Key)) {
@@ -1564,13 +1565,13 @@ namespace PdmActions {
                     }
                 }
             }
-            PdmRelation newPdmRel = MainPsnNodeObj.CreateStructureRelation(relationType, ((StructurePsnNodeForSync)childNodeObj).CustomSyncInfos(), attributesToBeSet, childNodeObj);
+            PdmRelation newPdmRel = MainPsnNodeObj.CreateRelationToChild(relationType, ((StructurePsnNodeForSync)childNodeObj).CustomSyncInfos(), attributesToBeSet, childNodeObj);
 
             if (newPdmRel != null) {
-                if (childNodeObj.StructRelNode() != null) {
-                    childNodeObj.StructRelNode().PdmStatus(ModeF.Second);
-                    childNodeObj.StructRelNode().PdmClass(newPdmRel.GetPdmClass());
-                    childNodeObj.StructRelNode().PdmObjectId(((PdmNodeBase)newPdmRel).CurrentItem().getID());
+                if (childNodeObj.GetRelatedPdmObject() != null) {
+                    childNodeObj.GetRelatedPdmObject().PdmStatus(ModeF.Second);
+                    childNodeObj.GetRelatedPdmObject().PdmClass(newPdmRel.GetPdmClass());
+                    childNodeObj.GetRelatedPdmObject().PdmObjectId(((PdmNodeBase)newPdmRel).CurrentItem().getID());
                 }
                 if (((StructurePsnNodeForSync)childNodeObj).CustomSyncInfos() != null) {
                     ((StructurePsnNodeForSync)childNodeObj).CustomSyncInfos().PdmInfo("-");
@@ -1582,8 +1583,8 @@ namespace PdmActions {
                 }
                 if (SessionInfo.IsUseCadInstance()) {
                     IDictionary<string, string> instanceAttributes = new Dictionary<string, string>();
-                    instanceAttributes.Add("InstanceIsActivatedInCad", childNodeObj.CadNode().IsActive().ToString());
-                    AddInstanceToRelation(instanceInfo.RootElement(), instanceInfo.TransformMatrix().ToMatrixString(), instanceInfo.ProductId(), newPdmRel, instanceAttributes, instanceInfo.CopiedProductRelId(), null, instanceInfo.PartFamilyInstanceName());
+                    instanceAttributes.Add("InstanceIsActivatedInCad", childNodeObj.GetPsnNode().IsActivated().ToString());
+                    AddInstanceToRelation(instanceInfo.RootElement(), instanceInfo.TransformMatrix().ToFlatString(), instanceInfo.ProductId(), newPdmRel, instanceAttributes, instanceInfo.CopiedProductRelId(), null, instanceInfo.PartFamilyInstanceName());
                 }
             }
             else { PendingMessages.Add(new TypedMessage("Could not create relation with instance name '" + instanceInfo.RootElement() + "'.", MessageType.Error)); }
@@ -1600,7 +1601,7 @@ namespace PdmActions {
             if (relatedItems.isError()) {
                 return false;
             }
-            IList<XmlElement> attrElements = XmlQuery.GetChildNodes(relatedItems.dom.DocumentElement, new List<string>() { "SOAP-ENV:Body", "Result", "Item", "Relationships", "Item", "related_id", "Item", attrName });
+            IList<XmlElement> attrElements = XmlQuery.FindChildElements(relatedItems.dom.DocumentElement, new List<string>() { "SOAP-ENV:Body", "Result", "Item", "Relationships", "Item", "related_id", "Item", attrName });
             if (attrElements == null) {
                 return false;
             }
@@ -1619,12 +1620,12 @@ namespace PdmActions {
         /// </summary>
         private bool ExpandedAsOlderChild(ChildStructurePsnNodeForSync childNodeObj, Item oldRelationItem) {
             bool result = false;
-            bool expandedAsReleased = childNodeObj.StructRelNode().PdmInfo() == "Released";
-            bool expandedAsCurrent = childNodeObj.StructRelNode().PdmInfo() == "Current";
+            bool expandedAsReleased = childNodeObj.GetRelatedPdmObject().PdmInfo() == "Released";
+            bool expandedAsCurrent = childNodeObj.GetRelatedPdmObject().PdmInfo() == "Current";
             PdmRelation oldRelation = new PdmRelation(Innovator, SessionInfo, oldRelationItem, true, ref LogWriter, "*", "*");
             PdmObject2 oldRelRightObj = oldRelation.Lock();
             string oldRelRightId = ((PdmNodeBase)oldRelRightObj).CurrentItem().getID();
-            string structRelNodeRightItemId = childNodeObj.StructRelNode().RightNodeId();
+            string structRelNodeRightItemId = childNodeObj.GetRelatedPdmObject().RightNodeId();
             LogWriter.WriteLine("SynchronizePdmStructure.ExpandedAsOlderChild -> ExpandedAsReleased:'" + expandedAsReleased + "', ExpandedAsCurrent:'" + expandedAsCurrent + "', OldRelRightId:'" + oldRelRightId + "'(version " + oldRelRightObj.Describe() + "), StructRelNodeRightItemId:'" + structRelNodeRightItemId + "'", true);
             if (oldRelRightId != structRelNodeRightItemId) {
                 LogWriter.WriteLine("SynchronizePdmStructure.ExpandedAsOlderChild -> Result = true", true);
@@ -1726,14 +1727,14 @@ namespace PdmActions {
         private List<ChildStructurePsnNodeForSync> ProcessAuxiliaryCadDocuments(string syncPdmInfo, MainPsnNodeSync MainPsnNodeObj,
             string xpath, string name, string fromTemplate) {
             ItemCollectionMerger itemCollectionMerger = new ItemCollectionMerger();
-            XmlElement elem = XmlQuery.SelectSingleElement(RequestElement, xpath);
+            XmlElement elem = XmlQuery.FindFirstChild(RequestElement, xpath);
             // In BOM mode the main part must already exist in PDM; otherwise nothing can be linked
             // to it.
             if (MainPsnNodeObj.IsBom() && ((StructurePsnNodeForSync)MainPsnNodeObj).GetContext().PdmStatus() == default(ModeF)) {
                 throw new PwbResponseBuildException("SynchronizePdmStructure.PerformAction -> PartPdmNodeForSync.PdmStatus == PdmStatus.NOT_IN_PDM !");
             }
             string relationType = SessionInfo.GetPartToCadDocRelation();
-            IList<XmlElement> auxPsnNodes = XmlQuery.GetChildNodes(elem, name);
+            IList<XmlElement> auxPsnNodes = XmlQuery.FindChildElements(elem, name);
             List<ChildStructurePsnNodeForSync> processedChildNodes = new List<ChildStructurePsnNodeForSync>();
             IDictionary<string, ChildStructurePsnNodeForSync> processedByItemNumber = new Dictionary<string, ChildStructurePsnNodeForSync>();
             foreach (XmlElement auxPsnNode in auxPsnNodes) {
@@ -1743,12 +1744,12 @@ namespace PdmActions {
                     ref _TransactionState, ref LogWriter);
                 if (((StructurePsnNodeForSync)childNodeObj).GetContext() == null) {
                     LogWriter.WriteLine("SynchronizePdmStructure.ProcessAuxiliaryCadDocuments -> setting ChildNode.PartPdmNode", true);
-                    childNodeObj.SetPartPdmNode(((StructurePsnNodeForSync)MainPsnNodeObj).GetContext());
+                    childNodeObj.SetPartPdmObject(((StructurePsnNodeForSync)MainPsnNodeObj).GetContext());
                 }
 
                 if (childNodeObj.GetContext()) {
                     PdmNodeForSync filePdmNode = ((StructurePsnNodeForSync)childNodeObj).CustomSyncInfos();
-                    string fileItemType = ClassNameMapper.GetItemType(filePdmNode.PdmClass());
+                    string fileItemType = ClassNameMapper.GetMainClass(filePdmNode.PdmClass());
                     Item fileItem = Innovator.getItemById(fileItemType, filePdmNode.PdmObjectId());
                     ((ArasUtilities)ArasHelper).RequireItem(fileItem, "Object of type '" + fileItemType + "' does not exist.", null);
                     PdmObject2 filePdmObject = new PdmObject2(Innovator, GetSessionInfo2(), ref fileItem, ref LogWriter);
@@ -1766,17 +1767,17 @@ namespace PdmActions {
                                 throw new PwbResponseBuildException("SynchronizePdmStructure.PerformAction -> ExpandedRelationsCount == " + expandedRelationsCount + " != 1 !");
                             }
                         }
-                        XmlElement structRelElem = ((PdmFileNode)childNodeObj.StructRelNode()).RootElement();
-                        string instanceName = XmlQuery.GetChildNodeInnerText(structRelElem, "pdmNode/" + SessionInfo.GetCadType() + "/a[@name=\"" + SessionInfo.GetCadInstanceAttrName() + "\"]");
+                        XmlElement structRelElem = ((PdmFileNode)childNodeObj.GetRelatedPdmObject()).RootElement;
+                        string instanceName = XmlQuery.GetSingleNodeValue(structRelElem, "pdmNode/" + SessionInfo.GetPropertiesTag() + "/a[@name=\"" + SessionInfo.GetInstanceNamePwbInfoAttr() + "\"]");
                         foreach (PdmRelation relation in expandedRelations) {
                             if (relationType == SessionInfo.GetPartToCadDocRelation()) {
                                 relation.GetItem();
                             }
-                            else if (childNodeObj.StructRelNode() != null) {
+                            else if (childNodeObj.GetRelatedPdmObject() != null) {
                                 try {
                                     // Only relations whose right item is the left node of this
                                     // child's relation are removed.
-                                    if (((PdmNodeBase)relation.Lock()).CurrentItem().getID() != childNodeObj.StructRelNode().LeftNodeId()) {
+                                    if (((PdmNodeBase)relation.Lock()).CurrentItem().getID() != childNodeObj.GetRelatedPdmObject().LeftNodeId()) {
                                         continue;
                                     }
                                 }
@@ -1792,7 +1793,7 @@ namespace PdmActions {
                                         RemoveInstancesFromMultiQuantityRel(new string[] { instanceName }, relation, ref overriddenRelation, out listLocked);
                                     }
                                     else {
-                                        string relInstanceName = ((PdmNodeBase)relation).GetItemProperty(SessionInfo.GetInstanceNameAttrName());
+                                        string relInstanceName = ((PdmNodeBase)relation).GetItemProperty(SessionInfo.GetInstNamePdmAttr());
                                         if (((ArasUtilities)ArasHelper).HasCachedValue(relInstanceName) || relInstanceName != instanceName) {
                                             continue;
                                         }
@@ -1815,20 +1816,20 @@ namespace PdmActions {
                 }
                 else {
                     bool alreadyProcessed = false;
-                    // A non-strong document whose item number was already seen reuses the first
+                    // A non-drawing document whose item number was already seen reuses the first
                     // node's file, CAD and relation nodes instead of being processed again.
-                    if (!SessionInfo.IsStrongDocument(((StructurePsnNodeForSync)childNodeObj).CustomSyncInfos().PdmClass()) && processedByItemNumber.ContainsKey(childNodeObj.CadNode().ItemNumber())) {
-                        ChildStructurePsnNodeForSync alreadyProcessedChildNode = processedByItemNumber[childNodeObj.CadNode().ItemNumber()];
-                        childNodeObj.SetFilePdmNode(((StructurePsnNodeForSync)alreadyProcessedChildNode).CustomSyncInfos());
-                        childNodeObj.SetCadNode(alreadyProcessedChildNode.CadNode());
-                        childNodeObj.SetStructRelNode(alreadyProcessedChildNode.StructRelNode());
+                    if (!SessionInfo.IsCatDrawingType(((StructurePsnNodeForSync)childNodeObj).CustomSyncInfos().PdmClass()) && processedByItemNumber.ContainsKey(childNodeObj.GetPsnNode().RootElement())) {
+                        ChildStructurePsnNodeForSync alreadyProcessedChildNode = processedByItemNumber[childNodeObj.GetPsnNode().RootElement()];
+                        childNodeObj.SetCadPdmObject(((StructurePsnNodeForSync)alreadyProcessedChildNode).CustomSyncInfos());
+                        childNodeObj.SetPsnNode(alreadyProcessedChildNode.GetPsnNode());
+                        childNodeObj.SetRelatedPdmObject(alreadyProcessedChildNode.GetRelatedPdmObject());
                         alreadyProcessed = true;
                     }
-                    if (!SessionInfo.IsStrongDocument(((StructurePsnNodeForSync)childNodeObj).CustomSyncInfos().PdmClass()) && !childNodeObj.IsBom()) {
+                    if (!SessionInfo.IsCatDrawingType(((StructurePsnNodeForSync)childNodeObj).CustomSyncInfos().PdmClass()) && !childNodeObj.IsBom()) {
                         relationType = SessionInfo.GetDocStructMainClass();
                     }
                     if (!alreadyProcessed) {
-                        childNodeObj.Process(MainPsnNodeObj.InstanceInformation(), syncPdmInfo, false, fromTemplate, _PartPdmProtectionOverridden);
+                        childNodeObj.Process(MainPsnNodeObj.GetPartDialogAttributes(), syncPdmInfo, false, fromTemplate, _PartPdmProtectionOverridden);
                     }
                     PdmNodeForSync filePdmNode = ((StructurePsnNodeForSync)childNodeObj).CustomSyncInfos();
                     PdmNodeForSync mainFileNode = ((StructurePsnNodeForSync)MainPsnNodeObj).CustomSyncInfos();
@@ -1896,11 +1897,11 @@ namespace PdmActions {
                             Dictionary<string, string> dictAttrForRelation = new Dictionary<string, string>();
                             if (!SessionInfo.IsUseCadInstance() && ((StructurePsnNodeForSync)childNodeObj).ParentNode() != null) {
                                 dictAttrForRelation.Add(SessionInfo.GetDocStructInstanceNameAttr(), ((StructurePsnNodeForSync)childNodeObj).ParentNode().RootElement());
-                                dictAttrForRelation.Add(SessionInfo.GetDocStructTrafoAttr(), ((StructurePsnNodeForSync)childNodeObj).ParentNode().TransformMatrix().ToMatrixString());
+                                dictAttrForRelation.Add(SessionInfo.GetDocStructTrafoAttr(), ((StructurePsnNodeForSync)childNodeObj).ParentNode().TransformMatrix().ToFlatString());
                                 dictAttrForRelation.Add(SessionInfo.GetDocStructInstanceDescriptionAttr(), ((StructurePsnNodeForSync)childNodeObj).ParentNode().ProductId());
                             }
                             if (!shouldDeleteOldPdmRelation) {
-                                nPdmObjRelation = MainPsnNodeObj.CreateStructureRelation(relationType, filePdmNode, dictAttrForRelation, null);
+                                nPdmObjRelation = MainPsnNodeObj.CreateRelationToChild(relationType, filePdmNode, dictAttrForRelation, null);
                             }
                             else {
                                 // When no relation is created because of a REMOVE request, the
@@ -1915,12 +1916,12 @@ namespace PdmActions {
                         if (nPdmObjRelation != null) {
                             if (SessionInfo.IsUseCadInstance() && ((StructurePsnNodeForSync)childNodeObj).ParentNode() != null) {
                                 PsnInstanceInfo instanceInfo = ((StructurePsnNodeForSync)childNodeObj).ParentNode();
-                                AddInstanceToRelation(instanceInfo.RootElement(), instanceInfo.TransformMatrix().ToMatrixString(), instanceInfo.ProductId(), nPdmObjRelation, null, null, null, instanceInfo.PartFamilyInstanceName());
+                                AddInstanceToRelation(instanceInfo.RootElement(), instanceInfo.TransformMatrix().ToFlatString(), instanceInfo.ProductId(), nPdmObjRelation, null, null, null, instanceInfo.PartFamilyInstanceName());
                             }
-                            if (childNodeObj.StructRelNode() != null) {
-                                childNodeObj.StructRelNode().PdmStatus(ModeF.Second);
-                                childNodeObj.StructRelNode().PdmClass(nPdmObjRelation.GetPdmClass());
-                                childNodeObj.StructRelNode().PdmObjectId(((PdmNodeBase)nPdmObjRelation).CurrentItem().getID());
+                            if (childNodeObj.GetRelatedPdmObject() != null) {
+                                childNodeObj.GetRelatedPdmObject().PdmStatus(ModeF.Second);
+                                childNodeObj.GetRelatedPdmObject().PdmClass(nPdmObjRelation.GetPdmClass());
+                                childNodeObj.GetRelatedPdmObject().PdmObjectId(((PdmNodeBase)nPdmObjRelation).CurrentItem().getID());
                             }
                         }
                         else {
@@ -1940,8 +1941,8 @@ namespace PdmActions {
                     }
                 }
                 // Only the first node for each item number is remembered for reuse.
-                if (childNodeObj.CadNode() != null && !processedByItemNumber.ContainsKey(childNodeObj.CadNode().ItemNumber())) {
-                    processedByItemNumber.Add(childNodeObj.CadNode().ItemNumber(), childNodeObj);
+                if (childNodeObj.GetPsnNode() != null && !processedByItemNumber.ContainsKey(childNodeObj.GetPsnNode().RootElement())) {
+                    processedByItemNumber.Add(childNodeObj.GetPsnNode().RootElement(), childNodeObj);
                 }
             }
             return processedChildNodes;
@@ -1971,22 +1972,22 @@ namespace PdmActions {
                     string displayName = ArasHelper.GetDisplayName(((PdmNodeBase)pdmObj).CurrentItem(), SessionInfo.GetFileTypeAttrValue(), SessionInfo.GetCadPartNumberAttr(), SessionInfo.GetFilePartNumberAttr());
                     ShowInformation("A new revision of the item '" + displayName + "' was created. Please re-expand/re-load the current structure.");
                 }
-                else if (!SessionInfo.UseBomPartStructure()) {
+                else if (!SessionInfo.IsUseBomPartStructure()) {
                     Dictionary<string, string> additionalAttributes = new Dictionary<string, string>();
                     additionalAttributes.Add("PwbNewlyCreated", "true");
-                    ResponseBuilder.AddPdmObj((PdmNodeBase)pdmObj, additionalAttributes, ref ResponseElement);
+                    ResponseBuilder.AppendNodeWithOptions((PdmNodeBase)pdmObj, additionalAttributes, ref ResponseElement);
                 }
                 else {
-                    ResponseBuilder.AddPdmObj((PdmNodeBase)pdmObj, ref ResponseElement);
+                    ResponseBuilder.AppendNode((PdmNodeBase)pdmObj, ref ResponseElement);
                 }
             }
             foreach (KeyValuePair<string, PdmRelation> pair in _CadInstanceAndCorrInfo) {
-                ResponseBuilder.AddPdmObj((PdmNodeBase)pair.Value, ref ResponseElement);
+                ResponseBuilder.AppendNode((PdmNodeBase)pair.Value, ref ResponseElement);
             }
         }
 
         private void AddRefCadFileNodesToResponse() {
-            XmlElement refCadFileNodesElem = ResponseDocument.CreateElement(SessionInfo.GetDesignTablePartNumbersNodeXPath());
+            XmlElement refCadFileNodesElem = ResponseDocument.CreateElement(SessionInfo.GetRefFileNodesAttr());
             refCadFileNodesElem.SetAttribute("containsLists", "*");
             ResponseElement.AppendChild(refCadFileNodesElem);
             foreach (RefCadFileNodeForSync refCadFileNode in RelObjs) {

@@ -67,11 +67,11 @@ namespace PdmActions
         protected void CreateResponseFunction(XmlElement XmlEleRelationship)
         {
             RelationshipData Relationship = new RelationshipData(XmlEleRelationship);
-            string ItemType = ClassNameMapper.GetItemTypeName(Relationship.ClassName());
+            string ItemType = ClassNameMapper.GetMainClass(Relationship.ClassName);
 
             // The related item must already exist; RequireItem stops the request here rather than
             // creating it.
-            Item RelatedItem = Innovator.getItemById(ItemType, Relationship.ObjectId());
+            Item RelatedItem = Innovator.getItemById(ItemType, Relationship.ObjectId);
             ((ArasUtilities) ArasHelper).RequireItem(RelatedItem, "Object of type '" + ItemType + "' does not exist.", null);
 
             Item ResultRelatedItem;
@@ -80,7 +80,7 @@ namespace PdmActions
             PdmRelation UpdateItemFunc = new PdmRelation(Innovator, SessionInfo, RelatedItem, true, ref LogWriter, "*", "*");
 
             PdmNodeBase UpdatedItemsList = UpdateItemFunc.LoadNode(
-                Relationship.Attributes(),
+                Relationship.Attributes,
                 out ResultRelatedItem,
                 out RelationShipIDList,
                 true,
@@ -93,7 +93,7 @@ namespace PdmActions
             }
             else
             {
-                ResponseBuilder.AppendPdmNode(UpdatedItemsList, ref ResponseElement);
+                ResponseBuilder.AppendNode(UpdatedItemsList, ref ResponseElement);
             }
         }
 
@@ -106,7 +106,7 @@ namespace PdmActions
         {
             VersionedItemInfo Object = new VersionedItemInfo(XmlEleObject);
             string strObjId = Object.ObjectId();
-            string ItemType = ClassNameMapper.GetItemTypeName(Object.ClassName());
+            string ItemType = ClassNameMapper.GetMainClass(Object.ClassName());
             Item Item = Innovator.getItemById(ItemType, strObjId);
             ((ArasUtilities) ArasHelper).RequireItem(Item, "Object of type '" + ItemType + "' does not exist.", null);
 
@@ -159,7 +159,7 @@ namespace PdmActions
                     // Only the document branch adds generation change info; the part branch
                     // appends its nodes without it.
                     AddGenerationChangeInfo(Object, Item, ref NewObjectIdAttr_NewDoc);
-                    ResponseBuilder.AppendPdmNode((PdmNodeBase) NewObjectIdAttr_NewDoc, ref ResponseElement);
+                    ResponseBuilder.AppendNode((PdmNodeBase) NewObjectIdAttr_NewDoc, ref ResponseElement);
                 }
                 else if (IsChangedPart)
                 {
@@ -177,12 +177,12 @@ namespace PdmActions
                     ShowInformation("Renamed Part '" + newName + "' to '" + oldName + "'.");
 
                     // Update CAD doc node for part
-                    ResponseBuilder.AppendPdmNode((PdmNodeBase) NewObjectIdAttr_NewPart, ref ResponseElement);
+                    ResponseBuilder.AppendNode((PdmNodeBase) NewObjectIdAttr_NewPart, ref ResponseElement);
 
                     // Update CAD doc node for CAD doc
                     if (NewObjectIdAttr_NewDoc != null)
                     {
-                        ResponseBuilder.AppendPdmNode((PdmNodeBase) NewObjectIdAttr_NewDoc, ref ResponseElement);
+                        ResponseBuilder.AppendNode((PdmNodeBase) NewObjectIdAttr_NewDoc, ref ResponseElement);
                     }
 
                     // Update CAD doc node for Aux CAD doc if any
@@ -190,7 +190,7 @@ namespace PdmActions
                     {
                         if (aux != null)
                         {
-                            ResponseBuilder.AppendPdmNode((PdmNodeBase) aux, ref ResponseElement);
+                            ResponseBuilder.AppendNode((PdmNodeBase) aux, ref ResponseElement);
                         }
                     }
                 }
@@ -203,7 +203,7 @@ namespace PdmActions
 
                 // Returns null when the item type has no configured part number attribute; the
                 // standard-part CAD document is then never looked up and no supersede can happen.
-                string PartNumberAttr = SessionInfo.GetPartNumberAttr(ItemType);
+                string PartNumberAttr = SessionInfo.GetStandardPartAttributeForType(ItemType);
                 if ((PartNumberAttr != null) && (Object.Properties().ContainsKey(PartNumberAttr)))
                 {
                     // We have to do this before the update of the Item via UpdateItem
@@ -226,7 +226,7 @@ namespace PdmActions
                 }
 
                 // Return value is discarded.
-                ClassNameMapper.GetPdmId(Object.ClassName());
+                ClassNameMapper.GetSubClass(Object.ClassName());
                 PdmNodeUtil inst_atts = new PdmNodeUtil();
                 IDictionary<string, string> PartInputAttrDict = inst_atts.PreProcessConfiguredDialog(
                     GetSessionInfo2(),
@@ -291,7 +291,7 @@ namespace PdmActions
                             ((PdmNodeBase) NewStdPartCadDocPdmObj).SetSupersedes(OldCadDocObjId);
                         }
 
-                        ResponseBuilder.AppendPdmNode((PdmNodeBase) NewStdPartCadDocPdmObj, ref ResponseElement);
+                        ResponseBuilder.AppendNode((PdmNodeBase) NewStdPartCadDocPdmObj, ref ResponseElement);
                     }
                     else
                     {
@@ -300,7 +300,7 @@ namespace PdmActions
                 }
 
                 AddGenerationChangeInfo(Object, Item, ref PartNewPdmObj);
-                ResponseBuilder.AppendPdmNode((PdmNodeBase) PartNewPdmObj, ref ResponseElement);
+                ResponseBuilder.AppendNode((PdmNodeBase) PartNewPdmObj, ref ResponseElement);
             }
         }
 
@@ -323,7 +323,7 @@ namespace PdmActions
                 PartInputAttrDict,
                 out UpdatedItem,
                 out RelationShipIDList,
-                (PdmObjToBeUpdated.ClearAttributes() ? ArasUtil.VersionMode.XmlDocument : ArasUtil.VersionMode.NoneAndNoRelationshipTest),
+                (PdmObjToBeUpdated.ClearAttributes() ? ArasUtil.VersionMode.NewVersion : ArasUtil.VersionMode.KeepVersion),
                 DoRelTests,
                 logVerbose);
             if (UpdatedItem.isError())
@@ -445,13 +445,13 @@ namespace PdmActions
                 PdmObject2 PartToCadDocRelationItem = PartToCadDocRelation.Lock();
                 LogWriter.WriteLine("UpdateItem.UpdateIdentifyingAttributesForPart -> current CAD doc object:'" + ((PdmNodeBase) PartToCadDocRelationItem).DescribeDetailed(true) + "'", true);
 
-                if (SessionInfo.IsMainCadClass(((PdmNodeBase) PartToCadDocRelationItem).GetPdmClass())
-                    || SessionInfo.IsImportedCadClass(((PdmNodeBase) PartToCadDocRelationItem).GetPdmClass()))
+                if (SessionInfo.IsCatPartType(((PdmNodeBase) PartToCadDocRelationItem).GetPdmClass())
+                    || SessionInfo.IsCatProductType(((PdmNodeBase) PartToCadDocRelationItem).GetPdmClass()))
                 {
                     // Main or imported CAD
                     cadObj = PartToCadDocRelationItem;
                 }
-                else if (SessionInfo.IsAuxiliaryCadClass(((PdmNodeBase) PartToCadDocRelationItem).GetPdmClass()))
+                else if (SessionInfo.IsCatDrawingType(((PdmNodeBase) PartToCadDocRelationItem).GetPdmClass()))
                 {
                     // Auxiliary CAD
                     additionalObjects.Add(PartToCadDocRelationItem);

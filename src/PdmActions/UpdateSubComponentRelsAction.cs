@@ -55,7 +55,7 @@ namespace PdmActions
                 string Id = XmlQuery.GetSingleNodeValue(ObjNode, "a[@name=\"OBID\"]");
                 LogWriter.WriteLine("UpdateSubComponentRelsAction.PerformAction: OBID=[" + Id + "]", true);
                 string Class = XmlQuery.GetSingleNodeValue(ObjNode, "a[@name=\"Class\"]");
-                Class = ClassNameMapper.GetPdmMainClass(Class);
+                Class = ClassNameMapper.GetMainClass(Class);
                 LogWriter.WriteLine("UpdateSubComponentRelsAction.PerformAction: PdmClass=[" + Class + "]", true);
 
                 // new AML query directly to innovator instead of query action (needed to fetch CAD Doc for Part Doc mode)
@@ -63,41 +63,41 @@ namespace PdmActions
                 ArasHelper.RequireItem(PdmFileItem, "Object of type '" + Class + "' does not exist.");
 
                 var ClickCadDocItemObj = new PdmObject2(Innovator, SessionInfo, ref PdmFileItem, ref LogWriter);
-                string RelClassMaster = SessionInfo.GetCadDocStructMainClass();
-                string RelClassClassification = SessionInfo.GetCadDocStructSubClass();
-                string CadDocPdmClass = ClickCadDocItemObj.GetPdmClass(true);
+                string RelClassMaster = SessionInfo.GetDocStructMainClass();
+                string RelClassClassification = SessionInfo.GetDocStructSubClass();
+                string CadDocPdmClass = ((PdmNodeBase)ClickCadDocItemObj).GetClassPath(true);
                 LogWriter.WriteLine("UpdateSubComponentRelsAction.PerformAction -> CompletePdmClass:'" + CadDocPdmClass + "'", true);
                 // Attention: If FileType is a drawing, the related child (the related model file) is only
                 // stored within the DrawingLink relation type (classification).
                 if (SessionInfo.IsCatDrawingType(CadDocPdmClass))
                 {
-                    RelClassClassification = SessionInfo.GetCadDrawingLinkSubClass();
+                    RelClassClassification = SessionInfo.GetDrawingLinkSubClass();
                 }
                 LogWriter.WriteLine("UpdateSubComponentRelsAction.PerformAction -> RelationClass:'" + RelClassMaster +
                                          "', RelationClassification:'" + RelClassClassification + "'", true);
 
-                var RelatedCadDocs = ClickCadDocItemObj.ExpandStoredDocStrucRels(RelClassMaster, RelClassClassification);
+                var RelatedCadDocs = ClickCadDocItemObj.ExpandDocStructure(RelClassMaster, RelClassClassification);
 
                 // Part Doc mode:
                 ICollection<PdmRelation> RelatedPartDocs = new List<PdmRelation>();
                 // In design table mode, part documents linked through the design table relation
                 // type are processed along with the CAD document children.
-                if (SessionInfo.UseDesignTables())
+                if (SessionInfo.IsUseDesignTables())
                 {
-                    RelatedPartDocs = ClickCadDocItemObj.ExpandStoredDocStrucRels(SessionInfo.GetDesignTableRelationType());
+                    RelatedPartDocs = ClickCadDocItemObj.GetStaticAttribute(SessionInfo.GetDesignTableRelType());
                 }
 
                 foreach (PdmRelation RelatedCadOrPartDoc in RelatedCadDocs.Concat(RelatedPartDocs))
                 {
-                    var RelatedChildPdmObj = RelatedCadOrPartDoc.GetTargetPdmObject();
-                    var ChildIdentifyingName = RelatedChildPdmObj.GetIdentifyingName();
+                    var RelatedChildPdmObj = RelatedCadOrPartDoc.Lock();
+                    var ChildIdentifyingName = ((PdmNodeBase)RelatedChildPdmObj).Describe();
                     LogWriter.WriteLine("CurrentIdentifyingName: '" + ChildIdentifyingName + "'", true);
 
                     // Select the new child object (with the selected numbers (and generation) in the update dialog),
                     //          and ignore the rest
                     if ((ChildDocNumberToUpdate == "-") || (ChildDocNumberToUpdate == ChildIdentifyingName))
                     {
-                        if (RelatedChildPdmObj.InternalItem != null)
+                        if (((PdmNodeBase)RelatedChildPdmObj).CurrentItem() != null)
                         {
                             string OldGen = "";
                             string NewGen = "";
@@ -108,12 +108,12 @@ namespace PdmActions
                             // the requested value.
                             if (ChildDocGenerationToUpdateTo == "")
                             {
-                                NewestChildItem = ArasHelper.GetItemGenerationInfo(Innovator, RelatedChildPdmObj.InternalItem, ref OldGen, ref NewGen, out AmlResultStr);
+                                NewestChildItem = ArasHelper.GetItemGenerationInfo(Innovator, ((PdmNodeBase)RelatedChildPdmObj).CurrentItem(), ref OldGen, ref NewGen, out AmlResultStr);
                                 LogWriter.WriteLine("Updated to newest generation (" + NewGen + ")", true);
                             }
                             else
                             {
-                                NewestChildItem = ArasHelper.GetItemWithGeneration(Innovator, RelatedChildPdmObj.InternalItem, ChildDocGenerationToUpdateTo, ref OldGen, out AmlResultStr);
+                                NewestChildItem = ArasHelper.GetItemWithGeneration(Innovator, ((PdmNodeBase)RelatedChildPdmObj).CurrentItem(), ChildDocGenerationToUpdateTo, ref OldGen, out AmlResultStr);
                                 NewGen = ChildDocGenerationToUpdateTo;
                                 LogWriter.WriteLine("Updated to generation '" + NewGen + "'", true);
                             }
@@ -123,19 +123,19 @@ namespace PdmActions
                             // it does not, the existing relation and child are returned unchanged.
                             if (OldGen != NewGen)
                             {
-                                var NewestChildPdmObj = new PdmObject2(Innovator, GetSessionInfo(), ref NewestChildItem, ref LogWriter);
+                                var NewestChildPdmObj = new PdmObject2(Innovator, GetSessionInfo2(), ref NewestChildItem, ref LogWriter);
 
                                 // Move the relation from the old child object to the new one
                                 PdmRelation NewPdmRel;
                                 CopyRelation(ClickCadDocItemObj, RelatedChildPdmObj, NewestChildPdmObj, RelatedCadOrPartDoc, true, out NewPdmRel);
 
-                                ResponseBuilder.GetXmlElement(NewPdmRel, ref ResponseElement);
-                                ResponseBuilder.GetXmlElement(NewestChildPdmObj, ref ResponseElement);
+                                ResponseBuilder.AppendNode(NewPdmRel, ref ResponseElement);
+                                ResponseBuilder.AppendNode(NewestChildPdmObj, ref ResponseElement);
                             }
                             else
                             {
-                                ResponseBuilder.GetXmlElement(RelatedCadOrPartDoc, ref ResponseElement);
-                                ResponseBuilder.GetXmlElement(RelatedChildPdmObj, ref ResponseElement);
+                                ResponseBuilder.AppendNode(RelatedCadOrPartDoc, ref ResponseElement);
+                                ResponseBuilder.AppendNode(RelatedChildPdmObj, ref ResponseElement);
                             }
                         }
                     }
@@ -153,19 +153,19 @@ namespace PdmActions
         private void CopyRelation(PdmObject2 ParentObject, PdmObject2 RelatedChildPdmObj, PdmObject2 NewestChildPdmObj,
             PdmRelation ExistingPdmRel, bool DeleteOldRelation, out PdmRelation NewPdmRel)
         {
-            var InstanceNameAttr = GetSessionInfo().GetDocStructInstanceNameAttr();
-            var TransfoMatrixAttr = GetSessionInfo().GetDocStructTrafoAttr();
-            var InstanceDescAttr = GetSessionInfo().GetDocStructInstanceDescAttr();
+            var InstanceNameAttr = GetSessionInfo2().GetDocStructInstanceNameAttr();
+            var TransfoMatrixAttr = GetSessionInfo2().GetDocStructTrafoAttr();
+            var InstanceDescAttr = GetSessionInfo2().GetDocStructInstanceDescriptionAttr();
 
-            string InstanceName = ExistingPdmRel.GetPdmAttrVal(InstanceNameAttr);
-            string TransfoMatrix = ExistingPdmRel.GetPdmAttrVal(TransfoMatrixAttr);
-            string InstanceDesc = ExistingPdmRel.GetPdmAttrVal(InstanceDescAttr);
+            string InstanceName = ((PdmNodeBase)ExistingPdmRel).GetItemProperty(InstanceNameAttr);
+            string TransfoMatrix = ((PdmNodeBase)ExistingPdmRel).GetItemProperty(TransfoMatrixAttr);
+            string InstanceDesc = ((PdmNodeBase)ExistingPdmRel).GetItemProperty(InstanceDescAttr);
             // OldChildId is filled only when the old relation is going to be deleted, and it is
             // used only in the log line below.
             string OldChildId = "";
             if (DeleteOldRelation)
             {
-                OldChildId = RelatedChildPdmObj.InternalItem.getID();
+                OldChildId = ((PdmNodeBase)RelatedChildPdmObj).CurrentItem().getID();
             }
             LogWriter.WriteLine("UpdateSubComponentRelsAction.CopyRelation -> copying '" + InstanceName + "' / '" + TransfoMatrix + "' / '" + InstanceDesc + "' / '" +
                 OldChildId + "'", true);
@@ -177,8 +177,8 @@ namespace PdmActions
             RelationProperties.Add(TransfoMatrixAttr, TransfoMatrix);
             RelationProperties.Add(InstanceDescAttr, InstanceDesc);
             // Copy additional Classification property (used to identify if related 3D model is linked in drawing)
-            string RelClassificationValue = ExistingPdmRel.InternalItem.getProperty("classification");
-            if (!ArasHelper.IsNullOrEmpty(RelClassificationValue))
+            string RelClassificationValue = ((PdmNodeBase)ExistingPdmRel).CurrentItem().getProperty("classification");
+            if (!ArasHelper.HasCachedValue(RelClassificationValue))
             {
                 RelationProperties.Add("classification", RelClassificationValue);
             }
@@ -187,9 +187,9 @@ namespace PdmActions
             IDictionary<string, ChildPartInstanceInfo> DmMultiQuantityRelInstanceInfos = new Dictionary<string, ChildPartInstanceInfo>();
             // The multi-quantity instance data must be read before the old relation is deleted,
             // because deleting it also removes those multi-quantity relations.
-            if (SessionInfo.UseCadInstance())
+            if (SessionInfo.IsUseCadInstance())
             {
-                GetInstanceInfoInMultiQuantityRel(ExistingPdmRel, out DmMultiQuantityRelInstanceInfos);
+                ExpandInstanceRelations(ExistingPdmRel, out DmMultiQuantityRelInstanceInfos);
             }
 
             if (DeleteOldRelation)
@@ -197,46 +197,46 @@ namespace PdmActions
                 // delete the old relation explicitely
                 // Attention: We have to delete the DM relation AND all corresponding DM Multi-Quantity relations!
                 bool isSourceParent = true;
-                DeleteInstanceRelation(ExistingPdmRel.InternalItem, isSourceParent);
+                DeleteItemRelation(((PdmNodeBase)ExistingPdmRel).CurrentItem(), isSourceParent);
             }
-            string RelationClass = GetSessionInfo().GetCadDocStructMainClass();
+            string RelationClass = GetSessionInfo2().GetDocStructMainClass();
             // The new relation gets the type of the old one: the CAD structure main class, or
             // otherwise the design table relation type.
-            if (!ExistingPdmRel.InternalItem.getType().Equals(RelationClass))
+            if (!((PdmNodeBase)ExistingPdmRel).CurrentItem().getType().Equals(RelationClass))
             {
-                RelationClass = GetSessionInfo().GetDesignTableRelationType();
+                RelationClass = GetSessionInfo2().GetDesignTableRelType();
             }
             // now create the subcomponent structure
-            Item NewRelationItem = ParentObject.CreateRelation(NewestChildPdmObj.InternalItem,
+            Item NewRelationItem = ParentObject.CreateRelation2(((PdmNodeBase)NewestChildPdmObj).CurrentItem(),
                                     RelationClass,
                                     RelationProperties,
-                                    ArasUtil.Versioning.False);
+                                    ArasUtil.VersionMode.KeepVersion);
 
             if (DeleteOldRelation)
             {
-                ShowMessage("Moved relation from " + RelatedChildPdmObj.GetIdentifyingName() +
-                    " (" + RelatedChildPdmObj.GetVersion() + ") to " + NewestChildPdmObj.GetIdentifyingName() +
-                    " (" + NewestChildPdmObj.GetVersion() + ")", MessageType.Information);
+                ShowMessage("Moved relation from " + ((PdmNodeBase)RelatedChildPdmObj).Describe() +
+                    " (" + RelatedChildPdmObj.Describe() + ") to " + ((PdmNodeBase)NewestChildPdmObj).Describe() +
+                    " (" + NewestChildPdmObj.Describe() + ")", MessageType.Information);
             }
             else
             {
-                ShowMessage("Copied relation from " + RelatedChildPdmObj.GetIdentifyingName() +
-                    " (" + RelatedChildPdmObj.GetVersion() + ") to " + NewestChildPdmObj.GetIdentifyingName() +
-                    " (" + NewestChildPdmObj.GetVersion() + ")", MessageType.Information);
+                ShowMessage("Copied relation from " + ((PdmNodeBase)RelatedChildPdmObj).Describe() +
+                    " (" + RelatedChildPdmObj.Describe() + ") to " + ((PdmNodeBase)NewestChildPdmObj).Describe() +
+                    " (" + NewestChildPdmObj.Describe() + ")", MessageType.Information);
             }
 
             // Save new created PDMRel in NewPdmRel
-            NewPdmRel = new PdmRelation(Innovator, GetSessionInfo(), NewRelationItem, true, ref LogWriter, "*", "*");
+            NewPdmRel = new PdmRelation(Innovator, GetSessionInfo2(), NewRelationItem, true, ref LogWriter, "*", "*");
             // The new relation is locked before the multi-quantity instances are added to it.
-            NewPdmRel.BasicLock();
+            ((PdmNodeBase)NewPdmRel).Lock();
 
             // ReCreate additional Multi-Quantity DM relations
             foreach (var DmChildPartInstance in DmMultiQuantityRelInstanceInfos)
             {
                 var ChildPartInstanceInfo = DmChildPartInstance.Value;
-                AddInstanceToMultiQuantityRel(ChildPartInstanceInfo.InstanceName,
-                                              ChildPartInstanceInfo.TrafoMatrix,
-                                              ChildPartInstanceInfo.InstanceDescription,
+                AddInstanceToRelation(ChildPartInstanceInfo.PartNumber,
+                                              ChildPartInstanceInfo.Revision,
+                                              ChildPartInstanceInfo.Configuration2,
                                               NewPdmRel);
             }
         }

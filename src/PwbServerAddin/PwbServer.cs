@@ -179,7 +179,7 @@ namespace PwbServerAddin
                 // or inspect its state.
                 if ((!ModifySessionInformation) && (!FunctionName.Equals("login")) && (!FunctionName.Equals("logout")) && (InputRootElem.HasAttribute("PwbConfigItemTimeStamp")))
                 {
-                    if (!PdmSessionInfoObj.GetPdmConfigItemTimestamp().Equals(InputRootElem.GetAttribute("PwbConfigItemTimeStamp")))
+                    if (!PdmSessionInfoObj.GetConfigItemTimeStamp().Equals(InputRootElem.GetAttribute("PwbConfigItemTimeStamp")))
                     {
                         throw new ServiceFaultException("Action not possible. PWB Server Configuration changed. Please logout and login again.", "");
                     }
@@ -188,10 +188,10 @@ namespace PwbServerAddin
                 // The autoname rule and part mode are set on the session before the action is
                 // built, so every handler sees them.
                 string PwbAutonameRuleStr = XmlHelperObj.GetSingleNodeValue(FunctionElem, "pwbAutonameRule");
-                PdmSessionInfoObj.SetPwbAutonameRuleStr(PwbAutonameRuleStr);
+                PdmSessionInfoObj.SetAutonameRule(PwbAutonameRuleStr);
 
                 string CreatePartMode = XmlHelperObj.GetSingleNodeValue(FunctionElem, "createPartMode");
-                PdmSessionInfoObj.SetCreatePartMode(CreatePartMode);
+                PdmSessionInfoObj.SetNxCreatePartMode(CreatePartMode);
                 tt.WriteMessage("before passing control");
 
                 // pass control to PdmAction instance
@@ -411,7 +411,7 @@ namespace PwbServerAddin
                     TmpWriter.WriteLine(InnServerExceptionObj.StackTrace, true);
                     // With this setting the server exception passes through unchanged so that the
                     // platform builds the XML fault; otherwise it is wrapped like any other error.
-                    if (PdmSessionInfoObj.GetCreateExceptionXMLDocInTheServerAddin())
+                    if (PdmSessionInfoObj.IsUseLegacyErrorReturnMethod())
                     {
                         throw;
                     }
@@ -522,7 +522,7 @@ namespace PwbServerAddin
                     String TraceStatus;
                     String TraceOperation;
                     String TraceSystemTime;
-                    TimeTraceItemObj.GetDataItems(out CurrStackLevel, out TimeTraceCustomText, out TraceDescr, out TraceStatus, out TraceOperation, out TraceSystemTime);
+                    TimeTraceItemObj.GetValues(out CurrStackLevel, out TimeTraceCustomText, out TraceDescr, out TraceStatus, out TraceOperation, out TraceSystemTime);
 
                     StringBuilder TraceInfoSB = new StringBuilder("'");
                     TraceInfoSB.Append(TimeTraceCustomText + "' -> ");

@@ -67,7 +67,7 @@ namespace PwbServerAddin
             {
                 try
                 {
-                    ServerConfigName = CallingMethodItem.getProperty(_AccessMgrObj.GetServerConfigNameAttr());
+                    ServerConfigName = CallingMethodItem.getProperty(_AccessMgrObj.GetConfigurationItemNameKey());
                 }
                 catch (Exception)
                 {
@@ -117,11 +117,11 @@ namespace PwbServerAddin
                     serverApiKeyCheckDict.Add(serverApiMainKey, serverApiPropValue);
                 }
             }
-            _AccessMgrObj.MergeInputInfoIntoWhiteListModel(in serverApiKeyCheckDict);
+            _AccessMgrObj.StringDictToServerApiData(in serverApiKeyCheckDict);
 
-            if (_AccessMgrObj.IsCreatePartModeSupported())
+            if (_AccessMgrObj.IsNxClient())
             {
-                _AccessMgrObj.SetCreatePartMode(_CallingMethodItem.getProperty("createPartMode"));
+                _AccessMgrObj.SetNxCreatePartMode(_CallingMethodItem.getProperty("createPartMode"));
             }
             Log("PwbServerApi.PwbServerApi -> '" + _CallingMethodName + "' done", 2);
         }
@@ -488,7 +488,7 @@ namespace PwbServerAddin
         public string GetDrawingType()
         {
             // Throws if the session has no CATDrawingType entry.
-            return _AccessMgrObj.GetSessionInfoDict()["CATDrawingType"];
+            return _AccessMgrObj.GetSessionValues()["CATDrawingType"];
         }
 
         public void GetGeneralDynDlgUpdInfo(out PwbServerAddin.PwbApi.GeneralDlgInfo GenlDlgInfo, 
@@ -502,7 +502,7 @@ namespace PwbServerAddin
             GenlDlgInfo.SetDialogInputItem(PwbServerAddin.PwbApi.InputItem.DuplicateSourcePart, GetInputItem(PwbServerAddin.PwbApi.InputItem.DuplicateSourcePart));
 
             IDictionary<string, string> bomPartItemsCacheDict;
-            _AccessMgrObj.GetServerApiData(PwbServerAddin.PwbApi.ServerApiData.InputItemListData.ToString(), PwbServerAddin.PwbApi.InputItemList.BomPartsInSession.ToString(), out bomPartItemsCacheDict);
+            _AccessMgrObj.GetServerApiEntry(PwbServerAddin.PwbApi.ServerApiData.InputItemListData.ToString(), PwbServerAddin.PwbApi.InputItemList.BomPartsInSession.ToString(), out bomPartItemsCacheDict);
 
             List<Item> bomPartItemList = new List<Item>();
             if (bomPartItemsCacheDict != null)
@@ -570,7 +570,7 @@ namespace PwbServerAddin
         {
             Item retItem = null;
             string serverApiData;
-            _AccessMgrObj.GetServerApiData(PwbServerAddin.PwbApi.ServerApiData.InputItemData.ToString(), InputItem.ToString(), InputItem.ToString(), out serverApiData);
+            _AccessMgrObj.GetServerApiValue(PwbServerAddin.PwbApi.ServerApiData.InputItemData.ToString(), InputItem.ToString(), InputItem.ToString(), out serverApiData);
             if (!string.IsNullOrEmpty(serverApiData))
             {
                 retItem = DialogAttrsDictionaryToItem(DialogAttrsStringToDictionary(serverApiData));
@@ -581,7 +581,7 @@ namespace PwbServerAddin
         public IDictionary<string, string> GetCustomParameters()
         {
             string serverApiData;
-            _AccessMgrObj.GetServerApiData(PwbServerAddin.PwbApi.ServerApiData.ServerApiInput.ToString(), PwbServerAddin.PwbApi.ApiCommSlot.Default.ToString(), _AccessMgrObj.CustomServerMethodParametersKey(), out serverApiData);
+            _AccessMgrObj.GetServerApiValue(PwbServerAddin.PwbApi.ServerApiData.ServerApiInput.ToString(), PwbServerAddin.PwbApi.ApiCommSlot.Default.ToString(), _AccessMgrObj.CustomServerMethodParametersKey(), out serverApiData);
             if (string.IsNullOrEmpty(serverApiData))
             {
                 return new Dictionary<string, string>();
@@ -623,7 +623,7 @@ namespace PwbServerAddin
         public List<System.Collections.Generic.Dictionary<string, System.Collections.Generic.Dictionary<string, string>>> GetCadModelServerApiData(string majorSlot, string minorSlot)
         {
             string serverApiData;
-            _AccessMgrObj.GetServerApiData(PwbServerAddin.PwbApi.ServerApiData.ServerApiInput.ToString(), majorSlot, minorSlot, out serverApiData);
+            _AccessMgrObj.GetServerApiValue(PwbServerAddin.PwbApi.ServerApiData.ServerApiInput.ToString(), majorSlot, minorSlot, out serverApiData);
 
             var retVal = new List<System.Collections.Generic.Dictionary<string, System.Collections.Generic.Dictionary<string, string>>>();
 
@@ -674,7 +674,7 @@ namespace PwbServerAddin
 
             IDictionary<string, string> dlgDefOcDict = null;
             string retDlgDefSpStr;
-            _AccessMgrObj.GetServerApiData(PwbServerAddin.PwbApi.ServerApiData.DialogData.ToString(), DialogKey, "GeneralDialogInfo", out retDlgDefSpStr);
+            _AccessMgrObj.GetServerApiValue(PwbServerAddin.PwbApi.ServerApiData.DialogData.ToString(), DialogKey, "GeneralDialogInfo", out retDlgDefSpStr);
             if (!string.IsNullOrEmpty(retDlgDefSpStr))
             {
                 dlgDefOcDict = DialogAttrsStringToDictionary(retDlgDefSpStr);
@@ -689,7 +689,7 @@ namespace PwbServerAddin
 
             IDictionary<string, string> dlgDefSpDict = null;
             string retDlgDefOcStr;
-            _AccessMgrObj.GetServerApiData(PwbServerAddin.PwbApi.ServerApiData.DialogData.ToString(), DialogKey, "DialogAttributes", out retDlgDefOcStr);
+            _AccessMgrObj.GetServerApiValue(PwbServerAddin.PwbApi.ServerApiData.DialogData.ToString(), DialogKey, "DialogAttributes", out retDlgDefOcStr);
             if (!string.IsNullOrEmpty(retDlgDefOcStr))
             {
                 dlgDefSpDict = DialogAttrsStringToDictionary(retDlgDefOcStr);
@@ -697,7 +697,7 @@ namespace PwbServerAddin
 
             IDictionary<string, string> dlgDefTypDict = null;
             string retDlgDefTypStr;
-            _AccessMgrObj.GetServerApiData(PwbServerAddin.PwbApi.ServerApiData.DialogData.ToString(), DialogKey, "DialogAttributeTypes", out retDlgDefTypStr);
+            _AccessMgrObj.GetServerApiValue(PwbServerAddin.PwbApi.ServerApiData.DialogData.ToString(), DialogKey, "DialogAttributeTypes", out retDlgDefTypStr);
             if (!string.IsNullOrEmpty(retDlgDefTypStr))
             {
                 dlgDefTypDict = DialogAttrsStringToDictionary(retDlgDefTypStr);
@@ -729,7 +729,7 @@ namespace PwbServerAddin
         public void SetDynDlgOutputInfo(in PwbServerAddin.PwbApi.DlgOrdinal DialogOrdinal, 
             in PwbServerAddin.PwbApi.Dlg DialogToReturn)
         {
-            _AccessMgrObj.SetServerApiData(PwbServerAddin.PwbApi.ServerApiData.DialogData.ToString(), DialogOrdinal.ToString(), "OutputDialogXml", DialogToReturn.ToXml());
+            _AccessMgrObj.SetServerApiValue(PwbServerAddin.PwbApi.ServerApiData.DialogData.ToString(), DialogOrdinal.ToString(), "OutputDialogXml", DialogToReturn.ToXml());
         }
 
         public void LogDictionaryContent(IDictionary<string, string> DictToLog)
@@ -751,7 +751,7 @@ namespace PwbServerAddin
             string Type;
             string ItemClassification;
             PdmClassToTypeInfo(PdmClass, out Type, out ItemClassification);
-            return _AccessMgrObj.IsCadDocType(Type);
+            return _AccessMgrObj.IsCadType(Type);
         }
 
         public bool IsPart(string PdmClass)
@@ -779,7 +779,7 @@ namespace PwbServerAddin
 
         public void SetAutonameValue(string autonameValue)
         {
-            _AccessMgrObj.SetServerApiData(PwbServerAddin.PwbApi.ServerApiData.MethodOutputData.ToString(),
+            _AccessMgrObj.SetServerApiValue(PwbServerAddin.PwbApi.ServerApiData.MethodOutputData.ToString(),
                 PwbServerAddin.PwbApi.MethodOutputDataType.OutputInfoDict.ToString(), "AutonameValue", autonameValue);
         }
 
@@ -790,7 +790,7 @@ namespace PwbServerAddin
         public void AddLogLine(string logLine)
         {
             string currentLogLines;
-            _AccessMgrObj.GetServerApiData(PwbServerAddin.PwbApi.ServerApiData.MethodOutputData.ToString(),
+            _AccessMgrObj.GetServerApiValue(PwbServerAddin.PwbApi.ServerApiData.MethodOutputData.ToString(),
                 PwbServerAddin.PwbApi.MethodOutputDataType.OutputInfoDict.ToString(), "LogLines", out currentLogLines);
 
             if (string.IsNullOrEmpty(currentLogLines))
@@ -802,7 +802,7 @@ namespace PwbServerAddin
                 currentLogLines = currentLogLines + "|" + logLine;
             }
 
-            _AccessMgrObj.SetServerApiData(PwbServerAddin.PwbApi.ServerApiData.MethodOutputData.ToString(),
+            _AccessMgrObj.SetServerApiValue(PwbServerAddin.PwbApi.ServerApiData.MethodOutputData.ToString(),
                 PwbServerAddin.PwbApi.MethodOutputDataType.OutputInfoDict.ToString(), "LogLines", currentLogLines);
         }
 
@@ -853,7 +853,7 @@ namespace PwbServerAddin
             _Log.WriteLine("PwbServerApi.SetTableContentData (string) -> '" + dataAttribute + "' -> '" + dataContent + "'", true);
 
             // Per-table data goes to slot "TableData@@@<tableName>".
-            _AccessMgrObj.SetServerApiData(PwbServerAddin.PwbApi.ServerApiData.MethodOutputData.ToString(),
+            _AccessMgrObj.SetServerApiValue(PwbServerAddin.PwbApi.ServerApiData.MethodOutputData.ToString(),
                 PwbServerAddin.PwbApi.MethodOutputDataType.TableData.ToString() + "@@@" + tableName, dataAttribute, dataContent);
         }
 
@@ -883,7 +883,7 @@ namespace PwbServerAddin
                 methodOutputData = PwbServerAddin.PwbApi.MethodOutputDataType.TableData.ToString() + "@@@" + tableName;
             }
 
-            _AccessMgrObj.SetServerApiData(PwbServerAddin.PwbApi.ServerApiData.MethodOutputData.ToString(),
+            _AccessMgrObj.SetServerApiValue(PwbServerAddin.PwbApi.ServerApiData.MethodOutputData.ToString(),
                 methodOutputData, dataAttribute, _ArasUtilObj.JoinList(dataStringList, "@@@"));
         }
 
@@ -909,7 +909,7 @@ namespace PwbServerAddin
                 dataNvSetListStr += "@@@@<@@dummy@@>";
             }
 
-            _AccessMgrObj.SetServerApiData(PwbServerAddin.PwbApi.ServerApiData.MethodOutputData.ToString(),
+            _AccessMgrObj.SetServerApiValue(PwbServerAddin.PwbApi.ServerApiData.MethodOutputData.ToString(),
                 PwbServerAddin.PwbApi.MethodOutputDataType.TableData.ToString() + "@@@" + tableName, dataAttribute, dataNvSetListStr);
         }
 
@@ -936,7 +936,7 @@ namespace PwbServerAddin
             string methodOutputXml = "<dialog key=\"Primary\"><form>";
             ConvertDictionaryToXml(ReturnCallServerMethodAction(methodName, parameters), ref methodOutputXml);
             methodOutputXml += "</form></dialog>";
-            _AccessMgrObj.SetServerApiData(PwbServerAddin.PwbApi.ServerApiData.DialogData.ToString(), PwbServerAddin.PwbApi.DlgOrdinal.Primary.ToString(), "OutputDialogXml", methodOutputXml);
+            _AccessMgrObj.SetServerApiValue(PwbServerAddin.PwbApi.ServerApiData.DialogData.ToString(), PwbServerAddin.PwbApi.DlgOrdinal.Primary.ToString(), "OutputDialogXml", methodOutputXml);
         }
 
         private void ConvertDictionaryToXml(Dictionary<PwbServerAddin.PwbApi.ControlSetting, string> Dictionary, ref string outputXml)
@@ -994,7 +994,7 @@ namespace PwbServerAddin
 
         public bool FlexibleItemInfoIsSwitchedOn()
         {
-            return _AccessMgrObj.IsFlexibleItemInfoSwitchedOn();
+            return _AccessMgrObj.IsClaimAsNewGenerationEnabled();
         }
 
         public string GetClaimedIsNewGenAttr()
@@ -1013,7 +1013,7 @@ namespace PwbServerAddin
         {
             Base.ArasUtil.VersionMode matchItemType = Base.ArasUtil.VersionMode.KeepVersion;
             string LogMsg;
-            Item RetVal = _ArasUtilObj.CreateRelation(_Innovator, ref LeftItem, RightItem, PdmClass, Attributes, matchItemType, _AccessMgrObj.GetRelationOptions(), out LogMsg);
+            Item RetVal = _ArasUtilObj.CreateRelation(_Innovator, ref LeftItem, RightItem, PdmClass, Attributes, matchItemType, _AccessMgrObj.IsCreateDeleteRelsUpdSrcItem(), out LogMsg);
             if (!_ArasUtilObj.HasCachedValue(LogMsg))
             {
                 _Log.WriteLine("PwbServerApi.CreateRelation -> LogMsg:[" + LogMsg + "]", true);
@@ -1061,7 +1061,7 @@ namespace PwbServerAddin
             string AmlString;
             string LogMsg;
             Item result = _ArasUtilObj.DeleteRelation(_Innovator, ref leftItem, RelToDelete.GetRelItem().getID(),
-                RelToDelete.GetRelItem().getType(), Base.ArasUtil.VersionMode.KeepVersion, _AccessMgrObj.GetRelationOptions(), out AmlString, out LogMsg);
+                RelToDelete.GetRelItem().getType(), Base.ArasUtil.VersionMode.KeepVersion, _AccessMgrObj.IsCreateDeleteRelsUpdSrcItem(), out AmlString, out LogMsg);
             _Log.WriteLine("PwbServerApi.DeleteRelation -> AmlString:", true);
             _Log.WriteLine(AmlString, true);
             _Log.WriteLine(LogMsg, true);
@@ -1228,7 +1228,7 @@ namespace PwbServerAddin
             SelectAttrs.TryGetValue("Part", out partTypeAttrs);
             if (!string.IsNullOrEmpty(partTypeAttrs))
             {
-                partTypeAttrs = _AccessMgrObj.CompleteSelectAttributes("Part", true, partTypeAttrs);
+                partTypeAttrs = _AccessMgrObj.GetPdmAttributesString("Part", true, partTypeAttrs);
                 SelectAttrs["Part"] = partTypeAttrs;
             }
 
@@ -1236,7 +1236,7 @@ namespace PwbServerAddin
             SelectAttrs.TryGetValue("Part BOM", out bomTypeAttrs);
             if (!string.IsNullOrEmpty(bomTypeAttrs))
             {
-                bomTypeAttrs = _AccessMgrObj.CompleteSelectAttributes("Part BOM", false, bomTypeAttrs);
+                bomTypeAttrs = _AccessMgrObj.GetPdmAttributesString("Part BOM", false, bomTypeAttrs);
                 SelectAttrs["Part BOM"] = bomTypeAttrs;
             }
 
@@ -1244,7 +1244,7 @@ namespace PwbServerAddin
             SelectAttrs.TryGetValue("BOM Instance", out bomInstanceTypeAttrs);
             if (!string.IsNullOrEmpty(bomInstanceTypeAttrs))
             {
-                bomInstanceTypeAttrs = _AccessMgrObj.CompleteSelectAttributes("BOM Instance", false, bomInstanceTypeAttrs);
+                bomInstanceTypeAttrs = _AccessMgrObj.GetPdmAttributesString("BOM Instance", false, bomInstanceTypeAttrs);
                 SelectAttrs["BOM Instance"] = bomInstanceTypeAttrs;
             }
 
@@ -1252,7 +1252,7 @@ namespace PwbServerAddin
             SelectAttrs.TryGetValue("Part CAD", out partCadTypeAttrs);
             if (!string.IsNullOrEmpty(partCadTypeAttrs))
             {
-                partCadTypeAttrs = _AccessMgrObj.CompleteSelectAttributes("Part CAD", false, partCadTypeAttrs);
+                partCadTypeAttrs = _AccessMgrObj.GetPdmAttributesString("Part CAD", false, partCadTypeAttrs);
                 SelectAttrs["Part CAD"] = partCadTypeAttrs;
             }
 
@@ -1260,7 +1260,7 @@ namespace PwbServerAddin
             SelectAttrs.TryGetValue("CAD Structure", out cadStructTypeAttrs);
             if (!string.IsNullOrEmpty(cadStructTypeAttrs))
             {
-                cadStructTypeAttrs = _AccessMgrObj.CompleteSelectAttributes("CAD Structure", false, cadStructTypeAttrs);
+                cadStructTypeAttrs = _AccessMgrObj.GetPdmAttributesString("CAD Structure", false, cadStructTypeAttrs);
                 SelectAttrs["CAD Structure"] = cadStructTypeAttrs;
             }
 
@@ -1268,7 +1268,7 @@ namespace PwbServerAddin
             SelectAttrs.TryGetValue("CAD Instance", out cadInstanceTypeAttrs);
             if (!string.IsNullOrEmpty(cadInstanceTypeAttrs))
             {
-                cadInstanceTypeAttrs = _AccessMgrObj.CompleteSelectAttributes("CAD Instance", false, cadInstanceTypeAttrs);
+                cadInstanceTypeAttrs = _AccessMgrObj.GetPdmAttributesString("CAD Instance", false, cadInstanceTypeAttrs);
                 SelectAttrs["CAD Instance"] = cadInstanceTypeAttrs;
             }
 
@@ -1276,7 +1276,7 @@ namespace PwbServerAddin
             SelectAttrs.TryGetValue("CAD", out cadTypeAttrs);
             if (!string.IsNullOrEmpty(cadTypeAttrs))
             {
-                cadTypeAttrs = _AccessMgrObj.CompleteSelectAttributes("CAD", true, cadTypeAttrs);
+                cadTypeAttrs = _AccessMgrObj.GetPdmAttributesString("CAD", true, cadTypeAttrs);
                 SelectAttrs["CAD"] = cadTypeAttrs;
             }
 
@@ -1325,7 +1325,7 @@ namespace PwbServerAddin
                 // runs. This changes the shared session dictionary for later calls as well.
                 if (_AccessMgrObj.GetPerformanceExpandMethodLevel() == Base.PerformanceExpandMethodLevel.Three)
                 {
-                    _AccessMgrObj.GetSessionInfoDict()["UsePerformanceExpandMethod"] = "2";
+                    _AccessMgrObj.GetSessionValues()["UsePerformanceExpandMethod"] = "2";
                 }
 
                 bool UsingCustomMultiExpandMethod = !_ArasUtilObj.HasCachedValue(_AccessMgrObj.GetMultiLevelExpand());
@@ -1479,7 +1479,7 @@ namespace PwbServerAddin
                             }
 
                             Dictionary<string, CadSync.ConfigurationLink> PartIdToBaObjInfoHt = new Dictionary<string, CadSync.ConfigurationLink>();
-                            string DrTypeAttr = _AccessMgrObj.GetSessionInfoDict()["CATDrawingType"];
+                            string DrTypeAttr = _AccessMgrObj.GetSessionValues()["CATDrawingType"];
                             string PartPdmClass = _AccessMgrObj.GetFileTypeAttrValue();
                             // Links whose CAD classification path equals the configured drawing
                             // type are left out, so drawings are not attached as the part's CAD
@@ -1487,10 +1487,10 @@ namespace PwbServerAddin
                             // same key.
                             foreach (CadSync.ConfigurationLink ObjInfo in RelatedCadObjInfoList)
                             {
-                                var currPartPdmClass = "/" + PartPdmClass + "/" + ObjInfo.ConfigItem().getProperty("classification");
+                                var currPartPdmClass = "/" + PartPdmClass + "/" + ObjInfo.ConfigItem.getProperty("classification");
                                 if (currPartPdmClass != DrTypeAttr)
                                 {
-                                    PartIdToBaObjInfoHt.Add(ObjInfo.Key(), ObjInfo);
+                                    PartIdToBaObjInfoHt.Add(ObjInfo.Key, ObjInfo);
                                 }
                             }
 
@@ -1507,7 +1507,7 @@ namespace PwbServerAddin
                                 // skipped and keep their expanded XML unchanged.
                                 if (PartIdToBaObjInfoHt.TryGetValue(CurrPartItem.getID(), out ObjInfo))
                                 {
-                                    if (ObjInfo != null && ObjInfo.ParentItem() != null)
+                                    if (ObjInfo != null && ObjInfo.ParentItem != null)
                                     {
                                         List<XmlNode> NewRelatedItemObjList = new List<XmlNode>();
                                         XmlNode CurrNewPartNode = NewPartXmlNodeList[i];
@@ -1542,7 +1542,7 @@ namespace PwbServerAddin
                                                 // only collected here and fetched in one query after
                                                 // the loop. The dictionary check keeps each ID once
                                                 // even if several parts share the file.
-                                                if (_AccessMgrObj.IsCadPartFileClass(SecRelatedObjPdmFileClsf) || _AccessMgrObj.IsCadDrawingFileClass(SecRelatedObjPdmFileClsf))
+                                                if (_AccessMgrObj.IsCatPartType(SecRelatedObjPdmFileClsf) || _AccessMgrObj.IsCatDrawingType(SecRelatedObjPdmFileClsf))
                                                 {
                                                     if (!OrigLeafCadXmlElemHt.ContainsKey(SecRelatedObjIdAttr))
                                                     {
@@ -1854,7 +1854,7 @@ namespace PwbServerAddin
             foreach (string mainKey in _AccessMgrObj.GetServerApiKeys())
             {
                 Dictionary<string, string> serverApiProp;
-                _AccessMgrObj.GetServerApiProperties(out serverApiProp);
+                _AccessMgrObj.ServerApiDataToStringDict(out serverApiProp);
                 foreach (KeyValuePair<string, string> keyValue in serverApiProp)
                 {
                     retItem.setProperty(keyValue.Key, keyValue.Value);
@@ -1918,12 +1918,12 @@ namespace PwbServerAddin
 
         public void CheckForEnvironmentAttributes(Item ItemObj, ref bool IsEditAllowed, ref bool IsCheckOutAllowed, ref bool CheckOutAsNewGeneration)
         {
-            _AccessMgrObj.CheckForEnvironmentAttributes(ItemObj, ref IsEditAllowed, ref IsCheckOutAllowed, ref CheckOutAsNewGeneration);
+            _AccessMgrObj.CheckEnvironment(ItemObj, ref IsEditAllowed, ref IsCheckOutAllowed, ref CheckOutAsNewGeneration);
         }
 
         public IDictionary<string, string> GetSessionInfoDictionary()
         {
-            return _AccessMgrObj.GetSessionInfoDict();
+            return _AccessMgrObj.GetSessionValues();
         }
 
         public IDictionary<string, string> StringToStringDict(string DictContentStr, string LevelTwoString = "|", string LevelOneString = "=")
@@ -2033,12 +2033,12 @@ namespace PwbServerAddin
 
         public string GetCatalogType()
         {
-            return _AccessMgrObj.GetSessionInfoDict()["CatalogType"];
+            return _AccessMgrObj.GetSessionValues()["CatalogType"];
         }
         
         public string GetProcessType()
         {
-            return _AccessMgrObj.GetSessionInfoDict()["CATProcessType"];
+            return _AccessMgrObj.GetSessionValues()["CATProcessType"];
         }
 
         public string GetNeighbourhoodAml(string ContextObjKey, string ContextObjectClass, string RelationClass,
@@ -2069,7 +2069,7 @@ namespace PwbServerAddin
                 SelectAttrs.TryGetValue("Part", out PartAttr);
                 if (!string.IsNullOrEmpty(PartAttr))
                 {
-                    PartAttr = _AccessMgrObj.CompleteSelectAttributes("Part", true, PartAttr);
+                    PartAttr = _AccessMgrObj.GetPdmAttributesString("Part", true, PartAttr);
                     // Each select list is completed by the session, split on commas, trimmed, and
                     // duplicates removed with the first order kept. For example, "id, name,id"
                     // gives [id, name].
@@ -2089,7 +2089,7 @@ namespace PwbServerAddin
                 SelectAttrs.TryGetValue("Part BOM", out PartBomAttr);
                 if (!string.IsNullOrEmpty(PartBomAttr))
                 {
-                    PartBomAttr = _AccessMgrObj.CompleteSelectAttributes("Part BOM", false, PartBomAttr);
+                    PartBomAttr = _AccessMgrObj.GetPdmAttributesString("Part BOM", false, PartBomAttr);
                     string[] tmpPartBomArr = PartBomAttr.Split(",".ToCharArray());
                     List<string> NewAttrList = new List<string>();
                     foreach (string tmpAttr in tmpPartBomArr)
@@ -2106,7 +2106,7 @@ namespace PwbServerAddin
                 SelectAttrs.TryGetValue("BOM Instance", out BomInstanceAttr);
                 if (!string.IsNullOrEmpty(BomInstanceAttr))
                 {
-                    BomInstanceAttr = _AccessMgrObj.CompleteSelectAttributes("BOM Instance", false, BomInstanceAttr);
+                    BomInstanceAttr = _AccessMgrObj.GetPdmAttributesString("BOM Instance", false, BomInstanceAttr);
                     string[] tmpBomInstanceArr = BomInstanceAttr.Split(",".ToCharArray());
                     List<string> NewAttrList = new List<string>();
                     foreach (string tmpAttr in tmpBomInstanceArr)
@@ -2123,7 +2123,7 @@ namespace PwbServerAddin
                 SelectAttrs.TryGetValue("Part CAD", out PartCadAttr);
                 if (!string.IsNullOrEmpty(PartCadAttr))
                 {
-                    PartCadAttr = _AccessMgrObj.CompleteSelectAttributes("Part CAD", false, PartCadAttr);
+                    PartCadAttr = _AccessMgrObj.GetPdmAttributesString("Part CAD", false, PartCadAttr);
                     string[] tmpPartCadArr = PartCadAttr.Split(",".ToCharArray());
                     List<string> NewAttrList = new List<string>();
                     foreach (string tmpAttr in tmpPartCadArr)
@@ -2140,7 +2140,7 @@ namespace PwbServerAddin
                 SelectAttrs.TryGetValue("CAD Structure", out CadStructAttr);
                 if (!string.IsNullOrEmpty(CadStructAttr))
                 {
-                    CadStructAttr = _AccessMgrObj.CompleteSelectAttributes("CAD Structure", false, CadStructAttr);
+                    CadStructAttr = _AccessMgrObj.GetPdmAttributesString("CAD Structure", false, CadStructAttr);
                     string[] tmpCadStructArr = CadStructAttr.Split(",".ToCharArray());
                     List<string> NewAttrList = new List<string>();
                     foreach (string tmpAttr in tmpCadStructArr)
@@ -2157,7 +2157,7 @@ namespace PwbServerAddin
                 SelectAttrs.TryGetValue("CAD Instance", out CadInstanceAttr);
                 if (!string.IsNullOrEmpty(CadInstanceAttr))
                 {
-                    CadInstanceAttr = _AccessMgrObj.CompleteSelectAttributes("CAD Instance", false, CadInstanceAttr);
+                    CadInstanceAttr = _AccessMgrObj.GetPdmAttributesString("CAD Instance", false, CadInstanceAttr);
                     string[] tmpCadInstanceArr = CadInstanceAttr.Split(",".ToCharArray());
                     List<string> NewAttrList = new List<string>();
                     foreach (string tmpAttr in tmpCadInstanceArr)
@@ -2174,7 +2174,7 @@ namespace PwbServerAddin
                 SelectAttrs.TryGetValue("CAD", out CadAttr);
                 if (!string.IsNullOrEmpty(CadAttr))
                 {
-                    CadAttr = _AccessMgrObj.CompleteSelectAttributes("CAD", true, CadAttr);
+                    CadAttr = _AccessMgrObj.GetPdmAttributesString("CAD", true, CadAttr);
                     string[] tmpCadArr = CadAttr.Split(",".ToCharArray());
                     List<string> NewAttrList = new List<string>();
                     foreach (string tmpAttr in tmpCadArr)
@@ -2192,7 +2192,7 @@ namespace PwbServerAddin
                 XmlElement CurrDocRootElem = CurrDoc.DocumentElement;
 
                 PdmActions.ExpandNeighborhoodAction expandUtil = new PdmActions.ExpandNeighborhoodAction(_Innovator, CurrDocRootElem, _AccessMgrObj, ref _Log, true, expandInfo);
-                expandUtil.SubtreeFilters(SelectDict);
+                expandUtil.SubtreeFilters = SelectDict;
                 // Bounding-box coordinates are parsed with the invariant culture, so "." is the
                 // decimal separator whatever the server locale. Invalid numbers throw and are
                 // reported through ErrorMessages.
@@ -2202,7 +2202,7 @@ namespace PwbServerAddin
                     Convert.ToDouble(szMax.Trim(), CultureInfo.InvariantCulture)
                 );
                 expandUtil.CreateResponse();
-                string ExpandData = expandUtil.ProcessPendingMessages();
+                string ExpandData = expandUtil.ProcessPendingMessages;
                 CadSync.PdmNodeUtil objAdapter = new CadSync.PdmNodeUtil();
                 if (objAdapter.GetMainClass(ContextObjectClass) == "CAD")
                 {
@@ -2289,7 +2289,7 @@ namespace PwbServerAddin
             // the part node rather than duplicating it.
             PartNode.AppendChild(PartNodeRels);
 
-            Item currRelatedBaObj = ObjInfo.ParentItem();
+            Item currRelatedBaObj = ObjInfo.ParentItem;
 
             string partCadId = currRelatedBaObj.getProperty("id");
             string partCadASAType = currRelatedBaObj.getPropertyAttribute("id", "type");
@@ -2315,7 +2315,7 @@ namespace PwbServerAddin
 
             XmlElement partCadRelCadXmlElem = PartRootDoc.CreateElement("related_id", PartNode.NamespaceURI);
             partCadRelXmlElem.AppendChild(partCadRelCadXmlElem);
-            Item secondLevelRelated = ObjInfo.ConfigItem();
+            Item secondLevelRelated = ObjInfo.ConfigItem;
 
             string relatedCadObjId = secondLevelRelated.getProperty("id");
             string relatedCadObjName = secondLevelRelated.getPropertyAttribute("id", "keyed_name");

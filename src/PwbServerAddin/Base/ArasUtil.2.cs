@@ -1049,16 +1049,16 @@ namespace PwbServerAddin.Base
                     throw new PwbException("ArasUtil.GetFileOfCadDoc -> _PdmSessionInfoObject == null", "");
                 }
 
-                if (_PdmSessionInfoObject.CadDocClass() == null)
+                if (_PdmSessionInfoObject.GetDesignTableMainClass() == null)
                 {
                     throw new PwbException("ArasUtil.GetFileOfCadDoc -> _PdmSessionInfoObject.GetDocumentObjectType() == null", "");
                 }
                 
                 // Types other than the CAD document class hold the file as a property item; the
                 // CAD document class reaches it through a relationship instead.
-                if (!CadDocument.getType().Equals(_PdmSessionInfoObject.CadDocClass())) {
+                if (!CadDocument.getType().Equals(_PdmSessionInfoObject.GetDesignTableMainClass())) {
 
-                    CadFileObj = CadDocument.getPropertyItem(_PdmSessionInfoObject.CadFileAttrName());
+                    CadFileObj = CadDocument.getPropertyItem(_PdmSessionInfoObject.GetNativeFileAttribute());
                     if ((CadFileObj != null) && !CadFileObj.isError())
                     {
                         string FileId = CadFileObj.getID();
@@ -1074,14 +1074,14 @@ namespace PwbServerAddin.Base
                             // The file id stored on the document may point to a file that no
                             // longer exists, so the document is read again and its current file
                             // reference is used and written back to the document.
-                            CadFileObj = CadDocument.apply("get").getPropertyItem(_PdmSessionInfoObject.CadFileAttrName());
+                            CadFileObj = CadDocument.apply("get").getPropertyItem(_PdmSessionInfoObject.GetNativeFileAttribute());
                           
                             if ((CadFileObj != null) && !CadFileObj.isError())
                             {
                                 CadFileObj = CadFileObj.apply("get");
                                 this.RequireItem(CadFileObj);
                                 _Log.WriteLine("Refresh File Item at CAD. New File Id: " + CadFileObj.getID(), true);
-                                CadDocument.setPropertyItem(_PdmSessionInfoObject.CadFileAttrName(), CadFileObj);
+                                CadDocument.setPropertyItem(_PdmSessionInfoObject.GetNativeFileAttribute(), CadFileObj);
                             }
 
                         }
@@ -1090,7 +1090,7 @@ namespace PwbServerAddin.Base
                 else
                 {
                     Item Request = InnovatorObj.newItem(
-                        _PdmSessionInfoObject.CadDocToFileClass(), "get");
+                        _PdmSessionInfoObject.GetDesignTableFileRelType(), "get");
                     Request.setProperty("source_id", CadDocument.getID());
                     Request = Request.apply();
                     // Only a single relationship result is used; with several files or none, the
@@ -1109,7 +1109,7 @@ namespace PwbServerAddin.Base
                 if (_PdmSessionInfoObject == null) {
                     throw new PwbException("ArasUtil.GetFileOfCadDoc -> _PdmSessionInfoObject == null", "");
                 }
-                _PdmSessionInfoObject.logException("ArasUtil.GetFileOfCadDoc -> caught exception:'" + e.Message + "'",
+                _PdmSessionInfoObject.Log("ArasUtil.GetFileOfCadDoc -> caught exception:'" + e.Message + "'",
                     1);
 
                 // A session setting decides whether failures reach the caller or become a null
@@ -1131,7 +1131,7 @@ namespace PwbServerAddin.Base
         /// <returns>File item</returns>
         public Item GetDerivedFileOfCadDoc(Item CadDocument)
         {
-            Item CadFileObj = CadDocument.getPropertyItem(_PdmSessionInfoObject.CadDerivedFileAttrName());
+            Item CadFileObj = CadDocument.getPropertyItem(_PdmSessionInfoObject.GetViewableFileAttribute());
             if ((CadFileObj != null) && !CadFileObj.isError())
             {
                 CadFileObj = CadFileObj.apply("get");
@@ -1149,7 +1149,7 @@ namespace PwbServerAddin.Base
         public Item GetExternalFileOfCadDoc(Item CadDocument)
         {
             // check for external CAD representations
-            string ExternalFileAttrName = _PdmSessionInfoObject.CadConfig()["ExternalCadFormatAttr"];
+            string ExternalFileAttrName = _PdmSessionInfoObject.GetSessionValues()["ExternalCadFormatAttr"];
             if (!string.IsNullOrEmpty(ExternalFileAttrName))
             {
                 Item CadFileObj = CadDocument.getPropertyItem(ExternalFileAttrName);
@@ -1290,10 +1290,10 @@ namespace PwbServerAddin.Base
             {
                 // && binds tighter than ||, so the instance relation class matches for any source
                 // type, not only documents.
-                bool IsDocumentRelation = _PdmSessionInfoObject.IsDocumentItemType(LeftItem.getType()) && 
+                bool IsDocumentRelation = _PdmSessionInfoObject.IsCadType(LeftItem.getType()) && 
                     PdmClass == _PdmSessionInfoObject.GetDocStructMainClass()
                     || PdmClass == _PdmSessionInfoObject.GetPdmCadInstanceClass();
-                bool IsFileRelation = _PdmSessionInfoObject.IsFileItemType(LeftItem.getType()) && 
+                bool IsFileRelation = _PdmSessionInfoObject.IsPartType(LeftItem.getType()) && 
                     PdmClass == _PdmSessionInfoObject.GetBomPartStructRelType() 
                     || PdmClass == _PdmSessionInfoObject.GetPdmBomInstanceClass();
                 // Non-short-circuit | evaluates both flags; the result is the same as ||.
@@ -1844,7 +1844,7 @@ namespace PwbServerAddin.Base
                         // server accepts them; each lookup goes through the session.
                         if (!HasCachedValue(OwningGroupResolvedId))
                         {
-                            Item OwningGroupItemObj = _PdmSessionInfoObject.GetItemByIdType(OwningGroupTypeName, OwningGroupResolvedId);
+                            Item OwningGroupItemObj = _PdmSessionInfoObject.GetCachedItemById(OwningGroupTypeName, OwningGroupResolvedId);
                             this.RequireItem(OwningGroupItemObj);
                             string KeyedName = OwningGroupItemObj.getProperty("keyed_name");
                             ResultItem.setPropertyAttribute(OwningGroupAttrName, "keyed_name", KeyedName);
@@ -1855,7 +1855,7 @@ namespace PwbServerAddin.Base
                     string OwnerId = ResultItem.getProperty(OwnerAttrName);
                     if (!HasCachedValue(OwnerId))
                     {
-                        Item IdentityItemObj = _PdmSessionInfoObject.GetItemByIdType("Identity", OwnerId);
+                        Item IdentityItemObj = _PdmSessionInfoObject.GetCachedItemById("Identity", OwnerId);
                         this.RequireItem(IdentityItemObj);
                         string KeyedName = IdentityItemObj.getProperty("keyed_name");
                         ResultItem.setPropertyAttribute(OwnerAttrName, "keyed_name", KeyedName);
@@ -1867,7 +1867,7 @@ namespace PwbServerAddin.Base
                         string AttrValue = ResultItem.getProperty(AttrName);
                         if (!HasCachedValue(AttrValue))
                         {
-                            Item UserItemObj = _PdmSessionInfoObject.GetItemByIdType("User", AttrValue);
+                            Item UserItemObj = _PdmSessionInfoObject.GetCachedItemById("User", AttrValue);
                             this.RequireItem(UserItemObj);
                             string KeyedName = UserItemObj.getProperty("keyed_name");
                             ResultItem.setPropertyAttribute(AttrName, "keyed_name", KeyedName);
@@ -2123,7 +2123,7 @@ namespace PwbServerAddin.Base
             out string PwbSpecificCadFileInfos)
         {
             Item SrcItemWithFiles = InnovatorObj.newItem(
-                _PdmSessionInfoObject.CadFilesRelationClass(), "get");
+                _PdmSessionInfoObject.GetCadFilesRelation(), "get");
 
             string RelationshipFileAttrName = _PdmSessionInfoObject.GetConfigValue("CadFilesRelatedItemAttr");
             SrcItemWithFiles.setAttribute("select", "modified_on," + RelationshipFileAttrName
@@ -2301,7 +2301,7 @@ namespace PwbServerAddin.Base
         }
 
         /// <summary>
-        /// Sets the creator attribute of the item to the given value and updates the item if it changed.
+        /// Sets the claimed-is-new-generation attribute of the item to the given value and updates the item if it changed.
         /// </summary>
         /// <param name="itemObj">item to update</param>
         /// <param name="value">new attribute value</param>
@@ -2310,14 +2310,14 @@ namespace PwbServerAddin.Base
             try
             {
                 string property = value ? "1" : "0";
-                this._Log.WriteLine("ArasUtil.PerformAction -> setting '" + _PdmSessionInfoObject.CreatorAttrName() 
+                this._Log.WriteLine("ArasUtil.PerformAction -> setting '" + _PdmSessionInfoObject.GetClaimedIsNewGenAttr() 
                     + "' to '" + property + "'", true);
 
                 // Updates only on change, which saves a server call; any failure is logged and
                 // swallowed.
-                if (itemObj.getProperty(_PdmSessionInfoObject.CreatorAttrName()) != property)
+                if (itemObj.getProperty(_PdmSessionInfoObject.GetClaimedIsNewGenAttr()) != property)
                 {
-                    itemObj.setProperty(_PdmSessionInfoObject.CreatorAttrName(), property);
+                    itemObj.setProperty(_PdmSessionInfoObject.GetClaimedIsNewGenAttr(), property);
                     Item results = itemObj.apply("update");
                     this.RequireItem(results);
                 }

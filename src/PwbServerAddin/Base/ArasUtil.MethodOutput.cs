@@ -20,7 +20,7 @@ namespace PwbServerAddin.Base
             // output instead of their own properties.
             if (outputInfoItem.getAttribute("isPwbResultItem") == "true")
             {
-                this._PdmSessionInfoObject.GetMethodOutputInfo(PwbApi.ServerApiData.MethodOutputData.ToString()
+                this._PdmSessionInfoObject.GetServerApiEntry(PwbApi.ServerApiData.MethodOutputData.ToString()
                     , PwbApi.MethodOutputDataType.OutputInfoDict.ToString(), out assayInAutomSettingsDictAfter);
             }
             else
