@@ -83,7 +83,7 @@ namespace CadSync
                         if (!String.IsNullOrEmpty(attr_value) && attr_value == "0")
                         {
                             string unauthorised_related_id_str = "PdmNodeUtil.ItemListsToPdmNodes -> no access to related_id of:'" + PdmRelItem.getID() + "': source_id ('" + srcId + "')";
-                            cadOpenConfig.AddToLogFile(unauthorised_related_id_str , 1);
+                            cadOpenConfig.WriteLog(unauthorised_related_id_str , 1);
                             continue;
                         }
 
@@ -102,8 +102,8 @@ namespace CadSync
                 }
                 catch (Exception ex)
                 {
-                    cadOpenConfig.AddToLogFile("PdmNodeUtil.ItemListsToPdmNodes -> caught exception:'" + ex.Message + "'", 1);
-                    cadOpenConfig.AddToLogFile(ex.StackTrace, 1);
+                    cadOpenConfig.WriteLog("PdmNodeUtil.ItemListsToPdmNodes -> caught exception:'" + ex.Message + "'", 1);
+                    cadOpenConfig.WriteLog(ex.StackTrace, 1);
 
                     rightsProblem = true;
                 }
@@ -502,7 +502,7 @@ namespace CadSync
                 methodCalled = PreProcessDialogAttributes(cadOpenConfig, inn, tfw, TypeHierString, null, null, null, dialogCadStdAttrs, out dialogCadStdAttrsAfter, null, PreProcessDialogType);
             }
             // the following was added for supporting Catia props set object - but it could also work for other types (SW, Inv, etc.)
-            else if (cadOpenConfig.IsThirdPartyClient(TypeHierString))
+            else if (cadOpenConfig.IsDesignTableType(TypeHierString))
             {
                 // The classification from the attributes, when present, replaces the whole type
                 // path. It is therefore what SplitClassPath later splits into type and
@@ -623,7 +623,7 @@ namespace CadSync
         {
             bool methodCalled = false;
 
-            string methodName = cadOpenConfig.GetCustomMethodName(configSettingStr);
+            string methodName = cadOpenConfig.GetConfigValue(configSettingStr);
             if (methodName != null)
             {
                 tfw.WriteLine("PdmNodeUtil.CallCustomServerMethodWithDialogs -> '" + configSettingStr + "' -> '" + methodName + "'", true);
@@ -633,7 +633,7 @@ namespace CadSync
                 // attributes were supplied, or this is an update dialog.
                 if ((partDialogAttrs != null 
                      || dialogDocStdAttrs != null) 
-                    && (cadOpenConfig.HasAttributeDialogEnabled() 
+                    && (cadOpenConfig.IsShowCreateDialogsDuringUpdate() 
                       || dialogCadStdAttrs != null
                       || dialogCadUserDefAttrs != null
                       || PreProcessDialogType == DialogType.Update)) // only do this if the setting is enabled
@@ -657,7 +657,7 @@ namespace CadSync
                 autonamePropsClass.Add("DialogType", PreProcessDialogType.ToString());
                 autonamePropsClass.Add("Type", mainType);
                 autonamePropsClass.Add("Classification", subType);
-                string showCreateDialogsStr = cadOpenConfig.HasAttributeDialogEnabled().ToString();
+                string showCreateDialogsStr = cadOpenConfig.IsShowCreateDialogsDuringUpdate().ToString();
                 autonamePropsClass.Add("ShowCreateDialogs", showCreateDialogsStr);
                 string cadStdPropsSetStr = (dialogCadStdAttrs != null).ToString();
                 autonamePropsClass.Add("CadStdPropsSet", cadStdPropsSetStr);
@@ -717,7 +717,7 @@ namespace CadSync
             // from the session configuration.
             string configSettingStr = "CustomMethod_SetCustomSyncInfo";
 
-            string methodName = cadOpenConfig.GetCustomMethodName(configSettingStr);
+            string methodName = cadOpenConfig.GetConfigValue(configSettingStr);
             // Without a configured method this returns an empty result and makes no server call.
             if (methodName == null)
             {
@@ -821,7 +821,7 @@ namespace CadSync
             // Type and classification come from the PDM object itself, not from a type path
             // string.
             pdmObj.GetClassParts(ref type, ref classification);
-            string pdmObjId = pdmObj.CurrentItem().getID();
+            string pdmObjId = ((PdmActions.PdmNodeBase)pdmObj).CurrentItem().getID();
             inputDict.Add("Type", type);
             inputDict.Add("Classification", classification);
             inputDict.Add("Id", pdmObjId);
@@ -900,7 +900,7 @@ namespace CadSync
             if (partDialogAttrs != null)
             {
                 // Part Attribute Refresh
-                if (cadOpenConfig.IsPartDlgUpdateCtxBasedEnabled() && contextPdmObj != null)
+                if (cadOpenConfig.IsRefreshPartDlgAttrsDuringUpdate() && contextPdmObj != null)
                 {
                     DoPartAttrsContextUpdate(contextStr, tfw, partDialogAttrs, contextPdmObj, aras_util);
                 }
@@ -910,9 +910,9 @@ namespace CadSync
             }
 
             // The context item is attached only when the object has a current item.
-            if (contextPdmObj != null && contextPdmObj.CurrentItem() != null)
+            if (contextPdmObj != null && ((PdmActions.PdmNodeBase)contextPdmObj).CurrentItem() != null)
             {
-                method.setPropertyItem("ContextObject", contextPdmObj.CurrentItem());
+                method.setPropertyItem("ContextObject", ((PdmActions.PdmNodeBase)contextPdmObj).CurrentItem());
             }
 
             if (dialogDocStdAttrs != null)
@@ -927,9 +927,9 @@ namespace CadSync
                 method.setPropertyItem("MultiValueDialogAttrs", multiValueAttrs);
             }
 
-            // Every call carries the XML of the latest request under the configured property name,
-            // so the custom method can see the originating request.
-            method.setProperty(cadOpenConfig.GetLatestRequestPropertyName(), cadOpenConfig.GetLatestRequest().GetRequestItem().GetRequestXml());
+            // Every call carries the active configuration name under the configured property name,
+            // so the custom method can see the originating configuration.
+            method.setProperty(cadOpenConfig.GetConfigurationItemNameKey(), cadOpenConfig.GetSessionData().SessionState.Name);
 
             // This is written before apply() so that the log shows which method was running if the
             // call hangs or takes long.
@@ -977,7 +977,7 @@ namespace CadSync
                 tfw.WriteLine("PdmNodeUtil.CallCustomServerMethodWithInputDict -> before calling method -> '" + methodName + "'", true); // print to log-file here , calling the method can take a long time...
             }
 
-            method.setProperty(cadOpenConfig.GetLatestRequestPropertyName(), cadOpenConfig.GetLatestRequest().GetRequestItem().GetRequestXml());
+            method.setProperty(cadOpenConfig.GetConfigurationItemNameKey(), cadOpenConfig.GetSessionData().SessionState.Name);
 
             Item outItem = method.apply();
             aras_util.RequireItem(outItem);
@@ -1012,7 +1012,7 @@ namespace CadSync
 
             tfw.WriteLine("PdmNodeUtil.RefreshPartCreateDialogWithContextPdmObject(" + currentState + ") -> refreshing part create dialog attributes (only string attributes)", true);
 
-            foreach (var refAttr in contextPdmObj.GetAttributes())
+            foreach (var refAttr in ((PdmActions.PdmNodeBase)contextPdmObj).GetAttributes())
             {
                 string attrKey = refAttr.Key;
                 string newValue = refAttr.Value.TypeName();
@@ -1091,7 +1091,7 @@ namespace CadSync
                 // The attribute read for the context depends on whether the context object's class
                 // is a create context. It is either the file part number attribute or the CAD part
                 // number attribute.
-                if (cadOpenConfig.IsContextPdmObjCreate(contextPdmObj.GetPdmClass()))
+                if (cadOpenConfig.IsCadClass(((PdmActions.PdmNodeBase)contextPdmObj).GetPdmClass()))
                 {
                     attributeNameForContext = cadOpenConfig.GetFilePartNumberAttr();
                 }
@@ -1102,7 +1102,7 @@ namespace CadSync
                 
                 refPartCtxStr = contextPdmObj.GetItemProperty(attributeNameForContext);
 
-                contextPartType = contextPdmObj.CurrentItem().getType(); // "Part"
+                contextPartType = ((PdmActions.PdmNodeBase)contextPdmObj).CurrentItem().getType(); // "Part"
                 contextPartId = contextPdmObj.GetItemProperty("id");
                 contextPartNumber = contextPdmObj.GetItemProperty("item_number");
 
@@ -1127,7 +1127,7 @@ namespace CadSync
 
 
             // Part Attribute Refresh
-            if (cadOpenConfig.IsPartDlgUpdateCtxBasedEnabled() && contextPdmObj != null)
+            if (cadOpenConfig.IsRefreshPartDlgAttrsDuringUpdate() && contextPdmObj != null)
             {
                 DoPartAttrsContextUpdate("GetAutonameValue", tfw, partDialogAttrs, contextPdmObj, aras_util);
             }
@@ -1137,8 +1137,8 @@ namespace CadSync
             SplitClassPath(TypeHierString, ref mainType, ref subType);
             tfw.WriteLine("GetAutonameValue (" + methodName + ") -> '" + mainType + "'/'" + subType + "'", true);
 
-            LogDictionary(tfw, dialogCadStdAttrs, cadOpenConfig.GetCadAttributesDialogName());
-            LogDictionary(tfw, dialogCadUserDefAttrs, cadOpenConfig.GetCadUserDefAttributesDialogName());
+            LogDictionary(tfw, dialogCadStdAttrs, cadOpenConfig.GetStdPropsAttribute());
+            LogDictionary(tfw, dialogCadUserDefAttrs, cadOpenConfig.GetUserDefPropsAttribute());
             LogDictionary(tfw, dialogDocStdAttrs, "CadDocDialogAttributes");
             LogDictionary(tfw, partDialogAttrs, "PartDialogAttributes");
 
@@ -1154,7 +1154,7 @@ namespace CadSync
                 method.setProperty("Autoname", methodName);
                 method.setProperty("Type", mainType);
                 method.setProperty("Classification", subType);
-                method.setProperty("UseBomPartStructure", cadOpenConfig.UseBomPartStructure().ToString());
+                method.setProperty("UseBomPartStructure", cadOpenConfig.IsUseBomPartStructure().ToString());
                 method.setProperty("NonBomInBomMode", cadOpenConfig.IsNonBomDerivedMode().ToString());
                 method.setProperty("CtxObjType", contextPartType);
                 method.setProperty("CtxObjId", contextPartId);
@@ -1164,14 +1164,14 @@ namespace CadSync
                 if (dialogCadStdAttrs != null)
                 {
                     Item cadStdPropsItem = aras_util.DialogAttrsDictionaryToItem(inn, dialogCadStdAttrs);
-                    method.setPropertyItem(cadOpenConfig.GetCadAttributesDialogName(), cadStdPropsItem);
-                    tfw.WriteLine("Setting CadStdProps for Autoname: " + cadOpenConfig.GetCadAttributesDialogName(), true);
+                    method.setPropertyItem(cadOpenConfig.GetStdPropsAttribute(), cadStdPropsItem);
+                    tfw.WriteLine("Setting CadStdProps for Autoname: " + cadOpenConfig.GetStdPropsAttribute(), true);
                 }
                 if (dialogCadUserDefAttrs != null)
                 {
                     Item docStdPropsItem = aras_util.DialogAttrsDictionaryToItem(inn, dialogCadUserDefAttrs);
-                    method.setPropertyItem(cadOpenConfig.GetCadUserDefAttributesDialogName(), docStdPropsItem); 
-                    tfw.WriteLine("Setting CadUserDefProps for Autoname: " + cadOpenConfig.GetCadUserDefAttributesDialogName(), true);
+                    method.setPropertyItem(cadOpenConfig.GetUserDefPropsAttribute(), docStdPropsItem); 
+                    tfw.WriteLine("Setting CadUserDefProps for Autoname: " + cadOpenConfig.GetUserDefPropsAttribute(), true);
                 }
                 if (dialogDocStdAttrs != null)
                 {
@@ -1183,14 +1183,14 @@ namespace CadSync
                     Item cadStdPropsItemPart = aras_util.DialogAttrsDictionaryToItem(inn, partDialogAttrs);
                     method.setPropertyItem("PartDialogAttrs", cadStdPropsItemPart);
                 }
-                method.setProperty(cadOpenConfig.GetLatestRequestPropertyName(), cadOpenConfig.GetLatestRequest().GetRequestItem().GetRequestXml());
+                method.setProperty(cadOpenConfig.GetConfigurationItemNameKey(), cadOpenConfig.GetSessionData().SessionState.Name);
                 method.setProperty("CadClient", cadOpenConfig.GetCadClient());
 
                 Item outItem = method.apply();
                 aras_util.RequireItem(outItem);
 
-                // The autoname result becomes the session's latest model request item.
-                cadOpenConfig.setLatestModelRequestItem(outItem);
+                // The autoname result is handed to the session for processing of custom results.
+                cadOpenConfig.ProcessCustomMethodResultItem(outItem);
 
                 methodRetDict = aras_util.CustomMethodOutputItemToDict(outItem);
                 // A server method that does not return "AutonameValue" is a configuration error
@@ -1242,7 +1242,7 @@ namespace CadSync
         }
 
         /// <summary>
-        /// Returns null without any server call when the session has no context object id.
+        /// Returns null without any server call when no reconnect method is configured.
         /// </summary>
         public Item GetReconnectedObject(Innovator inn,
                                                    PdmSessionInfo cadOpenConfig,
@@ -1258,7 +1258,7 @@ namespace CadSync
                 aras_util = new ArasUtil(cadOpenConfig);
             }
 
-            string ctxId = cadOpenConfig.GetContextPdmObjectId();
+            string ctxId = cadOpenConfig.GetReconnectAtUpdateMethod();
             if (string.IsNullOrEmpty(ctxId))
             {
                 return null;
@@ -1269,7 +1269,7 @@ namespace CadSync
             SplitClassPath(TypeHierString, ref mainType, ref subType);
             tfw.WriteLine("PdmNodeUtil.GetReconnectedObject (" + ctxId + ") -> '" + mainType + "'/'" + subType + "'", true);
 
-            LogDictionary(tfw, dialogCadStdAttrs, cadOpenConfig.GetCadAttributesDialogName());
+            LogDictionary(tfw, dialogCadStdAttrs, cadOpenConfig.GetStdPropsAttribute());
             LogDictionary(tfw, dialogDocStdAttrs, "CadDocDialogAttributes");
             LogDictionary(tfw, partDialogAttrs, "PartDialogAttributes");
 
@@ -1288,9 +1288,9 @@ namespace CadSync
 
                 if (dmsLocation != null)
                 {
-                    // The same property name is set again from the latest request XML further
+                    // The same property name is set again from the active configuration further
                     // down, and that later setProperty call replaces this value.
-                    method.setProperty(cadOpenConfig.GetLatestRequestPropertyName(), dmsLocation);
+                    method.setProperty(cadOpenConfig.GetConfigurationItemNameKey(), dmsLocation);
                 }
             }
             catch (Exception ex)
@@ -1298,14 +1298,14 @@ namespace CadSync
                 tfw.WriteLine("PdmNodeUtil.GetReconnectedObject (" + ctxId + ") -> caught exception: '" + ex.Message + "'", true);
             }
 
-            method.setProperty("UseBomPartStructure", cadOpenConfig.UseBomPartStructure().ToString());
+            method.setProperty("UseBomPartStructure", cadOpenConfig.IsUseBomPartStructure().ToString());
             method.setProperty("NonBomInBomMode", cadOpenConfig.IsNonBomDerivedMode().ToString());
 
             if (dialogCadStdAttrs != null)
             {
                 Item cadStdPropsItem = aras_util.DialogAttrsDictionaryToItem(inn, dialogCadStdAttrs);
-                method.setPropertyItem(cadOpenConfig.GetCadAttributesDialogName(), cadStdPropsItem);
-                tfw.WriteLine("Setting CadStdProps for Autoname: " + cadOpenConfig.GetCadAttributesDialogName(), true);
+                method.setPropertyItem(cadOpenConfig.GetStdPropsAttribute(), cadStdPropsItem);
+                tfw.WriteLine("Setting CadStdProps for Autoname: " + cadOpenConfig.GetStdPropsAttribute(), true);
             }
             if (dialogDocStdAttrs != null)
             {
@@ -1317,7 +1317,7 @@ namespace CadSync
                 Item docStdPropsItemPart = aras_util.DialogAttrsDictionaryToItem(inn, partDialogAttrs);
                 method.setPropertyItem("PartDialogAttrs", docStdPropsItemPart);
             }
-            method.setProperty(cadOpenConfig.GetLatestRequestPropertyName(), cadOpenConfig.GetLatestRequest().GetRequestItem().GetRequestXml());
+            method.setProperty(cadOpenConfig.GetConfigurationItemNameKey(), cadOpenConfig.GetSessionData().SessionState.Name);
 
             return method.apply();
         }
@@ -1362,7 +1362,7 @@ namespace CadSync
         /// </summary>
         private void GenMatrixPropDict(PdmSessionInfo cadOpenConfig, Matrix2 matrix, ref IDictionary<string, KeyValuePair<string, string>> uniVPropItemDict)
         {
-            string keyStrPrefix = cadOpenConfig.GetMatrixPropAttrPrefix();
+            string keyStrPrefix = cadOpenConfig.GetMatrixAttrName();
             for (int row = 0; row < 4; row++)
             {
                 for (int col = 0; col < 4; col++)
@@ -1385,7 +1385,7 @@ namespace CadSync
         /// </summary>
         private void GenMatrixPropXmlElement(PdmSessionInfo cadOpenConfig, Matrix2 matrix, ref XmlElement uniVPropItemElem, ref XmlDocument outXMLDoc)
         {
-            string keyStrPrefix = cadOpenConfig.GetMatrixPropAttrPrefix();
+            string keyStrPrefix = cadOpenConfig.GetMatrixAttrName();
             for (int row = 0; row < 4; row++)
             {
                 for (int col = 0; col < 4; col++)

@@ -26,10 +26,10 @@ namespace Mappings
         ) : base(swElement, inn, settings, ref outData, ref messages, ref logWriter)
         {
             XmlUtils xmlUtils = new XmlUtils();
-            System.Xml.XmlElement attributeElement = xmlUtils.FindFirstChild(this.rootElement, settings.GetAttributeElementName());
+            System.Xml.XmlElement attributeElement = xmlUtils.FindFirstChild(this.rootElement, settings.GetPropertiesTag());
             // The value comes from the "a" child whose name attribute equals the configured
             // node-type attribute name.
-            this.flag = xmlUtils.GetSingleNodeValue(attributeElement, "a[@name=\"" + settings.GetNodeTypeAttribute() + "\"]");
+            this.flag = xmlUtils.GetSingleNodeValue(attributeElement, "a[@name=\"" + settings.GetFileNamePwbAttr() + "\"]");
         }
         public string RootElement()
         {
@@ -45,11 +45,11 @@ namespace Mappings
             // append it to that document.
             System.Xml.XmlDocument xmlDocument = this.Element.OwnerDocument;
             System.Xml.XmlElement argu = xmlDocument.CreateElement("CATProcessNode");
-            System.Xml.XmlElement element = xmlDocument.CreateElement(this.Context.GetAttributeElementName());
+            System.Xml.XmlElement element = xmlDocument.CreateElement(this.Context.GetPropertiesTag());
             argu.AppendChild(element);
             // The stored value is written back under the same node-type attribute name it was read
             // from.
-            this.AppendNamedElement(this.Context.GetNodeTypeAttribute(), this.flag, ref element);
+            this.AppendNamedElement(this.Context.GetFileNamePwbAttr(), this.flag, ref element);
             return argu;
         }
     }

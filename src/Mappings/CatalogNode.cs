@@ -26,9 +26,9 @@ namespace Mappings
         ) : base(swElement, inn, settings, ref outData, ref messages, ref logWriter)
         {
             XmlUtils xmlUtils = new XmlUtils();
-            System.Xml.XmlElement attributeElement = xmlUtils.FindFirstChild(this.rootElement, settings.GetAttributeElementName());
+            System.Xml.XmlElement attributeElement = xmlUtils.FindFirstChild(this.rootElement, settings.GetPropertiesTag());
             // The value is stored through WriteLog, which only assigns the field.
-            this.WriteLog(xmlUtils.GetSingleNodeValue(attributeElement, "a[@name=\"" + settings.GetNodeTypeAttribute() + "\"]"));
+            this.WriteLog(xmlUtils.GetSingleNodeValue(attributeElement, "a[@name=\"" + settings.GetFileNamePwbAttr() + "\"]"));
         }
         public string RootElement()
         {
@@ -44,9 +44,9 @@ namespace Mappings
             // Wrapper tag "catalogNode"; the value inside is written under the configured
             // node-type attribute name.
             System.Xml.XmlElement argu = xmlDocument.CreateElement("catalogNode");
-            System.Xml.XmlElement element = xmlDocument.CreateElement(this.Context.GetAttributeElementName());
+            System.Xml.XmlElement element = xmlDocument.CreateElement(this.Context.GetPropertiesTag());
             argu.AppendChild(element);
-            this.AppendNamedElement(this.Context.GetNodeTypeAttribute(), this.RootElement(), ref element);
+            this.AppendNamedElement(this.Context.GetFileNamePwbAttr(), this.RootElement(), ref element);
             return argu;
         }
     }

@@ -29,10 +29,10 @@ namespace Mappings
             {
                 // Errors here are only logged, so construction never fails because of the
                 // post-processing step.
-                if (!this.Context.aC())
+                if (!this.Context.IsUseBomPartStructure())
                 {
                     string cmdInfo = this.Context.GetPostProcNewItem();
-                    if (cmdInfo != null && !cmdInfo.Equals("") && base.CustomSyncInfos().PdmStatus() != 0 && this.Context.H(base.CustomSyncInfos().PdmClass()))
+                    if (cmdInfo != null && !cmdInfo.Equals("") && base.CustomSyncInfos().PdmStatus() != 0 && this.Context.IsCadClass(base.CustomSyncInfos().PdmClass()))
                     {
                         base.CustomSyncInfos().GetPdmObject().StoreDocInfo(this.CreatedFromId2(), "", this.IncludePart2(), this.IncludeDrawing());
                     }
@@ -61,7 +61,7 @@ namespace Mappings
 			this.TempWriter.WriteLine("ChildStrucPsnNodeForSync.Process -> CreateNewVersionStr:'" + createNewVersionString + "'", true);
 			bool flag = this.FilePdmNodeForSync.GetCreateNewVersionValue(createNewVersionString);
 			this.TempWriter.WriteLine("ChildStrucPsnNodeForSync.Process -> CreateNewVersion:'" + flag.ToString() + "'", true);
-			base.A(dictionary);
+			base.SetPartDialogAttributes(dictionary);
 			ICollection<PdmObject2> collection = new List<PdmObject2>();
 			ICollection<PdmRelation> collection2 = new List<PdmRelation>();
 			// Reconnection is tried only for non-BOM nodes when requested, and never when the file
@@ -69,7 +69,7 @@ namespace Mappings
 			if (!this.IsBom() && reconnect && this.FilePdmNodeForSync != null && this.FilePdmNodeForSync.PdmStatus() != ModeF.Third)
 			{
 				ArasUtil aras = new ArasUtil(this.Context);
-				string mOCheckLocation = this.Context.W();
+				string mOCheckLocation = this.Context.GetReconnectAtUpdateMethod();
 				if (!((ArasUtilities)aras).HasCachedValue(mOCheckLocation))
 				{
 					PdmNodeUtil nodeUtil = new PdmNodeUtil();
@@ -101,13 +101,13 @@ namespace Mappings
 									PdmRelation relation = new PdmRelation(this.Innovator, this.Context, item2, true, ref this.TempWriter, "*", "*");
 									// Relations are keyed by relation id, and a later one replaces
 									// an earlier one with the same id.
-									if (this.relatedNodes.ContainsKey(relation.CurrentItem().getID()))
+									if (this.relatedNodes.ContainsKey(((PdmNodeBase)relation).CurrentItem().getID()))
 									{
-										this.relatedNodes[relation.CurrentItem().getID()] = relation;
+										this.relatedNodes[((PdmNodeBase)relation).CurrentItem().getID()] = relation;
 									}
 									else
 									{
-										this.relatedNodes.Add(relation.CurrentItem().getID(), relation);
+										this.relatedNodes.Add(((PdmNodeBase)relation).CurrentItem().getID(), relation);
 									}
 								}
 								string pdmConnectionGetCommandName = this.Context.GetFilePartNumberAttr();
@@ -142,11 +142,11 @@ namespace Mappings
 							partPdmObj = this.PartPdmNodeForSync.GetPdmObject();
 						}
 					}
-					this.A(ref this.FilePdmNodeForSync, dirPath, partPdmObj);
+					this.CreatePdmObjectForNode(ref this.FilePdmNodeForSync, dirPath, partPdmObj);
 				}
 				else
 				{
-					string standardPartKey = this.PsnNode.A();
+					string standardPartKey = this.PsnNode.RootElement();
 					this.Entries.Add(new TypedMessage("Standard part PDM item exists, querying for it (CAD structure mode).", MessageType.Information));
 					// The permission flag is raised only for the standard-part query. An exception
 					// there leaves it set.
@@ -163,16 +163,16 @@ namespace Mappings
 					}
 				}
 			}
-			else if (flag && this.FilePdmNodeForSync.NewVersionRequested() && this.FilePdmNodeForSync.GetPdmObject().CurrentItem().getProperty(this.Context.bD()) != null && this.PsnNode.G())
+			else if (flag && this.FilePdmNodeForSync.NewVersionRequested() && ((PdmNodeBase)this.FilePdmNodeForSync.GetPdmObject()).CurrentItem().getProperty(this.Context.GetNativeFileAttribute()) != null && this.PsnNode.IsModified())
 			{
 				this.Entries.Add(new TypedMessage("New version of child document is created in PDM: " + this.FilePdmNodeForSync.GetPdmObject().Describe(), MessageType.Information));
-				this.WriteLog(this.FilePdmNodeForSync.GetPdmObject().CurrentItem().getID());
+				this.WriteLog(((PdmNodeBase)this.FilePdmNodeForSync.GetPdmObject()).CurrentItem().getID());
 				this.FilePdmNodeForSync.CreateNewVersion(this.PsnNode, ref this.psnNodes, ref this.relatedNodes, ref this.relatedFileNodes, ref this.TempWriter, this.cadDocDialogAttributes);
 				this.FilePdmNodeForSync.StatusText("EXISTING");
 				this.FilePdmNodeForSync.PdmStatus(ModeF.Third);
 				this.FilePdmNodeForSync.PdmInfo("NOT_RELATED_TO_PART");
-				this.FilePdmNodeForSync.PdmObjectId(this.FilePdmNodeForSync.GetPdmObject().CurrentItem().getID());
-				this.A(true);
+				this.FilePdmNodeForSync.PdmObjectId(((PdmNodeBase)this.FilePdmNodeForSync.GetPdmObject()).CurrentItem().getID());
+				this.SetIsPartSynced(true);
 			}
 			if (!this.IsBom())
 			{
@@ -203,9 +203,9 @@ namespace Mappings
 		public string CustomSyncInfos()
 		{
 			string text = "-";
-			if (this.c() != null)
+			if (this.PsnNode != null)
 			{
-				text = this.c().g().ToString();
+				text = this.PsnNode.IsActivated().ToString();
 			}
 			return text;
 		}

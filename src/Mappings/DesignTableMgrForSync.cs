@@ -70,14 +70,14 @@ namespace Mappings
 				this.designTableInfos.Add(item);
 				// Only new design tables add their PDM object to masterPdmObjs. Both New and
 				// NewlyRelated upsert their relation into the dictionary by relation id.
-				masterPdmObjs.Add(item.PdmObjInfo().GetPdmObject());
-				if (searchDocIDtoIDispatchDictionary.ContainsKey(item.RelationRecord().CurrentItem().getID()))
+				masterPdmObjs.Add(item.PdmObjInfo.GetPdmObject());
+				if (searchDocIDtoIDispatchDictionary.ContainsKey(((PdmNodeBase)item.RelationRecord).CurrentItem().getID()))
 				{
-					searchDocIDtoIDispatchDictionary[item.RelationRecord().CurrentItem().getID()] = item.RelationRecord();
+					searchDocIDtoIDispatchDictionary[((PdmNodeBase)item.RelationRecord).CurrentItem().getID()] = item.RelationRecord;
 				}
 				else
 				{
-					searchDocIDtoIDispatchDictionary.Add(item.RelationRecord().CurrentItem().getID(), item.RelationRecord());
+					searchDocIDtoIDispatchDictionary.Add(((PdmNodeBase)item.RelationRecord).CurrentItem().getID(), item.RelationRecord);
 				}
 			}
 			XmlElement xmlElement4 = this.Query.FindFirstChild(xmlElement, "designTableInfosForSync_NewlyRelated");
@@ -86,13 +86,13 @@ namespace Mappings
 			{
 				DesignTableSync item2 = new DesignTableSync(xmlElement5, parentPsnNodeForSync, this.Innovator, this.Context, this.messages, this.TempWriter, this.Document, this.Element);
 				this.designTableInfos.Add(item2);
-				if (searchDocIDtoIDispatchDictionary.ContainsKey(item2.RelationRecord().CurrentItem().getID()))
+				if (searchDocIDtoIDispatchDictionary.ContainsKey(((PdmNodeBase)item2.RelationRecord).CurrentItem().getID()))
 				{
-					searchDocIDtoIDispatchDictionary[item2.RelationRecord().CurrentItem().getID()] = item2.RelationRecord();
+					searchDocIDtoIDispatchDictionary[((PdmNodeBase)item2.RelationRecord).CurrentItem().getID()] = item2.RelationRecord;
 				}
 				else
 				{
-					searchDocIDtoIDispatchDictionary.Add(item2.RelationRecord().CurrentItem().getID(), item2.RelationRecord());
+					searchDocIDtoIDispatchDictionary.Add(((PdmNodeBase)item2.RelationRecord).CurrentItem().getID(), item2.RelationRecord);
 				}
 			}
 			XmlElement xmlElement6 = this.Query.FindFirstChild(xmlElement, "designTableInfosForSync_Deleted");
@@ -103,20 +103,20 @@ namespace Mappings
 				this.designTableInfos.Add(item3);
 				item3.DeleteRelation();
 				// Ids that are cached values are not queued for deletion.
-				if (!((ArasUtilities)this.ArasHelper).HasCachedValue(item3.LastDeletedId()))
+				if (!((ArasUtilities)this.ArasHelper).HasCachedValue(item3.LastDeletedId))
 				{
-					list.Add(item3.LastDeletedId());
+					list.Add(item3.LastDeletedId);
 				}
 			}
 			XmlElement xmlElement8 = this.Query.FindFirstChild(xmlElement, "designTableInfosForSync_Untouched");
 			ilist = this.Query.FindChildElements(xmlElement8, "designTableInfoForSync");
 			List<PdmRelation> list2 = new List<PdmRelation>();
-			string id = parentBOM.GetPdmObject().CurrentItem().getID();
+			string id = ((PdmNodeBase)parentBOM.GetPdmObject()).CurrentItem().getID();
 			// Existing relations are fetched only when the parent requested a new version and is
 			// the same object as this node's PDM object.
 			if (parentBOM.NewVersionRequested() && id == parentPsnNodeForSync.CustomSyncInfos().PdmObjectId())
 			{
-				string text = this.Context.bB();
+				string text = this.Context.GetDesignTableRelType();
 				ExpandUtil expandUtil = new ExpandUtil(this.ArasHelper);
 				IEnumerable<Item> enumerable = expandUtil.GetRelatedItems(this.Innovator, id, text);
 				foreach (Item item4 in enumerable)
@@ -131,17 +131,17 @@ namespace Mappings
 				this.designTableInfos.Add(item5);
 				if (list2.Count > 0)
 				{
-					string text2 = item5.PdmObjInfo().GetPdmObject().CurrentItem().getID();
+					string text2 = ((PdmNodeBase)item5.PdmObjInfo.GetPdmObject()).CurrentItem().getID();
 					foreach (PdmRelation relation2 in list2)
 					{
-						string id2 = relation2.Lock().CurrentItem().getID();
+						string id2 = ((PdmNodeBase)relation2.Lock()).CurrentItem().getID();
 						// Each existing relation that points to an untouched table's document is
 						// made to supersede that table's relation record, and it is returned to
 						// the caller.
 						if (id2.Equals(text2))
 						{
-							this.TempWriter.WriteLine("DesignTableMgrForSync.Process -> updating untouched design tables same (doc ID:'" + id2 + "'), adding relation '" + relation2.CurrentItem().getID() + "'", true);
-							string id3 = item5.RelationRecord().CurrentItem().getID();
+							this.TempWriter.WriteLine("DesignTableMgrForSync.Process -> updating untouched design tables same (doc ID:'" + id2 + "'), adding relation '" + ((PdmNodeBase)relation2).CurrentItem().getID() + "'", true);
+							string id3 = ((PdmNodeBase)item5.RelationRecord).CurrentItem().getID();
 							relation2.SetSupersedes(id3);
 							addedRelationsFromDesigntables.Add(relation2);
 						}

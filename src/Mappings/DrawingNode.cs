@@ -76,8 +76,8 @@ namespace Mappings
             XmlUtils xmlutil = new XmlUtils();
             // The attribute names for the item element and the name field come from the session
             // configuration.
-            XmlElement itemXmlElement = xmlutil.FindFirstChild(this.rootElement, pwbExtConfig.Ce());
-            this.nameValue = xmlutil.GetSingleNodeValue(itemXmlElement, "a[@name=\"" + pwbExtConfig.cc() + "\"]");
+            XmlElement itemXmlElement = xmlutil.FindFirstChild(this.rootElement, pwbExtConfig.GetPropertiesTag());
+            this.nameValue = xmlutil.GetSingleNodeValue(itemXmlElement, "a[@name=\"" + pwbExtConfig.GetFileNamePwbAttr() + "\"]");
             this.originatedFromCadValue = xmlutil.GetSingleNodeValue(itemXmlElement, "a[@name=\"OriginatedFromCad\"]");
             this.contextProductValue = xmlutil.GetSingleNodeValue(itemXmlElement, "a[@name=\"ContextProduct\"]");
             this.contextProductIdValue = xmlutil.GetSingleNodeValue(itemXmlElement, "a[@name=\"ContextProductId\"]");
@@ -92,9 +92,9 @@ namespace Mappings
         {
             XmlDocument ownerDocument = this.Element.OwnerDocument;
             XmlElement xmlElement = ownerDocument.CreateElement("drwNode");
-            XmlElement xmlElement2 = ownerDocument.CreateElement(this.Context.Ce());
+            XmlElement xmlElement2 = ownerDocument.CreateElement(this.Context.GetPropertiesTag());
             xmlElement.AppendChild(xmlElement2);
-            this.AppendNamedElement(this.Context.cc(), this.nameValue, ref xmlElement2);
+            this.AppendNamedElement(this.Context.GetFileNamePwbAttr(), this.nameValue, ref xmlElement2);
             return xmlElement;
         }
         #endregion

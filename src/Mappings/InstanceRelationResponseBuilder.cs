@@ -53,15 +53,15 @@ namespace Mappings
 
 			// Inversion applies only in an active where-used expand and when the relation class
 			// differs from the document-structure main class.
-			bool IsParentChildInversed = sessionInfo.IsAnActiveWhereUsedExpand() && sessionInfo.GetDocStructMainClass() != InstRelObj.GetClassName();
+			bool IsParentChildInversed = sessionInfo.IsUseBomPartStructure() && sessionInfo.GetDocStructMainClass() != InstRelObj.GetClassName();
 
 
-			string trafoPropertyName = IsParentChildInversed ? sessionInfo.GetCadDocRelatedRelation() : sessionInfo.GetCadInstTrafoAttr();
+			string trafoPropertyName = IsParentChildInversed ? sessionInfo.GetBomInstTrafoAttr() : sessionInfo.GetCadInstTrafoAttr();
 			string instNamePropertyName = IsParentChildInversed ? sessionInfo.GetCadDocInstanceRelation() : sessionInfo.GetCadInstNameAttr();
 			string instDescriptionPropertyName = IsParentChildInversed ? sessionInfo.GetBomInstDescriptionAttr() : sessionInfo.GetCadInstDescriptionAttr();
 			// The activate-BOM property depends only on the expand direction, not on the inversion
 			// test.
-			string activateBomPropertyName = sessionInfo.IsAnActiveWhereUsedExpand() ? sessionInfo.GetBomInstActivateBomAttr() : sessionInfo.GetCadInstActivateBomAttr();
+			string activateBomPropertyName = sessionInfo.IsUseBomPartStructure() ? sessionInfo.GetBomInstActivateBomAttr() : sessionInfo.GetCadInstActivateBomAttr();
 
 
 			// loop through the set of instance items
@@ -112,7 +112,7 @@ namespace Mappings
 					instActivateBom = instPartItemObj.getProperty(activateBomPropertyName);
 				}
 
-				AppendNamedValueElement(sessionInfo.GetPwbInstanceNameAttr(), instName, ref relationXmlElement);
+				AppendNamedValueElement(sessionInfo.GetInstNamePdmAttr(), instName, ref relationXmlElement);
 
 				string prodRelIdAttrName = sessionInfo.GetInst2DProdRelIdAttr();
 				// Product relation id and transformation are written only when the attribute name
@@ -144,12 +144,12 @@ namespace Mappings
 					tempFileWriter.WriteLine(ex.StackTrace, true);
 				}
 
-				AppendVariableElement(sessionInfo.GetPwbInstanceNameVar(), instName, "", ref IndInstInfoWraperElement);
-				AppendVariableElement(sessionInfo.GetPwbInstanceLabelVar(), instName, "", ref IndInstInfoWraperElement);
-				AppendVariableElement(sessionInfo.GetPwbInstanceDescriptionVar(), instDescription, "", ref IndInstInfoWraperElement);
+				AppendVariableElement(sessionInfo.GetInstanceNamePwbInfoAttr(), instName, "", ref IndInstInfoWraperElement);
+				AppendVariableElement(sessionInfo.GetOrigInstNamePwbInfoAttr(), instName, "", ref IndInstInfoWraperElement);
+				AppendVariableElement(sessionInfo.GetInstDescrNamePwbInfoAttr(), instDescription, "", ref IndInstInfoWraperElement);
 				if (!string.IsNullOrEmpty(activateBomPropertyName))
 				{
-					AppendVariableElement(sessionInfo.GetPwbInstanceActivateBomVar(), instActivateBom, "", ref IndInstInfoWraperElement);
+					AppendVariableElement(sessionInfo.GetActivateBomStatePwbInfoAttr(), instActivateBom, "", ref IndInstInfoWraperElement);
 				}
 
 				// transformation matrix of the instance
@@ -270,9 +270,9 @@ namespace Mappings
 
 			// Inversion here tests the BOM part-structure main class, unlike the
 			// individual-instance builder.
-			bool IsParentChildInversed = sessionInfo.IsAnActiveWhereUsedExpand() && pdmNode.GetClassName() == sessionInfo.GetBomPartStructMainClass();
+			bool IsParentChildInversed = sessionInfo.IsUseBomPartStructure() && pdmNode.GetClassName() == sessionInfo.GetBomPartStructMainClass();
 
-			string trafoPropertyName = IsParentChildInversed ? sessionInfo.GetCadDocRelatedRelation() : sessionInfo.GetCadInstTrafoAttr();
+			string trafoPropertyName = IsParentChildInversed ? sessionInfo.GetBomInstTrafoAttr() : sessionInfo.GetCadInstTrafoAttr();
 			string instNamePropertyName = IsParentChildInversed ? sessionInfo.GetCadDocInstanceRelation() : sessionInfo.GetCadInstNameAttr();
 			string instDescriptionPropertyName = IsParentChildInversed ? sessionInfo.GetBomInstDescriptionAttr() : sessionInfo.GetCadInstDescriptionAttr();
 
@@ -280,7 +280,7 @@ namespace Mappings
 			StringBuilder instLabels = new StringBuilder();
 			StringBuilder instDescriptions = new StringBuilder();
 			StringBuilder instIndices = new StringBuilder();
-			string activateBomPropertyName = sessionInfo.IsAnActiveWhereUsedExpand() ? sessionInfo.GetBomInstActivateBomAttr() : sessionInfo.GetCadInstActivateBomAttr();
+			string activateBomPropertyName = sessionInfo.IsUseBomPartStructure() ? sessionInfo.GetBomInstActivateBomAttr() : sessionInfo.GetCadInstActivateBomAttr();
 			StringBuilder instActivateBoms = new StringBuilder();
 			IDictionary<string, StringBuilder> matrixValues = new Dictionary<string, StringBuilder>();
 			int instanceIndex = 0;
@@ -343,7 +343,7 @@ namespace Mappings
 						instanceIndex++;
 						instIndices.Append("{" + instanceIndex.ToString() + "}");
 
-						string matrixPrefix = sessionInfo.GetTrafoMatrixPrefix();
+						string matrixPrefix = sessionInfo.GetMatrixAttrName();
 						for (int row = 0; row < 4; row++)
 						{
 							for (int col = 0; col < 4; col++)
@@ -370,14 +370,14 @@ namespace Mappings
 
 			// With no kept instances every list is written as an empty string and no matrix cells
 			// are written.
-			AppendVariableElement(sessionInfo.GetPwbInstanceNamesVar(), instNames.ToString(), "", ref infoWrapperElement);
-			AppendVariableElement(sessionInfo.GetPwbInstanceLabelsVar(), instLabels.ToString(), "", ref infoWrapperElement);
-			AppendVariableElement(sessionInfo.GetPwbInstanceDescriptionsVar(), instDescriptions.ToString(), "", ref infoWrapperElement);
+			AppendVariableElement(sessionInfo.GetInstanceNamesPwbInfoAttr(), instNames.ToString(), "", ref infoWrapperElement);
+			AppendVariableElement(sessionInfo.GetOrigInstNamesPwbInfoAttr(), instLabels.ToString(), "", ref infoWrapperElement);
+			AppendVariableElement(sessionInfo.GetInstDescrNamesPwbInfoAttr(), instDescriptions.ToString(), "", ref infoWrapperElement);
 			if (!string.IsNullOrEmpty(activateBomPropertyName))
 			{
-				AppendVariableElement(sessionInfo.GetPwbInstanceActivateBomsVar(), instActivateBoms.ToString(), "", ref infoWrapperElement);
+				AppendVariableElement(sessionInfo.GetActivateBomStatesPwbInfoAttr(), instActivateBoms.ToString(), "", ref infoWrapperElement);
 			}
-			AppendVariableElement(sessionInfo.GetPwbInstanceIndicesVar(), instIndices.ToString(), "", ref infoWrapperElement);
+			AppendVariableElement(sessionInfo.GetMatrixIndexAttrName(), instIndices.ToString(), "", ref infoWrapperElement);
 
 			foreach (KeyValuePair<string, StringBuilder> cellKvp in matrixValues)
 			{
@@ -465,10 +465,10 @@ namespace Mappings
 				}
 				else
 				{
-					trafoMatrix.ReadFromString(trafoValue, sessionInfo.IsAnActiveWhereUsedExpand());
+					trafoMatrix.ReadFromString(trafoValue, sessionInfo.IsUseBomPartStructure());
 				}
 
-				string matrixPrefix = sessionInfo.GetTrafoMatrixPrefix();
+				string matrixPrefix = sessionInfo.GetMatrixAttrName();
 				IDictionary<string, StringBuilder> matrixValues = new Dictionary<string, StringBuilder>();
 				for (int row = 0; row < 4; row++)
 				{
@@ -498,7 +498,7 @@ namespace Mappings
 			if (descriptionIterator.Count > 0 && descriptionIterator.MoveNext())
 			{
 				string descriptionValue = descriptionIterator.Current.Value;
-				AppendVariableElement(sessionInfo.GetPwbInstanceDescriptionVar(), descriptionValue, "", ref infoWrapperElement);
+				AppendVariableElement(sessionInfo.GetInstDescrNamePwbInfoAttr(), descriptionValue, "", ref infoWrapperElement);
 			}
 
 			// Only non-part-to-CAD relations carry an instance name, written as both name and
@@ -507,8 +507,8 @@ namespace Mappings
 			{
 				string instNamePropertyName = sessionInfo.GetDocStructInstanceNameAttr();
 				string instName = relItem.getProperty(instNamePropertyName);
-				AppendVariableElement(sessionInfo.GetPwbInstanceNameVar(), instName, "", ref infoWrapperElement);
-				AppendVariableElement(sessionInfo.GetPwbInstanceLabelVar(), instName, "", ref infoWrapperElement);
+				AppendVariableElement(sessionInfo.GetInstanceNamePwbInfoAttr(), instName, "", ref infoWrapperElement);
+				AppendVariableElement(sessionInfo.GetOrigInstNamePwbInfoAttr(), instName, "", ref infoWrapperElement);
 			}
 
 			RetList.Add(objectTypeElement);

@@ -187,8 +187,8 @@ namespace Mappings
 		public override PdmNodeBase LoadNode(IDictionary<string, string> updatedAttributes, out Item updatedObject, out List<string> changedAttributeNames, bool lockItem = true, bool updateAsSuperUser = false)
 		{
 			// A forced new-version setting makes every update through this entry create a new
-			// version; otherwise the version mode is left unspecified.
-			ArasUtil.VersionMode versionMode = base.GetSessionInfo().IsCreateNewVersionForced() ? ArasUtil.VersionMode.NewVersion : ArasUtil.VersionMode.Unspecified;
+			// version; otherwise the current version is kept.
+			ArasUtil.VersionMode versionMode = base.GetSessionInfo().IsCreateNewVersionForced() ? ArasUtil.VersionMode.NewVersion : ArasUtil.VersionMode.KeepVersion;
 			return UpdateAttributes(updatedAttributes, out updatedObject, out changedAttributeNames, versionMode, lockItem, updateAsSuperUser);
 		}
 
@@ -266,10 +266,10 @@ namespace Mappings
 		{
 			Item result = Innovator.newItem(base.GetClassName(), "update");
 
-			if (versionMode == ArasUtil.VersionMode.Unspecified)
+			if (versionMode == ArasUtil.VersionMode.KeepVersion)
 			{
 				// Version "0" on the update request stops the server from creating a new version
-				// when no version mode was given.
+				// when the version is to be kept.
 				result.setAttribute("version", "0");
 			}
 

@@ -216,8 +216,8 @@ namespace Mappings
         }
 
         /// <summary>
-        /// Reads the relation through its own end, asking for the previous version when that end
-        /// reports it through ClearAttributes.
+        /// Deletes the relation through its own end, with a new version when that end has
+        /// versioning enabled (ClearAttributes).
         /// </summary>
         public override Item GetItem()
         {
@@ -228,7 +228,7 @@ namespace Mappings
                 pdmObj = this.Lock();
             string id = base.CurrentItem().getID();
             string type = base.CurrentItem().getType();
-            ArasUtil.VersionMode mode = pdmObj.ClearAttributes() ? ArasUtil.VersionMode.Previous : ArasUtil.VersionMode.Current;
+            ArasUtil.VersionMode mode = pdmObj.ClearAttributes() ? ArasUtil.VersionMode.NewVersion : ArasUtil.VersionMode.KeepVersion;
             return pdmObj.DeleteRelation2(id, type, mode);
         }
 
@@ -322,10 +322,10 @@ namespace Mappings
         /// </summary>
         protected override void FinishAttributes()
         {
-            this.SetAttribute(this.GetSessionInfo().GetVersionAttributeName(), "1.0");
+            this.SetAttribute(this.GetSessionInfo().GetCadUnitPwbAttr(), "1.0");
             if (!((ArasUtilities)this.ArasHelper).HasCachedValue(this.IsReleased()))
                 this.SetAttribute("PwbExpandMode", this.IsReleased());
-            bool IsRelForVariantExpand = this.SessionInfo.IsRelForVariantExpand(this.GetClassName());
+            bool IsRelForVariantExpand = this.SessionInfo.IsBomStructureClass(this.GetClassName());
             if (IsRelForVariantExpand)
                 this.LogWriter.WriteLine("PdmRelation.AddSpecificPwbInfoAttributes -> IsRelForVariantExpand:'" + IsRelForVariantExpand.ToString() + "', _PdmSessionInfoObj.CurrentExpandConfigurationContext:'" + this.SessionInfo.GetSourceSessionKey() + "', ExpandedInConfigurationContext:'" + this.ExpandedInConfigContext() + "'", true);
             string str = "";
@@ -342,7 +342,7 @@ namespace Mappings
             }
             if (this.GetClassName() == this.GetSessionInfo().GetDocStructMainClass() && this.SessionInfo.IsShowCadStructureExpandChildDocGenInfo() && base.CurrentItem().node != null)
             {
-                string strValue = this.ClassifierLookup.GetXmlCacheInstanceParentVer(base.CurrentItem().node, "related_id/@asSavedId");
+                string strValue = this.ClassifierLookup.GetSingleNodeValue(base.CurrentItem().node, "related_id/@asSavedId");
                 if (!string.IsNullOrEmpty(strValue))
                     this.SetAttribute("PwbAsSavedId", strValue);
             }
@@ -623,7 +623,7 @@ namespace Mappings
             }
             if (this.Describe().Count > 0)
             {
-                string aslocmatrixproperty = this.GetSessionInfo().GetCadDocRelatedRelation();
+                string aslocmatrixproperty = this.GetSessionInfo().GetBomInstTrafoAttr();
                 if (this.GetClassName() == this.GetSessionInfo().GetDocStructMainClass())
                     aslocmatrixproperty = this.GetSessionInfo().GetCadInstTrafoAttr();
                 string instnameproperty = this.GetSessionInfo().GetCadDocInstanceRelation();
@@ -639,7 +639,7 @@ namespace Mappings
                         inMatrix = Unitary.CreateIdentity(4);
                     }
                     else
-                        inMatrix.ReadFromString(Value, this.SessionInfo.UseMatrixDecimalComma());
+                        inMatrix.ReadFromString(Value, this.SessionInfo.IsUseBomPartStructure());
                     string str = instanceRelation.getProperty(instnameproperty);
                     if (str == null)
                         str = "";
@@ -653,7 +653,7 @@ namespace Mappings
                 Matrix2 inMatrix = new Matrix2(4, 4);
                 if (property != null && property.Trim().Length != 0)
                 {
-                    inMatrix.ReadFromString(property, this.SessionInfo.UseMatrixDecimalComma());
+                    inMatrix.ReadFromString(property, this.SessionInfo.IsUseBomPartStructure());
                     resultAmlList.Add(inMatrix);
                     string str = base.CurrentItem().getProperty(this.GetSessionInfo().GetDocStructInstanceNameAttr());
                     if (str == null)

@@ -17,12 +17,12 @@ namespace Mappings
 		public PsnInstanceInfo(XmlElement methodXmlElement, Innovator innovator, PdmSessionInfo pwbExtConfig, ref XmlElement processedXmlElement, ref List<TypedMessage> fileNeededForApproval, ref TempFileWriter tempFileWriter) : base(methodXmlElement, innovator, pwbExtConfig, ref processedXmlElement, ref fileNeededForApproval, ref tempFileWriter)
 		{
 			XmlUtils xmlutil = new XmlUtils();
-			XmlElement itemXmlElement = xmlutil.FindFirstChild(this.rootElement, pwbExtConfig.Ce());
-			this.instanceNameValue = xmlutil.GetSingleNodeValue(itemXmlElement, "a[@name=\"" + pwbExtConfig.ci() + "\"]");
-			this.componentNameValue = xmlutil.GetSingleNodeValue(itemXmlElement, "a[@name=\"" + pwbExtConfig.Cx() + "\"]");
-			this.productIdValue = xmlutil.GetSingleNodeValue(itemXmlElement, "a[@name=\"" + pwbExtConfig.cg() + "\"]");
+			XmlElement itemXmlElement = xmlutil.FindFirstChild(this.rootElement, pwbExtConfig.GetPropertiesTag());
+			this.instanceNameValue = xmlutil.GetSingleNodeValue(itemXmlElement, "a[@name=\"" + pwbExtConfig.GetInstanceNamePwbInfoAttr() + "\"]");
+			this.componentNameValue = xmlutil.GetSingleNodeValue(itemXmlElement, "a[@name=\"" + pwbExtConfig.GetCadUnitPwbAttr() + "\"]");
+			this.productIdValue = xmlutil.GetSingleNodeValue(itemXmlElement, "a[@name=\"" + pwbExtConfig.GetInstDescrNamePwbInfoAttr() + "\"]");
 			this.copiedProductRelIdValue = xmlutil.GetSingleNodeValue(itemXmlElement, "a[@name=\"Copied2DProductRelId\"]");
-			XmlElement xmlElement = xmlutil.FindFirstChild(this.rootElement, pwbExtConfig.CE());
+			XmlElement xmlElement = xmlutil.FindFirstChild(this.rootElement, pwbExtConfig.GetMatrixTag());
 			if (xmlElement != null)
 			{
 				// The matrix is built only when the transform element exists, and it stays null
@@ -34,7 +34,7 @@ namespace Mappings
 				{
 					for (int j = 1; j <= 4; j++)
 					{
-						string text = pwbExtConfig.cG() + i.ToString() + j.ToString();
+						string text = pwbExtConfig.GetMatrixAttrName() + i.ToString() + j.ToString();
 						string text2 = xmlutil.GetSingleNodeValue(xmlElement, "a[@name=\"" + text + "\"]");
 						this.Matrix.SetCell(i - 1, j - 1, new StringBuilder(text2));
 					}
@@ -129,9 +129,9 @@ namespace Mappings
 		public XmlElement BuildPsnInstanceInformation()
 		{
 			XmlElement xmlElement = this.Document.CreateElement("psnInstanceInformation");
-			XmlElement xmlElement2 = this.Document.CreateElement(this.Context.Ce());
+			XmlElement xmlElement2 = this.Document.CreateElement(this.Context.GetPropertiesTag());
 			xmlElement.AppendChild(xmlElement2);
-			this.AppendNamedElement(this.Context.ci(), this.instanceNameValue, ref xmlElement2);
+			this.AppendNamedElement(this.Context.GetInstanceNamePwbInfoAttr(), this.instanceNameValue, ref xmlElement2);
 			return xmlElement;
 		}
 

@@ -417,8 +417,8 @@ namespace PdmActions
 					trace.WriteMessage("after QueryItemsFromXmlElementList for relations");
 				}
 
-				// Members of archive objects are added to the object and relation lists, so the
-				// client gets archive contents without expanding them itself.
+				// Archive documents below CAT products are added to the object and relation lists,
+				// so the client gets them without expanding the products itself.
 				if (SessionInfo.IsUseArchives() && SessionInfo.IsUseBomPartStructure())
 				{
 					List<Item> archiveObjectItems = new List<Item>();

@@ -26,7 +26,7 @@ namespace PdmActions
 			if (arasUtil != null)
 			{
 				Util = arasUtil;
-				sessionInfo = arasUtil.SessionInfo();
+				sessionInfo = arasUtil.SessionInfo;
 			}
 		}
 
@@ -53,7 +53,7 @@ namespace PdmActions
 			// Tracing is skipped silently when no session is known.
 			if (sessionInfo != null)
 			{
-				sessionInfo.WriteTrace(m_sVal,
+				sessionInfo.WriteLog(m_sVal,
 				                       1);
 			}
 		}
@@ -216,7 +216,7 @@ namespace PdmActions
 			// request all properties for left expand
 			if (Util.HasCachedValue(leftExpandProperties))
 			{
-				leftExpandProperties = mi.GetAttributesToSelect(relType,
+				leftExpandProperties = mi.GetPdmAttributesString(relType,
 				                                                false,
 				                                                false);
 			}
@@ -233,7 +233,7 @@ namespace PdmActions
 			// request all properties for right expand
 			if (Util.HasCachedValue(rightExpandProperties))
 			{
-				rightExpandProperties = mi.GetAttributesToSelect(relatedType,
+				rightExpandProperties = mi.GetPdmAttributesString(relatedType,
 				                                                 true,
 				                                                 false);
 			}
@@ -292,7 +292,7 @@ namespace PdmActions
 		                                 string leftExpandProperties = "",
 		                                 string rightExpandProperties = "")
 		{
-			string viewableAttrsToSelectStr = mi.GetAttributesToSelect(cdmViewableType, true, false);
+			string viewableAttrsToSelectStr = mi.GetPdmAttributesString(cdmViewableType, true, false);
 
 			var    viewableAttrsToSelect = new StringBuilder();
 			if (viewableAttrsToSelectStr != null)
@@ -481,23 +481,23 @@ namespace PdmActions
 			var cadIdToStrucActRelMap = new Dictionary<string, PdmObject2>();
 
 			string partType = mi.GetPdmPartClass();
-			bool isTargetTypeObjRelated = mi.IsTargetTypeObjRelated();
+			bool isTargetTypeObjRelated = mi.IsCadTypeMapped();
 
 			// fill out the id -> element dictionary
 			foreach (var currentStructActRel in strucActRels)
 			{
 				// Only items of the part class are expanded to CAD, and only when the session
-				// relates target objects. Every other item keeps its current item.
-				if (isTargetTypeObjRelated && currentStructActRel.CurrentItem().getType() == partType)
+				// maps attributes to the CAD type. Every other item keeps its current item.
+				if (isTargetTypeObjRelated && ((PdmNodeBase)currentStructActRel).CurrentItem().getType() == partType)
 				{
 					// The ids of the expanded items must be unique, otherwise Add throws.
-					cadIdToStrucActRelMap.Add(currentStructActRel.CurrentItem().getID(),
+					cadIdToStrucActRelMap.Add(((PdmNodeBase)currentStructActRel).CurrentItem().getID(),
 					                          currentStructActRel);
 				}
 				else
 				{
 					// keep the current item
-					currentStructActRel.SetItem(currentStructActRel.CurrentItem());
+					currentStructActRel.SetItem(((PdmNodeBase)currentStructActRel).CurrentItem());
 				}
 			}
 
@@ -509,7 +509,7 @@ namespace PdmActions
 
 			var cadIdList = cadIdToStrucActRelMap.Keys;
 
-			string cadDrawingType = mi.GetSettings()["CATDrawingType"];
+			string cadDrawingType = mi.GetSessionValues()["CATDrawingType"];
 			string cadType = mi.GetFileTypeAttrValue();
 
 			// call depending on expand level
@@ -542,7 +542,7 @@ namespace PdmActions
 						if (cadIdToStrucActRelMap.TryGetValue(currentId,
 						                                      out strucActRelElement))
 						{
-							strucActRelElement.SetFileAndItem(strucActRelElement.CurrentItem(),
+							strucActRelElement.SetFileAndItem(((PdmNodeBase)strucActRelElement).CurrentItem(),
 							                                  currentItem);
 						}
 					}
@@ -559,8 +559,8 @@ namespace PdmActions
 			// go through the relevant rows
 			foreach (var currentRelationTriple in respRelationsFromExpandRelatedCADIds)
 			{
-				string itemId    = currentRelationTriple.Key();
-				Item   currentItem = currentRelationTriple.ConfigItem();
+				string itemId    = currentRelationTriple.Key;
+				Item   currentItem = currentRelationTriple.ConfigItem;
 
 				Util.RequireItem(currentItem,
 				                 "Object of type '" + cadType + "' does not exist.",
@@ -573,7 +573,7 @@ namespace PdmActions
 					if (cadIdToStrucActRelMap.TryGetValue(itemId,
 					                                      out strucActRelElement))
 					{
-						strucActRelElement.SetFileAndItem(strucActRelElement.CurrentItem(),
+						strucActRelElement.SetFileAndItem(((PdmNodeBase)strucActRelElement).CurrentItem(),
 						                                  currentItem);
 					}
 				}
@@ -605,7 +605,7 @@ namespace PdmActions
 					var currentCadDesc = new SourceKey
 					                     {
 						                     ItemType = cadType,
-						                     SourceId = currentStructActRel.CurrentItem().getID()
+						                     SourceId = ((PdmNodeBase)currentStructActRel).CurrentItem().getID()
 					                     };
 					cadIdDescriptorList.Add(currentCadDesc);
 				}
@@ -620,7 +620,7 @@ namespace PdmActions
 			{
 				if (!currentStructActRel.HasPendingChanges())
 				{
-					string currentStructActRelCadId = currentStructActRel.CurrentItem().getID();
+					string currentStructActRelCadId = ((PdmNodeBase)currentStructActRel).CurrentItem().getID();
 
 					// load items based on IDs
 					List<Item> resultItem = null;
@@ -629,7 +629,7 @@ namespace PdmActions
 					if (respRelationsFromExpandRelatedCADIds.TryGetValue(currentStructActRelCadId,
 					                                                     out resultItem))
 					{
-						currentStructActRel.SetInstanceItems(currentStructActRel.CurrentItem(),
+						currentStructActRel.SetInstanceItems(((PdmNodeBase)currentStructActRel).CurrentItem(),
 						                                     resultItem);
 					}
 				}
@@ -654,22 +654,23 @@ namespace PdmActions
 				var castedPdmObject = (PdmRelation)pdmObject;
 
 				// do the getting loop if needed based on expand method
-				if (mi.IsUseBomInstance() || mi.IsUseCadInstance())
+				if (mi.IsUseBomPartStructure() || mi.IsUseCadInstance())
 				{
-					// BOM instances take precedence when both instance kinds are enabled.
-					string cadType = mi.IsUseBomInstance() ? mi.GetPdmBomInstanceClass() : mi.GetPdmCadInstanceClass();
+					// The BOM instance class is used in BOM part structure mode, also when CAD
+					// instances are enabled.
+					string cadType = mi.IsUseBomPartStructure() ? mi.GetPdmBomInstanceClass() : mi.GetPdmCadInstanceClass();
 					var relatedItems = GetRelatedItems(inn,
-					                                   castedPdmObject.CurrentItem().getID(),
+					                                   ((PdmNodeBase)castedPdmObject).CurrentItem().getID(),
 					                                   cadType);
 
 					// set the result
-					castedPdmObject.SetInstanceItems(castedPdmObject.CurrentItem(),
+					castedPdmObject.SetInstanceItems(((PdmNodeBase)castedPdmObject).CurrentItem(),
 					                                 relatedItems);
 				}
 				else
 				{
 					// With neither instance kind enabled the instance items are set to null.
-					castedPdmObject.SetInstanceItems(castedPdmObject.CurrentItem(),
+					castedPdmObject.SetInstanceItems(((PdmNodeBase)castedPdmObject).CurrentItem(),
 					                                 null);
 				}
 			}
@@ -764,20 +765,20 @@ FROM   (" + lastGenCadIdsSqlStr + @") max_qry
 			// get the filter string if needed
 			if (!onlyCad &&
 			    sessionInfo != null &&
-			    sessionInfo.TryGetFilterValue(out filterValue) &&
-			    sessionInfo.TryGetFilterColumn(out filterColumn) &&
-			    sessionInfo.TryGetUnresolvableValue(out unresolvableValue))
+			    sessionInfo.GetDefault3DRepType(out filterValue) &&
+			    sessionInfo.GetRepTypeAttribute(out filterColumn) &&
+			    sessionInfo.GetDefault2DRepType(out unresolvableValue))
 			{
 				string threeDRepTypesKey = "3DRepTypes";
 
 				// retrieve the representation types allowed for 3D
 				string requiredThreeDTypes = "";
-				if (sessionInfo.HasSetting(threeDRepTypesKey))
+				if (sessionInfo.HasSessionValue(threeDRepTypesKey))
 				{
-					requiredThreeDTypes = sessionInfo.GetSettings()[threeDRepTypesKey];
+					requiredThreeDTypes = sessionInfo.GetSessionValues()[threeDRepTypesKey];
 				}
 
-				sessionInfo.WriteTrace("ExpandUtil.GetExpandPartCadRelations -> ThreeDRepTypesStr:'" + requiredThreeDTypes + "'",
+				sessionInfo.WriteLog("ExpandUtil.GetExpandPartCadRelations -> ThreeDRepTypesStr:'" + requiredThreeDTypes + "'",
 				                       1);
 
 				// warning! Possibility of empty string!
@@ -793,7 +794,7 @@ FROM   (" + lastGenCadIdsSqlStr + @") max_qry
 						// key, and the first five characters of its value are dropped before
 						// escaping. A listed name with no setting, or a value shorter than five
 						// characters, throws.
-						requiredThreeDTypes_l[i] = EscapeSqlValue(sessionInfo.GetSettings()[requiredThreeDTypes_l[i]].Substring(5));
+						requiredThreeDTypes_l[i] = EscapeSqlValue(sessionInfo.GetSessionValues()[requiredThreeDTypes_l[i]].Substring(5));
 					}
 
 					// The values are joined with "','" so the whole string fits inside one pair of
@@ -802,7 +803,7 @@ FROM   (" + lastGenCadIdsSqlStr + @") max_qry
 					                                           requiredThreeDTypes_l);
 				}
 
-				sessionInfo.WriteTrace("ExpandUtil.GetExpandPartCadRelations -> Accepted3DClasses:'" + accepted3dClasses + "'",
+				sessionInfo.WriteLog("ExpandUtil.GetExpandPartCadRelations -> Accepted3DClasses:'" + accepted3dClasses + "'",
 				                       1);
 
 				StringBuilder directCadFilter = new StringBuilder();
@@ -1054,7 +1055,7 @@ FROM   (" + lastGenCadIdsSqlStr + @") max_qry
 
 					trw.WriteMessage("after iterating through retrieved items");
 
-					string requestedCADAttrs = sessionInfo.GetAttributesToSelect(mi.GetFileTypeAttrValue(), true, false);
+					string requestedCADAttrs = sessionInfo.GetPdmAttributesString(mi.GetFileTypeAttrValue(), true, false);
 
 					Log("PdmAttrsToRetrieve:'" + requestedCADAttrs + "'");
 
@@ -1550,7 +1551,7 @@ UNION
 					}
 
 					// override the action if needed!
-					string overridingActionName = sessionInfo.GetOverridingExpandAction();
+					string overridingActionName = sessionInfo.GetExpandCadStrucAction();
 
 					// Util.HasCachedValue returning false for the override name is the condition
 					// under which the outer action is replaced and the switch is traced.
@@ -1719,9 +1720,9 @@ UNION
 				// execute the query
 				try
 				{
-					sessionInfo.WriteDebug("ExpandUtil.ExpandPartCadRelation -> AMLRequest:",
+					sessionInfo.Log("ExpandUtil.ExpandPartCadRelation -> AMLRequest:",
 					                       1);
-					sessionInfo.WriteDebug(queryStr,
+					sessionInfo.Log(queryStr,
 					                       1);
 
 					// get the results
@@ -1740,7 +1741,7 @@ UNION
 					result = result.getItemsByXPath("//Item/Relationships/Item");
 
 					string sourceConfigIdValue = sourceItem.getProperty("config_id");
-					sessionInfo.WriteDebug("ExpandUtil.ExpandPartCadRelation -> IsLeftToRight:'" +
+					sessionInfo.Log("ExpandUtil.ExpandPartCadRelation -> IsLeftToRight:'" +
 					                       isLeftToRight.ToString() + "' -> SourceId:'" + inputId +
 					                       "', SourceType:'" + inputType + "', SourceConfigIdValue:'" + sourceConfigIdValue + "'",
 					                       1);
@@ -1759,7 +1760,7 @@ UNION
 							currentRelatedObjectItem = currentRelatedObjectItem.apply("get");
 							var currentRelatedObjectConfigIdValue = currentRelatedObjectItem.getProperty("config_id");
 
-							sessionInfo.WriteDebug("ExpandUtil.ExpandPartCadRelation -> CurrentId:'" + currentRelatedObjectItem.getID() +
+							sessionInfo.Log("ExpandUtil.ExpandPartCadRelation -> CurrentId:'" + currentRelatedObjectItem.getID() +
 							                       "', CurrentRelatedObjectItemConfigId:'" + currentRelatedObjectConfigIdValue + "'",
 							                       1);
 
@@ -1788,14 +1789,14 @@ UNION
 			// in case of empty query result
 			if (result == null)
 			{
-				sessionInfo.WriteDebug("ExpandUtil.ExpandPartCadRelation -> no result!",
+				sessionInfo.Log("ExpandUtil.ExpandPartCadRelation -> no result!",
 				                       1);
 				return null;
 			}
 
 			if (result.isError())
 			{
-				sessionInfo.WriteDebug("ExpandUtil.ExpandPartCadRelation -> result: '" + result.getErrorString() +
+				sessionInfo.Log("ExpandUtil.ExpandPartCadRelation -> result: '" + result.getErrorString() +
 				                       "'/'" + result.getErrorDetail() + "'",
 				                       1);
 				return null;

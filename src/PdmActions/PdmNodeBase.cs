@@ -212,7 +212,7 @@ namespace PdmActions
 				// Good solution is available: tested successfully with:
 				// - 'quantity'       (standard property) -> value is 'float'
 				// - 'component_mass' (custom property)   -> value is 'string'
-				CreatedRelation = GetArasUtil().CreateRelation(Innovator, ref item, rightItem, relationType, attributes, versionMode, SessionInfo.O(), out var AmlString);
+				CreatedRelation = GetArasUtil().CreateRelation(Innovator, ref item, rightItem, relationType, attributes, versionMode, SessionInfo.IsCreateDeleteRelsUpdSrcItem(), out var AmlString);
 
 				LogWriter.WriteLine("PdmNode.CreateRelation -> created relation on '" + DescribeDetailed(true) + "'(" + CurrentItem().getID() + "/" + CurrentItem().getProperty("generation") + ") -> '" + relationType + "'/'" + item.getID() + "'");
 				if (!((ArasUtilities) ArasHelper).HasCachedValue(AmlString)) { LogWriter.WriteLine("PdmNode.CreateRelation -> LogMsg:[" + AmlString + "]"); }
@@ -388,7 +388,7 @@ namespace PdmActions
 			{
 				Description.Append(GetItemProperty(GetSessionInfo().GetCadPartNumberAttr()));
 			}
-			else if (GetSessionInfo().H(className) || GetSessionInfo().h(className))
+			else if (GetSessionInfo().IsCadClass(className) || GetSessionInfo().IsDesignTableType(className))
 			{
 				Description.Append(GetItemProperty(GetSessionInfo().GetFilePartNumberAttr()));
 			}
@@ -437,7 +437,7 @@ namespace PdmActions
 			{
 			    // item is passed by ref and may be replaced by the item returned from the delete
 			    // call.
-			    DeletedRelationship = GetArasUtil().DeleteRelation(Innovator, ref item, relationId, relationType, versionMode, SessionInfo.O(), out AmlString, out LogMsg);
+			    DeletedRelationship = GetArasUtil().DeleteRelation(Innovator, ref item, relationId, relationType, versionMode, SessionInfo.IsCreateDeleteRelsUpdSrcItem(), out AmlString, out LogMsg);
 
 			    LogWriter.WriteLine("PdmNode.DeleteRelation -> AmlString:");
 			    LogWriter.WriteLine(AmlString);
@@ -584,7 +584,7 @@ namespace PdmActions
 			// Add identifying attributes if caller requested this
 			if (addIdentifyingAttributes)
 			{
-				if (SessionInfo.s(ResolvePdmClass()))
+				if (SessionInfo.IsCatDrawingType(ResolvePdmClass()))
 				{
 					foreach (var Item in SessionInfo.GetIdentifyingAttributes2D())
 					{
@@ -689,7 +689,7 @@ namespace PdmActions
 			ClearAttributes();
 
 			// Copy the data from the item's XML representation to the dictionary
-			var useRawWhenLocalizationExists = GetSessionInfo().by();
+			var useRawWhenLocalizationExists = GetSessionInfo().IsReturnAllPdmAttrs();
 
 			string CurrentAttrName = "";
 
@@ -755,7 +755,7 @@ namespace PdmActions
                     CheckedOutById = CurrentItem().getProperty("locked_by_id");
                 }
 
-            var IdentUser = SessionInfo.R(CheckedOutById);
+            var IdentUser = SessionInfo.GetUserItem(CheckedOutById);
             var DynName               = IdentUser.getProperty("login_name");
 
                 SetAttribute("PwbIsCheckedOutBy", DynName);
@@ -793,9 +793,9 @@ namespace PdmActions
 
 			// When the session has no custom info for this item id, the flags come from the
 			// built-in rules; otherwise the custom dictionary must supply them.
-			if (!SessionInfo.A(CurrentItem().getID(), ref CustomAttrDict))
+			if (!SessionInfo.TryGetFlexibleItemInfo(CurrentItem().getID(), ref CustomAttrDict))
 			{
-				SessionInfo.A(CurrentItem(),	out CustomAttrDict, out IsEditAllowed, out IsClaimAllowed, out ClaimAsNewGeneration, out CreateNewGenAtUpdate);
+				SessionInfo.GetItemConfigInfo(CurrentItem(),	out CustomAttrDict, out IsEditAllowed, out IsClaimAllowed, out ClaimAsNewGeneration, out CreateNewGenAtUpdate);
 
 				LogWriter.WriteLine("PdmNode.BuildAttributeDictionary ('" + CurrentItem().getID() + "') -> hardcoded edit and claim values: '" + IsEditAllowed + "' / '" + IsClaimAllowed + "' / '" + ClaimAsNewGeneration + "'");
 			}
@@ -830,8 +830,8 @@ namespace PdmActions
 			SetAttribute("PwbIsCheckOutAllowed", IsClaimAllowed.ToString().ToLower()); // Remark: Same logic for Aras: Called 'Checkout' for some types and 'claim/release' for other types.
 
 			// The non-short-circuit & evaluates both sides; generation info is only added for the
-			// file type or S() class, and only when asked.
-			if ((GetClassName() == GetSessionInfo().GetFileTypeAttrValue() || GetClassName() == GetSessionInfo().S()) & addGenerationInfo)
+			// file type or design table class, and only when asked.
+			if ((GetClassName() == GetSessionInfo().GetFileTypeAttrValue() || GetClassName() == GetSessionInfo().GetDesignTableMainClass()) & addGenerationInfo)
 			{
 				AddGenerationInfo();
 			}
@@ -872,7 +872,7 @@ namespace PdmActions
 			if (!customAttrDict.ContainsKey("IsEditAllowed") || !customAttrDict.ContainsKey("IsClaimAllowed"))
 			{
 				throw new PwbArasCommon.PwbException("Information is missing (" +
-				                                    "'" + GetSessionInfo().f()  + "' / " +
+				                                    "'" + GetSessionInfo().GetClaimedIsNewGenAttr()  + "' / " +
 				                                    "'" + GetSessionInfo().GetCustomItemInfoKey() + "' / " +
 				                                    "'" + GetSessionInfo().GetCustomItemInfo() + "'" +
 				                                    "). Please contact your administrator.", "");
@@ -924,7 +924,7 @@ namespace PdmActions
 
                         if (!((ArasUtilities) ArasHelper).HasCachedValue(HighestGenLockerUserId))
                         {
-                            var IdentUser = SessionInfo.R(HighestGenLockerUserId);
+                            var IdentUser = SessionInfo.GetUserItem(HighestGenLockerUserId);
                             var DynName             = IdentUser.getProperty("login_name");
 
                             LogWriter.WriteLine("PdmNode.BuildPwbXmlDomStructure -> NewestGenLockerUserLoginName:'" + DynName + "'", true);
@@ -942,7 +942,7 @@ namespace PdmActions
 
 			var TypeStrWhichEmbedElemsCanBeAdded = SessionInfo.GetReturnAttributeItemNames();
 
-			SessionInfo.A("PdmNode.PdmAttrsAmlToDict -> ItemXmlElement.OuterXml:'" + itemElement.OuterXml + "'", 2);
+			SessionInfo.Log("PdmNode.PdmAttrsAmlToDict -> ItemXmlElement.OuterXml:'" + itemElement.OuterXml + "'", 2);
 
 			// New items are checked for attribute restrictions with allGenerations false.
 			var allGenerations = ! IsNewItem();
@@ -951,7 +951,7 @@ namespace PdmActions
 			var allowedAttributes = new HashSet<string>(); // Set of non restricted attributes
 			var restrictionFlag     = false;
 
-			SessionInfo.A(GetClassName(), allGenerations, out allAttributesAllowed, ref allowedAttributes, restrictionFlag);
+			SessionInfo.GetPdmAttributes(GetClassName(), allGenerations, out allAttributesAllowed, ref allowedAttributes, restrictionFlag);
 
 			var applyKeyedName = SessionInfo.HasKeyedNameForCad(); // -> true (apply keyed name)
 
@@ -966,7 +966,7 @@ namespace PdmActions
 				if (!allAttributesAllowed
 				    && !allowedAttributes.Contains(Name)
 				    || !useRawValues
-				    && !SessionInfo.iq(Name)
+				    && !SessionInfo.IsPdmAttrToReturn(Name)
 				    )
 				{
 					continue;
@@ -1079,7 +1079,7 @@ namespace PdmActions
 
 				if (TypeStrWhichEmbedElemsCanBeAdded.Contains(_AttrText))
 				{
-					SessionInfo.B(_AttrText, XChildType, Checksum);
+					SessionInfo.AddConfigurationDictionaryEntry(_AttrText, XChildType, Checksum);
 				}
 
                 var pdmAttribute = new QueryResult(KeyedValue, _AttrText, XChildType, Checksum);
@@ -1101,7 +1101,7 @@ namespace PdmActions
 				else
 				{
 					var Existing = attributeDict[Name];
-					SessionInfo.A("PdmNode.PdmAttrsAmlToDict -> not adding '" + Name + "' -> '" + pdmAttribute + "' to the dictionary because the entry already exists with the value '" + Existing + "'.", 1);
+					SessionInfo.Log("PdmNode.PdmAttrsAmlToDict -> not adding '" + Name + "' -> '" + pdmAttribute + "' to the dictionary because the entry already exists with the value '" + Existing + "'.", 1);
 				}
 			}
 		}
@@ -1145,7 +1145,7 @@ namespace PdmActions
 					var Cid = "";
 					var Rev = "";
 
-					SessionInfo.A(ref Cid, ref Rev);
+					SessionInfo.GetKeyedNameForCad(ref Cid, ref Rev);
 
 					// Only the element named like the session Cid builds its value from the type,
 					// config id and Rev; other elements use their keyed_name attribute.
@@ -1156,7 +1156,7 @@ namespace PdmActions
 					else
 					{
                         var ConfigId = GetKeyStringFromXmlElement(element);
-                        Checksum = SessionInfo.a(typeString, ConfigId, Rev);
+                        Checksum = SessionInfo.GetKeyedNameOfRefObject(typeString, ConfigId, Rev);
 					}
 				}
 			}
@@ -1388,9 +1388,9 @@ namespace PdmActions
 			bool isPartClass = Class == GetSessionInfo().GetPdmPartClass();
             bool isDocStruct = Class == GetSessionInfo().GetDocStructMainClass();
             bool isBomPartStruct = Class == GetSessionInfo().GetBomPartStructMainClass() ;
-            bool isSClass   = Class == GetSessionInfo().S();
+            bool isSClass   = Class == GetSessionInfo().GetDesignTableMainClass();
 
-			// Only the file type, the part class, the two structure classes and the S() class
+			// Only the file type, the part class, the two structure classes and the design table class
 			// carry the config id in their path, unless the caller asks for it; e.g. class "Part"
 			// with config id "ABC" gives "/Part/ABC". Without a config id the bare class is
 			// returned.
@@ -1450,7 +1450,7 @@ namespace PdmActions
 		}
 
 		// Return class for Pdm nodes
-		protected string ResolvePdmClass()
+		protected internal string ResolvePdmClass()
 		{
 			var xmlElement = CurrentItem().node;
 
@@ -1465,7 +1465,7 @@ namespace PdmActions
 
 			// Types accepted by this session check are returned as their plain type and never get
 			// a classification path.
-			if (SessionInfo.j(XsiType))
+			if (SessionInfo.IgnoreClassificationForType(XsiType))
 			{
 				return XsiType;
 			}
@@ -1571,7 +1571,7 @@ namespace PdmActions
 		}
 
 		// Get all associated descrendant items
-		protected void RefreshAttributes()
+		protected internal void RefreshAttributes()
 		{
 			RefreshItem(null, true);
 		}

@@ -183,7 +183,7 @@ namespace PdmActions
 
         public bool ContainsSource(string relationClass, string id)
         {
-            if (relationClass == settings.GetDesignTableRelationType())
+            if (relationClass == settings.GetDesignTableRelType())
             {
                 return variantRelations.ContainsKey(id);
             }
@@ -204,7 +204,7 @@ namespace PdmActions
             PdmRelationGroup relationGroup = null;
             if (containedRelations.TryGetValue(id, out relationGroup))
             {
-                RelationList = relationGroup.Relations();
+                RelationList = relationGroup.Relations;
             }
             return RelationList;
         }
@@ -279,11 +279,11 @@ namespace PdmActions
                 classificationRestriction_cad = "<classification condition='eq'>" + SecurityElement.Escape(Classification) + "</classification>";
             }
 
-            if (settings.IsCheckForOutdatedLinksEnabled() && (settings.GetTopNodeVariantsLevel() != PerformanceExpandMethodLevel.One))
+            if (settings.IsExpandLinksOnMultiExpand() && (settings.GetPerformanceExpandMethodLevel() != PerformanceExpandMethodLevel.One))
             {
                 // The last path segment is the classification name, so "A/B/C" gives "C". Empty
                 // segments are dropped, so a trailing "/" does not yield an empty name.
-                string[] str_array = settings.GetOutOfDateRelationClassPath().Split(new[] { '/' }, StringSplitOptions.RemoveEmptyEntries);
+                string[] str_array = settings.GetModelLinkRelType().Split(new[] { '/' }, StringSplitOptions.RemoveEmptyEntries);
                 string variant_name = str_array[str_array.Length - 1];
                 string classification_query_str = "<classification condition='eq'>" + SecurityElement.Escape(variant_name) + "</classification>";
                 // Outdated-link classifications are added as an OR alongside the requested
@@ -295,9 +295,9 @@ namespace PdmActions
             string additionalVariantGet;
             // Design table relations are fetched together with the structure only on downward
             // expands above level One.
-            if (settings.IsExpandForDesignTablesEnabled() & IsLeftToRight && (settings.GetTopNodeVariantsLevel() != PerformanceExpandMethodLevel.One))
+            if (settings.IsUseDesignTables() & IsLeftToRight && (settings.GetPerformanceExpandMethodLevel() != PerformanceExpandMethodLevel.One))
             {
-                additionalVariantGet = settings.GetDesignTableRelationType();
+                additionalVariantGet = settings.GetDesignTableRelType();
                 additionalVariant = additionalVariant + "<Item type='" + additionalVariantGet + "' action='get'></Item>";
             }
 
@@ -305,11 +305,11 @@ namespace PdmActions
             string expandAction = "get";
             // Level Two also resolves the relationship itself; level Three uses its own resolver
             // action for both.
-            if (settings.GetTopNodeVariantsLevel() == PerformanceExpandMethodLevel.Two)
+            if (settings.GetPerformanceExpandMethodLevel() == PerformanceExpandMethodLevel.Two)
             {
                 resolveAction = expandAction = "PE_GetResolvedStructure";
             }
-            else if (settings.GetTopNodeVariantsLevel() == PerformanceExpandMethodLevel.Three)
+            else if (settings.GetPerformanceExpandMethodLevel() == PerformanceExpandMethodLevel.Three)
             {
                 resolveAction = expandAction = "PWBPE_GetResolvedStructure";
             }
@@ -324,16 +324,16 @@ namespace PdmActions
 
             // A configured action name replaces the level-based resolve action, but not the
             // relationship expand action.
-            string resolveAction_local = settings.GetActionName();
+            string resolveAction_local = settings.GetExpandCadStrucAction();
             if (!arasUtil.HasCachedValue(resolveAction_local))
             {
                 logWriter.WriteLine("PdmTree.ExpandCadStructureRelationLeftToRight -> overriding action ('" + resolveAction + "' -> '" + resolveAction_local + "')", true);
                 resolveAction = resolveAction_local;
             }
 
-            string resolveTypeRestrictionAttribute = settings.GetQueryRestrictionAttribute();
+            string resolveTypeRestrictionAttribute = settings.GetExpandCadStrucResolutionAmlTag();
             string repeatPropRestrictionAttribute = "";
-            string repeatPropRestrictionProperty = settings.GetQueryRestrictionProperty();
+            string repeatPropRestrictionProperty = settings.GetExpandCadStrucRepeatProp();
             if (!arasUtil.HasCachedValue(repeatPropRestrictionProperty))
             {
                 // repeatProp is added only when a restriction property is configured.
@@ -499,7 +499,7 @@ namespace PdmActions
             Item result = null;
 
             string restrictionStr = "";
-            if (settings.IsFileStrictMatchEnabled())
+            if (settings.IsNxClient())
             {
                 // With strict file match, each CAD document also brings its Family CAD structure
                 // rows. SetIsFamilyPartFlags reads these.
@@ -645,7 +645,7 @@ namespace PdmActions
             bool finalResultCheck = false;
             // Variant expand applies to part structure, and to CAD structure classes when variant
             // expand is on, and only with expand info.
-            if (IsLeftToRight && !arasUtil.HasCachedValue(expandInfo) && (strRelationClass == settings.GetBomPartStructMainClass() || settings.IsUseCadStructureVariantExpand() && settings.IsCadStructureClass(strRelationClass)))
+            if (IsLeftToRight && !arasUtil.HasCachedValue(expandInfo) && (strRelationClass == settings.GetBomPartStructMainClass() || settings.IsUseCadStructureVariantExpand() && settings.IsBomStructureClass(strRelationClass)))
             {
                 logWriter.WriteLine("PdmTree.Expand -> variant expand with relation type '" + strRelationClass + "' and variant '" + expandInfo + "'", true);
 
@@ -682,7 +682,7 @@ namespace PdmActions
                     finalResultCheck = expandedRelations.Count > 0;
                 }
             }
-            else if (IsLeftToRight && strRelationClass == settings.GetBomPartStructMainClass() && settings.GetTopNodeVariantsLevel() != PerformanceExpandMethodLevel.One)
+            else if (IsLeftToRight && strRelationClass == settings.GetBomPartStructMainClass() && settings.GetPerformanceExpandMethodLevel() != PerformanceExpandMethodLevel.One)
             {
                 bool CalledFrom_RdB = true;
 
@@ -920,13 +920,13 @@ namespace PdmActions
             using (TraceScope trace = new TraceScope("PdmTree.LeftToRightMultiExpand", settings, false))
             {
                 bool isPartStructure = strRelationClass == settings.GetBomPartStructMainClass();
-                bool isCadStructure = settings.IsCadStructureClass(strRelationClass);
+                bool isCadStructure = settings.IsBomStructureClass(strRelationClass);
                 logWriter.WriteLine("PdmTree.LeftToRightMultiExpand -> ('" + isPartStructure.ToString() + "') / ('" + settings.IsUseCadStructureVariantExpand().ToString() + "' / '" + isCadStructure.ToString() + "') / '" + expandInfo + "'", true);
                 // The CAD structure expand value is stored on the session, so it also affects
                 // later requests that read it from settings.
                 if (isCadStructure && !arasUtil.HasCachedValue(expandInfo))
                 {
-                    settings.SetCadStructureExpandValue(expandInfo);
+                    settings.SetSourceSessionKey(expandInfo);
                 }
 
                 // The variant path needs either an expand info string or a variant cache.
@@ -936,7 +936,7 @@ namespace PdmActions
                     // The per-level resolver is used unless this is a part structure at level
                     // Three with no level limit; that case takes the faster
                     // ResolveConfigurationRepeatPerf.
-                    if ((settings.GetTopNodeVariantsLevel() != PerformanceExpandMethodLevel.Three || strRelationClass != settings.GetBomPartStructMainClass()) || hasLevelLimit)
+                    if ((settings.GetPerformanceExpandMethodLevel() != PerformanceExpandMethodLevel.Three || strRelationClass != settings.GetBomPartStructMainClass()) || hasLevelLimit)
                     {
                         logWriter.WriteLine("PdmTree.LeftToRightMultiExpand (1) -> NumberOfLevels:" + levels.ToString(), true);
                         // expandInfo has the form "config|action": the first field goes to the
@@ -959,7 +959,7 @@ namespace PdmActions
                     }
                     trace.WriteMessage("after variantExpand.ResolveConfigurationRepeat");
                 }
-                else if ((strRelationClass == settings.GetBomPartStructMainClass() && settings.GetTopNodeVariantsLevel() == PerformanceExpandMethodLevel.Two) || hasLevelLimit)
+                else if ((strRelationClass == settings.GetBomPartStructMainClass() && settings.GetPerformanceExpandMethodLevel() == PerformanceExpandMethodLevel.Two) || hasLevelLimit)
                 {
                     logWriter.WriteLine("PdmTree.LeftToRightMultiExpand (2) -> NumberOfLevels:" + levels.ToString(), true);
                     bool CalledFrom_RdB = true;
@@ -971,7 +971,7 @@ namespace PdmActions
                     result = variantExpand.ResolveConfigurationRepeat(sourceId, innovator, levels, expandInfo, new BomExpander.RelationAction(HandleResolvedRelation), false, filterProperty, filterValue, additionalVariant, true, "", null);
                     trace.WriteMessage("after variantExpand.ResolveConfigurationRepeat");
                 }
-                else if (strRelationClass == settings.GetBomPartStructMainClass() && settings.GetTopNodeVariantsLevel() == PerformanceExpandMethodLevel.Three)
+                else if (strRelationClass == settings.GetBomPartStructMainClass() && settings.GetPerformanceExpandMethodLevel() == PerformanceExpandMethodLevel.Three)
                 {
                     if (!string.IsNullOrEmpty(expandInfo))
                     {
@@ -1027,12 +1027,12 @@ namespace PdmActions
                     }
                     trace.WriteMessage("after LeftToRightMultiExpand (recursive call)");
 
-                    bool checkForOutdatedLinks = settings.IsCheckForOutdatedLinksEnabled();
-                    bool expandForDesignTables = settings.IsExpandForDesignTablesEnabled();
+                    bool checkForOutdatedLinks = settings.IsExpandLinksOnMultiExpand();
+                    bool expandForDesignTables = settings.IsUseDesignTables();
                     // Outdated-link and design table passes run only for document structure at
                     // variant level One. The higher levels add these classifications to the
                     // structure query instead (see QueryCadStructureByIdListStr).
-                    if ((checkForOutdatedLinks || expandForDesignTables) && (settings.GetTopNodeVariantsLevel() == PerformanceExpandMethodLevel.One) && (strRelationClass == settings.GetDocStructMainClass()))
+                    if ((checkForOutdatedLinks || expandForDesignTables) && (settings.GetPerformanceExpandMethodLevel() == PerformanceExpandMethodLevel.One) && (strRelationClass == settings.GetDocStructMainClass()))
                     {
                         // The passes cover the source and every id seen as target or source so
                         // far.
@@ -1043,7 +1043,7 @@ namespace PdmActions
 
                         if (checkForOutdatedLinks)
                         {
-                            string[] classPath = settings.GetOutOfDateRelationClassPath().Split(new[] { '/' }, StringSplitOptions.RemoveEmptyEntries);
+                            string[] classPath = settings.GetModelLinkRelType().Split(new[] { '/' }, StringSplitOptions.RemoveEmptyEntries);
                             string outOfDateClassification = classPath[classPath.Length - 1];
                             foreach (string newSourceId in idsToBeChecked)
                             {
@@ -1063,7 +1063,7 @@ namespace PdmActions
                                 // remaining sources are still tried.
                                 try
                                 {
-                                    LeftToRightMultiExpandStep(newSourceId, sourceType, settings.GetDesignTableRelationType(), null, settings.GetDesignTableType(), expandInfo, ref RelatedIdsToBeExpandedList, multiExpandChunkSize, "", "");
+                                    LeftToRightMultiExpandStep(newSourceId, sourceType, settings.GetDesignTableRelType(), null, settings.GetDesignTableType(), expandInfo, ref RelatedIdsToBeExpandedList, multiExpandChunkSize, "", "");
                                 }
                                 catch (Exception ex)
                                 {
@@ -1256,7 +1256,7 @@ namespace PdmActions
             // Relationships block.
             if (itemType == "Part" && hT.ContainsKey(cadID))
             {
-                string repeatInfo = hT[cadID].Source().node.OuterXml;
+                string repeatInfo = hT[cadID].Source.node.OuterXml;
                 asXML = asXML + "<Relationships>" + repeatInfo + "</Relationships>";
             }
 
@@ -1415,7 +1415,7 @@ namespace PdmActions
                 {
                     sourceOrTargetProperty = "expanded_id";
                 }
-                else if (RelationshipType == settings.GetRelationTypeMap()["CadFilesRelation"])
+                else if (RelationshipType == settings.GetSessionValues()["CadFilesRelation"])
                 {
                     sourceOrTargetProperty = settings.GetConfigValue("CadFilesRelatedItemAttr");
                 }
@@ -1488,7 +1488,7 @@ namespace PdmActions
             {
                 return;
             }
-            selectProperties = settings.GetSelectProperties(settings.GetFileTypeAttrValue(), true);
+            selectProperties = settings.GetConfigItemConfigAttrList(settings.GetFileTypeAttrValue(), true);
             ItemQueryService queryService = new ItemQueryService(innovator, settings, logWriter);
             foundItems = queryService.GetItemsFromIdSet(settings.GetFileTypeAttrValue(), asSavedIds, selectProperties);
             logWriter.WriteLine("PdmTree.CollectCadStructureAsSavedIds -> _Objects.Count (before):" + objects.Count.ToString(), true);
@@ -1574,7 +1574,7 @@ namespace PdmActions
                     logWriter.WriteLine("PdmTree.AppendRelationsToXML -> both (pdmReplaceObjectsHT != null) and (AlsoAppendObjs = true) are true. This is not supported -> ERROR!", true);
                 }
                 ICollection<PdmObject2> objectValues = GetObjects();
-                settings.TraceObjects("PdmTree.AppendRelationsToXML", objectValues);
+                settings.RetrieveAndSaveFlexibleItemInfo("PdmTree.AppendRelationsToXML", objectValues);
                 if (settings.IsPreLoadPdmNodeData())
                 {
                     expandUtil.ExpandObjects(innovator, settings, objectValues);
@@ -1606,17 +1606,17 @@ namespace PdmActions
                 {
                     // The root is merged together with the other objects unless the tree was
                     // expanded for the design table relation type.
-                    if (string.IsNullOrEmpty(GetSourceType()) || GetSourceType() != settings.GetDesignTableRelationType())
+                    if (string.IsNullOrEmpty(GetSourceType()) || GetSourceType() != settings.GetDesignTableRelType())
                     {
                         objectList.Add(rootObject);
                     }
                 }
-                if (isExpanding && objectList.Count > 0 && settings.IsPreFetchPartsForCadAttributeMapping() && !settings.IsPartFetchDisabled() && settings.IsCadFileType(((PdmNodeBase)objectList[0]).CurrentItem().getType()))
+                if (isExpanding && objectList.Count > 0 && settings.IsPreFetchPartsForCadAttributeMapping() && !settings.IsUseBomPartStructure() && settings.IsCadClass(((PdmNodeBase)objectList[0]).CurrentItem().getType()))
                 {
                     arasUtil.fetchPartsForQueryResult(objectList);
                     logWriter.WriteLine("After fetchPartsForQueryResult", true);
                 }
-                settings.TraceObjects("PdmTree.AppendToXML", objectList);
+                settings.RetrieveAndSaveFlexibleItemInfo("PdmTree.AppendToXML", objectList);
                 if (settings.IsPreLoadPdmNodeData())
                 {
                     expandUtil.ExpandObjects(innovator, settings, objectList);
@@ -1806,7 +1806,7 @@ namespace PdmActions
                 // expand does not count as a normal expand. This split happens only when the
                 // source group is new; once a group exists in containedRelations, later relations
                 // of any class are added to it.
-                if (relation.GetClassName() == settings.GetDesignTableRelationType())
+                if (relation.GetClassName() == settings.GetDesignTableRelType())
                 {
                     if (!variantRelations.ContainsKey(sourceId))
                     {
@@ -1822,12 +1822,12 @@ namespace PdmActions
 
             if (enableDuplicateSupersede)
             {
-                Item sourceRootItem = ((PdmNodeBase)sourceGroup.Root()).CurrentItem();
+                Item sourceRootItem = ((PdmNodeBase)sourceGroup.Root).CurrentItem();
                 string sourceSupersededById = sourceRootItem.getProperty(settings.GetObjSupersededByAttr());
                 this.AddDuplicateSupersededObject(sourceRootItem.getType(), sourceSupersededById, isSourceExpand);
                 if (targetGroup != null)
                 {
-                    Item targetRootItem = ((PdmNodeBase)targetGroup.Root()).CurrentItem();
+                    Item targetRootItem = ((PdmNodeBase)targetGroup.Root).CurrentItem();
                     string targetSupersededById = targetRootItem.getProperty(settings.GetObjSupersededByAttr());
                     this.AddDuplicateSupersededObject(targetRootItem.getType(), targetSupersededById, isSourceExpand);
                 }
@@ -1925,7 +1925,7 @@ namespace PdmActions
 
         public void SetIsFamilyPartFlags()
         {
-            if (settings.IsFileStrictMatchEnabled())
+            if (settings.IsNxClient())
             {
                 logWriter.WriteLine("PdmTree.SetIsFamilyPartFlag", true);
                 string cadIdListStr = "";

@@ -154,7 +154,7 @@ namespace PdmActions
 			{
 				// Attributes carrying embedded items become nested object lists; otherwise only
 				// the type name is written as text.
-				if (NamedAttrValueObj.Items().Count > 0)
+				if (NamedAttrValueObj.Items.Count > 0)
 				{
 					OutputNalItemAttrStringStructured(AttrName, NamedAttrValueObj, ref XmlElemObj);
 				}
@@ -180,21 +180,21 @@ namespace PdmActions
 
 
 
-		// tests the whitelist of the session for the presence of an attribute name
+		// tests whether the session lists the attribute name as a multi-line attribute
 		private bool IsAttrOnWhitelist(string AttrName)
 		{
 			bool RetVal = false;
 			PdmSessionInfo activeSessionInfo = GetSessionInfo();
 
-			// Without session information nothing counts as whitelisted.
+			// Without session information no attribute counts as multi-line.
 			if (activeSessionInfo != null)
 			{
-				RetVal = activeSessionInfo.ContainsXAttrInWhitelist(AttrName);
+				RetVal = activeSessionInfo.IsMultiLineAttr(AttrName);
 			}
 
 			return RetVal;
 		}
-		//End of  tests the whitelist of the session for the presence of an attribute name
+		//End of  tests whether the session lists the attribute name as a multi-line attribute
 
 
 
@@ -269,7 +269,7 @@ namespace PdmActions
 		{
 			XmlElement listElement = CreateNamedAttributeElement(AttrName, NamedAttrValueObj, XmlElemObj);
 			listElement.SetAttribute("type", "GenericObjectList");
-			foreach (Item embItem in NamedAttrValueObj.Items())
+			foreach (Item embItem in NamedAttrValueObj.Items)
 			{
 				Item embItemRef = embItem;
 				// Each embedded item gets its own factory, and the nested builder output is

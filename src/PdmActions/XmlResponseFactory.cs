@@ -49,11 +49,11 @@ namespace PdmActions
 				relationObj.DescribeDetailed(Detailed);
 				// The log dereferences tempFileWriter, so a relation node with no writer throws
 				// here.
-				tempFileWriter.WriteLine("XmlResponseFactory.GetAppropriateResponseBuilderObject -> relation class:'" + relationObj.GetClassName() + "' / '" + sessionInfo.IsIndividualInstanceClass(relationObj.GetClassName()).ToString() + "' / '" + relationObj.IsLockedByUser2().Count.ToString() + "' / '" + pdmNode.GetReadOnly().ToString() + "'", true);
+				tempFileWriter.WriteLine("XmlResponseFactory.GetAppropriateResponseBuilderObject -> relation class:'" + relationObj.GetClassName() + "' / '" + sessionInfo.IsUseSeparateRelationsForInstances(relationObj.GetClassName()).ToString() + "' / '" + relationObj.IsLockedByUser2().Count.ToString() + "' / '" + pdmNode.GetReadOnly().ToString() + "'", true);
 				// Individual-instance output needs a matching class, at least one instance item,
 				// and a writable node; with instances but failing the other tests, the
 				// multi-instance builder is used instead.
-				if (sessionInfo.IsIndividualInstanceClass(relationObj.GetClassName()) && relationObj.IsLockedByUser2().Count > 0 && !pdmNode.GetReadOnly())
+				if (sessionInfo.IsUseSeparateRelationsForInstances(relationObj.GetClassName()) && relationObj.IsLockedByUser2().Count > 0 && !pdmNode.GetReadOnly())
 				{
 					builder = new IndividualInstanceRelationResponseBuilder(innovator, pdmNode, responseOptions, sessionInfo, includeDetails, document);
 				}

@@ -977,9 +977,9 @@ namespace PwbServerAddin.Base
                 return ThisItem;
             }
 
-            // Users with this permission may lock old generations; others get an error item, not
-            // an exception.
-            bool AA_SDK_EDIT_ACCESS_GRANTED = _PdmSessionInfoObject.UserPermissions();
+            // While the session's permission flag is set (the standard-part lookup of a sync), old
+            // generations may be locked; otherwise an error item is returned, not an exception.
+            bool AA_SDK_EDIT_ACCESS_GRANTED = _PdmSessionInfoObject.IsPermissionFlagTwo();
             // don't lock old versions, but be sure this property is there
             if (!AA_SDK_EDIT_ACCESS_GRANTED && "0" == ThisItem.getProperty("is_current"))
             {

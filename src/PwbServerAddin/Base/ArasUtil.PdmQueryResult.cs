@@ -18,27 +18,27 @@ namespace PwbServerAddin.Base
         {
             // Parts are fetched only if some filter, custom query or search criterion relates CAD
             // to Part; otherwise the query is skipped to save time.
-            bool filesFilteredByRelatedPart = this._PdmSessionInfoObject.attachedQueryCadFilterCheckBox();
+            bool filesFilteredByRelatedPart = this._PdmSessionInfoObject.IsCadTreeIconInfoUsePartInfo();
             if (!filesFilteredByRelatedPart)
             {
                 // if no query filter has been added that requires to query for 
                 // parts related to CAD files, then return to save some time
-                string queryFilterSetsContainer = this._PdmSessionInfoObject.queryFilterSetsName();
-                if (this._PdmSessionInfoObject.HasConfigValue(queryFilterSetsContainer))
+                string queryFilterSetsContainer = this._PdmSessionInfoObject.GetStandardAttributeNames();
+                if (this._PdmSessionInfoObject.HasSessionValue(queryFilterSetsContainer))
                 {
                     // The container lists filter set names; each set lists filters, and one with a
                     // Part relation is enough.
-                    string[] queryFilterSets = this._PdmSessionInfoObject.GetConfigValue(queryFilterSetsContainer).Split(',');
+                    string[] queryFilterSets = this._PdmSessionInfoObject.GetRequiredSessionValue(queryFilterSetsContainer).Split(',');
                     foreach (string queryFilterSet in queryFilterSets) 
                     {
-                        if (!this._PdmSessionInfoObject.HasConfigValue(queryFilterSet))
+                        if (!this._PdmSessionInfoObject.HasSessionValue(queryFilterSet))
                         {
                             continue;
                         }
-                        string[] queryFilters = this._PdmSessionInfoObject.GetConfigValue(queryFilterSet).Split(',');
+                        string[] queryFilters = this._PdmSessionInfoObject.GetRequiredSessionValue(queryFilterSet).Split(',');
                         foreach (string queryFilter in queryFilters)
                         {
-                            if (this._PdmSessionInfoObject.RelType(queryFilter) == "Part")
+                            if (this._PdmSessionInfoObject.GetReferencedTypeFromValue(queryFilter) == "Part")
                             {
                                 filesFilteredByRelatedPart = true;
                                 break; // break out of queryFilters loop
@@ -54,7 +54,7 @@ namespace PwbServerAddin.Base
             if (!filesFilteredByRelatedPart)
             {
                 // check custom queries as well
-                foreach (var docQueryCriteriaObj in this._PdmSessionInfoObject.fetchDocQueryCriteria())
+                foreach (var docQueryCriteriaObj in this._PdmSessionInfoObject.GetDrawingAttributeMappings())
                 {
                     if (docQueryCriteriaObj.RelationType == "Part")
                     {
@@ -65,7 +65,7 @@ namespace PwbServerAddin.Base
             }
             if (!filesFilteredByRelatedPart)
             {
-                foreach (var DocSearchCriteriaObj in this._PdmSessionInfoObject.fetchDocSearchCriteria(""))
+                foreach (var DocSearchCriteriaObj in this._PdmSessionInfoObject.GetUserAttributeMappings(""))
                 {
                     if (DocSearchCriteriaObj.RelationType == "Part")
                     {
@@ -88,7 +88,7 @@ namespace PwbServerAddin.Base
             StringBuilder builder = new StringBuilder(PdmCadObjList.Count * 36);
             bool first = true;
             foreach (var PdmCadObjRaw in PdmCadObjList) {
-                string ConfigId = PdmCadObjRaw.CurrentItem().getProperty("config_id");
+                string ConfigId = ((PdmNodeBase)PdmCadObjRaw).CurrentItem().getProperty("config_id");
                 // Each config_id is listed once, as comma-separated quoted values; they are not
                 // escaped.
                 if (!AlreadyProcessedCfgIds.Contains(ConfigId))
@@ -217,10 +217,10 @@ namespace PwbServerAddin.Base
             // now assign the found Parts to the CAD object list
             foreach (var PdmCadObjRaw in PdmCadObjList)
             {
-                string CurrCfgId = PdmCadObjRaw.CurrentItem().getProperty("config_id");
+                string CurrCfgId = ((PdmNodeBase)PdmCadObjRaw).CurrentItem().getProperty("config_id");
                 if (PartsAsPerConfigIdAndGen.ContainsKey(CurrCfgId))
                 {
-                    int CurrCfgIdGen = System.Int32.Parse(PdmCadObjRaw.CurrentItem().getProperty("generation"));
+                    int CurrCfgIdGen = System.Int32.Parse(((PdmNodeBase)PdmCadObjRaw).CurrentItem().getProperty("generation"));
                     var MappedGenerations = PartsAsPerConfigIdAndGen[CurrCfgId];
                     // Searches down from the CAD's own generation to the nearest one with a linked
                     // part, e.g. CAD generation 5 with links at 2 and 4 uses 4.
