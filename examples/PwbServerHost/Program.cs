@@ -44,13 +44,13 @@ namespace PwbServerHost
         }
 
         /// <summary>
-        /// Opens the store (a fresh one without a file) as the user "admin" and loads data/ into
-        /// it the first time.
+        /// Opens the store (a fresh one in memory without a file) as the user "admin" and loads
+        /// data/ into it the first time.
         /// </summary>
         internal static Innovator Open(string database)
         {
             bool fresh = database == null || !File.Exists(database);
-            Innovator innovator = new Innovator(database ?? Path.Combine(Path.GetTempPath(), "pwb-" + Guid.NewGuid().ToString("N") + ".db"), "admin");
+            Innovator innovator = new Innovator(database ?? "PwbServerHost", "admin");
             if (fresh)
             {
                 string dataDir = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data");
