@@ -669,7 +669,7 @@ namespace CadSync
         throw new PwbException("Could not add instance '" + instanceName + "' to '" + bd.GetClassName() + "' relation. (" + e.Message + ")", "");
       }
 
-      bd.Lock();
+      ((PdmNodeBase)bd).Lock();
 
       string notifyMsDog = this.applicationConstants.GetProcessReplaceInstance();
       // The replacement notification runs only when a process is configured, a relation was

@@ -198,7 +198,7 @@ namespace PdmActions
             {
                 nameAttribute = "name";
             }
-            this.ShowInformation("Created '" + newObject.GetPdmClass() + "' with name '" + newObject.GetItemProperty(nameAttribute) + "'");
+            this.ShowInformation("Created '" + ((PdmNodeBase)newObject).GetPdmClass() + "' with name '" + newObject.GetItemProperty(nameAttribute) + "'");
             return this.ResponseFunction;
         }
     }

@@ -56,7 +56,7 @@ namespace PdmActions
                     else
                     {
                         PdmObject2 existingRight = new PdmObject2(this.Innovator, this.SessionInfo, ref rightItem, ref this.LogWriter);
-                        this.ShowMessage("Relation between " + leftObject.Describe() + " and " + existingRight.Describe() + " already exists", PwbServerAddin.Base.MessageType.Warning);
+                        this.ShowMessage("Relation between " + ((PdmNodeBase)leftObject).Describe() + " and " + ((PdmNodeBase)existingRight).Describe() + " already exists", PwbServerAddin.Base.MessageType.Warning);
                         return this.ResponseFunction;
                     }
                 }
@@ -195,7 +195,7 @@ namespace PdmActions
                 }
             }
             // The relation is locked before it is appended to the response.
-            relation.Lock();
+            ((PdmNodeBase)relation).Lock();
             this.ResponseBuilder.AppendNode(relation, ref this.ResponseElement);
             PdmObject2 rightNode = relation.ClearAttributes();
             // The right node gets the generation change information of the left item, is passed on

@@ -156,7 +156,7 @@ internal class LockUnlockAction : PdmAction
                     }
 
                     PdmObject2 pdmObject = new PdmObject2(Innovator, GetSessionInfo2(), ref parentItem, ref LogWriter);
-                    pdmObjName = pdmObject.Describe();
+                    pdmObjName = ((PdmNodeBase)pdmObject).Describe();
 
                     Item outerItemToLock;
                     // A new generation is made only when claiming. From then on, pdmObject points
@@ -166,7 +166,7 @@ internal class LockUnlockAction : PdmAction
                         var origMajorId = parentItem.getID();
                         Item majorItemToLock = pdmObject.GetArasUtil();
                         pdmObject = new PdmObject2(Innovator, GetSessionInfo2(), ref majorItemToLock, ref LogWriter);
-                        pdmObject.SetSupersedes(origMajorId);
+                        ((PdmNodeBase)pdmObject).SetSupersedes(origMajorId);
 
                         if(SessionInfo.IsClaimAsNewGenerationEnabled())
                         {
@@ -307,7 +307,7 @@ internal class LockUnlockAction : PdmAction
         if(!ArasHelper.HasCachedValue(clientChecksum))
         {
             // set the file item in the PDM part to "select" the minimum of attributes
-            Item fileItem = parentItem.getPropertyItem(SessionInfo.GetDocStructTrafoAttr());
+            Item fileItem = parentItem.getPropertyItem(SessionInfo.GetNativeFileAttribute());
             if(fileItem != null)
             {
                 // Only the columns needed for the comparison and the message are fetched. The name
@@ -373,7 +373,7 @@ internal class LockUnlockAction : PdmAction
         if(GetSessionInfo2().IsCadClass(parentTypeName))
         {
             string strChildNodeExpandMode = XmlQuery.GetSingleNodeValue(objNode, "a[@name=\"PwbInfo\"]/v[@name=\"ChildNodeExpandMode\"]");
-            LogWriter.WriteLine("LockUnlock.PerformAction -> currentPdmObj:'" + pdmObject.Describe() + "' ChildNodeExpandMode:'" + strChildNodeExpandMode + "'", true);
+            LogWriter.WriteLine("LockUnlock.PerformAction -> currentPdmObj:'" + ((PdmNodeBase)pdmObject).Describe() + "' ChildNodeExpandMode:'" + strChildNodeExpandMode + "'", true);
             string chNodeExpModeChanges = SessionInfo.GetBomPartStructureLockUnlockRelatedItem();
             // The setting values "both" and "part" both include the part side. Any other value
             // skips it.
@@ -442,11 +442,11 @@ internal class LockUnlockAction : PdmAction
                 string relAsSavedId = ((PdmNodeBase)relation).CurrentItem().getPropertyAttribute("related_id", "asSavedId", "");
                 if(locking)
                 {
-                    relation.Lock();
+                    ((PdmNodeBase)relation).Lock();
                 }
                 else
                 {
-                    relation.Unlock();
+                    ((PdmNodeBase)relation).Unlock();
                 }
                 if(!string.IsNullOrEmpty(relAsSavedId))
                 {

@@ -366,14 +366,14 @@ namespace PdmActions
                 {
                     PdmObject2 pdmObject = new PdmObject2(Innovator, this.GetSessionInfo2(), ref item, ref LogWriter);
                     LogWriter.WriteLine("CallServerMethod.ProcessNodes -> PDM attributes after method call:", true);
-                    pdmObject.PrintAttributes();
+                    ((PdmNodeBase)pdmObject).PrintAttributes();
                     ResponseBuilder.AppendNode(pdmObject, ref ResponseElement);
                 }
                 else
                 {
                     PdmRelation pdmRelation = new PdmRelation(Innovator, this.GetSessionInfo2(), item, true, ref LogWriter, "*", "*");
                     LogWriter.WriteLine("CallServerMethod.ProcessNodes -> PDM attributes after method call:", true);
-                    pdmRelation.PrintAttributes();
+                    ((PdmNodeBase)pdmRelation).PrintAttributes();
                     string leftId = item.getProperty("source_id");
                     string rightId = item.getProperty("related_id");
                     LogWriter.WriteLine("CallServerMethod.ProcessNodes -> relation left and right IDs after method call:'" + leftId + "'<->'" + rightId + "'", true);

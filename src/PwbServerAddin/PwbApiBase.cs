@@ -24,7 +24,7 @@ namespace PwbServerAddin
     protected string ConfiguredServerLogDirFromSessionCacheValue = "";
     protected string CurrentUserNameFromSessionCacheValue = "";
     protected string CurrentDatabaseNameFromSessionCacheValue = "";
-    protected string CurrentRestrictLogToUsersFromSessionCacheValue = "";
+    protected string CurrentRestrictLogToUsersFromSessionCacheValue;
 
     protected string UseServerSessionCacheKey = "PwbUseServerSessionCache";
     protected bool UseServerSessionCache;

@@ -63,11 +63,11 @@ namespace PwbServerAddin
         public PwbServerApi(Item CallingMethodItem, string ServerConfigName = null, string CadClient = null) : base(CallingMethodItem)
         {
 
-            if (string.IsNullOrEmpty(ServerConfigName) && _AccessMgrObj != null)
+            if (string.IsNullOrEmpty(ServerConfigName))
             {
                 try
                 {
-                    ServerConfigName = CallingMethodItem.getProperty(_AccessMgrObj.GetConfigurationItemNameKey());
+                    ServerConfigName = CallingMethodItem.getProperty("PwbConfigurationItemName");
                 }
                 catch (Exception)
                 {

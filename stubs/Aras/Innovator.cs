@@ -60,12 +60,15 @@ namespace Aras.IOM
         public Item newItem() => NewItem("<Item isNew='1' isTemp='1'/>");
         public Item newItem(string type) => newItem(type, null);
 
+        /// <summary>An Item of that type and action; an add gets its new id here, as on the host.</summary>
         public Item newItem(string type, string action)
         {
             Item item = newItem();
             item.setType(type);
             if (action != null)
                 item.setAction(action);
+            if (action == "add")
+                item.setID(Guid.NewGuid().ToString("N").ToUpperInvariant());
             return item;
         }
 
@@ -158,7 +161,9 @@ namespace Aras.IOM
         {
             XmlDocument dom = Answer(out XmlElement result);
             result.InnerText = text ?? "";
-            return Item.Of(this, dom);
+            Item item = Item.Of(this, dom);
+            item.nodeList = null;   // a text result, not a collection of Items
+            return item;
         }
 
         public XmlDocument newXMLDocument() => new XmlDocument();

@@ -126,7 +126,10 @@ namespace Aras.IOM
         public Item getRelationships() => Wrap(node.SelectNodes("Relationships/Item"));
         public Item getRelationships(string type) => Wrap(node.SelectNodes("Relationships/Item[@type='" + type + "']"));
 
-        /// <summary>Gets the relationships of that type from the store into this Item; answers this Item.</summary>
+        /// <summary>
+        /// Gets the relationships of that type from the store into this Item; answers this Item with them in a
+        /// document of its own, so that an XPath from the root sees no other Item of a collection this one is in.
+        /// </summary>
         public Item fetchRelationships(string type)
         {
             Item query = inn.newItem(type, "get");
@@ -138,7 +141,8 @@ namespace Aras.IOM
                 old.ParentNode.RemoveChild(old);
             for (int i = 0; i < found.getItemCount(); i++)
                 addRelationship(found.getItemByIndex(i));
-            return this;
+            var own = new XmlDocument();
+            return new Item { inn = inn, dom = own, node = (XmlElement)own.AppendChild(own.ImportNode(node, true)) };
         }
 
         public void addRelationship(Item relationship)

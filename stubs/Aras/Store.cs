@@ -41,12 +41,15 @@ namespace Aras.IOM
     {
         static readonly string[] SystemColumns = { "id", "config_id", "generation", "is_current", "major_rev", "is_released", "state",
             "locked_by_id", "created_by_id", "created_on", "modified_on", "keyed_name", "classification", "source_id", "related_id" };
-        static readonly string[] Actions = { "get", "add", "edit", "update", "delete", "purge", "lock", "unlock", "promoteItem", "version" };
+        static readonly string[] Actions = { "get", "add", "edit", "update", "delete", "purge", "lock", "unlock", "promoteItem", "version", "GetItemRepeatConfig" };
         static readonly Regex IdText = new Regex("^[0-9A-F]{32}$");
         static readonly Regex IntText = new Regex("^(0|-?[1-9][0-9]{0,17})$");
 
         readonly SqliteConnection db;
         readonly Dictionary<string, KeyValuePair<string, MethodInfo>> methods = new Dictionary<string, KeyValuePair<string, MethodInfo>>();
+        // While a GetItemRepeatConfig runs: the ids whose relationships are being repeated, so a cycle ends.
+        bool repeat;
+        readonly HashSet<string> repeating = new HashSet<string>();
         internal string UserId;
 
         /// <summary>Opens the SQLite file, or a fresh store in memory when file is null.</summary>
@@ -184,10 +187,18 @@ namespace Aras.IOM
                 var items = result?.nodeList?.Cast<XmlElement>() ?? (result?.node != null ? new[] { result.node } : new XmlElement[0]);
                 return items.Select(e => (XmlElement)doc.ImportNode(e, true)).ToList();
             }
-            if (action == "" || action == "get")
+            if (action == "" || action == "get" || action == "GetItemRepeatConfig")
             {
-                var found = Get(q, doc, null);
-                return found.Count > 0 ? found : throw AmlFault.NotFound(type);
+                repeat = action == "GetItemRepeatConfig";
+                try
+                {
+                    var found = Get(q, doc, null);
+                    return found.Count > 0 ? found : throw AmlFault.NotFound(type);
+                }
+                finally
+                {
+                    repeat = false;
+                }
             }
             if (action == "add")
                 return new List<XmlElement> { ById(type, Add(q, null), doc) };
@@ -208,7 +219,7 @@ namespace Aras.IOM
                         values.Remove("id");
                         values["modified_on"] = Now();
                         if (!values.ContainsKey("keyed_name") && new[] { "item_number", "name", "login_name" }.Any(values.ContainsKey))
-                            values["keyed_name"] = KeyedName(values.Concat(row.Where(kv => !values.ContainsKey(kv.Key))).ToDictionary(kv => kv.Key, kv => kv.Value));
+                            values["keyed_name"] = KeyedName(values.Concat(row.Where(kv => !values.ContainsKey(kv.Key) && kv.Key != "keyed_name")).ToDictionary(kv => kv.Key, kv => kv.Value));
                         Update(table, id, values);
                         foreach (XmlElement r in Relationships(q))
                             AddOrRun(r, id, inn);
@@ -219,6 +230,9 @@ namespace Aras.IOM
                             : Query("SELECT id FROM innovator.[" + table + "] WHERE config_id = @p0", row["config_id"]).Select(r => r["id"]).ToArray();
                         foreach (string generation in generations)
                             Delete(table, generation);
+                        // Purging the current generation makes the newest one left current, as on the host.
+                        if (action == "purge" && row.TryGetValue("is_current", out var current) && current == "1" && row.ContainsKey("config_id"))
+                            Query("UPDATE innovator.[" + table + "] SET is_current = 1 WHERE config_id = @p0 AND generation = (SELECT MAX(generation) FROM innovator.[" + table + "] WHERE config_id = @p0)", row["config_id"]);
                         continue;
                     case "lock":
                     case "unlock":
@@ -319,6 +333,9 @@ namespace Aras.IOM
                 case "is not null":
                     return column + " " + condition.ToUpperInvariant();
             }
+            // An empty value is stored as NULL, so equal to empty is IS NULL.
+            if (condition == "eq" && value == "")
+                return column + " IS NULL";
             if (!Operators.TryGetValue(condition, out var op))
                 throw new AmlFault("1", "Unknown condition '" + condition + "'.", e.OuterXml, "Aras.Server.Core.InnovatorServerException");
             if (condition.StartsWith("is") && value.Trim().ToLowerInvariant() == "null")
@@ -368,6 +385,10 @@ namespace Aras.IOM
             item.SetAttribute("id", row["id"]);
             string select = Regex.Replace(q.GetAttribute("select"), @"\([^)]*\)", "");
             var selected = select == "" || select.Trim() == "*" ? null : new HashSet<string>(List(select.ToLowerInvariant()));
+            // A select entry "prop(list)" brings the item that prop points to, with that select ("*": all of it).
+            var expandSelect = new Dictionary<string, string>();
+            foreach (Match m in Regex.Matches(q.GetAttribute("select"), @"([^,(]+)\(([^)]*)\)"))
+                expandSelect[m.Groups[1].Value.Trim().ToLowerInvariant()] = m.Groups[2].Value.Trim();
             foreach (var column in row)
             {
                 if (selected != null && column.Key != "id" && !selected.Contains(column.Key))
@@ -375,16 +396,41 @@ namespace Aras.IOM
                 XmlElement property = doc.CreateElement(XmlConvert.EncodeLocalName(column.Key));
                 item.AppendChild(property);
                 XmlElement nested = Elements(q).Where(e => e.Name.Equals(column.Key, StringComparison.OrdinalIgnoreCase)).Select(Nested).FirstOrDefault(n => n != null);
+                if (nested == null && expandSelect.TryGetValue(column.Key, out string subSelect))
+                {
+                    nested = doc.CreateElement("Item");
+                    nested.SetAttribute("related_expand", "0");
+                    if (subSelect != "*")
+                        nested.SetAttribute("select", subSelect);
+                }
                 if (nested == null && column.Key == "related_id" && q.GetAttribute("related_expand") != "0")
                 {
                     nested = doc.CreateElement("Item");
                     nested.SetAttribute("related_expand", "0");
                 }
                 XmlElement expanded = nested == null ? null : Expand(nested, column.Value, doc);
+                Describe(property, column.Key, column.Value);
                 if (expanded != null)
+                {
+                    // As on the host, the property keeps its type and keyed_name and holds the Item instead of the id.
+                    property.InnerText = "";
                     property.AppendChild(expanded);
-                else
-                    Describe(property, column.Key, column.Value);
+                }
+            }
+            // GetItemRepeatConfig: a relationship with repeatTimes (0 = no limit) repeats its query on the item in repeatProp.
+            if (repeat && int.TryParse(q.GetAttribute("repeatTimes"), out int times) && times != 1)
+            {
+                string repeatProp = q.GetAttribute("repeatProp") == "" ? "related_id" : q.GetAttribute("repeatProp");
+                XmlElement target = item[repeatProp]?["Item"];
+                if (target != null && repeating.Add(target.GetAttribute("id")))
+                {
+                    var again = (XmlElement)q.CloneNode(true);
+                    again.SetAttribute("repeatTimes", times == 0 ? "0" : (times - 1).ToString(CultureInfo.InvariantCulture));
+                    XmlElement relationships = target["Relationships"] ?? (XmlElement)target.AppendChild(doc.CreateElement("Relationships"));
+                    foreach (XmlElement found in Get(again, doc, target.GetAttribute("id")))
+                        relationships.AppendChild(found);
+                    repeating.Remove(target.GetAttribute("id"));
+                }
             }
             foreach (XmlElement r in Relationships(q).Where(r => r.GetAttribute("action") == "get" || r.GetAttribute("action") == ""))
             {
@@ -475,7 +521,15 @@ namespace Aras.IOM
             Query("DELETE FROM innovator.[$item] WHERE id = @p0", id);
         }
 
-        /// <summary>A new generation with the same config_id, the given properties and copies of the relationships.</summary>
+        /// <summary>The revision after rev in the host's default sequence A, B … Z, AA …; a number counts up.</summary>
+        static string NextRevision(string rev) =>
+            string.IsNullOrEmpty(rev) ? "A"
+            : long.TryParse(rev, out long n) ? (n + 1).ToString(CultureInfo.InvariantCulture)
+            : rev[rev.Length - 1] < 'Z' ? rev.Substring(0, rev.Length - 1) + (char)(rev[rev.Length - 1] + 1)
+            : NextRevision(rev.Substring(0, rev.Length - 1)) + "A";
+
+        /// <summary>A new generation with the same config_id, the given properties and copies of the relationships;
+        /// of a released item, its next revision.</summary>
         string NewVersion(string type, Dictionary<string, string> old, XmlElement q, Innovator inn)
         {
             string table = Table(type), id = NewId(), now = Now();
@@ -490,6 +544,12 @@ namespace Aras.IOM
             row["is_current"] = "1";
             row["created_by_id"] = UserId;
             row["created_on"] = row["modified_on"] = now;
+            if (old.TryGetValue("is_released", out var released) && released == "1")
+            {
+                // As on the host, a new version of a released item is the next revision, not released.
+                row["major_rev"] = NextRevision(old.TryGetValue("major_rev", out var rev) ? rev : null);
+                row["is_released"] = "0";
+            }
             Query("UPDATE innovator.[" + table + "] SET is_current = 0, locked_by_id = NULL WHERE config_id = @p0", configId);
             Insert(type, row);
             foreach (string t in Tables())
