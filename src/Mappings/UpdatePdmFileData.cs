@@ -620,7 +620,7 @@ namespace Mappings
 						    , true);
                     }
 					// && binds tighter than ||, so this is true for BOM-structure relations when
-					// aC holds, or for document-structure relations when CAD instances are used.
+					// UseBomPartStructure holds, or for document-structure relations when CAD instances are used.
 					if (GetSessionInfo2().IsUseBomPartStructure() && ReferenceElement_Class == GetSessionInfo2().GetBomPartStructMainClass() || GetSessionInfo2().IsUseCadInstance() && ReferenceElement_Class == GetSessionInfo2().GetDocStructMainClass())
 					{   //CAD instance representation
 						string	ReferenceElement_RelationKey	=  XmlQuery.GetSingleNodeValue( ReferenceElement, "a[@name=\"PwbRelationKey\"]");
@@ -1313,7 +1313,7 @@ namespace Mappings
 						    if (AttrName == GetSessionInfo2().GetUdpDisplayNamesAttribute()) 
 						    {	// user-defined attribute 
 							    string AttrStringName		= AttrValue;
-                                // The values come from Cz and the names from CZ, but the variables
+                                // The values come from GetUdpValuesAttribute and the names from GetUdpNamesAttribute, but the variables
                                 // are named the other way round. Swapping them would pair names
                                 // with values incorrectly.
                                 string AttrNameArrayS   = AttrName_AttrValue[GetSessionInfo2().GetUdpValuesAttribute()];
@@ -1364,7 +1364,7 @@ namespace Mappings
 										    // Each label mapping applies the first matching CAD
 										    // label and then stops. For mappings that reference
 										    // File, the value can be written to the corresponding
-										    // CAD item only when aC holds and the current object
+										    // CAD item only when UseBomPartStructure holds and the current object
 										    // is a part type.
 										    if(  ReferencedType.Equals( ObjClass) )  
 										    {
@@ -2892,7 +2892,7 @@ namespace Mappings
 							+ "ClassFromCad:'" + ClassificationOfSrc + "'"
 						, true);
 						
-						// Supersedes is set only for classifications selected by SessionInfo.s,
+						// Supersedes is set only for classifications selected by IsCatDrawingType,
 						// and only when the update produced a new ID. After a file upload it also
 						// requires the revision to be unchanged.
 						if(  SessionInfo.IsCatDrawingType( ClassificationOfSrc )  
@@ -3016,7 +3016,7 @@ namespace Mappings
         //--------------------------------------------------
         protected bool IsSupersedingClassification(String ClassificationString)
         {
-            // With aC, every classification follows the upload phase. Otherwise only the four
+            // With UseBomPartStructure, every classification follows the upload phase. Otherwise only the four
             // configured classifications version, and only during that phase.
             if (GetSessionInfo2().IsUseBomPartStructure() ) return IsFileUploadPhase();
             if ( !IsFileUploadPhase() ) return false;

@@ -93,7 +93,7 @@ namespace PdmActions
                         }
                         else
                         {
-                            // For relation classes that match SessionInfo.K, the updated left
+                            // For relation classes that use separate instance relations, the updated left
                             // object is not written to the response.
                             if (!SessionInfo.IsUseSeparateRelationsForInstances(DeletedPdmRelation.GetClassName()))
                             {

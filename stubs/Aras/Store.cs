@@ -338,6 +338,9 @@ namespace Aras.IOM
                 return column + " IS NULL";
             if (!Operators.TryGetValue(condition, out var op))
                 throw new AmlFault("1", "Unknown condition '" + condition + "'.", e.OuterXml, "Aras.Server.Core.InnovatorServerException");
+            // An empty value is stored as NULL, so an empty eq or ne asks whether the property is empty.
+            if (value == "" && (condition == "eq" || condition == "ne"))
+                return column + (condition == "eq" ? " IS NULL" : " IS NOT NULL");
             if (condition.StartsWith("is") && value.Trim().ToLowerInvariant() == "null")
                 return column + " " + op + " NULL";
             return column + " " + op + " " + Arg(args, op.EndsWith("LIKE") ? value.Replace('*', '%') : value);
@@ -552,17 +555,24 @@ namespace Aras.IOM
             }
             Query("UPDATE innovator.[" + table + "] SET is_current = 0, locked_by_id = NULL WHERE config_id = @p0", configId);
             Insert(type, row);
-            foreach (string t in Tables())
-                foreach (var relationship in Query("SELECT * FROM innovator.[" + t + "] WHERE source_id = @p0", old["id"]))
-                {
-                    string relationshipType = TypeOf(relationship["id"]);
-                    relationship["id"] = relationship["config_id"] = NewId();
-                    relationship["source_id"] = id;
-                    Insert(relationshipType ?? t, relationship);
-                }
+            CopyRelationships(old["id"], id);
             foreach (XmlElement r in Relationships(q))
                 AddOrRun(r, id, inn);
             return id;
+        }
+
+        /// <summary>Copies the relationships of one item to another, each with copies of its own relationships.</summary>
+        void CopyRelationships(string fromId, string toId)
+        {
+            foreach (string t in Tables())
+                foreach (var relationship in Query("SELECT * FROM innovator.[" + t + "] WHERE source_id = @p0", fromId))
+                {
+                    string relationshipType = TypeOf(relationship["id"]), oldId = relationship["id"];
+                    relationship["id"] = relationship["config_id"] = NewId();
+                    relationship["source_id"] = toId;
+                    Insert(relationshipType ?? t, relationship);
+                    CopyRelationships(oldId, relationship["id"]);
+                }
         }
 
         // ---- Server Methods ----

@@ -32,7 +32,6 @@ namespace PwbServerAddin.Tests
                 + "<Item type='Part CAD' action='add'><source_id>" + Part + "</source_id><related_id>" + Asm + "</related_id></Item>"
                 + "<Item type='File' action='add' id='" + File1 + "'><filename>a.CATPart</filename></Item>"
                 + "<Item type='File' action='add' id='" + File2 + "'><filename>b.CATPart</filename></Item>"
-                + "<Item type='Identity' action='add'><name>Super User</name><keyed_name>Super User</keyed_name></Item>"
                 + "</AML>");
             return store;
         }
