@@ -331,7 +331,7 @@ namespace PdmActions
 				string rootType = rootElement.GetAttribute("type");
 				string rootId = rootElement.GetAttribute("id");
 				string resolution = rootElement.GetAttribute("resolution");
-				string effectivityAttrName = SessionInfo.GetConfigValue("EffectivityXmlAttrName");
+				string effectivityAttrName = SessionInfo.GetRequiredSessionValue("EffectivityXmlAttrName");
 				string effectivity = "";
 				if (rootElement.HasAttribute(effectivityAttrName))
 				{

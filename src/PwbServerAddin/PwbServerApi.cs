@@ -1653,7 +1653,7 @@ namespace PwbServerAddin
                         // "EffectivityXmlAttrName".
                         if (!_ArasUtilObj.HasCachedValue(ConfigurationName))
                         {
-                            string crAttrStr = _AccessMgrObj.GetConfigValue("EffectivityXmlAttrName");
+                            string crAttrStr = _AccessMgrObj.GetRequiredSessionValue("EffectivityXmlAttrName");
                             var currEntry = ResultItem.node.SetAttributeNode(crAttrStr, "");
                             currEntry.Value = ConfigurationName;
                         }

@@ -191,7 +191,7 @@ namespace Aras.IOM
             if (sequence == null)
                 return null;
             long Number(string property, long otherwise) => long.TryParse(sequence.getProperty(property), out long n) ? n : otherwise;
-            long next = sequence.getProperty("current_value") == "" ? Number("initial_value", 1) : Number("current_value", 0) + Number("step", 1);
+            long next = string.IsNullOrEmpty(sequence.getProperty("current_value")) ? Number("initial_value", 1) : Number("current_value", 0) + Number("step", 1);
             Item update = newItem("Sequence", "edit");
             update.setID(sequence.getID());
             update.setProperty("current_value", next.ToString(CultureInfo.InvariantCulture));

@@ -60,7 +60,7 @@ namespace Aras.IOM
         public void setType(string type) => setAttribute("type", type);
         public string getAction() => getAttribute("action");
         public void setAction(string action) => setAttribute("action", action);
-        public string getProperty(string name) => getProperty(name, "");
+        public string getProperty(string name) => getProperty(name, null);
 
         /// <summary>The text of the property; for an item property holding an Item, that Item's id.</summary>
         public string getProperty(string name, string defaultValue)
@@ -218,7 +218,7 @@ namespace Aras.IOM
         public int getLockStatus()
         {
             string lockedBy = getProperty("locked_by_id");
-            return lockedBy == "" ? 0 : lockedBy == inn.getUserID() ? 1 : 2;
+            return string.IsNullOrEmpty(lockedBy) ? 0 : lockedBy == inn.getUserID() ? 1 : 2;
         }
 
         public int fetchLockStatus()

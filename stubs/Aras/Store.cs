@@ -50,6 +50,8 @@ namespace Aras.IOM
         // While a GetItemRepeatConfig runs: the ids whose relationships are being repeated, so a cycle ends.
         bool repeat;
         readonly HashSet<string> repeating = new HashSet<string>();
+        // The Innovator over this store, for the Methods that a get runs on its relationships.
+        Innovator owner;
         internal string UserId;
 
         /// <summary>Opens the SQLite file, or a fresh store in memory when file is null.</summary>
@@ -179,6 +181,7 @@ namespace Aras.IOM
         internal List<XmlElement> Execute(XmlElement q, XmlDocument doc, Innovator inn)
         {
             string type = q.GetAttribute("type"), action = q.GetAttribute("action");
+            owner = inn ?? owner;
             if (!IsAction(action))
             {
                 Item result = RunMethod(action, new Item { dom = q.OwnerDocument, node = q, inn = inn }, inn);
@@ -435,13 +438,37 @@ namespace Aras.IOM
                     repeating.Remove(target.GetAttribute("id"));
                 }
             }
-            foreach (XmlElement r in Relationships(q).Where(r => r.GetAttribute("action") == "get" || r.GetAttribute("action") == ""))
+            foreach (XmlElement r in Relationships(q).Where(r => r.GetAttribute("action") == "get" || r.GetAttribute("action") == "" || !IsAction(r.GetAttribute("action"))))
             {
                 XmlElement relationships = item["Relationships"] ?? (XmlElement)item.AppendChild(doc.CreateElement("Relationships"));
-                foreach (XmlElement found in Get(r, doc, row["id"]))
+                foreach (XmlElement found in IsAction(r.GetAttribute("action")) ? Get(r, doc, row["id"]) : RunOn(r, item, doc))
                     relationships.AppendChild(found);
             }
             return item;
+        }
+
+        /// <summary>A relationship query whose action is a Method, run as the host runs it: with the query as this and
+        /// the item found as its source_id; the Items it answers are that item's relationships (none if it finds none).</summary>
+        List<XmlElement> RunOn(XmlElement r, XmlElement source, XmlDocument doc)
+        {
+            var input = new XmlDocument();
+            var self = (XmlElement)input.AppendChild(input.ImportNode(r, true));
+            XmlElement sourceId = self["source_id"] ?? (XmlElement)self.AppendChild(input.CreateElement("source_id"));
+            sourceId.InnerText = source.GetAttribute("id");
+            sourceId.SetAttribute("type", source.GetAttribute("type"));
+            bool outer = repeat;
+            try
+            {
+                return Execute(self, doc, owner);
+            }
+            catch (AmlFault f) when (f.Code == "0")
+            {
+                return new List<XmlElement>();
+            }
+            finally
+            {
+                repeat = outer;
+            }
         }
 
         /// <summary>The item an item property points to, got as the nested query asks.</summary>

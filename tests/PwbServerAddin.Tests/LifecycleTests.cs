@@ -54,7 +54,7 @@ namespace PwbServerAddin.Tests
             XmlElement response = Send(store, "checkOut", objects);
 
             Assert.Equal(admin + admin + admin, LockedBy(store, "CAD", Asm) + LockedBy(store, "CAD", Cad1) + LockedBy(store, "Part", Part));
-            Assert.Equal("", LockedBy(store, "CAD", Cad2));
+            Assert.Null(LockedBy(store, "CAD", Cad2));
             Assert.Equal(admin + admin + admin, RelationsLockedBy(store));
             Assert.Equal(2, response.SelectNodes("//r[a[@name='Class']='CAD Structure']").Count);
             Assert.NotNull(response.SelectSingleNode("//o[a[@name='OBID']='" + Part + "']"));
@@ -99,7 +99,7 @@ namespace PwbServerAddin.Tests
             Assert.Contains("CAD 'ASM-1' is locked by another user.", Messages(response));
             Assert.Equal(Other, LockedBy(store, "CAD", Asm));
             Assert.Contains("The document 'c1.CATPart' can not be locked because it was modified by 'other'!", Messages(response));
-            Assert.Equal("", LockedBy(store, "CAD", Cad1));
+            Assert.Null(LockedBy(store, "CAD", Cad1));
             Assert.Equal(store.getUserID(), LockedBy(store, "CAD", Cad2));
         }
 

@@ -96,7 +96,7 @@ namespace PwbServerAddin.Tests
             Assert.NotNull(store.getItemById("File", File2));
         }
 
-        [Fact(Skip = "The stand-in's getProperty answers \"\" for a property an item lacks, the host null; so ConfigurationLoader never falls back from pwb_catia_name/label to pwb_cad_name/label and no attribute is mapped. Waiting for a decision")]
+        [Fact]
         public void UpdatePdmFileDataWritesTheMappedAttributesIntoTheCadAndItsPart()
         {
             var store = UpdateStore();
