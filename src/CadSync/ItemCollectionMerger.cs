@@ -93,7 +93,7 @@ namespace CadSync
 			IDictionary<string, PdmRelation> referenceByTarget = new Dictionary<string, PdmRelation>();
 			foreach (PdmRelation relation in referenceRelations)
 			{
-				// Dictionary.Add throws if two reference relations lock the same target id, so the
+				// Dictionary.Add throws if two reference relations point at the same target id, so the
 				// reference tree must not reach one target twice.
 				referenceByTarget.Add(((PdmNodeBase)relation.Lock()).CurrentItem().getID(), relation);
 			}
@@ -102,7 +102,7 @@ namespace CadSync
 			{
 				// Relations whose target has no counterpart in the reference tree are skipped, so
 				// newly added links are never reported as changed.
-				relation.Lock();
+				((PdmNodeBase)relation).Lock();
 				string targetId = ((PdmNodeBase)relation.Lock()).CurrentItem().getID();
 				if (referenceByTarget.ContainsKey(targetId))
 				{
@@ -112,7 +112,7 @@ namespace CadSync
 					// is marked to supersede the reference id and returned.
 					if (referenceId != currentId)
 					{
-						relation.SetSupersedes(referenceId);
+						((PdmNodeBase)relation).SetSupersedes(referenceId);
 						changed.Add(relation);
 					}
 				}
@@ -126,7 +126,7 @@ namespace CadSync
 			PdmTreeExpander expander = new PdmTreeExpander(innovator, sessionInfo, currentObject, ref logger);
 			foreach (PdmRelation relation in FetchCombinedItems(expander, sessionInfo))
 			{
-				relation.Lock();
+				((PdmNodeBase)relation).Lock();
 				string targetId = ((PdmNodeBase)relation.Lock()).CurrentItem().getID();
 				// A null result means the version info has no right-hand relation for this target,
 				// and the relation is left untouched.
@@ -137,7 +137,7 @@ namespace CadSync
 					string expectedId = rightRelation.ObjectId;
 					if (expectedId != currentId)
 					{
-						relation.SetSupersedes(expectedId);
+						((PdmNodeBase)relation).SetSupersedes(expectedId);
 						changed.Add(relation);
 					}
 				}

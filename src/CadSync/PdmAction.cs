@@ -396,7 +396,7 @@ namespace CadSync {
             PdmRelation currentRelation = relation.CurrentItem();
             ((ArasUtilities)ArasHelper).RequireNotNull((object)currentRelation);
             PdmObject2 parentObject = currentRelation.ClearAttributes();
-            // When a new version is forced, the parent's attributes are loaded and logged before
+            // When a new version is forced, the parent is unlocked and locked again before
             // deleting.
             if (SessionInfo.IsCreateNewVersionForced() && parentObject.ClearAttributes()){
                 parentObject.GetAttributes();

@@ -81,7 +81,7 @@ namespace Mappings
 						// instead of picking one match.
 						if (item.isCollection())
 						{
-							item = this.Innovator.newError(mOCheckLocation + " returned an ambiguous result for " + this.FilePdmNodeForSync.GetPdmObject().Describe());
+							item = this.Innovator.newError(mOCheckLocation + " returned an ambiguous result for " + ((PdmNodeBase)this.FilePdmNodeForSync.GetPdmObject()).Describe());
 						}
 						((ArasUtilities)aras).RequireItem(item);
 						if (item.node != null)
@@ -165,7 +165,7 @@ namespace Mappings
 			}
 			else if (flag && this.FilePdmNodeForSync.NewVersionRequested() && ((PdmNodeBase)this.FilePdmNodeForSync.GetPdmObject()).CurrentItem().getProperty(this.Context.GetNativeFileAttribute()) != null && this.PsnNode.IsModified())
 			{
-				this.Entries.Add(new TypedMessage("New version of child document is created in PDM: " + this.FilePdmNodeForSync.GetPdmObject().Describe(), MessageType.Information));
+				this.Entries.Add(new TypedMessage("New version of child document is created in PDM: " + ((PdmNodeBase)this.FilePdmNodeForSync.GetPdmObject()).Describe(), MessageType.Information));
 				this.WriteLog(((PdmNodeBase)this.FilePdmNodeForSync.GetPdmObject()).CurrentItem().getID());
 				this.FilePdmNodeForSync.CreateNewVersion(this.PsnNode, ref this.psnNodes, ref this.relatedNodes, ref this.relatedFileNodes, ref this.TempWriter, this.cadDocDialogAttributes);
 				this.FilePdmNodeForSync.StatusText("EXISTING");

@@ -142,7 +142,7 @@ namespace Mappings
 						{
 							this.TempWriter.WriteLine("DesignTableMgrForSync.Process -> updating untouched design tables same (doc ID:'" + id2 + "'), adding relation '" + ((PdmNodeBase)relation2).CurrentItem().getID() + "'", true);
 							string id3 = ((PdmNodeBase)item5.RelationRecord).CurrentItem().getID();
-							relation2.SetSupersedes(id3);
+							((PdmNodeBase)relation2).SetSupersedes(id3);
 							addedRelationsFromDesigntables.Add(relation2);
 						}
 					}

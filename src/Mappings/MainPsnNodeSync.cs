@@ -171,7 +171,7 @@ namespace Mappings
                                 {
                                     reconnectableItem = Innovator.newError(reconnectName +
                                       " returned an ambiguous result for " +
-                                      FilePdmNodeForSync.GetPdmObject().Describe());
+                                      ((PdmNodeBase)FilePdmNodeForSync.GetPdmObject()).Describe());
                                 }
                                 reconQ.RequireItem(reconnectableItem);
                                 if (reconnectableItem.node != null)
@@ -379,7 +379,7 @@ namespace Mappings
                             {
                                 reconnectableItem = Innovator.newError(reconnectName +
                                   " returned an ambiguous result for " +
-                                  PartPdmNodeForSync.GetPdmObject().Describe());
+                                  ((PdmNodeBase)PartPdmNodeForSync.GetPdmObject()).Describe());
                             }
                             reconQ.RequireItem(reconnectableItem);
                             if (reconnectableItem.node != null)
@@ -548,8 +548,8 @@ namespace Mappings
                         if (null == relBetwFileAndPsn)
                         {
                             PdmObject2 removeableNode = FilePdmNodeForSync.GetPdmObject();
-                            string msg = "Deleted '" + removeableNode.GetPdmClass() +
-                              "' with name '" + removeableNode.Describe() + "'";
+                            string msg = "Deleted '" + ((PdmNodeBase)removeableNode).GetPdmClass() +
+                              "' with name '" + ((PdmNodeBase)removeableNode).Describe() + "'";
                             // Removing the node from psnNodes keeps later steps from linking to
                             // the dropped item.
                             psnNodes.Remove(removeableNode);

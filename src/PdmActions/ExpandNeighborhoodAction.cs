@@ -167,7 +167,7 @@ namespace PdmActions
 
                             if (whoo.ContainsAnySource(itemIdCad))
                             {
-                                this.LogWriter.WriteLine("NonBomChildren found in: " + cadData.Describe(), true);
+                                this.LogWriter.WriteLine("NonBomChildren found in: " + ((PdmNodeBase)cadData).Describe(), true);
                                 // Only subtrees that hold the CAD as a source are post-processed
                                 // and reported as non-BOM children.
                                 whoo.PostProcessRelations();

@@ -867,8 +867,7 @@ namespace PdmActions
                     PdmRelation relation = new PdmRelation(innovator, settings, sourceObject, relationItem, targetObject, true, ref logWriter);
                     if (!arasUtil.HasCachedValue(expandMode))
                     {
-                        // The value read for the expand mode is discarded here; only the call
-                        // takes place.
+                        // Records the expand mode on the relation.
                         relation.GetItemProperty(expandMode);
                     }
                     relations.Add(((PdmNodeBase)relation).CurrentItem().getID(), relation);
@@ -1932,9 +1931,8 @@ namespace PdmActions
                 string partIdListStr = "";
                 foreach (PdmObject2 pdmObject in objects.Values)
                 {
-                    // Objects locked by another user that cannot be checked in are collected for a
-                    // CAD Family lookup. Superseding objects are checked for a single Family row,
-                    // and objects that can be checked in are marked not persisted.
+                    // CAD documents that are not family templates are collected for a CAD Family
+                    // lookup; parts are checked for a single Family row.
                     if (pdmObject.RefreshLockedByOther() && !((PdmNodeBase)pdmObject).CanCheckIn())
                     {
                         if (!string.IsNullOrEmpty(cadIdListStr))

@@ -441,7 +441,6 @@ namespace PdmActions
             ICollection<PdmRelation> PartToCadDocRelations = iterator.FetchAllItems(CurrentPdmObj, SessionInfo);
             foreach (PdmRelation PartToCadDocRelation in PartToCadDocRelations)
             {
-                // Each related document is locked while being classified.
                 PdmObject2 PartToCadDocRelationItem = PartToCadDocRelation.Lock();
                 LogWriter.WriteLine("UpdateItem.UpdateIdentifyingAttributesForPart -> current CAD doc object:'" + ((PdmNodeBase) PartToCadDocRelationItem).DescribeDetailed(true) + "'", true);
 

@@ -86,6 +86,7 @@ namespace PwbServerAddin.Tests
                 Child("PRT-1", 10, part1, prt1, relation1, newVersion: true) + Child("PRT-2", 20, part2, prt2, relation2, "TO_BE_DELETED"), asmPart, asm, newVersion: true));
 
             Assert.Equal("SUCCEEDED", Status(updated));
+            Assert.NotNull(updated.SelectSingleNode("//pdmMessage[.='New version of child document is created in PDM: PRT-1']"));
             string asm2 = Id(updated, "/CAD/Mechanical/Assembly", "ASM-1"), prt1Second = Id(updated, "/CAD/Mechanical/Part", "PRT-1");
             Assert.Equal("2", store.getItemById("CAD", asm2).getProperty("generation"));
             Assert.Equal("2", store.getItemById("CAD", prt1Second).getProperty("generation"));
