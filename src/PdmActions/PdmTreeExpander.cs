@@ -1416,7 +1416,7 @@ namespace PdmActions
                 }
                 else if (RelationshipType == settings.GetSessionValues()["CadFilesRelation"])
                 {
-                    sourceOrTargetProperty = settings.GetConfigValue("CadFilesRelatedItemAttr");
+                    sourceOrTargetProperty = settings.GetCadFilesRelatedItemAttr();
                 }
                 else
                 {

@@ -192,14 +192,18 @@ api.AddMessageToUser(api.CurrentUserHasIdentity(""Designers"") + "" "" + api.Gra
         {
             var store = Store();
             Host.Aml(store, "<AML><Item type='Variable' action='add'><name>Plant</name><value>North</value></Item>"
-                + "<Item type='Sequence' action='add'><name>Numbers</name><prefix>N-</prefix><pad>3</pad><initial_value>7</initial_value></Item></AML>");
+                + "<Item type='Sequence' action='add'><name>Numbers</name><prefix>N-</prefix><pad>3</pad><initial_value>7</initial_value></Item>"
+                + "<Item type='CADFiles' action='add'><source_id>" + C1 + "</source_id><attached_file><Item type='File' action='add'><filename>C-1.CATProduct</filename><checksum>AB</checksum></Item></attached_file></Item></AML>");
             string[] messages = Run(store, @"
 api.AddMessageToUser(api.GetValueOfVariable(""Plant""));
+List<IDictionary<string, string>> files;
+api.GetSpecificCadFilesInfo(""" + C1 + @""", out files);
+api.AddMessageToUser(string.Join("" "", files.Select(f => f[""filename""] + ""/"" + f[""checksum""])));
 api.AddMessageToUser(api.GetRelationshipCount(inn.getItemById(""Part"", """ + P1 + @"""), ""Part BOM"") + "" "" + api.GetRelationshipCount(inn.getItemById(""Part"", """ + P3 + @"""), ""Part BOM""));
 api.AddMessageToUser(api.GetNextAutonameSequence(""Numbers"") + "" "" + api.GetNextAutonameSequence(""Numbers""));
 " + Fails(@"api.GetValueOfVariable(""Nope"")") + Fails(@"api.GetNextAutonameSequence(""Nope"")"));
 
-            Assert.Equal(new[] { "North", "1 0", "N-007 N-008", "Errors retrieving value for Variable: [Nope]. No items of type 'Variable' found.",
+            Assert.Equal(new[] { "North", "C-1.CATProduct/AB", "1 0", "N-007 N-008", "Errors retrieving value for Variable: [Nope]. No items of type 'Variable' found.",
                 "Autoname functionality: sequence item with name 'Nope' does not exist" }, messages);
         }
 

@@ -2125,7 +2125,7 @@ namespace PwbServerAddin.Base
             Item SrcItemWithFiles = InnovatorObj.newItem(
                 _PdmSessionInfoObject.GetCadFilesRelation(), "get");
 
-            string RelationshipFileAttrName = _PdmSessionInfoObject.GetConfigValue("CadFilesRelatedItemAttr");
+            string RelationshipFileAttrName = _PdmSessionInfoObject.GetCadFilesRelatedItemAttr();
             SrcItemWithFiles.setAttribute("select", "modified_on," + RelationshipFileAttrName
                 + "(id,modified_on,checksum,filename)");
             string SourceIdAttrName = "source_id";
