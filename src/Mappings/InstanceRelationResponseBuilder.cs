@@ -51,7 +51,7 @@ namespace Mappings
 			}
 
 
-			// Inversion applies only in an active where-used expand and when the relation class
+			// Inversion applies only in BOM part-structure mode and when the relation class
 			// differs from the document-structure main class.
 			bool IsParentChildInversed = sessionInfo.IsUseBomPartStructure() && sessionInfo.GetDocStructMainClass() != InstRelObj.GetClassName();
 
@@ -59,7 +59,7 @@ namespace Mappings
 			string trafoPropertyName = IsParentChildInversed ? sessionInfo.GetBomInstTrafoAttr() : sessionInfo.GetCadInstTrafoAttr();
 			string instNamePropertyName = IsParentChildInversed ? sessionInfo.GetCadDocInstanceRelation() : sessionInfo.GetCadInstNameAttr();
 			string instDescriptionPropertyName = IsParentChildInversed ? sessionInfo.GetBomInstDescriptionAttr() : sessionInfo.GetCadInstDescriptionAttr();
-			// The activate-BOM property depends only on the expand direction, not on the inversion
+			// The activate-BOM property depends only on BOM part-structure mode, not on the inversion
 			// test.
 			string activateBomPropertyName = sessionInfo.IsUseBomPartStructure() ? sessionInfo.GetBomInstActivateBomAttr() : sessionInfo.GetCadInstActivateBomAttr();
 

@@ -805,7 +805,7 @@ namespace Mappings
 								}
 							  }	
 
-							  // The instance ID is passed on only for classes selected by K when
+							  // The instance ID is passed on only for classes selected by IsUseSeparateRelationsForInstances when
 							  // an ID was actually sent.
 							  if ( !SessionInfo.IsUseSeparateRelationsForInstances( cadInstanceRel.GetClassName() )  || ArasHelper.HasCachedValue( InstanceID )  )
 							  {
@@ -954,7 +954,7 @@ namespace Mappings
         {
             if(!GetSessionInfo2().IsNxClient())
             {
-              // Without F, only the ck list is read, and no reference definitions are returned.
+              // Without an NX client, only the instance names list is read, and no reference definitions are returned.
               instanceNameList = GetInstanceNamesArray(PdmInstanceRel, ReferenceElement, GetSessionInfo2().GetInstanceNamesPwbInfoAttr(), CurrentPdmRelId, CurrentCadInstanceName);
               refDefNameList = new string[0];
               return;
@@ -1262,7 +1262,7 @@ namespace Mappings
                             {
                                 // Each configured drawing attribute takes the first CAD name that
                                 // matches, and then the search stops. Identifying attributes, and
-                                // attributes that fail the session F check, are skipped with
+                                // attributes that fail the IsUpdatedAtUpdate check, are skipped with
                                 // break, so they are never updated.
                                 if (      AttrNameArray[ i ] == AttributeDefinition.CadName )
 								{  
@@ -1313,7 +1313,7 @@ namespace Mappings
 						    if (AttrName == GetSessionInfo2().GetUdpDisplayNamesAttribute()) 
 						    {	// user-defined attribute 
 							    string AttrStringName		= AttrValue;
-                                // The values come from GetUdpValuesAttribute and the names from GetUdpNamesAttribute, but the variables
+                                // The names come from GetUdpDisplayNamesAttribute and the values from GetUdpValuesAttribute, but the variables
                                 // are named the other way round. Swapping them would pair names
                                 // with values incorrectly.
                                 string AttrNameArrayS   = AttrName_AttrValue[GetSessionInfo2().GetUdpValuesAttribute()];

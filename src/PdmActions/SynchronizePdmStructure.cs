@@ -618,17 +618,17 @@ namespace PdmActions {
                 }
             }
 
-            // Each CAD part number is processed only once. Later children with the same number
+            // Each CAD file name is processed only once. Later children with the same file name
             // copy the status, info, PDM object, ID and new-version flag from the first one, so
-            // one file object backs every instance of a part.
+            // one file object backs every instance of a file.
             Dictionary<string, ChildStructurePsnNodeForSync> processedByCadPartNumber = new Dictionary<string, ChildStructurePsnNodeForSync>();
             HashSet<string> processedPdmObjectIds = new HashSet<string>();
             Dictionary<string, PdmRelation> dictFoundRelations = new Dictionary<string, PdmRelation>();
             foreach (ChildStructurePsnNodeForSync childNodeObj in sortedChildNodes) {
-                string cadPartNumber = childNodeObj.GetPsnNode().RootElement();
+                string cadPartNumber = childNodeObj.GetPsnNode().CadFileName();
                 if (!processedByCadPartNumber.ContainsKey(cadPartNumber)) {
                     // GetContext() returning true marks a child deleted in CAD. Such children are
-                    // not processed, so they are not registered under their part number either.
+                    // not processed, so they are not registered under their file name either.
                     if (!childNodeObj.GetContext()) {
                         childNodeObj.Process(childNodeObj.GetPartDialogAttributes(), _SyncPdmInfo, _DeleteInstancesWhenDeletingRoot, null, _PartPdmProtectionOverridden);
                         processedByCadPartNumber.Add(cadPartNumber, childNodeObj);
