@@ -336,9 +336,6 @@ namespace Aras.IOM
                 case "is not null":
                     return column + " " + condition.ToUpperInvariant();
             }
-            // An empty value is stored as NULL, so equal to empty is IS NULL.
-            if (condition == "eq" && value == "")
-                return column + " IS NULL";
             if (!Operators.TryGetValue(condition, out var op))
                 throw new AmlFault("1", "Unknown condition '" + condition + "'.", e.OuterXml, "Aras.Server.Core.InnovatorServerException");
             // An empty value is stored as NULL, so an empty eq or ne asks whether the property is empty.

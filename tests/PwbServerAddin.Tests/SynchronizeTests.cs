@@ -29,12 +29,12 @@ namespace PwbServerAddin.Tests
             return "<cadMatrix>" + cells + "</cadMatrix>";
         }
 
-        /// <summary>A child CAD part placed once in the main assembly, with its part and its CAD Structure relation.</summary>
-        static string Child(string number, int x, string part = null, string cad = null, string relation = null, string relationStatus = "EXISTING", bool newVersion = false) =>
+        /// <summary>A child CAD part placed in the main assembly as its instance number.n, with its part and its CAD Structure relation.</summary>
+        static string Child(string number, int x, string part = null, string cad = null, string relation = null, string relationStatus = "EXISTING", bool newVersion = false, int instance = 1) =>
             "<auxPsnNodeForSync>" + Psn(number, "CATPart") + Dialog("/Part/Component", number)
             + Pdm("partPdmNodeForSync", "/Part/Component", part) + Pdm("filePdmNodeForSync", "/CAD/Mechanical/Part", cad, newVersion: newVersion)
-            + "<psnInstanceInformation><cadProperties><a name='CadInstanceName'>" + number + ".1</a></cadProperties>" + Matrix(x) + "</psnInstanceInformation>"
-            + Pdm("structRelPdmNodeForSync", "/CAD Structure/Structure", relation, relationStatus, "<a name='Right'>" + cad + "</a><cadProperties><a name='CadInstanceName'>" + number + ".1</a></cadProperties>")
+            + "<psnInstanceInformation><cadProperties><a name='CadInstanceName'>" + number + "." + instance + "</a></cadProperties>" + Matrix(x) + "</psnInstanceInformation>"
+            + Pdm("structRelPdmNodeForSync", "/CAD Structure/Structure", relation, relationStatus, "<a name='Right'>" + cad + "</a><cadProperties><a name='CadInstanceName'>" + number + "." + instance + "</a></cadProperties>")
             + "</auxPsnNodeForSync>";
 
         /// <summary>The request for the main assembly ASM-1; information is createNewVersion|createParts|UseBomPartStructure|reconnect.</summary>
@@ -97,6 +97,37 @@ namespace PwbServerAddin.Tests
             Assert.Equal(2, toDelete.Count);
             Assert.All(toDelete.Cast<XmlNode>(), r => Assert.Null(store.getItemById("CAD Structure", r.InnerText)));
             Assert.NotNull(store.getItemById("CAD Structure", relation2));
+        }
+
+        /// <summary>With the defaults (CheckForDuplicateCadStructure, UseCadInstance) the existing relation is found through PE_GetResolvedStructure.</summary>
+        [Fact]
+        public void AnotherInstanceOfAChildInTheStructureJoinsItsCadStructureRelationWhichMovesToANewGenerationOfTheChild()
+        {
+            var store = Host.NewStore();
+            XmlElement created = Host.Send(store, SyncPart("false|true|false|false", Child("PRT-1", 10)));
+            string asm = Id(created, "/CAD/Mechanical/Assembly", "ASM-1"), prt = Id(created, "/CAD/Mechanical/Part", "PRT-1");
+            string asmPart = Id(created, "/Part/Assembly", "ASM-1"), part = Id(created, "/Part/Component", "PRT-1");
+            string relation = Host.Value(Relation(created, "/CAD Structure/Structure", asm, prt), "a[@name='OBID']");
+            Assert.NotNull(relation);
+
+            // PRT-1.2 is placed at 20 in CAD; its relation is not in PDM yet.
+            XmlElement updated = Host.Send(store, SyncPart("false|true|false|false", Child("PRT-1", 10, part, prt, relation) + Child("PRT-1", 20, part, prt, instance: 2), asmPart, asm));
+
+            Assert.Equal("SUCCEEDED", Status(updated));
+            Item structure = Host.Aml(store, "<AML><Item type='CAD Structure' action='get'><source_id>" + asm + "</source_id></Item></AML>");
+            Assert.Equal(relation, structure.getID());
+            Item instances = Host.Aml(store, "<AML><Item type='CAD Instance' action='get' orderBy='name'><source_id>" + relation + "</source_id></Item></AML>");
+            Assert.Equal(2, instances.getItemCount());
+            Assert.Equal("PRT-1.2", instances.getItemByIndex(1).getProperty("name"));
+            Assert.Equal("1 0 0 20 0 1 0 0 0 0 1 0 0 0 0 1", instances.getItemByIndex(1).getProperty("transformation_matrix"));
+
+            // PRT-1.3 is placed on a new generation of PRT-1: the relation to the older one moves to it and takes PRT-1.3.
+            string newPrt = Host.Aml(store, "<AML><Item type='CAD' action='version' id='" + prt + "'/></AML>").getID();
+            Assert.Equal("SUCCEEDED", Status(Host.Send(store, SyncPart("false|true|false|false", Child("PRT-1", 30, part, newPrt, instance: 3), asmPart, asm))));
+            structure = Host.Aml(store, "<AML><Item type='CAD Structure' action='get'><source_id>" + asm + "</source_id></Item></AML>");
+            Assert.Equal(relation, structure.getID());
+            Assert.Equal(newPrt, structure.getProperty("related_id"));
+            Assert.Equal("PRT-1.3", Host.Aml(store, "<AML><Item type='CAD Instance' action='get'><source_id>" + relation + "</source_id><name>PRT-1.3</name></Item></AML>").getProperty("name"));
         }
 
         [Fact]
