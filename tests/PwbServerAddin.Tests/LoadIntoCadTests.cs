@@ -136,12 +136,20 @@ namespace PwbServerAddin.Tests
             "<request cadClient='CATIA'><function name='getFilteredModelsForPartSet' information='" + information + "'><partToFileInfo filter='*'><partToFilePdmTreeInfo>"
             + string.Concat(parts.Select(p => "<o><a name='OBID'>" + p + "</a><a name='Class'>Part</a></o>")) + "</partToFilePdmTreeInfo></partToFileInfo></function></request>";
 
-        [Fact(Skip = "The stand-in's SQLite cannot run ExpandUtil.GetExpandPartCadRelations' SQL (MAX over an outer column in a subquery); waiting for a decision")]
+        /// <summary>
+        /// The Part CAD rows come from the customer Method that CustomMethod_GetFilteredModelsForParts
+        /// names: the built-in SQL takes MAX() of an outer column in a sub-select, which SQLite refuses.
+        /// The Method joins the code's IN list and representation-type filter as that SQL does.
+        /// </summary>
+        [Fact]
         public void GetFilteredModelsAnswersTheModelsOfThePartsOnBothExpandPaths()
         {
             foreach (string expandMethod in new[] { "1", "2" })
             {
                 var store = ModelStore(expandMethod);
+                Host.Method(store, "PartCads", "return this.getInnovator().applySQL(\"SELECT pc.source_id, pc.id, pc.related_id, pc.related_id expanded_id FROM [PART_CAD] pc"
+                    + " INNER JOIN [CAD] direct_cad ON direct_cad.id = pc.related_id \" + this.getProperty(\"FilterPartCadString\") + \" WHERE pc.source_id IN \" + this.getProperty(\"PartIds\"));");
+                Host.Setting(store, "CustomMethod_GetFilteredModelsForParts", "PartCads");
                 XmlElement response = Host.Send(store, FilteredModels("-", Part1, Part2, Missing));
 
                 Assert.Equal(new[] { Cad1, Cad2 }, Ids(response, "o"));
