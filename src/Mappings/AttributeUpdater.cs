@@ -11,7 +11,7 @@ namespace Mappings
     {
         /// <summary>
         /// Collects attribute updates by item id, so several calls for one item go into a single
-        /// ObjectUpdateInfo. Adding the same attribute twice to an item throws. The CreateNewVersion
+        /// ObjToBeUpdated. Adding the same attribute twice to an item throws. The CreateNewVersion
         /// value from the most recent call replaces any earlier one.
         /// </summary>
         public void UpdateObjSet(Item ItemObj, string AttrName, string AttrVal,
@@ -40,14 +40,14 @@ namespace Mappings
         }
 
         /// <summary>
-        /// Builds one BomInstance for each customSyncInfo element, across all
+        /// Builds one CustomSyncInfoData for each customSyncInfo element, across all
         /// customSyncInfos containers. MessageTypeStr takes the first non-empty msgType found; it
         /// stays "" if there is none or if the list is empty.
         /// </summary>
         public List<BomInstance> GetCustomSyncInfoList(PdmSessionInfo PdmSessionInfoObj, TempFileWriter Log,
                XmlElement ContainingXmlElement, out string MessageTypeStr)
         {
-            List<BomInstance> BomInstanceList = new List<BomInstance>();
+            List<BomInstance> CustomSyncInfoDataList = new List<BomInstance>();
             var Util = new XmlUtils();
 
             // Check, if update should be performed if CustomSyncInfo was returned
@@ -67,12 +67,12 @@ namespace Mappings
                 {
                     foreach (XmlElement _Action in ActionList)
                     {
-                        BomInstance _BomInstance = new BomInstance(Log, PdmSessionInfoObj, _Action);
-                        BomInstanceList.Add(_BomInstance);
+                        BomInstance _CustomSyncInfoData = new BomInstance(Log, PdmSessionInfoObj, _Action);
+                        CustomSyncInfoDataList.Add(_CustomSyncInfoData);
                     }
                 }
             }
-            return BomInstanceList;
+            return CustomSyncInfoDataList;
         }
     }
 }

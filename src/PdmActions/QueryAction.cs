@@ -26,13 +26,13 @@ namespace PdmActions
 
         public override ResponseStringInfo CreateResponse()
         {
-            using var TraceScope = new TraceScope("QueryAction.PerformAction", SessionInfo, true);
+            using var TimeTrace = new TraceScope("Query.PerformAction", SessionInfo, true);
             string Information = string.Empty;
             if (RequestElement.HasAttribute("information"))
             {
                 Information = RequestElement.GetAttribute("information");
             }
-            LogWriter.WriteLine("QueryAction.PerformAction from CAD client '" + SessionInfo.GetCadClient() + "', information:'" + Information + "'", true);
+            LogWriter.WriteLine("Query.PerformAction from CAD client '" + SessionInfo.GetCadClient() + "', information:'" + Information + "'", true);
 
             // The item type comes from the first "a" value under the single "o" element. A request
             // with no "o" element, or with several, is rejected further down.
@@ -41,7 +41,7 @@ namespace PdmActions
             IList<XmlElement> AttributeConditions = XmlQuery.FindChildElements(RequestElement,
                        new List<String>() { "o", "d", "a" });
 
-            TraceScope.WriteMessage("parsed XML");
+            TimeTrace.WriteMessage("parsed XML");
             IDictionary<string, string> QueryAttributes = new Dictionary<string, string>();
             // Only non-empty conditions become query attributes. If an attribute name appears
             // twice, the first value wins and the later one is logged and dropped.
@@ -53,7 +53,7 @@ namespace PdmActions
                 {
                     if (QueryAttributes.ContainsKey(AttributeName))
                     {
-                        LogWriter.WriteLine("QueryAction.PerformAction -> dialog attribute '" + AttributeName + "' already exists !", true);
+                        LogWriter.WriteLine("Query.PerformAction -> dialog attribute '" + AttributeName + "' already exists !", true);
                     }
                     else
                     {
@@ -69,7 +69,7 @@ namespace PdmActions
                                           out string[] CustomAttributeDefaultValues);
             if (UsingCustomEnvironment && (CustomAttributeDefaultValues.Length > 0))
             {
-                LogWriter.WriteLine("QueryAction.PerformAction -> custom attributes with default values:" + CustomAttributes.Length.ToString() +
+                LogWriter.WriteLine("Query.PerformAction -> custom attributes with default values:" + CustomAttributes.Length.ToString() +
                                      "/" + CustomAttributeDefaultValues.Length.ToString(), true);
                 for (int i = 0; i < CustomAttributes.Length; i++)
                 {
@@ -91,7 +91,7 @@ namespace PdmActions
             var QueryObjElement = RequestElement.SelectNodes("o");
             if (QueryObjElement.Count != 1)
             {
-                throw new PwbException("QueryAction.PerformAction -> Nodes.Count == " + QueryObjElement.Count.ToString() + " != 1 !");
+                throw new PwbException("Query.PerformAction -> Nodes.Count == " + QueryObjElement.Count.ToString() + " != 1 !");
             }
             if (((XmlElement)QueryObjElement[0]).GetAttribute("onlyCount") == "true")
             {
@@ -147,9 +147,9 @@ namespace PdmActions
             }
             else
             {
-                TraceScope.WriteMessage("before GetResultObjectList");
+                TimeTrace.WriteMessage("before GetResultObjectList");
                 List<PdmObject2> QueryResultList = GetResultObjectList(QueryResultItem);
-                TraceScope.WriteMessage("after GetResultObjectList");
+                TimeTrace.WriteMessage("after GetResultObjectList");
 
                 // A list of exactly MaxResults + 1 hits means the limit was exceeded. The extra
                 // item is removed and a warning is added. For example, with a limit of 100 and 101
@@ -165,14 +165,14 @@ namespace PdmActions
                     if (SessionInfo.IsClaimAsNewGenerationEnabled())
                     {
                         SessionInfo.RetrieveAndSaveFlexibleItemInfo("Query", QueryResultList);
-                        TraceScope.WriteMessage("after RetrieveAndSaveFlexibleItemInfo");
+                        TimeTrace.WriteMessage("after RetrieveAndSaveFlexibleItemInfo");
                     }
 
                     if (SessionInfo.IsPreLoadPdmNodeData())
                     {
                         ItemLoader.ExpandObjects(Innovator, SessionInfo, QueryResultList);
                     }
-                    TraceScope.WriteMessage("after PreLoadData");
+                    TimeTrace.WriteMessage("after PreLoadData");
 
                     if (SessionInfo.IsPreFetchPartsForCadAttributeMapping() && !SessionInfo.IsUseBomPartStructure())
                     {
@@ -181,15 +181,15 @@ namespace PdmActions
                         if (SessionInfo.IsCadClass(((PdmNodeBase)QueryResultList[0]).CurrentItem().getType()))
                         {
                             ArasHelper.fetchPartsForQueryResult(QueryResultList);
-                            TraceScope.WriteMessage("after fetchPartsForQueryResult");
+                            TimeTrace.WriteMessage("after fetchPartsForQueryResult");
                         }
                     }
 
-                    LogWriter.WriteLine("QueryAction.PerformAction -> QueryResultList.Count:" + QueryResultList.Count.ToString(), true);
+                    LogWriter.WriteLine("Query.PerformAction -> QueryResultList.Count:" + QueryResultList.Count.ToString(), true);
 
                     if (SessionInfo.IsNxClient())
                     {
-                        LogWriter.WriteLine("QueryAction.PerformAction -> Set Family Part Flag for NX CAD documents", true);
+                        LogWriter.WriteLine("Query.PerformAction -> Set Family Part Flag for NX CAD documents", true);
                         // Results are keyed by item id so the family-part flag is set once per
                         // distinct CAD document, even if the same id appears in the list more than
                         // once.
@@ -203,11 +203,11 @@ namespace PdmActions
                         }
                         if (UniqueCadDocs.Count > 0)
                         {
-                            LogWriter.WriteLine("QueryAction.PerformAction -> Set Family Part Flag for " + UniqueCadDocs.Count.ToString() +
+                            LogWriter.WriteLine("Query.PerformAction -> Set Family Part Flag for " + UniqueCadDocs.Count.ToString() +
                                             " NX CAD documents ", true);
-                            var PdmTreeExpander = new PdmTreeExpander(Innovator, SessionInfo, null, ref LogWriter);
-                            PdmTreeExpander.SetObjects(UniqueCadDocs);
-                            PdmTreeExpander.SetIsFamilyPartFlags();
+                            var PdmTree = new PdmTreeExpander(Innovator, SessionInfo, null, ref LogWriter);
+                            PdmTree.SetObjects(UniqueCadDocs);
+                            PdmTree.SetIsFamilyPartFlags();
                         }
                     }
 
@@ -219,8 +219,8 @@ namespace PdmActions
                     // flexible item info switch is off, so the response is built from the
                     // attributes it retrieves.
                     ResponseBuilder.AppendItems(QueryResultList, ShowNewestVersionInfo, ref ResponseElement);
-                    TraceScope.WriteMessage("after ResponseBuilder.GetXmlElement");
-                    TraceScope.WriteMessage("after creating response XML");
+                    TimeTrace.WriteMessage("after _ResponseFactory.GetXmlElement");
+                    TimeTrace.WriteMessage("after creating response XML");
                 }
                 else
                 {
@@ -234,7 +234,7 @@ namespace PdmActions
         }
 
         /// <summary>
-        /// Wraps each item of the query result in a PdmObject2, keeping the order of the result.
+        /// Wraps each item of the query result in a PdmObject, keeping the order of the result.
         /// </summary>
         private List<PdmObject2> GetResultObjectList(Item ResultItem)
         {
@@ -244,8 +244,8 @@ namespace PdmActions
             for (int i = 0; i < ItemsCount; i++)
             {
                 Item Itm = ResultItem.getItemByIndex(i);
-                var PdmObject2 = new PdmObject2(Innovator, GetSessionInfo2(), ref Itm, ref LogWriter);
-                RetList.Add(PdmObject2);
+                var PdmObject = new PdmObject2(Innovator, GetSessionInfo2(), ref Itm, ref LogWriter);
+                RetList.Add(PdmObject);
             }
             return RetList;
         }

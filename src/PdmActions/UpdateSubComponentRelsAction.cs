@@ -22,7 +22,7 @@ namespace PdmActions
 
         public override ResponseStringInfo CreateResponse()
         {
-            LogWriter.WriteLine("UpdateSubComponentRelsAction.PerformAction", true);
+            LogWriter.WriteLine("UpdateSubCmpRels.PerformAction", true);
             string Information = "";
             if (RequestElement.HasAttribute("information"))
             {
@@ -53,10 +53,10 @@ namespace PdmActions
             foreach (XmlNode ObjNode in RequestElement.SelectNodes("o"))
             {
                 string Id = XmlQuery.GetSingleNodeValue(ObjNode, "a[@name=\"OBID\"]");
-                LogWriter.WriteLine("UpdateSubComponentRelsAction.PerformAction: OBID=[" + Id + "]", true);
+                LogWriter.WriteLine("UpdateSubCmpRels.PerformAction: OBID=[" + Id + "]", true);
                 string Class = XmlQuery.GetSingleNodeValue(ObjNode, "a[@name=\"Class\"]");
                 Class = ClassNameMapper.GetMainClass(Class);
-                LogWriter.WriteLine("UpdateSubComponentRelsAction.PerformAction: PdmClass=[" + Class + "]", true);
+                LogWriter.WriteLine("UpdateSubCmpRels.PerformAction: PdmClass=[" + Class + "]", true);
 
                 // new AML query directly to innovator instead of query action (needed to fetch CAD Doc for Part Doc mode)
                 Item PdmFileItem = Innovator.getItemById(Class, Id);
@@ -66,14 +66,14 @@ namespace PdmActions
                 string RelClassMaster = SessionInfo.GetDocStructMainClass();
                 string RelClassClassification = SessionInfo.GetDocStructSubClass();
                 string CadDocPdmClass = ((PdmNodeBase)ClickCadDocItemObj).GetClassPath(true);
-                LogWriter.WriteLine("UpdateSubComponentRelsAction.PerformAction -> CompletePdmClass:'" + CadDocPdmClass + "'", true);
+                LogWriter.WriteLine("UpdateSubCmpRels.PerformAction -> CompletePdmClass:'" + CadDocPdmClass + "'", true);
                 // Attention: If FileType is a drawing, the related child (the related model file) is only
                 // stored within the DrawingLink relation type (classification).
                 if (SessionInfo.IsCatDrawingType(CadDocPdmClass))
                 {
                     RelClassClassification = SessionInfo.GetDrawingLinkSubClass();
                 }
-                LogWriter.WriteLine("UpdateSubComponentRelsAction.PerformAction -> RelationClass:'" + RelClassMaster +
+                LogWriter.WriteLine("UpdateSubCmpRels.PerformAction -> RelationClass:'" + RelClassMaster +
                                          "', RelationClassification:'" + RelClassClassification + "'", true);
 
                 var RelatedCadDocs = ClickCadDocItemObj.ExpandDocStructure(RelClassMaster, RelClassClassification);
@@ -117,7 +117,7 @@ namespace PdmActions
                                 NewGen = ChildDocGenerationToUpdateTo;
                                 LogWriter.WriteLine("Updated to generation '" + NewGen + "'", true);
                             }
-                            LogWriter.WriteLine("UpdateSubComponentRelsAction.PerformAction -> AmlString:", true);
+                            LogWriter.WriteLine("UpdateSubCmpRels.PerformAction -> AmlString:", true);
                             LogWriter.WriteLine(AmlResultStr, true);
                             // The relation is moved only when the generation actually changes. If
                             // it does not, the existing relation and child are returned unchanged.
@@ -167,7 +167,7 @@ namespace PdmActions
             {
                 OldChildId = ((PdmNodeBase)RelatedChildPdmObj).CurrentItem().getID();
             }
-            LogWriter.WriteLine("UpdateSubComponentRelsAction.CopyRelation -> copying '" + InstanceName + "' / '" + TransfoMatrix + "' / '" + InstanceDesc + "' / '" +
+            LogWriter.WriteLine("UpdateSubCmpRels.CopyRelation -> copying '" + InstanceName + "' / '" + TransfoMatrix + "' / '" + InstanceDesc + "' / '" +
                 OldChildId + "'", true);
 
             // we need to create a new relation and not switch in the existing one
