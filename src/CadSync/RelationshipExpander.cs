@@ -416,7 +416,8 @@ namespace CadSync
                     PwbServerAddin.Base.ExpandResult.Rel rel = new PwbServerAddin.Base.ExpandResult.Rel(objects[sourceId].GetItem(), item);
                     if (instanceRelType != "")
                     {
-                        List<Item> instanceItems = GetRelationshipItems(item, instanceRelType);
+                        List<Item> instanceItems = new List<Item>();
+                        CollectRelationshipItems(item.node.CreateNavigator(), instanceRelType, instanceItems);
                         Dictionary<string, PwbServerAddin.Base.ExpandResult.Rel> instanceRelDict = new Dictionary<string, PwbServerAddin.Base.ExpandResult.Rel>();
                         foreach (Item instanceItem in instanceItems)
                         {
@@ -475,9 +476,9 @@ namespace CadSync
 
         private void CollectRelationshipItems(XPathNavigator navigator, string relationType, List<Item> items)
         {
-            // The "//" in the path matches relationship items at any depth, so nested results are
-            // collected as well as top-level ones. relationType goes into the XPath unescaped.
-            var xpath = "//Item/Relationships/Item[@type='" + relationType + "']";
+            // The path matches relationship items at any depth from the navigator's node on, so nested
+            // results are collected as well as top-level ones. relationType goes into the XPath unescaped.
+            var xpath = "descendant-or-self::Item/Relationships/Item[@type='" + relationType + "']";
 
             var nodes = navigator.Select(xpath);
             foreach (var node in nodes)

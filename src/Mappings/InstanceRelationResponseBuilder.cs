@@ -451,9 +451,7 @@ namespace Mappings
 			string descriptionPropertyName = isPartToCadDoc ? sessionInfo.GetCadInstDescriptionAttr() : sessionInfo.GetDocStructInstanceDescriptionAttr();
 			Item relItem = ((PdmNodeBase)instRelObj).CurrentItem();
 
-			// The XPath takes the first matching element anywhere in the item's document, so a
-			// nested item of the same type can supply the value.
-			XPathNodeIterator trafoIterator = relItem.dom.CreateNavigator().Select("//Item[@type='" + relClassName + "']/" + trafoPropertyName);
+			XPathNodeIterator trafoIterator = relItem.node.CreateNavigator().Select("self::Item[@type='" + relClassName + "']/" + trafoPropertyName);
 			if (trafoIterator.Count > 0 && trafoIterator.MoveNext())
 			{
 				string trafoValue = trafoIterator.Current.Value;
@@ -494,7 +492,7 @@ namespace Mappings
 				}
 			}
 
-			XPathNodeIterator descriptionIterator = relItem.dom.CreateNavigator().Select("//Item[@type='" + relClassName + "']/" + descriptionPropertyName);
+			XPathNodeIterator descriptionIterator = relItem.node.CreateNavigator().Select("self::Item[@type='" + relClassName + "']/" + descriptionPropertyName);
 			if (descriptionIterator.Count > 0 && descriptionIterator.MoveNext())
 			{
 				string descriptionValue = descriptionIterator.Current.Value;

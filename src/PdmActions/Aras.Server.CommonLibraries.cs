@@ -879,7 +879,7 @@ namespace CadSync
 			{
 				logWriter.WriteLine("CadPsnNodeGroupInfo.GetPublicObject-> PsnNode", true);
 				PsnNodeForSync psnNode = mainPsnNode.GetPsnNode();
-				nodeInfo = new PwbServerAddin.CadNodeInfo(psnNode.IsActivated(), psnNode.RootElement(), psnNode.CadFileName(), psnNode.PdmAttributes(), psnNode.UserDefinedAttributes(), psnNode.XmlAttributes(), mainPsnNode.GetPsnAttributes().GetSummary(), mainPsnNode.GetDrwAttributes().GetSummary(), bomChildren);
+				nodeInfo = new PwbServerAddin.CadNodeInfo(psnNode.IsModified(), psnNode.RootElement(), psnNode.CadFileName(), psnNode.PdmAttributes(), psnNode.UserDefinedAttributes(), psnNode.XmlAttributes(), mainPsnNode.GetPsnAttributes().GetSummary(), mainPsnNode.GetDrwAttributes().GetSummary(), bomChildren);
 			}
 			else if (mainPsnNode.GetContext() != null)
 			{

@@ -73,6 +73,21 @@ namespace PwbServerAddin.Tests
         }
 
         [Fact]
+        public void ExpandAnswersEachCadRelationItsOwnMatrixAndDescription()
+        {
+            var store = Host.NewStore();
+            string aml = "<AML><Item type='CAD' action='add' id='" + Id("C") + "'><item_number>CTX</item_number><classification>Mechanical/Assembly</classification></Item>";
+            foreach (var part in new[] { "1:40", "2:7", "3:" }.Select(p => p.Split(':')))
+                aml += "<Item type='CAD' action='add' id='" + Id("C" + part[0]) + "'><item_number>CP" + part[0] + "</item_number><classification>Mechanical/Part</classification></Item>"
+                    + "<Item type='CAD Structure' action='add' id='" + Id("E" + part[0]) + "'><source_id>" + Id("C") + "</source_id><related_id>" + Id("C" + part[0]) + "</related_id>" + (part[1] == "" ? ""
+                    : "<pwb_transformation_matrix>1 0 0 0 0 1 0 0 0 0 1 0 0 0 " + part[1] + " 1</pwb_transformation_matrix><pwb_cad_instance_description>at " + part[1] + "</pwb_cad_instance_description>") + "</Item>";
+            Host.Aml(store, aml + "</AML>");
+            XmlElement response = Host.Send(store, Request("expand", "-", "<o><a name='OBID'>" + Id("C") + "</a><a name='Class'>/CAD/Mechanical/Assembly</a><r><a name='Class'>CAD Structure</a><a name='Relationship'>LeftToRight</a><a name='AdditionalInfo'>*</a></r></o>"));
+            string Values(string relation) => string.Join(" ", response.SelectNodes("//r[a[@name='OBID']='" + Id(relation) + "']//v[@name='CadMatrix43' or @name='CadInstanceDescription']").Cast<XmlNode>().Select(v => v.InnerText));
+            Assert.Equal(new[] { "40 at 40", "7 at 7", "" }, new[] { Values("E1"), Values("E2"), Values("E3") });
+        }
+
+        [Fact]
         public void MultiExpandAnswersTheWholeTreeAndFaultsOnAMissingObject()
         {
             var store = BomStore();

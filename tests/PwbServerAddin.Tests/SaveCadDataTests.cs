@@ -177,6 +177,19 @@ namespace PwbServerAddin.Tests
         const string PsnNodeGroups = "<psnNodeGroups><psnNodeGroup><partNumber>P-1</partNumber></psnNodeGroup></psnNodeGroups>";
 
         [Fact]
+        public void PreProcessCadStructureGivesTheMethodTheModifiedFlagOfEachNode()
+        {
+            var store = Host.NewStore();
+            Host.Setting(store, "CustomMethod_PreProcessCadStructure", "ReadNodes");
+            Host.Method(store, "ReadNodes", "using (var api = new PwbServerApi(this)) { api.SetRequestXml(\"PreProcessCadStructure\", this.getProperty(\"RequestContent\"));\n"
+                + "api.AddMessageToUser(string.Join(\" \", api.GetCadNodeInfoList().Select(n => n.GetPartNumber() + \"=\" + n.GetIsModified())));\nreturn api.GetResultItem(); }");
+            string group = "<psnNodeGroup><mainPsnNodeForSync><psnNode modified='{0}'><cadProperties><a name='CadPartNumber'>{1}</a></cadProperties></psnNode><partPdmNodeForSync pdmClass='/Part/Component' pdmStatus='NOT_IN_PDM'/>"
+                + "<filePdmNodeForSync pdmClass='/CAD/Mechanical/Part' pdmStatus='NOT_IN_PDM'/></mainPsnNodeForSync><bomChildPsnNodesForSync/></psnNodeGroup>";
+            XmlElement response = Send(store, "PreProcessCadStructure", "-", "<psnNodeGroups>" + string.Format(group, "true", "ASM") + string.Format(group, "false", "PRT") + "</psnNodeGroups>");
+            Assert.Equal("ASM=True PRT=False", Host.Value(response, "//pdmMessage[@type='INFORMATION']"));
+        }
+
+        [Fact]
         public void PreProcessCadStructureTakesTheValidateMethodFirstAndReportsNeitherSet()
         {
             var store = Host.NewStore();

@@ -71,7 +71,8 @@ namespace PwbServerAddin.Tests
         public void QueriesFindItemsByAttributeByIdsAlongRelationsAndTheNewestGeneration()
         {
             var store = Store();
-            Host.Aml(store, "<AML><Item type='Part' action='version' id='" + P2 + "'><name>Two-2</name></Item></AML>");
+            Host.Aml(store, "<AML><Item type='Part' action='version' id='" + P2 + "'><name>Two-2</name></Item>"
+                + "<Item type='Part BOM' action='add'><source_id>" + P1 + "</source_id><related_id>" + P3 + "</related_id><quantity>1</quantity></Item></AML>");
             string[] messages = Run(store, @"
 foreach (Item i in api.PerformQuery(""Part"", ""Assembly"", ""item_number"", ""P*"")) api.AddMessageToUser(""query "" + i.getProperty(""item_number""));
 foreach (Item i in api.GetItemsFromIds(""Part"", """ + P3 + "|" + C1 + "|" + P1 + @""")) api.AddMessageToUser(""ids "" + i.getProperty(""item_number""));
@@ -85,7 +86,7 @@ api.AddMessageToUser(""newest "" + newest.Attr[""generation""] + "" "" + newest.
 " + Fails(@"api.PerformQuery(""Part"", """", ""name"", ""One"")") + Fails(@"api.GetRelatedItems(""Part"", """", """ + P1 + @""", ""Part BOM"", """", false, out rels)")
   + Fails(@"api.GetRelatedItems(""Part"", """", """ + P1 + @""", ""Document"", """", true, out rels)"));
 
-            Assert.Equal(new[] { "query P-1", "query P-2", "ids P-3", "ids P-1", "bom 2 P-2 I1,I2", "parts of C-1 P-1", "newest 2 Two-2",
+            Assert.Equal(new[] { "query P-1", "query P-2", "ids P-3", "ids P-1", "bom 2 P-2 I1,I2", "bom 1 P-3 ", "parts of C-1 P-1", "newest 2 Two-2",
                 "Property 'name' not found for item type 'Part'.", "ExpandRel.ExpandSingleLevelInternal -> 'Part BOM': IsLeftToRight == false !",
                 "ExpandRel.GetRelatedItems -> relation type 'Document' is not supported." }, messages);
         }
