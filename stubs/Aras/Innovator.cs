@@ -82,13 +82,15 @@ namespace Aras.IOM
         public Item applyAML(string AML) => NewItem(AML).apply();
 
         /// <summary>Runs the SQL on the store; rows come back as Items named by their lower-case columns.
-        /// T-SQL's leading SELECT TOP n becomes LIMIT n.</summary>
+        /// T-SQL's leading SELECT TOP n becomes LIMIT n, and an aggregate right after a comparison
+        /// (= MAX(..)), which SQLite refuses, a scalar sub-select (= (SELECT MAX(..))).</summary>
         public Item applySQL(string sql)
         {
             sql = sql.Trim().TrimEnd(';');
             Match top = Regex.Match(sql, @"^SELECT\s+TOP\s+(\d+)\s", RegexOptions.IgnoreCase);
             if (top.Success)
                 sql = "SELECT " + sql.Substring(top.Length) + " LIMIT " + top.Groups[1].Value;
+            sql = Regex.Replace(sql, @"([<>!]?=|<>|[<>])\s*((?:MAX|MIN)\s*\((?>[^()]+|\((?<d>)|\)(?<-d>))*(?(d)(?!))\))", "$1 (SELECT $2)", RegexOptions.IgnoreCase);
             try
             {
                 XmlDocument dom = Answer(out XmlElement result);

@@ -242,7 +242,11 @@ namespace Aras.IOM
                         Query("UPDATE innovator.[" + table + "] SET locked_by_id = @p0 WHERE id = @p1", action == "lock" ? UserId : null, id);
                         break;
                     case "promoteItem":
-                        Update(table, id, new Dictionary<string, string> { ["state"] = Values(q).TryGetValue("state", out var s) ? s : null, ["modified_on"] = Now() });
+                        // As on the host, the item is released by the stored Life Cycle State of the target state.
+                        string state = Values(q).TryGetValue("state", out var s) ? s : null;
+                        EnsureColumns("LIFE_CYCLE_STATE", new[] { "name" });
+                        string released = Query("SELECT is_released FROM innovator.[LIFE_CYCLE_STATE] WHERE name = @p0", state).Select(r => r.TryGetValue("is_released", out var v) ? v : "0").FirstOrDefault() ?? "0";
+                        Update(table, id, new Dictionary<string, string> { ["state"] = state, ["is_released"] = released, ["modified_on"] = Now() });
                         break;
                     case "version":
                         id = NewVersion(type, row, q, inn);

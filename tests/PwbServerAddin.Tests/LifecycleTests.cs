@@ -104,7 +104,7 @@ namespace PwbServerAddin.Tests
         }
 
         [Fact]
-        public void PromoteMovesEachItemToTheNextStateOfTheSettings()
+        public void PromoteMovesEachItemToTheNextStateOfTheSettingsAndReleasedThePartRevises()
         {
             var store = Store();
             XmlElement response = Send(store, "promote", O(Cad1, "/CAD/Mechanical/Part") + O(Part, "Part"));
@@ -115,6 +115,9 @@ namespace PwbServerAddin.Tests
             response = Send(store, "promote", O(Cad1, "/CAD/Mechanical/Part") + O(Part, "Part"));
             Assert.Equal("Released", store.getItemById("CAD", Cad1).getProperty("state"));
             Assert.Equal("Released", store.getItemById("Part", Part).getProperty("state"));
+
+            response = Send(store, "revise", O(Part, "Part"));
+            Assert.Equal("B", Host.Value(response, "//o[a[@name='config_id']/@obid='" + Part + "' and a[@name='generation']='2']/a[@name='major_rev']"));
         }
 
         [Fact]

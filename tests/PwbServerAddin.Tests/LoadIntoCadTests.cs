@@ -108,13 +108,14 @@ namespace PwbServerAddin.Tests
         }
 
         private const string Part1 = "A0000000000000000000000000000011", Part2 = "A0000000000000000000000000000012", Part3 = "A0000000000000000000000000000013";
-        private const string Cad1 = "C0000000000000000000000000000011", Cad2 = "C0000000000000000000000000000012", Light2 = "C0000000000000000000000000000013", Cad3 = "C0000000000000000000000000000014";
+        private const string Cad1New = "C0000000000000000000000000000010", Cad1 = "C0000000000000000000000000000011", Cad2 = "C0000000000000000000000000000012", Light2 = "C0000000000000000000000000000013", Cad3 = "C0000000000000000000000000000014";
         private const string Missing = "A0000000000000000000000000000099";
 
         /// <summary>
-        /// Parts 1 to 3 with their CAD models over Part CAD: Part 1 has Cad1, Part 2 has Cad2 and
-        /// Light2 (a 3D class of another representation type), Part 3 has Cad3; the representation
-        /// type is pwb_rep_type; the expand path is the given UsePerformanceExpandMethod.
+        /// Parts 1 to 3 with their CAD models over Part CAD: Part 1 has Cad1, generation 1 of C1 whose
+        /// generation 2 is Cad1New; Part 2 has Cad2 and Light2 (a 3D class of another representation
+        /// type); Part 3 has Cad3; the representation type is pwb_rep_type; the expand path is the
+        /// given UsePerformanceExpandMethod.
         /// </summary>
         private static Innovator ModelStore(string expandMethod)
         {
@@ -126,7 +127,9 @@ namespace PwbServerAddin.Tests
                 + "<Item type='Part' action='add' id='" + Part2 + "'><item_number>P2</item_number></Item>"
                 + "<Item type='Part' action='add' id='" + Part3 + "'><item_number>P3</item_number></Item>"
                 + cad(Cad1, "C1", "Mechanical/Part", "CAD_3D", Part1) + cad(Cad2, "C2", "Mechanical/Assembly", "CAD_3D", Part2)
-                + cad(Light2, "L2", "Mechanical/Part", "CAD_LIGHT", Part2) + cad(Cad3, "C3", "Mechanical/Part", "CAD_3D", Part3) + "</AML>");
+                + cad(Light2, "L2", "Mechanical/Part", "CAD_LIGHT", Part2) + cad(Cad3, "C3", "Mechanical/Part", "CAD_3D", Part3)
+                + "<Item type='CAD' action='edit' id='" + Cad1 + "'><is_current>0</is_current></Item><Item type='CAD' action='add' id='" + Cad1New + "'><item_number>C1</item_number>"
+                + "<classification>Mechanical/Part</classification><pwb_rep_type>CAD_3D</pwb_rep_type><config_id>" + Cad1 + "</config_id><generation>2</generation></Item></AML>");
             Host.Setting(store, "RepTypeAttribute", "pwb_rep_type");
             Host.Setting(store, "UsePerformanceExpandMethod", expandMethod);
             return store;
@@ -136,29 +139,32 @@ namespace PwbServerAddin.Tests
             "<request cadClient='CATIA'><function name='getFilteredModelsForPartSet' information='" + information + "'><partToFileInfo filter='*'><partToFilePdmTreeInfo>"
             + string.Concat(parts.Select(p => "<o><a name='OBID'>" + p + "</a><a name='Class'>Part</a></o>")) + "</partToFilePdmTreeInfo></partToFileInfo></function></request>";
 
-        /// <summary>
-        /// The Part CAD rows come from the customer Method that CustomMethod_GetFilteredModelsForParts
-        /// names: the built-in SQL takes MAX() of an outer column in a sub-select, which SQLite refuses.
-        /// The Method joins the code's IN list and representation-type filter as that SQL does.
-        /// </summary>
+        /// <summary>The built-in SQL answers each Part's newest CAD generation, Cad1New for the link of Part 1 to Cad1.</summary>
         [Fact]
-        public void GetFilteredModelsAnswersTheModelsOfThePartsOnBothExpandPaths()
+        public void GetFilteredModelsAnswersTheNewestModelsOfThePartsOnBothExpandPaths()
         {
             foreach (string expandMethod in new[] { "1", "2" })
             {
                 var store = ModelStore(expandMethod);
-                Host.Method(store, "PartCads", "return this.getInnovator().applySQL(\"SELECT pc.source_id, pc.id, pc.related_id, pc.related_id expanded_id FROM [PART_CAD] pc"
-                    + " INNER JOIN [CAD] direct_cad ON direct_cad.id = pc.related_id \" + this.getProperty(\"FilterPartCadString\") + \" WHERE pc.source_id IN \" + this.getProperty(\"PartIds\"));");
-                Host.Setting(store, "CustomMethod_GetFilteredModelsForParts", "PartCads");
                 XmlElement response = Host.Send(store, FilteredModels("-", Part1, Part2, Missing));
 
-                Assert.Equal(new[] { Cad1, Cad2 }, Ids(response, "o"));
+                Assert.Equal(new[] { Cad1New, Cad2 }, Ids(response, "o"));
                 Assert.Equal(new[] { "D" + Cad1.Substring(1), "D" + Cad2.Substring(1) }, Ids(response, "r"));
+                Assert.Equal(Cad1New, Attribute(response, "r", "D" + Cad1.Substring(1), "Right"));
                 Assert.Equal(Part2, Attribute(response, "r", "D" + Cad2.Substring(1), "Left"));
-                Assert.Equal(Cad2, Attribute(response, "r", "D" + Cad2.Substring(1), "Right"));
 
-                Assert.Equal(new[] { Cad1, Cad2, Light2 }, Ids(Host.Send(store, FilteredModels("ignoreRepType", Part1, Part2)), "o"));
+                Assert.Equal(new[] { Cad1New, Cad2, Light2 }, Ids(Host.Send(store, FilteredModels("ignoreRepType", Part1, Part2)), "o"));
             }
+        }
+
+        /// <summary>The rows of the Method that CustomMethod_GetFilteredModelsForParts names replace the built-in SQL: Part 1 keeps Cad1.</summary>
+        [Fact]
+        public void GetFilteredModelsTakesThePartCadRowsFromTheMethodThatTheSettingNames()
+        {
+            var store = ModelStore("1");
+            Host.Method(store, "PartCads", "return this.getInnovator().applySQL(\"SELECT source_id, id, related_id, related_id expanded_id FROM [PART_CAD] WHERE source_id IN \" + this.getProperty(\"PartIds\"));");
+            Host.Setting(store, "CustomMethod_GetFilteredModelsForParts", "PartCads");
+            Assert.Equal(new[] { Cad1, Cad3 }, Ids(Host.Send(store, FilteredModels("-", Part1, Part3)), "o"));
         }
 
         [Fact]
