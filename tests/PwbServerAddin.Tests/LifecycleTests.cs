@@ -104,7 +104,7 @@ namespace PwbServerAddin.Tests
         }
 
         [Fact]
-        public void PromoteMovesEachItemToTheNextStateOfTheSettingsAndReleasedThePartRevises()
+        public void PromoteMovesEachItemToTheNextStateOfTheSettingsAndAReleasedPartRevises()
         {
             var store = Store();
             XmlElement response = Send(store, "promote", O(Cad1, "/CAD/Mechanical/Part") + O(Part, "Part"));
