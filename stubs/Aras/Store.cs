@@ -244,8 +244,9 @@ namespace Aras.IOM
                     case "promoteItem":
                         // As on the host, the item is released by the stored Life Cycle State of the target state.
                         string state = Values(q).TryGetValue("state", out var s) ? s : null;
-                        EnsureColumns(Table("Life Cycle State"), new[] { "name" });
-                        string released = Query("SELECT is_released FROM innovator.[" + Table("Life Cycle State") + "] WHERE name = @p0", state).Select(r => r.TryGetValue("is_released", out var v) ? v : "0").FirstOrDefault() ?? "0";
+                        var stateColumns = Columns(Table("Life Cycle State"));
+                        string released = stateColumns == null || !stateColumns.Contains("name") ? "0"
+                            : Query("SELECT is_released FROM innovator.[" + Table("Life Cycle State") + "] WHERE name = @p0", state).Select(r => r.TryGetValue("is_released", out var v) ? v : "0").FirstOrDefault() ?? "0";
                         Update(table, id, new Dictionary<string, string> { ["state"] = state, ["is_released"] = released, ["modified_on"] = Now() });
                         break;
                     case "version":
