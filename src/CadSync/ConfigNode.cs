@@ -31,7 +31,7 @@ namespace CadSync
             string[] shapeList = shapes.Split(new string[]
             {
                 "|||"
-            }, StringSplitOptions.None);
+            }, StringSplitOptions.RemoveEmptyEntries);
             foreach (string shape in shapeList)
             {
                 ConfigNode chain = ParseChain(session, shape, keyName, ref writer);
@@ -100,8 +100,8 @@ namespace CadSync
         {
             if (!string.IsNullOrEmpty(compareAttribute))
             {
-                string targetValue = target.GetAttribute(compareAttribute);
-                string sourceValue = source.GetAttribute(compareAttribute);
+                string targetValue = target.HasAttribute(compareAttribute) ? target.GetAttribute(compareAttribute) : null;
+                string sourceValue = source.HasAttribute(compareAttribute) ? source.GetAttribute(compareAttribute) : null;
                 if (targetValue != sourceValue)
                 {
                     target.ToString();
@@ -342,15 +342,12 @@ namespace CadSync
                 name = "";
             }
             string attributeText = "";
-            int count = 0;
             foreach (KeyValuePair<string, string> entry in attributes)
             {
-                count++;
                 if (!string.IsNullOrEmpty(entry.Value))
                 {
-                    // The separator depends on the position counter, not on what has been written.
-                    // If the first attribute is empty, the text begins with "|".
-                    if (count > 1)
+                    // The separator is added only after some attribute text has been written.
+                    if (attributeText.Length > 0)
                     {
                         attributeText += "|";
                     }
