@@ -720,10 +720,10 @@ namespace CadSync {
                 if (tmpParsed)
                 {
                     amlString += "<and>";
-                    // Both bounds are exclusive, so the window covers the one parsed second, e.g.
-                    // 10:15:30 gives gt 10:15:30 and lt 10:15:31. The format drops the time zone
-                    // and any fraction of a second.
-                    amlString += "<" + key + " condition='gt'>" + tmpDate.ToString("yyyy'-'MM'-'dd'T'HH':'mm':'ss") + "</" + key + ">";
+                    // The lower bound is inclusive and the upper bound exclusive, so the window
+                    // covers the one parsed second, e.g. 10:15:30 gives ge 10:15:30 and lt
+                    // 10:15:31. The format drops the time zone and any fraction of a second.
+                    amlString += "<" + key + " condition='ge'>" + tmpDate.ToString("yyyy'-'MM'-'dd'T'HH':'mm':'ss") + "</" + key + ">";
                     amlString += "<" + key + " condition='lt'>" + tmpDate.AddSeconds(1.0).ToString("yyyy'-'MM'-'dd'T'HH':'mm':'ss") + "</" + key + ">";
                     amlString += "</and>";
                 }
@@ -772,7 +772,7 @@ namespace CadSync {
             if (DateTime.TryParse(value, out tmpDate))
             {
                 amlString += "<and>";
-                amlString += "<" + key + " condition='gt'>" + tmpDate.ToString("yyyy'-'MM'-'dd'T'HH':'mm':'ss") + "</" + key + ">";
+                amlString += "<" + key + " condition='ge'>" + tmpDate.ToString("yyyy'-'MM'-'dd'T'HH':'mm':'ss") + "</" + key + ">";
                 amlString += "<" + key + " condition='lt'>" + tmpDate.AddSeconds(1.0).ToString("yyyy'-'MM'-'dd'T'HH':'mm':'ss") + "</" + key + ">";
                 amlString += "</and>";
             }

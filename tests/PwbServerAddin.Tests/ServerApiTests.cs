@@ -32,7 +32,7 @@ namespace PwbServerAddin.Tests
                 + "</Relationships></Item>"
                 + "<Item type='User' action='add' id='" + Other + "'><login_name>other</login_name><keyed_name>other</keyed_name></Item>"
                 + "<Item type='Part' action='add' id='" + P1 + "'><item_number>P-1</item_number><name>One</name><classification>Assembly</classification></Item>"
-                + "<Item type='Part' action='add' id='" + P2 + "'><item_number>P-2</item_number><name>Two</name><classification>Assembly</classification></Item>"
+                + "<Item type='Part' action='add' id='" + P2 + "'><item_number>P-2</item_number><name>Two</name><classification>Assembly</classification><created_on>2000-01-02T10:15:30</created_on></Item>"
                 + "<Item type='Part' action='add' id='" + P3 + "'><item_number>P-3</item_number><name>Three</name><classification>Component</classification><locked_by_id>" + Other + "</locked_by_id></Item>"
                 + "<Item type='Part BOM' action='add' id='B0000000000000000000000000000012'><source_id>" + P1 + "</source_id><related_id>" + P2 + "</related_id><quantity>2</quantity><Relationships>"
                 + "<Item type='BOM Instance' action='add'><pwb_cad_instance_name>I1</pwb_cad_instance_name></Item><Item type='BOM Instance' action='add'><pwb_cad_instance_name>I2</pwb_cad_instance_name></Item></Relationships></Item>"
@@ -106,8 +106,8 @@ foreach (string condition in new[] {
 }
 api.AddMessageToUser(api.ReturnDateTimeAttrQueryString(""<x/>"", ""created_on"", ""2000-01-02 10:15:30""));");
 
-            Assert.Equal(new[] { "P-1 P-2 P-3 ", "P-1 ", "P-2 ", "", "P-2 P-3 ",
-                "<x/><and><created_on condition='gt'>2000-01-02T10:15:30</created_on><created_on condition='lt'>2000-01-02T10:15:31</created_on></and>" }, messages);
+            Assert.Equal(new[] { "P-1 P-2 P-3 ", "P-1 ", "P-2 ", "P-2 ", "P-2 P-3 ",
+                "<x/><and><created_on condition='ge'>2000-01-02T10:15:30</created_on><created_on condition='lt'>2000-01-02T10:15:31</created_on></and>" }, messages);
         }
 
         [Fact]
