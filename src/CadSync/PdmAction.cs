@@ -1431,7 +1431,7 @@ namespace CadSync {
                 // The structure is expanded again after the AML so relations added by it, and
                 // their new instances, are present with their server IDs before they are appended
                 // to the response.
-                expandTargets = this.ExpandPartRelations(parentPart);
+                expandTargets = SessionInfo.IsUseBomPartStructure() ? this.ExpandPartRelations(parentPart) : this.ExpandCadRelations(parentPart);
                 trace.WriteMessage("after GetBomExpandTargets");
                 foreach (KeyValuePair<string, List<ChildPartInstanceInfo>> entry in instancesByChild){
                     if (expandTargets.ContainsKey(entry.Key)){
@@ -1463,7 +1463,7 @@ namespace CadSync {
                         // The right object is set explicitly only when the child's ID differs from
                         // its Information2 value.
                         if (SessionInfo.IsUseBomPartStructure() && entry.Value.Count > 0 && !entry.Value[0].ObjectId2.Equals(entry.Value[0].Information2)){
-                            Item rightItem = Innovator.getItemById(ClassNameMapper.GetMainClass(entry.Value[0].ClassName2), entry.Value[0].ObjectId2);
+                            Item rightItem = Innovator.getItemById(ClassNameMapper.GetMainClass(entry.Value[0].ClassName2), entry.Value[0].Information2);
                             if ((object)rightItem != null){
                                 PdmObject2 rightObject = new PdmObject2(Innovator, SessionInfo, ref rightItem, ref LogWriter);
                                 relation.SetRightObject(rightObject);
@@ -1643,7 +1643,7 @@ namespace CadSync {
                 string serializedInfo = configNode.Serialize("", true, "");
                 contextItem.setProperty(infoAttr, serializedInfo);
                 contextItem.setAction("update");
-                contextItem.apply();
+                ((ArasUtilities)ArasHelper).RequireItem(contextItem.apply(), "Failed to update multishape info of " + contextPartNumber, (string)null);
                 // Files whose names appear in the removed list are deleted one AML at a time. Each
                 // delete must succeed, or RequireItem reports it.
                 if (removedFileNames.Count > 0){
