@@ -3150,7 +3150,7 @@ namespace CadSync
             {
                 names = sessionData.ItemNames.ToArray();
                 values = sessionData.ItemAliases.ToArray();
-                selectors = sessionData.ItemTags.ToArray();
+                selectors = sessionData.ItemTags?.ToArray();
             }
 
         }
