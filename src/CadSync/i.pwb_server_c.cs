@@ -835,9 +835,13 @@ namespace CadSync
         public bool GrantIdentity(Innovator innovator, Identity identity)
         {
             CallContext callContext = ((IOMConnection)innovator.getConnection()).CCO;
+            if (callContext.Permissions.IdentityListHasId(callContext.Permissions.IdentitiesList, identity.Id))
+            {
+                return false;
+            }
             callContext.Permissions.GrantIdentity(identity);
-            // Returns whether the identity is now in the active list; the owner-change methods use
-            // this result to decide whether to revoke.
+            // Returns whether this call's grant added the identity to the active list; the
+            // owner-change methods use this result to decide whether to revoke.
             return callContext.Permissions.IdentityListHasId(callContext.Permissions.IdentitiesList, identity.Id);
         }
 
