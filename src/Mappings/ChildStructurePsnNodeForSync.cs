@@ -225,9 +225,8 @@ namespace Mappings
 			XmlElement xmlElement = base.GetResponseXmlElement();
 			if (this.StructRelPdmNodeForSync != null)
 			{
-				// This uses PsnInstanceInformation without a null check, while the next block does
-				// check it.
-				xmlElement.AppendChild(this.StructRelPdmNodeForSync.CreatePdmXmlNode(this.PsnInstanceInformation.RootElement(), this.relatedNodes));
+				// Without instance information the relation is written with no instance name.
+				xmlElement.AppendChild(this.StructRelPdmNodeForSync.CreatePdmXmlNode(this.PsnInstanceInformation?.RootElement(), this.relatedNodes));
 			}
 			if (this.PsnInstanceInformation != null)
 			{
