@@ -716,7 +716,11 @@ namespace Mappings
                 // CreatePdmObject2 passes null, so it never sets it.
                 if (appendStr != null)
                 {
-                    cadDocDialogAttributes.Add("from_template", appendStr);
+                    if (cadDocDialogAttributes == null)
+                    {
+                        cadDocDialogAttributes = new Dictionary<string, string>();
+                    }
+                    cadDocDialogAttributes["from_template"] = appendStr;
                 }
 
                 IDictionary<string, string> cadAndPartDialogAttributes = new Dictionary<string, string>();
@@ -762,7 +766,7 @@ namespace Mappings
                     if (this.PsnNode != null)
                     {
                         oldPartNumber = this.PsnNode.RootElement();
-                        oldPartFileName = this.PsnNode.CadFileName();
+                        oldPartFileName = System.IO.Path.GetFileNameWithoutExtension(this.PsnNode.CadFileName());
                     }
                     else if (cadDocDialogAttributes.ContainsKey(Context.GetFilePartNumberAttr()))
                     {
@@ -776,9 +780,8 @@ namespace Mappings
                     {
                         this.PsnNode.WriteLog(createdPdmNodeNames.PrimaryText);
                         TempWriter.WriteLine("StructurePsnNodeForSync.CreatePdmObject -> _PsnNode.CadFileName (before autoname replacement:'" + this.PsnNode.CadFileName() + "'", true);
-                        // oldPartFileName holds the current file name here, so the whole name is
-                        // replaced. For example, "ABC.CATPart" with SecondaryText "DOC-1" becomes
-                        // "DOC-1".
+                        // The old file name without its extension is replaced. For example,
+                        // "ABC.CATPart" with SecondaryText "DOC-1" becomes "DOC-1.CATPart".
                         this.PsnNode.CadFileName(this.PsnNode.CadFileName().Replace(oldPartFileName, createdPdmNodeNames.SecondaryText));
                         TempWriter.WriteLine("StructurePsnNodeForSync.CreatePdmObject -> _PsnNode.CadPartNumber:'" + this.PsnNode.RootElement() + "', _PsnNode.CadFileName:'" + this.PsnNode.CadFileName() + "'", true);
 
