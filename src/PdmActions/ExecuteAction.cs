@@ -209,8 +209,8 @@ namespace PdmActions
             this.LogWriter.WriteLine("Execute.UpdateSavedQuery -> Result.getProperty(\"criteria\") (AML):", true);
             this.LogWriter.WriteLine(result.getProperty("criteria"), true);
             criteria.loadAML(result.getProperty("criteria"));
-            // The type is taken from the query item, not from the loaded result.
-            criteria.setType(query.getProperty("itname"));
+            // The type is taken from the loaded result, not from the query item.
+            criteria.setType(result.getProperty("itname"));
             this.ApplyConditions(conditions, ref criteria);
             result.setProperty("criteria", criteria.ToString());
             // The item must be locked before the update apply.
