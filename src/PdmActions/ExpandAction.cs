@@ -91,10 +91,11 @@ namespace PdmActions
                     this.GetExpandInformation(out _OId, out _PdmClass, out _ViewName, out _definitionOrUsage, out _onlyVariantSpecificData,
                         out _TreeDefinitionId, out _manualConfigSpec, expandRequestXml);
 
-                    // Flag is never cleared, so each later element overwrites these defaults; the
-                    // values of the last element are the ones used.
+                    // Only the first element sets these defaults; the flag is cleared afterwards,
+                    // so later elements do not overwrite them.
                     if (_firstRequest)
                     {
+                        _firstRequest = false;
                         defClass = _PdmClass;
                         defDefinitionOrUsage = _definitionOrUsage;
                         defTreeDefinitionId = _TreeDefinitionId;
