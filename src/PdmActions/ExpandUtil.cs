@@ -121,9 +121,10 @@ namespace PdmActions
 		                                            bool lookingLeftToRight,
 		                                            ref string errorString)
 		{
-			IList<Item> relatedItems = GetRelatedItems(inn,
-			                                           srcItemId,
-			                                           relType);
+			IList<Item> relatedItems = GetRelatedItemsChecked(inn,
+			                                                  srcItemId,
+			                                                  relType,
+			                                                  lookingLeftToRight);
 
 			// if 0 related items were found
 			if (relatedItems.Count == 0)
@@ -1139,7 +1140,7 @@ FROM   (" + lastGenCadIdsSqlStr + @") max_qry
 							{
 								var cadId = partCadIdToPartCadRelHashtable[convertedElement.getID()];
 
-								if (!Util.HasCachedValue(cadId))
+								if (!Util.HasCachedValue(cadId) && !partCadIdToPartCadHashtable.ContainsKey(cadId))
 								{
 									partCadIdToPartCadHashtable.Add(cadId,
 									                                convertedElement);
@@ -1748,6 +1749,7 @@ UNION
 
 					// create a new result item
 					Item resultAsItem = sessionInfo.GetEnvironmentAttributeValues().newItem();
+					resultAsItem.node = null;
 
 					foreach (var currentRelItem in Util.ToItemArray(result))
 					{
