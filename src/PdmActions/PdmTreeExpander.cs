@@ -279,7 +279,7 @@ namespace PdmActions
                 classificationRestriction_cad = "<classification condition='eq'>" + SecurityElement.Escape(Classification) + "</classification>";
             }
 
-            if (settings.IsExpandLinksOnMultiExpand() && (settings.GetPerformanceExpandMethodLevel() != PerformanceExpandMethodLevel.One))
+            if (settings.IsExpandLinksOnMultiExpand() && (settings.GetPerformanceExpandMethodLevel() != PerformanceExpandMethodLevel.One) && !arasUtil.HasCachedValue(Classification))
             {
                 // The last path segment is the classification name, so "A/B/C" gives "C". Empty
                 // segments are dropped, so a trailing "/" does not yield an empty name.
@@ -451,6 +451,7 @@ namespace PdmActions
                     logWriter.WriteLine("PdmTree.ExpandPartCadRelation -> IsLeftToRight:'" + IsLeftToRight.ToString() + "' -> SourceId:'" + id + "', SourceType:'" + IdType + "', SourceConfigIdValue:'" + sourceConfigIdValue + "'", true);
 
                     result = innovator.newItem();
+                    result.node = null;
 
                     foreach (Item currentRelationshipItem in arasUtil.ToItemArray(RelationResults_item))
                     {
@@ -1294,7 +1295,7 @@ namespace PdmActions
                             XmlAttributeCollection Atts = node.Attributes;
                             for (int i = 0; i < Atts.Count; i++)
                             {
-                                asXML = asXML + " " + Atts[i].Name + "=\"" + Atts[i].Value + "\"";
+                                asXML = asXML + " " + Atts[i].Name + "=\"" + SecurityElement.Escape(Atts[i].Value) + "\"";
                             }
                             asXML = asXML + ">";
                             // related_id is replaced by the full nested object XML, which recurses
@@ -1305,7 +1306,7 @@ namespace PdmActions
                             }
                             else
                             {
-                                asXML = asXML + node.InnerText;
+                                asXML = asXML + SecurityElement.Escape(node.InnerText);
                             }
                             asXML = asXML + "</" + propName + ">";
                         }
