@@ -248,13 +248,13 @@ internal class ProcessMultishapeAction : CadSync.PdmAction
                     CadSync.ModeI.Second);
 
                 var childNodePartNumbersKey = "ChildNodePartNumbers";
-                // ShowMessage does not stop execution, so a missing key still reaches the indexer
-                // below and throws KeyNotFoundException. That exception is not a PwbException and
-                // is not caught here.
+                // ShowMessage does not stop execution, so the method returns right after it when
+                // the key is missing.
                 if (!customMethodResultDict.ContainsKey(childNodePartNumbersKey))
                 {
                     ShowMessage("The custom server method '" + scmMultishapeDefine + "' does not return '" + childNodePartNumbersKey +
                         "'. Please contact your administrator", MessageType.Error);
+                    return ResponseFunction;
                 }
 
                 var childNodePartNumbersStr = customMethodResultDict[childNodePartNumbersKey];
