@@ -83,9 +83,9 @@ internal class LockUnlockAction : PdmAction
                 }
                 else if(!string.Equals(cls, pdmClass))
                 {
-                    // The scan stops at the first object whose class differs from the first one.
-                    // Objects after that point are never checked for the new-version flag.
-                    break;
+                    // An object whose class differs from the first one does not end the scan.
+                    // Objects after that point are still checked for the new-version flag.
+                    continue;
                 }
             }
 
