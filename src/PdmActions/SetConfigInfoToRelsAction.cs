@@ -235,6 +235,7 @@ namespace PdmActions
             {
                 LogWriter.WriteLine("SetConfigInfoToRels.GetConfigurationItem -> caught exception:'" + e.Message + "'", true);
                 LogWriter.WriteLine(e.StackTrace, true);
+                ShowMessage(e.Message, MessageType.Error);
                 return null;
             }
 
@@ -244,6 +245,12 @@ namespace PdmActions
 
         private void SetConfigItemToRelations(List<Item> pdmRelations, Item pdmConfigItem)
         {
+            if (pdmConfigItem == null)
+            {
+                ShowMessage("No configuration item found, configuration could not be set.", MessageType.Error);
+                return;
+            }
+
             foreach (Item tempRelation in pdmRelations)
             {
                 LogWriter.WriteLine("SetConfigInfoToRels.SetConfigItemToRelations -> Adding configuration item '" + pdmConfigItem.getType() + "/" + pdmConfigItem.getID() + " to relation of type '" + tempRelation.getType() + "' with ID' " + tempRelation.getID() + "'", true);
