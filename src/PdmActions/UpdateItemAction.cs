@@ -171,7 +171,11 @@ namespace PdmActions
                     List<PdmObject2> NewObjectIdAttr_NewDocAux = null;
                     // The returned error item is ignored here, so a failed part update still
                     // continues and dereferences NewObjectIdAttr_NewPart below.
-                    UpdateAttributes(NewObjectIdAttr, Object.Properties(), out NewObjectIdAttr_NewPart, out NewObjectIdAttr_NewDoc, out NewObjectIdAttr_NewDocAux);
+                    if (UpdateAttributes(NewObjectIdAttr, Object.Properties(), out NewObjectIdAttr_NewPart, out NewObjectIdAttr_NewDoc, out NewObjectIdAttr_NewDocAux).isError())
+                    {
+                        // Rename identifying attributes failed and error already handled
+                        return;
+                    }
 
                     string oldName = ((PdmNodeBase) NewObjectIdAttr_NewPart).GetItemProperty(ForwardLinkNameAttr_Part);
                     ShowInformation("Renamed Part '" + newName + "' to '" + oldName + "'.");
