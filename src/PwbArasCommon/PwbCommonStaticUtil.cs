@@ -768,7 +768,7 @@ namespace PdmActions
         {
             var element = parent.OwnerDocument.CreateElement(name: "a");
             element.SetAttribute(name: "name", value: name);
-            element.AppendChild(newChild: (System.Xml.XmlNode)parent.OwnerDocument.CreateTextNode(text: System.Security.SecurityElement.Escape(str: value)));
+            element.AppendChild(newChild: (System.Xml.XmlNode)parent.OwnerDocument.CreateTextNode(text: value));
             parent.AppendChild(newChild: (System.Xml.XmlNode)element);
         }
 
@@ -784,7 +784,7 @@ namespace PdmActions
             foreach (var str in values)
             {
                 var element2 = parent.OwnerDocument.CreateElement(name: "v");
-                element2.AppendChild(newChild: (System.Xml.XmlNode)parent.OwnerDocument.CreateTextNode(text: System.Security.SecurityElement.Escape(str: str)));
+                element2.AppendChild(newChild: (System.Xml.XmlNode)parent.OwnerDocument.CreateTextNode(text: str));
                 element1.AppendChild(newChild: (System.Xml.XmlNode)element2);
             }
 
