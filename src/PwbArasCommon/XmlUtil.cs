@@ -380,7 +380,7 @@ namespace PwbArasCommon {
     public void AddStringAttr(string name, string value, ref XmlElement xmlElem) {
 	  XmlElement aElem = xmlElem.OwnerDocument.CreateElement("a");
       aElem.SetAttribute("name", name);
-      aElem.AppendChild(xmlElem.OwnerDocument.CreateTextNode(System.Security.SecurityElement.Escape(value)));
+      aElem.AppendChild(xmlElem.OwnerDocument.CreateTextNode(value));
       xmlElem.AppendChild(aElem);
     }
 
@@ -390,7 +390,7 @@ namespace PwbArasCommon {
       aElem.SetAttribute("type", "GenericSimpleList");
       foreach (string val in value) {
         XmlElement vElem = xmlElem.OwnerDocument.CreateElement("v");
-        vElem.AppendChild(xmlElem.OwnerDocument.CreateTextNode(System.Security.SecurityElement.Escape(val)));
+        vElem.AppendChild(xmlElem.OwnerDocument.CreateTextNode(val));
         aElem.AppendChild(vElem);
 
       }
