@@ -102,7 +102,7 @@ namespace PwbServerAddin.Base
         readonly XmlUtils XmlUtilsObj = new XmlUtils();
 
         /// <summary>
-        /// Shared document reused by both LoadXmlToItem overloads, so each call replaces the
+        /// Shared document reused by the list overload of LoadXmlToItem, so each call replaces the
         /// previous content and concurrent calls on one instance would interfere.
         /// </summary>
         readonly XmlDocument ItemXmlDoc = new XmlDocument();
@@ -149,8 +149,8 @@ namespace PwbServerAddin.Base
             if (InnovatorObj == null) {
                 throw new ArgumentNullException("InnovatorObj");
             }
-            // Loading replaces the whole shared document; the item is built from its content right
-            // away, before any other call can overwrite it.
+            // Each call loads into its own document, so items gathered earlier keep their content.
+            XmlDocument ItemXmlDoc = new XmlDocument();
             ItemXmlDoc.InnerXml = ItemXmlStr;
             Item ThisItemXml = InnovatorObj.getItemInDom(ItemXmlDoc);
             // A null reference receives the new item; otherwise the new item is appended so the
