@@ -138,6 +138,13 @@ namespace PwbServerAddin.Base
                 return;
             }
 
+            if (GetPartsForQueryResult.isError())
+            {
+                _Log.WriteLine("Query.fetchPartsForQueryResult -> part query returned error: "
+                   + GetPartsForQueryResult.getErrorCode() + " " + GetPartsForQueryResult.getErrorString(), true);
+                return;
+            }
+
             List<Item> PdmListAfterResolvingParts = new List<Item>();
             if (GetPartsForQueryResult.isCollection())
             {
