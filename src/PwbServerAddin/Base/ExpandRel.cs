@@ -238,12 +238,12 @@ namespace PwbServerAddin.Base
             }
 
             // For "Part BOM" with ids 'A,B' this yields an Item of type Part, action 'get', idlist
-            // 'A,B', whose relationships hold 'Part BOM' rows with related_id items of type 'CAD'.
+            // 'A,B', whose relationships hold 'Part BOM' rows with related_id items of type Part.
             string AmlStr = $"<AML>" +
                             $"<Item type='{StartItemType}' action='{ExpandMethodName}' idlist='{SecurityElement.Escape(StartItemIdList)}' {IncludeResolvedStr}>" +
                             $"<Relationships>" +
                             $"<Item type='{RelationType}' action='{RelActionName}' repeatTimes='{RepeatPropStr}'{RepeatProp} >" +
-                            $"{RelationClassificationVal}<related_id><Item type='CAD' action='get' >{RelIdStr}</Item></related_id>" +
+                            $"{RelationClassificationVal}<related_id><Item type='{StartItemType}' action='get' >{RelIdStr}</Item></related_id>" +
                             $"{InstanceRelationTypeStr}" +
                             $"</Item>" +
                             $"{AddOutlookLinkStr}" +
