@@ -86,7 +86,7 @@ namespace PwbServerAddin.Base
 
         public Item GetSingleRelatedItem(Innovator InnovatorObj, string SourceObjectKey, string RelationClass, bool IsLeftToRight, ref string Information)
         {
-            var ResultList = GetRelatedItems(InnovatorObj, SourceObjectKey, RelationClass);
+            var ResultList = GetRelatedItems(InnovatorObj, SourceObjectKey, RelationClass, IsLeftToRight);
             if (ResultList.Count == 0)
             {
                 return null;
@@ -783,7 +783,7 @@ namespace PwbServerAddin.Base
                                 string ExpandedId = PartCadIdToExpandedIdHashtable[itm.getID()];
                                 if (!_ArasUtilObj.IsNullOrEmpty(ExpandedId))
                                 {
-                                    PartCadIdToPartCadHashtable.Add(ExpandedId, itm);
+                                    PartCadIdToPartCadHashtable[ExpandedId] = itm;
                                 }
                             }
                         }
@@ -1252,6 +1252,7 @@ UNION
 
                     // keep only relations whose related object belongs to the same configuration as the source
                     ResultItem = _PdmSessionInfoObj.GetInnovatorObj().newItem();
+                    ResultItem.node = null;
                     foreach (Item RelationItem in _ArasUtilObj.GetResultItemList(Response))
                     {
                         Item RelatedObjectItem = RelationItem.getPropertyItem("related_id");
