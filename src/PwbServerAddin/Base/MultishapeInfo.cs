@@ -29,9 +29,9 @@ namespace PwbServerAddin.Base
 			MultishapeInfo multishapeRootNode = new MultishapeInfo(pdmSessionInfo, ref Log);
 			multishapeRootNode.SetKeyAttr(sInstanceNameAttribute);
 
-			// StringSplitOptions.None keeps empty segments, so an empty input still yields one
-			// path with one attribute-less node.
-			string[] arrayOfMultishape = sInfoNodeInformation.Split(new string[] { "|||" }, StringSplitOptions.None);
+			// StringSplitOptions.RemoveEmptyEntries drops empty segments, so an empty input
+			// yields no paths and the root stays without children.
+			string[] arrayOfMultishape = sInfoNodeInformation.Split(new string[] { "|||" }, StringSplitOptions.RemoveEmptyEntries);
 			foreach (string linkedInfoNodeString in arrayOfMultishape)
 			{
 				MultishapeInfo InfoNodeOnCurrentFirstNode = 
