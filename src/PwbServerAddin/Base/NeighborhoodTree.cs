@@ -41,7 +41,7 @@ namespace PwbServerAddin.Base
                 this._SelectedElements.Add(nte1);
             }
 
-            this._Tree = new NeighborhoodTreeElement(ref tree, ref nonBomChildren, RootKey, m1, 0, "", SelectedKey, ref this._SelectedElements, ref this._GeometryElements, ref this._AllElements, ref this._Log);
+            this._Tree = new NeighborhoodTreeElement(ref tree, ref nonBomChildren, RootKey, m1, 0, "", this._SelectedKey, ref this._SelectedElements, ref this._GeometryElements, ref this._AllElements, ref this._Log);
 
             this.CheckNeighborhood(clearance, compleatlyIn);
         }
