@@ -130,14 +130,14 @@ namespace PwbServerAddin.Base
             // NX objects flagged with 3D data are tested for a box even when they have child
             // relations; all other objects are tested only when they are leaves.
             bool flag2 = false;
-            if( this._PdmObj.GetPdmAttrVal("authoring_tool") != null && this._PdmObj.GetPdmAttrVal("authoring_tool").Equals("NX"))
+            if( this._PdmObj != null && this._PdmObj.GetPdmAttrVal("authoring_tool") != null && this._PdmObj.GetPdmAttrVal("authoring_tool").Equals("NX"))
             {
                 if( this._PdmObj.GetPdmAttrVal("pwbnx_has_3d") != null && (this._PdmObj.GetPdmAttrVal("pwbnx_has_3d").Equals("1"))) 
                     flag2 = true;
             }
             
             // Parts may have a bounding Box
-            if ( (this._PdmRels == null ||  this._PdmRels.Count  == 0 )  || flag2 ) 
+            if ( this._PdmObj != null && ((this._PdmRels == null ||  this._PdmRels.Count  == 0 )  || flag2) ) 
             {
                 this._Log.WriteLine("GetFileItemOfPart", true);
 
@@ -202,7 +202,7 @@ namespace PwbServerAddin.Base
             // A boxless part that has a non-BOM subtree is expanded from that subtree, using the
             // same position and instance index 0. An empty map is passed down so the expansion
             // stops there.
-            if ( !_has_box && nonBomChildren != null )
+            if ( !_has_box && nonBomChildren != null && this._PdmObj != null )
             {
                 if( this._PdmObj.IsPart() )
                 {
