@@ -101,7 +101,7 @@ namespace PwbServerAddin.Base.PdmNodeResponseBuilder
         {
             if(IsMultiLineAttribute(Name))
             {
-                AddMultilinePdmAttribute(Name, Value.GetValue(), ref StringBuilderObj);
+                AddMultilinePdmAttribute(Name, System.Security.SecurityElement.Escape(Value.GetValue()), ref StringBuilderObj);
             }
             else
             {
@@ -171,7 +171,7 @@ namespace PwbServerAddin.Base.PdmNodeResponseBuilder
         private void AddSimplePdmAttribute(string Name, PdmAttrValue Value, ref StringBuilder StringBuilderObj)
         {
             AppendMainAttributeTag(Name, Value, ref StringBuilderObj);
-            StringBuilderObj.Append(Value.GetValue());
+            StringBuilderObj.Append(System.Security.SecurityElement.Escape(Value.GetValue()));
             StringBuilderObj.Append("</a>");
         }
 
