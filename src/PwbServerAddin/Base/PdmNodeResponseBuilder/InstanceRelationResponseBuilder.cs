@@ -88,7 +88,7 @@ namespace PwbServerAddin.Base.PdmNodeResponseBuilder
             StringBuilder OrigInstNames = new StringBuilder();
             StringBuilder InstDescNames = new StringBuilder();
             StringBuilder InstanceIndices = new StringBuilder();
-            string instActivateAttr = _PdmSessionInfo.UseBomPartStructure() ? _PdmSessionInfo.GetBomInstActivateAttr() : _PdmSessionInfo.GetCadInstActivateAttr();               
+            string instActivateAttr = bomOutputAsTrafoMatrix ? _PdmSessionInfo.GetBomInstActivateAttr() : _PdmSessionInfo.GetCadInstActivateAttr();               
             StringBuilder ActivationState = new StringBuilder();
             IDictionary<string, StringBuilder> MatrixNames = new Dictionary<string, StringBuilder>();
 
