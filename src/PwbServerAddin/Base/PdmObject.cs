@@ -589,6 +589,10 @@ namespace PwbServerAddin.Base
 
 			// set attribute
 
+			if ( !ResultValues.ContainsKey( "AttrNamesToAdd" ) || !ResultValues.ContainsKey( "AttrValuesToAdd" ) ) {
+				return;
+			}
+
 			string[] AttrNamesToAdd = ResultValues[ "AttrNamesToAdd" ].Split( '|' );
 			string[] AttrValuesToAdd = ResultValues[ "AttrValuesToAdd" ].Split( '|' );
 
@@ -2006,7 +2010,7 @@ namespace PwbServerAddin.Base
 							ArasUtilObj.UpdateNewestGenerationOfItem( _Innovator, ItemWithNewGeneration );
 							PdmObject CadDocPdmObjAfterRevise = new PdmObject( _Innovator, _PdmSessionInfo, ref ItemWithNewGeneration, ref _Log );
 							ListOfChangedItems.Add( CadDocPdmObjAfterRevise );
-							ListOfChangedObjIds.Add( CadDocPdmObjAfterRevise.InternalItem.getID() );
+							ListOfChangedObjIds.Add( CadDocPdmObj.InternalItem.getID() );
 							ListOfChangedObjNames.Add( CadDocPdmObjAfterRevise.GetIdentifyingName( true ) );
 
                             CadDocPdmObjAfterRevise.PrepareXml();
