@@ -221,6 +221,7 @@ namespace PwbServerAddin.Base
                 {
                     _InstanceRelationDict = new Dictionary<string, Aras.IOM.Item>();
                 }
+                _InstanceRelationDict.Clear();
                 // CAD document structures key instances by the CAD instance name attribute, and
                 // every other class uses the BOM one.
                 string InstanceNameAttribute = GetPdmMainClass().Equals(GetSessionInfoObj().GetCadDocStructMainClass()) ? GetSessionInfoObj().GetCadInstNameAttr() : GetSessionInfoObj().GetBomInstNameAttr();
