@@ -296,7 +296,7 @@ namespace PwbServerAddin.Base
 
       // With link expand on and a performance method other than One, link relations of the last
       // configured classification are matched along with the requested one in the same query.
-      if (_PdmSessionInfoObj.UseExpandLinksOnMultiExpand() && (_PdmSessionInfoObj.UsePerformanceExpandMethod() != PerformanceExpandMethodLevel.One))
+      if (_PdmSessionInfoObj.UseExpandLinksOnMultiExpand() && (_PdmSessionInfoObj.UsePerformanceExpandMethod() != PerformanceExpandMethodLevel.One) && !_ArasUtilObj.IsNullOrEmpty(classificationCondition))
       {
         // Only the last segment of the configured link type path is used as classification; a
         // value of "a/b" yields "b".
@@ -475,6 +475,7 @@ namespace PwbServerAddin.Base
           _Log.WriteLine("PdmTree.ExpandPartCadRelation -> IsLeftToRight:'" + IsLeftToRight + "' -> SourceId:'" + SourceId + "', SourceType:'" + SourceType + "', SourceConfigIdValue:'" + RootItemConfigIdValue + "'", true);
 
           expandResult = _Innovator.newItem();
+          expandResult.node = null;
           Item[] ResultItemArray = _ArasUtilObj.GetResultItemList(resultItem);
           foreach (Item CurrentItem in ResultItemArray)
           {
@@ -1399,7 +1400,7 @@ namespace PwbServerAddin.Base
               XmlAttributeCollection attributes = attrNode.Attributes;
               for (int i1 = 0; i1 < attributes.Count; i1++)
               {
-                AmlString += " " + attributes[i1].Name + "=\"" + attributes[i1].Value + "\"";
+                AmlString += " " + attributes[i1].Name + "=\"" + XmlEscape(attributes[i1].Value) + "\"";
               }
               AmlString += ">";
               // The related object is written inline under related_id and its own children follow
@@ -1410,7 +1411,7 @@ namespace PwbServerAddin.Base
               }
               else
               {
-                AmlString += attrNode.InnerText;
+                AmlString += XmlEscape(attrNode.InnerText);
               }
               AmlString += "</" + property + ">";
             }
