@@ -163,10 +163,10 @@ namespace PwbServerAddin.Base
 
             foreach (PdmRelation OriginalObjRelationObj in OriginalObjRelations)
             {
-                // Add throws on a duplicate key. Two original relations to the same child, such as
-                // a part used twice or a BOM and CAD link to one ID, would stop the method here.
-                OriginalObjRelationHt.Add(
-                   OriginalObjRelationObj.GetTargetPdmObject().InternalItem.getID(), OriginalObjRelationObj);
+                // Two original relations to the same child, such as a part used twice or a BOM and
+                // CAD link to one ID, share one entry; the last one is kept.
+                OriginalObjRelationHt[
+                   OriginalObjRelationObj.GetTargetPdmObject().InternalItem.getID()] = OriginalObjRelationObj;
             }
 
 
