@@ -585,7 +585,7 @@ namespace PwbServerAddin.Base
                 if (ConvertToDate)
                 {
                     AmlString += "<and>";
-                    AmlString += "<" + AttrName + " condition='gt'>" + TmpDatetime.ToString("yyyy'-'MM'-'dd'T'HH':'mm':'ss") + "</" + AttrName + ">";
+                    AmlString += "<" + AttrName + " condition='ge'>" + TmpDatetime.ToString("yyyy'-'MM'-'dd'T'HH':'mm':'ss") + "</" + AttrName + ">";
                     AmlString += "<" + AttrName + " condition='lt'>" + TmpDatetime.AddSeconds(1).ToString("yyyy'-'MM'-'dd'T'HH':'mm':'ss") + "</" + AttrName + ">";
                     AmlString += "</and>";
                 }
@@ -628,7 +628,7 @@ namespace PwbServerAddin.Base
             if (DateTime.TryParse(AttrValue, out TmpDatetime))
             {
                 AmlString += "<and>";
-                AmlString += "<" + AttrName + " condition='gt'>" + TmpDatetime.ToString("yyyy'-'MM'-'dd'T'HH':'mm':'ss") + "</" + AttrName + ">";
+                AmlString += "<" + AttrName + " condition='ge'>" + TmpDatetime.ToString("yyyy'-'MM'-'dd'T'HH':'mm':'ss") + "</" + AttrName + ">";
                 AmlString += "<" + AttrName + " condition='lt'>" + TmpDatetime.AddSeconds(1).ToString("yyyy'-'MM'-'dd'T'HH':'mm':'ss") + "</" + AttrName + ">";
                 AmlString += "</and>";
             }
