@@ -145,7 +145,7 @@ namespace PwbServerAddin.PdmActions
 					// before any item is written.
 					if (!_ArasUtilObj.IsNullOrEmpty(nameResult.Itemnumber))
 					{
-						attributes[_PdmSessionInfoObj.GetBomPartNumberAttr()] = nameResult.Itemnumber;
+						attributes[caddocWithAutonameRule ? _PdmSessionInfoObj.GetCadFilePartNumberAttr() : _PdmSessionInfoObj.GetBomPartNumberAttr()] = nameResult.Itemnumber;
 					}
 					else
 					{
