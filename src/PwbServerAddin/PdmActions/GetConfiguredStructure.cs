@@ -103,6 +103,7 @@ namespace PwbServerAddin.PdmActions
           _Log.WriteLine("GetConfiguredStructure.PerformAction -> caught exception: '" + ex.Message + "'", true);
           _Log.WriteLine(ex.StackTrace, true);
           this.AddMessageToUser("No item returned from multi expand.", MessageType.Information);
+          throw;
         }
 
         return this._XmlResponseStringInfoObj;
