@@ -45,9 +45,7 @@ namespace PwbServerAddin.PdmActions
                 HashSet<string> newGenObjs = new HashSet<string>();
 
                 // This first pass only collects the OBIDs flagged for a new generation. The scan
-                // stops at the first node whose main class differs from the first node's, so a
-                // flag on a later node of another class is never seen and that node is claimed
-                // normally.
+                // covers every node, whatever its main class.
                 foreach (XmlNode node in objNodeList)
                 {
                     string obidStr = _XmlUtilObj.GetNodeValueByXPath(node, "a[@name=\"OBID\"]");
@@ -82,7 +80,7 @@ namespace PwbServerAddin.PdmActions
                     }
                     else if (!string.Equals(classStr, typeStr))
                     {
-                        break;
+                        continue;
                     }
                 }
 
@@ -303,6 +301,10 @@ namespace PwbServerAddin.PdmActions
             if (!_ArasUtilObj.IsNullOrEmpty(propStr))
             {
                 Item nativeFile = currentItem.getPropertyItem(_PdmSessionInfoObj.GetNativeFileAttribute());
+                if (nativeFile == null)
+                {
+                    return;
+                }
 
                 nativeFile.setAttribute("select", "keyed_name,checksum,modified_on,modified_by_id");
                 // get whole item because property contains info on item of type File that maybe
