@@ -91,13 +91,12 @@ namespace PwbServerAddin.PdmActions
             }
             else
             {
-              // This reads the first "o" node of the whole request, not the current reqNode, so
-              // every source node gets the same value.
-              destinationObjectClass = _XmlUtilObj.GetFirstXmlNodeValue(_RequestFunctionElement, new string[] { "o", "r", "a" }, "name", "ExpectedObjectClass");
+              // This reads the value from the current reqNode, so each source node uses its own value.
+              destinationObjectClass = _XmlUtilObj.GetFirstXmlNodeValue(reqNode, new string[] { "r", "a" }, "name", "ExpectedObjectClass");
               destinationObjectClass = _PdmNodeUtilObj.GetPdmMainClass(destinationObjectClass);
             }
 
-            string additionalInfo = _XmlUtilObj.GetFirstXmlNodeValue(_RequestFunctionElement, new string[] { "o", "r", "a" }, "name", "AdditionalInfo");
+            string additionalInfo = _XmlUtilObj.GetFirstXmlNodeValue(reqNode, new string[] { "r", "a" }, "name", "AdditionalInfo");
             // "*" is treated as no filter.
             if (additionalInfo == "*")
             {
