@@ -34,6 +34,7 @@ namespace PwbServerAddin.PdmActions
             ref XmlElement ResponseFunctionXmlElement, ref List<UserMessage> UserMessages, ref TempFileWriter Log)
              : base (InnovatorObj, PdmSessionInfoObj, ref ResponseFunctionXmlElement, ref Log)
         {
+            this._PdmNode = PdmNodeObj;
             this._UserMessages = UserMessages;
         }
 
