@@ -2122,7 +2122,7 @@ namespace PwbServerAddin.PdmActions
                     // The AML response does not give the new relation ids, so the parent is
                     // expanded again. The caller's ExpandTargets is replaced through the ref
                     // parameter.
-                    ExpandTargets = this.GetBomExpandTargets(ParentPartPdmObj);
+                    ExpandTargets = this._PdmSessionInfoObj.UseBomPartStructure() ? this.GetBomExpandTargets(ParentPartPdmObj) : this.GetCadStructureExpandTargets(ParentPartPdmObj);
                     tt.Log("after GetBomExpandTargets");
                     foreach (KeyValuePair<string, List<ChildPartInstanceInfo>> RelationInfo in Relations)
                     {
@@ -2176,7 +2176,7 @@ namespace PwbServerAddin.PdmActions
                             {
                                 // if childP art id after instance creation is a different id, there was versioning on the server, get the new id and update the relationship
                                 Innovator innovator = this._Innovator;
-                                Item item = innovator.getItemById(this._PdmNodeUtilObj.GetPdmMainClass(RelationInfo.Value[0].ChildPartType), RelationInfo.Value[0].ChildPartId);
+                                Item item = innovator.getItemById(this._PdmNodeUtilObj.GetPdmMainClass(RelationInfo.Value[0].ChildPartType), RelationInfo.Value[0].LatestChildPartId);
                                 if (item != null)
                                 {
                                     Base.PdmObject childPart = new Base.PdmObject(this._Innovator, this._PdmSessionInfoObj, ref item, ref this._Log);
@@ -2464,7 +2464,8 @@ namespace PwbServerAddin.PdmActions
                 contextPart.setProperty(multishapeInfoAttr, newPwbInfoString);
                 contextPart.setAction("update");
                 // The context part is written back before any CAD file relation is deleted.
-                contextPart.apply();
+                Item contextUpdateResult = contextPart.apply();
+                this._ArasUtilObj.CheckItem(contextUpdateResult, "Failed to update multishape info of " + contextPartNumber);
 
                 if (UnusedMultishapeParts.Count > 0)
                 {
