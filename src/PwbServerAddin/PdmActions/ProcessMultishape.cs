@@ -243,10 +243,11 @@ namespace PwbServerAddin.PdmActions
 					if (!customMethodPropertiesDict.ContainsKey(childPartNumberKey))
 					{
 						AddMessageToUser($@"The custom server method '{customMethodName}' does not return '{childPartNumberKey}'. Please contact your administrator", MessageType.Error);
+						return _XmlResponseStringInfoObj;
 					}
 
-					// A missing key is reported first, and then this indexer throws
-					// KeyNotFoundException, which the PwbException handler does not catch.
+					// A missing key is reported above, and the response is then returned
+					// without child part numbers.
 					string resultStringValue = customMethodPropertiesDict[childPartNumberKey];
 					_Log.WriteLine($@"ResultStringValue:'{resultStringValue}'", true);
 
