@@ -215,6 +215,7 @@ namespace PwbServerAddin.PdmActions
           }
           catch (Exception exception)
           {
+            AddMessageToUser(exception.Message, MessageType.Error);
             _Log.WriteLine("Revise.PerformAction -> caught Exception:'" + exception.Message + "'", true);
             _Log.WriteLine(exception.StackTrace, true);
           }
