@@ -88,9 +88,8 @@ namespace PwbServerAddin.PdmActions
 			if (actionStr.Equals(_PdmSessionInfoObj.SetConfigAtInstanceRelationAction()) ||
 				actionStr.Equals(_PdmSessionInfoObj.SetConfigAtReferenceRelationAction()))
 			{
-				// configurationItem is null here when the lookup failed, and
-				// SetConfigItemToRelations reads its ID without a check, so a failed lookup stops
-				// the action at the first relation.
+				// configurationItem is null here when the lookup failed; SetConfigItemToRelations
+				// then reports an error and changes no relation.
 				SetConfigItemToRelations(relationItems, configurationItem);
 			}
 			else
@@ -285,6 +284,11 @@ namespace PwbServerAddin.PdmActions
 		/// <param name="ConfigItem"></param>
 		private void SetConfigItemToRelations(List<Item> RelationList, Item ConfigItem)
 		{
+			if (ConfigItem == null)
+			{
+				AddMessageToUser("No valid configuration item was found.", MessageType.Error);
+				return;
+			}
 			foreach (Item oneItem in RelationList)
 			{
 				_Log.WriteLine("SetConfigInfoToRels.SetConfigItemToRelations -> Adding configuration item '" + 
