@@ -312,13 +312,15 @@ namespace PwbServerAddin.PdmActions
                 {
                     PdmObject NewGeneration = ParentPdmObject.CreateNewGeneration(null);
                     // A new generation within the same revision replaces the object held by the
-                    // part node. A new revision is not swapped in here; only its carried-over
+                    // parent's node. A new revision is not swapped in here; only its carried-over
                     // relations are recorded.
                     if (!ParentPdmObject.IsNewRevisionCreated())
                     {
-                        // The new generation is always put into the part node, even when the
-                        // parent came from the file node because of the structure relation class.
-                        this._PartPdmNode.ReplacePdmObject(ref NewGeneration);
+                        // The new generation is put into the node the parent came from.
+                        if (RelationClass.Equals(this.GetSessionInfo().GetCadDocStructMainClass()))
+                            this._FilePdmNode.ReplacePdmObject(ref NewGeneration);
+                        else
+                            this._PartPdmNode.ReplacePdmObject(ref NewGeneration);
                     }
                     else
                     {
@@ -337,9 +339,9 @@ namespace PwbServerAddin.PdmActions
                             }
                         }
                     }
-                    // Adds whatever the part node holds after the swap; with a new revision this
-                    // is the unchanged part object.
-                    this._NewlyCreatedPdmObjs.Add(this._PartPdmNode.GetPdmObject());
+                    // Adds what the parent's node holds after the swap; with a new revision this
+                    // is the unchanged object, which reports the new revision.
+                    this._NewlyCreatedPdmObjs.Add((RelationClass.Equals(this.GetSessionInfo().GetCadDocStructMainClass()) ? this._FilePdmNode : this._PartPdmNode).GetPdmObject());
 
                     ParentPdmObject = NewGeneration;
                 }
@@ -666,7 +668,7 @@ namespace PwbServerAddin.PdmActions
                     if (this._PsnNode != null)
                     {
                         pn = this._PsnNode.CadPartNumber;
-                        fn = this._PsnNode.CadFileName;
+                        fn = System.IO.Path.GetFileNameWithoutExtension(this._PsnNode.CadFileName);
                     } else if (this._CadDocDialogAttributes.ContainsKey(this._PdmSessionInfoObj.GetCadFilePartNumberAttr())) {
                         pn = this._CadDocDialogAttributes[this._PdmSessionInfoObj.GetCadFilePartNumberAttr()];
                         fn = pn;
