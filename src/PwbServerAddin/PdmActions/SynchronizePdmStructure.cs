@@ -2372,18 +2372,32 @@ namespace PwbServerAddin.PdmActions
 
                         if (hasExistingRelation)
                         {
-                            string IdOfExistingRelatedItems;
-                            if (existingRelatedItems.isCollection())
+                            string IdOfExistingRelatedItems = "";
+                            if (existingRelatedItems.isCollection() && existingRelatedItems.getItemCount() > 0)
                             {
                                 IdOfExistingRelatedItems = existingRelatedItems.getItemByIndex(0).getID();
                             }
-                            else
+                            else if (!existingRelatedItems.isCollection())
                             {
                                 IdOfExistingRelatedItems = existingRelatedItems.getID();
                             }
+                            else
+                            {
+                                Item relItems = queryResultItem.getItemsByXPath("Relationships/Item");
+                                for (int relCounter = 0; relCounter < relItems.getItemCount(); relCounter++)
+                                {
+                                    Item relatedItem = relItems.getItemByIndex(relCounter).getRelatedItem();
+                                    if (relatedItem != null && relatedItem.getProperty(cadFilePartNumberAttr) == desiredPartNumber)
+                                    {
+                                        IdOfExistingRelatedItems = relatedItem.getID();
+                                        break;
+                                    }
+                                }
+                            }
 
                             existingCadStrucRelItem = queryResultItem.getItemsByXPath("Relationships/Item");
-                            if (IdOfExistingRelatedItems != existingCadFileNode.PdmKey)
+                            if (!string.IsNullOrEmpty(IdOfExistingRelatedItems)
+                                && IdOfExistingRelatedItems != existingCadFileNode.PdmKey)
                             {
 
                                 _Log.WriteLine("\"SynchronizePdmStructure.CreateChildStrucRelation"
@@ -3250,9 +3264,12 @@ namespace PwbServerAddin.PdmActions
                     }
                     else
                     {
-                        // A node left without a relation has its object deleted and dropped from
-                        // the new-object list, so it is not reported back as created.
-                        if (!fileWasRemovedFromMain)
+                        // A node newly created here and left without a relation has its object
+                        // deleted and dropped from the new-object list, so it is not reported
+                        // back as created.
+                        if (!fileWasRemovedFromMain
+                            && fileIsNew
+                            && !drawingIsNotInExtendedTransaction)
                         {
                             _Log.WriteLine("SynchronizePdmStructure.ProcessAuxiliaryCadDocuments"
                                     + " -> deleting newly created aux obj", true);
