@@ -168,7 +168,10 @@ namespace PwbServerAddin.PdmActions
                     // Update part identifying attributes.
                     // That means: the attributes will be set on the part item.
                     // The identifying attributes of the related CAD document items might be changed additionally
-                    UpdateIdentifyingAttributesForPart(pPdmObj, pObjectInputData.DialogAttributes, out pUpdatedPartObj, out pUpdatedMainCadDoc, out pUpdatedAuxDrwCadDocs);
+                    if (UpdateIdentifyingAttributesForPart(pPdmObj, pObjectInputData.DialogAttributes, out pUpdatedPartObj, out pUpdatedMainCadDoc, out pUpdatedAuxDrwCadDocs).isError())
+                    {
+                        return;
+                    }
 
                     string pNewPartNumberForObj = pUpdatedPartObj.GetPdmAttrVal(pIdAttrForObj);
                     AddMessageToUser("Renamed Part '" + pOriginalPartNumberForObj + "' to '" + pNewPartNumberForObj + "'.");
