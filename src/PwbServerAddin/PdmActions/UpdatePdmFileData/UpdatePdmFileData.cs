@@ -208,9 +208,7 @@ namespace PwbServerAddin.PdmActions.UpdatePdmFileData
             _ArasUtilObj.CheckItem(PdmObjectItem, "Object of type '" + PdmMainClass + "' does not exist.");
 
             string AttributeMappingGroup = "";
-            AttributeMappingGroup = _ArasUtilObj
-              .GetMultipleItemTypesSetBasedById(_Innovator, ClassNamesAndIdLists)
-              .getProperty(_PdmSessionInfoObj.AttributeMappingGroup(), "");
+            AttributeMappingGroup = PdmObjectItem.getProperty(_PdmSessionInfoObj.AttributeMappingGroup(), "");
             UpdatePdmObjectProperties(
                   PdmObjectItem
                 , PdmObjXmlElement
@@ -699,6 +697,10 @@ namespace PwbServerAddin.PdmActions.UpdatePdmFileData
                 if (LockItem == null || LockItem.isError())
                 {
                   _Log.WriteLine("UpdatePdmFileData.PerformAction -> error at locking relation", true);
+                }
+                else
+                {
+                  LockedItems.Add(LockItem);
                 }
               }
               // original instance names
