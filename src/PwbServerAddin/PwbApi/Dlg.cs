@@ -234,23 +234,12 @@ public class Dlg
     }
 
     /// <summary>
-    /// Both input dictionaries are escaped in place, so the caller sees escaped values afterwards,
-    /// and the list dictionary must not be null.
+    /// The values are escaped once, by BuildObjectXml as it writes them; the input dictionaries
+    /// are left as they are.
     /// </summary>
     public void AddAttributeValues(IDictionary<string, string> StringAttrValues,
         IDictionary<string, List<string>> StringListAttrValues)
     {
-        foreach (var kvp in StringAttrValues)
-        {
-            StringAttrValues[kvp.Key] = System.Security.SecurityElement.Escape(kvp.Value);
-        }
-
-        foreach (var kvp in StringListAttrValues)
-        {
-            StringListAttrValues[kvp.Key] = kvp.Value.Select(System.Security.SecurityElement.Escape).ToList();
-        }
-
-
         var converter = new PdmActions.XmlUtils();
         converter.BuildObjectXml("dlgValues", StringAttrValues, StringListAttrValues, ref dialogXml);
     }
