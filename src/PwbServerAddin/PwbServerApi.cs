@@ -296,7 +296,7 @@ namespace PwbServerAddin
             out List<PwbServerAddin.PwbApi.Rel> RelatedItems, string InstanceRelationType = "", bool specialPartCadHandling = false)
         {
             GetRelatedItems(StartObj.GetItem().getType(), StartObj.Attr["classification"], StartObj.Attr["id"], RelationType, RelationClassification, 
-                IsLeftToRight, out RelatedItems, InstanceRelationType, false
+                IsLeftToRight, out RelatedItems, InstanceRelationType, specialPartCadHandling
                 );
         }
 
