@@ -59,6 +59,14 @@ namespace PwbServerAddin.Tests
         }
 
         [Fact]
+        public void ExpandOfSeveralObjectsKeepsTheParentLeftWhenALaterOneAsksWhereUsed()
+        {
+            var store = BomStore();
+            XmlElement response = Host.Send(store, Request("expand", "-", PartBom("A1") + PartBom("D1", "RightToLeft")));
+            Assert.Equal(Id("A1"), Host.Value(response, "//r[a[@name='OBID']='" + Id("AB") + "']/a[@name='Left']"));
+        }
+
+        [Fact]
         public void ExpandOfAMissingObjectAsksToDropItAndABadDirectionAnswersTheObjectAlone()
         {
             var store = BomStore();
