@@ -264,6 +264,18 @@ api.AddMessageToUser(api.GetNeighbourhoodAml(""" + C1 + @""", ""/CAD/Mechanical/
             Assert.Equal("#Input string was not in a correct format.", messages[2]);
         }
 
+        [Fact]
+        public void NeighbourhoodAmlEscapesAnAmpersandInAnItemNumber()
+        {
+            var store = Store();
+            Host.Aml(store, "<AML><Item type='CAD' action='edit' id='" + C2 + "'><item_number>C-2 &amp; 4</item_number></Item></AML>");
+            string[] messages = Run(store, @"
+string errors;
+var select = new Dictionary<string, string> { { ""CAD"", ""item_number"" }, { ""CAD Structure"", ""related_id"" } };
+api.AddMessageToUser(api.GetNeighbourhoodAml(""" + C1 + @""", ""/CAD/Mechanical/Assembly"", ""CAD Structure"", ""LeftToRight"", """", select, ""5"", ""false"", ""0"", ""0"", ""0"", ""10"", ""10"", ""10"", out errors));");
+            Assert.Equal("C-2 & 4", Numbers(Aml(messages[0]), "//related_id/Item/item_number"));
+        }
+
         /// <summary>
         /// Parts P-1..P-3, CADs C-1..C-4 with Part CAD P-n → C-n for n = 1..3; CAD C-1 holds C-2
         /// twice and C-3 once; no BOM yet.
