@@ -187,7 +187,7 @@ namespace CadSync
                 subRelationships = "<Relationships> <Item type='" + subRelationType + "' action='get' /> </Relationships>";
             }
             // This produces a query of the form Item(idlist) -> Relationships(relationType,
-            // repeatTimes=1) -> related_id CAD, with the optional sub-relationship nested inside
+            // repeatTimes=1) -> related_id itemType, with the optional sub-relationship nested inside
             // the relationship item.
             string amlString = string.Concat(new string[]
             {
@@ -209,7 +209,7 @@ namespace CadSync
                 repeatPropAttr,
                 " >",
                 classificationCondition,
-                "<related_id><Item type='CAD' action='get' >",
+                "<related_id><Item type='" + itemType + "' action='get' >",
                 relatedSelect,
                 "</Item></related_id>",
                 subRelationships,
