@@ -195,6 +195,22 @@ namespace PwbServerAddin.Tests
         }
 
         [Fact]
+        public void SynchronizeSubPartsTakesADeletedShapeOutOfAMultishapeInfoWithAnEmptyPath()
+        {
+            var store = Host.NewStore();
+            Host.Setting(store, "UseBomPartStructure", "true");
+            Host.Aml(store, "<AML><Item type='Part' action='add' id='" + A + "'><item_number>P-A</item_number><pwb_multishape_info>IN=B.1|||IN=B.2|||</pwb_multishape_info></Item>"
+                + "<Item type='Part' action='add' id='" + B + "'><item_number>P-B</item_number></Item>"
+                + "<Item type='Part BOM' action='add' id='AB000000000000000000000000000001'><source_id>" + A + "</source_id><related_id>" + B + "</related_id><quantity>2</quantity><Relationships>"
+                + "<Item type='BOM Instance' action='add'><pwb_cad_instance_name>B.1</pwb_cad_instance_name></Item><Item type='BOM Instance' action='add'><pwb_cad_instance_name>B.2</pwb_cad_instance_name></Item></Relationships></Item></AML>");
+
+            Host.Send(store, SyncSubParts(A, "<r action='delete'><a name='OBID'>AB000000000000000000000000000001</a><a name='Class'>Part BOM</a><cadProperties><a name='CadInstanceNames'>{B.1}</a>"
+                + "<a name='Multishape_IsMultishapeNode'>true</a><a name='Multishape_ContextPdmKey'>" + A + "</a><a name='Multishape_ContextPartNumber'>P-A</a><a name='Multishape_ContextPdmClass'>/Part/Assembly</a></cadProperties></r>"));
+
+            Assert.Equal("IN=B.2", store.getItemById("Part", A).getProperty("pwb_multishape_info"));
+        }
+
+        [Fact]
         public void SynchronizeSubPartsFaultsForAnUnknownParent()
         {
             Assert.Contains("Object of type 'Part' does not exist.", Host.Fault(Host.NewStore(), SyncSubParts(C, Instance("create", B, "{B.1}", 10))));
