@@ -74,14 +74,14 @@ namespace PwbServerAddin.Tests
         }
 
         [Fact]
-        public void GetNewPartNumbersReportsAnUnsetOrAbsentMethodAndFaultsWithoutItsAnswer()
+        public void GetNewPartNumbersReportsAnUnsetOrAbsentMethodAndAnAnswerWithoutPartNumbers()
         {
             var store = Store();
             Assert.Contains("The server method 'CustomMethod_DefineMultishape' is not defined.", Messages(Host.Send(store, Request("GetNewPartNumbers", Path))));
             Host.Setting(store, "CustomMethod_DefineMultishape", "DefineShapes");
             Assert.Contains("The server method 'DefineShapes' does not exist.", Messages(Host.Send(store, Request("GetNewPartNumbers", Path))));
             Host.Method(store, "DefineShapes", "return this.getInnovator().newResult(\"\");");
-            Assert.Contains("'ChildNodePartNumbers' was not present", Host.Fault(store, Request("GetNewPartNumbers", Path)));
+            Assert.Contains("The custom server method 'DefineShapes' does not return 'ChildNodePartNumbers'.", Messages(Host.Send(store, Request("GetNewPartNumbers", Path))));
         }
         [Fact]
         public void GetExistingMultishapeFilesListsTheFilesOfTheLeafCad()
