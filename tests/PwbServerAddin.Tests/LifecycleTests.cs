@@ -81,6 +81,16 @@ namespace PwbServerAddin.Tests
         }
 
         [Fact]
+        public void CheckOutAsNewVersionClaimsANewGenerationAfterAnItemOfAnotherClass()
+        {
+            var store = Store();
+            XmlElement response = Send(store, "checkOut", O(Part, "Part") + O(Cad1, "/CAD/Mechanical/Part") + O(Cad2, "/CAD/Mechanical/Part", " PwbCreateNewVersion='true'"));
+
+            Assert.Equal(Cad2, Host.Value(response, "//o[a[@name='generation']='2']/a[@name='config_id']/@obid"));
+            Assert.Equal("0", store.getItemById("CAD", Cad2).getProperty("is_current"));
+        }
+
+        [Fact]
         public void CheckOutRefusesAnItemClaimedByAnotherUserOrAChangedFile()
         {
             var store = Store();
