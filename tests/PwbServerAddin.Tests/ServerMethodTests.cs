@@ -97,6 +97,29 @@ using (var api = new PwbServerApi(this)) {
         }
 
         [Fact]
+        public void DialogUpdateAnswersDialogAndTableValuesAsTheMethodSetsThem()
+        {
+            var store = Store();
+            Host.Method(store, "Values", @"
+using (var api = new PwbServerApi(this)) {
+  var primary = PwbServerAddin.PwbApi.DlgOrdinal.Primary; string cls = ""Part"", form = ""F2"", ctx = """";
+  api.GetDynDlgFromClient(ref primary);
+  var output = api.CreateNewDynDlg(ref primary, ref cls, ref form, ref ctx);
+  output.BeginDialog(""Title""); output.AddAttributeValues(new Dictionary<string, string> { { ""name"", ""A & B"" } }, new Dictionary<string, List<string>>()); output.EndDialog();
+  api.SetDynDlgOutputInfo(ref primary, ref output);
+  var table = new PwbServerAddin.PwbApi.TableContent(""T"");
+  table.SetColumnNames(new List<string> { ""c1"" }); table.SetNlsValueColumns(new List<string> { ""c1"" });
+  table.AddRow(""r1"", new Dictionary<string, string> { { ""c1"", ""<x> & y"" } });
+  api.SetTableContentData(table);
+  return api.GetResultItem();
+}");
+            XmlElement response = Host.Send(store, Call("DialogUpdate", "Values", "", "<d key='Primary' class='Part' form='F1'/>" + Node(A)));
+
+            Assert.Equal("A & B", Host.Value(response, "//dlgValues/o/a[@name='name']"));
+            Assert.Equal("<x> & y", Host.Value(response, "//ServerApiOutput/TableData/o[@name='T']/row/a[@name='c1']"));
+        }
+
+        [Fact]
         public void NodelistInfoPairsNodesWithDialogsAndSkriptApiPassesTheFunctionsValues()
         {
             var store = Store();
