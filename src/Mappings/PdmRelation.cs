@@ -248,12 +248,12 @@ namespace Mappings
                 return this;
             string id = ((PdmNodeBase)this.Lock()).CurrentItem().getID();
             ExpandUtil expandUtil = new ExpandUtil(this.ArasHelper);
-            Item masterObj = (Item)null;
-            Item relationItem = (Item)null;
-            if (expandUtil.TryFindRelatedItem(this.Innovator, this.Supersedes().getID(), base.CurrentItem().getType(), id, ref masterObj, ref relationItem))
+            Item foundRelation = (Item)null;
+            Item foundRelatedItem = (Item)null;
+            if (expandUtil.TryFindRelatedItem(this.Innovator, this.Supersedes().getID(), base.CurrentItem().getType(), id, ref foundRelation, ref foundRelatedItem))
             {
                 this.LogWriter.WriteLine("PdmRelation.GetLatestRelation -> retrieved current left object", true);
-                return new PdmRelation(this.Innovator, this.SessionInfo, masterObj, true, ref this.LogWriter, "*", "*");
+                return new PdmRelation(this.Innovator, this.SessionInfo, foundRelation, true, ref this.LogWriter, "*", "*");
             }
             return this;
         }
