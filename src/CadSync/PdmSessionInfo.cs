@@ -1015,8 +1015,8 @@ namespace CadSync
                             foreach (string mappingString in mappingStrings)
                             {
                                 // IsUpdatedAtCreate is true only for CadToPdm, so changingCount
-                                // counts the mappings that write to PDM when an item is created.
-                                // More than one such writer for the same attribute is a
+                                // counts the other mappings, those through which PDM changes the
+                                // CAD attribute. More than one of them for the same attribute is a
                                 // configuration error.
                                 if (!IsUpdatedAtCreate(mappingString))
                                 {
