@@ -59,9 +59,7 @@ namespace Mappings
 			string trafoPropertyName = IsParentChildInversed ? sessionInfo.GetBomInstTrafoAttr() : sessionInfo.GetCadInstTrafoAttr();
 			string instNamePropertyName = IsParentChildInversed ? sessionInfo.GetCadDocInstanceRelation() : sessionInfo.GetCadInstNameAttr();
 			string instDescriptionPropertyName = IsParentChildInversed ? sessionInfo.GetBomInstDescriptionAttr() : sessionInfo.GetCadInstDescriptionAttr();
-			// The activate-BOM property depends only on BOM part-structure mode, not on the inversion
-			// test.
-			string activateBomPropertyName = sessionInfo.IsUseBomPartStructure() ? sessionInfo.GetBomInstActivateBomAttr() : sessionInfo.GetCadInstActivateBomAttr();
+			string activateBomPropertyName = IsParentChildInversed ? sessionInfo.GetBomInstActivateBomAttr() : sessionInfo.GetCadInstActivateBomAttr();
 
 
 			// loop through the set of instance items
@@ -280,7 +278,7 @@ namespace Mappings
 			StringBuilder instLabels = new StringBuilder();
 			StringBuilder instDescriptions = new StringBuilder();
 			StringBuilder instIndices = new StringBuilder();
-			string activateBomPropertyName = sessionInfo.IsUseBomPartStructure() ? sessionInfo.GetBomInstActivateBomAttr() : sessionInfo.GetCadInstActivateBomAttr();
+			string activateBomPropertyName = IsParentChildInversed ? sessionInfo.GetBomInstActivateBomAttr() : sessionInfo.GetCadInstActivateBomAttr();
 			StringBuilder instActivateBoms = new StringBuilder();
 			IDictionary<string, StringBuilder> matrixValues = new Dictionary<string, StringBuilder>();
 			int instanceIndex = 0;
