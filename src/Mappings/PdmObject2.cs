@@ -2213,7 +2213,7 @@ namespace Mappings
 							PdmObject2 cadDocObject = new PdmObject2(Innovator, SessionInfo, ref newGeneration, ref LogWriter);
 
 							EnumerateAttributes().Add(cadDocObject);
-							Reload().Add(((PdmNodeBase)cadDocObject).CurrentItem().getID());
+							Reload().Add(((PdmNodeBase)cadDocCh).CurrentItem().getID());
 							RefreshAttributes().Add(((PdmNodeBase)cadDocObject).DescribeDetailed(true));
 
 							((PdmNodeBase)cadDocObject).RefreshAttributes();
