@@ -163,8 +163,8 @@ namespace Mappings
 
         /// <summary>
         /// The dictionary is rebuilt only when its size differs from the new list, so an equal-size
-        /// list with other names keeps the old keys. Only new keys are added and nothing is
-        /// removed. Null names are skipped, and for duplicate names the first item wins.
+        /// list with other names keeps the old keys. A rebuild clears the old keys first.
+        /// Null names are skipped, and for duplicate names the first item wins.
         /// </summary>
         public void SetInstanceItems(Item item, ICollection<Item> instanceItems)
         {
@@ -174,6 +174,7 @@ namespace Mappings
             {
                 if (this._InstanceRelationsDict == null)
                     this._InstanceRelationsDict = new Dictionary<string, Item>();
+                this._InstanceRelationsDict.Clear();
                 // Document structures key instances by the CAD instance name attribute; other
                 // relation classes key them by the doc-instance relation property.
                 string propertyName = this.GetClassName().Equals(this.GetSessionInfo().GetDocStructMainClass()) ? this.GetSessionInfo().GetCadInstNameAttr() : this.GetSessionInfo().GetCadDocInstanceRelation();
