@@ -182,7 +182,7 @@ namespace Mappings
                         Item ByIDType = Innovator.getItemById(ServerObjType, CurrentObjId);
                         ArasHelper.RequireItem(ByIDType, "Object of type '" + ServerObjType + "' does not exist.", (string)null);
                         String userDefinedAttributes = "";
-                        userDefinedAttributes = ArasHelper.GetMultipleItemTypesSetBasedById(Innovator, AllTypesAndIDs).getProperty(SessionInfo.GetGroupAttributeNameForUserAttributes(), "");
+                        userDefinedAttributes = ByIDType.getProperty(SessionInfo.GetGroupAttributeNameForUserAttributes(), "");
                         UpdatePdmObjectProperties(ByIDType, objectElement, CurrentObjectElement, ref PartsToUpdate, ref CadToUpdate, ref MainObjectsToVersion, userDefinedAttributes);
                         _tracer.WriteMessage("3.1 - after UpdatePdmObjectProperties");
 					}
@@ -675,6 +675,10 @@ namespace Mappings
 								if (lockedItm == null || lockedItm.isError())
 								{
 									LogWriter.WriteLine("UpdatePdmFileData.PerformAction -> error at locking relation",true);
+								}
+								else
+								{
+									HoldItemsToBeUnlocked.Add( lockedItm );
 								}
 							}	
 
