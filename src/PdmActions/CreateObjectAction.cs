@@ -109,11 +109,12 @@ namespace PdmActions
 
                     IDictionary<string, string> autonameResults = new Dictionary<string, string>();
                     TextPair autoname = this.ClassNameMapper.GetAutonameValue(this.Innovator, this.SessionInfo, this.LogWriter, autonameMethod, className, null, null, docAttributes, partAttributes, this.ArasHelper, ref autonameResults, null, contextAttributes);
-                    // The generated name is stored under the CAD part number attribute; an empty
-                    // result counts as a missing autoname method and aborts the creation.
+                    // The generated name is stored under the CAD file number attribute for a CAD
+                    // document, else under the part number attribute; an empty result counts as a
+                    // missing autoname method and aborts the creation.
                     if (!this.ArasHelper.HasCachedValue(autoname.PrimaryText))
                     {
-                        attributes[this.SessionInfo.GetCadPartNumberAttr()] = autoname.PrimaryText;
+                        attributes[hasDocAutoname ? this.SessionInfo.GetFilePartNumberAttr() : this.SessionInfo.GetCadPartNumberAttr()] = autoname.PrimaryText;
                     }
                     else
                     {
