@@ -87,12 +87,12 @@ internal class MultiExpandAction : PdmAction
                     else
                     {
                         // For the right-to-left direction, the target class comes from the
-                        // request's ExpectedObjectClass instead of from the relationship.
-                        dstClass = XmlQuery.GetElementValue(RequestElement, new List<string>(new string[]{"o", "r", "a"}), "name", "ExpectedObjectClass");  // default is deprecated (PDM object)
+                        // object's ExpectedObjectClass instead of from the relationship.
+                        dstClass = XmlQuery.GetElementValue(node, new List<string>(new string[]{"r", "a"}), "name", "ExpectedObjectClass");  // default is deprecated (PDM object)
                         dstClass = ClassNameMapper.GetMainClass(dstClass);
                     }
 
-                    string relFixedProps = XmlQuery.GetElementValue(RequestElement, new List<string>(new string[]{"o", "r", "a"}), "name", "AdditionalInfo");  // default is PDM object without *any* flexible attributes
+                    string relFixedProps = XmlQuery.GetElementValue(node, new List<string>(new string[]{"r", "a"}), "name", "AdditionalInfo");  // default is PDM object without *any* flexible attributes
                     // A value of "*" is treated the same as no additional properties.
                     if(relFixedProps == "*")
                     {
