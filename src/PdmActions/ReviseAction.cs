@@ -28,8 +28,8 @@ namespace PdmActions
             LogWriter.WriteLine("Revise.PerformAction -> FunctionName:'" + cmdName + "'", true);
 
 
-			// Each "o" child is processed on its own. A failure inside the try block is logged or
-			// reported and the loop moves on, so one bad object does not stop the rest.
+			// Each "o" child is processed on its own. A failure inside the try block is reported
+			// and logged and the loop moves on, so one bad object does not stop the rest.
 			foreach (XmlNode xmlNode in RequestElement.SelectNodes("o")) {
 				string obid = XmlQuery.GetSingleNodeValue(xmlNode, "a[@name=\"OBID\"]");
 				LogWriter.WriteLine("Revise.PerformAction: OBID=[" + obid + "]", true);
@@ -207,6 +207,7 @@ namespace PdmActions
 	                    LogWriter.WriteLine("Revise.PerformAction -> caught PwbException:'" + pwbEx.Message + "'", true);
 	                    LogWriter.WriteLine(pwbEx.StackTrace, true);
 					} catch (Exception ex) {
+						ShowMessage(ex.Message, MessageType.Error);
 	                    LogWriter.WriteLine("Revise.PerformAction -> caught Exception:'" + ex.Message + "'", true);
 	                    LogWriter.WriteLine(ex.StackTrace, true);
 					}
