@@ -149,6 +149,16 @@ namespace PwbServerAddin.Tests
         }
 
         [Fact]
+        public void ReviseReportsAFailureThatIsNoPwbException()
+        {
+            var store = Store();
+            Host.Setting(store, "ReviseAs", "Revise Admins");
+            Host.Aml(store, "<AML><Item type='CAD' action='edit' id='" + Cad1 + "'><state>Released</state><is_released>1</is_released></Item></AML>");
+            XmlElement response = Send(store, "revise", O(Cad1, "/CAD/Mechanical/Part"));
+            Assert.NotNull(response.SelectSingleNode("//pdmMessage[@type='ERROR']"));
+        }
+
+        [Fact]
         public void PromoteAndReviseRefuseItemsOutsideTheirRules()
         {
             var store = Store();
