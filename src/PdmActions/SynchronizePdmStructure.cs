@@ -1416,18 +1416,18 @@ namespace PdmActions {
                             LogWriter.WriteLine("SynchronizePdmStructure.CreateChildStrucRelation -> hasExistingRelation (2/2):" + hasExistingRelation, true);
                         }
                         if (hasExistingRelation) {
-                            string existingRelatedId;
-                            if (existingRelatedItems.isCollection()) {
+                            string existingRelatedId = "";
+                            if (existingRelatedItems.isCollection() && existingRelatedItems.getItemCount() > 0) {
                                 existingRelatedId = existingRelatedItems.getItemByIndex(0).getID();
                             }
-                            else {
+                            else if (!existingRelatedItems.isCollection()) {
                                 existingRelatedId = existingRelatedItems.getID();
                             }
                             existingPdmRelation = resolvedStructureResult.getItemsByXPath("Relationships/Item");
                             // The existing relation points to another generation of the same part
                             // number, so it is moved to the child's generation instead of adding a
                             // second relation.
-                            if (existingRelatedId != childFilePdmNode.PdmObjectId()) {
+                            if (!String.IsNullOrEmpty(existingRelatedId) && existingRelatedId != childFilePdmNode.PdmObjectId()) {
                                 LogWriter.WriteLine("\"SynchronizePdmStructure.CreateChildStrucRelation -> Detected version confilict for " + childPartNumber, true);
                                 LogWriter.WriteLine("\"SynchronizePdmStructure.CreateChildStrucRelation -> MoveTarget Generation from " + existingRelatedId + " to " + childFilePdmNode.PdmObjectId(), true);
                                 PdmObject2 childPdmObject = childFilePdmNode.GetPdmObject();
