@@ -178,7 +178,7 @@ namespace CadSync
         /// Returns whatever CommonUtil.IsEmptyText returns for the text; ReadBoolFlag treats a true
         /// result as "no value given".
         /// </summary>
-        public bool HasCachedValue(string text) => CommonUtil.IsEmptyText(text);
+        public bool IsNullOrEmpty(string text) => CommonUtil.IsEmptyText(text);
 
         /// <summary>
         /// With defaultTrue, only the text "false" (any case) yields false; without it, only "true"
@@ -188,11 +188,11 @@ namespace CadSync
         {
             if (defaultTrue)
             {
-                if (this.HasCachedValue(value))
+                if (this.IsNullOrEmpty(value))
                 {
                     return true;
                 }
-                // Reached only when HasCachedValue returned false; a null value reaching ToLower
+                // Reached only when IsNullOrEmpty returned false; a null value reaching ToLower
                 // throws.
                 bool isFalse = value.ToLower().Equals("false");
                 if (isFalse)
@@ -203,7 +203,7 @@ namespace CadSync
             }
             else
             {
-                if (this.HasCachedValue(value))
+                if (this.IsNullOrEmpty(value))
                 {
                     return false;
                 }

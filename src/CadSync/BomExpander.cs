@@ -119,7 +119,7 @@ namespace CadSync
         {
             // The source id must have a usable value and a session must be given, or the call
             // throws.
-            if (((ArasUtilities)_ArasUtil).HasCachedValue(sourceId) || inno == null) { throw new ArgumentException(); }
+            if (((ArasUtilities)_ArasUtil).IsNullOrEmpty(sourceId) || inno == null) { throw new ArgumentException(); }
 
             Item iSource = inno.getItemById(_RootObjectType, sourceId);
             return this.ExpandPart(iSource, inno, levelsAbove, variant, addRelationsDelegate, ref bCadDataModelIsUsed);
@@ -134,7 +134,7 @@ namespace CadSync
         public void SetVariantCache(string variant, HashSet<string> hVariantOpts, Dictionary<string, string> dVariantOpts)
         {
             // The cache is updated only for a usable variant name with both option sets present.
-            if (!((ArasUtilities)_ArasUtil).HasCachedValue(variant) && hVariantOpts != null && dVariantOpts != null)
+            if (!((ArasUtilities)_ArasUtil).IsNullOrEmpty(variant) && hVariantOpts != null && dVariantOpts != null)
             {
                 _cachedVariant = variant;
                 _cachedHashVariantOpts = hVariantOpts;
@@ -459,7 +459,7 @@ namespace CadSync
 
                     // If the action has no usable value, it falls back to the repeat-configuration
                     // action.
-                    if (((ArasUtilities)_ArasUtil).HasCachedValue(action))
+                    if (((ArasUtilities)_ArasUtil).IsNullOrEmpty(action))
                     {
                         action = "GetItemRepeatConfig";
                     }
@@ -470,7 +470,7 @@ namespace CadSync
                     string multiLevelExpandMethod = _PdmSessionInfoObj.GetMultiLevelExpand();
                     // The default expand is used when no custom expand method is configured or
                     // when custom expands are disabled.
-                    if (((ArasUtilities)_ArasUtil).HasCachedValue(multiLevelExpandMethod) || !allowCustomExpand)
+                    if (((ArasUtilities)_ArasUtil).IsNullOrEmpty(multiLevelExpandMethod) || !allowCustomExpand)
                     {
                         this.Log("Expand.ResolveConfigurationRepeat -> default multi-level expand", 1);
                         if (currentPart.node != null)
@@ -549,7 +549,7 @@ namespace CadSync
                                     // Relations without an expression id are always kept.
                                     // Relations that share an expression are grouped, so each
                                     // expression is fetched and evaluated only once.
-                                    if (!((ArasUtilities)_ArasUtil).HasCachedValue(expressionId))
+                                    if (!((ArasUtilities)_ArasUtil).IsNullOrEmpty(expressionId))
                                     {
                                         if (!configExprs.ContainsKey(expressionId))
                                         {
@@ -651,7 +651,7 @@ namespace CadSync
                                             if (relatedParts.Count <= 0)
                                             {
                                                 string relatedId = this.ExtractPropertyValue(validPartBom.NamespaceURI, validPartBom, "related_id");
-                                                if (((ArasUtilities)_ArasUtil).HasCachedValue(relatedId))
+                                                if (((ArasUtilities)_ArasUtil).IsNullOrEmpty(relatedId))
                                                 {
                                                     // A relation without a related id ends processing of
                                                     // the remaining BOM relations of this parent.
@@ -809,7 +809,7 @@ namespace CadSync
 
                 // The non-short-circuit & means the expression id is always tested, but relations
                 // are grouped only when manageRelationships is true.
-                if (!((ArasUtilities)_ArasUtil).HasCachedValue(confExprId) & manageRelationships)
+                if (!((ArasUtilities)_ArasUtil).IsNullOrEmpty(confExprId) & manageRelationships)
                 {
                     if (relationsPerConfigExpr.ContainsKey(confExprId))
                     {
@@ -1158,11 +1158,11 @@ namespace CadSync
             Item tmpCurrentPart = null;
             // The parent is parsed from XML, without Relationships, when it is not cached or has
             // no id. Only parents with an id are added to the cache.
-            if (_CachedItems == null || ((ArasUtilities)_ArasUtil).HasCachedValue(parentId) || !_CachedItems.ContainsKey(parentId))
+            if (_CachedItems == null || ((ArasUtilities)_ArasUtil).IsNullOrEmpty(parentId) || !_CachedItems.ContainsKey(parentId))
             {
                 XmlNode parentNode = this.getSelfStripedNode(parentPart, "Relationships");
                 _ArasUtil.LoadXmlToItem(parentNode.OuterXml, inno, ref tmpCurrentPart);
-                if (_CachedItems != null && !((ArasUtilities)_ArasUtil).HasCachedValue(parentId))
+                if (_CachedItems != null && !((ArasUtilities)_ArasUtil).IsNullOrEmpty(parentId))
                 {
                     _CachedItems.Add(parentId, tmpCurrentPart);
                 }
@@ -1203,7 +1203,7 @@ namespace CadSync
 
         private static string ResolveVariantName(string variant, Item sourceItem, ArasUtil arasUtil)
         {
-            if (((ArasUtilities)arasUtil).HasCachedValue(variant))
+            if (((ArasUtilities)arasUtil).IsNullOrEmpty(variant))
             {
                 variant = sourceItem.getAttribute(ExpressionNames.FilterProperty);
             }
@@ -1216,7 +1216,7 @@ namespace CadSync
         /// </summary>
         private XmlNode getSelfStripedNode(XPathNavigator initialNav, string excludedChild)
         {
-            if (initialNav == null || ((ArasUtilities)_ArasUtil).HasCachedValue(excludedChild))
+            if (initialNav == null || ((ArasUtilities)_ArasUtil).IsNullOrEmpty(excludedChild))
             {
                 throw new ArgumentException();
             }
@@ -1248,7 +1248,7 @@ namespace CadSync
             string operation = this.ExtractPropertyValue(confExpr.NamespaceURI, confExpr, ExpressionNames.OperationProperty);
             // An expression without an operation cannot be evaluated. This is treated as a
             // data-model error, not as a mismatch.
-            if (((ArasUtilities)_ArasUtil).HasCachedValue(operation))
+            if (((ArasUtilities)_ArasUtil).IsNullOrEmpty(operation))
             {
                 throw new PwbException("Invalid DataModel for TS_ConfigurationExpression. " + ExpressionNames.OperationProperty + " is null or empty!", "");
             }
@@ -1355,7 +1355,7 @@ namespace CadSync
                         while (instances.MoveNext())
                         {
                             string instanceId = instances.Current.GetAttribute("id", configExpr.NamespaceURI);
-                            if (!((ArasUtilities)_ArasUtil).HasCachedValue(instanceId))
+                            if (!((ArasUtilities)_ArasUtil).IsNullOrEmpty(instanceId))
                             {
                                 if (!_removedInstanceIds.Contains(instanceId))
                                 {
@@ -1438,7 +1438,7 @@ namespace CadSync
             {
                 throw new ArgumentNullException("unfilteredBomConfigExprs.Current");
             }
-            if (((ArasUtilities)_ArasUtil).HasCachedValue(operation))
+            if (((ArasUtilities)_ArasUtil).IsNullOrEmpty(operation))
             {
                 throw new ArgumentException("Is null or empty", "operation");
             }
@@ -1566,8 +1566,8 @@ namespace CadSync
                     string configToStr = this.ExtractPropertyValue(bomConfig.NamespaceURI, bomConfig, ExpressionNames.DateToProperty);
                     // An open configuration bound becomes DateTime.MinValue or MaxValue, so an
                     // empty "to" means valid indefinitely.
-                    DateTime configFrom = ((ArasUtilities)_ArasUtil).HasCachedValue(configFromStr) ? DateTime.MinValue : DateTime.Parse(configFromStr);
-                    DateTime configTo = ((ArasUtilities)_ArasUtil).HasCachedValue(configToStr) ? DateTime.MaxValue : DateTime.Parse(configToStr);
+                    DateTime configFrom = ((ArasUtilities)_ArasUtil).IsNullOrEmpty(configFromStr) ? DateTime.MinValue : DateTime.Parse(configFromStr);
+                    DateTime configTo = ((ArasUtilities)_ArasUtil).IsNullOrEmpty(configToStr) ? DateTime.MaxValue : DateTime.Parse(configToStr);
 
                     // Reversed intervals on either side are data-model errors and abort the whole
                     // evaluation.
@@ -1683,7 +1683,7 @@ namespace CadSync
                     // The variant's milestone values and the configuration's milestone values must
                     // all parse as dates. Any parse failure leaves the relation invalid rather
                     // than throwing.
-                    if (!((ArasUtilities)_ArasUtil).HasCachedValue(variantFromStr) && !((ArasUtilities)_ArasUtil).HasCachedValue(variantToStr)
+                    if (!((ArasUtilities)_ArasUtil).IsNullOrEmpty(variantFromStr) && !((ArasUtilities)_ArasUtil).IsNullOrEmpty(variantToStr)
                         && DateTime.TryParse(boundaries["from"], out milestoneFrom)
                         && DateTime.TryParse(boundaries["to"], out milestoneTo)
                         && DateTime.TryParse(variantFromStr, out variantFromDate)
@@ -1724,8 +1724,8 @@ namespace CadSync
                     long rank = Convert.ToInt64(dVariantOpts[ExpressionNames.RankBase]);
                     string rankFromStr = this.ExtractPropertyValue(bomConfig.NamespaceURI, bomConfig, ExpressionNames.RankFromProperty);
                     string rankToStr = this.ExtractPropertyValue(bomConfig.NamespaceURI, bomConfig, ExpressionNames.RankToProperty);
-                    long rankFrom = ((ArasUtilities)_ArasUtil).HasCachedValue(rankFromStr) ? long.MinValue : Convert.ToInt64(rankFromStr);
-                    long rankTo = ((ArasUtilities)_ArasUtil).HasCachedValue(rankToStr) ? long.MaxValue : Convert.ToInt64(rankToStr);
+                    long rankFrom = ((ArasUtilities)_ArasUtil).IsNullOrEmpty(rankFromStr) ? long.MinValue : Convert.ToInt64(rankFromStr);
+                    long rankTo = ((ArasUtilities)_ArasUtil).IsNullOrEmpty(rankToStr) ? long.MaxValue : Convert.ToInt64(rankToStr);
 
                     if (rankFrom > rankTo)
                     {
@@ -1748,8 +1748,8 @@ namespace CadSync
                 {
                     string rangeFromStr = this.ExtractPropertyValue(bomConfig.NamespaceURI, bomConfig, ExpressionNames.RangeFromProperty);
                     string rangeToStr = this.ExtractPropertyValue(bomConfig.NamespaceURI, bomConfig, ExpressionNames.RangeToProperty);
-                    long rangeFrom = ((ArasUtilities)_ArasUtil).HasCachedValue(rangeFromStr) ? long.MinValue : Convert.ToInt64(rangeFromStr);
-                    long rangeTo = ((ArasUtilities)_ArasUtil).HasCachedValue(rangeToStr) ? long.MaxValue : Convert.ToInt64(rangeToStr);
+                    long rangeFrom = ((ArasUtilities)_ArasUtil).IsNullOrEmpty(rangeFromStr) ? long.MinValue : Convert.ToInt64(rangeFromStr);
+                    long rangeTo = ((ArasUtilities)_ArasUtil).IsNullOrEmpty(rangeToStr) ? long.MaxValue : Convert.ToInt64(rangeToStr);
                     if (rangeFrom > rangeTo)
                     {
                         throw new PwbException("Invalid DataModel for TS_BOMConfiguration. " + ExpressionNames.DisplayLabels.SerialRangeTitle + " 'from' is greater than 'to'!", "");
@@ -1757,8 +1757,8 @@ namespace CadSync
 
                     string variantRangeFromStr = dVariantOpts.ContainsKey(ExpressionNames.SerialFromProperty) ? dVariantOpts[ExpressionNames.SerialFromProperty] : null;
                     string variantRangeToStr = dVariantOpts.ContainsKey(ExpressionNames.SerialToProperty) ? dVariantOpts[ExpressionNames.SerialToProperty] : null;
-                    long variantRangeFrom = ((ArasUtilities)_ArasUtil).HasCachedValue(variantRangeFromStr) ? long.MinValue : Convert.ToInt64(variantRangeFromStr);
-                    long variantRangeTo = ((ArasUtilities)_ArasUtil).HasCachedValue(variantRangeToStr) ? long.MaxValue : Convert.ToInt64(variantRangeToStr);
+                    long variantRangeFrom = ((ArasUtilities)_ArasUtil).IsNullOrEmpty(variantRangeFromStr) ? long.MinValue : Convert.ToInt64(variantRangeFromStr);
+                    long variantRangeTo = ((ArasUtilities)_ArasUtil).IsNullOrEmpty(variantRangeToStr) ? long.MaxValue : Convert.ToInt64(variantRangeToStr);
                     if (variantRangeFrom > variantRangeTo)
                     {
                         throw new PwbException("Invalid DataModel for TS_ProductVariant. " + ExpressionNames.DisplayLabels.SerialRangeTitle + " 'from' is greater than 'to'!", "");
@@ -1826,7 +1826,7 @@ namespace CadSync
                         while (subConfExprs.MoveNext())
                         {
                             string subOperation = this.ExtractPropertyValue(subConfExprs.Current.NamespaceURI, subConfExprs.Current, ExpressionNames.OperationProperty);
-                            if (((ArasUtilities)_ArasUtil).HasCachedValue(subOperation))
+                            if (((ArasUtilities)_ArasUtil).IsNullOrEmpty(subOperation))
                             {
                                 throw new PwbException("Invalid DataModel for TS_ConfigurationExpression. " + ExpressionNames.OperationProperty + " is null or empty!", "");
                             }
@@ -1970,7 +1970,7 @@ namespace CadSync
 
             // An empty name is a data-model error for options. For other properties, a missing
             // child returns null.
-            if (name == ExpressionNames.NameProperty && ((ArasUtilities)_ArasUtil).HasCachedValue(childString))
+            if (name == ExpressionNames.NameProperty && ((ArasUtilities)_ArasUtil).IsNullOrEmpty(childString))
             {
                 throw new PwbException("Invalid DataModel for " + ExpressionNames.OptionName + ". Child " + ExpressionNames.NameProperty + " is null or empty!", "");
             }

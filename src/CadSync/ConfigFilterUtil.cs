@@ -94,7 +94,7 @@ namespace CadSync
         ArasUtil.VersionMode.KeepVersion, this.applicationConstants.IsCreateDeleteRelsUpdSrcItem(), out logMsg);
 
       // The log message is written only when it holds content.
-      if (!this.arasUtil.HasCachedValue(logMsg))
+      if (!this.arasUtil.IsNullOrEmpty(logMsg))
         this.tempFileWriter.WriteLine("ConfigFilterUtil.CreateConfigExprToConfigItemRelation" +
           " -> LogMsg:[" + logMsg + "]", true);
 
@@ -171,9 +171,9 @@ namespace CadSync
       // in order to get the configuration expression item.
       string configExprItemKey = rel.getProperty(this.applicationConstants.GetConfigurationExpressionAttribute());
 
-      // Here HasCachedValue marks an unset expression reference, so the default range is used
+      // Here IsNullOrEmpty marks an unset expression reference, so the default range is used
       // instead of a lookup.
-      if (this.arasUtil.HasCachedValue(configExprItemKey))
+      if (this.arasUtil.IsNullOrEmpty(configExprItemKey))
       {
         this.tempFileWriter.WriteLine("ConfigFilterUtil.GetRangeConfigInfoOnRelation" +
           " -> ConfigExprItemKey is null or empty", true);
@@ -395,7 +395,7 @@ namespace CadSync
 
       // Without a context every stored instance relation is read; with one, only the instances
       // valid in that context are taken from the configured expansion.
-      if (this.arasUtil.HasCachedValue(configurationCtx))
+      if (this.arasUtil.IsNullOrEmpty(configurationCtx))
       {
         this.tempFileWriter.WriteLine("ConfigFilterUtil.GetInstanceInfoInMultiQuantityRel" +
           " -> no configuration context", true);
@@ -470,7 +470,7 @@ namespace CadSync
           string relaown = "";
           // Raw XML is logged only for instances whose name counts as missing, to help diagnose
           // them.
-          if (this.arasUtil.HasCachedValue(instanceName))
+          if (this.arasUtil.IsNullOrEmpty(instanceName))
           {
             try
             {
@@ -674,7 +674,7 @@ namespace CadSync
       string notifyMsDog = this.applicationConstants.GetProcessReplaceInstance();
       // The replacement notification runs only when a process is configured, a relation was
       // created and a replaced ID is given; its failures are logged and never stop the add.
-      if (!this.arasUtil.HasCachedValue(notifyMsDog) && newlyCreadedRelItem != null
+      if (!this.arasUtil.IsNullOrEmpty(notifyMsDog) && newlyCreadedRelItem != null
         && !string.IsNullOrEmpty(replacesId))
       {
         this.tempFileWriter.WriteLine("ConfigFilterUtil.AddInstanceToMultiQuantityRel" +
@@ -837,7 +837,7 @@ namespace CadSync
       if (instanceRelType.Equals(this.applicationConstants.GetBomPartStructMainClass())
         || instanceRelType.Equals(this.applicationConstants.GetDocStructMainClass()))
       {
-        if (!this.arasUtil.HasCachedValue(configurationCtx))
+        if (!this.arasUtil.IsNullOrEmpty(configurationCtx))
         {
           return this.GetConfiguredInstanceItems(multiQtyPdmRelItem, instanceNameAttr, instanceRelationType, configurationCtx);
         }
@@ -876,9 +876,9 @@ namespace CadSync
             this.tempFileWriter.WriteLine("ConfigFilterUtil.GetInstanceItems" +
               " -> " + (i + 1).ToString() + "/" + count.ToString() + ": '" + instanceName + "'", true);
 
-            // HasCachedValue is treated here as "no usable name": the relation's own ID becomes
+            // IsNullOrEmpty is treated here as "no usable name": the relation's own ID becomes
             // the key, so nameless instances never collide with each other and are never dropped.
-            if (this.arasUtil.HasCachedValue(instanceName))
+            if (this.arasUtil.IsNullOrEmpty(instanceName))
             {
               instanceName = relInstItem.getID();
               this.tempFileWriter.WriteLine("ConfigFilterUtil.GetInstanceItems" +

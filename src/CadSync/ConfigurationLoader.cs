@@ -190,9 +190,9 @@ namespace CadSync
                 }
                 string key = setting.getProperty("pwb_name");
                 string value = setting.getProperty("pwb_value");
-                // Entries rejected by HasCachedValue are skipped with an "empty entry" message and
+                // Entries with an empty name are skipped with an "empty entry" message and
                 // are never added to the dictionary.
-                if (objectValidHelper.HasCachedValue(key))
+                if (objectValidHelper.IsNullOrEmpty(key))
                 {
                     error = "Empty configuration entry found. Please contact your administrator.";
                     continue;

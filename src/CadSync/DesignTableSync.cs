@@ -146,7 +146,7 @@ namespace CadSync
             }
 
             string vStatusMessage = designTablePdmObj.GetPdmObject().CurrentItem();
-            if (!arasUtil.HasCachedValue(vStatusMessage))
+            if (!arasUtil.IsNullOrEmpty(vStatusMessage))
             {
                 actionList.Add(new TypedMessage(vStatusMessage, MessageType.Information));
             }

@@ -112,9 +112,9 @@ namespace CadSync {
                 _TempFileWriter.WriteLine("QueryUtil.GetItemsFromIds -> TypeStr:'" + TypeStr + "', IdListStr:'" + idListString + "', IdList.Count:'" + IdList.Count + "'", true);
                 _TempFileWriter.Flush();
 
-                // An empty list or a joined ID string that HasCachedValue accepts ends the query
+                // An empty list or an empty joined ID string ends the query
                 // early with an empty result and no round trip to the server.
-                if (IdList.Count == 0 || _ArasUtil.HasCachedValue(idListString))
+                if (IdList.Count == 0 || _ArasUtil.IsNullOrEmpty(idListString))
                 {
                     _TempFileWriter.WriteLine("QueryUtil.GetItemsFromIds -> no ID information, returning!", true);
                     _TempFileWriter.Flush();
@@ -192,7 +192,7 @@ namespace CadSync {
 
             // This is the same early return as in GetItemsFromIdsBySelectString; the joined string
             // is tested, not the single IDs.
-            if (IdList.Count == 0 || _ArasUtil.HasCachedValue(idListString))
+            if (IdList.Count == 0 || _ArasUtil.IsNullOrEmpty(idListString))
             {
                 _TempFileWriter.WriteLine("QueryUtil.QueryItemsFromIds -> no ID information, returning!", true);
                 _TempFileWriter.Flush();
@@ -404,10 +404,10 @@ namespace CadSync {
         public List<Aras.IOM.Item> QueryByClassification(string typeString, string catiaTypeString, string key, string value, bool useLatestVersions = true, string information = "")
         {
             IDictionary<string, string> dialogAttrDict = new Dictionary<string, string>();
-            // The classification condition is added only when HasCachedValue rejects
-            // catiaTypeString. Add throws if key is "classification" and that entry is already
+            // The classification condition is added only when catiaTypeString is not
+            // empty. Add throws if key is "classification" and that entry is already
             // present.
-            if (!_ArasUtil.HasCachedValue(catiaTypeString))
+            if (!_ArasUtil.IsNullOrEmpty(catiaTypeString))
             {
                 dialogAttrDict.Add("classification", catiaTypeString);
             }
@@ -517,9 +517,9 @@ namespace CadSync {
                 string ArasType = nodeUtil.GetMainClass(typeString);
 
                 string xmlGenBlockBeforeClassification = this._PwbServer.GetCadLinkCheckQueryAttribute();
-                // If HasCachedValue accepts the configured block name, the file part number
+                // If the configured block name is empty, the file part number
                 // attribute is used instead.
-                if (_ArasUtil.HasCachedValue(xmlGenBlockBeforeClassification))
+                if (_ArasUtil.IsNullOrEmpty(xmlGenBlockBeforeClassification))
                 {
                     xmlGenBlockBeforeClassification = this._PwbServer.GetFilePartNumberAttr();
                 }
@@ -608,7 +608,7 @@ namespace CadSync {
                 foreach (string key in dialogAttrDict.Keys)
                 {
                     string value;
-                    if (dialogAttrDict.TryGetValue(key, out value) && !this._ArasUtil.HasCachedValue(value))
+                    if (dialogAttrDict.TryGetValue(key, out value) && !this._ArasUtil.IsNullOrEmpty(value))
                     {
                         if (newDlgAttrDict == null) {
                             amlString = this.ProcessRegularAttributeValue(amlString, useLatestVersions, ArasType, builder, key, value);

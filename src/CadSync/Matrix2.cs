@@ -64,7 +64,7 @@ namespace CadSync
         public void ReadFromString(string text, bool keepBraces)
         {
             ArasUtilities utilities = new ArasUtilities();
-            if (utilities.HasCachedValue(text))
+            if (utilities.IsNullOrEmpty(text))
             {
                 throw new ArgumentException("Matrix.ReadFromString: not a valid parameter for a matrix with size [" + rowCount.ToString() + "," + columnCount.ToString() + "]: [" + text + "]");
             }

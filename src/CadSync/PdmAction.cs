@@ -69,12 +69,12 @@ namespace CadSync {
             }
         }
         /// <summary>
-        /// Information that fails the helper's HasCachedValue check is shown as a warning before
+        /// Information that is not empty is shown as a warning before
         /// the response is created.
         /// </summary>
         public ResponseStringInfo PerformAction(string information){
             using (TraceScope trace = new TraceScope("PdmAction.PerformAction", SessionInfo, true)) {
-                if (!((ArasUtilities)ArasHelper).HasCachedValue(information)){
+                if (!((ArasUtilities)ArasHelper).IsNullOrEmpty(information)){
                     this.ShowMessage(information, MessageType.Warning);
                 }
                 trace.WriteMessage("before PerformAction");
@@ -93,7 +93,7 @@ namespace CadSync {
             LogWriter.WriteLine("PdmAction.ProcessCustomMethodOutput: Log output from server method '" + methodName + "', key:'" + key + "': ===>", true);
             string infoValue = outputInfoDict[key];
             LogWriter.WriteLine("PdmAction.ProcessCustomMethodOutput: InfoDictValueStr:'" + infoValue + "' for key '" + key + "'", true);
-            if (!((ArasUtilities)ArasHelper).HasCachedValue(infoValue)){
+            if (!((ArasUtilities)ArasHelper).IsNullOrEmpty(infoValue)){
                 // Eighth and Sixth hand the whole value on as one unit. The other modes split on
                 // '|' with empty parts kept, so "a||b" gives three lines, the middle one empty.
                 if (mode == ModeI.Eighth){
@@ -138,7 +138,7 @@ namespace CadSync {
             string errorSource = errorItem.getErrorSource();
             LogWriter.WriteLine("PdmAction.GetUserErrorString -> ErrorCode:'" + errorCode + "' / ErrorString:'" + errorString + "' / ErrorDetail:'" + errorDetail + "' / ErrorSource:'" + errorSource + "'", true);
             string userError = errorString;
-            if (!((ArasUtilities)ArasHelper).HasCachedValue(errorDetail)){
+            if (!((ArasUtilities)ArasHelper).IsNullOrEmpty(errorDetail)){
                 userError = userError + " / " + errorDetail;
             }
             // This exact server error string is rewrapped as a lock message with the original text
@@ -405,7 +405,7 @@ namespace CadSync {
             Item resultItem = null;
             // With CAD instances in use and a usable instance name, only that instance is removed;
             // the relation goes only if it was the last. Otherwise the whole relation is deleted.
-            if (this.GetSessionInfo2().IsUseCadInstance() && !((ArasUtilities)ArasHelper).HasCachedValue(instanceName)){
+            if (this.GetSessionInfo2().IsUseCadInstance() && !((ArasUtilities)ArasHelper).IsNullOrEmpty(instanceName)){
                 LogWriter.WriteLine("PdmAction.DeleteInstanceRelation -> removing instance name '" + instanceName + "'", true);
                 string[] instanceNames = new string[]{instanceName};
                 bool noInstances = false;
@@ -784,8 +784,8 @@ namespace CadSync {
                 // The caches are keyed by relation ID and are filled once per relation. Later
                 // calls for other instances of the same relation reuse the fetched instances
                 // instead of querying again. They are used only when ExpandedInConfigContext
-                // passes the HasCachedValue check and both caches are given.
-                if (((ArasUtilities)ArasHelper).HasCachedValue(relation.ExpandedInConfigContext()) && instancesByNameCache != null && instancesByIdCache != null){
+                // is empty and both caches are given.
+                if (((ArasUtilities)ArasHelper).IsNullOrEmpty(relation.ExpandedInConfigContext()) && instancesByNameCache != null && instancesByIdCache != null){
                     if (!instancesByNameCache.TryGetValue(((PdmNodeBase)relation).CurrentItem().getID(), out instancesByName) || !instancesByIdCache.TryGetValue(((PdmNodeBase)relation).CurrentItem().getID(), out instancesById)){
                         Item relationships = ((PdmNodeBase)relation).CurrentItem().fetchRelationships(instanceRelationType);
                         if (relationships.isError()){
@@ -828,7 +828,7 @@ namespace CadSync {
                             this.UpdateMultiQuantityInstanceInternal(matrix, description, activateBom, isBomRelation, instanceByName, instanceName, instanceByName.getType(), instanceByName.getID(), newInstanceName, extraValue);
                         }
                     }
-                } else if (!((ArasUtilities)ArasHelper).HasCachedValue(relation.ExpandedInConfigContext())){
+                } else if (!((ArasUtilities)ArasHelper).IsNullOrEmpty(relation.ExpandedInConfigContext())){
                     Item loadedInstance = null;
                     if (relation.IsLockedByUser2().TryGetValue(instanceName, out loadedInstance)){
                         this.UpdateMultiQuantityInstanceInternal(matrix, description, activateBom, isBomRelation, loadedInstance, instanceName, loadedInstance.getType(), loadedInstance.getID(), newInstanceName, extraValue);
@@ -843,7 +843,7 @@ namespace CadSync {
                 bool matrixChanged = false;
                 // The matrix and description are compared with the stored values, and only the
                 // ones that differ are written, which avoids needless server updates.
-                if (!((ArasUtilities)ArasHelper).HasCachedValue(matrix)){
+                if (!((ArasUtilities)ArasHelper).IsNullOrEmpty(matrix)){
                     string matrixAttr = isBomRelation ? this.GetSessionInfo2().GetBomInstTrafoAttr() : this.GetSessionInfo2().GetCadInstTrafoAttr();
                     string currentMatrix = instanceItem.getProperty(matrixAttr);
                     if (matrix.Equals(currentMatrix)){
@@ -855,7 +855,7 @@ namespace CadSync {
                     }
                 }
                 bool descriptionChanged = false;
-                if (!((ArasUtilities)ArasHelper).HasCachedValue(description)){
+                if (!((ArasUtilities)ArasHelper).IsNullOrEmpty(description)){
                     string descriptionAttr = isBomRelation ? this.GetSessionInfo2().GetBomInstDescriptionAttr() : this.GetSessionInfo2().GetCadInstDescriptionAttr();
                     string currentDescription = instanceItem.getProperty(descriptionAttr);
                     if (description.Equals(currentDescription)){

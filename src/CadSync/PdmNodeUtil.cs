@@ -1017,9 +1017,9 @@ namespace CadSync
                 string attrKey = refAttr.Key;
                 string newValue = refAttr.Value.TypeName();
 
-                // Attributes whose value HasCachedValue reports as cached are left out of the
+                // Attributes whose value is empty are left out of the
                 // refresh, both for replacement and for addition.
-                if (!aras_util.HasCachedValue(newValue))
+                if (!aras_util.IsNullOrEmpty(newValue))
                 {
                     if (partDialogAttrs.ContainsKey(attrKey))
                     {

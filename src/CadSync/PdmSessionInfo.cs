@@ -272,7 +272,7 @@ namespace CadSync
                     // picks a name by external owner, so the external owner must already be set at
                     // this point.
                     configurationItemName = arasUtil.GetValueByName(GetConfigurationItemNameAttrForCad(), innovator);
-                    if (arasUtil.HasCachedValue(configurationItemName))
+                    if (arasUtil.IsNullOrEmpty(configurationItemName))
                     {
                         if (CatiaExternalOwner.Equals(GetExternalOwnerAttrValue()))
                         {
@@ -332,7 +332,7 @@ namespace CadSync
 
                     // basic setting
                     string useCatiaSpecificAttributes = GetConfigValue("UseCatiaSpecificAttributes");
-                    if (arasUtil.HasCachedValue(useCatiaSpecificAttributes))
+                    if (arasUtil.IsNullOrEmpty(useCatiaSpecificAttributes))
                     {
                         useCatiaSpecificAttributes = "false";
                     }
@@ -390,7 +390,7 @@ namespace CadSync
                     }
 
                     string updateDerivedPdfFile = GetConfigValue("UpdateDerivedPdfFile");
-                    if (!arasUtil.HasCachedValue(updateDerivedPdfFile))
+                    if (!arasUtil.IsNullOrEmpty(updateDerivedPdfFile))
                     {
                         var tryResult = false;
                         bool.TryParse(updateDerivedPdfFile, out tryResult);
@@ -398,7 +398,7 @@ namespace CadSync
                             sessionData.SetValue("CATPdfCheckInOutFormat", "PDF");
                     }
                     string updateDerived3DxmlFile = GetConfigValue("UpdateDerived3DxmlFile");
-                    if (!arasUtil.HasCachedValue(updateDerived3DxmlFile))
+                    if (!arasUtil.IsNullOrEmpty(updateDerived3DxmlFile))
                     {
                         var tryResult = false;
                         bool.TryParse(updateDerived3DxmlFile, out tryResult);
@@ -543,7 +543,7 @@ namespace CadSync
 
                     bool useDesignTables = false;
                     string useDesignTablesValue = GetConfigValue("UseDesignTables");
-                    if (!arasUtil.HasCachedValue(useDesignTablesValue))
+                    if (!arasUtil.IsNullOrEmpty(useDesignTablesValue))
                     {
                         bool.TryParse(useDesignTablesValue, out useDesignTables);
                     }
@@ -588,7 +588,7 @@ namespace CadSync
 
                     bool expandLinksOnMultiExpand = false;
                     string expandLinksOnMultiExpandValue = GetConfigValue("ExpandLinksOnMultiExpand");
-                    if (!arasUtil.HasCachedValue(expandLinksOnMultiExpandValue))
+                    if (!arasUtil.IsNullOrEmpty(expandLinksOnMultiExpandValue))
                     {
                         bool.TryParse(expandLinksOnMultiExpandValue, out expandLinksOnMultiExpand);
                     }
@@ -660,21 +660,21 @@ namespace CadSync
                     InitBoolSetting("CheckForDuplicateCadStructure", true);
 
                     string usePerformanceUpdate = GetConfigValue("UsePerformanceUpdate");
-                    if (arasUtil.HasCachedValue(usePerformanceUpdate))
+                    if (arasUtil.IsNullOrEmpty(usePerformanceUpdate))
                     {
                         usePerformanceUpdate = "true";
                     }
                     sessionData.SetValue("UsePerformanceUpdate", usePerformanceUpdate);
 
                     string useCadInstance = GetConfigValue("UseCadInstance");
-                    if (arasUtil.HasCachedValue(useCadInstance))
+                    if (arasUtil.IsNullOrEmpty(useCadInstance))
                     {
                         useCadInstance = "true";
                     }
                     sessionData.SetValue("UseCadInstance", useCadInstance);
 
                     string useArchives = GetConfigValue("UseArchives");
-                    if (arasUtil.HasCachedValue(useArchives))
+                    if (arasUtil.IsNullOrEmpty(useArchives))
                     {
                         useArchives = "false";
                     }
@@ -684,7 +684,7 @@ namespace CadSync
                     string useNonBom3DCadDocsValue = GetConfigValue("UseNonBom3DCadDocs");
                     // UseNonBom3DCadDocs stays false unless UseBomPartStructure is true. The later
                     // settings that depend on it inherit that restriction.
-                    if (IsUseBomPartStructure() && !arasUtil.HasCachedValue(useNonBom3DCadDocsValue))       // can never be true if UseBomPartStructure is not true
+                    if (IsUseBomPartStructure() && !arasUtil.IsNullOrEmpty(useNonBom3DCadDocsValue))       // can never be true if UseBomPartStructure is not true
                     {
                         bool.TryParse(useNonBom3DCadDocsValue, out useNonBom3DCadDocs);
                     }
@@ -694,7 +694,7 @@ namespace CadSync
                     {
                         bool expandNonBomCadInBom = true;
                         string expandNonBomCadInBomValue = GetConfigValue("ExpandNonBomCadInBom");
-                        if (!arasUtil.HasCachedValue(expandNonBomCadInBomValue))
+                        if (!arasUtil.IsNullOrEmpty(expandNonBomCadInBomValue))
                         {
                             bool.TryParse(expandNonBomCadInBomValue, out expandNonBomCadInBom);
                         }
@@ -703,7 +703,7 @@ namespace CadSync
 
                     bool disableUniqueStdAttributeCheck = true;
                     string disableUniqueStdAttributeCheckValue = GetConfigValue("DisableUniqueStdAttributeCheck");
-                    if (!arasUtil.HasCachedValue(disableUniqueStdAttributeCheckValue))
+                    if (!arasUtil.IsNullOrEmpty(disableUniqueStdAttributeCheckValue))
                     {
                         bool.TryParse(disableUniqueStdAttributeCheckValue, out disableUniqueStdAttributeCheck);
                     }
@@ -712,21 +712,21 @@ namespace CadSync
                     InitSetting("EnableFileCloneCreation", "false");
 
                     string attrMappingOnlyForCurrentFiles = GetConfigValue("AttrMappingOnlyForCurrentFiles");
-                    if (arasUtil.HasCachedValue(attrMappingOnlyForCurrentFiles))
+                    if (arasUtil.IsNullOrEmpty(attrMappingOnlyForCurrentFiles))
                     {
                         attrMappingOnlyForCurrentFiles = "false";
                     }
                     sessionData.SetValue("AttrMappingOnlyForCurrentFiles", attrMappingOnlyForCurrentFiles);
 
                     string useSeparateRelationsForInstances = GetConfigValue("UseSeparateRelationsForInstances");
-                    if (arasUtil.HasCachedValue(useSeparateRelationsForInstances))
+                    if (arasUtil.IsNullOrEmpty(useSeparateRelationsForInstances))
                     {
                         useSeparateRelationsForInstances = "false";
                     }
                     sessionData.SetValue("UseSeparateRelationsForInstances", useSeparateRelationsForInstances);
 
                     string alwaysShowNewestVersionInfo = GetConfigValue("AlwaysShowNewestVersionInfo");
-                    if (arasUtil.HasCachedValue(alwaysShowNewestVersionInfo))
+                    if (arasUtil.IsNullOrEmpty(alwaysShowNewestVersionInfo))
                     {
                         alwaysShowNewestVersionInfo = "false";
                     }
@@ -736,7 +736,7 @@ namespace CadSync
                     // The representation type defaults are only stored when RepTypeAttribute is
                     // configured. Otherwise GetDefault3DRepType and the related getters find no
                     // key and return false.
-                    if (!arasUtil.HasCachedValue(repTypeAttribute))
+                    if (!arasUtil.IsNullOrEmpty(repTypeAttribute))
                     {
                         sessionData.SetValue("RepTypeAttribute", repTypeAttribute);
 
@@ -752,7 +752,7 @@ namespace CadSync
 
                     bool enableDuplicateSupersede = false;
                     string enableDuplicateSupersedeValue = GetConfigValue("EnableDuplicateSupersede");
-                    if (!arasUtil.HasCachedValue(enableDuplicateSupersedeValue))
+                    if (!arasUtil.IsNullOrEmpty(enableDuplicateSupersedeValue))
                     {
                         bool.TryParse(enableDuplicateSupersedeValue, out enableDuplicateSupersede);
                     }
@@ -760,7 +760,7 @@ namespace CadSync
 
                     bool allowNonBom3DCadDocAsRoot = false;
                     string allowNonBom3DCadDocAsRootValue = GetConfigValue("AllowNonBom3DCadDocAsRoot");
-                    if (IsUseNonBom3DCadDocs() && !arasUtil.HasCachedValue(allowNonBom3DCadDocAsRootValue))     // can never be true if UseNonBom3DCadDocs is not 'true'
+                    if (IsUseNonBom3DCadDocs() && !arasUtil.IsNullOrEmpty(allowNonBom3DCadDocAsRootValue))     // can never be true if UseNonBom3DCadDocs is not 'true'
                     {
                         bool.TryParse(allowNonBom3DCadDocAsRootValue, out allowNonBom3DCadDocAsRoot);
                     }
@@ -768,7 +768,7 @@ namespace CadSync
 
                     string nonBom3DCadDocIsDefaultKey = "NonBom3DCadDocIsDefault";
                     string nonBom3DCadDocIsDefault = GetConfigValue(nonBom3DCadDocIsDefaultKey);
-                    if (!arasUtil.HasCachedValue(nonBom3DCadDocIsDefault))
+                    if (!arasUtil.IsNullOrEmpty(nonBom3DCadDocIsDefault))
                     {
                         if (IsUseNonBom3DCadDocs())
                         {
@@ -782,7 +782,7 @@ namespace CadSync
 
                     bool allowBomInNonBomStructure = false;
                     string allowBomInNonBomStructureValue = GetConfigValue("AllowBomInNonBomStructure");
-                    if (IsUseNonBom3DCadDocs() && !arasUtil.HasCachedValue(allowBomInNonBomStructureValue))     // can never be true if UseNonBom3DCadDocs is not 'true'
+                    if (IsUseNonBom3DCadDocs() && !arasUtil.IsNullOrEmpty(allowBomInNonBomStructureValue))     // can never be true if UseNonBom3DCadDocs is not 'true'
                     {
                         bool.TryParse(allowBomInNonBomStructureValue, out allowBomInNonBomStructure);
                     }
@@ -790,7 +790,7 @@ namespace CadSync
 
                     bool bomInNonBomAllowUpdateOfBom = false;
                     string bomInNonBomAllowUpdateOfBomValue = GetConfigValue("BomInNonBomAllowUpdateOfBom");
-                    if (IsUseNonBom3DCadDocs() && !arasUtil.HasCachedValue(bomInNonBomAllowUpdateOfBomValue))     // can never be true if UseNonBom3DCadDocs is not 'true'
+                    if (IsUseNonBom3DCadDocs() && !arasUtil.IsNullOrEmpty(bomInNonBomAllowUpdateOfBomValue))     // can never be true if UseNonBom3DCadDocs is not 'true'
                     {
                         bool.TryParse(bomInNonBomAllowUpdateOfBomValue, out bomInNonBomAllowUpdateOfBom);
                     }
@@ -830,7 +830,7 @@ namespace CadSync
 
                     string inst2DProdRelIdAttrKey = "Inst2DProdRelIdAttr";
                     string inst2DProdRelIdAttr = GetConfigValue(inst2DProdRelIdAttrKey);
-                    if (!arasUtil.HasCachedValue(inst2DProdRelIdAttr))
+                    if (!arasUtil.IsNullOrEmpty(inst2DProdRelIdAttr))
                     {
                         InitSetting(inst2DProdRelIdAttrKey, inst2DProdRelIdAttr);
                     }
@@ -848,7 +848,7 @@ namespace CadSync
                     InitSetting("CadFamilyPartAttributeValue", "CadFamilyPartAttributeValue", "Mechanical/Partfamily");
 
                     string use2DCatProduct = GetConfigValue(Use2DCatProductKey);
-                    if (arasUtil.HasCachedValue(use2DCatProduct))
+                    if (arasUtil.IsNullOrEmpty(use2DCatProduct))
                     {
                         use2DCatProduct = "false";
                     }
@@ -1291,7 +1291,7 @@ namespace CadSync
                     // The check keys on Use2DCatProduct and on the 2DCatPrdAttribute setting,
                     // which is read through GetDocumentSupersedeAttr. The error text names those
                     // two keys.
-                    if (IsUseNonBomCadDocs() && arasUtil.HasCachedValue(GetDocumentSupersedeAttr()))
+                    if (IsUseNonBomCadDocs() && arasUtil.IsNullOrEmpty(GetDocumentSupersedeAttr()))
                     {
                         throw new PwbArasCommon.PwbException("Configuration error: If '" + Use2DCatProductKey + "' is set to 'true' then '" + CatPrd2DAttributeKey + "' has to be set !", "");
                     }
@@ -1680,7 +1680,7 @@ namespace CadSync
             {
                 string value = GetSessionValues()[TimeTraceOnKey];
 
-                if (!arasUtil.HasCachedValue(value) && arasUtil.ReadBoolFlag(value, false))
+                if (!arasUtil.IsNullOrEmpty(value) && arasUtil.ReadBoolFlag(value, false))
                 {
                     traceEnabled = true;
                 }
@@ -1827,7 +1827,7 @@ namespace CadSync
             if (!traceLevelRead)
             {
                 string value = GetSessionValues()["TraceLevel"];
-                if (!arasUtil.HasCachedValue(value))
+                if (!arasUtil.IsNullOrEmpty(value))
                 {
                     // TryParse writes 0 into traceLevel on failure, so it is reset to 1 here.
                     if (!int.TryParse(value, out traceLevel))
@@ -2438,7 +2438,7 @@ namespace CadSync
         {
             bool value = defaultValue;
             string configValue = GetConfigValue(configKey);
-            if (!arasUtil.HasCachedValue(configValue))
+            if (!arasUtil.IsNullOrEmpty(configValue))
             {
                 if ("true" == configValue)
                 {
@@ -2507,23 +2507,23 @@ namespace CadSync
                     {
                         extension = "CATProcess";
                     }
-                    else if (!arasUtil.HasCachedValue(sessionData.Entries["GenericShapeType1"]) && sessionData.Entries["GenericShapeType1"].EndsWith(classPath))
+                    else if (!arasUtil.IsNullOrEmpty(sessionData.Entries["GenericShapeType1"]) && sessionData.Entries["GenericShapeType1"].EndsWith(classPath))
                     {
                         extension = sessionData.Entries["GenericShapeExtension1"];
                     }
-                    else if (!arasUtil.HasCachedValue(sessionData.Entries["GenericShapeType2"]) && sessionData.Entries["GenericShapeType2"].EndsWith(classPath))
+                    else if (!arasUtil.IsNullOrEmpty(sessionData.Entries["GenericShapeType2"]) && sessionData.Entries["GenericShapeType2"].EndsWith(classPath))
                     {
                         extension = sessionData.Entries["GenericShapeExtension2"];
                     }
-                    else if (!arasUtil.HasCachedValue(sessionData.Entries["GenericShapeType3"]) && sessionData.Entries["GenericShapeType3"].EndsWith(classPath))
+                    else if (!arasUtil.IsNullOrEmpty(sessionData.Entries["GenericShapeType3"]) && sessionData.Entries["GenericShapeType3"].EndsWith(classPath))
                     {
                         extension = sessionData.Entries["GenericShapeExtension3"];
                     }
-                    else if (!arasUtil.HasCachedValue(sessionData.Entries["GenericShapeType4"]) && sessionData.Entries["GenericShapeType4"].EndsWith(classPath))
+                    else if (!arasUtil.IsNullOrEmpty(sessionData.Entries["GenericShapeType4"]) && sessionData.Entries["GenericShapeType4"].EndsWith(classPath))
                     {
                         extension = sessionData.Entries["GenericShapeExtension4"];
                     }
-                    else if (!arasUtil.HasCachedValue(sessionData.Entries["GenericShapeType5"]) && sessionData.Entries["GenericShapeType5"].EndsWith(classPath))
+                    else if (!arasUtil.IsNullOrEmpty(sessionData.Entries["GenericShapeType5"]) && sessionData.Entries["GenericShapeType5"].EndsWith(classPath))
                     {
                         extension = sessionData.Entries["GenericShapeExtension5"];
                     }
@@ -2559,7 +2559,7 @@ namespace CadSync
 
             // An unmatched class logs a message and returns "" without caching anything, so the
             // lookup is repeated on every call.
-            if (arasUtil.HasCachedValue(extension))
+            if (arasUtil.IsNullOrEmpty(extension))
             {
                 tempFileWriter.WriteLine("PdmSessionInfo.GetExtensionByClass -> Wrong PDM class type:'" + classPath + "'", true);
                 return "";
@@ -2572,7 +2572,7 @@ namespace CadSync
             {
                 string configuredExtension = GetConfigValue(classPath.Substring(1));
 
-                if (!arasUtil.HasCachedValue(configuredExtension))
+                if (!arasUtil.IsNullOrEmpty(configuredExtension))
                 {
                     InitSetting(classPath, configuredExtension);
                 }
@@ -2805,7 +2805,7 @@ namespace CadSync
                 bool enabled = false;
 
                 string format = sessionData.Entries["CATPdfCheckInOutFormat"];
-                if (!arasUtil.HasCachedValue(format) && format.Equals("PDF"))
+                if (!arasUtil.IsNullOrEmpty(format) && format.Equals("PDF"))
                 {
                     enabled = true;
                 }
@@ -2823,7 +2823,7 @@ namespace CadSync
                 bool enabled = false;
 
                 string format = sessionData.Entries["CAT3DXmlCheckInOutFormat"];
-                if (!arasUtil.HasCachedValue(format) && format.Equals("3DXML"))
+                if (!arasUtil.IsNullOrEmpty(format) && format.Equals("3DXML"))
                 {
                     enabled = true;
                 }
@@ -3198,7 +3198,7 @@ namespace CadSync
                 ignoreClassificationForTypes = new Dictionary<string, string>();
 
                 string configuredTypes = sessionData.Entries["IgnoreClassificationForTypes"];
-                if (!arasUtil.HasCachedValue(configuredTypes))
+                if (!arasUtil.IsNullOrEmpty(configuredTypes))
                 {
                     string[] types = configuredTypes.Split('|');
                     if (types.Length > 0)
@@ -3349,7 +3349,7 @@ namespace CadSync
         public bool HasKeyedNameForCad()
         {
             ParseKeyedNameForCad();
-            if (arasUtil.HasCachedValue(keyedNameRefAttr))
+            if (arasUtil.IsNullOrEmpty(keyedNameRefAttr))
             {
                 return false;
             }
@@ -3362,7 +3362,7 @@ namespace CadSync
             {
                 string value = sessionData.Entries["KeyedNameForCad"];
 
-                if (!arasUtil.HasCachedValue(value))
+                if (!arasUtil.IsNullOrEmpty(value))
                 {
                     List<string> parts = arasUtil.SplitToList(value, "|", StringSplitOptions.None);
 
@@ -3592,7 +3592,7 @@ namespace CadSync
             if (sessionData.Entries.ContainsKey(key))
             {
                 value = sessionData.Entries[key];
-                if (arasUtil.HasCachedValue(value))
+                if (arasUtil.IsNullOrEmpty(value))
                 {
                     if (!emptyAllowed)
                         throw new PwbArasCommon.PwbException("No '" + key + "' defined for 'PartCadFilterAttribute' server configuration", "");
@@ -3630,7 +3630,7 @@ namespace CadSync
         {
             string value = sessionData.Entries["ConfigurationExpressionAttribute"];
 
-            if (arasUtil.HasCachedValue(value))
+            if (arasUtil.IsNullOrEmpty(value))
             {
                 throw new PwbArasCommon.PwbException("PdmSessionInfo.ConfigurationExpressionAttribute -> value not set !", "");
             }
@@ -3642,7 +3642,7 @@ namespace CadSync
         {
             string value = sessionData.Entries["SetConfigAtInstanceRelation"];
 
-            if (arasUtil.HasCachedValue(value))
+            if (arasUtil.IsNullOrEmpty(value))
             {
                 value = "-";
             }
@@ -3654,7 +3654,7 @@ namespace CadSync
         {
             string value = sessionData.Entries["SetConfigAtReferenceRelation"];
 
-            if (arasUtil.HasCachedValue(value))
+            if (arasUtil.IsNullOrEmpty(value))
             {
                 value = "-";
             }
@@ -3665,7 +3665,7 @@ namespace CadSync
         {
             string value = sessionData.Entries["RemoveConfigAtInstanceRelation"];
 
-            if (arasUtil.HasCachedValue(value))
+            if (arasUtil.IsNullOrEmpty(value))
             {
                 value = "-";
             }
@@ -3676,7 +3676,7 @@ namespace CadSync
         {
             string value = sessionData.Entries["RemoveConfigAtReferenceRelation"];
 
-            if (arasUtil.HasCachedValue(value))
+            if (arasUtil.IsNullOrEmpty(value))
             {
                 value = "-";
             }
@@ -3930,7 +3930,7 @@ namespace CadSync
 
         public bool SetExternalOwnerAttrValue(string value)
         {
-            if (arasUtil.HasCachedValue(value))
+            if (arasUtil.IsNullOrEmpty(value))
             {
                 return false;
             }
@@ -4414,7 +4414,7 @@ namespace CadSync
 
         public void LogSet(HashSet<string> values, string header = "", int level = 1)
         {
-            if (!arasUtil.HasCachedValue(header))
+            if (!arasUtil.IsNullOrEmpty(header))
             {
                 Log(header, level);
             }
@@ -4435,7 +4435,7 @@ namespace CadSync
 
         public void LogDictionary(IDictionary<string, string> values, string header = "", int level = 1)
         {
-            if (!arasUtil.HasCachedValue(header))
+            if (!arasUtil.IsNullOrEmpty(header))
             {
                 Log(header, level);
             }
@@ -4741,7 +4741,7 @@ namespace CadSync
         {
             string value = GetSessionValues()["CheckForDuplicateInstanceNames"];
 
-            if (arasUtil.HasCachedValue(value))
+            if (arasUtil.IsNullOrEmpty(value))
                 return false;
             return arasUtil.ReadBoolFlag(value, false);
         }
@@ -4750,7 +4750,7 @@ namespace CadSync
         {
             string value = GetSessionValues()["QueryOrderByAttribute"];
 
-            if (arasUtil.HasCachedValue(value))
+            if (arasUtil.IsNullOrEmpty(value))
                 return "";
             return value;
         }
@@ -4764,7 +4764,7 @@ namespace CadSync
 
             string value = GetSessionValues()["BomPartStructureLockUnlockRelatedItem"];
 
-            if (arasUtil.HasCachedValue(value) || (!value.Equals("cad") && !value.Equals("part") && !value.Equals("both")))
+            if (arasUtil.IsNullOrEmpty(value) || (!value.Equals("cad") && !value.Equals("part") && !value.Equals("both")))
             {
                 return "";
             }
@@ -4782,7 +4782,7 @@ namespace CadSync
             }
 
             string value = GetSessionValues()["BomPartStructurePromoteRelatedItem"];
-            if (arasUtil.HasCachedValue(value) || !value.Equals("cad"))
+            if (arasUtil.IsNullOrEmpty(value) || !value.Equals("cad"))
             {
                 return "";
             }
@@ -4794,7 +4794,7 @@ namespace CadSync
         {
             string value = GetSessionValues()["FamilyLockUnlockRelatedMemberItem"];
 
-            if (arasUtil.HasCachedValue(value) || (!value.Equals("template") && !value.Equals("member") && !value.Equals("both")))
+            if (arasUtil.IsNullOrEmpty(value) || (!value.Equals("template") && !value.Equals("member") && !value.Equals("both")))
             {
                 return "";
             }
@@ -4805,7 +4805,7 @@ namespace CadSync
         public string GetFamilyPromoteReviseRelatedMemberItem()
         {
             string value = GetSessionValues()["FamilyPromoteReviseRelatedMemberItem"];
-            if (arasUtil.HasCachedValue(value) || value.Equals("template"))
+            if (arasUtil.IsNullOrEmpty(value) || value.Equals("template"))
             {
                 return "";
             }
@@ -4980,7 +4980,7 @@ namespace CadSync
                 defaultItemAttributes.Add("state");
                 defaultItemAttributes.Add("locked_by_id");
 
-                if (!arasUtil.HasCachedValue(GetObjSupersededByAttr()))
+                if (!arasUtil.IsNullOrEmpty(GetObjSupersededByAttr()))
                 {
                     defaultItemAttributes.Add(GetObjSupersededByAttr());
                 }
@@ -6045,7 +6045,7 @@ namespace CadSync
 
             foreach (string value in valueList)
             {
-                if (!arasUtil.HasCachedValue(value))
+                if (!arasUtil.IsNullOrEmpty(value))
                 {
                     tempFileWriter.WriteLine("PdmSessionInfo.GetHashSetFromServerSettingValue -> '" + key + "': adding string '" + value + "' to set", true);
                     values.Add(value);
@@ -6093,7 +6093,7 @@ namespace CadSync
 
         public bool SetNxCreatePartMode(string value)
         {
-            if (arasUtil.HasCachedValue(value))
+            if (arasUtil.IsNullOrEmpty(value))
             {
                 return false;
             }

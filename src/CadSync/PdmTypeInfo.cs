@@ -31,16 +31,16 @@ namespace CadSync
 			Item result = null;
 			string customMethodName = Context.GetTypeInfoProperty();
 			Context.Log("PdmTypeInfo.GetPropertyInternal -> TypeInfoPropertyCustomMethodName:'" + customMethodName + "'", 2);
-			// The two branches depend on HasCachedValue: one queries Property items directly with
+			// The two branches depend on IsNullOrEmpty: one queries Property items directly with
 			// AML, the other delegates to a server method named by the session settings.
-			if (ArasHelper.HasCachedValue(customMethodName))
+			if (ArasHelper.IsNullOrEmpty(customMethodName))
 			{
 				string selectAttributes = Context.GetTypeInfoPropertySelectAttrs();
 				Context.Log("PdmTypeInfo.GetPropertyInternal -> SelectAttrListStr:'" + selectAttributes + "'", 2);
 				string aml = "";
 				// When select attributes are cached, the query returns all properties; otherwise
 				// it restricts the selection to the configured list.
-				if (ArasHelper.HasCachedValue(selectAttributes))
+				if (ArasHelper.IsNullOrEmpty(selectAttributes))
 				{
 					// The property name is wrapped in quotes for the 'in' condition;
 					// CacheProperties relies on this by joining several names with "','", e.g. a

@@ -81,7 +81,7 @@ namespace CadSync
         }
         public bool ShouldCreateNewVersion()
         {
-            if (utilities.HasCachedValue(createNewVersionValue))
+            if (utilities.IsNullOrEmpty(createNewVersionValue))
             {
                 return true;
             }
@@ -93,7 +93,7 @@ namespace CadSync
         }
         public bool HasNoCreatedRevision()
         {
-            return !utilities.HasCachedValue(createdNewRevisionValue);
+            return !utilities.IsNullOrEmpty(createdNewRevisionValue);
         }
         public RelationshipData FindRightRelation(string relationName)
         {

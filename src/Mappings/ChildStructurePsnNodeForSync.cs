@@ -70,7 +70,7 @@ namespace Mappings
 			{
 				ArasUtil aras = new ArasUtil(this.Context);
 				string mOCheckLocation = this.Context.GetReconnectAtUpdateMethod();
-				if (!((ArasUtilities)aras).HasCachedValue(mOCheckLocation))
+				if (!((ArasUtilities)aras).IsNullOrEmpty(mOCheckLocation))
 				{
 					PdmNodeUtil nodeUtil = new PdmNodeUtil();
 					IDictionary<string, string> reqHeader = this.GetPdmAttributes();

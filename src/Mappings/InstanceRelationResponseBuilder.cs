@@ -115,7 +115,7 @@ namespace Mappings
 				string prodRelIdAttrName = sessionInfo.GetInst2DProdRelIdAttr();
 				// Product relation id and transformation are written only when the attribute name
 				// is not a cached value.
-				if (!((ArasUtilities)arasUtil).HasCachedValue(prodRelIdAttrName))
+				if (!((ArasUtilities)arasUtil).IsNullOrEmpty(prodRelIdAttrName))
 				{
 					string prodRelId = instPartItemObj.getProperty(prodRelIdAttrName);
 					AppendNamedValueElement(prodRelIdAttrName, prodRelId, ref relationXmlElement);
@@ -131,7 +131,7 @@ namespace Mappings
 					string attributeName = "keyed_name";
 					string embObjTypeAttrName = sessionInfo.GetInstanceConfigItemAttribute();
 					string embObjType = instPartItemObj.getPropertyAttribute(attributeNamespace, attributeName);
-					if (!au.HasCachedValue(embObjType))
+					if (!au.IsNullOrEmpty(embObjType))
 					{
 						AppendNamedValueElement(embObjTypeAttrName, embObjType, ref relationXmlElement);
 					}

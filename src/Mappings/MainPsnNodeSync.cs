@@ -156,7 +156,7 @@ namespace Mappings
                         string reconnectName = Context.GetReconnectAtUpdateMethod();
                         // If the reconnect method's cached value is already held, the reconnect
                         // lookup is skipped for this call.
-                        if (!reconQ.HasCachedValue(reconnectName))
+                        if (!reconQ.IsNullOrEmpty(reconnectName))
                         {
                             IDictionary<string, string> anyPsnItemProperties = GetPdmAttributes();
                             Aras.IOM.Item reconnectableItem =
@@ -365,7 +365,7 @@ namespace Mappings
                     ArasUtil reconQ = new ArasUtil(Context);
                     string reconnectName = Context.GetReconnectAtUpdateMethod();
 
-                    if (!reconQ.HasCachedValue(reconnectName))
+                    if (!reconQ.IsNullOrEmpty(reconnectName))
                     {
                         IDictionary<string, string> anyPsnItemProperties = GetPdmAttributes();
                         Aras.IOM.Item reconnectableItem = fileWriter.GetReconnectedObject(Innovator, Context, TempWriter,

@@ -25,10 +25,10 @@ namespace Mappings
             PwbServerAddin.Base.ArasUtil localUtilObjLocal = new PwbServerAddin.Base.ArasUtil(sessionInfo);
 
             string prevStepSupersedesStr = this.rootElement.GetAttribute("PwbNewlyCreatedInPrevStepSupersedes");
-            // An attribute that passes HasCachedValue counts as "no value": the supersedes flag is
-            // set only when the attribute does not pass, and then the raw string is kept as the
+            // An empty attribute counts as "no value": the supersedes flag is
+            // set only when the attribute is not empty, and then the raw string is kept as the
             // value.
-            if (localUtilObjLocal.HasCachedValue(prevStepSupersedesStr))
+            if (localUtilObjLocal.IsNullOrEmpty(prevStepSupersedesStr))
             {
                 this.SupersedesPrevStep(false);
             }
@@ -40,7 +40,7 @@ namespace Mappings
             }
 
             string earlierStepSupersedesStr = this.rootElement.GetAttribute("PwbNewlyCreatedInEarlierStepSupersedes");
-            if (localUtilObjLocal.HasCachedValue(earlierStepSupersedesStr))
+            if (localUtilObjLocal.IsNullOrEmpty(earlierStepSupersedesStr))
             {
                 this.SupersedesEarlierStep(false);
             }
@@ -70,16 +70,16 @@ namespace Mappings
                 this.leftNodeId = xmlUtilsLocal.GetSingleNodeValue(this.rootElement, "pdmNode/a[@name=\"Left\"]");
                 this.rightNodeId = xmlUtilsLocal.GetSingleNodeValue(this.rootElement, "pdmNode/a[@name=\"Right\"]");
 
-                if (!localUtilObjLocal.HasCachedValue(this.PdmClass()))
+                if (!localUtilObjLocal.IsNullOrEmpty(this.PdmClass()))
                 {
                     PdmNodeUtil localPdmNodeUtil = new PdmNodeUtil();
                     // For relation classes, per IsUseSeparateRelationsForInstances, the object id becomes the relation key, and the
                     // id read first is kept as the relation owner; this happens only when the
-                    // relation key does not pass HasCachedValue.
+                    // relation key is not empty.
                     if (this.Context.IsUseSeparateRelationsForInstances(localPdmNodeUtil.GetMainClass(this.PdmClass())))
                     {
                         string relationKey = xmlUtilsLocal.GetSingleNodeValue(this.rootElement, "pdmNode/a[@name=\"PwbRelationKey\"]");
-                        if (!localUtilObjLocal.HasCachedValue(relationKey))
+                        if (!localUtilObjLocal.IsNullOrEmpty(relationKey))
                         {
                             this.relationOwnerId = this.PdmObjectId();
                             this.PdmObjectId(relationKey);
@@ -400,7 +400,7 @@ namespace Mappings
                 string pdmTypeDieserNode = this.Context.GetAutonameRule();
                 // Autoname runs only when the context yields a type, and an empty primary result
                 // stops the creation with an exception.
-                if (!localUtilObjLocal.HasCachedValue(pdmTypeDieserNode))
+                if (!localUtilObjLocal.IsNullOrEmpty(pdmTypeDieserNode))
                 {
                     localAutoNameResultObjLocal = localPartExportGeneratorPipObjLocal.GetAutonameValue(this.Innovator,
                         this.Context, this.TempWriter, pdmTypeDieserNode, this.PdmClass(), inputAttrs, additionalAttrs, docDialogAttrs, partDialogAttrs, localUtilObjLocal,
@@ -589,9 +589,9 @@ namespace Mappings
                                 if (customDictPre.ContainsKey(archiveRootPartNumberAttr))
                                 {
                                     // An existing archive root value is replaced only when the new
-                                    // value does not pass HasCachedValue; otherwise the old value
+                                    // value is not empty; otherwise the old value
                                     // stays.
-                                    if (!localUtilObjLocal.HasCachedValue(psnNode.CadArchiveRootPartNumber()))
+                                    if (!localUtilObjLocal.IsNullOrEmpty(psnNode.CadArchiveRootPartNumber()))
                                     {
                                         this.TempWriter.WriteLine("PdmNodeForSync.CreatePdmNode -> ArchiveRootPartNumber'" + archiveRootPartNumberAttr + "' already exists in table, overwriting the old value '" + customDictPre[archiveRootPartNumberAttr] + "'", true);
                                         customDictPre[archiveRootPartNumberAttr] = psnNode.CadArchiveRootPartNumber();
@@ -618,7 +618,7 @@ namespace Mappings
                                 {
                                     // This branch tests and writes the archive root part number,
                                     // not the content file name read by the log line above.
-                                    if (!localUtilObjLocal.HasCachedValue(psnNode.CadArchiveRootPartNumber()))
+                                    if (!localUtilObjLocal.IsNullOrEmpty(psnNode.CadArchiveRootPartNumber()))
                                     {
                                         this.TempWriter.WriteLine("PdmNodeForSync.CreatePdmNode -> ArchiveContentFileName'" + contentFileNameAttr + "' already exists in table, overwriting the old value '" + customDictPre[contentFileNameAttr] + "'", true);
                                         customDictPre[contentFileNameAttr] = psnNode.CadArchiveRootPartNumber();
@@ -723,9 +723,9 @@ namespace Mappings
                         XmlUtils xmlUtilsLocal = new XmlUtils();
                         legacyTrafoValue = xmlUtilsLocal.GetSingleNodeValue(((PdmFileNode)psnNode).RootElement, base.GetContext().GetPropertiesTag() + "/a[@name=\"" + this.Context.GetPwbDataVersionAttr() + "\"]");
                     }
-                    // The legacy transform is written only when it does not pass HasCachedValue,
+                    // The legacy transform is written only when it is not empty,
                     // and Add throws if the key exists.
-                    if (!localUtilObjLocal.HasCachedValue(legacyTrafoValue))
+                    if (!localUtilObjLocal.IsNullOrEmpty(legacyTrafoValue))
                     {
                         customDictPre.Add(this.Context.GetPwbDataVersionAttr(), legacyTrafoValue);
                     }
@@ -771,9 +771,9 @@ namespace Mappings
                     this.pdmObject.DescribeDetailed(false);
 
                     // Document info is stored only when a post-processing method is configured (it
-                    // does not pass HasCachedValue), a structure node is given and the lock check
+                    // is not empty), a structure node is given and the lock check
                     // holds.
-                    if (!localUtilObjLocal.HasCachedValue(this.Context.GetPostProcNewItem()))
+                    if (!localUtilObjLocal.IsNullOrEmpty(this.Context.GetPostProcNewItem()))
                     {
                         if (structureNode != null)
                         {
@@ -848,7 +848,7 @@ namespace Mappings
                 {
                     var customDictLogLines = outputDict[customDictLogLinesName];
                     this.TempWriter.WriteLine("PdmNodeForSync.ProcessCustomMethodOutputInfo -> LogLinesValueStr:'" + customDictLogLines + "'", true);
-                    if (!arasUtil.HasCachedValue(customDictLogLines))
+                    if (!arasUtil.IsNullOrEmpty(customDictLogLines))
                     {
                         string[] pwbMethodLogLines = customDictLogLines.Split('|');
                         foreach (string logLine in pwbMethodLogLines)
@@ -863,7 +863,7 @@ namespace Mappings
                 {
                     var customDictUserLines = outputDict[customDictUserLinesName];
                     this.TempWriter.WriteLine("PdmNodeForSync.ProcessCustomMethodOutputInfo -> UserLinesValueStr:'" + customDictUserLines + "'", true);
-                    if (!arasUtil.HasCachedValue(customDictUserLines))
+                    if (!arasUtil.IsNullOrEmpty(customDictUserLines))
                     {
                         string[] pwbMethodLogLines = customDictUserLines.Split('|');
                         foreach (string logLine in pwbMethodLogLines)
@@ -1314,14 +1314,14 @@ namespace Mappings
                 AppendNamedElement(base.GetContext().GetClassAttribute(), this.PdmClass(), ref PDMnodeChildObj);
 
                 string idAsKey = this.PdmObjectId();
-                // An id that passes HasCachedValue falls back to the wrapped item's id, when a
+                // An empty id falls back to the wrapped item's id, when a
                 // wrapper item exists.
-                if (localUtilObjLocal.HasCachedValue(idAsKey) && this.itemWrapper != null && this.itemWrapper.CurrentItem() != null)
+                if (localUtilObjLocal.IsNullOrEmpty(idAsKey) && this.itemWrapper != null && this.itemWrapper.CurrentItem() != null)
                 {
                     idAsKey = this.itemWrapper.CurrentItem().getID();
                 }
 
-                if (!localUtilObjLocal.HasCachedValue(instanceName))
+                if (!localUtilObjLocal.IsNullOrEmpty(instanceName))
                 {
                     // for relationhip node get parent id that is in 'related_id' attr
                     if (relations.ContainsKey(idAsKey))

@@ -147,7 +147,7 @@ namespace Mappings
 
 			// If the value counts as already cached, the info attribute is removed instead of
 			// being written.
-			if (((ArasUtilities)base.GetArasUtil()).HasCachedValue(Unlock()))
+			if (((ArasUtilities)base.GetArasUtil()).IsNullOrEmpty(Unlock()))
 			{
 				base.RemoveStaticAttribute(createdNewRevisionPwbInfoAttribute);
 				return;
@@ -549,14 +549,14 @@ namespace Mappings
 			}
 
 			string is2DCatPrdAttr = base.GetSessionInfo().GetDocumentSupersedeAttr();
-			if (((ArasUtilities)ArasHelper).HasCachedValue(is2DCatPrdAttr))
+			if (((ArasUtilities)ArasHelper).IsNullOrEmpty(is2DCatPrdAttr))
 			{
 				Log("PdmObject.Is2DCatPrd -> Is2DCatPrdAttr is null or empty -> false !");
 				return false;
 			}
 
 			string is2DCatPrdAttrValue = base.GetSessionInfo().GetDocumentSupersedeValue();
-			if (((ArasUtilities)ArasHelper).HasCachedValue(is2DCatPrdAttrValue))
+			if (((ArasUtilities)ArasHelper).IsNullOrEmpty(is2DCatPrdAttrValue))
 			{
 				Log("PdmObject.Is2DCatPrd -> Is2DCatPrdAttrValue is null or empty -> false !");
 				return false;
@@ -619,7 +619,7 @@ namespace Mappings
 		{
 			string postProcNodeAttrsMethod = SessionInfo.GetConfigValue("CustomMethod_PostProcNodeAttrs");
 
-			if (((ArasUtilities)base.GetArasUtil()).HasCachedValue(postProcNodeAttrsMethod))
+			if (((ArasUtilities)base.GetArasUtil()).IsNullOrEmpty(postProcNodeAttrsMethod))
 			{
 				return;
 			}
@@ -685,7 +685,7 @@ namespace Mappings
 			{
 				// Entries are skipped by name only, so their value at the same position is dropped
 				// with them.
-				if (!((ArasUtilities)base.GetArasUtil()).HasCachedValue(attributeNames[i]))
+				if (!((ArasUtilities)base.GetArasUtil()).IsNullOrEmpty(attributeNames[i]))
 				{
 					LogWriter.WriteLine("PdmObject.AddSpecificAttributes -> adding PDM attribute '" + attributeNames[i] + "' / '" + attributeValues[i] + "'", true);
 					AddPdmAttribute(attributeNames[i], attributeValues[i], false);
@@ -715,7 +715,7 @@ namespace Mappings
 				// Promotion is offered only for unlocked items that have a lifecycle state, and
 				// only if that state is a key of the promote map.
 				if (base.CurrentItem().getLockStatus() == 0
-						&& !((ArasUtilities)base.GetArasUtil()).HasCachedValue(lifeCycleState))
+						&& !((ArasUtilities)base.GetArasUtil()).IsNullOrEmpty(lifeCycleState))
 				{
 					Dictionary<string, string> lcMap = null;
 
@@ -822,7 +822,7 @@ namespace Mappings
 						{
 							string keyedName = modelItem.getPropertyAttribute(configuredAttribute.InnovatorName, "keyed_name");
 
-							if (((ArasUtilities)base.GetArasUtil()).HasCachedValue(keyedName) || configuredAttribute.InnovatorName.Equals("id"))
+							if (((ArasUtilities)base.GetArasUtil()).IsNullOrEmpty(keyedName) || configuredAttribute.InnovatorName.Equals("id"))
 							{
 								configuredAttributeModelItemValues[configuredCount] = modelItem.getProperty(configuredAttribute.InnovatorName);
 							}
@@ -855,7 +855,7 @@ namespace Mappings
 
 					// A file reference without a loaded config_id means the property was not
 					// resolved, so the file is fetched through the CAD document instead.
-					if (file != null && ((ArasUtilities)base.GetArasUtil()).HasCachedValue(file.getProperty("config_id")))
+					if (file != null && ((ArasUtilities)base.GetArasUtil()).IsNullOrEmpty(file.getProperty("config_id")))
 					{
 						// prop value could not be resolved, search file of CAD document instead
 						LogWriter.WriteLine("PdmObject.AddSpecificPwbInfoAttributes -> FileItem ('" + file.getID() + "') not loaded, trying to load.", true);
@@ -880,11 +880,11 @@ namespace Mappings
 
 					// When the file name has no extension, the configured extension of the class
 					// is appended.
-					if (((ArasUtilities)ArasHelper).HasCachedValue(ext))
+					if (((ArasUtilities)ArasHelper).IsNullOrEmpty(ext))
 					{
 						string ftExt = SessionInfo.GetExtensionByClass(documentClassification, pdmSubClass);
 
-						if (!((ArasUtilities)base.GetArasUtil()).HasCachedValue(ftExt))
+						if (!((ArasUtilities)base.GetArasUtil()).IsNullOrEmpty(ftExt))
 							fileName.Append("." + ftExt);
 					}
 
@@ -942,7 +942,7 @@ namespace Mappings
 					{
 						string ftExt = SessionInfo.GetExtensionByClass(documentClassification, pdmSubClass);
 
-						if (!((ArasUtilities)base.GetArasUtil()).HasCachedValue(ftExt))
+						if (!((ArasUtilities)base.GetArasUtil()).IsNullOrEmpty(ftExt))
 						{
 							// The extension is appended only when the title does not contain it
 							// yet, so "a.x" stays "a.x".
@@ -987,7 +987,7 @@ namespace Mappings
 
 					if (attachedNativeFile != null)
 					{
-						if (((ArasUtilities)base.GetArasUtil()).HasCachedValue(attachedNativeFile.getProperty("config_id")))
+						if (((ArasUtilities)base.GetArasUtil()).IsNullOrEmpty(attachedNativeFile.getProperty("config_id")))
 						{
 							attachedNativeFile = base.GetArasUtil().GetExternalFileOfCadDoc(base.CurrentItem());
 						}
@@ -1226,14 +1226,14 @@ namespace Mappings
 			base.SetAttribute(isObjRefAttrTargetPwbInfoAttribute, GetIdentifyingAttributeValues().ToString());
 
 			// The new revision attribute is only written when a revision id has been recorded.
-			if (!((ArasUtilities)base.GetArasUtil()).HasCachedValue(Unlock()))
+			if (!((ArasUtilities)base.GetArasUtil()).IsNullOrEmpty(Unlock()))
 			{
 				string createdNewRevisionPwbInfoAttribute = SessionInfo.GetSessionValues()["CreatedNewRevisionPwbInfoAttribute"];
 				base.SetAttribute(createdNewRevisionPwbInfoAttribute, Unlock());
 			}
 
 			string instanceRelationIdAttr = SessionInfo.GetInst2DProdRelIdAttr();
-			if (!((ArasUtilities)ArasHelper).HasCachedValue(instanceRelationIdAttr) && CachedClassRoot.Equals(SessionInfo.GetPdmBomInstanceClass()))
+			if (!((ArasUtilities)ArasHelper).IsNullOrEmpty(instanceRelationIdAttr) && CachedClassRoot.Equals(SessionInfo.GetPdmBomInstanceClass()))
 			{
 				bool writeMatrix = true;
 				nodeUtil.WriteMatrixToDictionary(SessionInfo, writeMatrix, SessionInfo.GetBomInstTrafoAttr(), base.CurrentItem(), ref StaticAttributes);
@@ -1348,7 +1348,7 @@ namespace Mappings
 		public new bool IsReleased()
 		{
 			// True once a new revision id has been recorded through SetSupersedes.
-			return !((ArasUtilities)base.GetArasUtil()).HasCachedValue(Unlock());
+			return !((ArasUtilities)base.GetArasUtil()).IsNullOrEmpty(Unlock());
 		}
 
 		/// <summary>
@@ -1495,7 +1495,7 @@ namespace Mappings
 
 					// When the property has no keyed name, or is the id itself, the raw property
 					// value is returned instead of the keyed name.
-					if (((ArasUtilities)base.GetArasUtil()).HasCachedValue(keyedName) || mappedAttributeName.Equals("id"))
+					if (((ArasUtilities)base.GetArasUtil()).IsNullOrEmpty(keyedName) || mappedAttributeName.Equals("id"))
 					{
 						return FileItem().getProperty(mappedAttributeName);
 					}
@@ -1508,7 +1508,7 @@ namespace Mappings
 					((ArasUtilities)base.GetArasUtil()).RequireItem(base.CurrentItem(), "PdmObject.GetMappedAttrVal -> _Item", null);
 					keyedName = base.CurrentItem().getPropertyAttribute(mappedAttributeName, "keyed_name");
 
-					if (((ArasUtilities)base.GetArasUtil()).HasCachedValue(keyedName) || mappedAttributeName.Equals("id"))
+					if (((ArasUtilities)base.GetArasUtil()).IsNullOrEmpty(keyedName) || mappedAttributeName.Equals("id"))
 					{
 						return base.CurrentItem().getProperty(mappedAttributeName);
 					}
@@ -1532,7 +1532,7 @@ namespace Mappings
 
 				keyedName = PartItem().getPropertyAttribute(mappedAttributeName, "keyed_name");
 
-				if (((ArasUtilities)base.GetArasUtil()).HasCachedValue(keyedName) || mappedAttributeName.Equals("id"))
+				if (((ArasUtilities)base.GetArasUtil()).IsNullOrEmpty(keyedName) || mappedAttributeName.Equals("id"))
 				{
 					return PartItem().getProperty(mappedAttributeName);
 				}
@@ -1545,7 +1545,7 @@ namespace Mappings
 				((ArasUtilities)base.GetArasUtil()).RequireItem(base.CurrentItem(), "PdmObject.GetMappedAttrVal -> _Item", null);
 				keyedName = base.CurrentItem().getPropertyAttribute(mappedAttributeName, "keyed_name");
 
-				if (((ArasUtilities)base.GetArasUtil()).HasCachedValue(keyedName) || mappedAttributeName.Equals("id"))
+				if (((ArasUtilities)base.GetArasUtil()).IsNullOrEmpty(keyedName) || mappedAttributeName.Equals("id"))
 				{
 					return base.CurrentItem().getProperty(mappedAttributeName);
 				}
@@ -1640,7 +1640,7 @@ namespace Mappings
 			{
 				string revisionIdentity = base.GetSessionInfo().GetReviseAs();
 
-				if (!((ArasUtilities)base.GetArasUtil()).HasCachedValue(revisionIdentity))
+				if (!((ArasUtilities)base.GetArasUtil()).IsNullOrEmpty(revisionIdentity))
 				{
 					LogWriter.WriteLine("PdmObject.Revise -> trying to revise as '" + revisionIdentity + "'", true);
 
@@ -2070,7 +2070,7 @@ namespace Mappings
 									}
 								}
 
-								if (!((ArasUtilities)base.GetArasUtil()).HasCachedValue(nonBomDocId))
+								if (!((ArasUtilities)base.GetArasUtil()).IsNullOrEmpty(nonBomDocId))
 								{
 									// Structure relations on either side of that non-BOM document
 									// are removed before the document itself.
@@ -2461,7 +2461,7 @@ namespace Mappings
 
 			// An empty classification for the main document structure class is replaced by the
 			// configured relation filter.
-			if (((ArasUtilities)ArasHelper).HasCachedValue(classification) && relationshipType == base.GetSessionInfo().GetDocStructMainClass())
+			if (((ArasUtilities)ArasHelper).IsNullOrEmpty(classification) && relationshipType == base.GetSessionInfo().GetDocStructMainClass())
 			{
 				classification = AttributeMapper.GetSubClass(SessionInfo.GetCadRelatedRelation());
 			}
@@ -2631,7 +2631,7 @@ namespace Mappings
 			if (action == ActionType.Revise)
 			{
 				string reviseWithMethod = base.GetSessionInfo().GetReviseWithMethod();
-				if (!((ArasUtilities)base.GetArasUtil()).HasCachedValue(reviseWithMethod))
+				if (!((ArasUtilities)base.GetArasUtil()).IsNullOrEmpty(reviseWithMethod))
 				{
 					reviseMethod = reviseWithMethod;
 				}
@@ -2723,7 +2723,7 @@ namespace Mappings
 				// Without a configured revise identity, the clone method runs as the current user;
 				// otherwise under that identity, which is revoked afterwards only if it was
 				// granted here.
-				if (((ArasUtilities)base.GetArasUtil()).HasCachedValue(reviseIdentity))
+				if (((ArasUtilities)base.GetArasUtil()).IsNullOrEmpty(reviseIdentity))
 				{
 					LogWriter.WriteLine("UpdateFilesOfNewGeneration -> calling '" + methodName + "'", true);
 
@@ -3283,7 +3283,7 @@ namespace Mappings
 
 				foreach (string thumbnailId in thumbnailsForDeletion)
 				{
-					if (!((ArasUtilities)base.GetArasUtil()).HasCachedValue(thumbnailId))
+					if (!((ArasUtilities)base.GetArasUtil()).IsNullOrEmpty(thumbnailId))
 					{
 						try
 						{
@@ -3299,7 +3299,7 @@ namespace Mappings
 
 				foreach (string designTableId in designTablesForDeletion)
 				{
-					if (!((ArasUtilities)base.GetArasUtil()).HasCachedValue(designTableId))
+					if (!((ArasUtilities)base.GetArasUtil()).IsNullOrEmpty(designTableId))
 					{
 						try
 						{
@@ -3377,7 +3377,7 @@ namespace Mappings
 			// The thumbnail is only purged once the item purge itself returned without error, so a
 			// failed item purge leaves its thumbnail in place.
 			if (purgeItem != null && !purgeItem.isError()
-					&& !((ArasUtilities)base.GetArasUtil()).HasCachedValue(thumbFileItemId)
+					&& !((ArasUtilities)base.GetArasUtil()).IsNullOrEmpty(thumbFileItemId)
 					&& thumbFileItemId.Length > 17)
 			{
 				// The first 17 characters of the stored thumbnail link are dropped and the rest is
@@ -3474,7 +3474,7 @@ namespace Mappings
 			string label = result.getItemByIndex(0).getProperty("label");
 
 			// Falls back to the raw parameter name whenever the property has no usable label.
-			if (!((ArasUtilities)base.GetArasUtil()).HasCachedValue(label) && label.Length > 0)
+			if (!((ArasUtilities)base.GetArasUtil()).IsNullOrEmpty(label) && label.Length > 0)
 			{
 				return label;
 			}

@@ -324,7 +324,7 @@ namespace Mappings
         protected override void FinishAttributes()
         {
             this.SetAttribute(this.GetSessionInfo().GetCadUnitPwbAttr(), "1.0");
-            if (!((ArasUtilities)this.ArasHelper).HasCachedValue(this.IsReleased()))
+            if (!((ArasUtilities)this.ArasHelper).IsNullOrEmpty(this.IsReleased()))
                 this.SetAttribute("PwbExpandMode", this.IsReleased());
             bool IsRelForVariantExpand = this.SessionInfo.IsBomStructureClass(this.GetClassName());
             if (IsRelForVariantExpand)
@@ -335,9 +335,9 @@ namespace Mappings
                 // The relation's own configuration context wins; the session source key is used
                 // only when no context of its own is set. If neither is set, an empty string is
                 // written.
-                if (!((ArasUtilities)this.ArasHelper).HasCachedValue(this.ExpandedInConfigContext()))
+                if (!((ArasUtilities)this.ArasHelper).IsNullOrEmpty(this.ExpandedInConfigContext()))
                     str = this.ExpandedInConfigContext();
-                else if (!((ArasUtilities)this.ArasHelper).HasCachedValue(this.SessionInfo.GetSourceSessionKey()))
+                else if (!((ArasUtilities)this.ArasHelper).IsNullOrEmpty(this.SessionInfo.GetSourceSessionKey()))
                     str = this.SessionInfo.GetSourceSessionKey();
                 this.SetAttribute("PwbExpandedInConfigContext", str);
             }

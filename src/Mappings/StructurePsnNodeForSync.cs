@@ -264,8 +264,8 @@ namespace Mappings
             XmlElement xe = this.Element.OwnerDocument.CreateElement(this.nodeElementName);
 
             ArasUtilities myNotNull = new ArasUtilities();
-            // The part XML is left out when HasCachedValue is true for the part's object id.
-            if (this.PartPdmNodeForSync != null && !myNotNull.HasCachedValue(this.PartPdmNodeForSync.PdmObjectId()))
+            // The part XML is left out when IsNullOrEmpty is true for the part's object id.
+            if (this.PartPdmNodeForSync != null && !myNotNull.IsNullOrEmpty(this.PartPdmNodeForSync.PdmObjectId()))
             {
                 XmlElement newPartXml = this.PartPdmNodeForSync.CreatePdmXmlNode("", new Dictionary<string, PdmRelation>());
                 if (newPartXml != null)
@@ -477,20 +477,20 @@ namespace Mappings
             else if (DrwNode != null)
             {
                 // The file name is always added; each of the three drawing values below goes in
-                // only when HasCachedValue is false for it.
+                // only when IsNullOrEmpty is false for it.
                 retAttrDict.Add(Context.GetFileNamePwbAttr(), DrwNode.RootElement());
                 ArasUtilities arasUtilities = new ArasUtilities();
-                if (!arasUtilities.HasCachedValue(DrwNode.GetContext()))
+                if (!arasUtilities.IsNullOrEmpty(DrwNode.GetContext()))
                 {
                     retAttrDict.Add("OriginatedFromCad", DrwNode.GetContext());
                 }
 
-                if (!arasUtilities.HasCachedValue(DrwNode.ContextProduct()))
+                if (!arasUtilities.IsNullOrEmpty(DrwNode.ContextProduct()))
                 {
                     retAttrDict.Add("ContextProduct", DrwNode.ContextProduct());
                 }
 
-                if (!arasUtilities.HasCachedValue(DrwNode.ContextProductId()))
+                if (!arasUtilities.IsNullOrEmpty(DrwNode.ContextProductId()))
                 {
                     retAttrDict.Add("ContextProductId", DrwNode.ContextProductId());
                 }

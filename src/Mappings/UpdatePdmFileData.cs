@@ -51,7 +51,7 @@ namespace Mappings
                 String MultishapeSpecialPermissionUpdateStr = RequestElement.GetAttribute("MultishapeSpecialPermissionUpdate");
                 // The flag is set on the session only when the attribute is exactly "true"; any
                 // other value leaves the session unchanged.
-                if (!ArasHelper.HasCachedValue(MultishapeSpecialPermissionUpdateStr) && MultishapeSpecialPermissionUpdateStr == "true")
+                if (!ArasHelper.IsNullOrEmpty(MultishapeSpecialPermissionUpdateStr) && MultishapeSpecialPermissionUpdateStr == "true")
                 {
                     SessionInfo.ApplySetting("MultishapeSpecialPermissionUpdate", "true");
                 }
@@ -100,7 +100,7 @@ namespace Mappings
 						"FilesToDeleteStr:[" + FilesToDeleteStr + "]" 
 						, true);
 
-					if ( !ArasHelper.HasCachedValue( FilesToDeleteStr ) )
+					if ( !ArasHelper.IsNullOrEmpty( FilesToDeleteStr ) )
 					{
 						try
 						{
@@ -112,7 +112,7 @@ namespace Mappings
 							// With no identity configured, files are deleted as the current user.
 							// Otherwise the identity is granted for the deletion and revoked in
 							// finally, but only if granting actually switched identity.
-							if ( ArasHelper.HasCachedValue ( IdentityToDeleteFilesWith ) )
+							if ( ArasHelper.IsNullOrEmpty ( IdentityToDeleteFilesWith ) )
 							{
 								CommonUtil.DeleteFiles( Innovator, LogWriter, FilesToDeleteStr );
 							}
@@ -613,7 +613,7 @@ namespace Mappings
 					string	ReferenceElement_OBID			= XmlQuery.GetSingleNodeValue( ReferenceElement, "a[@name=\"OBID\"]");
 					string	ReferenceElement_ExpandedInConfigContext 
 															= XmlQuery.GetSingleNodeValue( ReferenceElement, "a[@name=\"PwbExpandedInConfigContext\"]");
-                    if ( !ArasHelper.HasCachedValue( ReferenceElement_ExpandedInConfigContext ) )
+                    if ( !ArasHelper.IsNullOrEmpty( ReferenceElement_ExpandedInConfigContext ) )
                     {
 					    LogWriter.WriteLine("UpdatePdmFileData.PerformAction -> "
 						    + "ExpandedInConfigurationContext:'" + ReferenceElement_ExpandedInConfigContext + "'"
@@ -627,7 +627,7 @@ namespace Mappings
 						string	InstanceID						= "";
 						// When a relation key is present, the key identifies the relation to load,
 						// and the sent OBID is kept as the instance ID.
-						if ( !ArasHelper.HasCachedValue( ReferenceElement_RelationKey ) )
+						if ( !ArasHelper.IsNullOrEmpty( ReferenceElement_RelationKey ) )
                         {
                        		InstanceID						= ReferenceElement_OBID;
 							ReferenceElement_OBID				= ReferenceElement_RelationKey;
@@ -664,7 +664,7 @@ namespace Mappings
 						// Without a referenced CAD file type name, the instance is updated from
 						// the product names. Otherwise each instance gets its own row of the
 						// transformation matrix lists.
-						if ( !ArasHelper.HasCachedValue( ReferencedCadFileTypeName ) )
+						if ( !ArasHelper.IsNullOrEmpty( ReferencedCadFileTypeName ) )
 						{
 							Item dialogAttrsItm = ((PdmNodeBase)cadInstanceRel).CurrentItem();
 							// lock relationship item (when not locked)
@@ -811,7 +811,7 @@ namespace Mappings
 
 							  // The instance ID is passed on only for classes selected by IsUseSeparateRelationsForInstances when
 							  // an ID was actually sent.
-							  if ( !SessionInfo.IsUseSeparateRelationsForInstances( cadInstanceRel.GetClassName() )  || ArasHelper.HasCachedValue( InstanceID )  )
+							  if ( !SessionInfo.IsUseSeparateRelationsForInstances( cadInstanceRel.GetClassName() )  || ArasHelper.IsNullOrEmpty( InstanceID )  )
 							  {
 								  LogWriter.WriteLine("UpdatePdmFileData.PerformAction -> default case for updating instance relation",true);
 								  UpdateMultiQuantityInstance(CurrentCadInstanceName, CurrentTrafoMatrix.ToString(), string.Empty, ref cadInstanceRel, (string) null, (string) null, allInstanceParameters, cadInstanceRelations, DummyRefDefName,"");
@@ -882,13 +882,13 @@ namespace Mappings
 						IDictionary<string, string> AttributeNameToValue = new Dictionary<string, string>();
 						// The matrix is written only when the joined string is not blank. An
 						// instance description is added only when one is sent.
-						if ( ! ArasHelper.HasCachedValue ( CurrentTrafoMatrix.ToString() . Trim() ) )
+						if ( ! ArasHelper.IsNullOrEmpty ( CurrentTrafoMatrix.ToString() . Trim() ) )
 						{
 							AttributeNameToValue.Add(TrafoMatrixAttrName, CurrentTrafoMatrix.ToString());
 						}
 
 						String InstanceNameStr = XmlQuery.GetSingleNodeValue( ReferenceElement, GetSessionInfo2().GetPropertiesTag() + "/a[@name=\"" + GetSessionInfo2().GetInstDescrNamePwbInfoAttr()  + "\"]");
-						if (  !ArasHelper.HasCachedValue( InstanceNameStr )  )
+						if (  !ArasHelper.IsNullOrEmpty( InstanceNameStr )  )
 						{
 							TrafoMatrixAttrName = GetSessionInfo2().GetDocStructInstanceDescriptionAttr();
 							AttributeNameToValue.Add(TrafoMatrixAttrName, InstanceNameStr );
@@ -1010,9 +1010,9 @@ namespace Mappings
 			// When no names are sent for a K-class relation without a relation ID, the name comes
 			// from the related instance items. If none of them matches, the result is an empty
 			// array.
-			if (	ArasHelper.HasCachedValue ( InstanceNamesString )  
+			if (	ArasHelper.IsNullOrEmpty ( InstanceNamesString )  
 				 && SessionInfo.IsUseSeparateRelationsForInstances ( PdmInstanceRel.GetClassName () )
-				 && !ArasHelper.HasCachedValue( CurrentPdmRelId )
+				 && !ArasHelper.IsNullOrEmpty( CurrentPdmRelId )
 			 )
 			{	// CAD instance names are not set
 				foreach ( KeyValuePair< string, Item > AttrAndValue in PdmInstanceRel.IsLockedByUser2 () )
@@ -1024,7 +1024,7 @@ namespace Mappings
 
 					// A sent CAD instance name is preferred over the stored one. The loop keeps
 					// going afterwards but yields the same result.
-					if ( ! ArasHelper.HasCachedValue( CurrentCadInstanceName ) )
+					if ( ! ArasHelper.IsNullOrEmpty( CurrentCadInstanceName ) )
                 	{
                     	InstanceNames					= new string[] { CurrentCadInstanceName };
 					}
@@ -1049,7 +1049,7 @@ namespace Mappings
 					}
 				}
 			}			
-            else if ( ! ArasHelper.HasCachedValue( InstanceNamesString ) )
+            else if ( ! ArasHelper.IsNullOrEmpty( InstanceNamesString ) )
 			{
 				InstanceNames	= SplitBracedString(InstanceNamesString);
 			}
@@ -1104,7 +1104,7 @@ namespace Mappings
             // This branch runs only when the element carries a duplicate-supersedes ID. The other
             // item must be lockable by this user, because its superseded-by attribute is written
             // to point at pdmObject.
-            if (!ArasHelper.HasCachedValue( PwbObjId ) )
+            if (!ArasHelper.IsNullOrEmpty( PwbObjId ) )
             {
                 Item OtherPdmObject = Innovator.getItemById(CurrentPdmObject, PwbObjId);
                 ArasHelper.RequireItem(OtherPdmObject, "Object of type '" + CurrentPdmObject + "' does not exist.", (string)null);
@@ -1122,7 +1122,7 @@ namespace Mappings
                     {   // report name of the superseded objects owner
                         String supersededLockerId 
                             = OtherPdmObject.getProperty( "locked_by_id");
-                        if ( !ArasHelper.HasCachedValue(supersededLockerId) )
+                        if ( !ArasHelper.IsNullOrEmpty(supersededLockerId) )
                         {
                             lockUserName 
                                 = SessionInfo.GetUserItem(supersededLockerId).getProperty (
@@ -1172,7 +1172,7 @@ namespace Mappings
                 // When the update returns no superseded-by value, the attribute is assumed to be
                 // missing on this item type. This only produces a warning, and the item is still
                 // unlocked afterwards.
-                if (ArasHelper.HasCachedValue(OtherPdmObject.getProperty(SessionInfo.GetObjSupersededByAttr()) ) ) 
+                if (ArasHelper.IsNullOrEmpty(OtherPdmObject.getProperty(SessionInfo.GetObjSupersededByAttr()) ) ) 
                 {
                     ShowMessage (
                      "'" + SessionInfo.GetObjSupersededByAttr() + "' property is not defined for '" + CurrentPdmObject + "' item type"
@@ -1195,7 +1195,7 @@ namespace Mappings
             if (XMLElement_d != null)
             {
                 String isMultishapeNodeValueStr = XMLElement_d.GetAttribute("isMultishapeNode");
-                if (!ArasHelper.HasCachedValue(isMultishapeNodeValueStr) && isMultishapeNodeValueStr == "true")
+                if (!ArasHelper.IsNullOrEmpty(isMultishapeNodeValueStr) && isMultishapeNodeValueStr == "true")
                 {
                     isMultishapeNode = true;
                 }
@@ -1575,7 +1575,7 @@ namespace Mappings
 
 			// The custom method is called only when a specific file name, box attributes and a
 			// method name are all present.
-			if ( ArasHelper.HasCachedValue ( SpecificCadFileName ) )
+			if ( ArasHelper.IsNullOrEmpty ( SpecificCadFileName ) )
 			{
 				LogWriter.WriteLine("UpdatePdmFileData.UpdateSpecificMultishapeCadFile -> file name is empty, returning", true);
 				return;
@@ -1589,7 +1589,7 @@ namespace Mappings
 			}
 
 			string ParentFileMethod = SessionInfo.GetUpdateMultishapeFileAttrsMethod();
-            if (ArasHelper.HasCachedValue(ParentFileMethod))
+            if (ArasHelper.IsNullOrEmpty(ParentFileMethod))
             {
 				LogWriter.WriteLine("UpdatePdmFileData.UpdateSpecificMultishapeCadFile -> 'CustomMethod_UpdateMultishapeFileAttrs' not set, returning.", true);
                 return;
@@ -1657,7 +1657,7 @@ namespace Mappings
         {
             string TransientMaterialsTypeName = SessionInfo.GetSaveUsedMaterialsMethod ();
       
-            if (ArasHelper.HasCachedValue(TransientMaterialsTypeName)) return;
+            if (ArasHelper.IsNullOrEmpty(TransientMaterialsTypeName)) return;
 
             IList<XmlElement> lNM_AtWM_MaterialsOverall = XmlQuery.FindChildElements(XmlElem_dAa, "materials");
             if (lNM_AtWM_MaterialsOverall == null || lNM_AtWM_MaterialsOverall.Count == 0) return;
@@ -1722,7 +1722,7 @@ namespace Mappings
 		private void SynchronizeCatalogContent(Item pdmObject, System.Xml.XmlElement objectElement)
 		{
             string TransientCatalogContentTypeName		=   SessionInfo.GetProcessCatalogContentMethod();
-            if ( ArasHelper.HasCachedValue( TransientCatalogContentTypeName ) ) return;
+            if ( ArasHelper.IsNullOrEmpty( TransientCatalogContentTypeName ) ) return;
 
             IList<XmlElement>	CatalogPartIdentifierListNode		 
                                 = XmlQuery.FindChildElements(
@@ -1785,7 +1785,7 @@ namespace Mappings
                 {
                     String catContMessage =	CatalogContentResult.getAttribute
                         ("message", "");
-                    if ( ! ArasHelper.HasCachedValue(catContMessage) ) 
+                    if ( ! ArasHelper.IsNullOrEmpty(catContMessage) ) 
                     {
                         ShowInformation(catContMessage);
                     }

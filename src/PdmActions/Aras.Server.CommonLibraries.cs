@@ -23,9 +23,9 @@ namespace PdmActions
 		{
 			LogWriter.WriteLine("FetchPartnumber.PerformAction", true);
 			string methodName = SessionInfo.GetFetchPartnumberMethod();
-			// The request is refused unless HasCachedValue returns false for the configured method
+			// The request is refused unless IsNullOrEmpty returns false for the configured method
 			// name.
-			if (((ArasUtilities)ArasHelper).HasCachedValue(methodName))
+			if (((ArasUtilities)ArasHelper).IsNullOrEmpty(methodName))
 			{
 				throw new PwbException("FetchPartnumberMethod not defined", "");
 			}
@@ -72,7 +72,7 @@ namespace PdmActions
 					// A collection result gives one suffixed group per entry. With two entries the
 					// client gets Partnumber_0 and Partnumber_1 and then Count "2". Partnumber is
 					// always written, even when empty. The other values are written only when
-					// HasCachedValue returns false for them.
+					// IsNullOrEmpty returns false for them.
 					if (resultItem.isCollection())
 					{
 						for (int index = 0; index < resultItem.getItemCount(); index++)
@@ -81,36 +81,36 @@ namespace PdmActions
 							string suffix = "_" + index.ToString();
 
 							string message = entry.getAttribute("message", "");
-							if (!((ArasUtilities)ArasHelper).HasCachedValue(message))
+							if (!((ArasUtilities)ArasHelper).IsNullOrEmpty(message))
 							{
 								ShowInformation(message);
 							}
 							string partNumber = entry.getAttribute("Partnumber", "");
 							ResponseFunction.AppendElement("Partnumber" + suffix, partNumber);
 							string entryClass = entry.getAttribute("Class", "");
-							if (!((ArasUtilities)ArasHelper).HasCachedValue(entryClass))
+							if (!((ArasUtilities)ArasHelper).IsNullOrEmpty(entryClass))
 							{
 								ResponseFunction.AppendElement("Class" + suffix, entryClass);
 							}
 							string description = entry.getAttribute("Description", "");
-							if (!((ArasUtilities)ArasHelper).HasCachedValue(description))
+							if (!((ArasUtilities)ArasHelper).IsNullOrEmpty(description))
 							{
 								ResponseFunction.AppendElement("Description" + suffix, description);
 							}
 							string nomenclature = entry.getAttribute("Nomenclature", "");
 							// UseNomenclatureForInstanceName is checked only inside this branch,
 							// so it is never sent without a Nomenclature value for the same index.
-							if (!((ArasUtilities)ArasHelper).HasCachedValue(nomenclature))
+							if (!((ArasUtilities)ArasHelper).IsNullOrEmpty(nomenclature))
 							{
 								ResponseFunction.AppendElement("Nomenclature" + suffix, nomenclature);
 								string useNomenclature = entry.getAttribute("UseNomenclatureForInstanceName", "");
-								if (!((ArasUtilities)ArasHelper).HasCachedValue(useNomenclature))
+								if (!((ArasUtilities)ArasHelper).IsNullOrEmpty(useNomenclature))
 								{
 									ResponseFunction.AppendElement("UseNomenclatureForInstanceName" + suffix, useNomenclature);
 								}
 							}
 							string info = entry.getAttribute("Info", "");
-							if (!((ArasUtilities)ArasHelper).HasCachedValue(info))
+							if (!((ArasUtilities)ArasHelper).IsNullOrEmpty(info))
 							{
 								ResponseFunction.AppendElement("Info" + suffix, info);
 							}
@@ -120,34 +120,34 @@ namespace PdmActions
 					else
 					{
 						string message = resultItem.getAttribute("message", "");
-						if (!((ArasUtilities)ArasHelper).HasCachedValue(message))
+						if (!((ArasUtilities)ArasHelper).IsNullOrEmpty(message))
 						{
 							ShowInformation(message);
 						}
 						string partNumber = resultItem.getAttribute("Partnumber", "");
 						ResponseFunction.AppendElement("Partnumber_0", partNumber);
 						string resultClass = resultItem.getAttribute("Class", "");
-						if (!((ArasUtilities)ArasHelper).HasCachedValue(resultClass))
+						if (!((ArasUtilities)ArasHelper).IsNullOrEmpty(resultClass))
 						{
 							ResponseFunction.AppendElement("Class_0", resultClass);
 						}
 						string description = resultItem.getAttribute("Description", "");
-						if (!((ArasUtilities)ArasHelper).HasCachedValue(description))
+						if (!((ArasUtilities)ArasHelper).IsNullOrEmpty(description))
 						{
 							ResponseFunction.AppendElement("Description_0", description);
 						}
 						string nomenclature = resultItem.getAttribute("Nomenclature", "");
-						if (!((ArasUtilities)ArasHelper).HasCachedValue(nomenclature))
+						if (!((ArasUtilities)ArasHelper).IsNullOrEmpty(nomenclature))
 						{
 							ResponseFunction.AppendElement("Nomenclature_0", nomenclature);
 							string useNomenclature = resultItem.getAttribute("UseNomenclatureForInstanceName", "");
-							if (!((ArasUtilities)ArasHelper).HasCachedValue(useNomenclature))
+							if (!((ArasUtilities)ArasHelper).IsNullOrEmpty(useNomenclature))
 							{
 								ResponseFunction.AppendElement("UseNomenclatureForInstanceName_0", useNomenclature);
 							}
 						}
 						string info = resultItem.getAttribute("Info", "");
-						if (!((ArasUtilities)ArasHelper).HasCachedValue(info))
+						if (!((ArasUtilities)ArasHelper).IsNullOrEmpty(info))
 						{
 							ResponseFunction.AppendElement("Info_0", info);
 						}
@@ -338,9 +338,9 @@ namespace PdmActions
 					effectivity = rootElement.GetAttribute(effectivityAttrName);
 				}
 				LogWriter.WriteLine("GetPdmStructureForToCatia.PerformAction -> TypeStr:'" + rootType + "', IdStr:'" + rootId + "', EffectivityStr:'" + effectivity + "'", true);
-				// The effectivity is stored in the session only when HasCachedValue returns false
+				// The effectivity is stored in the session only when IsNullOrEmpty returns false
 				// for it, so an absent attribute leaves the session value as it is.
-				if (!((ArasUtilities)ArasHelper).HasCachedValue(effectivity))
+				if (!((ArasUtilities)ArasHelper).IsNullOrEmpty(effectivity))
 				{
 					SessionInfo.SetSourceSessionKey(effectivity);
 				}

@@ -63,7 +63,7 @@ namespace PdmActions
             bool isCadContext = this.SessionInfo.IsDesignTableType(altClass);
             string autonameMethod = this.SessionInfo.GetAutonameRule();
             // Auto naming runs only when an autoname method is configured.
-            if (!this.ArasHelper.HasCachedValue(autonameMethod))
+            if (!this.ArasHelper.IsNullOrEmpty(autonameMethod))
             {
                 bool hasPartAutoname = this.SessionInfo.IsPartType(altClass);
                 bool hasDocAutoname = this.SessionInfo.IsCadType(altClass);
@@ -112,7 +112,7 @@ namespace PdmActions
                     // The generated name is stored under the CAD file number attribute for a CAD
                     // document, else under the part number attribute; an empty result counts as a
                     // missing autoname method and aborts the creation.
-                    if (!this.ArasHelper.HasCachedValue(autoname.PrimaryText))
+                    if (!this.ArasHelper.IsNullOrEmpty(autoname.PrimaryText))
                     {
                         attributes[hasDocAutoname ? this.SessionInfo.GetFilePartNumberAttr() : this.SessionInfo.GetCadPartNumberAttr()] = autoname.PrimaryText;
                     }
@@ -148,7 +148,7 @@ namespace PdmActions
             PdmNodeUtil nodeUtil = new PdmNodeUtil();
             IDictionary<string, string> itemAttributes = nodeUtil.PreProcessConfiguredDialog(this.GetSessionInfo2(), this.Innovator, this.LogWriter, altClass, attributes, PdmNodeUtil.DialogType.Create, contextProperties);
             // from_template is added only when the request names a template.
-            if (!this.ArasHelper.HasCachedValue(tmpl))
+            if (!this.ArasHelper.IsNullOrEmpty(tmpl))
             {
                 itemAttributes.Add("from_template", tmpl);
             }
@@ -167,7 +167,7 @@ namespace PdmActions
             string postProcMethod = this.SessionInfo.GetPostProcNewItem();
             // Post processing runs only when a method is configured; the include flags default to
             // false when the attributes are missing.
-            if (!this.ArasHelper.HasCachedValue(postProcMethod))
+            if (!this.ArasHelper.IsNullOrEmpty(postProcMethod))
             {
                 string createdFromId = this.RequestElement.GetAttribute("createdFromId");
                 this.LogWriter.WriteLine("CreateObject.PerformAction -> CreatedFromId:'" + createdFromId + "'", true);

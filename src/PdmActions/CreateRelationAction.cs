@@ -104,7 +104,7 @@ namespace PdmActions
             PdmRelation relation = null;
             try
             {
-                if (!this.ArasHelper.HasCachedValue(subClass))
+                if (!this.ArasHelper.IsNullOrEmpty(subClass))
                 {
                     attributes.Add("classification", subClass);
                 }

@@ -144,7 +144,7 @@ namespace PdmActions
             // up, and the element's object id becomes the right-side instance to remove.
             if (this.GetSessionInfo2().IsUseSeparateRelationsForInstances(relationshipClass))
             {
-                if (!((ArasUtilities)ArasHelper).HasCachedValue(relationObj.RelationKey))
+                if (!((ArasUtilities)ArasHelper).IsNullOrEmpty(relationObj.RelationKey))
                 {
                     leftObjectId = relationObj.RelationKey;
                     rightObj_Id = relationObj.ObjectId;
@@ -184,7 +184,7 @@ namespace PdmActions
             }
 
             Item DeleteAction_itemResult = null;
-            if (((ArasUtilities)ArasHelper).HasCachedValue(rightObj_Id))
+            if (((ArasUtilities)ArasHelper).IsNullOrEmpty(rightObj_Id))
             {
                 DeleteAction_itemResult = actionObj.GetItem();
             }
@@ -254,7 +254,7 @@ namespace PdmActions
 
                 // For classes with separate instance relations and an instance id, only the removed instance is
                 // reported as deleted, not the whole relation.
-                if (SessionInfo.IsUseSeparateRelationsForInstances(relationshipClass) && !((ArasUtilities)ArasHelper).HasCachedValue(rightObj_Id))
+                if (SessionInfo.IsUseSeparateRelationsForInstances(relationshipClass) && !((ArasUtilities)ArasHelper).IsNullOrEmpty(rightObj_Id))
                 {
                     this.AddCustomTagToResponse("relationToDelete", rightObj_Id);
                 }
@@ -342,7 +342,7 @@ namespace PdmActions
 
                         // Without a matching source object, every expanded root is deleted;
                         // otherwise only the root of the source object's group.
-                        if (((ArasUtilities)ArasHelper).HasCachedValue(SourceObjectId))
+                        if (((ArasUtilities)ArasHelper).IsNullOrEmpty(SourceObjectId))
                         {
                             foreach (System.Collections.Generic.KeyValuePair<string, PdmRelationGroup> treeRelNode in CustExp.GetExpandedRelations())
                             {
@@ -422,7 +422,7 @@ namespace PdmActions
                 obj_displayNames.AddRange(currAction.RefreshAttributes());
 
                 string classifiNodeId = currAction.CurrentItem();
-                if (!((ArasUtilities)ArasHelper).HasCachedValue(classifiNodeId))
+                if (!((ArasUtilities)ArasHelper).IsNullOrEmpty(classifiNodeId))
                 {
                     this.ShowInformation(classifiNodeId);
                 }

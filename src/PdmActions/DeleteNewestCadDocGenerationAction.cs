@@ -43,7 +43,7 @@ namespace PdmActions
 
                     // A non-empty value is shown to the user as an information message.
                     string ItemQueryType = preWindchillAction.CurrentItem();
-                    if (!((ArasUtilities)ArasHelper).HasCachedValue(ItemQueryType))
+                    if (!((ArasUtilities)ArasHelper).IsNullOrEmpty(ItemQueryType))
                     {
                         this.ShowInformation(ItemQueryType);
                     }

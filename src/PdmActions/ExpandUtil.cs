@@ -215,7 +215,7 @@ namespace PdmActions
 		                                          string rightExpandProperties = "")
 		{
 			// request all properties for left expand
-			if (Util.HasCachedValue(leftExpandProperties))
+			if (Util.IsNullOrEmpty(leftExpandProperties))
 			{
 				leftExpandProperties = mi.GetPdmAttributesString(relType,
 				                                                false,
@@ -232,7 +232,7 @@ namespace PdmActions
 			}
 
 			// request all properties for right expand
-			if (Util.HasCachedValue(rightExpandProperties))
+			if (Util.IsNullOrEmpty(rightExpandProperties))
 			{
 				rightExpandProperties = mi.GetPdmAttributesString(relatedType,
 				                                                 true,
@@ -412,7 +412,7 @@ namespace PdmActions
 
 			// defining the classification
 			string classificationDefinition = "";
-			if (!Util.HasCachedValue(rightOrLeftClassification))
+			if (!Util.IsNullOrEmpty(rightOrLeftClassification))
 			{
 				result.setProperty("classification",
 				                   rightOrLeftClassification);
@@ -784,7 +784,7 @@ FROM   (" + lastGenCadIdsSqlStr + @") max_qry
 
 				// warning! Possibility of empty string!
 				string accepted3dClasses = "";
-				if (!Util.HasCachedValue(requiredThreeDTypes))
+				if (!Util.IsNullOrEmpty(requiredThreeDTypes))
 				{
 					string[] requiredThreeDTypes_l = Util.SplitByDelimiter(requiredThreeDTypes,
 					                                                       "|",
@@ -846,7 +846,7 @@ FROM   (" + lastGenCadIdsSqlStr + @") max_qry
 				fullClassName = sessionInfo.GetFilteredModelsForParts();
 				// A custom server method named by the setting replaces the built-in SQL. It
 				// receives the IN list and the filter string as parameters.
-				if (!Util.HasCachedValue(fullClassName))
+				if (!Util.IsNullOrEmpty(fullClassName))
 				{
 					useDefaultImplementationInsteadOfCustom = false;
 				}
@@ -1116,7 +1116,7 @@ FROM   (" + lastGenCadIdsSqlStr + @") max_qry
 							                   ref convertedElement);
 							string partId = convertedElement.getID();
 
-							if (!Util.HasCachedValue(partId))
+							if (!Util.IsNullOrEmpty(partId))
 							{
 								partIdToPartHashtable.Add(partId,
 								                          convertedElement);
@@ -1140,7 +1140,7 @@ FROM   (" + lastGenCadIdsSqlStr + @") max_qry
 							{
 								var cadId = partCadIdToPartCadRelHashtable[convertedElement.getID()];
 
-								if (!Util.HasCachedValue(cadId) && !partCadIdToPartCadHashtable.ContainsKey(cadId))
+								if (!Util.IsNullOrEmpty(cadId) && !partCadIdToPartCadHashtable.ContainsKey(cadId))
 								{
 									partCadIdToPartCadHashtable.Add(cadId,
 									                                convertedElement);
@@ -1554,9 +1554,9 @@ UNION
 					// override the action if needed!
 					string overridingActionName = sessionInfo.GetExpandCadStrucAction();
 
-					// Util.HasCachedValue returning false for the override name is the condition
+					// Util.IsNullOrEmpty returning false for the override name is the condition
 					// under which the outer action is replaced and the switch is traced.
-					if (!Util.HasCachedValue(overridingActionName))
+					if (!Util.IsNullOrEmpty(overridingActionName))
 					{
 						sessionInfo.GetTempFileWriter().WriteLine("PdmTree.ExpandCadStructureRelationLeftToRight -> overriding action ('" +
 						                                          actionAlias + "' -> '" + overridingActionName + "')",

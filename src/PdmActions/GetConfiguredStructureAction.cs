@@ -29,7 +29,7 @@ namespace PdmActions
                         string vInfo = RequestElement.GetAttribute("information");
                         LogWriter.WriteLine("GetConfiguredStructure.PerformAction -> Information:'" + vInfo + "'", true);
 
-                        if (!ArasHelper.HasCachedValue(vInfo))
+                        if (!ArasHelper.IsNullOrEmpty(vInfo))
                         {
                             string[] vInfoStringArray = vInfo.Split(' ');
                             LogWriter.WriteLine("GetConfiguredStructure.PerformAction -> InfoStringArray.Length:'" + vInfoStringArray.Length + "'", true);

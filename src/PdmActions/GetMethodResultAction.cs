@@ -29,7 +29,7 @@ namespace PdmActions
             string additionalInfo2 = XmlQuery.GetElementValue(RequestElement, new List<string>() { "o", "a" }, "name", vAdditionalInfoDictionary["GetMethodResultMethodAdditionalInfoAttribute"]);
             LogWriter.WriteLine("GetMethodResult.PerformAction -> AdditionalInfoXmlStr:'" + additionalInfo + "', AdditionalInfoXmlStr2:'" + additionalInfo2 + "'", true);
 
-            if ((ArasHelper.HasCachedValue(additionalInfo) || additionalInfo.Equals("-")) && !ArasHelper.HasCachedValue(additionalInfo2))
+            if ((ArasHelper.IsNullOrEmpty(additionalInfo) || additionalInfo.Equals("-")) && !ArasHelper.IsNullOrEmpty(additionalInfo2))
             {
                 additionalInfo = additionalInfo2;
             }
@@ -42,7 +42,7 @@ namespace PdmActions
             {
                 methodResult = Innovator.newItem();
 
-                if (ArasHelper.HasCachedValue(additionalInfo) || additionalInfo.Equals("-"))
+                if (ArasHelper.IsNullOrEmpty(additionalInfo) || additionalInfo.Equals("-"))
                 {
                     methodResult = Innovator.applyMethod(getMethodResultMethod, getMethodResultMethodItemBody);
                 }

@@ -126,7 +126,7 @@ namespace PdmActions
 
                 string strContextProductMethod = SessionInfo.GetContextProductMethod();
                 // Context products are only added when a context product method is configured.
-                if (!((ArasUtilities)ArasHelper).HasCachedValue(strContextProductMethod))
+                if (!((ArasUtilities)ArasHelper).IsNullOrEmpty(strContextProductMethod))
                 {
                     // get context product information
                     this.AddContextProducts(ref preWindchillModel);
@@ -174,7 +174,7 @@ namespace PdmActions
             string strContextProductMethod = SessionInfo.GetContextProductMethod();
             // Repeated here so the method cannot be called without a configured context product
             // method.
-            if (((ArasUtilities)ArasHelper).HasCachedValue(strContextProductMethod))
+            if (((ArasUtilities)ArasHelper).IsNullOrEmpty(strContextProductMethod))
             {
                 throw new PwbArasCommon.PwbException("contextProductMethod not defined", "");
             }

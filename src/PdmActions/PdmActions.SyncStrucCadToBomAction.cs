@@ -608,9 +608,9 @@ namespace PdmActions
         return;
       }
 
-      // Whether HasCachedValue holds for the given name decides between taking every instance and
+      // Whether IsNullOrEmpty holds for the given name decides between taking every instance and
       // taking the one named instance.
-      if (((ArasUtilities)ArasHelper).HasCachedValue(childInstanceName))
+      if (((ArasUtilities)ArasHelper).IsNullOrEmpty(childInstanceName))
       {
         foreach (ChildPartInstanceInfo aInfo in instanceInfoDict.Values)
         {

@@ -215,7 +215,7 @@ namespace PdmActions
 				CreatedRelation = GetArasUtil().CreateRelation(Innovator, ref item, rightItem, relationType, attributes, versionMode, SessionInfo.IsCreateDeleteRelsUpdSrcItem(), out var AmlString);
 
 				LogWriter.WriteLine("PdmNode.CreateRelation -> created relation on '" + DescribeDetailed(true) + "'(" + CurrentItem().getID() + "/" + CurrentItem().getProperty("generation") + ") -> '" + relationType + "'/'" + item.getID() + "'");
-				if (!((ArasUtilities) ArasHelper).HasCachedValue(AmlString)) { LogWriter.WriteLine("PdmNode.CreateRelation -> LogMsg:[" + AmlString + "]"); }
+				if (!((ArasUtilities) ArasHelper).IsNullOrEmpty(AmlString)) { LogWriter.WriteLine("PdmNode.CreateRelation -> LogMsg:[" + AmlString + "]"); }
 
 				((ArasUtilities) GetArasUtil()).RequireItem(CreatedRelation);
 			}
@@ -334,7 +334,7 @@ namespace PdmActions
 
 				// The "between" text is added only when both descriptions have a value; otherwise
 				// the message names just the relation type.
-				if (!((ArasUtilities)ArasHelper).HasCachedValue(ObjectOne) && !((ArasUtilities)ArasHelper).HasCachedValue(ObjectTwo)) { Message.Append(" between '" + ObjectOne + "' and '" + ObjectTwo + "'"); }
+				if (!((ArasUtilities)ArasHelper).IsNullOrEmpty(ObjectOne) && !((ArasUtilities)ArasHelper).IsNullOrEmpty(ObjectTwo)) { Message.Append(" between '" + ObjectOne + "' and '" + ObjectTwo + "'"); }
 			}
 			catch (Exception ex)
 			{
@@ -458,7 +458,7 @@ namespace PdmActions
 			}
 			finally
 			{
-				if (!((ArasUtilities) ArasHelper).HasCachedValue(LogMsg)) { LogWriter.WriteLine("PdmNode.DeleteRelation -> LogMsg:[" + LogMsg + "]"); }
+				if (!((ArasUtilities) ArasHelper).IsNullOrEmpty(LogMsg)) { LogWriter.WriteLine("PdmNode.DeleteRelation -> LogMsg:[" + LogMsg + "]"); }
             }
 
             IsDirty = false;
@@ -498,7 +498,7 @@ namespace PdmActions
 					    var ParentString      = ((PdmNodeBase) PdmNodeWithParent).Describe();
 					    var ChildString       = ((PdmNodeBase) PdmNodeWithChild).Describe();
 
-					    if (!((ArasUtilities)ArasHelper).HasCachedValue(ParentString) && !((ArasUtilities)ArasHelper).HasCachedValue(ChildString))
+					    if (!((ArasUtilities)ArasHelper).IsNullOrEmpty(ParentString) && !((ArasUtilities)ArasHelper).IsNullOrEmpty(ChildString))
 					    {
 						    Message = Message + " between '" + ParentString + "' and '" + ChildString + "'";
 					    }
@@ -642,7 +642,7 @@ namespace PdmActions
 			{
 				var Value = RefreshResult.getProperty(Key);
 
-				if(!((ArasUtilities) ArasHelper).HasCachedValue(Value))
+				if(!((ArasUtilities) ArasHelper).IsNullOrEmpty(Value))
 				{
 					IdentAttrValues.Add(Key, Value);
 				}
@@ -764,7 +764,7 @@ namespace PdmActions
 			// Lifecycle Information
 			string SupersededByObjectId = CurrentItem().getProperty( SessionInfo.GetObjSupersededByAttr());
 
-			if (!((ArasUtilities) ArasHelper).HasCachedValue(SupersededByObjectId))
+			if (!((ArasUtilities) ArasHelper).IsNullOrEmpty(SupersededByObjectId))
 			{
 				SetAttribute("PwbSupersededByObject", SupersededByObjectId);
 			}
@@ -922,7 +922,7 @@ namespace PdmActions
 
                         LogWriter.WriteLine("PdmNode.BuildAttributeDictionary -> NewestGenerationLockedById:'" + HighestGenLockerUserId + "'", true);
 
-                        if (!((ArasUtilities) ArasHelper).HasCachedValue(HighestGenLockerUserId))
+                        if (!((ArasUtilities) ArasHelper).IsNullOrEmpty(HighestGenLockerUserId))
                         {
                             var IdentUser = SessionInfo.GetUserItem(HighestGenLockerUserId);
                             var DynName             = IdentUser.getProperty("login_name");
@@ -984,7 +984,7 @@ namespace PdmActions
 				{
 					// Relationships are skipped when no relationship type is given or when the
 					// first related item has another type.
-					if (((ArasUtilities) ArasHelper).HasCachedValue(nullRelationType))
+					if (((ArasUtilities) ArasHelper).IsNullOrEmpty(nullRelationType))
 					{
 						LogWriter.WriteLine("aPdmNode.PdmAttrsAmlToDict -> this type:'" + XsiType + "', GetNullRelsOfType:'" + nullRelationType + "' -> continuing", true);
 						continue;
@@ -1003,7 +1003,7 @@ namespace PdmActions
 					if (FirstItem != null)
 					{
 						var FirstType = FirstItem.Attributes.GetNamedItem("type");
-						if (FirstType != null && !((ArasUtilities) ArasHelper).HasCachedValue(FirstType.Value) && FirstType.Value.Equals(nullRelationType))
+						if (FirstType != null && !((ArasUtilities) ArasHelper).IsNullOrEmpty(FirstType.Value) && FirstType.Value.Equals(nullRelationType))
 						{
 							skipRelationships = false;
 						}
@@ -1019,7 +1019,7 @@ namespace PdmActions
 						if (CurrentNode != null)
 						{
 							var TypeAttribute = CurrentNode.Attributes.GetNamedItem("type");
-							if (TypeAttribute != null && !((ArasUtilities) ArasHelper).HasCachedValue(TypeAttribute.Value))
+							if (TypeAttribute != null && !((ArasUtilities) ArasHelper).IsNullOrEmpty(TypeAttribute.Value))
 							{
 								var ChildType = TypeAttribute.Value;
 									if (ChildType.Equals(nullRelationType))
@@ -1032,7 +1032,7 @@ namespace PdmActions
 										{
 											LogWriter.WriteLine("PdmNode.PdmAttrsAmlToDict -> (" + Index + "/" + RelatedItems.Count + ") ItemId == null !", true);
 										}
-										else if (((ArasUtilities)ArasHelper).HasCachedValue(ChildId.Value))
+										else if (((ArasUtilities)ArasHelper).IsNullOrEmpty(ChildId.Value))
 										{
 											LogWriter.WriteLine("PdmNode.PdmAttrsAmlToDict -> (" + Index + "/" + RelatedItems.Count + ") IsNullOrEmpty(ItemId.Value) !", true);
 										}
@@ -1062,7 +1062,7 @@ namespace PdmActions
 				Checksum = "";
 				KeyedName = GetKeyedNameFromXmlElement(ChildNode, out _AttrText, applyKeyedName);
 
-				if (!((ArasUtilities)ArasHelper).HasCachedValue(KeyedName))
+				if (!((ArasUtilities)ArasHelper).IsNullOrEmpty(KeyedName))
 				{
 					KeyedValue = KeyedName;
                     XChildType = GetKeyStringFromXmlElement(ChildNode);
@@ -1113,7 +1113,7 @@ namespace PdmActions
             try
 			{
 			    var Xsi = element.Attributes.GetNamedItem("type");
-			    if (Xsi != null && !((ArasUtilities) ArasHelper).HasCachedValue(Xsi.Value))
+			    if (Xsi != null && !((ArasUtilities) ArasHelper).IsNullOrEmpty(Xsi.Value))
 			    {
 				    Type = Xsi.Value;
 			    }
@@ -1176,7 +1176,7 @@ namespace PdmActions
             var KeyedName   = "keyed_name";
 
 			var Attribute = element.Attributes.GetNamedItem(KeyedName);
-			if (Attribute != null && !((ArasUtilities) ArasHelper).HasCachedValue(Attribute.Value))
+			if (Attribute != null && !((ArasUtilities) ArasHelper).IsNullOrEmpty(Attribute.Value))
 			{
 				Checksum = Attribute.Value;
 			}
@@ -1203,7 +1203,7 @@ namespace PdmActions
 					if (RelationNode.ChildNodes.Count == 0)
 					{
 						RelId = RelationNode.InnerText;
-						if (!((ArasUtilities) ArasHelper).HasCachedValue(RelId))
+						if (!((ArasUtilities) ArasHelper).IsNullOrEmpty(RelId))
 							return RelId;
 
 						continue;
@@ -1213,7 +1213,7 @@ namespace PdmActions
                     if (RelationElement != null)
                     {
                         RelId = RelationElement.GetAttribute("id");
-                        if (!((ArasUtilities) ArasHelper).HasCachedValue(RelId))
+                        if (!((ArasUtilities) ArasHelper).IsNullOrEmpty(RelId))
 	                        return RelId;
                     }
                 }
@@ -1256,7 +1256,7 @@ namespace PdmActions
 						    if (stem.Name.Equals("checksum"))
 						    {
 							    Checksum = stem.InnerText;
-							    if (!((ArasUtilities) ArasHelper).HasCachedValue(Checksum))
+							    if (!((ArasUtilities) ArasHelper).IsNullOrEmpty(Checksum))
 							    {
 								    return Checksum;
 							    }
@@ -1305,7 +1305,7 @@ namespace PdmActions
 
 				var KeyedName = ChildNode.GetAttribute("keyed_name");
 
-				if (((ArasUtilities) ArasHelper).HasCachedValue(KeyedName))
+				if (((ArasUtilities) ArasHelper).IsNullOrEmpty(KeyedName))
 				{
 					KeyedName = ChildNode.InnerText;
 				}
@@ -1475,13 +1475,13 @@ namespace PdmActions
 			// already starts with "/" is kept as it is.
 			var Class = ClassifierLookup.GetElementValue(xmlElement, "classification");
 
-			if (!((ArasUtilities) ArasHelper).HasCachedValue(Class) && !Class.StartsWith("/") )
+			if (!((ArasUtilities) ArasHelper).IsNullOrEmpty(Class) && !Class.StartsWith("/") )
 			{
 				Class = "/" + xmlElement.GetAttribute("type") + "/" + Class;
 			}
 
 			// No 'classification' property -> return the item type
-			if (((ArasUtilities) ArasHelper).HasCachedValue(Class))
+			if (((ArasUtilities) ArasHelper).IsNullOrEmpty(Class))
 			{
 				Class = XsiType;
 			}

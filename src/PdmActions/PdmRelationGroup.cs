@@ -76,7 +76,7 @@ namespace PdmActions
             foreach (PdmRelation childRel in _Relations)
             {
                 string AttributeValue = ((PdmNodeBase)childRel).GetItemProperty(AttributeName);
-                if (((ArasUtilities)arasUtil).HasCachedValue(AttributeValue))
+                if (((ArasUtilities)arasUtil).IsNullOrEmpty(AttributeValue))
                 {
                     IDictionary<string, Item> AttributeIRs = childRel.IsLockedByUser2();
                     foreach (KeyValuePair<string, Item> item in AttributeIRs)

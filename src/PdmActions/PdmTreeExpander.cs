@@ -211,16 +211,16 @@ namespace PdmActions
 
         private Item QueryCadStructureByIdForTopNodes(string id, string IdType, string RelationType, string Classification, string AlternativeProperty)
         {
-            // The resolution falls back to "AsSaved" when HasCachedValue is true for the given
+            // The resolution falls back to "AsSaved" when IsNullOrEmpty is true for the given
             // value.
-            if (arasUtil.HasCachedValue(AlternativeProperty))
+            if (arasUtil.IsNullOrEmpty(AlternativeProperty))
             {
                 AlternativeProperty = "AsSaved";
             }
             string classificationRestriction_cad;
-            // When HasCachedValue is true for the classification, no classification filter is
+            // When IsNullOrEmpty is true for the classification, no classification filter is
             // applied.
-            if (arasUtil.HasCachedValue(Classification))
+            if (arasUtil.IsNullOrEmpty(Classification))
             {
                 classificationRestriction_cad = "";
             }
@@ -265,12 +265,12 @@ namespace PdmActions
 
         private Item QueryCadStructureByIdListStr(string IdListStr, string IdType, string RelationType, string Classification, int NumberOfRepeats, string AlternativeProperty, bool IsLeftToRight)
         {
-            if (arasUtil.HasCachedValue(AlternativeProperty))
+            if (arasUtil.IsNullOrEmpty(AlternativeProperty))
             {
                 AlternativeProperty = "AsSaved";
             }
             string classificationRestriction_cad;
-            if (arasUtil.HasCachedValue(Classification))
+            if (arasUtil.IsNullOrEmpty(Classification))
             {
                 classificationRestriction_cad = "";
             }
@@ -279,7 +279,7 @@ namespace PdmActions
                 classificationRestriction_cad = "<classification condition='eq'>" + SecurityElement.Escape(Classification) + "</classification>";
             }
 
-            if (settings.IsExpandLinksOnMultiExpand() && (settings.GetPerformanceExpandMethodLevel() != PerformanceExpandMethodLevel.One) && !arasUtil.HasCachedValue(Classification))
+            if (settings.IsExpandLinksOnMultiExpand() && (settings.GetPerformanceExpandMethodLevel() != PerformanceExpandMethodLevel.One) && !arasUtil.IsNullOrEmpty(Classification))
             {
                 // The last path segment is the classification name, so "A/B/C" gives "C". Empty
                 // segments are dropped, so a trailing "/" does not yield an empty name.
@@ -315,7 +315,7 @@ namespace PdmActions
             }
 
             string classificationRestriction_related = "";
-            if (!arasUtil.HasCachedValue(rootClassification))
+            if (!arasUtil.IsNullOrEmpty(rootClassification))
             {
                 PdmNodeUtil nodeUtil = new PdmNodeUtil();
                 string classification = nodeUtil.GetSubClass(rootClassification);
@@ -325,7 +325,7 @@ namespace PdmActions
             // A configured action name replaces the level-based resolve action, but not the
             // relationship expand action.
             string resolveAction_local = settings.GetExpandCadStrucAction();
-            if (!arasUtil.HasCachedValue(resolveAction_local))
+            if (!arasUtil.IsNullOrEmpty(resolveAction_local))
             {
                 logWriter.WriteLine("PdmTree.ExpandCadStructureRelationLeftToRight -> overriding action ('" + resolveAction + "' -> '" + resolveAction_local + "')", true);
                 resolveAction = resolveAction_local;
@@ -334,7 +334,7 @@ namespace PdmActions
             string resolveTypeRestrictionAttribute = settings.GetExpandCadStrucResolutionAmlTag();
             string repeatPropRestrictionAttribute = "";
             string repeatPropRestrictionProperty = settings.GetExpandCadStrucRepeatProp();
-            if (!arasUtil.HasCachedValue(repeatPropRestrictionProperty))
+            if (!arasUtil.IsNullOrEmpty(repeatPropRestrictionProperty))
             {
                 // repeatProp is added only when a restriction property is configured.
                 repeatPropRestrictionAttribute = " repeatProp='" + repeatPropRestrictionProperty + "'";
@@ -596,8 +596,8 @@ namespace PdmActions
 
         private void HandleResolvedRelation(Item sourceItem, Item relationshipItem, Item[] instanceItems, Item targetItem, bool isLeftToRight)
         {
-            // When HasCachedValue is true for the target id, the resolved relation is ignored.
-            if (arasUtil.HasCachedValue(targetItem.getID()))
+            // When IsNullOrEmpty is true for the target id, the resolved relation is ignored.
+            if (arasUtil.IsNullOrEmpty(targetItem.getID()))
             {
                 return;
             }
@@ -646,7 +646,7 @@ namespace PdmActions
             bool finalResultCheck = false;
             // Variant expand applies to part structure, and to CAD structure classes when variant
             // expand is on, and only with expand info.
-            if (IsLeftToRight && !arasUtil.HasCachedValue(expandInfo) && (strRelationClass == settings.GetBomPartStructMainClass() || settings.IsUseCadStructureVariantExpand() && settings.IsBomStructureClass(strRelationClass)))
+            if (IsLeftToRight && !arasUtil.IsNullOrEmpty(expandInfo) && (strRelationClass == settings.GetBomPartStructMainClass() || settings.IsUseCadStructureVariantExpand() && settings.IsBomStructureClass(strRelationClass)))
             {
                 logWriter.WriteLine("PdmTree.Expand -> variant expand with relation type '" + strRelationClass + "' and variant '" + expandInfo + "'", true);
 
@@ -820,9 +820,9 @@ namespace PdmActions
                             {
                                 string targetId = relatedIdNode.Value;
                                 string targetType = relatedIdNode.GetAttribute("type", "");
-                                // When HasCachedValue is true for type or id, this relation is
+                                // When IsNullOrEmpty is true for type or id, this relation is
                                 // skipped.
-                                if (arasUtil.HasCachedValue(targetType) || arasUtil.HasCachedValue(targetId))
+                                if (arasUtil.IsNullOrEmpty(targetType) || arasUtil.IsNullOrEmpty(targetId))
                                 {
                                     logWriter.WriteLine("PdmTree.HandleMultiExpandResult -> Type:'" + targetType + "', TargetId:'" + targetId + "' -> continuing", true);
                                     continue;
@@ -866,7 +866,7 @@ namespace PdmActions
                         }
                     }
                     PdmRelation relation = new PdmRelation(innovator, settings, sourceObject, relationItem, targetObject, true, ref logWriter);
-                    if (!arasUtil.HasCachedValue(expandMode))
+                    if (!arasUtil.IsNullOrEmpty(expandMode))
                     {
                         // Records the expand mode on the relation.
                         relation.GetItemProperty(expandMode);
@@ -924,7 +924,7 @@ namespace PdmActions
                 logWriter.WriteLine("PdmTree.LeftToRightMultiExpand -> ('" + isPartStructure.ToString() + "') / ('" + settings.IsUseCadStructureVariantExpand().ToString() + "' / '" + isCadStructure.ToString() + "') / '" + expandInfo + "'", true);
                 // The CAD structure expand value is stored on the session, so it also affects
                 // later requests that read it from settings.
-                if (isCadStructure && !arasUtil.HasCachedValue(expandInfo))
+                if (isCadStructure && !arasUtil.IsNullOrEmpty(expandInfo))
                 {
                     settings.SetSourceSessionKey(expandInfo);
                 }
@@ -1122,8 +1122,8 @@ namespace PdmActions
                     trace.WriteMessage("after _ExpandUtilObj.ExpandMultiLevel");
                 }
 
-                // When HasCachedValue is true for the location, no expand mode is passed on.
-                if (arasUtil.HasCachedValue(AllowAdditionalVariantInfo))
+                // When IsNullOrEmpty is true for the location, no expand mode is passed on.
+                if (arasUtil.IsNullOrEmpty(AllowAdditionalVariantInfo))
                 {
                     HandleMultiExpandResult(result, NumberOfLevels, ref RelatedIdList, strRelationClass);
                 }
@@ -1336,7 +1336,7 @@ namespace PdmActions
                 return false;
             }
 
-            if (arasUtil.HasCachedValue(AlsoSelectPartFile))
+            if (arasUtil.IsNullOrEmpty(AlsoSelectPartFile))
             {
                 HandleMultiExpandResult(result, 1, ref RelatedIdList, RelationshipType);
             }
@@ -1366,7 +1366,7 @@ namespace PdmActions
             {
                 variantResolving = false;
             }
-            bool singleLevelWithAdditionalQuery = !arasUtil.HasCachedValue(addtionalQueryString);
+            bool singleLevelWithAdditionalQuery = !arasUtil.IsNullOrEmpty(addtionalQueryString);
             bool refreshRelationItem = true;
 
             if (RelationshipType == settings.GetDocStructMainClass() && singleLevelWithAdditionalQuery && IsLeftToRight)
@@ -1436,7 +1436,7 @@ namespace PdmActions
             for (int index = 0; index < resultItems.Length; index++)
             {
                 Item relationItem = resultItems[index];
-                if (!arasUtil.HasCachedValue(relationItem.getID()))
+                if (!arasUtil.IsNullOrEmpty(relationItem.getID()))
                 {
                     PdmObject2 sourceObject = null;
                     PdmObject2 targetObject = null;
@@ -1663,7 +1663,7 @@ namespace PdmActions
                 string targetType = refreshedItem.getPropertyAttribute(targetProperty, "type");
                 // For where-used, the source type can be missing on source_id; the name in
                 // source_type is used instead.
-                if (arasUtil.HasCachedValue(targetType) && targetProperty.Equals("source_id"))
+                if (arasUtil.IsNullOrEmpty(targetType) && targetProperty.Equals("source_id"))
                 {
                     targetType = refreshedItem.getPropertyAttribute("source_type", "name");
                 }
@@ -1738,9 +1738,9 @@ namespace PdmActions
             Item sourceItem = innovator.getItemById(sourceType, sourceId);
             arasUtil.RequireItem(sourceItem, string.Format(notFoundMessage, sourceType, sourceId), null);
             Item targetItem = null;
-            if (!arasUtil.HasCachedValue(targetType) && !arasUtil.HasCachedValue(targetId))
+            if (!arasUtil.IsNullOrEmpty(targetType) && !arasUtil.IsNullOrEmpty(targetId))
             {
-                // The target is fetched only when HasCachedValue is false for both type and id;
+                // The target is fetched only when IsNullOrEmpty is false for both type and id;
                 // otherwise the relation has no target object.
                 targetItem = innovator.getItemById(targetType, targetId);
                 arasUtil.RequireItem(targetItem, string.Format(notFoundMessage, targetType, targetId), null);
@@ -1839,7 +1839,7 @@ namespace PdmActions
             // A superseded item gets an empty group or an object entry only when its id is set and
             // not already a target. Registering an empty contained group makes the item count as
             // already expanded on source expands.
-            if (!arasUtil.HasCachedValue(itemId) && !expandedRelations.ContainsKey(itemId))
+            if (!arasUtil.IsNullOrEmpty(itemId) && !expandedRelations.ContainsKey(itemId))
             {
                 Item supersededItem = innovator.getItemById(itemType, itemId);
                 if (supersededItem == null || supersededItem.isError())

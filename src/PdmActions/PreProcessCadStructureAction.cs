@@ -39,9 +39,9 @@ namespace PdmActions
                     preProcessCadStructureMethodName = this.SessionInfo.GetPreProcessCadStructure();
                 }
                 
-                // The flag is taken from HasCachedValue on the method name; when it is true the
+                // The flag is taken from IsNullOrEmpty on the method name; when it is true the
                 // action reports the setting as undefined and returns without calling anything.
-                bool isPreProcessCadStructureMethodNameMissing = this.ArasHelper.HasCachedValue(preProcessCadStructureMethodName);
+                bool isPreProcessCadStructureMethodNameMissing = this.ArasHelper.IsNullOrEmpty(preProcessCadStructureMethodName);
 
                 if (isPreProcessCadStructureMethodNameMissing)
                 {

@@ -187,9 +187,9 @@ internal class ProcessMultishapeAction : CadSync.PdmAction
                     true);
 
                 var scmMultishapeDefine = SessionInfo.GetDefineMultishapeMethod();
-                // This uses the same HasCachedValue check as the other configured-method lookups,
+                // This uses the same IsNullOrEmpty check as the other configured-method lookups,
                 // which throws when it reports true.
-                if (((CadSync.ArasUtilities)ArasHelper).HasCachedValue(scmMultishapeDefine))
+                if (((CadSync.ArasUtilities)ArasHelper).IsNullOrEmpty(scmMultishapeDefine))
                 {
                     throw new PwbArasCommon.PwbException(
                         "The server method 'CustomMethod_DefineMultishape' is not defined. Please contact your administrator.",

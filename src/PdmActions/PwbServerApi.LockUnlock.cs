@@ -304,7 +304,7 @@ internal class LockUnlockAction : PdmAction
     {
         string clientChecksum = XmlQuery.GetSingleNodeValue(objNode, "a[@name=\"PwbInfo\"]/v[@name=\"PwbFileChecksum\"]");
 
-        if(!ArasHelper.HasCachedValue(clientChecksum))
+        if(!ArasHelper.IsNullOrEmpty(clientChecksum))
         {
             // set the file item in the PDM part to "select" the minimum of attributes
             Item fileItem = parentItem.getPropertyItem(SessionInfo.GetNativeFileAttribute());

@@ -33,7 +33,7 @@ internal class MultiExpandAction : PdmAction
             // A missing or unparsable NbNodesPerResponse leaves the value at 0. A parse failure is
             // logged and does not stop the request.
             int maxCount = 0;
-            if(!this.ArasHelper.HasCachedValue(sVal))
+            if(!this.ArasHelper.IsNullOrEmpty(sVal))
             {
                 try
                 {
@@ -228,7 +228,7 @@ internal class MultiExpandAction : PdmAction
             string info = RequestElement.GetAttribute("information");
             LogWriter.WriteLine("MultiExpand.CheckForExpandLevels -> Information:'" + info + "'", true);
 
-            if(!this.ArasHelper.HasCachedValue(info)
+            if(!this.ArasHelper.IsNullOrEmpty(info)
                 && (!info.Equals("-")))
             {
                 var strArr = info.Split('=');

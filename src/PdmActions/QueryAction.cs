@@ -49,7 +49,7 @@ namespace PdmActions
             {
                 string AttributeName = Condition.GetAttribute("name");
                 string AttributeValue = Condition.InnerText;
-                if (!ArasHelper.HasCachedValue(AttributeValue))
+                if (!ArasHelper.IsNullOrEmpty(AttributeValue))
                 {
                     if (QueryAttributes.ContainsKey(AttributeName))
                     {

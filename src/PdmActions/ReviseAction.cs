@@ -174,7 +174,7 @@ namespace PdmActions
 								{
 									string name = ((PdmNodeBase)pdmObj3).GetStaticAttribute(SessionInfo.GetOldFileNamePwbAttr()).Key;
 									IDictionary<string, string> dictionary = null;
-									if (!((ArasUtilities)ArasHelper).HasCachedValue(name))
+									if (!((ArasUtilities)ArasHelper).IsNullOrEmpty(name))
 									{
 										dictionary = new Dictionary<string, string>();
 										dictionary.Add(SessionInfo.GetOldFileNamePwbAttr(), name);

@@ -52,9 +52,9 @@ namespace PdmActions
 
             // 1. get 'type' attribute
             string inputType = requestInformationArray[0];
-            // HasCachedValue is used here as the emptiness check: a true result rejects the
+            // IsNullOrEmpty is used here as the emptiness check: a true result rejects the
             // request with a "MethodType is empty" error.
-            if (ArasHelper.HasCachedValue(inputType))
+            if (ArasHelper.IsNullOrEmpty(inputType))
             {
                 throw new PwbArasCommon.PwbException("CallServerMethod.PerformAction -> MethodType is empty!", "");
             }
@@ -87,7 +87,7 @@ namespace PdmActions
             string[] inputMethodInfoArr = inputMethodName.Split(':');
             LogWriter.WriteLine("CallServerMethod.PerformAction -> methodInfo:'" + inputMethodName + "' (" + inputMethodInfoArr.Length + ") entries.", true);
             string methodName = inputMethodInfoArr[0];
-            if (ArasHelper.HasCachedValue(methodName))
+            if (ArasHelper.IsNullOrEmpty(methodName))
             {
                 throw new PwbArasCommon.PwbException("CallServerMethod.PerformAction -> MethodName is empty!", "");
             }
@@ -143,7 +143,7 @@ namespace PdmActions
                 string processMultipleNodesValue = this.RequestElement.GetAttribute(processMultipleNodesStr);
                 // The value is only taken when present; a missing attribute leaves the flag false
                 // and the method is called once per node.
-                if (!ArasHelper.HasCachedValue(processMultipleNodesValue))
+                if (!ArasHelper.IsNullOrEmpty(processMultipleNodesValue))
                 {
                     dialogAttrDict.Add(processMultipleNodesStr, processMultipleNodesValue);
                 }
@@ -585,11 +585,11 @@ namespace PdmActions
         private void CallCustomMethodInternal(string methodName, string id, string type, string classification, string dialogAttrString, string dialogAttrTypesString, string objectAttributes = "", string attributes = "")
         {
             LogWriter.WriteLine("CallServerMethod.CallCustomMethodInternal -> calling '" + methodName + "' with '" + type + "'/'" + id + "' / '" + classification + "'", true);
-            if (!ArasHelper.HasCachedValue(dialogAttrString))
+            if (!ArasHelper.IsNullOrEmpty(dialogAttrString))
             {
                 LogWriter.WriteLine("CallServerMethod.CallCustomMethodInternal -> InputDialogAttrString:'" + dialogAttrString + "'", true);
             }
-            if (!ArasHelper.HasCachedValue(dialogAttrTypesString))
+            if (!ArasHelper.IsNullOrEmpty(dialogAttrTypesString))
             {
                 LogWriter.WriteLine("CallServerMethod.CallCustomMethodInternal -> InputDialogAttrTypesString:'" + dialogAttrTypesString + "'", true);
             }

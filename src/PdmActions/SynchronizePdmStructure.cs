@@ -265,9 +265,9 @@ namespace PdmActions {
                 if (GetTransactionState() == ModeF2.Fourth) { SetTransactionState(ModeF2.First); }
 
                 string postProcNewItemMethod = SessionInfo.GetPostProcNewItem();
-                // The post-processing hook runs only when HasCachedValue is false for the
+                // The post-processing hook runs only when IsNullOrEmpty is false for the
                 // configured method name.
-                if (!((ArasUtilities)ArasHelper).HasCachedValue(postProcNewItemMethod)) {
+                if (!((ArasUtilities)ArasHelper).IsNullOrEmpty(postProcNewItemMethod)) {
                     opEntry.WriteMessage("before PostProcNewItemMethod processing");
                     // In non-BOM mode, the main file object is given the file objects of the
                     // processed children as expanded objects before post-processing. A failure
@@ -306,7 +306,7 @@ namespace PdmActions {
                         bool mapAdditionalDeleted;
                         if (newlyCreatedPartPdmObj.GetStoredDocInfo(out postProcNodeName, out cadNodeName, out mapAdditionalAdded, out mapAdditionalDeleted)) {
                             string concatenatedChildInfoStr = GetChildNodeInfoString(newlyCreatedPartPdmObj);
-                            if (!((ArasUtilities)ArasHelper).HasCachedValue(concatenatedChildInfoStr)) {
+                            if (!((ArasUtilities)ArasHelper).IsNullOrEmpty(concatenatedChildInfoStr)) {
                                 LogWriter.WriteLine("SynchronizePdmStructure.PerformAction -> before post-processing new object:" + ((PdmNodeBase)newlyCreatedPartPdmObj).DescribeDetailed(true) + "': ConcatenatedChildInfoStr:'" + concatenatedChildInfoStr + "'", true);
                             }
 
@@ -452,7 +452,7 @@ namespace PdmActions {
                         bool mapAdditionalAdded;
                         bool mapAdditionalDeleted;
                         if (aChildCadObj.GetStoredDocInfo(out postProcNodeName, out cadNodeName, out mapAdditionalAdded, out mapAdditionalDeleted)) {
-                            // Values for which HasCachedValue is true are written as "-", which
+                            // Values for which IsNullOrEmpty is true are written as "-", which
                             // keeps the '|' field count fixed.
                             childItemNumber = StringOrSubstitute(childItemNumber);
                             postProcNodeName = StringOrSubstitute(postProcNodeName);
@@ -474,11 +474,11 @@ namespace PdmActions {
         }
 
         /// <summary>
-        /// Replaces the value with "-" when HasCachedValue is true; otherwise it is returned
+        /// Replaces the value with "-" when IsNullOrEmpty is true; otherwise it is returned
         /// unchanged.
         /// </summary>
         private string StringOrSubstitute(string strOrSubstitute) {
-            if (((ArasUtilities)ArasHelper).HasCachedValue(strOrSubstitute)) { strOrSubstitute = "-"; }
+            if (((ArasUtilities)ArasHelper).IsNullOrEmpty(strOrSubstitute)) { strOrSubstitute = "-"; }
             return strOrSubstitute;
         }
 
@@ -665,7 +665,7 @@ namespace PdmActions {
                             string instanceName = childNodeObj.GetRelatedPdmObject().CadInstanceName();
                             string rightIdToBeDeleted = childNodeObj.GetRelatedPdmObject().RightNodeId();
                             string supersededRightId = ((StructurePsnNodeForSync)childNodeObj).CustomSyncInfos().PrevStepSupersedesValue();
-                            if (!((ArasUtilities)ArasHelper).HasCachedValue(instanceName)) {
+                            if (!((ArasUtilities)ArasHelper).IsNullOrEmpty(instanceName)) {
                                 LogWriter.WriteLine("SynchronizePdmStructure.ProcessChildCadDocuments -> processing instance name :'" + instanceName + "'", true);
                                 IDictionary<string, PdmRelation> mapCurRelIdChildNodeInfoObj = new Dictionary<string, PdmRelation>();
                                 PdmObject2 conStrPdmObj = null;
@@ -748,9 +748,9 @@ namespace PdmActions {
                         XmlElement structRelElem = ((PdmFileNode)childNodeObj.GetRelatedPdmObject()).RootElement;
                         string instanceName = XmlQuery.GetSingleNodeValue(structRelElem, "pdmNode/" + SessionInfo.GetPropertiesTag() + "/a[@name=\"" + SessionInfo.GetInstanceNamePwbInfoAttr() + "\"]");
                         LogWriter.WriteLine("SynchronizePdmStructure.ProcessChildCadDocuments -> delete instance '" + instanceName + "'", true);
-                        // An instance name for which HasCachedValue is true cannot identify an
+                        // An instance name for which IsNullOrEmpty is true cannot identify an
                         // instance, so this aborts the whole synchronisation.
-                        if (((ArasUtilities)ArasHelper).HasCachedValue(instanceName)) {
+                        if (((ArasUtilities)ArasHelper).IsNullOrEmpty(instanceName)) {
                             throw new PwbResponseBuildException("SynchronizePdmStructure.ProcessChildCadDocuments -> Instance name not defined !");
                         }
                         string[] instanceNames = new string[] { instanceName };
@@ -924,7 +924,7 @@ namespace PdmActions {
                 foreach (PdmRelation relation in ((StructurePsnNodeForSync)MainPsnNodeObj).CustomSyncInfos().GetPdmObject().GetSessionInfo()) {
                     // relationClass is taken from the first relation and reused for all instance
                     // deletions below.
-                    if (((ArasUtilities)ArasHelper).HasCachedValue(relationClass)) {
+                    if (((ArasUtilities)ArasHelper).IsNullOrEmpty(relationClass)) {
                         relationClass = relation.GetClassName();
                     }
                     if (SessionInfo.IsUseCadInstance()) {
@@ -961,7 +961,7 @@ namespace PdmActions {
                     if (useCadInstance) {
                         if (MainPsnNodeObj.GetIsPartSynced()) {
                             string instanceName = childNodeObj.GetRelatedPdmObject().CadInstanceName();
-                            if (!((ArasUtilities)ArasHelper).HasCachedValue(instanceName)) {
+                            if (!((ArasUtilities)ArasHelper).IsNullOrEmpty(instanceName)) {
                                 LogWriter.WriteLine("SynchronizePdmStructure.ProcessSurplusChildCadDocuments -> processing instance name :'" + instanceName + "'", true);
                                 IDictionary<string, PdmRelation> mapCurRelIdChildNodeInfoObj = new Dictionary<string, PdmRelation>();
                                 try {
@@ -986,7 +986,7 @@ namespace PdmActions {
                             XmlElement structRelElem = ((PdmFileNode)childNodeObj.GetRelatedPdmObject()).RootElement;
                             string instanceName = XmlQuery.GetSingleNodeValue(structRelElem, "pdmNode/" + SessionInfo.GetPropertiesTag() + "/a[@name=\"" + SessionInfo.GetInstanceNamePwbInfoAttr() + "\"]");
                             LogWriter.WriteLine("SynchronizePdmStructure.ProcessSurplusChildCadDocuments -> delete instance '" + instanceName + "'", true);
-                            if (((ArasUtilities)ArasHelper).HasCachedValue(instanceName)) {
+                            if (((ArasUtilities)ArasHelper).IsNullOrEmpty(instanceName)) {
                                 throw new PwbResponseBuildException("SynchronizePdmStructure.ProcessSurplusChildCadDocuments -> Instance name not defined !");
                             }
                             if (relationsAsSaved.ContainsKey(instanceName)) {
@@ -1137,7 +1137,7 @@ namespace PdmActions {
 
         /// <summary>
         /// A child counts as newly versioned when it says so itself, or when its file node
-        /// supersedes a previous or earlier step. In that case HasCachedValue must be false for the
+        /// supersedes a previous or earlier step. In that case IsNullOrEmpty must be false for the
         /// superseded ID, which is then returned through supersededObjId; otherwise it stays "".
         /// </summary>
         private bool HasNewChildNodeVersionBeenCreated(ChildStructurePsnNodeForSync childNodeObj, out string supersededObjId) {
@@ -1150,13 +1150,13 @@ namespace PdmActions {
                 PdmNodeForSync childFileNode = ((StructurePsnNodeForSync)childNodeObj).CustomSyncInfos();
                 if (childFileNode.SupersedesPrevStep()) {
                     supersededObjId = childFileNode.PrevStepSupersedesValue();
-                    if (!((ArasUtilities)ArasHelper).HasCachedValue(supersededObjId)) {
+                    if (!((ArasUtilities)ArasHelper).IsNullOrEmpty(supersededObjId)) {
                         newVersionCreated = true;
                     }
                 }
                 else if (childFileNode.SupersedesEarlierStep()) {
                     supersededObjId = childFileNode.EarlierStepSupersedesValue();
-                    if (!((ArasUtilities)ArasHelper).HasCachedValue(supersededObjId)) {
+                    if (!((ArasUtilities)ArasHelper).IsNullOrEmpty(supersededObjId)) {
                         newVersionCreated = true;
                     }
                 }
@@ -1211,7 +1211,7 @@ namespace PdmActions {
                 if (childNodeObj.GetPsnNode() != null && ((PdmFileNode)childNodeObj.GetPsnNode()).RootElement != null) {
                     matrixValue = XmlQuery.GetSingleNodeValue(((PdmFileNode)childNodeObj.GetPsnNode()).RootElement, SessionInfo.GetPropertiesTag() + "/a[@name=\"" + SessionInfo.GetMatrixAttrName() + "\"]");
                 }
-                if (!((ArasUtilities)ArasHelper).HasCachedValue(matrixValue)) {
+                if (!((ArasUtilities)ArasHelper).IsNullOrEmpty(matrixValue)) {
                     attributesToBeSet.Add(SessionInfo.GetMatrixAttrName(), matrixValue);
                 }
             }
@@ -1220,7 +1220,7 @@ namespace PdmActions {
             string supersedesId = "";
             if (childNodeObj.GetRelatedPdmObject() != null) {
                 childItemType = ClassNameMapper.GetMainClass(childNodeObj.GetRelatedPdmObject().PdmClass());
-                if (SessionInfo.IsUseSeparateRelationsForInstances(childItemType) && !((ArasUtilities)ArasHelper).HasCachedValue(childNodeObj.GetRelatedPdmObject().RelationOwnerId())) {
+                if (SessionInfo.IsUseSeparateRelationsForInstances(childItemType) && !((ArasUtilities)ArasHelper).IsNullOrEmpty(childNodeObj.GetRelatedPdmObject().RelationOwnerId())) {
                     supersedesId = childNodeObj.GetRelatedPdmObject().RelationOwnerId();
                 }
                 else {
@@ -1228,7 +1228,7 @@ namespace PdmActions {
                 }
             }
             string relationType = null;
-            if (((ArasUtilities)ArasHelper).HasCachedValue(childItemType)) {
+            if (((ArasUtilities)ArasHelper).IsNullOrEmpty(childItemType)) {
                 relationType = SessionInfo.GetDocStructMainClass();
             }
             else {
@@ -1253,9 +1253,9 @@ namespace PdmActions {
                 if (newChildNodeVersionCreated || relationExpandedAsCurrentOrReleased) {
                     LogWriter.WriteLine("SynchronizePdmStructure.CreateChildStrucRelation -> ChildNode.OldVersionId:'" + childNodeObj.GetRepTypeAttribute() + "', SupersededObjId:'" + supersededObjId + "', RelationExpandedAsCurrentOrReleased:'" + relationExpandedAsCurrentOrReleased + "', HasNewChildNodeVersionBeenCreated:'" + newChildNodeVersionCreated + "'", true);
                     oldVersionId = childNodeObj.GetRepTypeAttribute();
-                    // When HasCachedValue is true for the child's old version ID, the superseded
+                    // When IsNullOrEmpty is true for the child's old version ID, the superseded
                     // ID found above is used instead.
-                    if (((ArasUtilities)ArasHelper).HasCachedValue(oldVersionId)) {
+                    if (((ArasUtilities)ArasHelper).IsNullOrEmpty(oldVersionId)) {
                         oldVersionId = supersededObjId;
                     }
                     Item oldCadStrucRelItem = null;
@@ -1576,9 +1576,9 @@ namespace PdmActions {
                 if (((StructurePsnNodeForSync)childNodeObj).CustomSyncInfos() != null) {
                     ((StructurePsnNodeForSync)childNodeObj).CustomSyncInfos().PdmInfo("-");
                 }
-                // The new relation records the ID it supersedes only when HasCachedValue is false
+                // The new relation records the ID it supersedes only when IsNullOrEmpty is false
                 // for that ID.
-                if (!((ArasUtilities)ArasHelper).HasCachedValue(supersedesId)) {
+                if (!((ArasUtilities)ArasHelper).IsNullOrEmpty(supersedesId)) {
                     ((PdmNodeBase)newPdmRel).SetSupersedes(supersedesId);
                 }
                 if (SessionInfo.IsUseCadInstance()) {
@@ -1786,7 +1786,7 @@ namespace PdmActions {
                                     LogWriter.WriteLine(e.StackTrace, true);
                                     continue;
                                 }
-                                if (!((ArasUtilities)ArasHelper).HasCachedValue(instanceName)) {
+                                if (!((ArasUtilities)ArasHelper).IsNullOrEmpty(instanceName)) {
                                     if (SessionInfo.IsUseCadInstance()) {
                                         Item overriddenRelation = null;
                                         bool listLocked = false;
@@ -1794,7 +1794,7 @@ namespace PdmActions {
                                     }
                                     else {
                                         string relInstanceName = ((PdmNodeBase)relation).GetItemProperty(SessionInfo.GetInstNamePdmAttr());
-                                        if (((ArasUtilities)ArasHelper).HasCachedValue(relInstanceName) || relInstanceName != instanceName) {
+                                        if (((ArasUtilities)ArasHelper).IsNullOrEmpty(relInstanceName) || relInstanceName != instanceName) {
                                             continue;
                                         }
                                         relation.GetItem();

@@ -178,7 +178,7 @@ namespace PdmActions
             RelationProperties.Add(InstanceDescAttr, InstanceDesc);
             // Copy additional Classification property (used to identify if related 3D model is linked in drawing)
             string RelClassificationValue = ((PdmNodeBase)ExistingPdmRel).CurrentItem().getProperty("classification");
-            if (!ArasHelper.HasCachedValue(RelClassificationValue))
+            if (!ArasHelper.IsNullOrEmpty(RelClassificationValue))
             {
                 RelationProperties.Add("classification", RelClassificationValue);
             }

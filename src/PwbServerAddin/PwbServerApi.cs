@@ -225,7 +225,7 @@ namespace PwbServerAddin
 
         public bool IsNullOrEmpty(string Str)
         {
-            return _ArasUtilObj.HasCachedValue(Str);
+            return _ArasUtilObj.IsNullOrEmpty(Str);
         }
 
         public void CheckItem(Item ItemObj)
@@ -364,7 +364,7 @@ namespace PwbServerAddin
 
             _Log.WriteLine("PwbServerApi.AddMessagesFromResultItem -> InfoDictValueStr:'" + InfoDictValueStr + "' for key '" + InfoDictKey + "'", true);
 
-            if (!_ArasUtilObj.HasCachedValue(InfoDictValueStr))
+            if (!_ArasUtilObj.IsNullOrEmpty(InfoDictValueStr))
             {
                 // The value is pipe-separated, matching the joining in GetResultItem. An empty
                 // value adds nothing.
@@ -1014,7 +1014,7 @@ namespace PwbServerAddin
             Base.ArasUtil.VersionMode matchItemType = Base.ArasUtil.VersionMode.KeepVersion;
             string LogMsg;
             Item RetVal = _ArasUtilObj.CreateRelation(_Innovator, ref LeftItem, RightItem, PdmClass, Attributes, matchItemType, _AccessMgrObj.IsCreateDeleteRelsUpdSrcItem(), out LogMsg);
-            if (!_ArasUtilObj.HasCachedValue(LogMsg))
+            if (!_ArasUtilObj.IsNullOrEmpty(LogMsg))
             {
                 _Log.WriteLine("PwbServerApi.CreateRelation -> LogMsg:[" + LogMsg + "]", true);
             }
@@ -1311,7 +1311,7 @@ namespace PwbServerAddin
             {
                 th.WriteMessage("start");
                 // An empty start ID is rejected before any query is made.
-                if (_ArasUtilObj.HasCachedValue(StartItemId))
+                if (_ArasUtilObj.IsNullOrEmpty(StartItemId))
                 {
                     throw new PwbException("The source item ID must not be empty", "");
                 }
@@ -1328,7 +1328,7 @@ namespace PwbServerAddin
                     _AccessMgrObj.GetSessionValues()["UsePerformanceExpandMethod"] = "2";
                 }
 
-                bool UsingCustomMultiExpandMethod = !_ArasUtilObj.HasCachedValue(_AccessMgrObj.GetMultiLevelExpand());
+                bool UsingCustomMultiExpandMethod = !_ArasUtilObj.IsNullOrEmpty(_AccessMgrObj.GetMultiLevelExpand());
 
                 // The standard single-call expand is used in two cases. The first is a CAD start
                 // with no configuration name and no variant values. The second is an empty
@@ -1410,7 +1410,7 @@ namespace PwbServerAddin
                             {
                                 BASelectStr = "related_id";
                                 string FileSelect = SelectAttrs[BATypeAttr];
-                                if (!_ArasUtilObj.HasCachedValue(FileSelect))
+                                if (!_ArasUtilObj.IsNullOrEmpty(FileSelect))
                                 {
                                     BASelectStr += ",";
                                     BASelectStr += FileSelect;
@@ -1651,7 +1651,7 @@ namespace PwbServerAddin
                         // The configuration name is stored as an attribute on the root item, using
                         // the attribute name from the configuration value
                         // "EffectivityXmlAttrName".
-                        if (!_ArasUtilObj.HasCachedValue(ConfigurationName))
+                        if (!_ArasUtilObj.IsNullOrEmpty(ConfigurationName))
                         {
                             string crAttrStr = _AccessMgrObj.GetRequiredSessionValue("EffectivityXmlAttrName");
                             var currEntry = ResultItem.node.SetAttributeNode(crAttrStr, "");

@@ -132,7 +132,7 @@ namespace PwbServerAddin.Base
 
             // When the id attribute yields no usable value, the element's text content is taken as
             // the id instead.
-            if (HasCachedValue(IdStr))
+            if (IsNullOrEmpty(IdStr))
             {
                 IdStr = XmlParentNode.InnerText;
             }
@@ -196,13 +196,13 @@ namespace PwbServerAddin.Base
                 string Value = KeyAndValue.Value;
 
                 // Keys without a usable value are skipped because a property needs a name.
-                if (HasCachedValue(KeyText)) continue;
+                if (IsNullOrEmpty(KeyText)) continue;
 
                 try
                 {
                     // Values without a usable value are stored as empty strings rather than left
                     // out, so the property still appears on the item.
-                    ItemObj.setProperty(KeyText, HasCachedValue(Value) ? "" : Value);
+                    ItemObj.setProperty(KeyText, IsNullOrEmpty(Value) ? "" : Value);
                 }
                 catch (Exception)
                 {
@@ -244,7 +244,7 @@ namespace PwbServerAddin.Base
                 // Only the type name of each query result is stored, not its content.
                 string Value = KeyAndValue.Value.TypeName();
 
-                if (HasCachedValue(KeyText) || HasCachedValue(Value)) continue;
+                if (IsNullOrEmpty(KeyText) || IsNullOrEmpty(Value)) continue;
 
                 ItemObj.setProperty(KeyText, Value);
             }
@@ -519,7 +519,7 @@ namespace PwbServerAddin.Base
             string ConfigId = ItemWithOldGeneration.getProperty("config_id");
             // Without a config_id no newest generation can be looked up, so the given item is
             // returned and no query is reported.
-            if (HasCachedValue(ConfigId))
+            if (IsNullOrEmpty(ConfigId))
             {
                 AmlString = "";
                 return ItemWithOldGeneration;
@@ -920,7 +920,7 @@ namespace PwbServerAddin.Base
         {
             Item RemoveRelationshipResultItem = null;
             // Without an alias the delete runs as the current user.
-            if (HasCachedValue(DeleteAs))
+            if (IsNullOrEmpty(DeleteAs))
             {
                 RemoveRelationshipResultItem = SimpleAction(InnovatorObj, PdmClass, Obid, "delete");
             }
@@ -1682,7 +1682,7 @@ namespace PwbServerAddin.Base
                 string AmlFormatString = "<AML><Item type='{0}' action='get' idlist=\"{1}\" {2}></Item></AML>";
                 string IdString = JoinWithSeparator(",", ItemIDs.ToArray());
                 // An empty select list means all properties are retrieved.
-                string AttributesFetchClause = this.HasCachedValue(PdmAttrsToRetrieve) ? string.Empty : "select='" + PdmAttrsToRetrieve + "'";
+                string AttributesFetchClause = this.IsNullOrEmpty(PdmAttrsToRetrieve) ? string.Empty : "select='" + PdmAttrsToRetrieve + "'";
 
                 ResultItem = InnovatorObj.applyAML(string.Format(AmlFormatString, Type, IdString, AttributesFetchClause));               
             }
@@ -1842,7 +1842,7 @@ namespace PwbServerAddin.Base
                         string OwningGroupResolvedId = ResultItem.getProperty(OwningGroupAttrName);
                         // Reference properties need keyed_name and type attributes before the
                         // server accepts them; each lookup goes through the session.
-                        if (!HasCachedValue(OwningGroupResolvedId))
+                        if (!IsNullOrEmpty(OwningGroupResolvedId))
                         {
                             Item OwningGroupItemObj = _PdmSessionInfoObject.GetCachedItemById(OwningGroupTypeName, OwningGroupResolvedId);
                             this.RequireItem(OwningGroupItemObj);
@@ -1853,7 +1853,7 @@ namespace PwbServerAddin.Base
                     }
                     // for complex attributes we have to add a keyed_name to meet server request
                     string OwnerId = ResultItem.getProperty(OwnerAttrName);
-                    if (!HasCachedValue(OwnerId))
+                    if (!IsNullOrEmpty(OwnerId))
                     {
                         Item IdentityItemObj = _PdmSessionInfoObject.GetCachedItemById("Identity", OwnerId);
                         this.RequireItem(IdentityItemObj);
@@ -1865,7 +1865,7 @@ namespace PwbServerAddin.Base
                     foreach (var AttrName in IdentityAttrNameList)
                     {
                         string AttrValue = ResultItem.getProperty(AttrName);
-                        if (!HasCachedValue(AttrValue))
+                        if (!IsNullOrEmpty(AttrValue))
                         {
                             Item UserItemObj = _PdmSessionInfoObject.GetCachedItemById("User", AttrValue);
                             this.RequireItem(UserItemObj);
@@ -1975,7 +1975,7 @@ namespace PwbServerAddin.Base
         {
             string PartNumberSequenceString = InnovatorObj.getNextSequence(SequenceName);
             // A missing sequence comes back without a usable value, which is reported as an error.
-            if (HasCachedValue(PartNumberSequenceString))
+            if (IsNullOrEmpty(PartNumberSequenceString))
             {
                 throw new PwbException("Autoname functionality: sequence item with name '"
                     + SequenceName + "' does not exist", "");
