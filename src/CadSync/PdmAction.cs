@@ -35,11 +35,11 @@ namespace CadSync {
             ArasHelper = new ArasUtil(sessionInfo, log);
             ItemLoader = new ExpandUtil(sessionInfo);
             XmlElement responseFunctionElement = CreateResponseFunction(requestFunctionElement);
-            ((ArasUtilities)ArasHelper).RequireNotNull((object)innovator, "Parameter InnovatorObj is null.");
-            ((ArasUtilities)ArasHelper).RequireNotNull((object)requestFunctionElement, "Parameter RequestFunctionElement is null.");
-            ((ArasUtilities)ArasHelper).RequireNotNull((object)sessionInfo, "Parameter PdmSessionInfoObj is null.");
-            ((ArasUtilities)ArasHelper).RequireNotNull((object)responseFunctionElement, "Parameter ResponseFunctionXmlElement is null.");
-            ((ArasUtilities)ArasHelper).RequireNotNull((object)log, "Parameter Log is null.");
+            ArasHelper.RequireNotNull((object)innovator, "Parameter InnovatorObj is null.");
+            ArasHelper.RequireNotNull((object)requestFunctionElement, "Parameter RequestFunctionElement is null.");
+            ArasHelper.RequireNotNull((object)sessionInfo, "Parameter PdmSessionInfoObj is null.");
+            ArasHelper.RequireNotNull((object)responseFunctionElement, "Parameter ResponseFunctionXmlElement is null.");
+            ArasHelper.RequireNotNull((object)log, "Parameter Log is null.");
             Innovator = innovator;
             RequestElement = requestFunctionElement;
             ResponseElement = responseFunctionElement;
@@ -74,7 +74,7 @@ namespace CadSync {
         /// </summary>
         public ResponseStringInfo PerformAction(string information){
             using (TraceScope trace = new TraceScope("PdmAction.PerformAction", SessionInfo, true)) {
-                if (!((ArasUtilities)ArasHelper).IsNullOrEmpty(information)){
+                if (!ArasHelper.IsNullOrEmpty(information)){
                     this.ShowMessage(information, MessageType.Warning);
                 }
                 trace.WriteMessage("before PerformAction");
@@ -93,7 +93,7 @@ namespace CadSync {
             LogWriter.WriteLine("PdmAction.ProcessCustomMethodOutput: Log output from server method '" + methodName + "', key:'" + key + "': ===>", true);
             string infoValue = outputInfoDict[key];
             LogWriter.WriteLine("PdmAction.ProcessCustomMethodOutput: InfoDictValueStr:'" + infoValue + "' for key '" + key + "'", true);
-            if (!((ArasUtilities)ArasHelper).IsNullOrEmpty(infoValue)){
+            if (!ArasHelper.IsNullOrEmpty(infoValue)){
                 // Eighth and Sixth hand the whole value on as one unit. The other modes split on
                 // '|' with empty parts kept, so "a||b" gives three lines, the middle one empty.
                 if (mode == ModeI.Eighth){
@@ -127,18 +127,18 @@ namespace CadSync {
             return exception.Message;
         }
         protected string ReportItemError(Item errorItem){
-            ((ArasUtilities)ArasHelper).RequireNotNull((object)errorItem, "Parameter ErrorItemObj is null.");
+            ArasHelper.RequireNotNull((object)errorItem, "Parameter ErrorItemObj is null.");
             return this.ShowItemError(errorItem, MessageType.Error);
         }
         protected string GetUserErrorString(Item errorItem){
-            ((ArasUtilities)ArasHelper).RequireNotNull((object)errorItem, "Parameter ErrorItemObj is null");
+            ArasHelper.RequireNotNull((object)errorItem, "Parameter ErrorItemObj is null");
             string errorCode = errorItem.getErrorCode();
             string errorString = errorItem.getErrorString();
             string errorDetail = errorItem.getErrorDetail();
             string errorSource = errorItem.getErrorSource();
             LogWriter.WriteLine("PdmAction.GetUserErrorString -> ErrorCode:'" + errorCode + "' / ErrorString:'" + errorString + "' / ErrorDetail:'" + errorDetail + "' / ErrorSource:'" + errorSource + "'", true);
             string userError = errorString;
-            if (!((ArasUtilities)ArasHelper).IsNullOrEmpty(errorDetail)){
+            if (!ArasHelper.IsNullOrEmpty(errorDetail)){
                 userError = userError + " / " + errorDetail;
             }
             // This exact server error string is rewrapped as a lock message with the original text
@@ -154,14 +154,14 @@ namespace CadSync {
             return message;
         }
         protected void ShowInformation(string message){
-            ((ArasUtilities)ArasHelper).RequireNotNull((object)message, "Parameter Message is null.");
+            ArasHelper.RequireNotNull((object)message, "Parameter Message is null.");
             this.ShowMessage(message, MessageType.Information);
         }
         protected void ShowMessage(string message, MessageType messageType){
             ArasHelper.AddMessageToUser(message, messageType, ref ResponseElement);
         }
         protected void AddDialogsToResponse(string xmlInfo){
-            ((ArasUtilities)ArasHelper).RequireNotNull((object)xmlInfo, "Parameter XmlInfoStr is null.");
+            ArasHelper.RequireNotNull((object)xmlInfo, "Parameter XmlInfoStr is null.");
             string childTagName = "";
             string parentTagName = "dialogs";
             this.AddResponseInformationWithXmlChildTree(xmlInfo, childTagName, parentTagName);
@@ -195,7 +195,7 @@ namespace CadSync {
             ResponseBuilder.AppendItems((IList<PdmNodeBase>)nodes, false, ref ResponseElement);
         }
         protected void AddNodesInfoToResponse(string xmlInfo){
-            ((ArasUtilities)ArasHelper).RequireNotNull((object)xmlInfo, "Parameter XmlInfoStr is null.");
+            ArasHelper.RequireNotNull((object)xmlInfo, "Parameter XmlInfoStr is null.");
             string childTagName = "node";
             string parentTagName = "nodes";
             this.AddResponseInformation(xmlInfo, childTagName, parentTagName);
@@ -302,8 +302,8 @@ namespace CadSync {
             ArasHelper.AddResponseInformationWithXmlChildTree(xmlInfo, childTagName, parentTagName, ref ResponseElement);
         }
         protected void AddCustomTagToResponse(string childTagName, string childTextContent){
-            ((ArasUtilities)ArasHelper).RequireNotNull((object)childTagName, "PdmAction.AddCustomTagToResponseXml -> 'ChildTagName' is null !");
-            ((ArasUtilities)ArasHelper).RequireNotNull((object)childTextContent, "PdmAction.AddCustomTagToResponseXml -> 'ChildTextContent' is null !");
+            ArasHelper.RequireNotNull((object)childTagName, "PdmAction.AddCustomTagToResponseXml -> 'ChildTagName' is null !");
+            ArasHelper.RequireNotNull((object)childTextContent, "PdmAction.AddCustomTagToResponseXml -> 'ChildTextContent' is null !");
             XmlDocument document = ResponseElement.OwnerDocument;
             XmlElement childElement = document.CreateElement(childTagName);
             ResponseElement.AppendChild((XmlNode)childElement);
@@ -326,7 +326,7 @@ namespace CadSync {
             }
         }
         protected string[] SplitMqString(string mqString){
-            ((ArasUtilities)ArasHelper).RequireNotNull((object)mqString, "Parameter MQString is null.");
+            ArasHelper.RequireNotNull((object)mqString, "Parameter MQString is null.");
             var separators = new string[1];
             // The separator "} {" splits a braced list. For example, "{a} {b} {c}" gives "{a",
             // "b", "c}", and TrimBraces turns these into a, b, c. Input with no separator gives a
@@ -394,7 +394,7 @@ namespace CadSync {
         }
         protected Item DeleteRelationInstance(PdmRelation relation, bool addToResponse, bool showMessage, string instanceName){
             PdmRelation currentRelation = relation.CurrentItem();
-            ((ArasUtilities)ArasHelper).RequireNotNull((object)currentRelation);
+            ArasHelper.RequireNotNull((object)currentRelation);
             PdmObject2 parentObject = currentRelation.ClearAttributes();
             // When a new version is forced, the parent is unlocked and locked again before
             // deleting.
@@ -405,7 +405,7 @@ namespace CadSync {
             Item resultItem = null;
             // With CAD instances in use and a usable instance name, only that instance is removed;
             // the relation goes only if it was the last. Otherwise the whole relation is deleted.
-            if (this.GetSessionInfo2().IsUseCadInstance() && !((ArasUtilities)ArasHelper).IsNullOrEmpty(instanceName)){
+            if (this.GetSessionInfo2().IsUseCadInstance() && !ArasHelper.IsNullOrEmpty(instanceName)){
                 LogWriter.WriteLine("PdmAction.DeleteInstanceRelation -> removing instance name '" + instanceName + "'", true);
                 string[] instanceNames = new string[]{instanceName};
                 bool noInstances = false;
@@ -428,7 +428,7 @@ namespace CadSync {
             return resultItem;
         }
         protected void DeleteChildRelations(PdmObject2 parentObject, XmlElement childrenElement, ref IDictionary<string, PdmRelationGroup> expandTargets, bool useGivenRelation, ref bool hasDeletions){
-            ((ArasUtilities)ArasHelper).RequireNotNull((object)childrenElement, "Parameter ChildrenXmlElem is null");
+            ArasHelper.RequireNotNull((object)childrenElement, "Parameter ChildrenXmlElem is null");
             IList<XmlElement> deleteElements = XmlQuery.FindChildElements(childrenElement, "r", "action", "delete");
             if (deleteElements.Count > 0){
                 hasDeletions = true;
@@ -650,7 +650,7 @@ namespace CadSync {
             }
         }
         protected IDictionary<string, PdmRelationGroup> ExpandPartRelations(PdmObject2 parentPart){
-            ((ArasUtilities)ArasHelper).RequireNotNull((object)parentPart, "Parameter ParentPartPdmObj is null");
+            ArasHelper.RequireNotNull((object)parentPart, "Parameter ParentPartPdmObj is null");
             PdmTreeExpander expander = new PdmTreeExpander(Innovator, this.GetSessionInfo2(), parentPart, ref LogWriter);
             expander.SetReportEmptyResults(false);
             string errorMessage = "";
@@ -663,7 +663,7 @@ namespace CadSync {
             return expander.GetExpandedRelations();
         }
         protected IDictionary<string, PdmRelationGroup> ExpandCadRelations(PdmObject2 parentCad){
-            ((ArasUtilities)ArasHelper).RequireNotNull((object)parentCad, "Parameter ParentCadPdmObj is null");
+            ArasHelper.RequireNotNull((object)parentCad, "Parameter ParentCadPdmObj is null");
             PdmTreeExpander expander = new PdmTreeExpander(Innovator, this.GetSessionInfo2(), parentCad, ref LogWriter);
             expander.SetReportEmptyResults(false);
             string errorMessage = "";
@@ -679,8 +679,8 @@ namespace CadSync {
             this.CreateInstanceRelation(parentPart, instanceInfo, ref expandTargets, false, false);
         }
         protected void CreateInstanceRelation(PdmObject2 parentPart, ChildPartInstanceInfo instanceInfo, ref IDictionary<string, PdmRelationGroup> expandTargets, bool overrideRelationType, bool useBomRelation){
-            ((ArasUtilities)ArasHelper).RequireNotNull((object)parentPart, "Parameter ParentPartPdmObj is null.");
-            ((ArasUtilities)ArasHelper).RequireNotNull((object)instanceInfo, "Parameter InstInfoObj is null.");
+            ArasHelper.RequireNotNull((object)parentPart, "Parameter ParentPartPdmObj is null.");
+            ArasHelper.RequireNotNull((object)instanceInfo, "Parameter InstInfoObj is null.");
             bool checkDuplicates = SessionInfo.IsCheckForDuplicateInstanceNames();
             string childId = instanceInfo.ObjectId2;
             string instanceName = instanceInfo.PartNumber;
@@ -741,7 +741,7 @@ namespace CadSync {
                 }
                 string childType = ClassNameMapper.GetMainClass(childClass);
                 Item childItem = Innovator.getItemById(childType, childId);
-                ((ArasUtilities)ArasHelper).RequireItem(childItem, "Object of type '" + childType + "' does not exist.", (string)null);
+                ArasHelper.RequireItem(childItem, "Object of type '" + childType + "' does not exist.", (string)null);
                 if (childItem.isError()){
                     throw new PwbException("PdmAction.PerformAction -> CurrentChildItem.isError !", "");
                 }
@@ -785,7 +785,7 @@ namespace CadSync {
                 // calls for other instances of the same relation reuse the fetched instances
                 // instead of querying again. They are used only when ExpandedInConfigContext
                 // is empty and both caches are given.
-                if (((ArasUtilities)ArasHelper).IsNullOrEmpty(relation.ExpandedInConfigContext()) && instancesByNameCache != null && instancesByIdCache != null){
+                if (ArasHelper.IsNullOrEmpty(relation.ExpandedInConfigContext()) && instancesByNameCache != null && instancesByIdCache != null){
                     if (!instancesByNameCache.TryGetValue(((PdmNodeBase)relation).CurrentItem().getID(), out instancesByName) || !instancesByIdCache.TryGetValue(((PdmNodeBase)relation).CurrentItem().getID(), out instancesById)){
                         Item relationships = ((PdmNodeBase)relation).CurrentItem().fetchRelationships(instanceRelationType);
                         if (relationships.isError()){
@@ -828,7 +828,7 @@ namespace CadSync {
                             this.UpdateMultiQuantityInstanceInternal(matrix, description, activateBom, isBomRelation, instanceByName, instanceName, instanceByName.getType(), instanceByName.getID(), newInstanceName, extraValue);
                         }
                     }
-                } else if (!((ArasUtilities)ArasHelper).IsNullOrEmpty(relation.ExpandedInConfigContext())){
+                } else if (!ArasHelper.IsNullOrEmpty(relation.ExpandedInConfigContext())){
                     Item loadedInstance = null;
                     if (relation.IsLockedByUser2().TryGetValue(instanceName, out loadedInstance)){
                         this.UpdateMultiQuantityInstanceInternal(matrix, description, activateBom, isBomRelation, loadedInstance, instanceName, loadedInstance.getType(), loadedInstance.getID(), newInstanceName, extraValue);
@@ -843,7 +843,7 @@ namespace CadSync {
                 bool matrixChanged = false;
                 // The matrix and description are compared with the stored values, and only the
                 // ones that differ are written, which avoids needless server updates.
-                if (!((ArasUtilities)ArasHelper).IsNullOrEmpty(matrix)){
+                if (!ArasHelper.IsNullOrEmpty(matrix)){
                     string matrixAttr = isBomRelation ? this.GetSessionInfo2().GetBomInstTrafoAttr() : this.GetSessionInfo2().GetCadInstTrafoAttr();
                     string currentMatrix = instanceItem.getProperty(matrixAttr);
                     if (matrix.Equals(currentMatrix)){
@@ -855,7 +855,7 @@ namespace CadSync {
                     }
                 }
                 bool descriptionChanged = false;
-                if (!((ArasUtilities)ArasHelper).IsNullOrEmpty(description)){
+                if (!ArasHelper.IsNullOrEmpty(description)){
                     string descriptionAttr = isBomRelation ? this.GetSessionInfo2().GetBomInstDescriptionAttr() : this.GetSessionInfo2().GetCadInstDescriptionAttr();
                     string currentDescription = instanceItem.getProperty(descriptionAttr);
                     if (description.Equals(currentDescription)){
@@ -1361,9 +1361,9 @@ namespace CadSync {
                         }
                         methodItem.setProperty(SessionInfo.GetConfigurationItemNameKey(), SessionInfo.GetSessionData().SessionState.Name);
                         Item methodResult = methodItem.apply();
-                        ((ArasUtilities)ArasHelper).RequireItem(methodResult);
+                        ArasHelper.RequireItem(methodResult);
                         Item resultInstances = methodResult.getRelationships();
-                        ((ArasUtilities)ArasHelper).RequireItem(resultInstances);
+                        ArasHelper.RequireItem(resultInstances);
                         if (resultInstances.isCollection()){
                             for (int index = 0; index < resultInstances.getItemCount(); index++) {
                                 Item resultInstance = resultInstances.getItemByIndex(index);
@@ -1630,7 +1630,7 @@ namespace CadSync {
             string contextClass = XmlQuery.GetSingleNodeValue((XmlNode)relationElement, SessionInfo.GetPropertiesTag() + "/a[@name=\"Multishape_ContextPdmClass\"]");
             string contextType = ClassNameMapper.GetMainClass(contextClass);
             Item contextItem = Innovator.getItemById(contextType, contextKey);
-            ((ArasUtilities)ArasHelper).RequireItem(contextItem, "Object of type '" + contextType + "' does not exist.", (string)null);
+            ArasHelper.RequireItem(contextItem, "Object of type '" + contextType + "' does not exist.", (string)null);
             string infoAttr = SessionInfo.GetRequiredSessionValue("MultishapeInfoAttr");
             string multishapeInfo = contextItem.getProperty(infoAttr, "");
             if (!string.IsNullOrEmpty(multishapeInfo)){
@@ -1643,7 +1643,7 @@ namespace CadSync {
                 string serializedInfo = configNode.Serialize("", true, "");
                 contextItem.setProperty(infoAttr, serializedInfo);
                 contextItem.setAction("update");
-                ((ArasUtilities)ArasHelper).RequireItem(contextItem.apply(), "Failed to update multishape info of " + contextPartNumber, (string)null);
+                ArasHelper.RequireItem(contextItem.apply(), "Failed to update multishape info of " + contextPartNumber, (string)null);
                 // Files whose names appear in the removed list are deleted one AML at a time. Each
                 // delete must succeed, or RequireItem reports it.
                 if (removedFileNames.Count > 0){
@@ -1654,13 +1654,13 @@ namespace CadSync {
                         fileQuery.setAttribute("select", fileProperty + "(*)");
                         fileQuery.setProperty("source_id", cadKey);
                         Item cadFiles = fileQuery.apply();
-                        ((ArasUtilities)ArasHelper).RequireItem(cadFiles, "Failed to get CADFiles of " + contextPartNumber, (string)null);
+                        ArasHelper.RequireItem(cadFiles, "Failed to get CADFiles of " + contextPartNumber, (string)null);
                         List<string> fileNames = new List<string>();
                         var cadFileIds = new List<string>();
                         if (cadFiles.isCollection()){
                             for (int index = 0; index < cadFiles.getItemCount(); index++) {
                                 Item cadFile = cadFiles.getItemByIndex(index);
-                                ((ArasUtilities)ArasHelper).RequireItem(cadFile);
+                                ArasHelper.RequireItem(cadFile);
                                 Item fileItem = cadFile.getPropertyItem(fileProperty);
                                 fileNames.Add(fileItem.getProperty("filename"));
                                 cadFileIds.Add(cadFile.getID());
@@ -1686,7 +1686,7 @@ namespace CadSync {
                             if ((object)deleteResult != null && deleteResult.node != null){
                                 LogWriter.WriteLine("DeleteCadFilesRelation->Response:'" + deleteResult.node.OuterXml + "'", true);
                             }
-                            ((ArasUtilities)ArasHelper).RequireItem(deleteResult, "DeleteCadFilesRelation", (string)null);
+                            ArasHelper.RequireItem(deleteResult, "DeleteCadFilesRelation", (string)null);
                         }
                     }
                 }

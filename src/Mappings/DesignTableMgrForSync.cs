@@ -103,7 +103,7 @@ namespace Mappings
 				this.designTableInfos.Add(item3);
 				item3.DeleteRelation();
 				// Ids that are cached values are not queued for deletion.
-				if (!((ArasUtilities)this.ArasHelper).IsNullOrEmpty(item3.LastDeletedId))
+				if (!this.ArasHelper.IsNullOrEmpty(item3.LastDeletedId))
 				{
 					list.Add(item3.LastDeletedId);
 				}

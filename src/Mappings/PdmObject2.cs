@@ -549,14 +549,14 @@ namespace Mappings
 			}
 
 			string is2DCatPrdAttr = base.GetSessionInfo().GetDocumentSupersedeAttr();
-			if (((ArasUtilities)ArasHelper).IsNullOrEmpty(is2DCatPrdAttr))
+			if (ArasHelper.IsNullOrEmpty(is2DCatPrdAttr))
 			{
 				Log("PdmObject.Is2DCatPrd -> Is2DCatPrdAttr is null or empty -> false !");
 				return false;
 			}
 
 			string is2DCatPrdAttrValue = base.GetSessionInfo().GetDocumentSupersedeValue();
-			if (((ArasUtilities)ArasHelper).IsNullOrEmpty(is2DCatPrdAttrValue))
+			if (ArasHelper.IsNullOrEmpty(is2DCatPrdAttrValue))
 			{
 				Log("PdmObject.Is2DCatPrd -> Is2DCatPrdAttrValue is null or empty -> false !");
 				return false;
@@ -880,7 +880,7 @@ namespace Mappings
 
 					// When the file name has no extension, the configured extension of the class
 					// is appended.
-					if (((ArasUtilities)ArasHelper).IsNullOrEmpty(ext))
+					if (ArasHelper.IsNullOrEmpty(ext))
 					{
 						string ftExt = SessionInfo.GetExtensionByClass(documentClassification, pdmSubClass);
 
@@ -1233,7 +1233,7 @@ namespace Mappings
 			}
 
 			string instanceRelationIdAttr = SessionInfo.GetInst2DProdRelIdAttr();
-			if (!((ArasUtilities)ArasHelper).IsNullOrEmpty(instanceRelationIdAttr) && CachedClassRoot.Equals(SessionInfo.GetPdmBomInstanceClass()))
+			if (!ArasHelper.IsNullOrEmpty(instanceRelationIdAttr) && CachedClassRoot.Equals(SessionInfo.GetPdmBomInstanceClass()))
 			{
 				bool writeMatrix = true;
 				nodeUtil.WriteMatrixToDictionary(SessionInfo, writeMatrix, SessionInfo.GetBomInstTrafoAttr(), base.CurrentItem(), ref StaticAttributes);
@@ -1272,7 +1272,7 @@ namespace Mappings
 					{
 						Item serverResult = method.apply();
 
-						((ArasUtilities)ArasHelper).RequireItem(serverResult);
+						ArasHelper.RequireItem(serverResult);
 
 						string iconName = serverResult.getProperty("PwbCadTreeIconName");
 						string nodeText = serverResult.getProperty("PwbCadTreeNodeText");
@@ -2461,7 +2461,7 @@ namespace Mappings
 
 			// An empty classification for the main document structure class is replaced by the
 			// configured relation filter.
-			if (((ArasUtilities)ArasHelper).IsNullOrEmpty(classification) && relationshipType == base.GetSessionInfo().GetDocStructMainClass())
+			if (ArasHelper.IsNullOrEmpty(classification) && relationshipType == base.GetSessionInfo().GetDocStructMainClass())
 			{
 				classification = AttributeMapper.GetSubClass(SessionInfo.GetCadRelatedRelation());
 			}

@@ -324,7 +324,7 @@ namespace Mappings
         protected override void FinishAttributes()
         {
             this.SetAttribute(this.GetSessionInfo().GetCadUnitPwbAttr(), "1.0");
-            if (!((ArasUtilities)this.ArasHelper).IsNullOrEmpty(this.IsReleased()))
+            if (!this.ArasHelper.IsNullOrEmpty(this.IsReleased()))
                 this.SetAttribute("PwbExpandMode", this.IsReleased());
             bool IsRelForVariantExpand = this.SessionInfo.IsBomStructureClass(this.GetClassName());
             if (IsRelForVariantExpand)
@@ -335,9 +335,9 @@ namespace Mappings
                 // The relation's own configuration context wins; the session source key is used
                 // only when no context of its own is set. If neither is set, an empty string is
                 // written.
-                if (!((ArasUtilities)this.ArasHelper).IsNullOrEmpty(this.ExpandedInConfigContext()))
+                if (!this.ArasHelper.IsNullOrEmpty(this.ExpandedInConfigContext()))
                     str = this.ExpandedInConfigContext();
-                else if (!((ArasUtilities)this.ArasHelper).IsNullOrEmpty(this.SessionInfo.GetSourceSessionKey()))
+                else if (!this.ArasHelper.IsNullOrEmpty(this.SessionInfo.GetSourceSessionKey()))
                     str = this.SessionInfo.GetSourceSessionKey();
                 this.SetAttribute("PwbExpandedInConfigContext", str);
             }
@@ -428,7 +428,7 @@ namespace Mappings
             else
             {
                 Identity byName = Identity.GetByName("Super User");
-                bool isAssigned = ((ArasUtilities)this.ArasHelper).GrantIdentity(this.Innovator, byName);
+                bool isAssigned = this.ArasHelper.GrantIdentity(this.Innovator, byName);
                 try
                 {
                     updateResult = input.apply();
@@ -775,7 +775,7 @@ namespace Mappings
             try
             {
                 masterObjUpd = input.apply();
-                ((ArasUtilities)this.ArasHelper).RequireItem(masterObjUpd);
+                this.ArasHelper.RequireItem(masterObjUpd);
             }
             catch (Exception ex)
             {

@@ -25,7 +25,7 @@ namespace PdmActions
 			string methodName = SessionInfo.GetFetchPartnumberMethod();
 			// The request is refused unless IsNullOrEmpty returns false for the configured method
 			// name.
-			if (((ArasUtilities)ArasHelper).IsNullOrEmpty(methodName))
+			if (ArasHelper.IsNullOrEmpty(methodName))
 			{
 				throw new PwbException("FetchPartnumberMethod not defined", "");
 			}
@@ -66,7 +66,7 @@ namespace PdmActions
 			Item resultItem = requestItem.apply();
 			if (resultItem != null)
 			{
-				((ArasUtilities)ArasHelper).RequireItem(resultItem);
+				ArasHelper.RequireItem(resultItem);
 				if (!resultItem.isEmpty())
 				{
 					// A collection result gives one suffixed group per entry. With two entries the
@@ -81,36 +81,36 @@ namespace PdmActions
 							string suffix = "_" + index.ToString();
 
 							string message = entry.getAttribute("message", "");
-							if (!((ArasUtilities)ArasHelper).IsNullOrEmpty(message))
+							if (!ArasHelper.IsNullOrEmpty(message))
 							{
 								ShowInformation(message);
 							}
 							string partNumber = entry.getAttribute("Partnumber", "");
 							ResponseFunction.AppendElement("Partnumber" + suffix, partNumber);
 							string entryClass = entry.getAttribute("Class", "");
-							if (!((ArasUtilities)ArasHelper).IsNullOrEmpty(entryClass))
+							if (!ArasHelper.IsNullOrEmpty(entryClass))
 							{
 								ResponseFunction.AppendElement("Class" + suffix, entryClass);
 							}
 							string description = entry.getAttribute("Description", "");
-							if (!((ArasUtilities)ArasHelper).IsNullOrEmpty(description))
+							if (!ArasHelper.IsNullOrEmpty(description))
 							{
 								ResponseFunction.AppendElement("Description" + suffix, description);
 							}
 							string nomenclature = entry.getAttribute("Nomenclature", "");
 							// UseNomenclatureForInstanceName is checked only inside this branch,
 							// so it is never sent without a Nomenclature value for the same index.
-							if (!((ArasUtilities)ArasHelper).IsNullOrEmpty(nomenclature))
+							if (!ArasHelper.IsNullOrEmpty(nomenclature))
 							{
 								ResponseFunction.AppendElement("Nomenclature" + suffix, nomenclature);
 								string useNomenclature = entry.getAttribute("UseNomenclatureForInstanceName", "");
-								if (!((ArasUtilities)ArasHelper).IsNullOrEmpty(useNomenclature))
+								if (!ArasHelper.IsNullOrEmpty(useNomenclature))
 								{
 									ResponseFunction.AppendElement("UseNomenclatureForInstanceName" + suffix, useNomenclature);
 								}
 							}
 							string info = entry.getAttribute("Info", "");
-							if (!((ArasUtilities)ArasHelper).IsNullOrEmpty(info))
+							if (!ArasHelper.IsNullOrEmpty(info))
 							{
 								ResponseFunction.AppendElement("Info" + suffix, info);
 							}
@@ -120,34 +120,34 @@ namespace PdmActions
 					else
 					{
 						string message = resultItem.getAttribute("message", "");
-						if (!((ArasUtilities)ArasHelper).IsNullOrEmpty(message))
+						if (!ArasHelper.IsNullOrEmpty(message))
 						{
 							ShowInformation(message);
 						}
 						string partNumber = resultItem.getAttribute("Partnumber", "");
 						ResponseFunction.AppendElement("Partnumber_0", partNumber);
 						string resultClass = resultItem.getAttribute("Class", "");
-						if (!((ArasUtilities)ArasHelper).IsNullOrEmpty(resultClass))
+						if (!ArasHelper.IsNullOrEmpty(resultClass))
 						{
 							ResponseFunction.AppendElement("Class_0", resultClass);
 						}
 						string description = resultItem.getAttribute("Description", "");
-						if (!((ArasUtilities)ArasHelper).IsNullOrEmpty(description))
+						if (!ArasHelper.IsNullOrEmpty(description))
 						{
 							ResponseFunction.AppendElement("Description_0", description);
 						}
 						string nomenclature = resultItem.getAttribute("Nomenclature", "");
-						if (!((ArasUtilities)ArasHelper).IsNullOrEmpty(nomenclature))
+						if (!ArasHelper.IsNullOrEmpty(nomenclature))
 						{
 							ResponseFunction.AppendElement("Nomenclature_0", nomenclature);
 							string useNomenclature = resultItem.getAttribute("UseNomenclatureForInstanceName", "");
-							if (!((ArasUtilities)ArasHelper).IsNullOrEmpty(useNomenclature))
+							if (!ArasHelper.IsNullOrEmpty(useNomenclature))
 							{
 								ResponseFunction.AppendElement("UseNomenclatureForInstanceName_0", useNomenclature);
 							}
 						}
 						string info = resultItem.getAttribute("Info", "");
-						if (!((ArasUtilities)ArasHelper).IsNullOrEmpty(info))
+						if (!ArasHelper.IsNullOrEmpty(info))
 						{
 							ResponseFunction.AppendElement("Info_0", info);
 						}
@@ -340,7 +340,7 @@ namespace PdmActions
 				LogWriter.WriteLine("GetPdmStructureForToCatia.PerformAction -> TypeStr:'" + rootType + "', IdStr:'" + rootId + "', EffectivityStr:'" + effectivity + "'", true);
 				// The effectivity is stored in the session only when IsNullOrEmpty returns false
 				// for it, so an absent attribute leaves the session value as it is.
-				if (!((ArasUtilities)ArasHelper).IsNullOrEmpty(effectivity))
+				if (!ArasHelper.IsNullOrEmpty(effectivity))
 				{
 					SessionInfo.SetSourceSessionKey(effectivity);
 				}

@@ -60,7 +60,7 @@ internal class CustomExpandAction : CadSync.PdmAction
                 continue;
             }
 
-            ((CadSync.ArasUtilities)ArasHelper).RequireItem(tmpRspsItem); //* invoke our error handling
+            ArasHelper.RequireItem(tmpRspsItem); //* invoke our error handling
 
             var itemCount = tmpRspsItem.getItemCount();
             for (var clChildIdx = 0; clChildIdx < itemCount; clChildIdx++)

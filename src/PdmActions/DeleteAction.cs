@@ -144,7 +144,7 @@ namespace PdmActions
             // up, and the element's object id becomes the right-side instance to remove.
             if (this.GetSessionInfo2().IsUseSeparateRelationsForInstances(relationshipClass))
             {
-                if (!((ArasUtilities)ArasHelper).IsNullOrEmpty(relationObj.RelationKey))
+                if (!ArasHelper.IsNullOrEmpty(relationObj.RelationKey))
                 {
                     leftObjectId = relationObj.RelationKey;
                     rightObj_Id = relationObj.ObjectId;
@@ -167,12 +167,12 @@ namespace PdmActions
                 throw new PwbArasCommon.PwbException(relationshipClass + " object does not exist.", "");
             }
 
-            ((ArasUtilities)ArasHelper).RequireItem(item, "Object of type '" + relationshipClass + "' does not exist.", null);
+            ArasHelper.RequireItem(item, "Object of type '" + relationshipClass + "' does not exist.", null);
             PdmRelation actionOnLeftObj = new PdmRelation(Innovator, SessionInfo, item, true, ref LogWriter, "*", "*");
 
             PdmRelation actionObj = actionOnLeftObj.CurrentItem();
 
-            ((ArasUtilities)ArasHelper).RequireNotNull(actionObj);
+            ArasHelper.RequireNotNull(actionObj);
 
             PdmObject2 PwcErrorResult = actionObj.ClearAttributes();
             // When a new version is forced, the left object's attributes are read and logged
@@ -184,7 +184,7 @@ namespace PdmActions
             }
 
             Item DeleteAction_itemResult = null;
-            if (((ArasUtilities)ArasHelper).IsNullOrEmpty(rightObj_Id))
+            if (ArasHelper.IsNullOrEmpty(rightObj_Id))
             {
                 DeleteAction_itemResult = actionObj.GetItem();
             }
@@ -195,7 +195,7 @@ namespace PdmActions
                 string rightObj_type = actionObj.GetClassName() == this.GetSessionInfo2().GetBomPartStructMainClass() ? this.GetSessionInfo2().GetPdmBomInstanceClass() : this.GetSessionInfo2().GetPdmCadInstanceClass();
                 string rightObj_IdPropName = actionObj.GetClassName() == this.GetSessionInfo2().GetBomPartStructMainClass() ? this.GetSessionInfo2().GetCadDocInstanceRelation() : this.GetSessionInfo2().GetCadInstNameAttr();
                 Item rightObj = Innovator.getItemById(rightObj_type, rightObj_Id);
-                ((ArasUtilities)ArasHelper).RequireItem(rightObj);
+                ArasHelper.RequireItem(rightObj);
                 string rightObj_IdAddress = rightObj.getProperty(rightObj_IdPropName);
 
                 bool containsErrors = false;
@@ -254,7 +254,7 @@ namespace PdmActions
 
                 // For classes with separate instance relations and an instance id, only the removed instance is
                 // reported as deleted, not the whole relation.
-                if (SessionInfo.IsUseSeparateRelationsForInstances(relationshipClass) && !((ArasUtilities)ArasHelper).IsNullOrEmpty(rightObj_Id))
+                if (SessionInfo.IsUseSeparateRelationsForInstances(relationshipClass) && !ArasHelper.IsNullOrEmpty(rightObj_Id))
                 {
                     this.AddCustomTagToResponse("relationToDelete", rightObj_Id);
                 }
@@ -304,7 +304,7 @@ namespace PdmActions
                 return;
             }
 
-            ((ArasUtilities)ArasHelper).RequireItem(item, "Object of type '" + obj_pdmclass + "' does not exist.", null);
+            ArasHelper.RequireItem(item, "Object of type '" + obj_pdmclass + "' does not exist.", null);
 
             ObjActionToDelete = new PdmObject2(Innovator, SessionInfo, ref item, ref LogWriter);
 
@@ -342,7 +342,7 @@ namespace PdmActions
 
                         // Without a matching source object, every expanded root is deleted;
                         // otherwise only the root of the source object's group.
-                        if (((ArasUtilities)ArasHelper).IsNullOrEmpty(SourceObjectId))
+                        if (ArasHelper.IsNullOrEmpty(SourceObjectId))
                         {
                             foreach (System.Collections.Generic.KeyValuePair<string, PdmRelationGroup> treeRelNode in CustExp.GetExpandedRelations())
                             {
@@ -422,7 +422,7 @@ namespace PdmActions
                 obj_displayNames.AddRange(currAction.RefreshAttributes());
 
                 string classifiNodeId = currAction.CurrentItem();
-                if (!((ArasUtilities)ArasHelper).IsNullOrEmpty(classifiNodeId))
+                if (!ArasHelper.IsNullOrEmpty(classifiNodeId))
                 {
                     this.ShowInformation(classifiNodeId);
                 }

@@ -34,16 +34,16 @@ namespace PdmActions
                 try
                 {
                     Item objItem = Innovator.getItemById(PdmClass, OBID);
-                    ((ArasUtilities)ArasHelper).RequireItem(objItem, "Object of type '" + PdmClass + "' does not exist.", null);
+                    ArasHelper.RequireItem(objItem, "Object of type '" + PdmClass + "' does not exist.", null);
 
                     PdmObject2 preWindchillAction = new PdmObject2(Innovator, SessionInfo, ref objItem, ref LogWriter);
                     Item affectedItem = preWindchillAction.GetPdmClass();
 
-                    ((ArasUtilities)ArasHelper).RequireItem(affectedItem);
+                    ArasHelper.RequireItem(affectedItem);
 
                     // A non-empty value is shown to the user as an information message.
                     string ItemQueryType = preWindchillAction.CurrentItem();
-                    if (!((ArasUtilities)ArasHelper).IsNullOrEmpty(ItemQueryType))
+                    if (!ArasHelper.IsNullOrEmpty(ItemQueryType))
                     {
                         this.ShowInformation(ItemQueryType);
                     }

@@ -276,7 +276,7 @@ namespace PdmActions
                     }
 
                     Item rootItem = Innovator.getItemById(_PdmClass, sourceObjectId);
-                    ((ArasUtilities)ArasHelper).RequireItem(rootItem, "Object of type '" + _PdmClass + "' does not exist.", null);
+                    ArasHelper.RequireItem(rootItem, "Object of type '" + _PdmClass + "' does not exist.", null);
                     t.WriteMessage("after getItemById");
 
                     PdmTreeExpander treeMerge = this.CreateExpansionCollector(ref rootItem, _expectedObjectSearchClass);
@@ -328,7 +328,7 @@ namespace PdmActions
                 try
                 {
                     Item rootItem = Innovator.getItemById(_PdmClass, sourceObjectId);
-                    ((ArasUtilities)ArasHelper).RequireItem(rootItem, "Object of type '" + _PdmClass + "' does not exist.", null);
+                    ArasHelper.RequireItem(rootItem, "Object of type '" + _PdmClass + "' does not exist.", null);
                     PdmObject2 rootObject = new PdmObject2(Innovator, SessionInfo, ref rootItem, ref LogWriter);
 
                     ResponseBuilder.AppendItem(rootObject, false, ref ResponseElement);

@@ -30,7 +30,7 @@ internal class FetchNomenclatureAction : CadSync.PdmAction
         var methodName = SessionInfo.GetFetchNomenclatureMethod();
         // The method name is checked with IsNullOrEmpty before use, and the configured-method
         // check throws when it reports true. The same check guards the attribute reads below.
-        if (((CadSync.ArasUtilities)ArasHelper).IsNullOrEmpty(methodName))
+        if (ArasHelper.IsNullOrEmpty(methodName))
         {
             throw new PwbArasCommon.PwbException("FetchNomenclatureMethod not defined", "");
         }
@@ -81,7 +81,7 @@ internal class FetchNomenclatureAction : CadSync.PdmAction
             return ResponseFunction;
         }
 
-        ((CadSync.ArasUtilities)ArasHelper).RequireItem(resultItem);
+        ArasHelper.RequireItem(resultItem);
         if (resultItem.isEmpty())
         {
             return ResponseFunction;
@@ -93,33 +93,33 @@ internal class FetchNomenclatureAction : CadSync.PdmAction
             {
                 var singleItem = resultItem.getItemByIndex(i);
                 var lineStr = singleItem.getAttribute("message", "");
-                if (!((CadSync.ArasUtilities)ArasHelper).IsNullOrEmpty(lineStr))
+                if (!ArasHelper.IsNullOrEmpty(lineStr))
                 {
                     ShowInformation(lineStr);
                 }
 
                 var descriptionStr = singleItem.getAttribute("Description", "");
-                if (!((CadSync.ArasUtilities)ArasHelper).IsNullOrEmpty(descriptionStr))
+                if (!ArasHelper.IsNullOrEmpty(descriptionStr))
                 {
                     ResponseFunction.AppendElement("Description_" + i, descriptionStr);
                 }
 
                 var nomenclatureStr = singleItem.getAttribute("Nomenclature", "");
-                if (!((CadSync.ArasUtilities)ArasHelper).IsNullOrEmpty(nomenclatureStr))
+                if (!ArasHelper.IsNullOrEmpty(nomenclatureStr))
                 {
                     ResponseFunction.AppendElement("Nomenclature_" + i, nomenclatureStr);
 
                     // UseNomenclatureForInstanceName is emitted only together with a Nomenclature
                     // for the same index.
                     var useNomenclatureAsNameStr = singleItem.getAttribute("UseNomenclatureForInstanceName", "");
-                    if (!((CadSync.ArasUtilities)ArasHelper).IsNullOrEmpty(useNomenclatureAsNameStr))
+                    if (!ArasHelper.IsNullOrEmpty(useNomenclatureAsNameStr))
                     {
                         ResponseFunction.AppendElement("UseNomenclatureForInstanceName_" + i, useNomenclatureAsNameStr);
                     }
                 }
 
                 var infoStr = singleItem.getAttribute("Info", "");
-                if (!((CadSync.ArasUtilities)ArasHelper).IsNullOrEmpty(infoStr))
+                if (!ArasHelper.IsNullOrEmpty(infoStr))
                 {
                     ResponseFunction.AppendElement("Info_" + i, infoStr);
                 }
@@ -130,31 +130,31 @@ internal class FetchNomenclatureAction : CadSync.PdmAction
         else
         {
             var lineStr = resultItem.getAttribute("message", "");
-            if (!((CadSync.ArasUtilities)ArasHelper).IsNullOrEmpty(lineStr))
+            if (!ArasHelper.IsNullOrEmpty(lineStr))
             {
                 ShowInformation(lineStr);
             }
 
             var descriptionStr = resultItem.getAttribute("Description", "");
-            if (!((CadSync.ArasUtilities)ArasHelper).IsNullOrEmpty(descriptionStr))
+            if (!ArasHelper.IsNullOrEmpty(descriptionStr))
             {
                 ResponseFunction.AppendElement("Description_0", descriptionStr);
             }
 
             var nomenclatureStr = resultItem.getAttribute("Nomenclature", "");
-            if (!((CadSync.ArasUtilities)ArasHelper).IsNullOrEmpty(nomenclatureStr))
+            if (!ArasHelper.IsNullOrEmpty(nomenclatureStr))
             {
                 ResponseFunction.AppendElement("Nomenclature_0", nomenclatureStr);
 
                 var useNomenclatureAsNameStr = resultItem.getAttribute("UseNomenclatureForInstanceName", "");
-                if (!((CadSync.ArasUtilities)ArasHelper).IsNullOrEmpty(useNomenclatureAsNameStr))
+                if (!ArasHelper.IsNullOrEmpty(useNomenclatureAsNameStr))
                 {
                     ResponseFunction.AppendElement("UseNomenclatureForInstanceName_0", useNomenclatureAsNameStr);
                 }
             }
 
             var infoStr = resultItem.getAttribute("Info", "");
-            if (!((CadSync.ArasUtilities)ArasHelper).IsNullOrEmpty(infoStr))
+            if (!ArasHelper.IsNullOrEmpty(infoStr))
             {
                 ResponseFunction.AppendElement("Info_0", infoStr);
             }

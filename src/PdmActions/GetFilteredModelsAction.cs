@@ -38,7 +38,7 @@ namespace PdmActions
                     string filter = partToFileInfo.GetAttribute("filter");
                     // A filter of "*" means no restriction and is treated like a missing filter,
                     // so FilterInfoStr stays empty.
-                    if ((!((ArasUtilities)ArasHelper).IsNullOrEmpty(filter)) && (!filter.Equals("*")))
+                    if ((!ArasHelper.IsNullOrEmpty(filter)) && (!filter.Equals("*")))
                     {
                         FilterInfoStr = filter;
                     }

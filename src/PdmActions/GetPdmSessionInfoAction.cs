@@ -126,7 +126,7 @@ namespace PdmActions
 
                 string strContextProductMethod = SessionInfo.GetContextProductMethod();
                 // Context products are only added when a context product method is configured.
-                if (!((ArasUtilities)ArasHelper).IsNullOrEmpty(strContextProductMethod))
+                if (!ArasHelper.IsNullOrEmpty(strContextProductMethod))
                 {
                     // get context product information
                     this.AddContextProducts(ref preWindchillModel);
@@ -174,7 +174,7 @@ namespace PdmActions
             string strContextProductMethod = SessionInfo.GetContextProductMethod();
             // Repeated here so the method cannot be called without a configured context product
             // method.
-            if (((ArasUtilities)ArasHelper).IsNullOrEmpty(strContextProductMethod))
+            if (ArasHelper.IsNullOrEmpty(strContextProductMethod))
             {
                 throw new PwbArasCommon.PwbException("contextProductMethod not defined", "");
             }
@@ -187,7 +187,7 @@ namespace PdmActions
             // A null or empty result adds no attributes at all, not even ContextProductCount.
             if (resultItem != null)
             {
-                ((ArasUtilities)ArasHelper).RequireItem(resultItem);
+                ArasHelper.RequireItem(resultItem);
 
                 if (!resultItem.isEmpty())
                 {

@@ -66,7 +66,7 @@ namespace PdmActions
 
           try
           {
-            ((ArasUtilities)ArasHelper).RequireItem(parentOfOldRel, "Object of type " + pdmClass + " does not exist.");
+            ArasHelper.RequireItem(parentOfOldRel, "Object of type " + pdmClass + " does not exist.");
           }
           catch( Exception e)
           {
@@ -110,7 +110,7 @@ namespace PdmActions
                 PdmNodeUtil invokeCommon = new PdmNodeUtil();
                 result = invokeCommon.CallCustomServerMethodWithInputDict(Innovator, SessionInfo, SessionInfo.GetTempFileWriter(), ArasHelper, syncCadToBomMethodName, paramDict);
                 
-                ((ArasUtilities)ArasHelper).RequireItem(result);
+                ArasHelper.RequireItem(result);
               }
               catch( Exception e)
               {
@@ -280,7 +280,7 @@ namespace PdmActions
               updateQuantityItem.setID(((PdmNodeBase)child.Value.Relations[0]).CurrentItem().getID());
 
               Item updated = updateQuantityItem.apply();
-              ((ArasUtilities)ArasHelper).RequireItem(updated);
+              ArasHelper.RequireItem(updated);
 
             }
             catch (PwbException ex)
@@ -610,7 +610,7 @@ namespace PdmActions
 
       // Whether IsNullOrEmpty holds for the given name decides between taking every instance and
       // taking the one named instance.
-      if (((ArasUtilities)ArasHelper).IsNullOrEmpty(childInstanceName))
+      if (ArasHelper.IsNullOrEmpty(childInstanceName))
       {
         foreach (ChildPartInstanceInfo aInfo in instanceInfoDict.Values)
         {

@@ -49,13 +49,13 @@ namespace PdmActions
         {
           parentOfOldRel = Innovator.getItemById(pdmClass, parentInfo.CreatedNewRevisionValue());
 
-          ((ArasUtilities)ArasHelper).RequireItem(parentOfOldRel, "Object of type '" + pdmClass + "' does not exist.");
+          ArasHelper.RequireItem(parentOfOldRel, "Object of type '" + pdmClass + "' does not exist.");
 
         }
         else
         {
           parentOfOldRel = Innovator.getItemById(pdmClass, parentInfo.ObjectId());
-          ((ArasUtilities)ArasHelper).RequireItem(parentOfOldRel, "Object of type '" + pdmClass + "' does not exist.");
+          ArasHelper.RequireItem(parentOfOldRel, "Object of type '" + pdmClass + "' does not exist.");
 
         }
 
@@ -226,7 +226,7 @@ namespace PdmActions
                 updateQuantityItem.setID(((PdmNodeBase)oldItem.Value.Relations[0]).CurrentItem().getID());
 
                 Item updated = updateQuantityItem.apply();
-                ((ArasUtilities)ArasHelper).RequireItem(updated);
+                ArasHelper.RequireItem(updated);
 
               }
               catch (Exception ex)

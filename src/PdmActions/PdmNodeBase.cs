@@ -334,7 +334,7 @@ namespace PdmActions
 
 				// The "between" text is added only when both descriptions have a value; otherwise
 				// the message names just the relation type.
-				if (!((ArasUtilities)ArasHelper).IsNullOrEmpty(ObjectOne) && !((ArasUtilities)ArasHelper).IsNullOrEmpty(ObjectTwo)) { Message.Append(" between '" + ObjectOne + "' and '" + ObjectTwo + "'"); }
+				if (!ArasHelper.IsNullOrEmpty(ObjectOne) && !ArasHelper.IsNullOrEmpty(ObjectTwo)) { Message.Append(" between '" + ObjectOne + "' and '" + ObjectTwo + "'"); }
 			}
 			catch (Exception ex)
 			{
@@ -498,7 +498,7 @@ namespace PdmActions
 					    var ParentString      = ((PdmNodeBase) PdmNodeWithParent).Describe();
 					    var ChildString       = ((PdmNodeBase) PdmNodeWithChild).Describe();
 
-					    if (!((ArasUtilities)ArasHelper).IsNullOrEmpty(ParentString) && !((ArasUtilities)ArasHelper).IsNullOrEmpty(ChildString))
+					    if (!ArasHelper.IsNullOrEmpty(ParentString) && !ArasHelper.IsNullOrEmpty(ChildString))
 					    {
 						    Message = Message + " between '" + ParentString + "' and '" + ChildString + "'";
 					    }
@@ -887,7 +887,7 @@ namespace PdmActions
             createNewGenAtUpdate = false;
             if( customAttrDict.ContainsKey("CreateNewGenAtUpdate") )
             {
-                createNewGenAtUpdate = ((ArasUtilities)ArasHelper).ReadBoolFlag(customAttrDict["CreateNewGenAtUpdate"], false);
+                createNewGenAtUpdate = ArasHelper.ReadBoolFlag(customAttrDict["CreateNewGenAtUpdate"], false);
             }
         }
 
@@ -1032,14 +1032,14 @@ namespace PdmActions
 										{
 											LogWriter.WriteLine("PdmNode.PdmAttrsAmlToDict -> (" + Index + "/" + RelatedItems.Count + ") ItemId == null !", true);
 										}
-										else if (((ArasUtilities)ArasHelper).IsNullOrEmpty(ChildId.Value))
+										else if (ArasHelper.IsNullOrEmpty(ChildId.Value))
 										{
 											LogWriter.WriteLine("PdmNode.PdmAttrsAmlToDict -> (" + Index + "/" + RelatedItems.Count + ") IsNullOrEmpty(ItemId.Value) !", true);
 										}
 										else
 										{
                                             Item EmbeddedItem = Innovator.getItemById(ChildType, ChildId.Value);
-                                            ((ArasUtilities)ArasHelper).RequireItem(EmbeddedItem);
+                                            ArasHelper.RequireItem(EmbeddedItem);
 
                                             embeddedItems.Add(EmbeddedItem);
                                         }
@@ -1062,7 +1062,7 @@ namespace PdmActions
 				Checksum = "";
 				KeyedName = GetKeyedNameFromXmlElement(ChildNode, out _AttrText, applyKeyedName);
 
-				if (!((ArasUtilities)ArasHelper).IsNullOrEmpty(KeyedName))
+				if (!ArasHelper.IsNullOrEmpty(KeyedName))
 				{
 					KeyedValue = KeyedName;
                     XChildType = GetKeyStringFromXmlElement(ChildNode);

@@ -69,7 +69,7 @@ internal class ProcessMultishapeAction : CadSync.PdmAction
                 var pdmObj = new CadSync.VersionedItemInfo(rootXmlElem);
                 var pdmClass = ClassNameMapper.GetMainClass(pdmObj.ClassName());
                 var itemObj = Innovator.getItemById(pdmClass, pdmObj.ObjectId());
-                ((CadSync.ArasUtilities)ArasHelper).RequireItem(itemObj, "Object of type '" + pdmClass + "' does not exist.", null);
+                ArasHelper.RequireItem(itemObj, "Object of type '" + pdmClass + "' does not exist.", null);
                 var updatePdmObj = new Mappings.PdmObject2(Innovator, SessionInfo, ref itemObj, ref LogWriter);
 
                 //* prepare attrsToBeUpdated: Multishape Info
@@ -189,7 +189,7 @@ internal class ProcessMultishapeAction : CadSync.PdmAction
                 var scmMultishapeDefine = SessionInfo.GetDefineMultishapeMethod();
                 // This uses the same IsNullOrEmpty check as the other configured-method lookups,
                 // which throws when it reports true.
-                if (((CadSync.ArasUtilities)ArasHelper).IsNullOrEmpty(scmMultishapeDefine))
+                if (ArasHelper.IsNullOrEmpty(scmMultishapeDefine))
                 {
                     throw new PwbArasCommon.PwbException(
                         "The server method 'CustomMethod_DefineMultishape' is not defined. Please contact your administrator.",
@@ -220,7 +220,7 @@ internal class ProcessMultishapeAction : CadSync.PdmAction
                 try
                 {
                     var customMethodResultXItem = customMethodXItem.apply();
-                    ((CadSync.ArasUtilities)ArasHelper).RequireItem(customMethodResultXItem);
+                    ArasHelper.RequireItem(customMethodResultXItem);
                     LogWriter.WriteLine("CustomMethodResultItem:'" + customMethodResultXItem + "'", true);
                     customMethodResultDict = ArasHelper.DialogAttrsItemToDictionary(customMethodResultXItem);
                 }
@@ -293,7 +293,7 @@ internal class ProcessMultishapeAction : CadSync.PdmAction
                 i_fileXItem.setProperty("source_id", leafNodeCadIdStr);
                 var multishapeFilesXItem = i_fileXItem.apply();
 
-                ((CadSync.ArasUtilities)ArasHelper).RequireItem(multishapeFilesXItem, "Failed to get CADFiles of " + leafNodePNStr, null);
+                ArasHelper.RequireItem(multishapeFilesXItem, "Failed to get CADFiles of " + leafNodePNStr, null);
 
                 // The get call returns either a collection or one item; both branches emit the
                 // same "t" element shape.
@@ -302,9 +302,9 @@ internal class ProcessMultishapeAction : CadSync.PdmAction
                     for (var j = 0; j < multishapeFilesXItem.getItemCount(); j++)
                     {
                         var fileXItem = multishapeFilesXItem.getItemByIndex(j);
-                        ((CadSync.ArasUtilities)ArasHelper).RequireItem(fileXItem);
+                        ArasHelper.RequireItem(fileXItem);
                         var vaultFileXItem = fileXItem.getPropertyItem(fileIdPropStr);
-                        ((CadSync.ArasUtilities)ArasHelper).RequireItem(vaultFileXItem);
+                        ArasHelper.RequireItem(vaultFileXItem);
 
                         var multishapeFileXElem = ResponseDocument.CreateElement("t");
                         ResponseElement.AppendChild(multishapeFileXElem);
@@ -323,7 +323,7 @@ internal class ProcessMultishapeAction : CadSync.PdmAction
                 else
                 {
                     var vaultFileXItem = multishapeFilesXItem.getPropertyItem(fileIdPropStr);
-                    ((CadSync.ArasUtilities)ArasHelper).RequireItem(vaultFileXItem);
+                    ArasHelper.RequireItem(vaultFileXItem);
 
                     var multishapeFileXElem = ResponseDocument.CreateElement("t");
                     ResponseElement.AppendChild(multishapeFileXElem);

@@ -46,7 +46,7 @@ namespace PdmActions
 					try
 					{
 						Aras.IOM.Item parentItem = Innovator.getItemById(class1, obid);
-						((ArasUtilities)ArasHelper).RequireItem(parentItem, "Object of type '" + class1 + "' does not exist.", null);
+						ArasHelper.RequireItem(parentItem, "Object of type '" + class1 + "' does not exist.", null);
 						
                         PdmObject2 pdmObj = new PdmObject2(Innovator, SessionInfo, ref parentItem, ref LogWriter);
 						// A non-current item may still be revised only if the latest version
@@ -75,7 +75,7 @@ namespace PdmActions
                         {
                             revisionTarget.Target = pdmObj.GetArasUtil();
                         }
-				        ((ArasUtilities)ArasHelper).RequireItem(revisionTarget.Target);
+				        ArasHelper.RequireItem(revisionTarget.Target);
                         PdmObject2 newPdmObj = new PdmObject2(Innovator, SessionInfo, ref revisionTarget.Target, ref LogWriter);
 						foreach (string text in pdmObj.RefreshAttributes())
 						{
@@ -174,7 +174,7 @@ namespace PdmActions
 								{
 									string name = ((PdmNodeBase)pdmObj3).GetStaticAttribute(SessionInfo.GetOldFileNamePwbAttr()).Key;
 									IDictionary<string, string> dictionary = null;
-									if (!((ArasUtilities)ArasHelper).IsNullOrEmpty(name))
+									if (!ArasHelper.IsNullOrEmpty(name))
 									{
 										dictionary = new Dictionary<string, string>();
 										dictionary.Add(SessionInfo.GetOldFileNamePwbAttr(), name);

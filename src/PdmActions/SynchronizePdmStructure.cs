@@ -93,7 +93,7 @@ namespace PdmActions {
             try {
                 PdmNodeUtil pdmNodeUtil = new PdmNodeUtil();
                 Item methodResult = pdmNodeUtil.CallCustomServerMethodWithInputDict(Innovator, SessionInfo, LogWriter, ArasHelper, SessionInfo.GetCheckPostProcUpdate(), inputDict);
-                ((ArasUtilities)ArasHelper).RequireItem(methodResult);
+                ArasHelper.RequireItem(methodResult);
                 string resultStr = methodResult.getResult();
                 if (!string.IsNullOrEmpty(resultStr)) {
                     ShowMessage(resultStr, MessageType.Information);
@@ -267,7 +267,7 @@ namespace PdmActions {
                 string postProcNewItemMethod = SessionInfo.GetPostProcNewItem();
                 // The post-processing hook runs only when IsNullOrEmpty is false for the
                 // configured method name.
-                if (!((ArasUtilities)ArasHelper).IsNullOrEmpty(postProcNewItemMethod)) {
+                if (!ArasHelper.IsNullOrEmpty(postProcNewItemMethod)) {
                     opEntry.WriteMessage("before PostProcNewItemMethod processing");
                     // In non-BOM mode, the main file object is given the file objects of the
                     // processed children as expanded objects before post-processing. A failure
@@ -306,7 +306,7 @@ namespace PdmActions {
                         bool mapAdditionalDeleted;
                         if (newlyCreatedPartPdmObj.GetStoredDocInfo(out postProcNodeName, out cadNodeName, out mapAdditionalAdded, out mapAdditionalDeleted)) {
                             string concatenatedChildInfoStr = GetChildNodeInfoString(newlyCreatedPartPdmObj);
-                            if (!((ArasUtilities)ArasHelper).IsNullOrEmpty(concatenatedChildInfoStr)) {
+                            if (!ArasHelper.IsNullOrEmpty(concatenatedChildInfoStr)) {
                                 LogWriter.WriteLine("SynchronizePdmStructure.PerformAction -> before post-processing new object:" + ((PdmNodeBase)newlyCreatedPartPdmObj).DescribeDetailed(true) + "': ConcatenatedChildInfoStr:'" + concatenatedChildInfoStr + "'", true);
                             }
 
@@ -478,7 +478,7 @@ namespace PdmActions {
         /// unchanged.
         /// </summary>
         private string StringOrSubstitute(string strOrSubstitute) {
-            if (((ArasUtilities)ArasHelper).IsNullOrEmpty(strOrSubstitute)) { strOrSubstitute = "-"; }
+            if (ArasHelper.IsNullOrEmpty(strOrSubstitute)) { strOrSubstitute = "-"; }
             return strOrSubstitute;
         }
 
@@ -665,7 +665,7 @@ namespace PdmActions {
                             string instanceName = childNodeObj.GetRelatedPdmObject().CadInstanceName();
                             string rightIdToBeDeleted = childNodeObj.GetRelatedPdmObject().RightNodeId();
                             string supersededRightId = ((StructurePsnNodeForSync)childNodeObj).CustomSyncInfos().PrevStepSupersedesValue();
-                            if (!((ArasUtilities)ArasHelper).IsNullOrEmpty(instanceName)) {
+                            if (!ArasHelper.IsNullOrEmpty(instanceName)) {
                                 LogWriter.WriteLine("SynchronizePdmStructure.ProcessChildCadDocuments -> processing instance name :'" + instanceName + "'", true);
                                 IDictionary<string, PdmRelation> mapCurRelIdChildNodeInfoObj = new Dictionary<string, PdmRelation>();
                                 PdmObject2 conStrPdmObj = null;
@@ -750,7 +750,7 @@ namespace PdmActions {
                         LogWriter.WriteLine("SynchronizePdmStructure.ProcessChildCadDocuments -> delete instance '" + instanceName + "'", true);
                         // An instance name for which IsNullOrEmpty is true cannot identify an
                         // instance, so this aborts the whole synchronisation.
-                        if (((ArasUtilities)ArasHelper).IsNullOrEmpty(instanceName)) {
+                        if (ArasHelper.IsNullOrEmpty(instanceName)) {
                             throw new PwbResponseBuildException("SynchronizePdmStructure.ProcessChildCadDocuments -> Instance name not defined !");
                         }
                         string[] instanceNames = new string[] { instanceName };
@@ -924,7 +924,7 @@ namespace PdmActions {
                 foreach (PdmRelation relation in ((StructurePsnNodeForSync)MainPsnNodeObj).CustomSyncInfos().GetPdmObject().GetSessionInfo()) {
                     // relationClass is taken from the first relation and reused for all instance
                     // deletions below.
-                    if (((ArasUtilities)ArasHelper).IsNullOrEmpty(relationClass)) {
+                    if (ArasHelper.IsNullOrEmpty(relationClass)) {
                         relationClass = relation.GetClassName();
                     }
                     if (SessionInfo.IsUseCadInstance()) {
@@ -961,7 +961,7 @@ namespace PdmActions {
                     if (useCadInstance) {
                         if (MainPsnNodeObj.GetIsPartSynced()) {
                             string instanceName = childNodeObj.GetRelatedPdmObject().CadInstanceName();
-                            if (!((ArasUtilities)ArasHelper).IsNullOrEmpty(instanceName)) {
+                            if (!ArasHelper.IsNullOrEmpty(instanceName)) {
                                 LogWriter.WriteLine("SynchronizePdmStructure.ProcessSurplusChildCadDocuments -> processing instance name :'" + instanceName + "'", true);
                                 IDictionary<string, PdmRelation> mapCurRelIdChildNodeInfoObj = new Dictionary<string, PdmRelation>();
                                 try {
@@ -986,7 +986,7 @@ namespace PdmActions {
                             XmlElement structRelElem = ((PdmFileNode)childNodeObj.GetRelatedPdmObject()).RootElement;
                             string instanceName = XmlQuery.GetSingleNodeValue(structRelElem, "pdmNode/" + SessionInfo.GetPropertiesTag() + "/a[@name=\"" + SessionInfo.GetInstanceNamePwbInfoAttr() + "\"]");
                             LogWriter.WriteLine("SynchronizePdmStructure.ProcessSurplusChildCadDocuments -> delete instance '" + instanceName + "'", true);
-                            if (((ArasUtilities)ArasHelper).IsNullOrEmpty(instanceName)) {
+                            if (ArasHelper.IsNullOrEmpty(instanceName)) {
                                 throw new PwbResponseBuildException("SynchronizePdmStructure.ProcessSurplusChildCadDocuments -> Instance name not defined !");
                             }
                             if (relationsAsSaved.ContainsKey(instanceName)) {
@@ -1150,13 +1150,13 @@ namespace PdmActions {
                 PdmNodeForSync childFileNode = ((StructurePsnNodeForSync)childNodeObj).CustomSyncInfos();
                 if (childFileNode.SupersedesPrevStep()) {
                     supersededObjId = childFileNode.PrevStepSupersedesValue();
-                    if (!((ArasUtilities)ArasHelper).IsNullOrEmpty(supersededObjId)) {
+                    if (!ArasHelper.IsNullOrEmpty(supersededObjId)) {
                         newVersionCreated = true;
                     }
                 }
                 else if (childFileNode.SupersedesEarlierStep()) {
                     supersededObjId = childFileNode.EarlierStepSupersedesValue();
-                    if (!((ArasUtilities)ArasHelper).IsNullOrEmpty(supersededObjId)) {
+                    if (!ArasHelper.IsNullOrEmpty(supersededObjId)) {
                         newVersionCreated = true;
                     }
                 }
@@ -1211,7 +1211,7 @@ namespace PdmActions {
                 if (childNodeObj.GetPsnNode() != null && ((PdmFileNode)childNodeObj.GetPsnNode()).RootElement != null) {
                     matrixValue = XmlQuery.GetSingleNodeValue(((PdmFileNode)childNodeObj.GetPsnNode()).RootElement, SessionInfo.GetPropertiesTag() + "/a[@name=\"" + SessionInfo.GetMatrixAttrName() + "\"]");
                 }
-                if (!((ArasUtilities)ArasHelper).IsNullOrEmpty(matrixValue)) {
+                if (!ArasHelper.IsNullOrEmpty(matrixValue)) {
                     attributesToBeSet.Add(SessionInfo.GetMatrixAttrName(), matrixValue);
                 }
             }
@@ -1220,7 +1220,7 @@ namespace PdmActions {
             string supersedesId = "";
             if (childNodeObj.GetRelatedPdmObject() != null) {
                 childItemType = ClassNameMapper.GetMainClass(childNodeObj.GetRelatedPdmObject().PdmClass());
-                if (SessionInfo.IsUseSeparateRelationsForInstances(childItemType) && !((ArasUtilities)ArasHelper).IsNullOrEmpty(childNodeObj.GetRelatedPdmObject().RelationOwnerId())) {
+                if (SessionInfo.IsUseSeparateRelationsForInstances(childItemType) && !ArasHelper.IsNullOrEmpty(childNodeObj.GetRelatedPdmObject().RelationOwnerId())) {
                     supersedesId = childNodeObj.GetRelatedPdmObject().RelationOwnerId();
                 }
                 else {
@@ -1228,7 +1228,7 @@ namespace PdmActions {
                 }
             }
             string relationType = null;
-            if (((ArasUtilities)ArasHelper).IsNullOrEmpty(childItemType)) {
+            if (ArasHelper.IsNullOrEmpty(childItemType)) {
                 relationType = SessionInfo.GetDocStructMainClass();
             }
             else {
@@ -1255,7 +1255,7 @@ namespace PdmActions {
                     oldVersionId = childNodeObj.GetRepTypeAttribute();
                     // When IsNullOrEmpty is true for the child's old version ID, the superseded
                     // ID found above is used instead.
-                    if (((ArasUtilities)ArasHelper).IsNullOrEmpty(oldVersionId)) {
+                    if (ArasHelper.IsNullOrEmpty(oldVersionId)) {
                         oldVersionId = supersededObjId;
                     }
                     Item oldCadStrucRelItem = null;
@@ -1335,7 +1335,7 @@ namespace PdmActions {
                     }
                     LogWriter.WriteLine("SynchronizePdmStructure.CreateChildStrucRelation -> OldCadStrucRelItem: '" + oldCadStrucRelItem.getID() + "'", true);
                     if (SessionInfo.IsUseCadInstance()) {
-                        ((ArasUtilities)ArasHelper).RequireItem(oldCadStrucRelItem);
+                        ArasHelper.RequireItem(oldCadStrucRelItem);
                         bool relatedItemIsCurrent = RelatedItemIsCurrent(oldCadStrucRelItem);
                         bool expandedAsOlderChild = ExpandedAsOlderChild(childNodeObj, oldCadStrucRelItem);
                         // With CAD instances, the old instance relation is deleted only when its
@@ -1389,7 +1389,7 @@ namespace PdmActions {
                             Item getChildQuery = Innovator.newItem();
                             getChildQuery.loadAML(getChildAmlStr);
                             Item getChildResult = getChildQuery.apply();
-                            ((ArasUtilities)ArasHelper).RequireItem(getChildResult);
+                            ArasHelper.RequireItem(getChildResult);
                             childPartNumber = getChildResult.getProperty(partNumberAttr);
                         }
                         if (String.IsNullOrEmpty(childPartNumber)) {
@@ -1400,7 +1400,7 @@ namespace PdmActions {
                         Item resolvedStructureQuery = Innovator.newItem();
                         resolvedStructureQuery.loadAML(amlStr);
                         Item resolvedStructureResult = resolvedStructureQuery.apply();
-                        ((ArasUtilities)ArasHelper).RequireItem(resolvedStructureResult);
+                        ArasHelper.RequireItem(resolvedStructureResult);
                         Item existingRelatedItems = resolvedStructureResult.getItemsByXPath("Relationships/Item/related_id/Item[" + partNumberAttr + " =\"" + childPartNumber + "\"]");
                         // A non-collection result counts as a hit; a collection counts only when
                         // it is not empty. If that fails, the raw SOAP result is searched as a
@@ -1578,7 +1578,7 @@ namespace PdmActions {
                 }
                 // The new relation records the ID it supersedes only when IsNullOrEmpty is false
                 // for that ID.
-                if (!((ArasUtilities)ArasHelper).IsNullOrEmpty(supersedesId)) {
+                if (!ArasHelper.IsNullOrEmpty(supersedesId)) {
                     ((PdmNodeBase)newPdmRel).SetSupersedes(supersedesId);
                 }
                 if (SessionInfo.IsUseCadInstance()) {
@@ -1751,7 +1751,7 @@ namespace PdmActions {
                     PdmNodeForSync filePdmNode = ((StructurePsnNodeForSync)childNodeObj).CustomSyncInfos();
                     string fileItemType = ClassNameMapper.GetMainClass(filePdmNode.PdmClass());
                     Item fileItem = Innovator.getItemById(fileItemType, filePdmNode.PdmObjectId());
-                    ((ArasUtilities)ArasHelper).RequireItem(fileItem, "Object of type '" + fileItemType + "' does not exist.", null);
+                    ArasHelper.RequireItem(fileItem, "Object of type '" + fileItemType + "' does not exist.", null);
                     PdmObject2 filePdmObject = new PdmObject2(Innovator, GetSessionInfo2(), ref fileItem, ref LogWriter);
                     bool fetchFlag = false;
                     ICollection<PdmRelation> expandedRelations = itemCollectionMerger.FetchAndSyncItems(Innovator, GetSessionInfo2(), ResponseDocument, LogWriter, filePdmObject, relationType, null, fetchFlag, SessionInfo.GetPdmPartClass());
@@ -1786,7 +1786,7 @@ namespace PdmActions {
                                     LogWriter.WriteLine(e.StackTrace, true);
                                     continue;
                                 }
-                                if (!((ArasUtilities)ArasHelper).IsNullOrEmpty(instanceName)) {
+                                if (!ArasHelper.IsNullOrEmpty(instanceName)) {
                                     if (SessionInfo.IsUseCadInstance()) {
                                         Item overriddenRelation = null;
                                         bool listLocked = false;
@@ -1794,7 +1794,7 @@ namespace PdmActions {
                                     }
                                     else {
                                         string relInstanceName = ((PdmNodeBase)relation).GetItemProperty(SessionInfo.GetInstNamePdmAttr());
-                                        if (((ArasUtilities)ArasHelper).IsNullOrEmpty(relInstanceName) || relInstanceName != instanceName) {
+                                        if (ArasHelper.IsNullOrEmpty(relInstanceName) || relInstanceName != instanceName) {
                                             continue;
                                         }
                                         relation.GetItem();
