@@ -661,7 +661,7 @@ namespace Mappings
 							UpdateSinglePropertyParameter( ReferenceElement, ReferenceElement_Class, ReferenceElement_OBID, cadInstanceRel, SessionInfo.GetPwbDataVersionAttr() );
 						}
 
-						// Without a referenced CAD file type name, the instance is updated from
+						// With a referenced CAD file type name, the instance is updated from
 						// the product names. Otherwise each instance gets its own row of the
 						// transformation matrix lists.
 						if ( !ArasHelper.IsNullOrEmpty( ReferencedCadFileTypeName ) )
