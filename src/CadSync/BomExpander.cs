@@ -764,7 +764,7 @@ namespace CadSync
 
             int childrenCount = iQ4PartBom.getItemCount();
 
-            // relationsPerConfigExpr maps an expression id to parent-to-child pairs.
+            // relationsPerConfigExpr maps an expression id to BOM-id-to-parent pairs.
             // childrenPerParent maps a parent to child-to-BOM-id pairs. count approximates how
             // often each part is referenced.
             IDictionary<string, IDictionary<string, string>> relationsPerConfigExpr = new Dictionary<string, IDictionary<string, string>>(childrenCount);
@@ -813,13 +813,13 @@ namespace CadSync
                 {
                     if (relationsPerConfigExpr.ContainsKey(confExprId))
                     {
-                        // Two relations that share an expression and a source part collide on the
-                        // key, and Add throws in that case.
-                        relationsPerConfigExpr[confExprId].Add(iPartBOM.getProperty("source_id"), iPartBOM.getRelatedItemID());
+                        // Keyed by the BOM id, so that a parent's several relations under one
+                        // expression are all kept. A repeated BOM id is stored once.
+                        relationsPerConfigExpr[confExprId][rr_id] = sourceItem;
                     }
                     else
                     {
-                        relationsPerConfigExpr.Add(confExprId, new Dictionary<string, string> { { iPartBOM.getProperty("source_id"), iPartBOM.getRelatedItemID() } });
+                        relationsPerConfigExpr.Add(confExprId, new Dictionary<string, string> { { rr_id, sourceItem } });
                     }
                 }
             }
@@ -923,7 +923,7 @@ namespace CadSync
         }
 
         /// <summary>
-        /// Removes the invalid parent/child relations and, recursively, the children that are no longer referenced.
+        /// Removes the invalid BOM relations (BOM id to parent) and, recursively, the children that are no longer referenced.
         /// </summary>
         private void deleteInvalidRelations(
                                      IDictionary<string, string> invalidRelations,
@@ -932,10 +932,12 @@ namespace CadSync
         {
             foreach (KeyValuePair<string, string> kvp in invalidRelations)
             {
-                string parentId = kvp.Key;
-                if (childrenPerParent.ContainsKey(parentId))
+                // Each entry is a BOM id and its parent. The child is the one the parent holds by
+                // that BOM id; a BOM id that childrenPerParent does not hold is skipped.
+                string parentId = kvp.Value;
+                string childId = childrenPerParent.ContainsKey(parentId) ? childrenPerParent[parentId].FirstOrDefault(child => child.Value == kvp.Key).Key : null;
+                if (childId != null)
                 {
-                    string childId = kvp.Value;
                     childrenPerParent[parentId].Remove(childId);
 
                     // A removed child that is itself a parent loses one reference. At zero, its
@@ -1004,8 +1006,8 @@ namespace CadSync
 
         /// <summary>
         /// Fetches all distinct expressions in one batch and returns every entry grouped under an
-        /// expression that evaluates as invalid. The same key appearing under two invalid
-        /// expressions would make Add throw.
+        /// expression that evaluates as invalid. The keys are relation ids, each of which carries
+        /// one expression.
         /// </summary>
         private IDictionary<string, string> GetInvalidInstances(IDictionary<string, IDictionary<string, string>> relationsPerConfigExpr, Innovator inno, HashSet<string> hVariantOpts, Dictionary<string, string> dVariantOpts)
         {

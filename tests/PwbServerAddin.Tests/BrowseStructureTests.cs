@@ -117,6 +117,38 @@ namespace PwbServerAddin.Tests
             Assert.Equal("AB AC", Ids(response, "r"));
         }
 
+        /// <summary>
+        /// The Part BOMs "XY[:E]" (X1 holds Y1, one instance each, under expression E: N or M is NOT and
+        /// fails, P is NOP and holds), answered by a PwbGetPartBomRecursively that returns them all,
+        /// and multiExpand of A1 with the performance expand method 3 and a variant.
+        /// </summary>
+        private static XmlElement PerformanceMultiExpand(params string[] boms)
+        {
+            var store = Host.NewStore();
+            Host.Setting(store, "UsePerformanceExpandMethod", "3");
+            string aml = "<AML><Item type='Method' action='add'><name>PwbGetPartBomRecursively</name><PwbConfigurationItemName>Configuration</PwbConfigurationItemName>"
+                + "<method_code><![CDATA[return this.getInnovator().applyAML(\"<AML><Item type='Part BOM' action='get'/></AML>\");]]></method_code></Item>";
+            foreach (string expression in new[] { "N:NOT", "M:NOT", "P:NOP" })
+                aml += "<Item type='TS_ConfigurationExpression' action='add' id='" + Id("F" + expression[0]) + "'><ts_operation>" + expression.Substring(2) + "</ts_operation></Item>";
+            foreach (char part in string.Concat(boms.Select(b => b.Substring(0, 2))).Distinct())
+                aml += "<Item type='Part' action='add' id='" + Id(part + "1") + "'><item_number>P-" + part + "</item_number></Item>";
+            foreach (string bom in boms)
+                aml += "<Item type='Part BOM' action='add' id='" + Id(bom.Substring(0, 2)) + "'><source_id>" + Id(bom.Substring(0, 1) + "1") + "</source_id><related_id>" + Id(bom.Substring(1, 1) + "1") + "</related_id>"
+                    + (bom.Length > 2 ? "<ts_configuration_expression>" + Id("F" + bom[3]) + "</ts_configuration_expression>" : "")
+                    + "<Relationships><Item type='BOM Instance' action='add'><pwb_cad_instance_name>" + bom.Substring(0, 2) + ".1</pwb_cad_instance_name></Item></Relationships></Item>";
+            Host.Aml(store, aml + "</AML>");
+            return Host.Send(store, Request("multiExpand", "-", "<o><a name='OBID'>" + Id("A1") + "</a><a name='Class'>/Part/Assembly</a><r><a name='Class'>Part BOM</a><a name='Relationship'>LeftToRight</a>"
+                + "<a name='AdditionalInfo'>V</a></r></o>", " NbNodesPerResponse='0'"));
+        }
+
+        [Fact]
+        public void PerformanceMultiExpandKeepsEachRelationOfAParentWhoseExpressionHolds()
+        {
+            // A1 holds C1 and D1 under one expression that holds, and B1 and E1 under two that fail.
+            XmlElement response = PerformanceMultiExpand("AB:N", "AC:P", "AD:P", "AE:M");
+            Assert.Equal("AC AD", Ids(response, "r"));
+        }
+
         [Fact]
         public void GetConfiguredStructureAnswersTheTreeWithTheNamedAttributes()
         {
