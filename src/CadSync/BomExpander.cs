@@ -941,14 +941,15 @@ namespace CadSync
                     childrenPerParent[parentId].Remove(childId);
 
                     // A removed child that is itself a parent loses one reference. At zero, its
-                    // own children are removed recursively.
+                    // own relations are removed recursively, as BOM id to parent, and so is its
+                    // entry.
                     if (childrenPerParent.ContainsKey(childId))
                     {
                         count[childId]--;
                         if (count[childId] == 0)
                         {
-                            this.deleteInvalidRelations(childrenPerParent[childId], count, ref childrenPerParent);
-                            childrenPerParent.Remove(parentId);
+                            this.deleteInvalidRelations(childrenPerParent[childId].ToDictionary(child => child.Value, child => childId), count, ref childrenPerParent);
+                            childrenPerParent.Remove(childId);
                         }
                     }
 

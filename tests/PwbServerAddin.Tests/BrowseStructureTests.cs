@@ -150,6 +150,14 @@ namespace PwbServerAddin.Tests
         }
 
         [Fact]
+        public void PerformanceMultiExpandDropsTheWholeSubtreeBelowAFailingRelationAndNoOther()
+        {
+            // A1 holds B1 under a failing expression and C1; below B1 are E1 and F1.
+            XmlElement response = PerformanceMultiExpand("AB:N", "AC", "BE", "EF");
+            Assert.Equal("AC", Ids(response, "r"));
+        }
+
+        [Fact]
         public void GetConfiguredStructureAnswersTheTreeWithTheNamedAttributes()
         {
             var store = BomStore();
