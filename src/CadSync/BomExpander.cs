@@ -516,6 +516,7 @@ namespace CadSync
                         {
                             this.Log("Expand.ResolveConfigurationRepeat -> caught error while trying to call '" + multiLevelExpandMethod + "': '" + e.Message + "'", 1);
                             this.Log(e.StackTrace, 1);
+                            throw new PwbException("Expand.ResolveConfigurationRepeat -> Error executing custom server method '" + multiLevelExpandMethod + "': " + e.Message, "");
                         }
                     }
 

@@ -96,6 +96,16 @@ namespace PwbServerAddin.Tests
         }
 
         [Fact]
+        public void ExpandReportsTheErrorOfTheCustomMultiLevelExpandMethod()
+        {
+            var store = BomStore();
+            Host.Setting(store, "CustomMethod_MultiLevelExpand", "NoStructure");
+            Host.Method(store, "NoStructure", "return this.getInnovator().newError(\"No structure today.\");");
+            XmlElement response = Host.Send(store, Request("expand", "-", PartBom("A1")));
+            Assert.Contains("No structure today.", Messages(response, "ERROR"));
+        }
+
+        [Fact]
         public void MultiExpandAnswersTheWholeTreeAndFaultsOnAMissingObject()
         {
             var store = BomStore();
