@@ -273,7 +273,9 @@ namespace CadSync
                             {
                                 if (addRelationsDelegate != null)
                                 {
-                                    this.AddRelation(inno, addRelationsDelegate, appliedPart.dom.CreateNavigator(), validPartBoms.Current, relatedPart);
+                                    // The parent is the part two levels up, above the BOM
+                                    // relation's Relationships element.
+                                    this.AddRelation(inno, addRelationsDelegate, validPartBoms.Current.SelectSingleNode("../.."), validPartBoms.Current, relatedPart);
                                     // The flag is only ever set, never cleared, and only when the
                                     // caller passed a non-null value. A null input stays null.
                                     if (bCadDataModelIsUsed.HasValue)
