@@ -298,7 +298,7 @@ namespace CadSync
                 NeighborhoodElement selectionElement = new NeighborhoodElement(selectionBox, ref logWriter);
                 selectedElements.Add(selectionElement);
             }
-            rootElement = new NeighborhoodElement(ref expander, ref references, rootKey, rootPosition, 0, "", selectedObjectKey, ref selectedElements, ref boundedElements, ref allElements, ref logWriter);
+            rootElement = new NeighborhoodElement(ref expander, ref references, rootKey, rootPosition, 0, "", selectedKey, ref selectedElements, ref boundedElements, ref allElements, ref logWriter);
             this.DetectNeighbours(tolerance, containmentOnly);
         }
         private void ComputeCenters()
