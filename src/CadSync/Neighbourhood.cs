@@ -92,11 +92,11 @@ namespace CadSync
                 }
             }
             bool useOwnBoundingBox = false;
-            if (((global::PdmActions.PdmNodeBase)partFile).GetItemProperty("authoring_tool") != null && ((global::PdmActions.PdmNodeBase)partFile).GetItemProperty("authoring_tool").Equals("NX") && ((global::PdmActions.PdmNodeBase)partFile).GetItemProperty("pwbnx_has_3d") != null && ((global::PdmActions.PdmNodeBase)partFile).GetItemProperty("pwbnx_has_3d").Equals("1"))
+            if (partFile != null && ((global::PdmActions.PdmNodeBase)partFile).GetItemProperty("authoring_tool") != null && ((global::PdmActions.PdmNodeBase)partFile).GetItemProperty("authoring_tool").Equals("NX") && ((global::PdmActions.PdmNodeBase)partFile).GetItemProperty("pwbnx_has_3d") != null && ((global::PdmActions.PdmNodeBase)partFile).GetItemProperty("pwbnx_has_3d").Equals("1"))
             {
                 useOwnBoundingBox = true;
             }
-            if ((((relations == null) || (relations.Count == 0)) || useOwnBoundingBox))
+            if (partFile != null && (((relations == null) || (relations.Count == 0)) || useOwnBoundingBox))
             {
                 logWriter.WriteLine("GetFileItemOfPart", true);
                 Aras.IOM.Item fileItem = null;
@@ -143,7 +143,7 @@ namespace CadSync
                     }
                 }
             }
-            if (!hasBoundingBox && references != null)
+            if (!hasBoundingBox && references != null && partFile != null)
             {
                 if (partFile.Supersedes())
                 {
