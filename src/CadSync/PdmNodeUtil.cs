@@ -1127,7 +1127,7 @@ namespace CadSync
 
 
             // Part Attribute Refresh
-            if (cadOpenConfig.IsRefreshPartDlgAttrsDuringUpdate() && contextPdmObj != null)
+            if (cadOpenConfig.IsRefreshPartDlgAttrsDuringUpdate() && contextPdmObj != null && partDialogAttrs != null)
             {
                 DoPartAttrsContextUpdate("GetAutonameValue", tfw, partDialogAttrs, contextPdmObj, aras_util);
             }

@@ -70,5 +70,30 @@ return result;";
             Assert.Contains("FetchPartnumberMethod not defined", Host.Fault(store, Request("fetchPartnumber")));
             Assert.Contains("FetchNomenclatureMethod not defined", Host.Fault(store, Request("fetchNomenclature")));
         }
+
+        [Fact]
+        public void AutonameWithThePartDialogRefreshOnNamesADesignTableOfANodeWithoutPartDialog()
+        {
+            // ASM-1 is in PDM with its part and has no part dialog; its new design table gets its number from the autoname Method.
+            var store = Host.NewStore();
+            string part = "A0000000000000000000000000000001", cad = "C0000000000000000000000000000001";
+            Host.Aml(store, "<AML><Item type='Part' action='add' id='" + part + "'><item_number>ASM-1</item_number></Item>"
+                + "<Item type='CAD' action='add' id='" + cad + "'><item_number>ASM-1</item_number><classification>Mechanical/Assembly</classification></Item>"
+                + "<Item type='Part CAD' action='add'><source_id>" + part + "</source_id><related_id>" + cad + "</related_id></Item></AML>");
+            Host.Method(store, "AutoM", "Item r = this.getInnovator().newItem(); r.setProperty(\"AutonameValue\", \"DT-\" + this.getProperty(\"CtxObjItemNumber\")); return r;");
+            foreach (string setting in new[] { "UseServerMethodsForAutoname", "UseDesignTables", "RefreshPartDlgAttrsDuringUpdate" })
+                Host.Setting(store, setting, "true");
+            string Node(string tag, string cls, string id) => "<" + tag + " pdmClass='" + cls + "' pdmStatus='EXISTING' createNewVersion='false'><pdmNode><a name='OBID'>" + id + "</a><a name='Class'>" + cls + "</a></pdmNode></" + tag + ">";
+            XmlElement response = Host.Send(store, "<request cadClient='CATIA'><function name='synchronizePart' information='false|true|false|false'><pwbAutonameRule>AutoM</pwbAutonameRule><partNumber>ASM-1</partNumber>"
+                + "<mainPsnNodeForSync><psnNode modified='true'><cadProperties><a name='CadPartNumber'>ASM-1</a><a name='CadFileName'>ASM-1.CATProduct</a></cadProperties></psnNode>"
+                + Node("partPdmNodeForSync", "/Part/Assembly", part) + Node("filePdmNodeForSync", "/CAD/Mechanical/Assembly", cad) + "</mainPsnNodeForSync><auxPsnNodesForSync/><auxDrwNodesForSync/>"
+                + "<refCadFileNodesForSync><refCadFileNodeForSync><psnNode><cadProperties><a name='CadPartNumber'>ASM-1</a></cadProperties></psnNode><designTableMgrForSync><designTableInfosForSync_New><designTableInfoForSync>"
+                + "<cadDesignTable pdmObjName='DT-1' fileName='DT-1.xlsx'/><designTablePdmObj pdmClass='/Document/Specification' pdmStatus='NOT_IN_PDM'/><designTablePdmRel pdmClass='PwbCadDesignTable' pdmStatus='NOT_IN_PDM'/>"
+                + "</designTableInfoForSync></designTableInfosForSync_New><designTableInfosForSync_NewlyRelated/><designTableInfosForSync_Deleted/><designTableInfosForSync_Untouched/></designTableMgrForSync></refCadFileNodeForSync></refCadFileNodesForSync>"
+                + "</function></request>");
+
+            Assert.Equal("SUCCEEDED", Host.Value(response, "//transactionStatus"));
+            Assert.NotNull(response.SelectSingleNode("//pdmMessage[.=\"Created '/Document/Specification' with name 'DT-ASM-1'.\"]"));
+        }
     }
 }
