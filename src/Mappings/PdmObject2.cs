@@ -3518,15 +3518,13 @@ namespace Mappings
 					Item result = query.apply();
 
 					// A get that finds nothing comes back as an error item with code "0"; that and
-					// a null result mean "not referenced", while any other result, including other
-					// errors, counts as referenced.
+					// a null result mean "not referenced through this property", so the next one is
+					// queried, while any other result, including other errors, counts as referenced.
 					if (result == null || result.isError() && result.getErrorCode() == "0")
 					{
-						return false;
+						continue;
 					}
 
-					// The loop returns on the first property whose query succeeds, so the external
-					// file property is only queried if the native one threw.
 					return true;
 				}
 				catch (Exception exc)

@@ -170,5 +170,19 @@ namespace PwbServerAddin.Tests
 
             Assert.Equal("Item does not exist (Object of type 'CAD' does not exist.)", Host.Value(Send(store, "delNewestFileOfBusObj", cad), "//pdmMessage[@type='ERROR']"));
         }
+
+        [Fact]
+        public void DelNewestFileOfBusObjKeepsAFileThatAReleasedItemHoldsAsItsViewableFile()
+        {
+            var store = Store();
+            Host.Setting(store, "UpdateDerivedPdfFile", "true");
+            Host.Aml(store, "<AML><Item type='File' action='add' id='F0000000000000000000000000000001'><filename>PRT-2.CATPart</filename></Item>"
+                + "<Item type='CAD' action='edit' id='" + Prt2 + "'><native_file>F0000000000000000000000000000001</native_file></Item>"
+                + "<Item type='CAD' action='edit' id='" + Asm + "'><viewable_file>F0000000000000000000000000000001</viewable_file><is_released>1</is_released></Item></AML>");
+
+            Assert.Equal("DELETED_NEWEST_VERSION_OF_FILE", Host.Value(Send(store, "delNewestFileOfBusObj", "<o><a name='OBID'>" + Prt2 + "</a><a name='Class'>/CAD/Mechanical/Part</a></o>"), "//return"));
+            Assert.Null(Get(store, "CAD", Prt2));
+            Assert.NotNull(Get(store, "File", "F0000000000000000000000000000001"));
+        }
     }
 }

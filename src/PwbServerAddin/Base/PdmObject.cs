@@ -3088,7 +3088,7 @@ namespace PwbServerAddin.Base
 					Aras.IOM.Item FilesItem = request.apply();
 
 					if ( FilesItem == null || ( FilesItem.isError() && FilesItem.getErrorCode() == "0" ) ) {
-						return false; // no item found
+						continue; // no item found through this property
 					}
 					else {
 						return true; // item found
