@@ -93,8 +93,9 @@ namespace Mappings
                     createNewVersionStr + "'", true);
                 PdmNodeUtil fileWriter = new PdmNodeUtil();
                 // Versioning is decided once, up front, from the string argument, and then reused
-                // by both the BOM and the non-BOM revise branches.
-                bool cNewVersion = FilePdmNodeForSync.GetCreateNewVersionValue(createNewVersionStr);
+                // by both the BOM and the non-BOM revise branches; without a main file node it is
+                // false.
+                bool cNewVersion = FilePdmNodeForSync != null && FilePdmNodeForSync.GetCreateNewVersionValue(createNewVersionStr);
                 TempWriter.WriteLine("MainStrucPsnNodeForSync.Process -> CreateNewVersion:'" +
                     cNewVersion.ToString() + "'", true);
                 // Hooks run before any reconnect or create step, so what they do is already in

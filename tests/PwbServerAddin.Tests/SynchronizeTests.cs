@@ -148,6 +148,18 @@ namespace PwbServerAddin.Tests
         }
 
         [Fact]
+        public void SynchronizePartInBomModeCreatesThePartOfAMainNodeWithoutAFileNode()
+        {
+            var store = Host.NewStore();
+            XmlElement response = Host.Send(store, "<request cadClient='CATIA'><function name='synchronizePart' information='false|false|true|false'><partNumber>ASM-1</partNumber>"
+                + "<mainPsnNodeForSync isBom='true'>" + Psn("ASM-1", "CATProduct") + Dialog("/Part/Assembly", "ASM-1") + Pdm("partPdmNodeForSync", "/Part/Assembly", null) + "</mainPsnNodeForSync>"
+                + "<auxPsnNodesForSync/><auxDrwNodesForSync/></function></request>");
+
+            Assert.Equal("SUCCEEDED", Status(response));
+            Assert.NotNull(store.getItemById("Part", Id(response, "/Part/Assembly", "ASM-1")));
+        }
+
+        [Fact]
         public void SynchronizePartStopsOnAFailedCheckAndOnAMalformedInformation()
         {
             var store = Host.NewStore();

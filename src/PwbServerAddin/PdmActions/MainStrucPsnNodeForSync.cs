@@ -62,7 +62,7 @@ namespace PwbServerAddin.PdmActions
                 
                 PdmNodeUtil PdmNodeUtilObj = new PdmNodeUtil();
 
-                bool CreateNewVersion = _FilePdmNode.GetCreateNewVersionValue(CreateNewVersionStr);
+                bool CreateNewVersion = _FilePdmNode != null && _FilePdmNode.GetCreateNewVersionValue(CreateNewVersionStr);
                 _Log.WriteLine("MainStrucPsnNodeForSync.Process -> CreateNewVersion:'" +
                     CreateNewVersion.ToString() + "'", true);
 
