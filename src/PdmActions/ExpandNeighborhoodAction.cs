@@ -156,13 +156,13 @@ namespace PdmActions
                         this.ArasHelper.RequireItem(innerPartItem, "Object of type 'CAD' does not exist.", null);
 
 
-                        if (foundCadClassificationMask + innerPartItem.getProperty("classification") != cadDrawingTypeClassification)
+                        // A part's first non-drawing CAD is taken, as GetFileItemOfPart takes it;
+                        // the map holds one CAD per part, so a further one is skipped.
+                        if (foundCadClassificationMask + innerPartItem.getProperty("classification") != cadDrawingTypeClassification && !dbRefItemList.ContainsKey(source_id))
                         {
                             PdmObject2 cadData = new PdmObject2(this.Innovator, this.GetSessionInfo2(), ref innerPartItem, ref this.LogWriter);
                             PdmTreeExpander whoo = new PdmTreeExpander(this.Innovator, this.GetSessionInfo2(), cadData, ref this.LogWriter);
                             whoo.LeftToRightExpand(innerPartItem.getID(), innerPartItem.getType(), this.GetSessionInfo2().GetDocStructMainClass(), this.GetSessionInfo2().GetDocStructSubClass(), innerPartItem.getType(), "", "", "", "", null);
-                            // Keyed by source_id; Dictionary.Add throws if the same source id
-                            // appears twice, and the catch-all handler below then ends the action.
                             dbRefItemList.Add(source_id, new AttributeEntry(ref itemIdPartCad, ref itemIdCad, ref whoo, ref cadData, innerCadItem));
 
                             if (whoo.ContainsAnySource(itemIdCad))

@@ -243,5 +243,25 @@ namespace PwbServerAddin.Tests
             Assert.Contains("was not found under the selected context", Messages(elsewhere, "WARNING"));
             Assert.Equal("", Ids(elsewhere, "r"));
         }
+
+        [Fact]
+        public void ExpandNeighborhoodOfAPartAnswersItsNeighboursWhenAPartHasTwoCads()
+        {
+            // Parts B1 and B2 under A1 at x 0 and 12; B1 has CAD CB, B2 has CAD CC and a second CAD CD.
+            var store = Host.NewStore();
+            string aml = "<AML><Item type='Part' action='add' id='" + Id("A1") + "'><item_number>P-A1</item_number></Item>";
+            foreach (var part in new[] { "B1:0:CB", "B2:12:CC", "B2::CD" }.Select(p => p.Split(':')))
+                aml += (part[1] == "" ? "" : "<Item type='Part' action='add' id='" + Id(part[0]) + "'><item_number>P-" + part[0] + "</item_number></Item>"
+                    + "<Item type='Part BOM' action='add' id='" + Id("A" + part[0]) + "'><source_id>" + Id("A1") + "</source_id><related_id>" + Id(part[0]) + "</related_id><Relationships><Item type='BOM Instance' action='add'>"
+                    + "<pwb_cad_instance_name>" + part[0] + ".1</pwb_cad_instance_name><pwb_transformation_matrix>1 0 0 0 0 1 0 0 0 0 1 0 " + part[1] + " 0 0 1</pwb_transformation_matrix></Item></Relationships></Item>")
+                    + "<Item type='CAD' action='add' id='" + Id(part[2]) + "'><item_number>" + part[2] + "</item_number><classification>Mechanical/Part</classification>"
+                    + "<x_min>0</x_min><y_min>0</y_min><z_min>0</z_min><x_max>10</x_max><y_max>10</y_max><z_max>10</z_max></Item>"
+                    + "<Item type='Part CAD' action='add' id='" + Id("E" + part[2]) + "'><source_id>" + Id(part[0]) + "</source_id><related_id>" + Id(part[2]) + "</related_id></Item>";
+            Host.Aml(store, aml + "</AML>");
+
+            XmlElement response = Host.Send(store, Request("expandNeighborhood", "-", "<o><a name='OBID'>" + Id("A1") + "</a><a name='Class'>/Part/Assembly</a><r><a name='Class'>Part BOM</a><a name='Relationship'>LeftToRight</a>"
+                + "<a name='AdditionalInfo'>*</a></r><neigbour><a name='OBID'>" + Id("B1") + "</a><a name='Class'>/Part/Component</a><a name='clearance'>25</a><a name='completlyIn'>false</a></neigbour></o>"));
+            Assert.Equal("AB1 AB2 ECB ECC", Ids(response, "r"));
+        }
     }
 }
