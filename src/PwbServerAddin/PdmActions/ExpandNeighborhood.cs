@@ -170,16 +170,16 @@ namespace PwbServerAddin.PdmActions
                         _ArasUtilObj.CheckItem(documentItem, "Object of type 'CAD' does not exist.");
 
                         // Drawings are skipped. A CAD counts as a drawing when "/" + file type +
-                        // "/" + classification equals the configured drawing type.
-                        if (("/" + idocPath + "/" + documentItem.getProperty("classification")) != drwType)
+                        // "/" + classification equals the configured drawing type. A part's first
+                        // non-drawing CAD is taken; the map holds one per part, so a further one
+                        // is skipped.
+                        if (("/" + idocPath + "/" + documentItem.getProperty("classification")) != drwType && !nonBomChildren.ContainsKey(Source_id))
                         {
                             PdmObject cadChildObject = new PdmObject(_Innovator, GetSessionInfo(), ref documentItem, ref _Log);
                             PdmTree cadChildTree = new PdmTree(_Innovator, GetSessionInfo(), cadChildObject, ref _Log);
                             cadChildTree.LeftToRightMultiExpand(documentItem.getID(), documentItem.getType(),
                                 GetSessionInfo().GetCadDocStructMainClass(), GetSessionInfo().GetCadDocStructSubClass(),
                                 documentItem.getType(), "", "", "", "", null);
-                            // Keyed by part source id, so a second Part CAD row for the same part
-                            // throws on Add and ends up in the general catch.
                             nonBomChildren.Add(Source_id, new NeighborhoodPartCadSubTree(ref clsName, ref expanded_id, ref cadChildTree, ref cadChildObject, clsDef));
                             if (cadChildTree.HasChildren(expanded_id))
                             {
