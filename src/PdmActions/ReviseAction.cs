@@ -153,9 +153,6 @@ namespace PdmActions
 									foreach (PdmObject2 pdmObj3 in treeExpander.GetObjects())
 									{
 										ResponseBuilder.AppendNode((PdmNodeBase)pdmObj3, ref ResponseElement);
-										// The same expanded object is appended twice to the
-										// response.
-										ResponseBuilder.AppendNode((PdmNodeBase)pdmObj3, ref ResponseElement);
 									}
 								}
 							}

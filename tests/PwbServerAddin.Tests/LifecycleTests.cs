@@ -159,6 +159,16 @@ namespace PwbServerAddin.Tests
         }
 
         [Fact]
+        public void ReviseOfAFamilyTemplateAnswersEachFamilyMemberOnce()
+        {
+            var store = Store();
+            Host.Aml(store, "<AML><Item type='CAD' action='edit' id='" + Cad1 + "'><classification>Mechanical/Partfamily</classification><state>Released</state><is_released>1</is_released></Item>"
+                + "<Item type='CAD Structure' action='add'><source_id>" + Cad2 + "</source_id><related_id>" + Cad1 + "</related_id><classification>Family</classification></Item></AML>");
+            XmlElement response = Host.Send(store, "<request cadClient='NX' serverConfig='Configuration'><function name='revise' information='-'>" + O(Cad1, "/CAD/Mechanical/Partfamily") + "</function></request>");
+            Assert.Equal(1, response.SelectNodes("//o[a[@name='OBID']='" + Cad2 + "']").Count);
+        }
+
+        [Fact]
         public void PromoteAndReviseRefuseItemsOutsideTheirRules()
         {
             var store = Store();

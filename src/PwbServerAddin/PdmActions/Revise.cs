@@ -157,8 +157,6 @@ namespace PwbServerAddin.PdmActions
                 foreach (PdmObject pdmObjAdded in expandedTree.GetObjects())
                 {
                   _ResponseFactory.GetXmlElement(pdmObjAdded, ref _ResponseFunctionXmlElement);
-                  // Each family member is written to the response twice.
-                  _ResponseFactory.GetXmlElement(pdmObjAdded, ref _ResponseFunctionXmlElement);
                 }
               }
             }
