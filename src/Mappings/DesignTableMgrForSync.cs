@@ -102,7 +102,7 @@ namespace Mappings
 				DesignTableSync item3 = new DesignTableSync(xmlElement7, parentPsnNodeForSync, this.Innovator, this.Context, this.messages, this.TempWriter, this.Document, this.Element);
 				this.designTableInfos.Add(item3);
 				item3.DeleteRelation();
-				// Ids that are cached values are not queued for deletion.
+				// Empty ids are not queued for deletion.
 				if (!this.ArasHelper.IsNullOrEmpty(item3.LastDeletedId))
 				{
 					list.Add(item3.LastDeletedId);

@@ -114,7 +114,7 @@ namespace Mappings
 
 				string prodRelIdAttrName = sessionInfo.GetInst2DProdRelIdAttr();
 				// Product relation id and transformation are written only when the attribute name
-				// is not a cached value.
+				// is not empty.
 				if (!((ArasUtilities)arasUtil).IsNullOrEmpty(prodRelIdAttrName))
 				{
 					string prodRelId = instPartItemObj.getProperty(prodRelIdAttrName);

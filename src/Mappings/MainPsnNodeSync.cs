@@ -155,8 +155,7 @@ namespace Mappings
                     {
                         ArasUtil reconQ = new ArasUtil(Context);
                         string reconnectName = Context.GetReconnectAtUpdateMethod();
-                        // If the reconnect method's cached value is already held, the reconnect
-                        // lookup is skipped for this call.
+                        // The reconnect lookup runs only when a reconnect method is configured.
                         if (!reconQ.IsNullOrEmpty(reconnectName))
                         {
                             IDictionary<string, string> anyPsnItemProperties = GetPdmAttributes();

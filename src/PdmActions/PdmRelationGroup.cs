@@ -66,7 +66,7 @@ namespace PdmActions
         }
 
         /// <summary>
-        /// Keys relations by an attribute value. When the attribute yields a cached value, the
+        /// Keys relations by an attribute value. When the attribute value is empty, the
         /// relation's instance names are used as keys instead; a duplicate instance name there
         /// throws ArgumentException from Add. A duplicate attribute value throws PwbException.
         /// </summary>

@@ -163,7 +163,7 @@ namespace PdmActions
                             var latestVersion = ((PdmNodeBase)pdmObj3).GetClassName();
 							// Only related objects flagged PwbIsLatestVersion "true" are returned.
 							// An extra old-file-name attribute is attached only when the name is
-							// not a cached value.
+							// not empty.
 							if (SessionInfo.IsCadClass(latestVersion) || SessionInfo.IsDesignTableType(latestVersion) || SessionInfo.IsNxClient())
 							{
 								string switch10 = ((PdmNodeBase)pdmObj3).GetStaticAttribute("PwbIsLatestVersion").Key;

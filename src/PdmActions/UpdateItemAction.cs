@@ -169,8 +169,6 @@ namespace PdmActions
                     PdmObject2 NewObjectIdAttr_NewPart = null;
                     PdmObject2 NewObjectIdAttr_NewDoc = null;
                     List<PdmObject2> NewObjectIdAttr_NewDocAux = null;
-                    // The returned error item is ignored here, so a failed part update still
-                    // continues and dereferences NewObjectIdAttr_NewPart below.
                     if (UpdateAttributes(NewObjectIdAttr, Object.Properties(), out NewObjectIdAttr_NewPart, out NewObjectIdAttr_NewDoc, out NewObjectIdAttr_NewDocAux).isError())
                     {
                         // Rename identifying attributes failed and error already handled
