@@ -1480,10 +1480,9 @@ namespace CadSync
                     dVariantOpts = new Dictionary<string, string>();
                 }
 
-                // The previous result is passed in. Only the "Option" classification returns it
-                // unchanged, so an option-only configuration inherits the prior value, which is
-                // true on the first pass.
-                isValid = this.EvaluateBomConfiguration(dVariantOpts, bomConfigs.Current, isValid);
+                // Each configuration starts from true. Only the "Option" classification returns it
+                // unchanged, so an option-only configuration is decided by the option check below.
+                isValid = this.EvaluateBomConfiguration(dVariantOpts, bomConfigs.Current, true);
                 // Options are checked only when the range checks passed and both the variant and
                 // the configuration have options. A variant with no options therefore accepts
                 // every option constraint.
