@@ -1498,7 +1498,8 @@ namespace CadSync
                 isValid = this.CombineResults(results, operation);
             }
             // Negation applies only when the operation is exactly "NOT". It runs after the
-            // per-configuration results are combined and before subexpressions are evaluated.
+            // per-configuration results are combined. A "NOT" over a subexpression negates that
+            // subexpression's result instead.
             if (operation == "NOT")
             {
                 isValid = !isValid;
@@ -1837,7 +1838,7 @@ namespace CadSync
                             }
                             results.Add(this.EvaluateExpression(hVariantOpts, dVariantOpts, subOperation, subConfExprs.Current, inno));
                         }
-                        isValid = this.CombineResults(results, operation);
+                        isValid = operation == "NOT" ? !results[0] : this.CombineResults(results, operation);
                     }
                 }
             }
