@@ -1268,7 +1268,8 @@ namespace CadSync
             {
                 while (additionalConfExprs.MoveNext())
                 {
-                    results.Add(this.EvaluateExpression(hVariantOpts, dVariantOpts, operation, additionalConfExprs.Current, inno));
+                    string additionalOperation = this.ExtractPropertyValue(additionalConfExprs.Current.NamespaceURI, additionalConfExprs.Current, ExpressionNames.OperationProperty);
+                    results.Add(this.EvaluateExpression(hVariantOpts, dVariantOpts, additionalOperation, additionalConfExprs.Current, inno));
                 }
             }
 
