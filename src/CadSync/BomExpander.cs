@@ -1507,8 +1507,8 @@ namespace CadSync
             }
 
             // Subexpressions are evaluated after the local BOM configurations. When any exist,
-            // their combined result replaces isValid, so the local result does not take part in
-            // that case.
+            // they are combined by the operation with the local result, which takes part when
+            // there are local configurations.
             this.EvaluateSubexpressions(hVariantOpts, dVariantOpts, operation, confExpr, inno, bomConfigCount, ref isValid, ref optionsChecked);
             return isValid;
         }
@@ -1830,6 +1830,11 @@ namespace CadSync
                     if (subConfExprs != null && subConfExprs.Count > 0)
                     {
                         List<bool> results = new List<bool>();
+                        // The local configurations' result is an operand beside the subexpressions.
+                        if (bomConfigCount > 0)
+                        {
+                            results.Add(isValid);
+                        }
                         while (subConfExprs.MoveNext())
                         {
                             string subOperation = this.ExtractPropertyValue(subConfExprs.Current.NamespaceURI, subConfExprs.Current, ExpressionNames.OperationProperty);

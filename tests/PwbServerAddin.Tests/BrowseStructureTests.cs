@@ -129,7 +129,7 @@ namespace PwbServerAddin.Tests
 
         /// <summary>
         /// The Part BOMs "XY[:E]" (X1 holds Y1, one instance each, under expression E: N or M is NOT and
-        /// fails, P is NOP and holds, X is NOT over the subexpression N; O is OR of a rank range, which variant V lacks, and of V's option Red),
+        /// fails, P is NOP and holds, X is NOT over the subexpression N; O is OR of a rank range, which variant V lacks, and of V's option Red; R is AND of that rank range and X),
         /// answered by a PwbGetPartBomRecursively that returns them all, and multiExpand of A1 with the
         /// performance expand method 3 and the variant V.
         /// </summary>
@@ -139,14 +139,15 @@ namespace PwbServerAddin.Tests
             Host.Setting(store, "UsePerformanceExpandMethod", "3");
             string aml = "<AML><Item type='Method' action='add'><name>PwbGetPartBomRecursively</name><PwbConfigurationItemName>Configuration</PwbConfigurationItemName>"
                 + "<method_code><![CDATA[return this.getInnovator().applyAML(\"<AML><Item type='Part BOM' action='get'/></AML>\");]]></method_code></Item>";
-            foreach (string expression in new[] { "N:NOT", "M:NOT", "P:NOP", "X:NOT", "O:OR" })
+            foreach (string expression in new[] { "N:NOT", "M:NOT", "P:NOP", "X:NOT", "O:OR", "R:AND" })
                 aml += "<Item type='TS_ConfigurationExpression' action='add' id='" + Id("F" + expression[0]) + "'><ts_operation>" + expression.Substring(2) + "</ts_operation></Item>";
             aml += "<Item type='TS_Option' action='add' id='" + Id("E") + "'><ts_name>Red</ts_name></Item><Item type='TS_ProductVariant' action='add'><ts_name>V</ts_name><Relationships>"
                 + "<Item type='TS_PVOption' action='add'><related_id>" + Id("E") + "</related_id></Item></Relationships></Item>"
                 + "<Item type='TS_BOMConfiguration' action='add' id='" + Id("C1") + "'><classification>Rank Range</classification><ts_rank_from>5</ts_rank_from></Item>"
                 + "<Item type='TS_BOMConfiguration' action='add' id='" + Id("C2") + "'><classification>Option</classification><ts_option>" + Id("E") + "</ts_option></Item>";
-            aml += "<Item type='TS_Subexpression' action='add'><source_id>" + Id("FX") + "</source_id><related_id>" + Id("FN") + "</related_id></Item>";
-            foreach (string config in new[] { "OC1", "OC2" })
+            foreach (string subexpression in new[] { "XN", "RX" })
+                aml += "<Item type='TS_Subexpression' action='add'><source_id>" + Id("F" + subexpression[0]) + "</source_id><related_id>" + Id("F" + subexpression[1]) + "</related_id></Item>";
+            foreach (string config in new[] { "OC1", "OC2", "RC1" })
                 aml += "<Item type='TS_ConfExprBOMConfig' action='add'><source_id>" + Id("F" + config[0]) + "</source_id><related_id>" + Id(config.Substring(1)) + "</related_id></Item>";
             foreach (char part in string.Concat(boms.Select(b => b.Substring(0, 2))).Distinct())
                 aml += "<Item type='Part' action='add' id='" + Id(part + "1") + "'><item_number>P-" + part + "</item_number></Item>";
@@ -179,6 +180,13 @@ namespace PwbServerAddin.Tests
         {
             XmlElement response = PerformanceMultiExpand("AB:X");
             Assert.Equal("AB", Ids(response, "r"));
+        }
+
+        [Fact]
+        public void PerformanceMultiExpandDropsARelationWhoseAndFailsByItsOwnConfigurationBesideAHoldingSubexpression()
+        {
+            XmlElement response = PerformanceMultiExpand("AB:R", "AC");
+            Assert.Equal("AC", Ids(response, "r"));
         }
 
         [Fact]
