@@ -129,9 +129,10 @@ namespace PwbServerAddin.Tests
 
         /// <summary>
         /// The Part BOMs "XY[:E]" (X1 holds Y1, one instance each, under expression E: N or M is NOT and
-        /// fails, P is NOP and holds, X is NOT over the subexpression N; O is OR of a rank range, which variant V lacks, and of V's option Red; R is AND of that rank range and X),
-        /// answered by a PwbGetPartBomRecursively that returns them all, and multiExpand of A1 with the
-        /// performance expand method 3 and the variant V.
+        /// fails, P is NOP and holds, X is NOT over the subexpression N; O is OR of a rank range, which
+        /// variant V lacks, and of V's option Red; R is AND of that rank range and X), answered by a
+        /// PwbGetPartBomRecursively that returns them all, and multiExpand of A1 with the performance
+        /// expand method 3 and the variant V.
         /// </summary>
         private static XmlElement PerformanceMultiExpand(params string[] boms)
         {
@@ -169,24 +170,12 @@ namespace PwbServerAddin.Tests
         }
 
         [Fact]
-        public void PerformanceMultiExpandKeepsARelationWhoseOrHoldsByALaterOptionConfiguration()
+        public void PerformanceMultiExpandCombinesTheConfigurationsAndSubexpressionsOfAnExpressionByItsOperation()
         {
-            XmlElement response = PerformanceMultiExpand("AB:O");
-            Assert.Equal("AB", Ids(response, "r"));
-        }
-
-        [Fact]
-        public void PerformanceMultiExpandKeepsARelationWhoseNotNegatesAFailingSubexpression()
-        {
-            XmlElement response = PerformanceMultiExpand("AB:X");
-            Assert.Equal("AB", Ids(response, "r"));
-        }
-
-        [Fact]
-        public void PerformanceMultiExpandDropsARelationWhoseAndFailsByItsOwnConfigurationBesideAHoldingSubexpression()
-        {
-            XmlElement response = PerformanceMultiExpand("AB:R", "AC");
-            Assert.Equal("AC", Ids(response, "r"));
+            // B1 holds under O by the option after the failing rank range, C1 under X as the negated N;
+            // D1 fails under R by its own rank range beside the holding X.
+            XmlElement response = PerformanceMultiExpand("AB:O", "AC:X", "AD:R", "AE");
+            Assert.Equal("AB AC AE", Ids(response, "r"));
         }
 
         [Fact]
